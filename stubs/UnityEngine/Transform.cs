@@ -1,0 +1,324 @@
+// Stand-in for UnityEngine's Transform and RectTransform (Unity can't be had here): a real TRS hierarchy.
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum Space
+    {
+        World = 0,
+        Self = 1
+    }
+
+    public partial class Transform : Component, IEnumerable
+    {
+        internal Transform parentTransform;
+        internal readonly List<Transform> children = new List<Transform>();
+        private Vector3 localPos;
+        private Quaternion localRot = Quaternion.identity;
+        private Vector3 localScl = Vector3.one;
+
+        internal Transform()
+        {
+        }
+
+        internal void CopyFrom(Transform other)
+        {
+            localPos = other.localPos;
+            localRot = other.localRot;
+            localScl = other.localScl;
+            parentTransform = other.parentTransform;
+            if (parentTransform != null) parentTransform.children[parentTransform.children.IndexOf(other)] = this;
+            children.AddRange(other.children);
+            foreach (Transform c in children) c.parentTransform = this;
+            other.children.Clear();
+        }
+
+        public bool hasChanged { get; set; } = true;
+
+        public Transform parent
+        {
+            get { return parentTransform; }
+            set { SetParent(value, true); }
+        }
+
+        public void SetParent(Transform p) => SetParent(p, true);
+
+        public void SetParent(Transform parent, bool worldPositionStays)
+        {
+            if (parent == parentTransform) return;
+            for (Transform t = parent; t != null; t = t.parentTransform)
+                if (t == this) return;
+            Vector3 pos = position, scale = lossyScale;
+            Quaternion rot = rotation;
+            bool before = StandIn.Live(gameObject);
+            if (parentTransform != null) parentTransform.children.Remove(this);
+            parentTransform = parent;
+            if (parent != null) parent.children.Add(this);
+            if (worldPositionStays)
+            {
+                localRot = parent == null ? rot : Quaternion.Inverse(parent.rotation) * rot;
+                localPos = parent == null ? pos : parent.InverseTransformPoint(pos);
+                Vector3 ps = parent == null ? Vector3.one : parent.lossyScale;
+                localScl = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
+            }
+            hasChanged = true;
+            StandIn.ActivityChanged(gameObject, before);
+        }
+
+        private static float Div(float a, float b) => b == 0f ? 0f : a / b;
+
+        public Vector3 localPosition
+        {
+            get { return localPos; }
+            set { localPos = value; hasChanged = true; }
+        }
+
+        public Quaternion localRotation
+        {
+            get { return localRot; }
+            set { localRot = value; hasChanged = true; }
+        }
+
+        public Vector3 localScale
+        {
+            get { return localScl; }
+            set { localScl = value; hasChanged = true; }
+        }
+
+        public Vector3 position
+        {
+            get { return parentTransform == null ? localPos : parentTransform.TransformPoint(localPos); }
+            set { localPosition = parentTransform == null ? value : parentTransform.InverseTransformPoint(value); }
+        }
+
+        public Quaternion rotation
+        {
+            get { return parentTransform == null ? localRot : parentTransform.rotation * localRot; }
+            set { localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
+        }
+
+        public Vector3 eulerAngles
+        {
+            get { return rotation.eulerAngles; }
+            set { rotation = Quaternion.Euler(value); }
+        }
+
+        public Vector3 localEulerAngles
+        {
+            get { return localRot.eulerAngles; }
+            set { localRotation = Quaternion.Euler(value); }
+        }
+
+        public Vector3 lossyScale => parentTransform == null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);
+
+        public Vector3 forward
+        {
+            get { return rotation * Vector3.forward; }
+            set { rotation = Quaternion.LookRotation(value); }
+        }
+
+        public Vector3 right
+        {
+            get { return rotation * Vector3.right; }
+            set { rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        }
+
+        public Vector3 up
+        {
+            get { return rotation * Vector3.up; }
+            set { rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        }
+
+        public Matrix4x4 localToWorldMatrix
+        {
+            get
+            {
+                Matrix4x4 local = Matrix4x4.TRS(localPos, localRot, localScl);
+                return parentTransform == null ? local : parentTransform.localToWorldMatrix * local;
+            }
+        }
+
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+
+        public Vector3 TransformPoint(Vector3 p)
+        {
+            Vector3 v = localPos + localRot * Vector3.Scale(localScl, p);
+            return parentTransform == null ? v : parentTransform.TransformPoint(v);
+        }
+
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            if (parentTransform != null) p = parentTransform.InverseTransformPoint(p);
+            return InverseScale(Quaternion.Inverse(localRot) * (p - localPos));
+        }
+
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+
+        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
+
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+
+        public Vector3 TransformVector(Vector3 v)
+        {
+            Vector3 r = localRot * Vector3.Scale(localScl, v);
+            return parentTransform == null ? r : parentTransform.TransformVector(r);
+        }
+
+        public Vector3 InverseTransformVector(Vector3 v)
+        {
+            if (parentTransform != null) v = parentTransform.InverseTransformVector(v);
+            return InverseScale(Quaternion.Inverse(localRot) * v);
+        }
+
+        private Vector3 InverseScale(Vector3 v) => new Vector3(Div(v.x, localScl.x), Div(v.y, localScl.y), Div(v.z, localScl.z));
+
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
+        {
+            this.position = position;
+            this.rotation = rotation;
+        }
+
+        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
+        {
+            localPos = localPosition;
+            localRot = localRotation;
+            hasChanged = true;
+        }
+
+        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation)
+        {
+            position = this.position;
+            rotation = this.rotation;
+        }
+
+        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
+
+        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
+
+        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
+
+        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        {
+            Vector3 d = worldPosition - position;
+            if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d, worldUp);
+        }
+
+        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
+        {
+            Quaternion q = Quaternion.Euler(eulers);
+            if (relativeTo == Space.Self) localRotation = localRot * q;
+            else rotation = q * rotation;
+        }
+
+        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
+
+        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
+        {
+            if (relativeTo == Space.Self) localRotation = localRot * Quaternion.AngleAxis(angle, axis);
+            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
+        }
+
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            Quaternion q = Quaternion.AngleAxis(angle, axis);
+            position = point + q * (position - point);
+            rotation = q * rotation;
+        }
+
+        public void Translate(Vector3 translation, Space relativeTo = Space.Self)
+        {
+            position = relativeTo == Space.Self ? position + TransformDirection(translation) : position + translation;
+        }
+
+        public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
+
+        public int childCount => children.Count;
+
+        public Transform GetChild(int index) => children[index];
+
+        public Transform root
+        {
+            get
+            {
+                Transform t = this;
+                while (t.parentTransform != null) t = t.parentTransform;
+                return t;
+            }
+        }
+
+        public Transform Find(string n)
+        {
+            Transform t = this;
+            foreach (string part in n.Split('/'))
+            {
+                Transform next = null;
+                foreach (Transform c in t.children)
+                    if (c.gameObject.name == part) { next = c; break; }
+                if (next == null) return null;
+                t = next;
+            }
+            return t;
+        }
+
+        public bool IsChildOf(Transform parent)
+        {
+            for (Transform t = this; t != null; t = t.parentTransform)
+                if (t == parent) return true;
+            return false;
+        }
+
+        public void DetachChildren()
+        {
+            foreach (Transform c in children.ToArray()) c.SetParent(null, true);
+        }
+
+        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
+
+        public void SetSiblingIndex(int index)
+        {
+            if (parentTransform == null) return;
+            List<Transform> list = parentTransform.children;
+            list.Remove(this);
+            list.Insert(System.Math.Clamp(index, 0, list.Count), this);
+        }
+
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+
+        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
+    }
+
+    public partial class RectTransform : Transform
+    {
+        internal RectTransform()
+        {
+        }
+
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+
+        public Vector2 offsetMin { get; set; }
+
+        public Vector2 offsetMax { get; set; }
+
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+
+        // The size follows the parent's rect through the anchors; a root rect spans the screen.
+        public Rect rect
+        {
+            get
+            {
+                var p = parent as RectTransform;
+                float pw = p != null ? p.rect.width : Screen.width, ph = p != null ? p.rect.height : Screen.height;
+                float w = pw * (anchorMax.x - anchorMin.x) + offsetMax.x - offsetMin.x;
+                float h = ph * (anchorMax.y - anchorMin.y) + offsetMax.y - offsetMin.y;
+                return new Rect(-pivot.x * w, -pivot.y * h, w, h);
+            }
+        }
+    }
+}
