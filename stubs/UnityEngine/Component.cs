@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine's Component, Behaviour and MonoBehaviour (Unity can't be had here).
 using System;
 using System.Collections;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -37,15 +36,9 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() => owner.GetComponents<T>();
 
-        public void GetComponents<T>(List<T> results) => owner.GetComponents(results);
-
-        public Component[] GetComponents(Type type) => owner.GetComponents(type);
-
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
-
-        public Component GetComponentInChildren(Type t) => owner.GetComponentInChildren(t, false);
 
         public Component GetComponentInChildren(Type t, bool includeInactive) => owner.GetComponentInChildren(t, includeInactive);
 
@@ -53,17 +46,11 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
 
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => owner.GetComponentsInChildren(includeInactive, result);
-
-        public Component[] GetComponentsInChildren(Type t) => owner.GetComponentsInChildren(t, false);
-
         public Component[] GetComponentsInChildren(Type t, bool includeInactive) => owner.GetComponentsInChildren(t, includeInactive);
 
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>(false);
 
         public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
-
-        public Component GetComponentInParent(Type t) => owner.GetComponentInParent(t, false);
 
         public T[] GetComponentsInParent<T>() => owner.GetComponentsInParent<T>(false);
 

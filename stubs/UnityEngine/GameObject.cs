@@ -117,22 +117,9 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in components)
-                if (c.GetType().Name == type) return c;
-            return null;
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
-            return component != null;
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
             return component != null;
         }
 
@@ -144,14 +131,6 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
-        }
-
-        public Component[] GetComponents(Type type) => Collect(type, false, false, true);
-
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive)
@@ -161,11 +140,9 @@ namespace UnityEngine
             return list.Count > 0 ? list[0] : default;
         }
 
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
-            Component[] found = Collect(type, true, includeInactive, true);
+            Component[] found = Collect(type, includeInactive);
             return found.Length > 0 ? found[0] : null;
         }
 
@@ -178,17 +155,7 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            CollectChildren(ownTransform, includeInactive, results, false);
-        }
-
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
-        public Component[] GetComponentsInChildren(Type type) => Collect(type, true, false, false);
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => Collect(type, true, includeInactive, false);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => Collect(type, includeInactive);
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
@@ -201,19 +168,6 @@ namespace UnityEngine
                 if (found != null) return found;
             }
             return default;
-        }
-
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-
-        public Component GetComponentInParent(Type type, bool includeInactive)
-        {
-            for (Transform t = ownTransform; t != null; t = t.parentTransform)
-            {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-                Component found = t.gameObject.GetComponent(type);
-                if (found != null) return found;
-            }
-            return null;
         }
 
         public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
@@ -245,19 +199,11 @@ namespace UnityEngine
             }
         }
 
-        private Component[] Collect(Type type, bool children, bool includeInactive, bool firstOnly)
+        private Component[] Collect(Type type, bool includeInactive)
         {
             var all = new List<Component>();
-            if (children) CollectChildren(ownTransform, includeInactive, all, false);
-            else all.AddRange(components);
-            var list = new List<Component>();
-            foreach (Component c in all)
-            {
-                if (!type.IsInstanceOfType(c)) continue;
-                list.Add(c);
-                if (firstOnly) break;
-            }
-            return list.ToArray();
+            CollectChildren(ownTransform, includeInactive, all, false);
+            return all.FindAll(type.IsInstanceOfType).ToArray();
         }
 
         public static GameObject Find(string name)

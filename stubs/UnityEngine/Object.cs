@@ -10,12 +10,6 @@ namespace UnityEngine
         InstanceID = 1
     }
 
-    public enum FindObjectsInactive
-    {
-        Exclude = 0,
-        Include = 1
-    }
-
     public partial class Object
     {
         private static int nextInstanceId;
@@ -96,11 +90,9 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, true, position, rotation);
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
+        public static T FindObjectOfType<T>() where T : Object
         {
-            foreach (Object o in StandIn.Find(typeof(T), includeInactive)) return (T)o;
+            foreach (Object o in StandIn.Find(typeof(T), false)) return (T)o;
             return null;
         }
 
@@ -110,22 +102,11 @@ namespace UnityEngine
             return null;
         }
 
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => ToArray<T>(StandIn.Find(typeof(T), includeInactive));
+        public static T[] FindObjectsOfType<T>() where T : Object => ToArray<T>(StandIn.Find(typeof(T), false));
 
         public static Object[] FindObjectsOfType(Type type) => ToArray<Object>(StandIn.Find(type, false));
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => ToArray<T>(StandIn.Find(typeof(T), false));
-
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-        {
-            return ToArray<T>(StandIn.Find(typeof(T), findObjectsInactive == FindObjectsInactive.Include));
-        }
-
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
-
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
 
         private static T[] ToArray<T>(IEnumerable<Object> found) where T : Object
         {
