@@ -130,7 +130,7 @@ namespace UnityEngine
             return FromBasis(r, u, f);
         }
 
-        private static Quaternion FromBasis(Vector3 r, Vector3 u, Vector3 f)
+        internal static Quaternion FromBasis(Vector3 r, Vector3 u, Vector3 f)
         {
             float m00 = r.x, m10 = r.y, m20 = r.z, m01 = u.x, m11 = u.y, m21 = u.z, m02 = f.x, m12 = f.y, m22 = f.z;
             float t = m00 + m11 + m22;
