@@ -44,13 +44,13 @@ namespace UnityEngine
         {
             get
             {
-                float m12 = 2f * (y * z - w * x);
-                float sx = Mathf.Clamp(-m12, -1f, 1f);
-                float ex = MathF.Asin(sx), ey, ez;
-                if (MathF.Abs(sx) < 0.99999f)
+                float m10 = 2f * (x * y + w * z), m11 = 1f - 2f * (x * x + z * z), m12 = 2f * (y * z - w * x);
+                float cx = MathF.Sqrt(m10 * m10 + m11 * m11);
+                float ex = MathF.Atan2(-m12, cx), ey, ez;
+                if (cx > 1e-4f)
                 {
                     ey = MathF.Atan2(2f * (x * z + w * y), 1f - 2f * (x * x + y * y));
-                    ez = MathF.Atan2(2f * (x * y + w * z), 1f - 2f * (x * x + z * z));
+                    ez = MathF.Atan2(m10, m11);
                 }
                 else
                 {
