@@ -53,7 +53,6 @@ namespace UnityEngine
         }
 
         public void Normalize() => this = Normalize(this);
-        public void Set(float newX, float newY, float newZ, float newW) => this = new Quaternion(newX, newY, newZ, newW);
 
         public void ToAngleAxis(out float angle, out Vector3 axis)
         {

@@ -49,15 +49,7 @@ namespace UnityEngine
         public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
         public Vector3 normalized => Normalize(this);
 
-        public void Set(float newX, float newY, float newZ)
-        {
-            x = newX;
-            y = newY;
-            z = newZ;
-        }
-
         public void Normalize() => this = Normalize(this);
-        public void Scale(Vector3 scale) => this = Scale(this, scale);
 
         public static Vector3 Normalize(Vector3 value)
         {
