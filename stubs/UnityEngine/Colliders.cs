@@ -14,7 +14,15 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider ? collider.transform : null;
+        public Transform transform
+        {
+            get
+            {
+                Rigidbody body = rigidbody;
+                return body ? body.transform : collider ? collider.transform : null;
+            }
+        }
+
         public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
