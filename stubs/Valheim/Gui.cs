@@ -1,0 +1,325 @@
+// Stand-in for Valheim's UI (MessageHud, Chat, Terminal, Console, Minimap, Hud, Menu, InventoryGui): nothing is drawn; what is shown, said, pinned or typed is kept, logged and run.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using UnityEngine;
+
+public partial class MessageHud : MonoBehaviour
+{
+    public static MessageHud instance;
+    public readonly List<string> m_messages = new List<string>();
+
+    public enum MessageType { TopLeft = 1, Center = 2 }
+
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool insertFront = false)
+    {
+        text = Localization.instance.Localize(text);
+        if (amount > 1) text += " x" + amount;
+        m_messages.Add(text);
+        if (m_messages.Count > 100) m_messages.RemoveAt(0);
+        Debug.Log("MessageHud: [" + type + "] " + text);
+    }
+
+    public void QueueUnlockMsg(Sprite icon, string topic, string description) => ShowMessage(MessageType.TopLeft, topic + ": " + description, 0, icon);
+    public void ShowBiomeFoundMsg(string text, bool playStinger) => ShowMessage(MessageType.Center, text);
+}
+
+public partial class Terminal : MonoBehaviour
+{
+    public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>(StringComparer.OrdinalIgnoreCase);
+    protected static bool m_cheat;
+    public readonly List<string> m_chatBuffer = new List<string>();
+
+    public delegate void ConsoleEvent(ConsoleEventArgs args);
+    public delegate List<string> ConsoleOptionsFetcher();
+
+    static Terminal()
+    {
+        new ConsoleCommand("devcommands", "enables cheats", args =>
+        {
+            m_cheat = !m_cheat;
+            args.Context.AddString("Dev commands: " + m_cheat);
+        });
+        new ConsoleCommand("help", "lists the commands", args =>
+        {
+            foreach (var kv in commands)
+                if (!kv.Value.IsSecret && (!kv.Value.IsCheat || m_cheat)) args.Context.AddString(kv.Key + " - " + kv.Value.Description);
+        });
+    }
+
+    public bool IsCheatsEnabled() => m_cheat;
+
+    public virtual void AddString(string text)
+    {
+        m_chatBuffer.Add(text);
+        if (m_chatBuffer.Count > 200) m_chatBuffer.RemoveAt(0);
+        Debug.Log(GetType().Name + ": " + text);
+    }
+
+    public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return;
+        string[] words = text.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        if (!commands.TryGetValue(words[0], out ConsoleCommand command))
+        {
+            if (!silentFail) AddString("Unknown command: " + words[0]);
+            return;
+        }
+        if (!skipAllowedCheck && command.IsCheat && !m_cheat)
+        {
+            if (!silentFail) AddString("Command requires devcommands: " + words[0]);
+            return;
+        }
+        command.RunAction(new ConsoleEventArgs(text.Trim(), this));
+    }
+
+    public partial class ConsoleCommand
+    {
+        public string Command;
+        public string Description;
+        public bool IsCheat;
+        public bool IsNetwork;
+        public bool OnlyServer;
+        public bool IsSecret;
+        public bool AllowInDevBuild;
+        public bool RemoteCommand;
+        public bool OnlyAdmin;
+        private readonly ConsoleEvent action;
+        private readonly ConsoleOptionsFetcher m_tabOptionsFetcher;
+
+        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false, bool onlyServer = false,
+            bool isSecret = false, bool allowInDevBuild = false, bool remoteCommand = false, ConsoleOptionsFetcher optionsFetcher = null,
+            bool alwaysRefreshTabOptions = false, bool onlyAdmin = false, bool onlyInGame = false)
+        {
+            Command = command.ToLowerInvariant();
+            Description = description;
+            this.action = action;
+            IsCheat = isCheat;
+            IsNetwork = isNetwork;
+            OnlyServer = onlyServer;
+            IsSecret = isSecret;
+            AllowInDevBuild = allowInDevBuild;
+            RemoteCommand = remoteCommand;
+            OnlyAdmin = onlyAdmin;
+            m_tabOptionsFetcher = optionsFetcher;
+            commands[Command] = this;
+        }
+
+        public void RunAction(ConsoleEventArgs args)
+        {
+            try { action?.Invoke(args); }
+            catch (Exception e) { args.Context.AddString("Command " + Command + " failed: " + e.Message); Debug.LogError(e); }
+        }
+    }
+
+    public partial class ConsoleEventArgs
+    {
+        public string[] Args;
+        public string FullLine;
+        public Terminal Context;
+
+        public ConsoleEventArgs(string line, Terminal context)
+        {
+            FullLine = line;
+            Context = context;
+            Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        public int Length => Args.Length;
+        public string this[int i] => Args[i];
+
+        public bool TryParameterInt(int parameterIndex, out int value, int defaultValue = 0)
+        {
+            value = defaultValue;
+            return parameterIndex < Args.Length && int.TryParse(Args[parameterIndex], NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
+        }
+
+        public bool TryParameterFloat(int parameterIndex, out float value, float defaultValue = 0f)
+        {
+            value = defaultValue;
+            return parameterIndex < Args.Length && float.TryParse(Args[parameterIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+        }
+    }
+}
+
+public partial class Console : Terminal
+{
+    public static Console instance;
+    public RectTransform m_chatWindow;
+    private bool m_visible;
+
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) instance = null; }
+    public static bool IsVisible() => instance != null && instance.m_visible;
+    public void SetVisible(bool visible) => m_visible = visible;
+}
+
+public partial class Chat : Terminal
+{
+    public static Chat instance;
+    public float m_hideDelay = 10f;
+    private float m_hideTimer = 9999f;
+    private bool m_focused;
+    private readonly List<string> m_npcTexts = new List<string>();
+
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) instance = null; }
+    public bool HasFocus() => m_focused;
+    public void SetFocus(bool focused) => m_focused = focused;
+
+    public void SendText(Talker.Type type, string text)
+    {
+        m_hideTimer = 0f;
+        Player player = Player.m_localPlayer;
+        AddString("[" + type + "] " + (player != null ? player.GetPlayerName() : "") + ": " + text);
+    }
+
+    public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large)
+    {
+        string line = topic + ": " + text;
+        m_npcTexts.Add(line);
+        Debug.Log("Chat: npc " + line);
+    }
+}
+
+public partial class Minimap : MonoBehaviour
+{
+    public static Minimap instance;
+    public readonly List<PinData> m_pins = new List<PinData>();
+
+    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
+
+    public partial class PinData
+    {
+        public string m_name;
+        public PinType m_type;
+        public Sprite m_icon;
+        public Vector3 m_pos;
+        public bool m_save;
+        public long m_ownerID;
+        public string m_author = "";
+        public bool m_checked;
+    }
+
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, string author = "")
+    {
+        var pin = new PinData { m_name = name, m_type = type, m_pos = pos, m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author };
+        m_pins.Add(pin);
+        Debug.Log("Minimap: pin " + type + " '" + name + "' at " + pos);
+        return pin;
+    }
+
+    public void RemovePin(PinData pin)
+    {
+        if (pin != null && m_pins.Remove(pin)) Debug.Log("Minimap: removed pin '" + pin.m_name + "'");
+    }
+}
+
+public partial class Hud : MonoBehaviour
+{
+    public static Hud instance;
+    private bool m_userHidden;
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) instance = null; }
+    public static bool IsUserHidden() => instance != null && instance.m_userHidden;
+    public static bool IsPieceSelectionVisible() => false;
+}
+
+public partial class Menu : MonoBehaviour
+{
+    public static Menu instance;
+    private bool m_visible;
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) instance = null; }
+    public static bool IsVisible() => instance != null && instance.m_visible;
+    public void Show() => m_visible = true;
+    public void Hide() => m_visible = false;
+}
+
+public partial class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+    public List<Recipe> m_availableRecipes = new List<Recipe>();
+    private Recipe m_selectedRecipe;
+    private Recipe m_craftRecipe;
+    private ItemDrop.ItemData m_craftUpgradeItem;
+    private int m_craftVariant;
+    private bool m_visible;
+
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) instance = null; }
+    public static bool IsVisible() => instance != null && instance.m_visible;
+
+    public void Show(object container, int activeGroup = 1)
+    {
+        m_visible = true;
+        UpdateCraftingPanel();
+    }
+
+    public void Hide() => m_visible = false;
+
+    // The recipes the local player may craft now, as the crafting panel lists them.
+    public void UpdateCraftingPanel()
+    {
+        m_availableRecipes = new List<Recipe>();
+        Player player = Player.m_localPlayer;
+        if (player != null) player.GetAvailableRecipes(ref m_availableRecipes);
+    }
+
+    public void SetRecipe(int index, bool center)
+    {
+        m_selectedRecipe = index >= 0 && index < m_availableRecipes.Count ? m_availableRecipes[index] : null;
+    }
+
+    public void OnCraftPressed()
+    {
+        if (m_selectedRecipe == null || Player.m_localPlayer == null) return;
+        m_craftRecipe = m_selectedRecipe;
+        m_craftUpgradeItem = null;
+        m_craftVariant = 0;
+        DoCrafting(Player.m_localPlayer);
+        m_craftRecipe = null;
+    }
+
+    private void DoCrafting(Player player)
+    {
+        if (m_craftRecipe == null || m_craftRecipe.m_item == null) return;
+        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        if (!player.HaveRequirements(m_craftRecipe, false, quality))
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            return;
+        }
+        Inventory inventory = player.GetInventory();
+        GameObject prefab = m_craftRecipe.m_item.gameObject;
+        if (m_craftUpgradeItem == null && !inventory.CanAddItem(prefab, m_craftRecipe.m_amount))
+        {
+            player.Message(MessageHud.MessageType.Center, "$inventory_full");
+            return;
+        }
+        if (m_craftUpgradeItem != null)
+        {
+            m_craftUpgradeItem.m_quality = quality;
+            m_craftUpgradeItem.m_durability = m_craftUpgradeItem.GetMaxDurability();
+        }
+        else if (inventory.AddItem(prefab.name, m_craftRecipe.m_amount, quality, m_craftVariant, player.GetPlayerID(), player.GetPlayerName()) == null)
+        {
+            return;
+        }
+        player.ConsumeResources(m_craftRecipe.m_resources, quality, -1, 1);
+        Debug.Log("InventoryGui: crafted " + prefab.name + " x" + m_craftRecipe.m_amount + " quality " + quality);
+        player.Message(MessageHud.MessageType.TopLeft, "$msg_crafted " + m_craftRecipe.m_item.m_itemData.m_shared.m_name, m_craftRecipe.m_amount);
+    }
+
+    private void OnRightClickItem(ItemDrop.ItemData item)
+    {
+        Player player = Player.m_localPlayer;
+        if (player != null && item != null) player.UseItem(player.GetInventory(), item, true);
+    }
+}
