@@ -1,0 +1,12 @@
+namespace UnityEngine
+{
+    public class MonoBehaviour
+    {
+    }
+
+    public enum KeyCode
+    {
+        None,
+        F6
+    }
+}
