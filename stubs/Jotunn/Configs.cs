@@ -148,7 +148,7 @@ namespace Jotunn.Configs
 
         internal void Resolve(Piece piece)
         {
-            piece.m_craftingStation = StandIn.FindStation(CraftingStation);
+            if (!string.IsNullOrEmpty(CraftingStation)) piece.m_craftingStation = StandIn.FindStation(CraftingStation);
             piece.m_resources = RequirementConfig.Resolve(Requirements);
         }
     }
