@@ -46,4 +46,8 @@ namespace JormungandrWorldSerpent
         internal double CancelledAt = -1.0;
         internal JormDiveAttack(JormDiveSkill k, double now, Player p) { Kind = k; Started = now; Target = p; }
     }
+
+    internal enum JormDiveSkill { HeadBurst, Spit, TailWhip, TailSweeps, SpitFan, RingCurrent, TailSurge, HeadCross, TailDouble }
+
+    internal enum JormDivePhase { Idle = 0, Warning, Diving, Underwater, Jump, Surfacing, Recovery, Abort }
 }

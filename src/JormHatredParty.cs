@@ -240,4 +240,12 @@ namespace JormungandrWorldSerpent {
 
     internal bool CanPrepare(double now) { return Remaining > 0 && now >= PrepareAt; }
   }
+
+  internal enum JormHateSkill {
+    Zornspeichel, Nachbiss, Gegenstrom, Zornflanke, Zornadern, Hassbrand, Dornensturm, Kielbrecher, Hasspuls, Zornbruch,
+    Schraubenzorn, Geissel, TruegerischeRuhe, Zornatem, Zornblick, BlindeWut,
+    Wundenzorn, Meeresgift, Haeutung, LetzterSchlund, Hauptangriff, Letztatem, Nativbiss
+  }
+
+  internal enum JormHateSpecial { Achtzaehne = 0, Weltengriff, Meeresgift, Haeutung, LetzterSchlund, Barrier }
 }

@@ -578,4 +578,12 @@ namespace JormungandrWorldSerpent
             return (allowedPlus & JormTarget.Self) != 0;
         }
     }
+
+    [Flags]
+    internal enum JormTarget
+    {
+        None = 0, OnBoat = 1, InWater = 1 << 1, OnHead = 1 << 2, OnBody = 1 << 3, OnTail = 1 << 4, Climbing = 1 << 5,
+        NearHead = 1 << 6, NearBody = 1 << 7, NearTailNear = 1 << 8, NearTailFar = 1 << 9, PlayerNear = 1 << 10,
+        PlayerFar = 1 << 11, All = 1 << 12, Self = 1 << 13, Random = 1 << 14, Using = 1 << 15
+    }
 }

@@ -212,4 +212,9 @@ namespace JormungandrWorldSerpent
         }
 
     }
+
+    [Flags]
+    internal enum JormBodyResource { None = 0, Head = 1, Body = 2, Tail = 4, Ship = 8, WholeBody = Head | Body | Tail, All = 15 }
+
+    internal enum JormActionPhase { Windup, Active, Recovery, Telegraph = Windup, Prepare = Windup }
 }

@@ -23,10 +23,6 @@ namespace JormungandrWorldSerpent
             None, FinaleBite, FinaleFolded, Return, Recontact
         }
         
-        private enum RiseFollow {
-            None, Ship, Back, Head
-        }
-
         private sealed class Regular457 {
             /// <summary>
             /// Keys compare by exact characters, so lookups are case-sensitive and unaffected by

@@ -686,4 +686,6 @@ namespace JormungandrWorldSerpent
         private bool stateKnown, suspendedCleanup;
         private JormCombatState state;
     }
+
+    internal enum JormCombatState { Waiting, Emerging, Roaming, Engaged = 3, Suspended, Defeated }
 }

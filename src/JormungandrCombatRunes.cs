@@ -195,4 +195,6 @@ namespace JormungandrWorldSerpent
         private sealed class Shot { internal float Cost; internal bool Refunded; }
         private sealed class SpendScope { internal SpendScope Previous; internal Player Player; internal Shot Shot; internal float Cost, DrawBefore; }
     }
+
+    internal enum JormRune { None = 0, Critical = 1, Resource = 2, Healing = 3, Ascendant = Critical }
 }

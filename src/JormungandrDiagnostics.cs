@@ -19,7 +19,7 @@ namespace JormungandrWorldSerpent
         internal enum CaptureOption
         { FullTest, EveryFrame, AllBones, ColliderDetails, HitDecisions, ResourceCensus, Mirror,
           OwnerHandover, MotionJumps, BodyGeometry, AttackChoices, PlayerTargets, ControllerWatchdog,
-          VesselTransactions, ForgeTransactions, BuffRecipients }
+          VesselTransactions, ForgeTransactions, BuffRecipients, CombatDecisions, ServerLifecycle }
 
         /// <summary>
         /// Invariant culture keeps a dot as the decimal separator in every log, whatever the
@@ -897,5 +897,11 @@ namespace JormungandrWorldSerpent
             using var output = zip.CreateEntry(name, CompressionLevel.Fastest).Open();
             input.CopyTo(output);
         }
+    }
+
+    internal enum JormPerformanceStage
+    {
+        BossPhysics, ColliderPose, ContactEscape, Diagnostics, EffectsGeometry, EffectsReplay, Inventory, LogWrite,
+        NetworkClient, NetworkSession, Ragnarok, ResourceCensus, Rider, RoutePlanning, SkyDraw
     }
 }

@@ -1217,3 +1217,5 @@ internal sealed class JormungandrDiveEffects{
 		hatredGlow.transform.position=core;hatredGlow.intensity=intro?.3f+(float)age*.08f:beam?2:0;
 	}
 }
+
+internal enum JormCombatCue{BreakerSplash,BreakerRumble,TailCrack,TailWindup,BiteSnap,BiteInhale,Boarding}

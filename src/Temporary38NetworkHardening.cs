@@ -422,4 +422,6 @@ namespace JormungandrWorldSerpent
             Raven.UnregisterStaticText(topic);
         }
     }
+
+    internal enum JormHeavyStance { Dive, Bite, Rise }
 }
