@@ -34,7 +34,7 @@ namespace JormungandrWorldSerpent
         /// Each shot keeps its own origin and its own at and till times, so several shots can be
         /// tracked at once.
         /// </summary>
-        internal readonly System.Collections.Generic.List<(Vector3 origin, double at, double till)> FanShots = new System.Collections.Generic.List<(Vector3, double, double)>();
+        internal readonly System.Collections.Generic.List<(Vector3 Position, double Land, double Warning)> FanShots = new System.Collections.Generic.List<(Vector3, double, double)>();
         /// <summary>
         /// A set holds each player at most once per dive, however often they are added.
         /// </summary>

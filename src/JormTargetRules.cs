@@ -399,7 +399,7 @@ namespace JormungandrWorldSerpent
             return situation != JormTarget.None ? skill == 1 ? 7 : 3 : -1;
         }
         internal static bool CanFitStanceSkill(double now, double duration,
-            double end, double reserve)
+            double end, double reserve = 0d)
         {
             // The skill and its reserve must both finish by end.
             return now + duration + reserve <= end;

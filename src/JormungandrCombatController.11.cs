@@ -230,7 +230,7 @@ namespace JormungandrWorldSerpent
             // direction.
             Vector3 dir = now - tailSampleAt < .2 && tailTravel.sqrMagnitude > 4 ? tailTravel : tail.right;
             bodyEffects.BreakWater(point, dir, boss.SeaLevel,
-                id == "Tail_Hammerschlag" ? JormungandrDiveEffects.WaterMotion.TailSlam : JormungandrDiveEffects.WaterMotion.TailJolt, now);
+                id == "Tail_Hammerschlag" ? JormungandrDiveEffects.WaterMotion.TailHammer : JormungandrDiveEffects.WaterMotion.TailSweep, now);
         }
         private void PlayBodyEvents(Transform[] bones, double now)
         {

@@ -89,7 +89,7 @@ namespace JormungandrWorldSerpent
 
         private string SituationalCandidateReason((JormActionDefinition Def, int Priority,
             JormTarget Preferred, int Anchor, float Distance, float Height, float Interval,
-            ValueTuple<string> Tags) move, Player player, JormTarget tags, double now)
+            string Tags) move, Player player, JormTarget tags, double now)
         {
             if (!EligibleDecisionTarget(player) || (tags & JormTarget.Climbing) != 0)
                 return "invalid_target";
@@ -306,7 +306,7 @@ namespace JormungandrWorldSerpent
         {
             if (hatredDebugAction == 0)
             {
-                CompleteHatredDebug(success: true);
+                CompleteHatredDebug(completed: true);
                 return true;
             }
             if (boss?.Emotes.SeaHatred != true ||

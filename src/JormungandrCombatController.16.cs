@@ -212,7 +212,7 @@ namespace JormungandrWorldSerpent
             !BoardOrCounterWindow && !ScenarioActive && !ScenarioSettling && !StaggerActive &&
             !RollSettling && peaceful?.Action == null && !testPose.HasResidual(JormungandrCombatClock.Now) &&
             !rearPose.IsSettling(JormungandrCombatClock.Now) && Threat?.Active != true &&
-            transitAttack == JormungandrZoneAttack.None && !HatredReleasing &&
+            transitAttack == TransitAttack.None && !HatredReleasing &&
             headPoisonUntil <= JormungandrCombatClock.Now && rushTarget == null && riseAction == null &&
             spitArrives < 0d && !awaitingReturn && returningPlayer == null && diveWarningTarget == null;
         /// <summary>

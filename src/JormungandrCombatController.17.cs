@@ -153,7 +153,7 @@ namespace JormungandrWorldSerpent {
         /// Target is a flag set: a move is eligible when the player matches any one of the combined
         /// situations.
         /// </summary>
-        private static readonly (JormActionDefinition Action, int Move, JormTarget Target, int Anchor, float Lethal, float Sweep, float Minimum, string Label)[] SituationalMoves = new[] {
+        private static readonly (JormActionDefinition Definition, int Phase, JormTarget Targets, int Bone, float Reach, float Radius, float Damage, string Label)[] SituationalMoves = new[] {
             Move("Heckwasser", JormBodyResource.Tail, 1, JormTarget.OnBoat | JormTarget.InWater,
                 77, 45, 15, 16, "Heckwasser · Kreis verlassen"),
             Move("UferloserBiss", JormBodyResource.Head, 1, JormTarget.NearHead | JormTarget.InWater,

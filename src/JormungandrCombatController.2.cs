@@ -255,7 +255,7 @@ public sealed partial class JormungandrCombatController : MonoBehaviour
         }
         // Party positions from the network only count when another machine controls the fight.
         if (JormungandrNetworkSession.RemoteController &&
-            JormungandrNetworkSession.LivingParty.Values.Any(position =>
+            JormungandrNetworkSession.LivingParty.Select(kv => kv.Value).Any(position =>
                 boss.ArenaContains(position, 0f)))
         {
             sealedAbsentSince = -1f;

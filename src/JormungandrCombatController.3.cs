@@ -31,7 +31,7 @@ namespace JormungandrWorldSerpent
                 if (inside)
                 {
                     FightHit(transitTarget, boss.Point(4f), NapeMarker + Mood * 2, "Fight_Kammhieb", transitWarningAt,
-                        showTelegraph: false, incoming: false, location: "Kopfseite");
+                        poison: false, debug: false, zone: "Kopfseite");
                 }
                 else
                 {
@@ -84,8 +84,8 @@ namespace JormungandrWorldSerpent
                 {
                     transitPlayerHit = true;
                     FightHit(transitTarget, boss.Point(77f), NapeMarker + Mood * 3,
-                        "Fight_Schwanzwurzel_Spitze", transitWarningAt, showTelegraph: false,
-                        incoming: false, location: "Schwanzspitze");
+                        "Fight_Schwanzwurzel_Spitze", transitWarningAt, poison: false,
+                        debug: false, zone: "Schwanzspitze");
                 }
                 secondTransitWarning = now;
                 // The transit is kept alive at least 5.2 s, long enough to cover the 3.5 s return
@@ -111,8 +111,8 @@ namespace JormungandrWorldSerpent
             if (returnHit)
             {
                 FightHit(transitTarget, boss.Point(68f), 27 + Mood * 3, "Fight_Schwanzwurzel_Rueckhieb",
-                    secondTransitWarning, showTelegraph: false, incoming: false,
-                    location: "Schwanzwurzel");
+                    secondTransitWarning, poison: false, debug: false,
+                    zone: "Schwanzwurzel");
             }
             JormungandrDiagnostics.Event("FIGHT_TAIL_BRACE_END", "tipHit=" + transitPlayerHit +
                 " returnHit=" + returnHit);
@@ -255,8 +255,8 @@ namespace JormungandrWorldSerpent
                 return;
             transitPlayerHit = true;
             FightHit(transitTarget, boss.Point(Mathf.RoundToInt(currentSide)), 18 + Mood * 2,
-                "Fight_Rueckenschere", warningAt, showTelegraph: false, incoming: false,
-                location: side > 0 ? "Rechter Rücken" : "Linker Rücken");
+                "Fight_Rueckenschere", warningAt, poison: false, debug: false,
+                zone: side > 0 ? "Rechter Rücken" : "Linker Rücken");
         }
 
         private void DrawNapeMarker()
@@ -283,7 +283,7 @@ namespace JormungandrWorldSerpent
             // that can't be read is only hit through head support.
             if (!nape && (boss.RiderDebug?.HasHeadSupport(transitTarget) == true || hasSegment && JormTargetRules.NeckFoldThreatens(segment)))
                 FightHit(transitTarget, boss.Point(4f), TransitZone + Mood * 2, "Fight_Nackenfalte", transitWarningAt,
-                    showTelegraph: false, incoming: false, location: "Kopf/oberer Hals");
+                    poison: false, debug: false, zone: "Kopf/oberer Hals");
             if (nape)
             {
                 napeOpenUntil = now + 7d;
@@ -338,8 +338,8 @@ namespace JormungandrWorldSerpent
                     if ((role & JormTarget.OnBoat) != 0)
                         boss.Targeting.PushShip(transitTarget, waveDirection * 1.1f);
                     FightHit(transitTarget, waveOrigin + waveDirection * front, DiveWakeMarker + Mood * 2,
-                        "Fight_Seitliche_Bugwelle", transitWarningAt, showTelegraph: false, incoming: false,
-                        location: "Wellenfront");
+                        "Fight_Seitliche_Bugwelle", transitWarningAt, poison: false, debug: false,
+                        zone: "Wellenfront");
                     JormungandrDiagnostics.Event("FIGHT_PASSING_WAVE_HIT", "front=" + front.ToString("F1"));
                 }
             }
@@ -741,7 +741,7 @@ namespace JormungandrWorldSerpent
             bodyEffects.HideSkill(23);
             if (inside)
                 FightHit(player, playerPosition, BiteApproachMarker + Mood, ReturnBite,
-                    returnWarningAt, showTelegraph: false, incoming: false, location: "Wasserlinie");
+                    returnWarningAt, poison: false, debug: false, zone: "Wasserlinie");
             JormungandrDiagnostics.Event("FIGHT_RETURN_END", "inside=" + inside);
             nextOffense = Math.Max(nextOffense, now + 4d);
             return true;

@@ -288,7 +288,7 @@ namespace JormungandrWorldSerpent
             if (state != JormCombatState.Engaged || !AutomaticFight
                 || !boss.GuardedTailRouteActive || RageSpecialPending
                 || fightAction != null || AwaitingAttackRecovery(now)
-                || Dive.Present || transitAttack != JormTransitAttack.None
+                || Dive.Present || transitAttack != TransitAttack.None
                 || riseAction != null || fightCoil != null
                 || guardedTailWindowUntil > 0d) return false;
             Player player = FocusPlayer;

@@ -199,7 +199,7 @@ namespace JormungandrWorldSerpent
                 }
                 // Any running action or window yields no steering target. The RageSpecialPending
                 // term binds with !awaitingReturn as a single condition.
-                if (state != JormCombatState.Engaged || !AutomaticFight || StaggerActive || transitAttack != SilentTransit.None
+                if (state != JormCombatState.Engaged || !AutomaticFight || StaggerActive || transitAttack != TransitAttack.None
                     || HatredBusy || riseAction != null || fightCoil != null || Dive.Present
                     || AchtzaehneActive || JormungandrCombatDebugMenu.IsOpen
                     || boss.RiderDebug?.IsRiding == true
@@ -226,7 +226,7 @@ namespace JormungandrWorldSerpent
                 // slowed.
                 if (state != JormCombatState.Engaged || !AutomaticFight || ScenarioActive
                     || PausePatrol || Dive.Present || AchtzaehneActive || HatredBusy || CommittedApproach
-                    || transitAttack != SilentTransit.None || fightAction != null || fightCoil != null
+                    || transitAttack != TransitAttack.None || fightAction != null || fightCoil != null
                     || Threat.Busy || scheduler.Running.Count != 0 || RollSettling || awaitingReturn
                     || spitArrives >= 0d || RageSpecialPending || PostureName != "Keine"
                     || (boss.RiderDebug?.IsRiding ?? false)) return 1f;
@@ -276,7 +276,7 @@ namespace JormungandrWorldSerpent
             Vector3 point = player.transform.position;
             bool inArena = boss.IsInsideCombatArena(point, true);
             // During an arena seal, being inside the arena and not indoors is the only rule.
-            if (ArenaSealAttack != SilentTransit.None)
+            if (ArenaSealAttack != 0)
                 return inArena && !player.InInterior();
             if (!boss.IsInsideCombatInfluence(point, boss.Aggro))
                 return false;
@@ -291,7 +291,7 @@ namespace JormungandrWorldSerpent
             Vector3 point = player.transform.position;
             bool aggro = boss.Aggro;
             bool inFight = boss.IsInsideCombatInfluence(point, aggro);
-            if (ArenaSealAttack != SilentTransit.None && aggro && boss.ArenaContains(point, 0f) && !player.InInterior())
+            if (ArenaSealAttack != 0 && aggro && boss.ArenaContains(point, 0f) && !player.InInterior())
                 return true;
             if (aggro && inFight && !boss.IsInsideCombatArena(point, true)) return true;
             bool inWater = inFight && boss.IsWaterParticipant(player);

@@ -222,7 +222,7 @@ public sealed class JormungandrCombatDebugMenu : MonoBehaviour
                 var hit = JormungandrCombatController.BuildPlayerImpact189(
                     player, point, point, 80f, false);
                 JormungandrDiagnostics.DispatchCombatDamage(player, hit, "F6_SHIELD_PROBE",
-                    "Schildprobe");
+                    "Schildprobe", double.NaN);
                 JormungandrDiagnostics.Event("F6_SHIELD_PROBE",
                     "rawDamage=80 channel=Blunt blockable=true");
             }

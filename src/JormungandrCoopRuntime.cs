@@ -119,7 +119,7 @@ namespace JormungandrWorldSerpent
         }
         private static void ResetEffects(){persistentEffects.Clear();pendingEffects.Clear();effectChannels.Clear();replayingEffects=false;}
         internal static bool ShouldCaptureEffects=>!replayingEffects&&JormungandrNetworkSession.RemoteController;
-        internal static void CaptureFx(string channel,string method,object[] args)
+        internal static void CaptureFx(string channel,string method,params object[] args)
         {
             // Tick is never captured because TickEffects drives it locally on every replica.
             if(replayingEffects||string.IsNullOrEmpty(channel)||!JormungandrNetworkSession.RemoteController||method=="Tick") return;

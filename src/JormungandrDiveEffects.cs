@@ -878,7 +878,7 @@ internal sealed class JormungandrDiveEffects{
 		line.widthMultiplier=width;line.startColor=color;line.endColor=new Color(color.r,color.g,color.b,color.a*.65f);
 		return line;
 	}
-	internal enum WaterMotion{BiteBow,BiteImpact,BreakerExit,BreakerEntry,TailHammer,TailSweep,RollFoam,BodySlam,PassingSurf,SpiralBow,SpiralImpact,PincerJet,PincerSweep}
+	internal enum WaterMotion{BiteBow,BiteImpact,BreakerExit,BreakerEntry,TailHammer,TailSweep,RollFoam,BodySlam,PassingSurf,SpiralBow,SpiralImpact,PincerJet,PincerSweep,SideWhipShort,FinWhipBroad}
 	private sealed class Fx{
 		internal GameObject Go;
 		internal double Born,Life;

@@ -157,7 +157,7 @@ internal sealed class JormungandrEmotes
     internal string AwakenHatred(JormungandrWorldBoss boss,Vector3 point)
     {
         string failure=JormungandrSecretRules.HatredFailure(boss!=null&&boss.Ready&&boss.SharedHealth is{Dead:false},
-            boss!=null&&boss.IsInsideCombatArena(point),boss!=null&&(boss.Aggro||boss.Combat?.State==JormCombatState.Engaged),locked,SeaHatred);
+            boss!=null&&boss.IsInsideCombatArena(point,true),boss!=null&&(boss.Aggro||boss.Combat?.State==JormCombatState.Engaged),locked,SeaHatred);
         if(failure!=null)return failure;
         mode=Mode.Hatred;locked=true;boss.Combat?.ConfigureHatred();
         JormungandrAudio.Emit("horn_call",point,1,1);JormungandrAudio.Emit("mode_hard",boss.Point(0f),1,1);

@@ -1534,7 +1534,7 @@ namespace JormungandrWorldSerpent
 				    if (JormRagnarokArtRules.ReadScene(JormungandrCoopProtocol.DecodeInput(latestRagnarok)?.Data, out _, out _, out _, out _, out string sceneToken, out _, out _) && sceneToken == token) return;
 				    double now = JormungandrRespawnState.UtcNow; bool hatred = JormRagnarokArtRules.Hatred(null, stage, flags);
 				    if (!JormungandrAuthorityRules.SceneStartAllowed(startedAt, now, stored.RespawnAt, restoring)) return;
-				    string data = JormRagnarokArtRules.Scene(reward.Position.x, reward.Position.y, reward.Position.z, startedAt, token, hatred);
+				    string data = JormRagnarokArtRules.Scene(reward.Position.x, reward.Position.y, reward.Position.z, startedAt, token, hatred, false);
 				    if (!JormRagnarokArtRules.ReadScene(data, out float ax, out float az, out _, out _, out string _, out _, out bool recall)) return;
 				    try { EncounterPersistence.SaveAtomic(WorldScenePath, new EncounterSnapshot { Position = reward.Position, Forward = Vector3.forward, Health = 1f, Maximum = 1f, BrainState = data }); SetWorldScene(data); JormungandrDiagnostics.Event("NET_WORLD_SCENE_COMMITTED", "token=" + token + " start=" + startedAt + " hatred=" + hatred + " restore=" + restoring); foreach (long peer in members) SendWorldScene(peer); }
 				    catch (Exception error) { JormungandrDiagnostics.LogException("NET_WORLD_SCENE_STORE", error); }

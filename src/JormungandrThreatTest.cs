@@ -231,7 +231,7 @@ namespace JormungandrWorldSerpent
             ragePoison = true;
             if (state.ClockRemaining > 0f)
             {
-                poisonClock.RestoreRemaining455(now, state.ClockRemaining);
+                poisonClock.RestoreRemaining(now, state.ClockRemaining);
             }
             foreach (KeyValuePair<long, float> pair in state.Doses)
             {

@@ -33,7 +33,7 @@ namespace JormungandrWorldSerpent
         /// </summary>
         private const int FieldCount = 5 + AnswerCount + QuestionCount;
         private const int AnswerCooldown = 3600;
-        private static readonly Random giftRandom = new Random();
+        private static readonly System.Random giftRandom = new System.Random();
         private static Player forceTestGift;
 
         private static long Now

@@ -134,7 +134,7 @@ namespace JormungandrWorldSerpent
             }
             finally { Object.Destroy(mesh); }
         }
-        internal void RecordHiddenDiveTeleport(string kind, float distance, float yaw,
+        internal void RecordHiddenDiveTeleport(string kind, float distance, float yaw = 0f,
             System.Numerics.Vector3? approvedSource = null,
             System.Numerics.Vector3? approvedDestination = null)
         {
