@@ -7,6 +7,7 @@ internal struct JormClothVector {
  internal bool Finite{get{return !float.IsNaN(X)&&!float.IsInfinity(X)&&!float.IsNaN(Y)&&!float.IsInfinity(Y)&&!float.IsNaN(Z)&&!float.IsInfinity(Z);}}
  public static JormClothVector operator +(JormClothVector a,JormClothVector b){return new JormClothVector(a.X+b.X,a.Y+b.Y,a.Z+b.Z);} public static JormClothVector operator -(JormClothVector a,JormClothVector b){return new JormClothVector(a.X-b.X,a.Y-b.Y,a.Z-b.Z);} public static JormClothVector operator *(JormClothVector a,float s){return new JormClothVector(a.X*s,a.Y*s,a.Z*s);} internal static float Dot(JormClothVector a,JormClothVector b){return a.X*b.X+a.Y*b.Y+a.Z*b.Z;}
 }
+internal struct JormClothCapsule { internal JormClothVector A,B,BackDirection; internal float Radius; }
 internal sealed class JormungandrCapePhysics {
  /// <summary>
  /// Particle index = lane * Rows + row. Row 0 of each lane is the pinned anchor; 6 lanes by 9 rows
