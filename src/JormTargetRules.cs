@@ -399,7 +399,7 @@ namespace JormungandrWorldSerpent
             return situation != JormTarget.None ? skill == 1 ? 7 : 3 : -1;
         }
         internal static bool CanFitStanceSkill(double now, double duration,
-            double end, double reserve)
+            double end, double reserve = 0d)
         {
             // The skill and its reserve must both finish by end.
             return now + duration + reserve <= end;
@@ -577,5 +577,13 @@ namespace JormungandrWorldSerpent
         {
             return (allowedPlus & JormTarget.Self) != 0;
         }
+    }
+
+    [Flags]
+    internal enum JormTarget
+    {
+        None = 0, OnBoat = 1, InWater = 1 << 1, OnHead = 1 << 2, OnBody = 1 << 3, OnTail = 1 << 4, Climbing = 1 << 5,
+        NearHead = 1 << 6, NearBody = 1 << 7, NearTailNear = 1 << 8, NearTailFar = 1 << 9, PlayerNear = 1 << 10,
+        PlayerFar = 1 << 11, All = 1 << 12, Self = 1 << 13, Random = 1 << 14, Using = 1 << 15
     }
 }

@@ -878,7 +878,7 @@ internal sealed class JormungandrDiveEffects{
 		line.widthMultiplier=width;line.startColor=color;line.endColor=new Color(color.r,color.g,color.b,color.a*.65f);
 		return line;
 	}
-	internal enum WaterMotion{BiteBow,BiteImpact,BreakerExit,BreakerEntry,TailHammer,TailSweep,RollFoam,BodySlam,PassingSurf,SpiralBow,SpiralImpact,PincerJet,PincerSweep}
+	internal enum WaterMotion{BiteBow,BiteImpact,BreakerExit,BreakerEntry,TailHammer,TailSweep,RollFoam,BodySlam,PassingSurf,SpiralBow,SpiralImpact,PincerJet,PincerSweep,SideWhipShort,FinWhipBroad}
 	private sealed class Fx{
 		internal GameObject Go;
 		internal double Born,Life;
@@ -1217,3 +1217,5 @@ internal sealed class JormungandrDiveEffects{
 		hatredGlow.transform.position=core;hatredGlow.intensity=intro?.3f+(float)age*.08f:beam?2:0;
 	}
 }
+
+internal enum JormCombatCue{BreakerSplash,BreakerRumble,TailCrack,TailWindup,BiteSnap,BiteInhale,Boarding}
