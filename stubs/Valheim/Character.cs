@@ -1,0 +1,444 @@
+// Stand-in for Valheim's Character (the game can't be had here): health, damage, death and plain motion of every creature.
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Character : MonoBehaviour, IDestructible, Hoverable
+{
+    public enum Faction
+    {
+        Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned
+    }
+
+    private static readonly List<Character> s_characters = new List<Character>();
+
+    public string m_name = "";
+    public Faction m_faction = Faction.AnimalsVeg;
+    public bool m_boss;
+    public float m_health = 10f;
+    public float m_walkSpeed = 1.6f;
+    public float m_speed = 4f;
+    public float m_runSpeed = 7f;
+    public float m_crouchSpeed = 2f;
+    public float m_swimSpeed = 2f;
+    public float m_swimDepth = 1.4f;
+    public float m_jumpForce = 8f;
+    public float m_acceleration = 1f;
+    public Transform m_eye;
+    public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
+
+    protected Rigidbody m_body;
+    protected Animator m_animator;
+    protected ZSyncAnimation m_zanim;
+    protected ZNetView m_nview;
+    protected SEMan m_seman;
+    protected float m_maxAirAltitude = -10000f;
+    protected bool m_groundContact;
+    protected Collider m_lastGroundCollider;
+    protected Vector3 m_moveDir = Vector3.zero;
+    protected Vector3 m_lookDir = Vector3.forward;
+    protected bool m_run;
+    protected bool m_crouchToggled;
+    protected bool m_dead;
+    private float m_currentHealth = -1f;
+    private float m_maxHealth = -1f;
+
+    public static List<Character> GetAllCharacters()
+    {
+        return s_characters;
+    }
+
+    protected virtual void Awake()
+    {
+        s_characters.Add(this);
+        m_body = GetComponent<Rigidbody>();
+        m_animator = GetComponentInChildren<Animator>();
+        m_zanim = GetComponent<ZSyncAnimation>();
+        m_nview = GetComponent<ZNetView>();
+        m_seman = new SEMan(this, m_nview);
+    }
+
+    protected virtual void OnDestroy()
+    {
+        s_characters.Remove(this);
+    }
+
+    public ZDOID GetZDOID()
+    {
+        ZDO zdo = m_nview ? m_nview.GetZDO() : null;
+        return zdo != null ? zdo.m_uid : ZDOID.None;
+    }
+
+    public ZNetView GetNView()
+    {
+        return m_nview;
+    }
+
+    public virtual bool IsPlayer()
+    {
+        return false;
+    }
+
+    public bool IsBoss()
+    {
+        return m_boss;
+    }
+
+    public virtual bool IsTamed()
+    {
+        return false;
+    }
+
+    public Faction GetFaction()
+    {
+        return m_faction;
+    }
+
+    public virtual string GetHoverName()
+    {
+        return m_name;
+    }
+
+    public virtual string GetHoverText()
+    {
+        return m_name;
+    }
+
+    public DestructibleType GetDestructibleType()
+    {
+        return DestructibleType.Character;
+    }
+
+    public SEMan GetSEMan()
+    {
+        return m_seman;
+    }
+
+    public int GetLevel()
+    {
+        return 1;
+    }
+
+    public Vector3 GetCenterPoint()
+    {
+        return transform.position + Vector3.up;
+    }
+
+    public Vector3 GetEyePoint()
+    {
+        return m_eye ? m_eye.position : transform.position + Vector3.up * 1.6f;
+    }
+
+    public float GetHealth()
+    {
+        if (m_currentHealth < 0f)
+        {
+            m_currentHealth = GetMaxHealth();
+        }
+        return m_currentHealth;
+    }
+
+    public void SetHealth(float health)
+    {
+        m_currentHealth = Mathf.Clamp(health, 0f, GetMaxHealth());
+        if (m_currentHealth <= 0f && !m_dead)
+        {
+            OnDeath();
+        }
+    }
+
+    public float GetMaxHealth()
+    {
+        return m_maxHealth < 0f ? m_health : m_maxHealth;
+    }
+
+    public void SetMaxHealth(float health)
+    {
+        m_maxHealth = health;
+        if (m_currentHealth > health)
+        {
+            m_currentHealth = health;
+        }
+    }
+
+    public float GetHealthPercentage()
+    {
+        float max = GetMaxHealth();
+        return max > 0f ? GetHealth() / max : 0f;
+    }
+
+    public void Heal(float hp, bool showText = true)
+    {
+        if (hp <= 0f || IsDead())
+        {
+            return;
+        }
+        float before = GetHealth();
+        m_currentHealth = Mathf.Min(before + hp, GetMaxHealth());
+        if (showText && m_currentHealth > before && DamageText.instance)
+        {
+            DamageText.instance.ShowText(DamageText.TextType.Heal, GetTopPoint(), m_currentHealth - before, IsPlayer());
+        }
+    }
+
+    public Vector3 GetTopPoint()
+    {
+        return transform.position + Vector3.up * 2f;
+    }
+
+    public virtual bool IsDead()
+    {
+        return m_dead;
+    }
+
+    public void Damage(HitData hit)
+    {
+        if (hit == null || IsDead())
+        {
+            return;
+        }
+        RPC_Damage(0L, hit);
+    }
+
+    public void RPC_Damage(long sender, HitData hit)
+    {
+        if (IsDead() || IsTeleporting() || InGodMode() || InGhostMode())
+        {
+            return;
+        }
+        Character attacker = hit.GetAttacker();
+        if (hit.m_blockable && BlockAttack(hit, attacker))
+        {
+            return;
+        }
+        hit.m_damage.ApplyModifiers(GetDamageModifiers());
+        hit.ApplyArmor(GetBodyArmor());
+        if (hit.m_statusEffectHash != 0 && m_seman != null)
+        {
+            m_seman.AddStatusEffect(hit.m_statusEffectHash, true, 0, 0f);
+        }
+        ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
+    }
+
+    public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
+    {
+        if (IsDead())
+        {
+            return;
+        }
+        float total = hit.GetTotalDamage();
+        if (showDamageText && DamageText.instance)
+        {
+            DamageText.TextType type = mod == HitData.DamageModifier.Immune ? DamageText.TextType.Immune : DamageText.TextType.Normal;
+            DamageText.instance.ShowText(type, hit.m_point, total, IsPlayer());
+        }
+        if (total <= 0f)
+        {
+            return;
+        }
+        SetHealth(GetHealth() - total);
+    }
+
+    protected virtual void OnDeath()
+    {
+        m_dead = true;
+    }
+
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool localize = true)
+    {
+    }
+
+    public virtual bool BlockAttack(HitData hit, Character attacker)
+    {
+        return false;
+    }
+
+    public virtual float GetBodyArmor()
+    {
+        return 0f;
+    }
+
+    public virtual List<HitData.DamageModPair> GetDamageModifiers()
+    {
+        List<HitData.DamageModPair> mods = new List<HitData.DamageModPair>(m_damageModifiers);
+        m_seman?.ApplyDamageModifiers(mods);
+        return mods;
+    }
+
+    public float GetWaterLevel()
+    {
+        WaterVolume volume = null;
+        return Floating.GetWaterLevel(transform.position, ref volume);
+    }
+
+    public bool InWater()
+    {
+        return transform.position.y < GetWaterLevel();
+    }
+
+    public bool IsSwimming()
+    {
+        return !m_groundContact && GetWaterLevel() - transform.position.y > m_swimDepth;
+    }
+
+    public bool IsOnGround()
+    {
+        return m_groundContact;
+    }
+
+    public bool IsFlying()
+    {
+        return false;
+    }
+
+    public virtual bool IsDebugFlying()
+    {
+        return false;
+    }
+
+    public virtual bool IsTeleporting()
+    {
+        return false;
+    }
+
+    public virtual bool InAttack()
+    {
+        return false;
+    }
+
+    public virtual bool IsEncumbered()
+    {
+        return false;
+    }
+
+    public virtual bool InGodMode()
+    {
+        return false;
+    }
+
+    public virtual bool InGhostMode()
+    {
+        return false;
+    }
+
+    public bool InInterior()
+    {
+        return transform.position.y > 3000f;
+    }
+
+    public virtual bool IsSleeping()
+    {
+        return false;
+    }
+
+    public bool IsCrouching()
+    {
+        return m_crouchToggled;
+    }
+
+    public Vector3 GetVelocity()
+    {
+        return m_body ? m_body.linearVelocity : Vector3.zero;
+    }
+
+    public Vector3 GetMoveDir()
+    {
+        return m_moveDir;
+    }
+
+    public void SetMoveDir(Vector3 dir)
+    {
+        m_moveDir = dir;
+    }
+
+    public void Stagger(Vector3 forceDirection)
+    {
+        m_zanim?.SetTrigger("stagger");
+    }
+
+    protected virtual void FixedUpdate()
+    {
+        if (IsDead())
+        {
+            return;
+        }
+        float dt = Time.fixedDeltaTime;
+        UpdateGroundContact(dt);
+        UpdateMotion(dt);
+    }
+
+    // Lands from the highest point of the fall; a drop over 4 m hurts, 100 damage at 20 m.
+    private void UpdateGroundContact(float dt)
+    {
+        Vector3 p = transform.position;
+        float ground = ZoneSystem.instance ? ZoneSystem.instance.GetGroundHeight(p) : float.MinValue;
+        bool contact = p.y <= ground + 0.1f;
+        m_lastGroundCollider = null;
+        foreach (RaycastHit hit in Physics.RaycastAll(p + Vector3.up * 0.5f, Vector3.down, 0.65f))
+        {
+            if (hit.collider && !hit.collider.isTrigger && !hit.collider.transform.IsChildOf(transform))
+            {
+                contact = true;
+                m_lastGroundCollider = hit.collider;
+                break;
+            }
+        }
+        if (!contact)
+        {
+            m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, transform.position.y);
+        }
+        else if (!m_groundContact && m_maxAirAltitude > -10000f)
+        {
+            float fall = m_maxAirAltitude - transform.position.y;
+            m_maxAirAltitude = -10000f;
+            if (fall > 4f && !InWater() && !IsDebugFlying())
+            {
+                HitData hit = new HitData();
+                hit.m_damage.m_damage = Mathf.Clamp01((fall - 4f) / 16f) * 100f;
+                hit.m_point = transform.position;
+                hit.m_dir = Vector3.up;
+                Damage(hit);
+            }
+        }
+        if (contact || IsSwimming())
+        {
+            m_maxAirAltitude = contact ? -10000f : transform.position.y;
+        }
+        m_groundContact = contact;
+    }
+
+    private void UpdateMotion(float dt)
+    {
+        if (IsSwimming())
+        {
+            UpdateSwimming(dt);
+        }
+        else
+        {
+            UpdateWalking(dt);
+        }
+    }
+
+    private void UpdateSwimming(float dt)
+    {
+        ApplyMove(m_swimSpeed);
+        m_zanim?.SetBool("inWater", true);
+    }
+
+    private void UpdateWalking(float dt)
+    {
+        float speed = m_crouchToggled ? m_crouchSpeed : m_run ? m_runSpeed : m_speed;
+        ApplyMove(speed);
+        m_zanim?.SetBool("inWater", false);
+    }
+
+    private void ApplyMove(float speed)
+    {
+        if (!m_body)
+        {
+            return;
+        }
+        Vector3 v = m_body.linearVelocity;
+        Vector3 move = m_moveDir * speed;
+        m_body.linearVelocity = new Vector3(move.x, v.y, move.z);
+    }
+}
