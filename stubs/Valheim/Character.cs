@@ -216,7 +216,34 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             m_seman.AddStatusEffect(hit.m_statusEffectHash, true, 0, 0f);
         }
+        AddPoison(hit);
         ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
+        MonsterAI ai = GetComponent<MonsterAI>();
+        if (ai && attacker)
+        {
+            ai.SetTarget(attacker);
+        }
+    }
+
+    // Poison is not dealt at once: it becomes the "Poison" effect, which spreads it over time.
+    private void AddPoison(HitData hit)
+    {
+        if (hit.m_damage.m_poison <= 0f || m_seman == null || ObjectDB.instance == null)
+        {
+            return;
+        }
+        int hash = "Poison".GetStableHashCode();
+        SE_Poison poison = m_seman.GetStatusEffect(hash) as SE_Poison;
+        if (!poison && ObjectDB.instance.GetStatusEffect(hash) is SE_Poison)
+        {
+            m_seman.AddStatusEffect(hash, false, 0, 0f);
+            poison = m_seman.GetStatusEffect(hash) as SE_Poison;
+        }
+        if (poison)
+        {
+            poison.AddDamage(hit.m_damage.m_poison);
+            hit.m_damage.m_poison = 0f;
+        }
     }
 
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
