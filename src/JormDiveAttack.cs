@@ -34,7 +34,7 @@ namespace JormungandrWorldSerpent
         /// Each shot keeps its own origin and its own at and till times, so several shots can be
         /// tracked at once.
         /// </summary>
-        internal readonly System.Collections.Generic.List<(Vector3 origin, double at, double till)> FanShots = new System.Collections.Generic.List<(Vector3, double, double)>();
+        internal readonly System.Collections.Generic.List<(Vector3 Position, double Land, double Warning)> FanShots = new System.Collections.Generic.List<(Vector3, double, double)>();
         /// <summary>
         /// A set holds each player at most once per dive, however often they are added.
         /// </summary>
@@ -46,4 +46,8 @@ namespace JormungandrWorldSerpent
         internal double CancelledAt = -1.0;
         internal JormDiveAttack(JormDiveSkill k, double now, Player p) { Kind = k; Started = now; Target = p; }
     }
+
+    internal enum JormDiveSkill { HeadBurst, Spit, TailWhip, TailSweeps, SpitFan, RingCurrent, TailSurge, HeadCross, TailDouble }
+
+    internal enum JormDivePhase { Idle = 0, Warning, Diving, Underwater, Jump, Surfacing, Recovery, Abort }
 }
