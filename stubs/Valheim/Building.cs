@@ -130,13 +130,13 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public bool m_showBasicRecipies;
     public float m_useDistance = 2f;
     public int m_useAnimation;
-    private readonly List<StationExtension> m_attachedExtensions = new List<StationExtension>();
     private static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
 
     private void OnEnable() { if (!m_allStations.Contains(this)) m_allStations.Add(this); }
     private void OnDisable() { m_allStations.Remove(this); }
 
-    public int GetLevel(bool checkExtensions = true) => 1 + (checkExtensions ? m_attachedExtensions.Count : 0);
+    // No station extensions exist here, so every station is at its base level.
+    public int GetLevel(bool checkExtensions = true) => 1;
     public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
     public string GetHoverName() => m_name;
     public string GetHoverText() => Localization.instance.Localize(m_name + " ( $msg_stationlevel " + GetLevel() + " )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
@@ -166,9 +166,12 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
     }
 }
 
-public partial class StationExtension : MonoBehaviour
+public partial class EffectArea : MonoBehaviour
 {
-    public CraftingStation m_craftingStation;
+}
+
+public partial class Ladder : MonoBehaviour
+{
 }
 
 public partial class WearNTear : MonoBehaviour, IDestructible

@@ -89,13 +89,28 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText() => GetHoverName() + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "") + "\n[E] $inventory_pickup";
     public string GetHoverName() => Localization.instance.Localize(m_itemData.m_shared.m_name);
 
+    public void SetStack(int stack)
+    {
+        m_itemData.m_stack = Mathf.Clamp(stack, 1, Mathf.Max(1, m_itemData.m_shared.m_maxStackSize));
+        Save();
+    }
+
+    public bool CanPickup(bool autoPickupDelay = true) => m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();
+
+    // Moves the item into the character's inventory and removes it from the world.
+    public void Pickup(Humanoid character)
+    {
+        if (!CanPickup() || character == null || character.GetInventory() == null) return;
+        if (!character.GetInventory().AddItem(m_itemData)) return;
+        Debug.Log("ItemDrop: picked up " + m_itemData.m_shared.m_name + " x" + m_itemData.m_stack);
+        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
+    }
+
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
-        if (repeat || !(character is Player player) || player.GetInventory() == null) return false;
-        if (!player.GetInventory().AddItem(m_itemData)) return false;
-        Debug.Log("ItemDrop: picked up " + m_itemData.m_shared.m_name + " x" + m_itemData.m_stack);
-        if (m_nview != null) m_nview.ResetZDO();
-        Destroy(gameObject);
+        if (repeat) return false;
+        Pickup(character);
         return true;
     }
 

@@ -168,11 +168,15 @@ public partial class ZNetView : MonoBehaviour
     public bool m_distant;
     public ZDO.ObjectType m_type;
     public bool m_syncInitialScale;
+    public static bool m_forceDisableInit;
     private ZDO m_zdo;
-    private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    private Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
+    // Prefabs built while m_forceDisableInit is set get no ZDO; every live instance gets its own.
     private void Awake()
     {
+        m_functions = new Dictionary<int, Delegate>();
+        if (m_forceDisableInit) return;
         if (ZDOMan.instance == null) new ZDOMan();
         string prefab = gameObject.name.EndsWith("(Clone)", StringComparison.Ordinal) ? gameObject.name.Substring(0, gameObject.name.Length - 7) : gameObject.name;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefab.GetStableHashCode());

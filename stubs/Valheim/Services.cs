@@ -1,4 +1,4 @@
-// Stand-in for Valheim's services (Localization, AudioMan, MusicMan, Settings, ZInput, ZLog, Utils, string hashing): only the members the mod calls.
+// Stand-in for Valheim's services (Localization, AudioMan, MusicMan, Settings, ZInput, string hashing): only the members the mod calls.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -22,27 +22,10 @@ public static partial class StringExtensionMethods
     }
 }
 
-public static partial class Utils
-{
-    public static float DistanceXZ(Vector3 a, Vector3 b)
-    {
-        float x = a.x - b.x, z = a.z - b.z;
-        return Mathf.Sqrt(x * x + z * z);
-    }
-}
-
-public static partial class ZLog
-{
-    public static void Log(object o) => Debug.Log(o);
-    public static void LogWarning(object o) => Debug.LogWarning(o);
-}
-
 public partial class ZInput
 {
-    public static ZInput instance = new ZInput();
     // The host has no mouse wheel.
     public static float GetMouseScrollWheel() => 0f;
-    public static bool IsGamepadActive() => false;
 }
 
 public partial class Localization

@@ -32,13 +32,14 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     private float m_rudderValue;
     private bool m_forwardPressed;
     private bool m_backwardPressed;
-    private readonly List<Player> m_players = new List<Player>();
+    private List<Player> m_players = new List<Player>();
 
     public enum Speed { Stop, Back, Slow, Half, Full }
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        m_players = new List<Player>();
         if (m_body == null) m_body = GetComponent<Rigidbody>();
         if (m_nview != null && m_nview.IsValid())
         {
@@ -94,7 +95,7 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     }
 
     // The sail pushes along the bow by the share of the wind that comes from behind.
-    private Vector3 GetSailForce(float sailSize, float dt)
+    public Vector3 GetSailForce(float sailSize, float dt)
     {
         Vector3 wind = EnvMan.instance != null ? EnvMan.instance.GetWindDir() : Vector3.forward;
         float intensity = EnvMan.instance != null ? EnvMan.instance.GetWindIntensity() : 0.5f;

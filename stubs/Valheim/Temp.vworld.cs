@@ -42,6 +42,7 @@ namespace UnityEngine
     public partial class Collider : Component { }
     public partial class Sprite : Object { }
     public partial class Renderer : Component { }
+    public partial class MeshRenderer : Renderer { }
     public struct Vector2 { public float x, y; public Vector2(float a, float b) { x = a; y = b; } }
     public partial struct Vector3
     {
@@ -104,7 +105,7 @@ namespace UnityEngine.UI { public partial class Slider : UnityEngine.MonoBehavio
 
 public partial class Character : UnityEngine.MonoBehaviour { public long GetZDOID() => 0; }
 public partial class Humanoid : Character { }
-public partial class Player : Humanoid { public static Player m_localPlayer; public long GetPlayerID() => 0; public string GetPlayerName() => ""; public Inventory GetInventory() => null; }
+public partial class Player : Humanoid { public static Player m_localPlayer; public long GetPlayerID() => 0; public string GetPlayerName() => ""; }
 public partial class HitData { public float GetTotalDamage() => 0; public partial class DamageTypes { } public partial class DamageModifiers { } }
 public partial class StatusEffect : UnityEngine.ScriptableObject { }
 public partial class Attack { }
@@ -128,6 +129,7 @@ public partial class Player
 }
 public partial class Humanoid
 {
+    public Inventory GetInventory() => null;
     public bool IsAttached() => false;
     public void AttachStart(UnityEngine.Transform attachPoint, UnityEngine.GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, UnityEngine.Vector3 detachOffset, UnityEngine.Transform cameraPos = null) { }
     public bool UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui) => false;

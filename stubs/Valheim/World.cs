@@ -135,6 +135,7 @@ public partial class WaterVolume : MonoBehaviour
     public static List<WaterVolume> Instances { get; } = new List<WaterVolume>();
     public float m_waterLevel = ZoneSystem.WaterLevel;
     public float m_waveScale = 1f;
+    public MeshRenderer m_waterSurface;
     private static float s_waterTime;
 
     private void OnEnable() => Instances.Add(this);
