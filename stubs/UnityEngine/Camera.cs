@@ -1,0 +1,112 @@
+// Stand-in for UnityEngine's Camera (Unity can't be had here): a plain holder with a real perspective projection on a 1920x1080 screen; nothing is drawn.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public partial class Camera : Behaviour
+    {
+        public delegate void CameraCallback(Camera cam);
+        public static CameraCallback onPreCull;
+        public static CameraCallback onPreRender;
+        public static CameraCallback onPostRender;
+
+        private readonly Dictionary<CameraEvent, List<CommandBuffer>> buffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
+
+        // The first enabled camera tagged MainCamera, else the first enabled camera found.
+        public static Camera main
+        {
+            get
+            {
+                Camera first = null;
+                foreach (Camera c in FindObjectsOfType<Camera>())
+                {
+                    if (!c.enabled) continue;
+                    if (c.CompareTag("MainCamera")) return c;
+                    if (first == null) first = c;
+                }
+                return first;
+            }
+        }
+        public static Camera current { get; private set; }
+        public static Camera[] allCameras => Array.FindAll(FindObjectsOfType<Camera>(), c => c.enabled);
+        public static int allCamerasCount => allCameras.Length;
+
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public int cullingMask { get; set; } = -1;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
+        public float depth { get; set; }
+        public bool allowHDR { get; set; } = true;
+        public bool allowMSAA { get; set; } = true;
+        public bool useOcclusionCulling { get; set; } = true;
+        public DepthTextureMode depthTextureMode { get; set; }
+        public float[] layerCullDistances { get; set; } = new float[32];
+        public int pixelWidth => Screen.width;
+        public int pixelHeight => Screen.height;
+        public float aspect { get => pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight; set { } }
+        public Vector3 velocity => Vector3.zero;
+
+        public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer)
+        {
+            if (!buffers.TryGetValue(evt, out var list)) buffers[evt] = list = new List<CommandBuffer>();
+            list.Add(buffer);
+        }
+        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (buffers.TryGetValue(evt, out var list)) list.Remove(buffer); }
+        public void RemoveCommandBuffers(CameraEvent evt) => buffers.Remove(evt);
+        public void RemoveAllCommandBuffers() => buffers.Clear();
+        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => buffers.TryGetValue(evt, out var list) ? list.ToArray() : new CommandBuffer[0];
+        public int commandBufferCount { get { int n = 0; foreach (var l in buffers.Values) n += l.Count; return n; } }
+
+        // Nothing is drawn: rendering only raises the callbacks.
+        public void Render()
+        {
+            current = this;
+            onPreCull?.Invoke(this);
+            onPreRender?.Invoke(this);
+            onPostRender?.Invoke(this);
+            current = null;
+        }
+
+        private float TanHalf => (float)Math.Tan(fieldOfView * 0.5f * Math.PI / 180.0);
+
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            Vector3 l = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+            if (orthographic)
+                return new Vector3(0.5f + l.x / (2f * orthographicSize * aspect), 0.5f + l.y / (2f * orthographicSize), l.z);
+            return new Vector3(0.5f + l.x / (2f * l.z * TanHalf * aspect), 0.5f + l.y / (2f * l.z * TanHalf), l.z);
+        }
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            Vector3 v = WorldToViewportPoint(position);
+            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
+        }
+        public Vector3 ViewportToWorldPoint(Vector3 position)
+        {
+            float x = (position.x - 0.5f) * 2f, y = (position.y - 0.5f) * 2f;
+            Vector3 l = orthographic
+                ? new Vector3(x * orthographicSize * aspect, y * orthographicSize, position.z)
+                : new Vector3(x * TanHalf * aspect * position.z, y * TanHalf * position.z, position.z);
+            return transform.position + transform.rotation * l;
+        }
+        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
+        public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z);
+        public Vector3 ViewportToScreenPoint(Vector3 position) => new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z);
+        public Ray ViewportPointToRay(Vector3 position)
+        {
+            Vector3 near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
+            Vector3 dir = orthographic ? transform.forward : (near - transform.position).normalized;
+            return new Ray(near, dir);
+        }
+        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
+    }
+
+    [Flags]
+    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+}

@@ -1,0 +1,172 @@
+// Stand-in for UnityEngine's Material, MaterialPropertyBlock and Shader (Unity can't be had here): plain holders of the properties set on them.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public sealed partial class Shader : Object
+    {
+        private static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
+        private static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();
+        private static readonly Dictionary<int, object> globals = new Dictionary<int, object>();
+
+        internal Shader(string name) { this.name = name; }
+
+        // Every name is found: the shader is plain and draws nothing.
+        public static Shader Find(string name)
+        {
+            if (name == null) return null;
+            if (!found.TryGetValue(name, out Shader s) || s == null) found[name] = s = new Shader(name);
+            return s;
+        }
+
+        public static int PropertyToID(string name)
+        {
+            lock (ids)
+            {
+                if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1;
+                return id;
+            }
+        }
+
+        public bool isSupported => true;
+        public int maximumLOD { get; set; } = -1;
+        public int renderQueue => name.Contains("Transparent") ? 3000 : 2000;
+        public static void SetGlobalFloat(string name, float value) => globals[PropertyToID(name)] = value;
+        public static void SetGlobalFloat(int nameID, float value) => globals[nameID] = value;
+        public static void SetGlobalColor(string name, Color value) => globals[PropertyToID(name)] = value;
+        public static void SetGlobalColor(int nameID, Color value) => globals[nameID] = value;
+        public static void SetGlobalVector(string name, Vector4 value) => globals[PropertyToID(name)] = value;
+        public static void SetGlobalVector(int nameID, Vector4 value) => globals[nameID] = value;
+        public static void SetGlobalTexture(string name, Texture value) => globals[PropertyToID(name)] = value;
+        public static void SetGlobalTexture(int nameID, Texture value) => globals[nameID] = value;
+        public static float GetGlobalFloat(string name) => globals.TryGetValue(PropertyToID(name), out object v) && v is float f ? f : 0f;
+        public static Color GetGlobalColor(string name) => globals.TryGetValue(PropertyToID(name), out object v) && v is Color c ? c : default;
+        public static Vector4 GetGlobalVector(string name) => globals.TryGetValue(PropertyToID(name), out object v) && v is Vector4 c ? c : default;
+    }
+
+    // Property values are kept by id; the texture scale and offset of a property are kept under "<name>_ST".
+    public partial class MaterialPropertyBlock
+    {
+        internal Dictionary<int, object> values = new Dictionary<int, object>();
+        public bool isEmpty => values.Count == 0;
+        public void Clear() => values.Clear();
+        internal void CopyFrom(MaterialPropertyBlock other) { foreach (var kv in other.values) values[kv.Key] = kv.Value; }
+        internal T Get<T>(int id, T fallback) => values.TryGetValue(id, out object v) && v is T t ? t : fallback;
+
+        public bool HasProperty(string name) => values.ContainsKey(Shader.PropertyToID(name));
+        public bool HasProperty(int nameID) => values.ContainsKey(nameID);
+        public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
+        public void SetFloat(int nameID, float value) => values[nameID] = value;
+        public void SetInt(string name, int value) => values[Shader.PropertyToID(name)] = (float)value;
+        public void SetInt(int nameID, int value) => values[nameID] = (float)value;
+        public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
+        public void SetColor(int nameID, Color value) => values[nameID] = value;
+        public void SetVector(string name, Vector4 value) => values[Shader.PropertyToID(name)] = value;
+        public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
+        public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
+        public void SetTexture(int nameID, Texture value) => values[nameID] = value;
+        public void SetMatrix(string name, Matrix4x4 value) => values[Shader.PropertyToID(name)] = value;
+        public void SetFloatArray(string name, float[] value) => values[Shader.PropertyToID(name)] = (float[])value.Clone();
+        public void SetVectorArray(string name, Vector4[] value) => values[Shader.PropertyToID(name)] = (Vector4[])value.Clone();
+        public float GetFloat(string name) => Get(Shader.PropertyToID(name), 0f);
+        public float GetFloat(int nameID) => Get(nameID, 0f);
+        public int GetInt(string name) => (int)GetFloat(name);
+        public Color GetColor(string name) => Get(Shader.PropertyToID(name), default(Color));
+        public Color GetColor(int nameID) => Get(nameID, default(Color));
+        public Vector4 GetVector(string name) => Get(Shader.PropertyToID(name), default(Vector4));
+        public Vector4 GetVector(int nameID) => Get(nameID, default(Vector4));
+        public Texture GetTexture(string name) => Get<Texture>(Shader.PropertyToID(name), null);
+        public Texture GetTexture(int nameID) => Get<Texture>(nameID, null);
+    }
+
+    public partial class Material : Object
+    {
+        private static readonly HashSet<string> common = new HashSet<string> { "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_GlossMapScale", "_Metallic", "_MetallicGlossMap", "_BumpScale", "_BumpMap", "_EmissionColor", "_EmissionMap", "_OcclusionMap", "_OcclusionStrength", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull", "_ZTest", "_TintColor" };
+        private MaterialPropertyBlock props = new MaterialPropertyBlock();
+        private HashSet<string> keywords = new HashSet<string>();
+        private Dictionary<string, string> tags = new Dictionary<string, string>();
+        private int queue = -1;
+
+        public Material(Shader shader) { this.shader = shader; name = ""; }
+        public Material(Material source)
+        {
+            name = source.name;
+            shader = source.shader;
+            CopyPropertiesFromMaterial(source);
+        }
+
+        public Shader shader { get; set; }
+        public int renderQueue { get => queue >= 0 ? queue : shader != null ? shader.renderQueue : 2000; set => queue = value; }
+        public bool enableInstancing { get; set; }
+        public bool doubleSidedGI { get; set; }
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
+        public int passCount => 1;
+        public string[] shaderKeywords { get => new List<string>(keywords).ToArray(); set => keywords = new HashSet<string>(value); }
+
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
+        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
+
+        public void CopyPropertiesFromMaterial(Material mat)
+        {
+            props = new MaterialPropertyBlock();
+            props.CopyFrom(mat.props);
+            keywords = new HashSet<string>(mat.keywords);
+            tags = new Dictionary<string, string>(mat.tags);
+            queue = mat.queue;
+        }
+
+        public bool HasProperty(string name) => common.Contains(name) || props.HasProperty(name);
+        public bool HasProperty(int nameID) => props.HasProperty(nameID) || Has(nameID);
+        private static bool Has(int id) { foreach (string n in common) if (Shader.PropertyToID(n) == id) return true; return false; }
+        public bool HasFloat(string name) => HasProperty(name);
+        public bool HasColor(string name) => HasProperty(name);
+        public bool HasTexture(string name) => HasProperty(name);
+        public bool HasVector(string name) => HasProperty(name);
+        public bool HasInt(string name) => HasProperty(name);
+
+        public void SetFloat(string name, float value) => props.SetFloat(name, value);
+        public void SetFloat(int nameID, float value) => props.SetFloat(nameID, value);
+        public void SetInt(string name, int value) => props.SetInt(name, value);
+        public void SetInt(int nameID, int value) => props.SetInt(nameID, value);
+        public void SetInteger(string name, int value) => props.SetInt(name, value);
+        public void SetColor(string name, Color value) => props.SetColor(name, value);
+        public void SetColor(int nameID, Color value) => props.SetColor(nameID, value);
+        public void SetVector(string name, Vector4 value) => props.SetVector(name, value);
+        public void SetVector(int nameID, Vector4 value) => props.SetVector(nameID, value);
+        public void SetTexture(string name, Texture value) => props.SetTexture(name, value);
+        public void SetTexture(int nameID, Texture value) => props.SetTexture(nameID, value);
+        public void SetMatrix(string name, Matrix4x4 value) => props.SetMatrix(name, value);
+        public void SetFloatArray(string name, float[] values) => props.SetFloatArray(name, values);
+        public void SetVectorArray(string name, Vector4[] values) => props.SetVectorArray(name, values);
+        public float GetFloat(string name) => props.GetFloat(name);
+        public float GetFloat(int nameID) => props.GetFloat(nameID);
+        public int GetInt(string name) => props.GetInt(name);
+        public int GetInteger(string name) => props.GetInt(name);
+        public Color GetColor(string name) => props.HasProperty(name) ? props.GetColor(name) : name == "_Color" || name == "_TintColor" ? Color.white : default;
+        public Color GetColor(int nameID) => props.HasProperty(nameID) ? props.GetColor(nameID) : nameID == Shader.PropertyToID("_Color") ? Color.white : default;
+        public Vector4 GetVector(string name) => props.GetVector(name);
+        public Vector4 GetVector(int nameID) => props.GetVector(nameID);
+        public Texture GetTexture(string name) => props.GetTexture(name);
+        public Texture GetTexture(int nameID) => props.GetTexture(nameID);
+
+        public void SetTextureScale(string name, Vector2 value) { Vector4 st = ST(name); SetVector(name + "_ST", new Vector4(value.x, value.y, st.z, st.w)); }
+        public void SetTextureOffset(string name, Vector2 value) { Vector4 st = ST(name); SetVector(name + "_ST", new Vector4(st.x, st.y, value.x, value.y)); }
+        public Vector2 GetTextureScale(string name) { Vector4 st = ST(name); return new Vector2(st.x, st.y); }
+        public Vector2 GetTextureOffset(string name) { Vector4 st = ST(name); return new Vector2(st.z, st.w); }
+        private Vector4 ST(string name) => props.HasProperty(name + "_ST") ? props.GetVector(name + "_ST") : new Vector4(1f, 1f, 0f, 0f);
+
+        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+        public void SetOverrideTag(string tag, string val) => tags[tag] = val;
+        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
+        public string GetTag(string tag, bool searchFallbacks, string defaultValue) => tags.TryGetValue(tag, out string v) ? v : defaultValue;
+        public void SetShaderPassEnabled(string passName, bool enabled) { }
+        public bool SetPass(int pass) => true;
+    }
+
+    [System.Flags]
+    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+}
