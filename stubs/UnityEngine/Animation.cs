@@ -69,6 +69,7 @@ namespace UnityEngine
         }
     }
 
+    [Serializable]
     public partial class AnimationState
     {
         private float baseTime;

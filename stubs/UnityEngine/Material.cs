@@ -44,30 +44,33 @@ namespace UnityEngine
         public static Vector4 GetGlobalVector(string name) => globals.TryGetValue(PropertyToID(name), out object v) && v is Vector4 c ? c : default;
     }
 
-    // Property values are kept by id; the texture scale and offset of a property are kept under "<name>_ST".
+    // Property values are kept by id in two lists (which Instantiate copies); a texture's scale and offset are kept under "<name>_ST".
+    [System.Serializable]
     public partial class MaterialPropertyBlock
     {
-        internal Dictionary<int, object> values = new Dictionary<int, object>();
-        public bool isEmpty => values.Count == 0;
-        public void Clear() => values.Clear();
-        internal void CopyFrom(MaterialPropertyBlock other) { foreach (var kv in other.values) values[kv.Key] = kv.Value; }
-        internal T Get<T>(int id, T fallback) => values.TryGetValue(id, out object v) && v is T t ? t : fallback;
+        private List<int> ids = new List<int>();
+        private List<object> values = new List<object>();
+        public bool isEmpty => ids.Count == 0;
+        public void Clear() { ids.Clear(); values.Clear(); }
+        internal void CopyFrom(MaterialPropertyBlock other) { for (int i = 0; i < other.ids.Count; i++) Set(other.ids[i], other.values[i]); }
+        private void Set(int id, object value) { int i = ids.IndexOf(id); if (i >= 0) values[i] = value; else { ids.Add(id); values.Add(value); } }
+        internal T Get<T>(int id, T fallback) { int i = ids.IndexOf(id); return i >= 0 && values[i] is T t ? t : fallback; }
 
-        public bool HasProperty(string name) => values.ContainsKey(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => values.ContainsKey(nameID);
-        public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int nameID, float value) => values[nameID] = value;
-        public void SetInt(string name, int value) => values[Shader.PropertyToID(name)] = (float)value;
-        public void SetInt(int nameID, int value) => values[nameID] = (float)value;
-        public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
-        public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public void SetVector(string name, Vector4 value) => values[Shader.PropertyToID(name)] = value;
-        public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
-        public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int nameID, Texture value) => values[nameID] = value;
-        public void SetMatrix(string name, Matrix4x4 value) => values[Shader.PropertyToID(name)] = value;
-        public void SetFloatArray(string name, float[] value) => values[Shader.PropertyToID(name)] = (float[])value.Clone();
-        public void SetVectorArray(string name, Vector4[] value) => values[Shader.PropertyToID(name)] = (Vector4[])value.Clone();
+        public bool HasProperty(string name) => ids.Contains(Shader.PropertyToID(name));
+        public bool HasProperty(int nameID) => ids.Contains(nameID);
+        public void SetFloat(string name, float value) => Set(Shader.PropertyToID(name), value);
+        public void SetFloat(int nameID, float value) => Set(nameID, value);
+        public void SetInt(string name, int value) => Set(Shader.PropertyToID(name), (float)value);
+        public void SetInt(int nameID, int value) => Set(nameID, (float)value);
+        public void SetColor(string name, Color value) => Set(Shader.PropertyToID(name), value);
+        public void SetColor(int nameID, Color value) => Set(nameID, value);
+        public void SetVector(string name, Vector4 value) => Set(Shader.PropertyToID(name), value);
+        public void SetVector(int nameID, Vector4 value) => Set(nameID, value);
+        public void SetTexture(string name, Texture value) => Set(Shader.PropertyToID(name), value);
+        public void SetTexture(int nameID, Texture value) => Set(nameID, value);
+        public void SetMatrix(string name, Matrix4x4 value) => Set(Shader.PropertyToID(name), value);
+        public void SetFloatArray(string name, float[] value) => Set(Shader.PropertyToID(name), (float[])value.Clone());
+        public void SetVectorArray(string name, Vector4[] value) => Set(Shader.PropertyToID(name), (Vector4[])value.Clone());
         public float GetFloat(string name) => Get(Shader.PropertyToID(name), 0f);
         public float GetFloat(int nameID) => Get(nameID, 0f);
         public int GetInt(string name) => (int)GetFloat(name);
@@ -83,10 +86,11 @@ namespace UnityEngine
     {
         private static readonly HashSet<string> common = new HashSet<string> { "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_GlossMapScale", "_Metallic", "_MetallicGlossMap", "_BumpScale", "_BumpMap", "_EmissionColor", "_EmissionMap", "_OcclusionMap", "_OcclusionStrength", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull", "_ZTest", "_TintColor" };
         private MaterialPropertyBlock props = new MaterialPropertyBlock();
-        private HashSet<string> keywords = new HashSet<string>();
-        private Dictionary<string, string> tags = new Dictionary<string, string>();
+        private List<string> keywords = new List<string>();
+        private List<string> tags = new List<string>();
         private int queue = -1;
 
+        private Material() { }
         public Material(Shader shader) { this.shader = shader; name = ""; }
         public Material(Material source)
         {
@@ -101,7 +105,7 @@ namespace UnityEngine
         public bool doubleSidedGI { get; set; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
         public int passCount => 1;
-        public string[] shaderKeywords { get => new List<string>(keywords).ToArray(); set => keywords = new HashSet<string>(value); }
+        public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = new List<string>(value); }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
@@ -112,8 +116,8 @@ namespace UnityEngine
         {
             props = new MaterialPropertyBlock();
             props.CopyFrom(mat.props);
-            keywords = new HashSet<string>(mat.keywords);
-            tags = new Dictionary<string, string>(mat.tags);
+            keywords = new List<string>(mat.keywords);
+            tags = new List<string>(mat.tags);
             queue = mat.queue;
         }
 
@@ -157,12 +161,13 @@ namespace UnityEngine
         public Vector2 GetTextureOffset(string name) { Vector4 st = ST(name); return new Vector2(st.z, st.w); }
         private Vector4 ST(string name) => props.HasProperty(name + "_ST") ? props.GetVector(name + "_ST") : new Vector4(1f, 1f, 0f, 0f);
 
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+        public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public void SetOverrideTag(string tag, string val) => tags[tag] = val;
+        // Tags are kept as name, value pairs in one list.
+        public void SetOverrideTag(string tag, string val) { int i = tags.IndexOf(tag); if (i >= 0 && i % 2 == 0) tags[i + 1] = val; else { tags.Add(tag); tags.Add(val); } }
         public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue) => tags.TryGetValue(tag, out string v) ? v : defaultValue;
+        public string GetTag(string tag, bool searchFallbacks, string defaultValue) { int i = tags.IndexOf(tag); return i >= 0 && i % 2 == 0 ? tags[i + 1] : defaultValue; }
         public void SetShaderPassEnabled(string passName, bool enabled) { }
         public bool SetPass(int pass) => true;
     }

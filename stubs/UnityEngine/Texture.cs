@@ -20,6 +20,7 @@ namespace UnityEngine
         private Color32[] pixels;
         private bool mips;
 
+        private Texture2D() { }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)

@@ -1,0 +1,301 @@
+// Stand-in for UnityEngine's immediate-mode GUI (Unity can't be had here): nothing is laid out or drawn; a button returns true once for the label the host clicked.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12, Ignore = 11 }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
+    public enum TextClipping { Overflow, Clip }
+
+    public partial class Event
+    {
+        private static Event current0 = new Event();
+        public static Event current { get => current0; set => current0 = value ?? new Event(); }
+        public EventType type { get; set; } = EventType.Repaint;
+        public EventType rawType => type;
+        public int button { get; set; }
+        public Vector2 mousePosition { get; set; }
+        public KeyCode keyCode { get; set; }
+        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
+        public bool isMouse => type <= EventType.MouseDrag;
+        public bool shift { get; set; }
+        public bool control { get; set; }
+        public bool alt { get; set; }
+        public void Use() => type = EventType.Used;
+    }
+
+    [Serializable]
+    public partial class RectOffset
+    {
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public int left { get; set; }
+        public int right { get; set; }
+        public int top { get; set; }
+        public int bottom { get; set; }
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
+    }
+
+    public partial class GUIContent
+    {
+        public GUIContent() { text = ""; }
+        public GUIContent(string text) { this.text = text; }
+        public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
+        public GUIContent(Texture image) { this.image = image; text = ""; }
+        public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
+        public string text { get; set; }
+        public Texture image { get; set; }
+        public string tooltip { get; set; }
+        public static GUIContent none => new GUIContent("");
+    }
+
+    [Serializable]
+    public partial class GUIStyleState
+    {
+        public Color textColor { get; set; } = Color.black;
+        public Texture2D background { get; set; }
+    }
+
+    [Serializable]
+    public partial class GUIStyle
+    {
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other)
+        {
+            if (other == null) return;
+            name = other.name; font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
+            wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping; imagePosition = other.imagePosition;
+            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
+            contentOffset = other.contentOffset;
+            padding = Copy(other.padding); margin = Copy(other.margin); border = Copy(other.border); overflow = Copy(other.overflow);
+            normal = Copy(other.normal); hover = Copy(other.hover); active = Copy(other.active); focused = Copy(other.focused);
+            onNormal = Copy(other.onNormal); onHover = Copy(other.onHover); onActive = Copy(other.onActive); onFocused = Copy(other.onFocused);
+        }
+        private static RectOffset Copy(RectOffset o) => new RectOffset(o.left, o.right, o.top, o.bottom);
+        private static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { textColor = s.textColor, background = s.background };
+
+        public static GUIStyle none => new GUIStyle();
+        public string name { get; set; } = "";
+        public Font font { get; set; }
+        public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor alignment { get; set; }
+        public bool wordWrap { get; set; }
+        public bool richText { get; set; } = true;
+        public TextClipping clipping { get; set; }
+        public ImagePosition imagePosition { get; set; }
+        public float fixedWidth { get; set; }
+        public float fixedHeight { get; set; }
+        public bool stretchWidth { get; set; } = true;
+        public bool stretchHeight { get; set; }
+        public Vector2 contentOffset { get; set; }
+        public RectOffset padding { get; set; } = new RectOffset();
+        public RectOffset margin { get; set; } = new RectOffset();
+        public RectOffset border { get; set; } = new RectOffset();
+        public RectOffset overflow { get; set; } = new RectOffset();
+        public GUIStyleState normal { get; set; } = new GUIStyleState();
+        public GUIStyleState hover { get; set; } = new GUIStyleState();
+        public GUIStyleState active { get; set; } = new GUIStyleState();
+        public GUIStyleState focused { get; set; } = new GUIStyleState();
+        public GUIStyleState onNormal { get; set; } = new GUIStyleState();
+        public GUIStyleState onHover { get; set; } = new GUIStyleState();
+        public GUIStyleState onActive { get; set; } = new GUIStyleState();
+        public GUIStyleState onFocused { get; set; } = new GUIStyleState();
+        public float lineHeight => Size * 1.2f;
+        private float Size => fontSize > 0 ? fontSize : 13f;
+
+        // Plain estimates: a glyph is about 0.55 of the font size wide, a line 1.2 of it high.
+        public Vector2 CalcSize(GUIContent content)
+        {
+            string text = content?.text ?? "";
+            int lines = 1, longest = 0, run = 0;
+            foreach (char c in text) { if (c == '\n') { lines++; run = 0; } else longest = Math.Max(longest, ++run); }
+            return new Vector2(longest * Size * 0.55f + padding.horizontal, lines * lineHeight + padding.vertical);
+        }
+        public float CalcHeight(GUIContent content, float width)
+        {
+            if (fixedHeight > 0f) return fixedHeight;
+            string text = content?.text ?? "";
+            float perLine = Math.Max(1f, (width - padding.horizontal) / (Size * 0.55f));
+            int lines = 0;
+            foreach (string line in text.Split('\n')) lines += wordWrap ? Math.Max(1, (int)Math.Ceiling(line.Length / perLine)) : 1;
+            return lines * lineHeight + padding.vertical;
+        }
+        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth) { minWidth = maxWidth = CalcSize(content).x; }
+    }
+
+    public sealed partial class GUISkin : Object
+    {
+        public Font font { get; set; }
+        public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true };
+        public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
+        public GUIStyle box { get; set; } = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter, wordWrap = true };
+        public GUIStyle window { get; set; } = new GUIStyle { name = "window", alignment = TextAnchor.UpperCenter };
+        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
+        public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea", wordWrap = true };
+        public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
+        public GUIStyle horizontalSlider { get; set; } = new GUIStyle { name = "horizontalslider" };
+        public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle { name = "horizontalsliderthumb" };
+        public GUIStyle verticalScrollbar { get; set; } = new GUIStyle { name = "verticalscrollbar" };
+        public GUIStyle scrollView { get; set; } = new GUIStyle { name = "scrollview" };
+    }
+
+    public sealed partial class GUILayoutOption
+    {
+        internal GUILayoutOption(string kind, float value) { this.kind = kind; this.value = value; }
+        internal readonly string kind;
+        internal readonly float value;
+    }
+
+    public partial class GUI
+    {
+        public delegate void WindowFunction(int id);
+        private static readonly List<string> clicks = new List<string>();
+        private static GUISkin skin0;
+
+        public static GUISkin skin { get => skin0 ?? (skin0 = new GUISkin { name = "GameSkin" }); set => skin0 = value; }
+        public static Color color { get; set; } = Color.white;
+        public static Color backgroundColor { get; set; } = Color.white;
+        public static Color contentColor { get; set; } = Color.white;
+        public static bool enabled { get; set; } = true;
+        public static bool changed { get; set; }
+        public static int depth { get; set; }
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static string tooltip { get; set; } = "";
+
+        // Stand-in API: the next GUI.Button or GUILayout.Button showing this text returns true, once.
+        public static void StandInClick(string label) { lock (clicks) clicks.Add(label); }
+        internal static bool Clicked(string text)
+        {
+            if (!enabled || text == null) return false;
+            lock (clicks) return clicks.Remove(text);
+        }
+
+        public static void Label(Rect position, string text) { }
+        public static void Label(Rect position, string text, GUIStyle style) { }
+        public static void Label(Rect position, GUIContent content) { }
+        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
+        public static void Label(Rect position, Texture image) { }
+        public static void Box(Rect position, string text) { }
+        public static void Box(Rect position, string text, GUIStyle style) { }
+        public static void Box(Rect position, GUIContent content) { }
+        public static void Box(Rect position, GUIContent content, GUIStyle style) { }
+        public static bool Button(Rect position, string text) => Clicked(text);
+        public static bool Button(Rect position, string text, GUIStyle style) => Clicked(text);
+        public static bool Button(Rect position, GUIContent content) => Clicked(content?.text);
+        public static bool Button(Rect position, GUIContent content, GUIStyle style) => Clicked(content?.text);
+        public static bool Toggle(Rect position, bool value, string text) => value;
+        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => value;
+        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
+        public static string TextField(Rect position, string text) => text;
+        public static string TextField(Rect position, string text, GUIStyle style) => text;
+        public static void DrawTexture(Rect position, Texture image) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
+
+        // A window's contents are its function's: it is called at once.
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { func?.Invoke(id); return clientRect; }
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) { func?.Invoke(id); return clientRect; }
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) { func?.Invoke(id); return clientRect; }
+        public static void DragWindow() { }
+        public static void DragWindow(Rect position) { }
+        public static void BringWindowToFront(int windowID) { }
+        public static void FocusWindow(int windowID) { }
+        public static void FocusControl(string name) { }
+        public static void SetNextControlName(string name) { }
+        public static void BeginGroup(Rect position) { }
+        public static void EndGroup() { }
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical) => scrollPosition;
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar) => scrollPosition;
+        public static void EndScrollView() { }
+        public static void EndScrollView(bool handleScrollWheel) { }
+    }
+
+    public partial class GUILayout
+    {
+        public static GUILayoutOption Width(float width) => new GUILayoutOption("width", width);
+        public static GUILayoutOption Height(float height) => new GUILayoutOption("height", height);
+        public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption("minWidth", minWidth);
+        public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption("minHeight", minHeight);
+        public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption("maxWidth", maxWidth);
+        public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption("maxHeight", maxHeight);
+        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("expandWidth", expand ? 1f : 0f);
+        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("expandHeight", expand ? 1f : 0f);
+
+        public static void Label(string text, params GUILayoutOption[] options) { }
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
+        public static void Label(GUIContent content, params GUILayoutOption[] options) { }
+        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
+        public static void Label(Texture image, params GUILayoutOption[] options) { }
+        public static void Box(string text, params GUILayoutOption[] options) { }
+        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) { }
+        public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked(text);
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(text);
+        public static bool Button(GUIContent content, params GUILayoutOption[] options) => GUI.Clicked(content?.text);
+        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(content?.text);
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
+        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => value;
+        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
+        public static string TextField(string text, params GUILayoutOption[] options) => text;
+        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => text;
+        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => text;
+        public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) => Pick(selected, texts);
+        public static int SelectionGrid(int selected, string[] texts, int xCount, GUIStyle style, params GUILayoutOption[] options) => Pick(selected, texts);
+        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => Pick(selected, texts);
+
+        // A grid or toolbar cell is a button too: clicking its text selects it.
+        private static int Pick(int selected, string[] texts)
+        {
+            for (int i = 0; i < texts.Length; i++) if (i != selected && GUI.Clicked(texts[i])) return i;
+            return selected;
+        }
+
+        public static void Space(float pixels) { }
+        public static void FlexibleSpace() { }
+        public static void BeginHorizontal(params GUILayoutOption[] options) { }
+        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
+        public static void EndHorizontal() { }
+        public static void BeginVertical(params GUILayoutOption[] options) { }
+        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
+        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) { }
+        public static void EndVertical() { }
+        public static void BeginArea(Rect screenRect) { }
+        public static void BeginArea(Rect screenRect, GUIStyle style) { }
+        public static void EndArea() { }
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) => scrollPosition;
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) => scrollPosition;
+        public static void EndScrollView() { }
+    }
+
+    public static partial class GUIUtility
+    {
+        public static int hotControl { get; set; }
+        public static int keyboardControl { get; set; }
+        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint) => GUI.matrix = Matrix4x4.TRS(new Vector3(pivotPoint.x, pivotPoint.y, 0f), Quaternion.identity, new Vector3(scale.x, scale.y, 1f)) * Matrix4x4.TRS(new Vector3(-pivotPoint.x, -pivotPoint.y, 0f), Quaternion.identity, Vector3.one) * GUI.matrix;
+        public static void RotateAroundPivot(float angle, Vector2 pivotPoint) => GUI.matrix = Matrix4x4.TRS(new Vector3(pivotPoint.x, pivotPoint.y, 0f), Quaternion.Euler(0f, 0f, angle), Vector3.one) * Matrix4x4.TRS(new Vector3(-pivotPoint.x, -pivotPoint.y, 0f), Quaternion.identity, Vector3.one) * GUI.matrix;
+    }
+
+    public sealed partial class Font : Object
+    {
+        public Font() { name = ""; }
+        public Font(string name) { this.name = name; }
+        public int fontSize { get; private set; } = 16;
+        public bool dynamic => true;
+        public string[] fontNames { get; set; } = new string[0];
+        // The stand-in knows no system fonts, and its fonts have no CJK glyphs.
+        public static string[] GetOSInstalledFontNames() => new string[0];
+        public bool HasCharacter(char c) => c < '\u2E80';
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size, fontNames = new[] { fontname } };
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames.Length > 0 ? fontnames[0] : "") { fontSize = size, fontNames = fontnames };
+    }
+}
