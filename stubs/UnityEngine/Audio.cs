@@ -11,7 +11,8 @@ namespace UnityEngine
 
     public sealed partial class AudioClip : Object
     {
-        private float[] data = new float[0];
+        private float[] samplesData;
+        private float[] data => samplesData ?? (samplesData = new float[(long)samples * channels]);
 
         public int samples { get; private set; }
         public int channels { get; private set; }
@@ -23,7 +24,7 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             if (lengthSamples <= 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("AudioClip.Create: length, channels and frequency must be positive");
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[(long)lengthSamples * channels] };
+            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
         }
 
         public bool SetData(float[] data, int offsetSamples)

@@ -18,6 +18,7 @@ namespace UnityEngine
         public EventType type { get; set; } = EventType.Repaint;
         public EventType rawType => type;
         public int button { get; set; }
+        public int clickCount { get; set; }
         public Vector2 mousePosition { get; set; }
         public KeyCode keyCode { get; set; }
         public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;

@@ -28,6 +28,8 @@ namespace UnityEngine
             }
         }
 
+        internal static string NameOf(int id) { lock (ids) foreach (var kv in ids) if (kv.Value == id) return kv.Key; return null; }
+
         public bool isSupported => true;
         public int maximumLOD { get; set; } = -1;
         public int renderQueue => name.Contains("Transparent") ? 3000 : 2000;
@@ -40,7 +42,8 @@ namespace UnityEngine
         public static void SetGlobalTexture(string name, Texture value) => globals[PropertyToID(name)] = value;
         public static void SetGlobalTexture(int nameID, Texture value) => globals[nameID] = value;
         public static float GetGlobalFloat(string name) => globals.TryGetValue(PropertyToID(name), out object v) && v is float f ? f : 0f;
-        public static Color GetGlobalColor(string name) => globals.TryGetValue(PropertyToID(name), out object v) && v is Color c ? c : default;
+        public static Color GetGlobalColor(string name) => GetGlobalColor(PropertyToID(name));
+        public static Color GetGlobalColor(int nameID) => globals.TryGetValue(nameID, out object v) && v is Color c ? c : default;
         public static Vector4 GetGlobalVector(string name) => globals.TryGetValue(PropertyToID(name), out object v) && v is Vector4 c ? c : default;
     }
 
@@ -48,6 +51,7 @@ namespace UnityEngine
     [System.Serializable]
     public partial class MaterialPropertyBlock
     {
+        internal List<int> Ids => ids;
         private List<int> ids = new List<int>();
         private List<object> values = new List<object>();
         public bool isEmpty => ids.Count == 0;
@@ -160,6 +164,14 @@ namespace UnityEngine
         public Vector2 GetTextureScale(string name) { Vector4 st = ST(name); return new Vector2(st.x, st.y); }
         public Vector2 GetTextureOffset(string name) { Vector4 st = ST(name); return new Vector2(st.z, st.w); }
         private Vector4 ST(string name) => props.HasProperty(name + "_ST") ? props.GetVector(name + "_ST") : new Vector4(1f, 1f, 0f, 0f);
+
+        // The texture properties set on the material, with the main texture.
+        public string[] GetTexturePropertyNames()
+        {
+            var names = new List<string> { "_MainTex" };
+            foreach (int id in props.Ids) if (props.Get<Texture>(id, null) != null && Shader.NameOf(id) is string n && !names.Contains(n)) names.Add(n);
+            return names.ToArray();
+        }
 
         public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);

@@ -17,6 +17,13 @@ namespace UnityEngine
         public float weight3 { get; set; }
     }
 
+    public partial struct CombineInstance
+    {
+        public Mesh mesh { get; set; }
+        public int subMeshIndex { get; set; }
+        public Matrix4x4 transform { get; set; }
+    }
+
     public sealed partial class Mesh : Object
     {
         // Arrays held here are never changed in place, so a memberwise copy of a mesh is independent.
@@ -210,6 +217,46 @@ namespace UnityEngine
                 for (int i = 0; i + 2 < idx.Length; i += 3)
                     if (idx[i] < verts.Length && idx[i + 1] < verts.Length && idx[i + 2] < verts.Length) visit(idx[i], idx[i + 1], idx[i + 2]);
             }
+        }
+
+        private string[] shapeNames = new string[0];
+        public int blendShapeCount => shapeNames.Length;
+        public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
+        {
+            if (Array.IndexOf(shapeNames, shapeName) >= 0) return;
+            var n = new string[shapeNames.Length + 1]; shapeNames.CopyTo(n, 0); n[shapeNames.Length] = shapeName; shapeNames = n;
+        }
+        public string GetBlendShapeName(int shapeIndex) => shapeNames[shapeIndex];
+        public void ClearBlendShapes() => shapeNames = new string[0];
+
+        // Appends the given meshes, each moved by its matrix, into this mesh (as one sub-mesh when mergeSubMeshes).
+        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true);
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
+        {
+            var v = new List<Vector3>(); var n = new List<Vector3>(); var uv = new List<Vector2>(); var c = new List<Color>();
+            var parts = new List<int[]>();
+            var merged = new List<int>();
+            bool hasN = true, hasUV = true, hasC = true;
+            foreach (CombineInstance ci in combine)
+            {
+                if (ci.mesh == null) continue;
+                Matrix4x4 m = useMatrices ? ci.transform : Matrix4x4.identity;
+                int b = v.Count;
+                foreach (Vector3 p in ci.mesh.verts) v.Add(m.MultiplyPoint3x4(p));
+                hasN &= ci.mesh.norms.Length == ci.mesh.verts.Length; hasUV &= ci.mesh.uvs[0].Length == ci.mesh.verts.Length; hasC &= ci.mesh.cols.Length == ci.mesh.verts.Length;
+                if (hasN) foreach (Vector3 d in ci.mesh.norms) n.Add(m.MultiplyVector(d).normalized);
+                if (hasUV) uv.AddRange(ci.mesh.GetUV2(0));
+                if (hasC) c.AddRange(ci.mesh.cols);
+                int[] idx = Array.ConvertAll(ci.mesh.GetTriangles(Math.Min(ci.subMeshIndex, ci.mesh.subMeshCount - 1)), i => i + b);
+                if (mergeSubMeshes) merged.AddRange(idx); else parts.Add(idx);
+            }
+            if (mergeSubMeshes) parts.Add(merged.ToArray());
+            verts = v.ToArray(); norms = hasN ? n.ToArray() : new Vector3[0]; cols = hasC ? c.ToArray() : new Color[0];
+            uvs = new[] { hasUV ? ToV4(uv.ToArray()) : new Vector4[0], new Vector4[0], new Vector4[0], new Vector4[0], new Vector4[0], new Vector4[0], new Vector4[0], new Vector4[0] };
+            subs = parts.ToArray();
+            topologies = Array.ConvertAll(subs, s => MeshTopology.Triangles);
+            RecalculateBounds();
         }
 
         public void MarkDynamic() { }

@@ -61,6 +61,8 @@ namespace UnityEngine
         public void GetPropertyBlock(MaterialPropertyBlock properties) { properties.Clear(); if (block != null) properties.CopyFrom(block); }
         public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => GetPropertyBlock(properties);
 
+        public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
+        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
         public virtual Bounds localBounds { get; set; }
         public Bounds bounds { get => WorldBounds(); set { } }
         protected virtual Bounds WorldBounds() => ToWorld(localBounds, transform.localToWorldMatrix);
@@ -90,6 +92,9 @@ namespace UnityEngine
         public bool updateWhenOffscreen { get; set; }
         public bool skinnedMotionVectors { get; set; } = true;
         public SkinQuality quality { get; set; }
+        private float[] blendWeights = new float[0];
+        public void SetBlendShapeWeight(int index, float value) { if (index >= blendWeights.Length) Array.Resize(ref blendWeights, index + 1); blendWeights[index] = value; }
+        public float GetBlendShapeWeight(int index) => index < blendWeights.Length ? blendWeights[index] : 0f;
         public override Bounds localBounds { get => local ?? (sharedMesh != null ? sharedMesh.bounds : default); set => local = value; }
         protected override Bounds WorldBounds() => ToWorld(localBounds, (rootBone != null ? rootBone : transform).localToWorldMatrix);
 
