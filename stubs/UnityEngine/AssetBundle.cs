@@ -84,7 +84,6 @@ namespace UnityEngine
         }
 
         public bool Contains(string name) => Find(name, typeof(Object)) != null;
-        public string[] GetAllAssetNames() => assets.ConvertAll(kv => kv.Key).ToArray();
         public Object LoadAsset(string name) => Find(name, typeof(Object));
         public Object LoadAsset(string name, Type type) => Find(name, type);
         public T LoadAsset<T>(string name) where T : Object => (T)Find(name, typeof(T));

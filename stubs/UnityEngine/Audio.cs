@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
     public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
 
     public sealed partial class AudioClip : Object
     {
@@ -18,8 +17,6 @@ namespace UnityEngine
         public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool preloadAudioData => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -43,8 +40,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
     }
 
     public partial class AudioSource : Behaviour
@@ -67,13 +62,6 @@ namespace UnityEngine
         public int priority { get; set; } = 128;
         public float dopplerLevel { get; set; } = 1f;
         public float spread { get; set; }
-        public float panStereo { get; set; }
-        public float reverbZoneMix { get; set; } = 1f;
-        public bool bypassEffects { get; set; }
-        public bool bypassListenerEffects { get; set; }
-        public bool bypassReverbZones { get; set; }
-        public bool ignoreListenerVolume { get; set; }
-        public bool ignoreListenerPause { get; set; }
 
         private float Elapsed => paused ? pausedAt : double.IsNaN(started) ? 0f : (float)(Time.timeAsDouble - started) * Math.Abs(pitch);
 
@@ -85,20 +73,13 @@ namespace UnityEngine
             get { float t = Elapsed; return clip == null || clip.length <= 0f ? 0f : loop ? t % clip.length : Math.Min(t, clip.length); }
             set { if (!double.IsNaN(started)) started = Time.timeAsDouble - value / Math.Max(0.0001f, Math.Abs(pitch)); pausedAt = value; }
         }
-        public int timeSamples { get => clip == null ? 0 : (int)(time * clip.frequency); set => time = clip == null ? 0f : (float)value / clip.frequency; }
 
         public void Play() { started = Time.timeAsDouble; paused = false; }
-        public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) { started = Time.timeAsDouble + delay; paused = false; }
-        public void PlayScheduled(double time) => Play();
         public void Stop() { started = double.NaN; paused = false; }
         public void Pause() { if (!paused) { pausedAt = Elapsed; paused = true; } }
         public void UnPause() { if (paused) { started = Time.timeAsDouble - pausedAt / Math.Max(0.0001f, Math.Abs(pitch)); paused = false; } }
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
-        public void SetScheduledEndTime(double time) { }
     }
 
     public partial class AudioListener : Behaviour
@@ -118,7 +99,6 @@ namespace UnityEngine.Audio
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool SetFloat(string name, float value) { parameters[name] = value; return true; }
         public bool GetFloat(string name, out float value) => parameters.TryGetValue(name, out value);
-        public bool ClearFloat(string name) => parameters.Remove(name);
 
         // Groups are matched by a part of their name, as Unity's path search; "" gives all.
         public AudioMixerGroup[] FindMatchingGroups(string subPath) => groups.FindAll(g => g.name.IndexOf(subPath ?? "", StringComparison.OrdinalIgnoreCase) >= 0).ToArray();

@@ -9,8 +9,6 @@ namespace UnityEngine
     {
         public delegate void CameraCallback(Camera cam);
         public static CameraCallback onPreCull;
-        public static CameraCallback onPreRender;
-        public static CameraCallback onPostRender;
 
         private readonly Dictionary<CameraEvent, List<CommandBuffer>> buffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
 
@@ -30,27 +28,16 @@ namespace UnityEngine
             }
         }
         public static Camera current { get; private set; }
-        public static Camera[] allCameras => Array.FindAll(FindObjectsOfType<Camera>(), c => c.enabled);
-        public static int allCamerasCount => allCameras.Length;
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public int cullingMask { get; set; } = -1;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public float depth { get; set; }
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
-        public bool useOcclusionCulling { get; set; } = true;
-        public DepthTextureMode depthTextureMode { get; set; }
-        public float[] layerCullDistances { get; set; } = new float[32];
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         public float aspect { get => pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight; set { } }
-        public Vector3 velocity => Vector3.zero;
 
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer)
         {
@@ -58,18 +45,12 @@ namespace UnityEngine
             list.Add(buffer);
         }
         public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (buffers.TryGetValue(evt, out var list)) list.Remove(buffer); }
-        public void RemoveCommandBuffers(CameraEvent evt) => buffers.Remove(evt);
-        public void RemoveAllCommandBuffers() => buffers.Clear();
-        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => buffers.TryGetValue(evt, out var list) ? list.ToArray() : new CommandBuffer[0];
-        public int commandBufferCount { get { int n = 0; foreach (var l in buffers.Values) n += l.Count; return n; } }
 
         // Nothing is drawn: rendering only raises the callbacks.
         public void Render()
         {
             current = this;
             onPreCull?.Invoke(this);
-            onPreRender?.Invoke(this);
-            onPostRender?.Invoke(this);
             current = null;
         }
 
@@ -95,16 +76,12 @@ namespace UnityEngine
                 : new Vector3(x * TanHalf * aspect * position.z, y * TanHalf * position.z, position.z);
             return transform.position + transform.rotation * l;
         }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
-        public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z);
-        public Vector3 ViewportToScreenPoint(Vector3 position) => new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z);
         public Ray ViewportPointToRay(Vector3 position)
         {
             Vector3 near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
             Vector3 dir = orthographic ? transform.forward : (near - transform.position).normalized;
             return new Ray(near, dir);
         }
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
     }
 
     [Flags]

@@ -31,20 +31,11 @@ namespace UnityEngine
         internal static string NameOf(int id) { lock (ids) foreach (var kv in ids) if (kv.Value == id) return kv.Key; return null; }
 
         public bool isSupported => true;
-        public int maximumLOD { get; set; } = -1;
         public int renderQueue => name.Contains("Transparent") ? 3000 : 2000;
-        public static void SetGlobalFloat(string name, float value) => globals[PropertyToID(name)] = value;
-        public static void SetGlobalFloat(int nameID, float value) => globals[nameID] = value;
         public static void SetGlobalColor(string name, Color value) => globals[PropertyToID(name)] = value;
         public static void SetGlobalColor(int nameID, Color value) => globals[nameID] = value;
-        public static void SetGlobalVector(string name, Vector4 value) => globals[PropertyToID(name)] = value;
-        public static void SetGlobalVector(int nameID, Vector4 value) => globals[nameID] = value;
-        public static void SetGlobalTexture(string name, Texture value) => globals[PropertyToID(name)] = value;
-        public static void SetGlobalTexture(int nameID, Texture value) => globals[nameID] = value;
-        public static float GetGlobalFloat(string name) => globals.TryGetValue(PropertyToID(name), out object v) && v is float f ? f : 0f;
         public static Color GetGlobalColor(string name) => GetGlobalColor(PropertyToID(name));
         public static Color GetGlobalColor(int nameID) => globals.TryGetValue(nameID, out object v) && v is Color c ? c : default;
-        public static Vector4 GetGlobalVector(string name) => globals.TryGetValue(PropertyToID(name), out object v) && v is Vector4 c ? c : default;
     }
 
     // Property values are kept by id in two lists (which Instantiate copies); a texture's scale and offset are kept under "<name>_ST".
@@ -54,7 +45,6 @@ namespace UnityEngine
         internal List<int> Ids => ids;
         private List<int> ids = new List<int>();
         private List<object> values = new List<object>();
-        public bool isEmpty => ids.Count == 0;
         public void Clear() { ids.Clear(); values.Clear(); }
         internal void CopyFrom(MaterialPropertyBlock other) { for (int i = 0; i < other.ids.Count; i++) Set(other.ids[i], other.values[i]); }
         private void Set(int id, object value) { int i = ids.IndexOf(id); if (i >= 0) values[i] = value; else { ids.Add(id); values.Add(value); } }
@@ -72,16 +62,12 @@ namespace UnityEngine
         public void SetVector(int nameID, Vector4 value) => Set(nameID, value);
         public void SetTexture(string name, Texture value) => Set(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => Set(nameID, value);
-        public void SetMatrix(string name, Matrix4x4 value) => Set(Shader.PropertyToID(name), value);
-        public void SetFloatArray(string name, float[] value) => Set(Shader.PropertyToID(name), (float[])value.Clone());
-        public void SetVectorArray(string name, Vector4[] value) => Set(Shader.PropertyToID(name), (Vector4[])value.Clone());
         public float GetFloat(string name) => Get(Shader.PropertyToID(name), 0f);
         public float GetFloat(int nameID) => Get(nameID, 0f);
         public int GetInt(string name) => (int)GetFloat(name);
         public Color GetColor(string name) => Get(Shader.PropertyToID(name), default(Color));
         public Color GetColor(int nameID) => Get(nameID, default(Color));
         public Vector4 GetVector(string name) => Get(Shader.PropertyToID(name), default(Vector4));
-        public Vector4 GetVector(int nameID) => Get(nameID, default(Vector4));
         public Texture GetTexture(string name) => Get<Texture>(Shader.PropertyToID(name), null);
         public Texture GetTexture(int nameID) => Get<Texture>(nameID, null);
     }
@@ -105,16 +91,9 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public int renderQueue { get => queue >= 0 ? queue : shader != null ? shader.renderQueue : 2000; set => queue = value; }
-        public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public int passCount => 1;
-        public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = new List<string>(value); }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
 
         public void CopyPropertiesFromMaterial(Material mat)
         {
@@ -128,34 +107,22 @@ namespace UnityEngine
         public bool HasProperty(string name) => common.Contains(name) || props.HasProperty(name);
         public bool HasProperty(int nameID) => props.HasProperty(nameID) || Has(nameID);
         private static bool Has(int id) { foreach (string n in common) if (Shader.PropertyToID(n) == id) return true; return false; }
-        public bool HasFloat(string name) => HasProperty(name);
-        public bool HasColor(string name) => HasProperty(name);
-        public bool HasTexture(string name) => HasProperty(name);
-        public bool HasVector(string name) => HasProperty(name);
-        public bool HasInt(string name) => HasProperty(name);
 
         public void SetFloat(string name, float value) => props.SetFloat(name, value);
         public void SetFloat(int nameID, float value) => props.SetFloat(nameID, value);
         public void SetInt(string name, int value) => props.SetInt(name, value);
         public void SetInt(int nameID, int value) => props.SetInt(nameID, value);
-        public void SetInteger(string name, int value) => props.SetInt(name, value);
         public void SetColor(string name, Color value) => props.SetColor(name, value);
         public void SetColor(int nameID, Color value) => props.SetColor(nameID, value);
         public void SetVector(string name, Vector4 value) => props.SetVector(name, value);
         public void SetVector(int nameID, Vector4 value) => props.SetVector(nameID, value);
         public void SetTexture(string name, Texture value) => props.SetTexture(name, value);
         public void SetTexture(int nameID, Texture value) => props.SetTexture(nameID, value);
-        public void SetMatrix(string name, Matrix4x4 value) => props.SetMatrix(name, value);
-        public void SetFloatArray(string name, float[] values) => props.SetFloatArray(name, values);
-        public void SetVectorArray(string name, Vector4[] values) => props.SetVectorArray(name, values);
         public float GetFloat(string name) => props.GetFloat(name);
         public float GetFloat(int nameID) => props.GetFloat(nameID);
         public int GetInt(string name) => props.GetInt(name);
-        public int GetInteger(string name) => props.GetInt(name);
         public Color GetColor(string name) => props.HasProperty(name) ? props.GetColor(name) : name == "_Color" || name == "_TintColor" ? Color.white : default;
         public Color GetColor(int nameID) => props.HasProperty(nameID) ? props.GetColor(nameID) : nameID == Shader.PropertyToID("_Color") ? Color.white : default;
-        public Vector4 GetVector(string name) => props.GetVector(name);
-        public Vector4 GetVector(int nameID) => props.GetVector(nameID);
         public Texture GetTexture(string name) => props.GetTexture(name);
         public Texture GetTexture(int nameID) => props.GetTexture(nameID);
 
@@ -180,10 +147,6 @@ namespace UnityEngine
         public void SetOverrideTag(string tag, string val) { int i = tags.IndexOf(tag); if (i >= 0 && i % 2 == 0) tags[i + 1] = val; else { tags.Add(tag); tags.Add(val); } }
         public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
         public string GetTag(string tag, bool searchFallbacks, string defaultValue) { int i = tags.IndexOf(tag); return i >= 0 && i % 2 == 0 ? tags[i + 1] : defaultValue; }
-        public void SetShaderPassEnabled(string passName, bool enabled) { }
-        public bool SetPass(int pass) => true;
     }
 
-    [System.Flags]
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
 }

@@ -20,7 +20,6 @@ namespace UnityEngine
     public partial struct CombineInstance
     {
         public Mesh mesh { get; set; }
-        public int subMeshIndex { get; set; }
         public Matrix4x4 transform { get; set; }
     }
 
@@ -58,9 +57,6 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = Copy(value); }
         public Vector4[] tangents { get => (Vector4[])tans.Clone(); set => tans = Copy(value); }
         public Vector2[] uv { get => GetUV2(0); set => uvs[0] = ToV4(value); }
-        public Vector2[] uv2 { get => GetUV2(1); set => uvs[1] = ToV4(value); }
-        public Vector2[] uv3 { get => GetUV2(2); set => uvs[2] = ToV4(value); }
-        public Vector2[] uv4 { get => GetUV2(3); set => uvs[3] = ToV4(value); }
         public Color[] colors { get => (Color[])cols.Clone(); set => cols = Copy(value); }
         public Color32[] colors32
         {
@@ -95,11 +91,6 @@ namespace UnityEngine
             Array.Copy(inVertices, start, verts, 0, length);
             if ((flags & MeshUpdateFlags.DontRecalculateBounds) == 0) RecalculateBounds();
         }
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
-        public void SetNormals(List<Vector3> inNormals, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default) => normals = inNormals.GetRange(start, length).ToArray();
-        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
         public void SetColors(Color[] inColors) => colors = inColors;
         public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
         public void SetColors(Color32[] inColors) => colors32 = inColors;
@@ -110,19 +101,12 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector3> uvs) => SetUVs(channel, uvs?.ToArray());
         public void SetUVs(int channel, Vector4[] uvs) => this.uvs[channel] = Copy(uvs);
         public void SetUVs(int channel, List<Vector4> uvs) => this.uvs[channel] = uvs == null ? new Vector4[0] : uvs.ToArray();
-        public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(verts); }
-        public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(norms); }
-        public void GetTangents(List<Vector4> tangents) { tangents.Clear(); tangents.AddRange(tans); }
-        public void GetColors(List<Color> colors) { colors.Clear(); colors.AddRange(cols); }
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(GetUV2(channel)); }
-        public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); uvs.AddRange(this.uvs[channel]); }
 
         public int[] GetTriangles(int submesh) => topologies[submesh] == MeshTopology.Triangles ? (int[])subs[submesh].Clone() : new int[0];
         public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
         public int[] GetIndices(int submesh) => (int[])subs[submesh].Clone();
         public void GetIndices(List<int> indices, int submesh) { indices.Clear(); indices.AddRange(subs[submesh]); }
         public MeshTopology GetTopology(int submesh) => topologies[submesh];
-        public uint GetIndexCount(int submesh) => (uint)subs[submesh].Length;
         public void SetTriangles(int[] triangles, int submesh) => SetIndices(triangles, MeshTopology.Triangles, submesh, true, 0);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex = 0) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
@@ -226,8 +210,6 @@ namespace UnityEngine
             if (Array.IndexOf(shapeNames, shapeName) >= 0) return;
             var n = new string[shapeNames.Length + 1]; shapeNames.CopyTo(n, 0); n[shapeNames.Length] = shapeName; shapeNames = n;
         }
-        public string GetBlendShapeName(int shapeIndex) => shapeNames[shapeIndex];
-        public void ClearBlendShapes() => shapeNames = new string[0];
 
         // Appends the given meshes, each moved by its matrix, into this mesh (as one sub-mesh when mergeSubMeshes).
         public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
@@ -248,7 +230,7 @@ namespace UnityEngine
                 if (hasN) foreach (Vector3 d in ci.mesh.norms) n.Add(m.MultiplyVector(d).normalized);
                 if (hasUV) uv.AddRange(ci.mesh.GetUV2(0));
                 if (hasC) c.AddRange(ci.mesh.cols);
-                int[] idx = Array.ConvertAll(ci.mesh.GetTriangles(Math.Min(ci.subMeshIndex, ci.mesh.subMeshCount - 1)), i => i + b);
+                int[] idx = Array.ConvertAll(ci.mesh.GetTriangles(0), i => i + b);
                 if (mergeSubMeshes) merged.AddRange(idx); else parts.Add(idx);
             }
             if (mergeSubMeshes) parts.Add(merged.ToArray());
@@ -260,10 +242,6 @@ namespace UnityEngine
         }
 
         public void MarkDynamic() { }
-        public void Optimize() { }
-        public void OptimizeIndexBuffers() { }
-        public void OptimizeReorderVertexBuffer() { }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
 
         internal Mesh Duplicate(string newName)
         {

@@ -9,8 +9,6 @@ namespace UnityEngine
     {
         public bool isDone { get; internal set; }
         public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
     }
 }
 
@@ -18,7 +16,6 @@ namespace UnityEngine.Networking
 {
     public partial class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        public UnityWebRequest webRequest { get; internal set; }
     }
 
     public partial class DownloadHandler : IDisposable
@@ -33,7 +30,6 @@ namespace UnityEngine.Networking
         public DownloadHandlerAudioClip(string url, AudioType audioType) { this.audioType = audioType; }
         internal readonly AudioType audioType;
         public AudioClip audioClip { get; internal set; }
-        public bool streamAudio { get; set; }
         public static AudioClip GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerAudioClip)?.audioClip;
     }
 
@@ -48,8 +44,6 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public Result result { get; private set; }
         public bool isDone { get; private set; }
-        public long responseCode { get; private set; }
-        public float downloadProgress => isDone ? 1f : 0f;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -60,14 +54,13 @@ namespace UnityEngine.Networking
                 byte[] bytes = File.ReadAllBytes(uri.LocalPath);
                 if (downloadHandler != null) downloadHandler.data = bytes;
                 if (downloadHandler is DownloadHandlerAudioClip audio) audio.audioClip = Decode(bytes, audio.audioType, Path.GetFileNameWithoutExtension(uri.LocalPath));
-                result = Result.Success; responseCode = 200;
             }
             catch (IOException e) { error = e.Message; result = Result.ConnectionError; }
             catch (UnauthorizedAccessException e) { error = e.Message; result = Result.ConnectionError; }
             catch (InvalidDataException e) { error = e.Message; result = Result.DataProcessingError; }
             isDone = true;
             if (downloadHandler != null) downloadHandler.isDone = true;
-            return new UnityWebRequestAsyncOperation { webRequest = this, isDone = true };
+            return new UnityWebRequestAsyncOperation { isDone = true };
         }
 
         // Reads channels, rate and length from an Ogg Vorbis identification header and the last page's granule position, or from a WAV header.

@@ -17,11 +17,7 @@ namespace UnityEngine.Playables
         public void Play() { if (IsValid()) state.playing = true; }
         public void Stop() { if (IsValid()) state.playing = false; }
         public void Destroy() { if (state != null) state.destroyed = true; }
-        public void Evaluate() { }
-        public void Evaluate(float deltaTime) { }
         public void SetTimeUpdateMode(DirectorUpdateMode value) { if (IsValid()) state.mode = value; }
-        public DirectorUpdateMode GetTimeUpdateMode() => IsValid() ? state.mode : DirectorUpdateMode.GameTime;
-        public string GetEditorName() => state?.name;
     }
 }
 
@@ -36,14 +32,11 @@ namespace UnityEngine.Animations
 
         public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => new AnimationClipPlayable { state = new State { graph = graph, clip = clip, baseAt = Time.timeAsDouble } };
         public bool IsValid() => state != null && !state.destroyed && state.graph.IsValid();
-        public AnimationClip GetAnimationClip() => state?.clip;
         private double Now => state.graph.IsPlaying() ? state.baseTime + (Time.timeAsDouble - state.baseAt) * state.speed : state.baseTime;
         public double GetTime() => state == null ? 0 : Now;
         public void SetTime(double value) { if (state == null) return; state.baseTime = value; state.baseAt = Time.timeAsDouble; }
-        public double GetSpeed() => state?.speed ?? 0;
         public void SetSpeed(double value) { if (state == null) return; state.baseTime = Now; state.baseAt = Time.timeAsDouble; state.speed = value; }
         public void SetApplyFootIK(bool value) { if (state != null) state.footIK = value; }
-        public bool GetApplyFootIK() => state != null && state.footIK;
         public void Destroy() { if (state != null) state.destroyed = true; }
     }
 
@@ -54,8 +47,6 @@ namespace UnityEngine.Animations
         public AnimationClipPlayable source { get; private set; }
 
         public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) => new AnimationPlayableOutput { graph = graph, target = target };
-        public bool IsOutputValid() => graph.IsValid();
         public void SetSourcePlayable(AnimationClipPlayable value) => source = value;
-        public Animator GetTarget() => target;
     }
 }

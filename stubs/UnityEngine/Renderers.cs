@@ -14,15 +14,7 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public int sortingLayerID { get; set; }
         public bool forceRenderingOff { get; set; }
-        public int rendererPriority { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
-        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
         public bool isVisible => enabled && !forceRenderingOff && gameObject != null && gameObject.activeInHierarchy;
 
         public Material sharedMaterial { get => shared.Length > 0 ? shared[0] : null; set => sharedMaterials = new[] { value }; }
@@ -50,12 +42,7 @@ namespace UnityEngine
             shared[i] = new Material(shared[i]) { name = shared[i].name + " (Instance)" };
             instanced[i] = true;
         }
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(shared); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
-        public void SetSharedMaterials(List<Material> m) => sharedMaterials = m.ToArray();
-        public void SetMaterials(List<Material> m) => materials = m.ToArray();
 
-        public bool HasPropertyBlock() => block != null && !block.isEmpty;
         public void SetPropertyBlock(MaterialPropertyBlock properties) { block = properties == null ? null : new MaterialPropertyBlock(); block?.CopyFrom(properties); }
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
         public void GetPropertyBlock(MaterialPropertyBlock properties) { properties.Clear(); if (block != null) properties.CopyFrom(block); }
@@ -79,7 +66,6 @@ namespace UnityEngine
 
     public partial class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
         public override Bounds localBounds { get => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default; set { } }
     }
 
@@ -90,11 +76,9 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
         public SkinQuality quality { get; set; }
         private float[] blendWeights = new float[0];
         public void SetBlendShapeWeight(int index, float value) { if (index >= blendWeights.Length) Array.Resize(ref blendWeights, index + 1); blendWeights[index] = value; }
-        public float GetBlendShapeWeight(int index) => index < blendWeights.Length ? blendWeights[index] : 0f;
         public override Bounds localBounds { get => local ?? (sharedMesh != null ? sharedMesh.bounds : default); set => local = value; }
         protected override Bounds WorldBounds() => ToWorld(localBounds, (rootBone != null ? rootBone : transform).localToWorldMatrix);
 
@@ -156,7 +140,6 @@ namespace UnityEngine
         public void SetPosition(int index, Vector3 position) => points[index] = position;
         public Vector3 GetPosition(int index) => points[index];
         public void SetPositions(Vector3[] positions) { if (positions.Length > points.Length) positionCount = positions.Length; Array.Copy(positions, points, positions.Length); }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, points.Length); Array.Copy(points, positions, n); return n; }
         public bool loop { get; set; }
         public bool useWorldSpace { get; set; } = true;
         public float startWidth { get; set; } = 1f;
@@ -166,11 +149,7 @@ namespace UnityEngine
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; }
-        public int numCornerVertices { get; set; }
-        public int numCapVertices { get; set; }
         public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public bool generateLightingData { get; set; }
         protected override Bounds WorldBounds()
         {
             if (points.Length == 0) return new Bounds(transform.position, Vector3.zero);
@@ -192,12 +171,8 @@ namespace UnityEngine
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; }
-        public bool emitting { get; set; } = true;
         public bool autodestruct { get; set; }
-        public int numCornerVertices { get; set; }
-        public int numCapVertices { get; set; }
         public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
         public int positionCount => 0;
         public void Clear() { }
     }

@@ -14,14 +14,11 @@ namespace UnityEngine.Rendering
     public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
     public enum GraphicsDeviceType { OpenGL2 = 0, Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
 
     public partial class CommandBuffer : System.IDisposable
     {
         public string name { get; set; }
         internal readonly List<object> draws = new List<object>();
-        public int sizeInBytes => draws.Count * 64;
         public void Clear() => draws.Clear();
         public void Release() => draws.Clear();
         public void Dispose() => draws.Clear();
@@ -47,33 +44,20 @@ namespace UnityEngine
     public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
     public enum LineAlignment { View, Local, TransformZ = 1 }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, RFloat = 14, R8 = 16 }
 
     public static partial class RenderSettings
     {
         public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
         public static Rendering.AmbientMode ambientMode { get; set; } = Rendering.AmbientMode.Skybox;
-        public static float ambientIntensity { get; set; } = 1f;
         public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
         public static bool fog { get; set; }
         public static float fogDensity { get; set; } = 0.01f;
-        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
-        public static float fogStartDistance { get; set; }
-        public static float fogEndDistance { get; set; } = 300f;
         public static Material skybox { get; set; }
         public static Light sun { get; set; }
     }
 
     public static partial class QualitySettings
     {
-        public static int pixelLightCount { get; set; } = 4;
-        public static float shadowDistance { get; set; } = 150f;
-        public static float lodBias { get; set; } = 1f;
         public static int vSyncCount { get; set; } = 1;
-        public static int antiAliasing { get; set; }
-        public static int GetQualityLevel() => 3;
     }
 }

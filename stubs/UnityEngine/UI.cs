@@ -9,12 +9,10 @@ namespace UnityEngine.UI
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public Material material { get; set; }
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
     public partial class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public partial class Image : MaskableGraphic
@@ -22,8 +20,6 @@ namespace UnityEngine.UI
         public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public bool preserveAspect { get; set; }
-        public float fillAmount { get; set; } = 1f;
     }
 
     public partial class Text : MaskableGraphic
@@ -33,7 +29,6 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool supportRichText { get; set; } = true;
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
@@ -76,7 +71,6 @@ namespace UnityEngine.UI
         private float current;
 
         public RectTransform handleRect { get; set; }
-        public RectTransform fillRect { get; set; }
         public float minValue { get; set; }
         public float maxValue { get; set; } = 1f;
         public bool wholeNumbers { get; set; }
@@ -86,7 +80,6 @@ namespace UnityEngine.UI
             get => current;
             set { float v = Clamp(value); if (v == current) return; current = v; onValueChanged.Invoke(v); }
         }
-        public float normalizedValue { get => maxValue == minValue ? 0f : (current - minValue) / (maxValue - minValue); set => this.value = minValue + value * (maxValue - minValue); }
         public void SetValueWithoutNotify(float input) => current = Clamp(input);
         private float Clamp(float v)
         {
