@@ -6,9 +6,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
-    public enum PlayMode { StopSameLayer = 0, StopAll = 4 }
-    public enum AnimationCullingType { AlwaysAnimate, BasedOnRenderers }
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
 
     public sealed partial class AnimationClip : Object
     {
@@ -29,7 +26,6 @@ namespace UnityEngine
         }
         public bool legacy { get; set; }
         public WrapMode wrapMode { get; set; }
-        public float frameRate { get; set; } = 60f;
         public bool isLooping => wrapMode == WrapMode.Loop || wrapMode == WrapMode.PingPong;
         public bool empty => curves.Count == 0;
 
@@ -39,7 +35,6 @@ namespace UnityEngine
             curves.RemoveAll(c => c.path == relativePath && c.property == propertyName);
             if (curve != null) curves.Add((relativePath, propertyName, curve));
         }
-        public void ClearCurves() => curves.Clear();
 
         public void SampleAnimation(GameObject go, float time)
         {
@@ -102,12 +97,8 @@ namespace UnityEngine
         private List<AnimationState> states = new List<AnimationState>();
 
         public AnimationClip clip { get; set; }
-        public bool playAutomatically { get; set; } = true;
         public WrapMode wrapMode { get; set; }
-        public bool animatePhysics { get; set; }
-        public AnimationCullingType cullingType { get; set; }
         public AnimationState this[string name] => states.Find(s => s.name == name);
-        public int GetClipCount() => states.Count;
         public IEnumerator GetEnumerator() => states.ToArray().GetEnumerator();
 
         public bool isPlaying
@@ -124,7 +115,6 @@ namespace UnityEngine
             WrapMode w = s.wrapMode != WrapMode.Default ? s.wrapMode : wrapMode != WrapMode.Default ? wrapMode : s.clip != null ? s.clip.wrapMode : WrapMode.Default;
             return w == WrapMode.Loop || w == WrapMode.PingPong || w == WrapMode.ClampForever;
         }
-        public bool IsPlaying(string name) { AnimationState s = this[name]; return s != null && s.enabled && (Loops(s) || s.time < s.length); }
 
         public void AddClip(AnimationClip clip, string newName)
         {
@@ -133,12 +123,9 @@ namespace UnityEngine
             states.Add(new AnimationState(clip, newName));
             if (this.clip == null) this.clip = clip;
         }
-        public void RemoveClip(string clipName) => states.RemoveAll(s => s.name == clipName);
 
         public bool Play() => Play(clip != null ? (states.Find(s => s.clip == clip)?.name ?? clip.name) : states.Count > 0 ? states[0].name : null);
-        public bool Play(PlayMode mode) => Play();
-        public bool Play(string animation) => Play(animation, PlayMode.StopSameLayer);
-        public bool Play(string animation, PlayMode mode)
+        public bool Play(string animation)
         {
             AnimationState target = animation == null ? null : this[animation];
             if (target == null) return false;
@@ -147,12 +134,8 @@ namespace UnityEngine
             target.enabled = true;
             return true;
         }
-        public void CrossFade(string animation) => Play(animation);
-        public void CrossFade(string animation, float fadeLength) => Play(animation);
-        public void CrossFade(string animation, float fadeLength, PlayMode mode) => Play(animation, mode);
         public void Stop() { foreach (AnimationState s in states) { s.enabled = false; s.time = 0f; } }
         public void Stop(string name) { AnimationState s = this[name]; if (s != null) { s.enabled = false; s.time = 0f; } }
-        public void Rewind() { foreach (AnimationState s in states) s.time = 0f; }
 
         // Applies the enabled states' clips at their current times.
         public void Sample()
@@ -160,17 +143,6 @@ namespace UnityEngine
             foreach (AnimationState s in states)
                 if (s.enabled && s.clip != null) s.clip.SampleAnimation(gameObject, s.time);
         }
-    }
-
-    public partial class RuntimeAnimatorController : Object
-    {
-        public AnimationClip[] animationClips { get; set; } = new AnimationClip[0];
-    }
-
-    public partial class Avatar : Object
-    {
-        public bool isHuman { get; set; }
-        public bool isValid => true;
     }
 
     public partial class Animator : Behaviour
@@ -190,13 +162,9 @@ namespace UnityEngine
             return (int)~crc;
         }
 
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public Avatar avatar { get; set; }
-        public bool isHuman => avatar != null && avatar.isHuman || humanBones.Count > 0;
+        public bool isHuman => humanBones.Count > 0;
         public float speed { get; set; } = 1f;
         public bool applyRootMotion { get; set; }
-        public AnimatorCullingMode cullingMode { get; set; }
-        public bool keepAnimatorStateOnDisable { get; set; }
 
         // Stand-in API: the host names the transform that GetBoneTransform returns for a human bone.
         public void StandInSetBone(HumanBodyBones bone, Transform t) => humanBones[bone] = t;
@@ -209,22 +177,12 @@ namespace UnityEngine
         public bool GetBool(int id) => Get<bool>(id);
         public void SetFloat(string name, float value) => parameters[StringToHash(name)] = value;
         public void SetFloat(int id, float value) => parameters[id] = value;
-        public void SetFloat(int id, float value, float dampTime, float deltaTime) => parameters[id] = value;
         public float GetFloat(string name) => Get<float>(StringToHash(name));
         public float GetFloat(int id) => Get<float>(id);
         public void SetInteger(string name, int value) => parameters[StringToHash(name)] = value;
         public void SetInteger(int id, int value) => parameters[id] = value;
-        public int GetInteger(string name) => Get<int>(StringToHash(name));
-        public int GetInteger(int id) => Get<int>(id);
         public void SetTrigger(string name) => parameters[StringToHash(name)] = true;
         public void SetTrigger(int id) => parameters[id] = true;
-        public void ResetTrigger(string name) => parameters.Remove(StringToHash(name));
-        public void ResetTrigger(int id) => parameters.Remove(id);
         public void Play(string stateName) { }
-        public void Play(int stateNameHash) { }
-        public void Play(string stateName, int layer, float normalizedTime) { }
-        public void CrossFade(string stateName, float normalizedTransitionDuration) { }
-        public void Update(float deltaTime) { }
-        public void Rebind() { }
     }
 }

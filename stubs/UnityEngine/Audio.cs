@@ -32,14 +32,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * channels, n = Math.Min(data.Length, this.data.Length - start);
-            if (n <= 0) return false;
-            Array.Copy(this.data, start, data, 0, n);
-            return true;
-        }
-
     }
 
     public partial class AudioSource : Behaviour
@@ -77,7 +69,6 @@ namespace UnityEngine
         public void Play() { started = Time.timeAsDouble; paused = false; }
         public void Stop() { started = double.NaN; paused = false; }
         public void Pause() { if (!paused) { pausedAt = Elapsed; paused = true; } }
-        public void UnPause() { if (paused) { started = Time.timeAsDouble - pausedAt / Math.Max(0.0001f, Math.Abs(pitch)); paused = false; } }
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }

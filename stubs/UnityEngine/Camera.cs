@@ -32,8 +32,6 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
@@ -59,8 +57,6 @@ namespace UnityEngine
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             Vector3 l = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            if (orthographic)
-                return new Vector3(0.5f + l.x / (2f * orthographicSize * aspect), 0.5f + l.y / (2f * orthographicSize), l.z);
             return new Vector3(0.5f + l.x / (2f * l.z * TanHalf * aspect), 0.5f + l.y / (2f * l.z * TanHalf), l.z);
         }
         public Vector3 WorldToScreenPoint(Vector3 position)
@@ -71,19 +67,15 @@ namespace UnityEngine
         public Vector3 ViewportToWorldPoint(Vector3 position)
         {
             float x = (position.x - 0.5f) * 2f, y = (position.y - 0.5f) * 2f;
-            Vector3 l = orthographic
-                ? new Vector3(x * orthographicSize * aspect, y * orthographicSize, position.z)
-                : new Vector3(x * TanHalf * aspect * position.z, y * TanHalf * position.z, position.z);
+            var l = new Vector3(x * TanHalf * aspect * position.z, y * TanHalf * position.z, position.z);
             return transform.position + transform.rotation * l;
         }
         public Ray ViewportPointToRay(Vector3 position)
         {
             Vector3 near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-            Vector3 dir = orthographic ? transform.forward : (near - transform.position).normalized;
+            Vector3 dir = (near - transform.position).normalized;
             return new Ray(near, dir);
         }
     }
 
-    [Flags]
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
 }

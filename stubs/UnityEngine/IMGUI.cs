@@ -77,7 +77,6 @@ namespace UnityEngine
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool wordWrap { get; set; }
-        public float fixedHeight { get; set; }
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
         public RectOffset border { get; set; } = new RectOffset();
@@ -86,20 +85,12 @@ namespace UnityEngine
         public GUIStyleState active { get; set; } = new GUIStyleState();
         public GUIStyleState focused { get; set; } = new GUIStyleState();
         public GUIStyleState onNormal { get; set; } = new GUIStyleState();
-        public float lineHeight => Size * 1.2f;
+        private float lineHeight => Size * 1.2f;
         private float Size => fontSize > 0 ? fontSize : 13f;
 
-        // Plain estimates: a glyph is about 0.55 of the font size wide, a line 1.2 of it high.
-        public Vector2 CalcSize(GUIContent content)
-        {
-            string text = content?.text ?? "";
-            int lines = 1, longest = 0, run = 0;
-            foreach (char c in text) { if (c == '\n') { lines++; run = 0; } else longest = Math.Max(longest, ++run); }
-            return new Vector2(longest * Size * 0.55f + padding.horizontal, lines * lineHeight + padding.vertical);
-        }
+        // A plain estimate: a glyph is about 0.55 of the font size wide, a line 1.2 of it high.
         public float CalcHeight(GUIContent content, float width)
         {
-            if (fixedHeight > 0f) return fixedHeight;
             string text = content?.text ?? "";
             float perLine = Math.Max(1f, (width - padding.horizontal) / (Size * 0.55f));
             int lines = 0;
@@ -226,12 +217,6 @@ namespace UnityEngine
         public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) => scrollPosition;
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
-    }
-
-    public static partial class GUIUtility
-    {
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint) => GUI.matrix = Matrix4x4.TRS(new Vector3(pivotPoint.x, pivotPoint.y, 0f), Quaternion.identity, new Vector3(scale.x, scale.y, 1f)) * Matrix4x4.TRS(new Vector3(-pivotPoint.x, -pivotPoint.y, 0f), Quaternion.identity, Vector3.one) * GUI.matrix;
-        public static void RotateAroundPivot(float angle, Vector2 pivotPoint) => GUI.matrix = Matrix4x4.TRS(new Vector3(pivotPoint.x, pivotPoint.y, 0f), Quaternion.Euler(0f, 0f, angle), Vector3.one) * Matrix4x4.TRS(new Vector3(-pivotPoint.x, -pivotPoint.y, 0f), Quaternion.identity, Vector3.one) * GUI.matrix;
     }
 
     public sealed partial class Font : Object

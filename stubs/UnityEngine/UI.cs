@@ -42,13 +42,6 @@ namespace UnityEngine.UI
 
     public partial struct ColorBlock
     {
-        public Color normalColor { get; set; }
-        public Color highlightedColor { get; set; }
-        public Color pressedColor { get; set; }
-        public Color selectedColor { get; set; }
-        public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
-        public float fadeDuration { get; set; }
     }
 
     public partial class Selectable : UIBehaviour
@@ -56,7 +49,7 @@ namespace UnityEngine.UI
         public Graphic targetGraphic { get; set; }
         public bool interactable { get; set; } = true;
         public Navigation navigation { get; set; } = new Navigation { mode = Navigation.Mode.Automatic };
-        public ColorBlock colors { get; set; } = new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = Color.white, colorMultiplier = 1f, fadeDuration = 0.1f };
+        public ColorBlock colors { get; set; }
     }
 
     public partial class Button : Selectable
