@@ -4,11 +4,11 @@
 //   standin-bundle                          first line, marks the format
 //   asset <path> [name=<Root>]              starts a prefab: a root GameObject named after the file name without extension
 //   go <a/b/c> [pos x y z] [rot x y z] [scale x y z] [inactive]   a child under the prefab root by slash path (parents made as needed)
-//   comp <path|.> <Kind> key=value ...      adds a UnityEngine component to the object at the path ("." = root), then:
+//   comp <path|.> <Kind> key=value ...      adds a UnityEngine component to the object at the path ("." = root; made as needed), then:
 //       box=sx,sy,sz        a box mesh (MeshRenderer also gets a MeshFilter; SkinnedMeshRenderer and MeshCollider take it as sharedMesh)
 //       material=<name>     a shared "Standard" material of that name on a renderer
 //       bones=<p;p;...>     SkinnedMeshRenderer bones by path, bound in the loaded pose, each vertex to its nearest bone; root=<path> the root bone
-//       clips=<c1,c2,...>   Animation states in this order (clip assets of those names, else looping 1 s clips)
+//       clips=<c1,c2,...>   Animation states in this order (the bundle's clips of those names, else looping 1 s clips)
 //       any other key       a public property of the component: numbers, true/false, enum names, x,y,z vectors, r,g,b[,a] colours
 //   texture <path> <w> <h>                  a blank RGBA32 Texture2D
 //   shader <path> <shader name>             a Shader
@@ -107,6 +107,7 @@ namespace UnityEngine
         {
             private readonly AssetBundle bundle;
             private readonly Dictionary<string, Material> materials = new Dictionary<string, Material>();
+            private readonly List<(Animation, string[])> animations = new List<(Animation, string[])>();
             private GameObject root;
             private int line;
 
@@ -131,6 +132,7 @@ namespace UnityEngine
                         default: throw new FormatException("line " + (line + 1) + ": unknown entry '" + t[0] + "'");
                     }
                 }
+                foreach (var (a, names) in animations) Clips(a, names);
             }
 
             private static List<string> Tokens(string s)
@@ -203,7 +205,7 @@ namespace UnityEngine
 
             private void Comp(List<string> t)
             {
-                GameObject go = At(t[1], false).gameObject;
+                GameObject go = At(t[1], true).gameObject;
                 Type type = typeof(Object).Assembly.GetType("UnityEngine." + t[2]) ?? typeof(Object).Assembly.GetType("UnityEngine.UI." + t[2]);
                 if (type == null || !typeof(Component).IsAssignableFrom(type)) throw new FormatException("line " + (line + 1) + ": unknown component '" + t[2] + "'");
                 Component c = go.GetComponent(type) ?? go.AddComponent(type);
@@ -218,7 +220,7 @@ namespace UnityEngine
                         case "material": ((Renderer)c).sharedMaterial = Material(value); break;
                         case "bones": Bind((SkinnedMeshRenderer)c, value.Split(';')); break;
                         case "root": ((SkinnedMeshRenderer)c).rootBone = At(value, false); break;
-                        case "clips": Clips((Animation)c, value.Split(',')); break;
+                        case "clips": animations.Add(((Animation)c, value.Split(','))); break;
                         default: Property(c, key, value); break;
                     }
                 }
