@@ -11,8 +11,15 @@ namespace UnityEngine
 
     public partial class Event
     {
-        private static Event current0 = new Event();
-        public static Event current { get => current0; set => current0 = value ?? new Event(); }
+        private static Event current0;
+        private static int frame = -1;
+
+        // Each frame's GUI pass sees a fresh repaint event, unless the host set one.
+        public static Event current
+        {
+            get { if (current0 == null || frame != Time.frameCount) { current0 = new Event(); frame = Time.frameCount; } return current0; }
+            set { current0 = value; frame = Time.frameCount; }
+        }
         public EventType type { get; set; } = EventType.Repaint;
         public EventType rawType => type;
         public int button { get; set; }
@@ -120,7 +127,7 @@ namespace UnityEngine
     public partial class GUI
     {
         public delegate void WindowFunction(int id);
-        private static readonly List<string> clicks = new List<string>();
+        private static readonly List<(string label, int frame)> clicks = new List<(string, int)>();
         private static GUISkin skin0;
 
         public static GUISkin skin { get => skin0 ?? (skin0 = new GUISkin { name = "GameSkin" }); set => skin0 = value; }
@@ -131,12 +138,19 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static string tooltip { get; set; } = "";
 
-        // Stand-in API: the next GUI.Button or GUILayout.Button showing this text returns true, once.
-        public static void StandInClick(string label) { lock (clicks) clicks.Add(label); }
+        // Stand-in API: a GUI.Button or GUILayout.Button showing this text in the next frame returns true, once.
+        public static void StandInClick(string label) { lock (clicks) clicks.Add((label, Time.frameCount + 1)); }
         internal static bool Clicked(string text)
         {
             if (!enabled || text == null) return false;
-            lock (clicks) return clicks.Remove(text);
+            lock (clicks)
+            {
+                clicks.RemoveAll(c => c.frame < Time.frameCount);
+                int i = clicks.FindIndex(c => c.label == text);
+                if (i < 0) return false;
+                clicks.RemoveAt(i);
+                return true;
+            }
         }
 
         public static void Label(Rect position, string text) { }
