@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
+using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
@@ -30,6 +31,8 @@ namespace UnityEngine
     public static partial class SystemInfo
     {
         public static string graphicsDeviceName => "Stand-in device (nothing is drawn)";
+
+        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Vulkan;
 
         public static int maxTextureSize => 16384;
 

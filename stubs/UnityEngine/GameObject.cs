@@ -224,6 +224,13 @@ namespace UnityEngine
             }
             return null;
         }
+
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            PrimitiveFactory.Build(go, type);
+            return go;
+        }
     }
 }
 

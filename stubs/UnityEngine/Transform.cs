@@ -63,6 +63,7 @@ namespace UnityEngine
                 localScl = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             }
             hasChanged = true;
+            if (!worldPositionStays && this is RectTransform rect) rect.Apply();
             StandIn.ActivityChanged(gameObject, before);
         }
 
@@ -294,31 +295,100 @@ namespace UnityEngine
 
     public partial class RectTransform : Transform
     {
+        private Vector2 min = new Vector2(0.5f, 0.5f), max = new Vector2(0.5f, 0.5f), pivotPoint = new Vector2(0.5f, 0.5f), position2, size;
+
         internal RectTransform()
         {
         }
 
-        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMin
+        {
+            get { return min; }
+            set { min = value; Apply(); }
+        }
 
-        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMax
+        {
+            get { return max; }
+            set { max = value; Apply(); }
+        }
 
-        public Vector2 offsetMin { get; set; }
+        public Vector2 pivot
+        {
+            get { return pivotPoint; }
+            set { pivotPoint = value; Apply(); }
+        }
 
-        public Vector2 offsetMax { get; set; }
+        public Vector2 anchoredPosition
+        {
+            get { return position2; }
+            set { position2 = value; Apply(); }
+        }
 
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 sizeDelta
+        {
+            get { return size; }
+            set { size = value; Apply(); }
+        }
 
-        // The size follows the parent's rect through the anchors; a root rect spans the screen.
+        public Vector2 offsetMin
+        {
+            get { return position2 - size * pivotPoint; }
+            set
+            {
+                Vector2 d = value - offsetMin;
+                size -= d;
+                position2 += d * (Vector2.one - pivotPoint);
+                Apply();
+            }
+        }
+
+        public Vector2 offsetMax
+        {
+            get { return position2 + size * (Vector2.one - pivotPoint); }
+            set
+            {
+                Vector2 d = value - offsetMax;
+                size += d;
+                position2 += d * pivotPoint;
+                Apply();
+            }
+        }
+
+        // The size follows the parent's rect through the anchors; a rect without a RectTransform parent spans the screen.
         public Rect rect
         {
             get
             {
-                var p = parent as RectTransform;
-                float pw = p != null ? p.rect.width : Screen.width, ph = p != null ? p.rect.height : Screen.height;
-                float w = pw * (anchorMax.x - anchorMin.x) + offsetMax.x - offsetMin.x;
-                float h = ph * (anchorMax.y - anchorMin.y) + offsetMax.y - offsetMin.y;
-                return new Rect(-pivot.x * w, -pivot.y * h, w, h);
+                Rect p = ParentRect();
+                float w = p.width * (max.x - min.x) + size.x, h = p.height * (max.y - min.y) + size.y;
+                return new Rect(-pivotPoint.x * w, -pivotPoint.y * h, w, h);
             }
+        }
+
+        private Rect ParentRect() => parent is RectTransform p ? p.rect : new Rect(0f, 0f, Screen.width, Screen.height);
+
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            Rect r = rect;
+            fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
+            fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
+            fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
+            fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
+        }
+
+        // Places the rect inside its parent's rect as Unity's layout does, then re-places the child rects.
+        internal void Apply()
+        {
+            if (parent is RectTransform)
+            {
+                Rect p = ParentRect();
+                float x = p.x + p.width * (min.x + (max.x - min.x) * pivotPoint.x) + position2.x;
+                float y = p.y + p.height * (min.y + (max.y - min.y) * pivotPoint.y) + position2.y;
+                localPosition = new Vector3(x, y, localPosition.z);
+            }
+            foreach (Transform c in children)
+                if (c is RectTransform r) r.Apply();
         }
     }
 }
