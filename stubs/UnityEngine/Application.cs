@@ -69,8 +69,6 @@ namespace UnityEngine
             }
         }
 
-        public static bool HasKey(string key) => Values.ContainsKey(key);
-
         public static float GetFloat(string key, float defaultValue = 0f)
         {
             return Values.TryGetValue(key, out string v) && float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : defaultValue;
@@ -78,16 +76,7 @@ namespace UnityEngine
 
         public static void SetFloat(string key, float value) => Set(key, value.ToString("R", CultureInfo.InvariantCulture));
 
-        public static int GetInt(string key, int defaultValue = 0)
-        {
-            return Values.TryGetValue(key, out string v) && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : defaultValue;
-        }
-
-        public static void SetInt(string key, int value) => Set(key, value.ToString(CultureInfo.InvariantCulture));
-
         public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out string v) ? v : defaultValue;
-
-        public static void SetString(string key, string value) => Set(key, value ?? "");
 
         private static void Set(string key, string value)
         {

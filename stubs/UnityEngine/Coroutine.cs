@@ -36,10 +36,6 @@ namespace UnityEngine
     {
     }
 
-    public sealed partial class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
     public abstract partial class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -93,7 +89,7 @@ namespace UnityEngine
 
     internal static class Coroutines
     {
-        internal enum Phase { Update, Fixed, EndOfFrame }
+        internal enum Phase { Update, EndOfFrame }
 
         private static readonly List<Coroutine> running = new List<Coroutine>();
 
@@ -133,7 +129,6 @@ namespace UnityEngine
         private static bool Ready(Coroutine co, Phase phase)
         {
             object w = co.waitFor;
-            if (w is WaitForFixedUpdate) return phase == Phase.Fixed;
             if (w is WaitForEndOfFrame) return phase == Phase.EndOfFrame;
             if (phase != Phase.Update || Time.frameCount <= co.yieldedFrame) return false;
             if (w is WaitForSeconds) return Time.timeAsDouble + 1e-6 >= co.resumeAt;

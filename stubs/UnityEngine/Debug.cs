@@ -22,10 +22,6 @@ namespace UnityEngine
 
         public static void LogError(object message) => Write("Error", message);
 
-        public static void LogError(object message, Object context) => Write("Error", message);
-
-        public static void LogException(Exception exception) => Write("Exception", exception);
-
         public static void LogException(Exception exception, Object context) => Write("Exception", exception);
     }
 }

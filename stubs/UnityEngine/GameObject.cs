@@ -47,8 +47,6 @@ namespace UnityEngine
 
         public string tag { get; set; } = "Untagged";
 
-        public bool isStatic { get; set; }
-
         public Scene scene => new Scene(IsAsset ? null : "SampleScene");
 
         public bool activeSelf => selfActive;
@@ -243,8 +241,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(string name) { sceneName = name; }
 
         public string name => sceneName;
-
-        public bool isLoaded => sceneName != null;
 
         public bool IsValid() => sceneName != null;
     }

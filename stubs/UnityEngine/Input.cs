@@ -38,21 +38,18 @@ namespace UnityEngine
     public static partial class Input
     {
         private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> pendingDown = new HashSet<KeyCode>(), pendingUp = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>(), tapped = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> pendingDown = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), tapped = new HashSet<KeyCode>();
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
 
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
 
         public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
 
         internal static void Set(KeyCode key, bool value)
         {
             if (value && held.Add(key)) pendingDown.Add(key);
-            else if (!value && held.Remove(key)) pendingUp.Add(key);
+            else if (!value) held.Remove(key);
         }
 
         internal static void Tap(KeyCode key)
@@ -64,11 +61,8 @@ namespace UnityEngine
         internal static void BeginFrame()
         {
             down.Clear();
-            up.Clear();
             down.UnionWith(pendingDown);
-            up.UnionWith(pendingUp);
             pendingDown.Clear();
-            pendingUp.Clear();
         }
 
         internal static void EndFrame()
@@ -82,9 +76,7 @@ namespace UnityEngine
         {
             held.Clear();
             pendingDown.Clear();
-            pendingUp.Clear();
             down.Clear();
-            up.Clear();
             tapped.Clear();
         }
     }

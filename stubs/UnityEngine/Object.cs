@@ -66,10 +66,6 @@ namespace UnityEngine
             StandIn.DestroyNow(obj);
         }
 
-        public static void DontDestroyOnLoad(Object target)
-        {
-        }
-
         public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
 
         public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);

@@ -33,7 +33,6 @@ namespace UnityEngine
             {
                 RunStarts();
                 Call("FixedUpdate");
-                Coroutines.Resume(Coroutines.Phase.Fixed);
                 Time.EndFixedStep();
             }
             Coroutines.Resume(Coroutines.Phase.Update);

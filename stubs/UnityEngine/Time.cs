@@ -25,13 +25,9 @@ namespace UnityEngine
 
         public static float unscaledDeltaTime => unscaledDelta;
 
-        public static float fixedTime => (float)fixedNow;
-
         public static double fixedTimeAsDouble => fixedNow;
 
         public static float realtimeSinceStartup => (float)realNow;
-
-        public static double realtimeSinceStartupAsDouble => realNow;
 
         public static float timeSinceLevelLoad => (float)(now - levelLoadAt);
 
