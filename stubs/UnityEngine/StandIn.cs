@@ -38,6 +38,7 @@ namespace UnityEngine
             Coroutines.Resume(Coroutines.Phase.Update);
             Call("LateUpdate");
             Call("OnGUI");
+            Event.current = null; // a fresh Repaint event for the next frame
             Coroutines.Resume(Coroutines.Phase.EndOfFrame);
             ProcessDestroys(false);
             Input.EndFrame();
