@@ -174,6 +174,8 @@ namespace UnityEngine
                 return;
             }
             co.done = true;
+            foreach (Coroutine waiting in running.ToArray())
+                if (ReferenceEquals(waiting.waitFor, co) && !waiting.done) Step(waiting);
         }
     }
 }
