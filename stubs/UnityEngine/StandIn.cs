@@ -63,7 +63,12 @@ namespace UnityEngine
         public static void SetKey(KeyCode key, bool held) => Input.Set(key, held);
 
         // Marks a GameObject hierarchy as an asset (a prefab outside the scene): no life cycle, not found by Find*.
-        public static void MakeAsset(GameObject go) => go.isAsset = true;
+        public static void MakeAsset(GameObject go)
+        {
+            bool before = Live(go);
+            go.isAsset = true;
+            ActivityChanged(go, before);
+        }
 
         internal static void Register(Object o)
         {
