@@ -71,8 +71,7 @@ namespace UnityEngine
             {
                 return false;
             }
-            GameObject go = c.gameObject;
-            return go && go.activeInHierarchy;
+            return StandIn.Live(c.gameObject);
         }
 
         private static List<Collider> Gather(int mask, QueryTriggerInteraction query)
@@ -355,7 +354,7 @@ namespace UnityEngine
                     Collider other = solids[j];
                     int otherLayer = other.gameObject.layer;
                     if (j == i || owners[j] == body || (exclude & (1 << otherLayer)) != 0 || (other.excludeLayers & (1 << layer)) != 0 ||
-                        GetIgnoreLayerCollision(layer, otherLayer) || GetIgnoreCollision(solids[i], other) || !mine.Bounds().Intersects(boxes[j]))
+                        GetIgnoreLayerCollision(layer, otherLayer) || GetIgnoreCollision(solids[i], other) || !Touch(mine.Bounds(), boxes[j]))
                     {
                         continue;
                     }
@@ -367,6 +366,12 @@ namespace UnityEngine
                     }
                 }
             }
+        }
+
+        private static bool Touch(Bounds a, Bounds b)
+        {
+            Vector3 amin = a.min, amax = a.max, bmin = b.min, bmax = b.max;
+            return amin.x <= bmax.x && bmin.x <= amax.x && amin.y <= bmax.y && bmin.y <= amax.y && amin.z <= bmax.z && bmin.z <= amax.z;
         }
 
         private static Vector3 OnSegment(Vector3 a, Vector3 b, Vector3 p)

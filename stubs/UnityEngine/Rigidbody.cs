@@ -95,8 +95,7 @@ namespace UnityEngine
 
         internal void Integrate(float step)
         {
-            GameObject go = gameObject;
-            if (!go || !go.activeInHierarchy)
+            if (!StandIn.Live(gameObject))
             {
                 return;
             }
