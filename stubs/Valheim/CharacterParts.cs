@@ -227,7 +227,7 @@ public partial class Floating : MonoBehaviour
     {
         if (previousAndOut)
         {
-            return previousAndOut.GetWaterLevel(p, 1f);
+            return previousAndOut.GetWaterSurface(p, 1f);
         }
         return ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30f;
     }

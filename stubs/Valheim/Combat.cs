@@ -144,15 +144,13 @@ public partial class Attack
 
     private HitData MakeHit()
     {
-        HitData hit = new HitData();
+        HitData hit = new HitData { m_blockable = true, m_dodgeable = true };
         if (m_weapon != null)
         {
-            hit.m_damage = m_weapon.GetDamage();
+            hit.m_damage = ItemDamage(m_weapon);
             hit.m_skill = m_weapon.m_shared.m_skillType;
             hit.m_pushForce = m_weapon.m_shared.m_attackForce;
             hit.m_toolTier = (short)m_weapon.m_shared.m_toolTier;
-            hit.m_blockable = m_weapon.m_shared.m_blockable;
-            hit.m_dodgeable = m_weapon.m_shared.m_dodgeable;
             StatusEffect effect = m_weapon.m_shared.m_attackStatusEffect;
             if (effect && UnityEngine.Random.value < m_weapon.m_shared.m_attackStatusEffectChance)
             {
@@ -161,12 +159,19 @@ public partial class Attack
         }
         if (m_ammoItem != null)
         {
-            hit.m_damage.Add(m_ammoItem.GetDamage(), 1);
+            hit.m_damage.Add(ItemDamage(m_ammoItem), 1);
         }
         SEMan seman = m_character.GetSEMan();
         seman?.ModifyAttack(hit.m_skill, ref hit);
         hit.SetAttacker(m_character);
         return hit;
+    }
+
+    private static HitData.DamageTypes ItemDamage(ItemDrop.ItemData item)
+    {
+        HitData.DamageTypes damage = item.m_shared.m_damages;
+        damage.Add(item.m_shared.m_damagesPerLevel, System.Math.Max(0, item.m_quality - 1));
+        return damage;
     }
 
     // Hits the nearest creature or destructible thing in front of the attacker within reach.

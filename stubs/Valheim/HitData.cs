@@ -27,6 +27,21 @@ public partial class HitData
     }
 
     [Serializable]
+    public struct DamageModifiers
+    {
+        public DamageModifier m_blunt;
+        public DamageModifier m_slash;
+        public DamageModifier m_pierce;
+        public DamageModifier m_chop;
+        public DamageModifier m_pickaxe;
+        public DamageModifier m_fire;
+        public DamageModifier m_frost;
+        public DamageModifier m_lightning;
+        public DamageModifier m_poison;
+        public DamageModifier m_spirit;
+    }
+
+    [Serializable]
     public partial struct DamageTypes
     {
         public float m_damage;
@@ -272,7 +287,7 @@ public partial class HitData
     public void Serialize(ZPackage pkg)
     {
         m_damage.Write(pkg);
-        pkg.Write(m_toolTier);
+        pkg.Write((int)m_toolTier);
         pkg.Write(m_pushForce);
         pkg.Write(m_backstabBonus);
         pkg.Write(m_staggerMultiplier);
@@ -290,7 +305,7 @@ public partial class HitData
     public void Deserialize(ref ZPackage pkg)
     {
         m_damage.Read(pkg);
-        m_toolTier = pkg.ReadShort();
+        m_toolTier = (short)pkg.ReadInt();
         m_pushForce = pkg.ReadSingle();
         m_backstabBonus = pkg.ReadSingle();
         m_staggerMultiplier = pkg.ReadSingle();

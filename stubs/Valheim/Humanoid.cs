@@ -380,7 +380,7 @@ public partial class Humanoid : Character
         {
             return false;
         }
-        float power = shield.GetBlockPower(GetSkillFactor(Skills.SkillType.Blocking));
+        float power = shield.GetBaseBlockPower() * (1f + GetSkillFactor(Skills.SkillType.Blocking) * 0.5f);
         float total = hit.m_damage.GetTotalBlockableDamage();
         if (total <= 0f)
         {

@@ -83,6 +83,7 @@ public partial class Player : Humanoid
     private bool m_attachedToShip;
     private string m_attachAnimation = "";
     private Transform m_attachPoint;
+    private ShipControlls m_shipControl;
     private Vector3 m_detachOffset = Vector3.zero;
     private GameObject m_hovering;
     private CraftingStation m_currentStation;
@@ -592,7 +593,7 @@ public partial class Player : Humanoid
 
     public bool IsPieceAvailable(Piece piece)
     {
-        return piece && m_buildPieces && m_buildPieces.IsPieceAvailable(piece);
+        return piece && m_knownRecipes.Contains(piece.m_name);
     }
 
     // Places a piece in front of the player, as the hammer does, taking its resources.
@@ -641,7 +642,14 @@ public partial class Player : Humanoid
 
     public bool IsTeleportable(bool checkDistance = false)
     {
-        return m_inventory.IsTeleportable();
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
+        {
+            if (!item.IsTeleportable())
+            {
+                return false;
+            }
+        }
+        return true;
     }
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
@@ -729,6 +737,7 @@ public partial class Player : Humanoid
             transform.position = m_attachPoint.TransformPoint(m_detachOffset);
         }
         m_zanim?.SetBool(m_attachAnimation, false);
+        StopShipControl();
         m_attached = false;
         m_attachedToShip = false;
         m_attachPoint = null;
@@ -764,13 +773,43 @@ public partial class Player : Humanoid
         }
     }
 
+    // Steering: the player sits at the rudder and the movement keys go to the ship.
+    public void StartShipControl(ShipControlls shipControl)
+    {
+        m_shipControl = shipControl;
+        if (shipControl.m_attachPoint)
+        {
+            AttachStart(shipControl.m_attachPoint, null, false, false, true, shipControl.m_attachAnimation, shipControl.m_detachOffset, null);
+        }
+    }
+
+    public void StopShipControl()
+    {
+        if (m_shipControl)
+        {
+            m_shipControl.OnUseStop(this);
+            m_shipControl = null;
+        }
+    }
+
     public Ship GetControlledShip()
     {
-        if (!m_attached || !m_attachedToShip || !m_attachPoint)
+        return m_shipControl ? m_shipControl.GetShip() : null;
+    }
+
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
+    {
+        foreach (Piece.Requirement req in requirements)
         {
-            return null;
+            if (req.m_resItem)
+            {
+                int amount = req.GetAmount(qualityLevel) * multiplier;
+                if (amount > 0)
+                {
+                    m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, amount, itemQuality);
+                }
+            }
         }
-        return m_attachPoint.GetComponentInParent<ShipControlls>() ? m_attachPoint.GetComponentInParent<Ship>() : null;
     }
 
     public Ship GetStandingOnShip()
@@ -820,6 +859,12 @@ public partial class Player : Humanoid
 
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
+        Ship ship = GetControlledShip();
+        if (ship && !jump)
+        {
+            ship.ApplyControlls(Quaternion.Inverse(transform.rotation) * movedir);
+            movedir = Vector3.zero;
+        }
         if ((movedir.magnitude > 0.05f || jump || dodge || attack || secondaryAttack) && IsAttached())
         {
             AttachStop();
@@ -999,16 +1044,15 @@ public partial class Player : Humanoid
         {
             return;
         }
-        foreach (ItemDrop item in ItemDrop.GetAllInstances())
+        foreach (ItemDrop item in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
         {
             if (!item || !item.m_autoPickup || item.transform.parent != null
                 || Vector3.Distance(item.transform.position, transform.position + Vector3.up) > m_autoPickupRange)
             {
                 continue;
             }
-            if (m_inventory.CanAddItem(item.m_itemData, -1))
+            if (m_inventory.CanAddItem(item.m_itemData, -1) && item.Interact(this, false, false))
             {
-                item.Pickup(this);
                 AddKnownItem(item.m_itemData);
                 break;
             }
