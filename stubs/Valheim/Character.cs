@@ -212,6 +212,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
         hit.m_damage.ApplyModifiers(GetDamageModifiers());
         hit.ApplyArmor(GetBodyArmor());
+        (this as Player)?.DamageArmorDurability(hit);
         if (hit.m_statusEffectHash != 0 && m_seman != null)
         {
             m_seman.AddStatusEffect(hit.m_statusEffectHash, true, 0, 0f);
