@@ -284,7 +284,7 @@ public partial class HitData
         return null;
     }
 
-    public void Serialize(ZPackage pkg)
+    public void Serialize(ref ZPackage pkg)
     {
         m_damage.Write(pkg);
         pkg.Write((int)m_toolTier);
