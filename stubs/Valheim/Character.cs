@@ -305,7 +305,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
 
     public bool IsSwimming()
     {
-        return !m_groundContact && GetWaterLevel() - transform.position.y > m_swimDepth;
+        return !m_groundContact && GetWaterLevel() - transform.position.y > m_swimDepth - 0.2f;
     }
 
     public bool IsOnGround()
@@ -403,7 +403,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         m_lastGroundCollider = null;
         foreach (RaycastHit hit in Physics.RaycastAll(p + Vector3.up * 0.5f, Vector3.down, 0.65f))
         {
-            if (hit.collider && !hit.collider.isTrigger && !hit.collider.transform.IsChildOf(transform))
+            if (hit.collider && !hit.collider.isTrigger && hit.collider.gameObject.layer != Physics.WaterLayer && !hit.collider.transform.IsChildOf(transform))
             {
                 contact = true;
                 m_lastGroundCollider = hit.collider;
@@ -446,16 +446,29 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
     }
 
+    // A swimmer floats with the head out: the body is held at the swim depth below the surface.
     private void UpdateSwimming(float dt)
     {
         ApplyMove(m_swimSpeed);
+        if (m_body)
+        {
+            m_body.useGravity = false;
+            Vector3 v = m_body.linearVelocity;
+            float target = GetWaterLevel() - m_swimDepth;
+            m_body.linearVelocity = new Vector3(v.x, Mathf.Clamp((target - transform.position.y) * 2f, -3f, 3f), v.z);
+        }
         m_zanim?.SetBool("inWater", true);
     }
 
     private void UpdateWalking(float dt)
     {
         float speed = m_crouchToggled ? m_crouchSpeed : m_run ? m_runSpeed : m_speed;
+        m_seman?.ModifySpeed(speed, ref speed);
         ApplyMove(speed);
+        if (m_body)
+        {
+            m_body.useGravity = true;
+        }
         m_zanim?.SetBool("inWater", false);
     }
 

@@ -308,7 +308,9 @@ public partial class Projectile : MonoBehaviour
         bool found = false;
         foreach (RaycastHit hit in Physics.RaycastAll(from, step.normalized, step.magnitude))
         {
-            if (hit.collider && !hit.collider.isTrigger && (!m_owner || !hit.collider.transform.IsChildOf(m_owner.transform)) && (!found || hit.distance < nearest.distance))
+            bool water = hit.collider && hit.collider.gameObject.layer == Physics.WaterLayer;
+            if (hit.collider && !hit.collider.isTrigger && (!water || m_canHitWater) && (!m_owner || !hit.collider.transform.IsChildOf(m_owner.transform))
+                && (!found || hit.distance < nearest.distance))
             {
                 nearest = hit;
                 found = true;
@@ -316,14 +318,8 @@ public partial class Projectile : MonoBehaviour
         }
         if (found)
         {
-            OnHit(nearest.collider, nearest.point, false, nearest.normal);
-            return;
-        }
-        WaterVolume volume = null;
-        float water = Floating.GetWaterLevel(to, ref volume);
-        if (m_canHitWater && from.y >= water && to.y < water)
-        {
-            OnHit(null, new Vector3(to.x, water, to.z), true, Vector3.up);
+            bool water = nearest.collider.gameObject.layer == Physics.WaterLayer;
+            OnHit(water ? null : nearest.collider, nearest.point, water, nearest.normal);
             return;
         }
         transform.position = to;

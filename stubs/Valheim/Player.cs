@@ -45,6 +45,7 @@ public partial class Player : Humanoid
     public static Player m_localPlayer;
     public static readonly List<string> s_FilterCraft = new List<string>();
     private static readonly List<Player> s_players = new List<Player>();
+    private static long s_lastPlayerID = 1000L;
 
     public float m_baseHP = 25f;
     public float m_baseStamina = 50f;
@@ -100,7 +101,7 @@ public partial class Player : Humanoid
         s_players.Add(this);
         m_faction = Faction.Players;
         m_skills = GetComponent<Skills>();
-        m_playerID = ComputeID(m_playerName);
+        m_playerID = ++s_lastPlayerID;
         m_health = m_baseHP;
         m_maxStamina = m_baseStamina;
         m_stamina = m_baseStamina;
@@ -114,11 +115,6 @@ public partial class Player : Humanoid
         {
             m_localPlayer = null;
         }
-    }
-
-    private static long ComputeID(string name)
-    {
-        return 100000L + (uint)(name ?? "").GetStableHashCode();
     }
 
     public void SetLocalPlayer()
