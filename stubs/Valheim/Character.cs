@@ -421,7 +421,9 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
             if (fall > 4f && !InWater() && !IsDebugFlying())
             {
                 HitData hit = new HitData();
-                hit.m_damage.m_damage = Mathf.Clamp01((fall - 4f) / 16f) * 100f;
+                float damage = Mathf.Clamp01((fall - 4f) / 16f) * 100f;
+                m_seman?.ModifyFallDamage(damage, ref damage);
+                hit.m_damage.m_damage = damage;
                 hit.m_point = transform.position;
                 hit.m_dir = Vector3.up;
                 Damage(hit);
@@ -430,6 +432,13 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         if (contact || IsSwimming())
         {
             m_maxAirAltitude = contact ? -10000f : transform.position.y;
+        }
+        float maxFall = m_seman != null ? m_seman.GetMaxFallSpeed() : 0f;
+        if (!contact && maxFall > 0f && m_body && m_body.linearVelocity.y < -maxFall)
+        {
+            Vector3 v = m_body.linearVelocity;
+            m_body.linearVelocity = new Vector3(v.x, -maxFall, v.z);
+            m_maxAirAltitude = transform.position.y;
         }
         m_groundContact = contact;
     }

@@ -20,6 +20,7 @@ public partial class Humanoid : Character
     protected Attack m_currentAttack;
     protected VisEquipment m_visEquipment;
     protected float m_lastCombatTimer = 999f;
+    private readonly HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
 
     protected override void Awake()
     {
@@ -251,6 +252,7 @@ public partial class Humanoid : Character
 
     protected virtual void SetupEquipment()
     {
+        UpdateEquipmentStatusEffects();
         if (!m_visEquipment)
         {
             return;
@@ -261,6 +263,48 @@ public partial class Humanoid : Character
         m_visEquipment.SetChestItem(m_chestItem != null && m_chestItem.m_dropPrefab ? m_chestItem.m_dropPrefab.name : "");
         m_visEquipment.SetLegItem(m_legItem != null && m_legItem.m_dropPrefab ? m_legItem.m_dropPrefab.name : "");
         m_visEquipment.SetShoulderItem(m_shoulderItem != null && m_shoulderItem.m_dropPrefab ? m_shoulderItem.m_dropPrefab.name : "");
+    }
+
+    // Equipped items grant their equip effect; a full set (m_setSize pieces of one m_setName) grants its set effect.
+    private void UpdateEquipmentStatusEffects()
+    {
+        if (m_seman == null)
+        {
+            return;
+        }
+        HashSet<StatusEffect> wanted = new HashSet<StatusEffect>();
+        Dictionary<string, int> sets = new Dictionary<string, int>();
+        foreach (ItemDrop.ItemData item in GetEquippedItems())
+        {
+            if (item.m_shared.m_equipStatusEffect)
+            {
+                wanted.Add(item.m_shared.m_equipStatusEffect);
+            }
+            if (!string.IsNullOrEmpty(item.m_shared.m_setName))
+            {
+                sets.TryGetValue(item.m_shared.m_setName, out int count);
+                sets[item.m_shared.m_setName] = ++count;
+                if (item.m_shared.m_setStatusEffect && count >= item.m_shared.m_setSize)
+                {
+                    wanted.Add(item.m_shared.m_setStatusEffect);
+                }
+            }
+        }
+        foreach (StatusEffect se in new List<StatusEffect>(m_equipmentStatusEffects))
+        {
+            if (!wanted.Contains(se))
+            {
+                m_seman.RemoveStatusEffect(se.NameHash(), false);
+                m_equipmentStatusEffects.Remove(se);
+            }
+        }
+        foreach (StatusEffect se in wanted)
+        {
+            if (m_equipmentStatusEffects.Add(se))
+            {
+                m_seman.AddStatusEffect(se, false, 0, 0f);
+            }
+        }
     }
 
     // Puts the hand items away (into the hidden slots); true when something was hidden.

@@ -127,6 +127,15 @@ public partial class StatusEffect : ScriptableObject
     public virtual void ModifyDamageMods(List<HitData.DamageModPair> mods)
     {
     }
+
+    public virtual void ModifyFallDamage(float baseDamage, ref float damage)
+    {
+    }
+
+    public virtual float MaxFallSpeed()
+    {
+        return 0f;
+    }
 }
 
 public partial class SE_Stats : StatusEffect
@@ -220,6 +229,16 @@ public partial class SE_Stats : StatusEffect
         {
             mods.AddRange(m_mods);
         }
+    }
+
+    public override void ModifyFallDamage(float baseDamage, ref float damage)
+    {
+        damage = Mathf.Max(0f, damage + baseDamage * m_fallDamageModifier);
+    }
+
+    public override float MaxFallSpeed()
+    {
+        return m_maxMaxFallSpeed;
     }
 }
 
@@ -437,6 +456,29 @@ public partial class SEMan
         {
             se.ModifyAttack(skill, ref hitData);
         }
+    }
+
+    public void ModifyFallDamage(float baseDamage, ref float damage)
+    {
+        foreach (StatusEffect se in m_statusEffects)
+        {
+            se.ModifyFallDamage(baseDamage, ref damage);
+        }
+    }
+
+    // The lowest fall speed cap of the running effects (a feather cape's), 0 when none caps it.
+    public float GetMaxFallSpeed()
+    {
+        float cap = 0f;
+        foreach (StatusEffect se in m_statusEffects)
+        {
+            float c = se.MaxFallSpeed();
+            if (c > 0f && (cap <= 0f || c < cap))
+            {
+                cap = c;
+            }
+        }
+        return cap;
     }
 
     public void ApplyDamageModifiers(List<HitData.DamageModPair> mods)
