@@ -184,7 +184,6 @@ public partial class DamageText : MonoBehaviour
     public void ShowText(TextType type, Vector3 pos, string text, bool player = false)
     {
         m_worldTexts.Add(new WorldTextInstance { m_type = type, m_worldPos = pos, m_text = text });
-        Debug.Log("[DamageText] " + type + " " + text + " at " + pos);
     }
 
     public List<WorldTextInstance> GetTexts()

@@ -407,7 +407,7 @@ public partial class Humanoid : Character
             return false;
         }
         attack = attack.Clone();
-        if (!attack.Start(this, m_body, m_zanim, null, m_visEquipment, weapon, m_currentAttack, m_lastCombatTimer, 1f))
+        if (!attack.Start(this, m_body, m_zanim, null, m_visEquipment, weapon, m_currentAttack, m_lastCombatTimer, GetAttackDrawPercentage()))
         {
             return false;
         }
@@ -434,6 +434,11 @@ public partial class Humanoid : Character
         hit.m_damage.Modify(left / total);
         ApplyDamage(hit, true, false, HitData.DamageModifier.Normal);
         return true;
+    }
+
+    public virtual float GetAttackDrawPercentage()
+    {
+        return 1f;
     }
 
     public virtual bool IsBlocking()

@@ -876,18 +876,16 @@ public partial class Player : Humanoid
             m_crouchToggled = !m_crouchToggled;
         }
         m_blocking = blockHold;
-        m_attackHold = attackHold;
-        if (attack)
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        bool drawn = weapon != null && weapon.m_shared.m_attack != null && weapon.m_shared.m_attack.m_drawDurationMin > 0f;
+        if (drawn && m_attackHold && !attackHold && m_attackDrawTime > 0f)
         {
-            ItemDrop.ItemData weapon = GetCurrentWeapon();
-            if (weapon != null && weapon.m_shared.m_attack != null && weapon.m_shared.m_attack.m_requiresReload && !IsWeaponLoaded())
-            {
-                QueueReloadAction(weapon);
-            }
-            else
-            {
-                StartAttack(null, false);
-            }
+            StartAttack(null, false);
+        }
+        m_attackHold = attackHold;
+        if (attack && !drawn && IsWeaponLoaded())
+        {
+            StartAttack(null, false);
         }
         else if (secondaryAttack)
         {
@@ -935,6 +933,13 @@ public partial class Player : Humanoid
         m_attackDrawTime += dt;
     }
 
+    public override float GetAttackDrawPercentage()
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        float min = weapon != null && weapon.m_shared.m_attack != null ? weapon.m_shared.m_attack.m_drawDurationMin : 0f;
+        return min > 0f ? Mathf.Clamp01(m_attackDrawTime / min) : 1f;
+    }
+
     public bool IsWeaponLoaded()
     {
         ItemDrop.ItemData weapon = GetCurrentWeapon();
@@ -949,6 +954,15 @@ public partial class Player : Humanoid
     private void SetWeaponLoaded(ItemDrop.ItemData weapon)
     {
         m_weaponLoaded = weapon;
+    }
+
+    // A crossbow that has fired is reloaded by itself through the action queue.
+    private void UpdateWeaponLoading(ItemDrop.ItemData weapon)
+    {
+        if (weapon != null && weapon.m_shared.m_attack != null && weapon.m_shared.m_attack.m_requiresReload && !IsWeaponLoaded() && !InAttack())
+        {
+            QueueReloadAction(weapon);
+        }
     }
 
     public void QueueReloadAction(ItemDrop.ItemData weapon)
@@ -1064,6 +1078,7 @@ public partial class Player : Humanoid
         float dt = Time.deltaTime;
         UpdateAttach();
         UpdateAttack(dt);
+        UpdateWeaponLoading(GetCurrentWeapon());
         UpdateActionQueue(dt);
         UpdateAttackBowDraw(GetCurrentWeapon(), dt);
         UpdateEquipment(dt);
