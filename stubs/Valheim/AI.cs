@@ -186,6 +186,7 @@ public partial class MonsterAI : BaseAI
 
     private void FixedUpdate()
     {
+        m_character = m_character ? m_character : GetComponent<Character>();
         if (!m_character || m_character.IsDead())
         {
             return;

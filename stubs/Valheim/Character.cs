@@ -50,11 +50,22 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     protected virtual void Awake()
     {
         s_characters.Add(this);
-        m_body = GetComponent<Rigidbody>();
-        m_animator = GetComponentInChildren<Animator>();
-        m_zanim = GetComponent<ZSyncAnimation>();
-        m_nview = GetComponent<ZNetView>();
+        CacheComponents();
         m_seman = new SEMan(this, m_nview);
+    }
+
+    // Components added after this one are picked up at Start.
+    protected virtual void Start()
+    {
+        CacheComponents();
+    }
+
+    protected virtual void CacheComponents()
+    {
+        m_body = m_body ? m_body : GetComponent<Rigidbody>();
+        m_animator = m_animator ? m_animator : GetComponentInChildren<Animator>();
+        m_zanim = m_zanim ? m_zanim : GetComponent<ZSyncAnimation>();
+        m_nview = m_nview ? m_nview : GetComponent<ZNetView>();
     }
 
     protected virtual void OnDestroy()

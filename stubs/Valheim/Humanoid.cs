@@ -22,10 +22,10 @@ public partial class Humanoid : Character
     protected float m_lastCombatTimer = 999f;
     private readonly HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
 
-    protected override void Awake()
+    protected override void CacheComponents()
     {
-        base.Awake();
-        m_visEquipment = GetComponent<VisEquipment>();
+        base.CacheComponents();
+        m_visEquipment = m_visEquipment ? m_visEquipment : GetComponent<VisEquipment>();
     }
 
     public Inventory GetInventory()

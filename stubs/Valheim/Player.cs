@@ -100,7 +100,6 @@ public partial class Player : Humanoid
         base.Awake();
         s_players.Add(this);
         m_faction = Faction.Players;
-        m_skills = GetComponent<Skills>();
         m_playerID = ++s_lastPlayerID;
         m_health = m_baseHP;
         m_maxStamina = m_baseStamina;
@@ -199,6 +198,12 @@ public partial class Player : Humanoid
         {
             MessageHud.instance?.ShowMessage(type, msg, amount, icon);
         }
+    }
+
+    protected override void CacheComponents()
+    {
+        base.CacheComponents();
+        m_skills = m_skills ? m_skills : GetComponent<Skills>();
     }
 
     public Skills GetSkills()
