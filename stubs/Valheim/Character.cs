@@ -401,6 +401,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
             return;
         }
         float dt = Time.fixedDeltaTime;
+        m_seman?.Update(dt);
         UpdateGroundContact(dt);
         UpdateMotion(dt);
     }

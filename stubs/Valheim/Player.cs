@@ -1023,7 +1023,6 @@ public partial class Player : Humanoid
     // Regeneration of health, stamina and Eitr.
     private void UpdateStats(float dt)
     {
-        m_seman?.Update(dt);
         m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
         m_staminaRegenTimer -= dt;
         if (m_staminaRegenTimer <= 0f && m_stamina < m_maxStamina)
