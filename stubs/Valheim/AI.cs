@@ -4,8 +4,6 @@ using UnityEngine;
 
 public partial class BaseAI : MonoBehaviour
 {
-    private static readonly List<BaseAI> s_instances = new List<BaseAI>();
-
     public float m_viewRange = 50f;
     public float m_viewAngle = 90f;
     public float m_hearRange = 9999f;
@@ -15,18 +13,10 @@ public partial class BaseAI : MonoBehaviour
     protected ZNetView m_nview;
     protected bool m_aggravated;
 
-    public static List<BaseAI> Instances => s_instances;
-
     protected virtual void Awake()
     {
-        s_instances.Add(this);
         m_character = GetComponent<Character>();
         m_nview = GetComponent<ZNetView>();
-    }
-
-    protected virtual void OnDestroy()
-    {
-        s_instances.Remove(this);
     }
 
     public static bool IsEnemy(Character a, Character b)
@@ -90,16 +80,6 @@ public partial class BaseAI : MonoBehaviour
         return best;
     }
 
-    public bool IsAlerted()
-    {
-        return m_aggravated;
-    }
-
-    public void SetAggravated(bool aggro, int reason = 0)
-    {
-        m_aggravated = aggro;
-    }
-
     protected void MoveTowards(Vector3 point, bool run)
     {
         Vector3 to = point - transform.position;
@@ -125,11 +105,6 @@ public partial class MonsterAI : BaseAI
     private Character m_targetCreature;
     private float m_timeSinceAttacking;
     private float m_updateTargetTimer;
-
-    public Character GetTargetCreature()
-    {
-        return m_targetCreature;
-    }
 
     public void SetTarget(Character attacker)
     {

@@ -79,11 +79,6 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         return zdo != null ? zdo.m_uid : ZDOID.None;
     }
 
-    public ZNetView GetNView()
-    {
-        return m_nview;
-    }
-
     public virtual bool IsPlayer()
     {
         return false;
@@ -122,11 +117,6 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     public SEMan GetSEMan()
     {
         return m_seman;
-    }
-
-    public int GetLevel()
-    {
-        return 1;
     }
 
     public Vector3 GetCenterPoint()
@@ -169,12 +159,6 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             m_currentHealth = health;
         }
-    }
-
-    public float GetHealthPercentage()
-    {
-        float max = GetMaxHealth();
-        return max > 0f ? GetHealth() / max : 0f;
     }
 
     public void Heal(float hp, bool showText = true)

@@ -28,11 +28,6 @@ public partial class ZSyncAnimation : MonoBehaviour
         }
     }
 
-    public bool GetBool(int hash)
-    {
-        return m_bools.TryGetValue(hash, out bool value) && value;
-    }
-
     public void SetFloat(string name, float value)
     {
         SetFloat(Animator.StringToHash(name), value);
@@ -69,13 +64,6 @@ public partial class ZSyncAnimation : MonoBehaviour
         }
     }
 
-    public void SetSpeed(float speed)
-    {
-        if (m_animator)
-        {
-            m_animator.speed = speed;
-        }
-    }
 }
 
 // The names of the items a character shows, with their stable hashes, as the game replicates them.
@@ -231,11 +219,6 @@ public partial class Floating : MonoBehaviour
         return ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30f;
     }
 
-    public bool IsInWater()
-    {
-        return transform.position.y < GetWaterLevel(transform.position, ref m_previousWaterVolume) + m_waterLevelOffset;
-    }
-
     private void Awake()
     {
         m_body = GetComponent<Rigidbody>();
@@ -351,8 +334,4 @@ public partial class GameCamera : MonoBehaviour
         UpdateCamera(Time.deltaTime);
     }
 
-    public static bool InFreeFly()
-    {
-        return false;
-    }
 }

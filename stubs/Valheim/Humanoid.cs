@@ -46,16 +46,6 @@ public partial class Humanoid : Character
         return m_unarmedWeapon ? m_unarmedWeapon.m_itemData : null;
     }
 
-    public ItemDrop.ItemData GetRightItem()
-    {
-        return m_rightItem;
-    }
-
-    public ItemDrop.ItemData GetLeftItem()
-    {
-        return m_leftItem;
-    }
-
     public ItemDrop.ItemData GetAmmoItem()
     {
         return m_ammoItem;
@@ -208,14 +198,6 @@ public partial class Humanoid : Character
         else if (m_ammoItem == item) m_ammoItem = null;
         item.m_equipped = false;
         SetupEquipment();
-    }
-
-    public void UnequipAllItems()
-    {
-        foreach (ItemDrop.ItemData item in GetEquippedItems())
-        {
-            UnequipItem(item, false);
-        }
     }
 
     public bool IsItemEquipped(ItemDrop.ItemData item)

@@ -137,34 +137,6 @@ public partial class Player : Humanoid
         }
     }
 
-    public static Player GetClosestPlayer(Vector3 point, float maxRange)
-    {
-        Player best = null;
-        float bestDistance = maxRange;
-        foreach (Player player in s_players)
-        {
-            float distance = player ? Vector3.Distance(player.transform.position, point) : float.MaxValue;
-            if (distance < bestDistance)
-            {
-                best = player;
-                bestDistance = distance;
-            }
-        }
-        return best;
-    }
-
-    public static Player GetPlayer(long playerID)
-    {
-        foreach (Player player in s_players)
-        {
-            if (player && player.GetPlayerID() == playerID)
-            {
-                return player;
-            }
-        }
-        return null;
-    }
-
     public override bool IsPlayer()
     {
         return true;
@@ -230,11 +202,6 @@ public partial class Player : Humanoid
     public float GetMaxStamina()
     {
         return m_maxStamina;
-    }
-
-    public float GetStaminaPercentage()
-    {
-        return m_maxStamina > 0f ? m_stamina / m_maxStamina : 0f;
     }
 
     public void SetMaxStamina(float stamina, bool flashBar)
@@ -327,11 +294,6 @@ public partial class Player : Humanoid
         });
         UpdateFood(0f, true);
         return true;
-    }
-
-    public List<Food> GetFoods()
-    {
-        return m_foods;
     }
 
     public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
@@ -515,6 +477,17 @@ public partial class Player : Humanoid
                 AddKnownRecipe(recipe);
             }
         }
+        if (m_buildPieces)
+        {
+            foreach (GameObject go in m_buildPieces.m_pieces)
+            {
+                Piece piece = go ? go.GetComponent<Piece>() : null;
+                if (piece && !m_knownRecipes.Contains(piece.m_name) && HaveRequirements(piece, RequirementMode.IsKnown))
+                {
+                    AddKnownPiece(piece);
+                }
+            }
+        }
         UpdateAvailablePiecesList();
     }
 
@@ -680,17 +653,6 @@ public partial class Player : Humanoid
         m_guardianPower = name;
     }
 
-    public string GetGuardianPowerName()
-    {
-        return m_guardianPower;
-    }
-
-    public void GetGuardianPowerHUD(out StatusEffect se, out float cooldown)
-    {
-        se = ObjectDB.instance && !string.IsNullOrEmpty(m_guardianPower) ? ObjectDB.instance.GetStatusEffect(m_guardianPower.GetStableHashCode()) : null;
-        cooldown = m_guardianPowerCooldown;
-    }
-
     public bool StartGuardianPower()
     {
         if (string.IsNullOrEmpty(m_guardianPower) || m_guardianPowerCooldown > 0f)
@@ -748,11 +710,6 @@ public partial class Player : Humanoid
     public bool IsAttached()
     {
         return m_attached;
-    }
-
-    public bool IsAttachedToShip()
-    {
-        return m_attached && m_attachedToShip;
     }
 
     private void UpdateAttach()
@@ -881,6 +838,10 @@ public partial class Player : Humanoid
             m_crouchToggled = !m_crouchToggled;
         }
         m_blocking = blockHold;
+        if ((attack || secondaryAttack || block) && !IsAttached() && !(IsSwimming() && !IsOnGround()))
+        {
+            ShowHandItems(false, true);
+        }
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         bool drawn = weapon != null && weapon.m_shared.m_attack != null && weapon.m_shared.m_attack.m_drawDurationMin > 0f;
         if (drawn && m_attackHold && !attackHold && m_attackDrawTime > 0f)

@@ -56,11 +56,6 @@ public partial class Skills : MonoBehaviour
         return skill;
     }
 
-    public List<Skill> GetSkillList()
-    {
-        return new List<Skill>(m_skillData.Values);
-    }
-
     public void RaiseSkill(SkillType skillType, float factor = 1f)
     {
         if (skillType == SkillType.None)
@@ -86,18 +81,6 @@ public partial class Skills : MonoBehaviour
     public float GetSkillFactor(SkillType skillType)
     {
         return Mathf.Clamp01(GetSkillLevel(skillType) / 100f);
-    }
-
-    public void CheatRaiseSkill(string name, float value, bool showMessage = true)
-    {
-        foreach (SkillType type in System.Enum.GetValues(typeof(SkillType)))
-        {
-            if (string.Equals(type.ToString(), name, System.StringComparison.OrdinalIgnoreCase))
-            {
-                Skill skill = GetSkill(type);
-                skill.m_level = Mathf.Clamp(skill.m_level + value, 0f, 100f);
-            }
-        }
     }
 
     public void OnDeath()

@@ -62,16 +62,6 @@ public partial class StatusEffect : ScriptableObject
         m_time = 0f;
     }
 
-    public float GetRemaningTime()
-    {
-        return m_ttl - m_time;
-    }
-
-    public float GetDuration()
-    {
-        return m_time;
-    }
-
     public virtual void Stop()
     {
         if (m_character && !string.IsNullOrEmpty(m_stopMessage))
@@ -88,11 +78,6 @@ public partial class StatusEffect : ScriptableObject
     public virtual string GetTooltip()
     {
         return GetTooltipString();
-    }
-
-    public virtual string GetIconText()
-    {
-        return m_ttl > 0f ? Mathf.CeilToInt(m_ttl - m_time).ToString() : "";
     }
 
     public Sprite GetIcon()
@@ -355,14 +340,6 @@ public partial class SEMan
             }
         }
         return false;
-    }
-
-    public void RemoveAllStatusEffects(bool quiet = false)
-    {
-        for (int i = m_statusEffects.Count - 1; i >= 0; i--)
-        {
-            RemoveStatusEffect(m_statusEffects[i], quiet);
-        }
     }
 
     public bool HaveStatusEffect(int nameHash)
