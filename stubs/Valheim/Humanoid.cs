@@ -62,6 +62,12 @@ public partial class Humanoid : Character
         {
             return;
         }
+        GameObject hover = (this as Player)?.GetHoverObject();
+        Interactable target = hover ? hover.GetComponentInParent<Interactable>() : null;
+        if (target != null && target.UseItem(this, item))
+        {
+            return;
+        }
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
         {
             if (ConsumeItem(inventory, item))

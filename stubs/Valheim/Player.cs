@@ -609,9 +609,23 @@ public partial class Player : Humanoid
         return m_hovering;
     }
 
-    public void SetHoverObject(GameObject hover)
+    // What the player looks at within reach: the nearest collider ahead that belongs to something hoverable.
+    private void UpdateHover()
     {
-        m_hovering = hover;
+        m_hovering = null;
+        Vector3 eye = GetEyePoint();
+        Vector3 look = this == m_localPlayer && Camera.main ? Camera.main.transform.forward : transform.forward;
+        float best = float.MaxValue;
+        foreach (RaycastHit hit in Physics.RaycastAll(eye, look, 3.5f))
+        {
+            if (!hit.collider || hit.collider.transform.IsChildOf(transform) || hit.distance >= best)
+            {
+                continue;
+            }
+            best = hit.distance;
+            Hoverable hoverable = hit.collider.GetComponentInParent<Hoverable>();
+            m_hovering = hoverable != null ? ((Component)hoverable).gameObject : null;
+        }
     }
 
     public bool IsTeleportable(bool checkDistance = false)
@@ -1042,6 +1056,7 @@ public partial class Player : Humanoid
         }
         float dt = Time.deltaTime;
         UpdateAttach();
+        UpdateHover();
         UpdateAttack(dt);
         UpdateWeaponLoading(GetCurrentWeapon());
         UpdateActionQueue(dt);
