@@ -81,11 +81,6 @@ public partial class HitData
             return GetTotalPhysicalDamage() + GetTotalElementalDamage() + m_poison + m_spirit;
         }
 
-        public bool HaveDamage()
-        {
-            return GetTotalDamage() + m_chop + m_pickaxe > 0f;
-        }
-
         public void Modify(float multiplier)
         {
             m_damage *= multiplier;

@@ -9,11 +9,6 @@ public partial class Player : Humanoid
         CanBuild, IsKnown, CanAlmostBuild
     }
 
-    public enum PlacementStatus
-    {
-        Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensionMissingStation, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon, NoRayHits
-    }
-
     public class MinorActionData
     {
         public enum ActionType
@@ -75,11 +70,9 @@ public partial class Player : Humanoid
     private List<MinorActionData> m_actionQueue = new List<MinorActionData>();
     private List<Food> m_foods = new List<Food>();
     private HashSet<string> m_knownRecipes = new HashSet<string>();
-    private Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
     private HashSet<string> m_knownMaterial = new HashSet<string>();
     private string m_emoteState = "";
     private int m_emoteID;
-    private bool m_emoteOneshot;
     private bool m_attached;
     private bool m_attachedToShip;
     private string m_attachAnimation = "";
@@ -802,7 +795,6 @@ public partial class Player : Humanoid
         }
         m_emoteID++;
         m_emoteState = emote;
-        m_emoteOneshot = oneshot;
         m_zanim?.SetInt("emoteID", m_emoteID);
         return true;
     }
@@ -814,7 +806,6 @@ public partial class Player : Humanoid
             return;
         }
         m_emoteState = "";
-        m_emoteOneshot = false;
     }
 
     public bool InEmote()
