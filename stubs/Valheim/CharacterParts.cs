@@ -28,11 +28,6 @@ public partial class ZSyncAnimation : MonoBehaviour
         }
     }
 
-    public bool GetBool(int hash)
-    {
-        return m_bools.TryGetValue(hash, out bool value) && value;
-    }
-
     public void SetFloat(string name, float value)
     {
         SetFloat(Animator.StringToHash(name), value);
@@ -69,13 +64,6 @@ public partial class ZSyncAnimation : MonoBehaviour
         }
     }
 
-    public void SetSpeed(float speed)
-    {
-        if (m_animator)
-        {
-            m_animator.speed = speed;
-        }
-    }
 }
 
 // The names of the items a character shows, with their stable hashes, as the game replicates them.
@@ -184,7 +172,6 @@ public partial class DamageText : MonoBehaviour
     public void ShowText(TextType type, Vector3 pos, string text, bool player = false)
     {
         m_worldTexts.Add(new WorldTextInstance { m_type = type, m_worldPos = pos, m_text = text });
-        Debug.Log("[DamageText] " + type + " " + text + " at " + pos);
     }
 
     public List<WorldTextInstance> GetTexts()
@@ -227,14 +214,9 @@ public partial class Floating : MonoBehaviour
     {
         if (previousAndOut)
         {
-            return previousAndOut.GetWaterLevel(p, 1f);
+            return previousAndOut.GetWaterSurface(p, 1f);
         }
         return ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30f;
-    }
-
-    public bool IsInWater()
-    {
-        return transform.position.y < GetWaterLevel(transform.position, ref m_previousWaterVolume) + m_waterLevelOffset;
     }
 
     private void Awake()
@@ -352,8 +334,4 @@ public partial class GameCamera : MonoBehaviour
         UpdateCamera(Time.deltaTime);
     }
 
-    public static bool InFreeFly()
-    {
-        return false;
-    }
 }

@@ -9,11 +9,6 @@ public partial class Player : Humanoid
         CanBuild, IsKnown, CanAlmostBuild
     }
 
-    public enum PlacementStatus
-    {
-        Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensionMissingStation, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon, NoRayHits
-    }
-
     public class MinorActionData
     {
         public enum ActionType
@@ -45,6 +40,7 @@ public partial class Player : Humanoid
     public static Player m_localPlayer;
     public static readonly List<string> s_FilterCraft = new List<string>();
     private static readonly List<Player> s_players = new List<Player>();
+    private static long s_lastPlayerID = 1000L;
 
     public float m_baseHP = 25f;
     public float m_baseStamina = 50f;
@@ -74,15 +70,14 @@ public partial class Player : Humanoid
     private List<MinorActionData> m_actionQueue = new List<MinorActionData>();
     private List<Food> m_foods = new List<Food>();
     private HashSet<string> m_knownRecipes = new HashSet<string>();
-    private Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
     private HashSet<string> m_knownMaterial = new HashSet<string>();
     private string m_emoteState = "";
     private int m_emoteID;
-    private bool m_emoteOneshot;
     private bool m_attached;
     private bool m_attachedToShip;
     private string m_attachAnimation = "";
     private Transform m_attachPoint;
+    private ShipControlls m_shipControl;
     private Vector3 m_detachOffset = Vector3.zero;
     private GameObject m_hovering;
     private CraftingStation m_currentStation;
@@ -98,8 +93,7 @@ public partial class Player : Humanoid
         base.Awake();
         s_players.Add(this);
         m_faction = Faction.Players;
-        m_skills = GetComponent<Skills>();
-        m_playerID = ComputeID(m_playerName);
+        m_playerID = ++s_lastPlayerID;
         m_health = m_baseHP;
         m_maxStamina = m_baseStamina;
         m_stamina = m_baseStamina;
@@ -113,11 +107,6 @@ public partial class Player : Humanoid
         {
             m_localPlayer = null;
         }
-    }
-
-    private static long ComputeID(string name)
-    {
-        return 100000L + (uint)(name ?? "").GetStableHashCode();
     }
 
     public void SetLocalPlayer()
@@ -139,34 +128,6 @@ public partial class Player : Humanoid
                 players.Add(player);
             }
         }
-    }
-
-    public static Player GetClosestPlayer(Vector3 point, float maxRange)
-    {
-        Player best = null;
-        float bestDistance = maxRange;
-        foreach (Player player in s_players)
-        {
-            float distance = player ? Vector3.Distance(player.transform.position, point) : float.MaxValue;
-            if (distance < bestDistance)
-            {
-                best = player;
-                bestDistance = distance;
-            }
-        }
-        return best;
-    }
-
-    public static Player GetPlayer(long playerID)
-    {
-        foreach (Player player in s_players)
-        {
-            if (player && player.GetPlayerID() == playerID)
-            {
-                return player;
-            }
-        }
-        return null;
     }
 
     public override bool IsPlayer()
@@ -204,6 +165,12 @@ public partial class Player : Humanoid
         }
     }
 
+    protected override void CacheComponents()
+    {
+        base.CacheComponents();
+        m_skills = m_skills ? m_skills : GetComponent<Skills>();
+    }
+
     public Skills GetSkills()
     {
         return m_skills;
@@ -228,11 +195,6 @@ public partial class Player : Humanoid
     public float GetMaxStamina()
     {
         return m_maxStamina;
-    }
-
-    public float GetStaminaPercentage()
-    {
-        return m_maxStamina > 0f ? m_stamina / m_maxStamina : 0f;
     }
 
     public void SetMaxStamina(float stamina, bool flashBar)
@@ -325,11 +287,6 @@ public partial class Player : Humanoid
         });
         UpdateFood(0f, true);
         return true;
-    }
-
-    public List<Food> GetFoods()
-    {
-        return m_foods;
     }
 
     public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
@@ -513,6 +470,17 @@ public partial class Player : Humanoid
                 AddKnownRecipe(recipe);
             }
         }
+        if (m_buildPieces)
+        {
+            foreach (GameObject go in m_buildPieces.m_pieces)
+            {
+                Piece piece = go ? go.GetComponent<Piece>() : null;
+                if (piece && !m_knownRecipes.Contains(piece.m_name) && HaveRequirements(piece, RequirementMode.IsKnown))
+                {
+                    AddKnownPiece(piece);
+                }
+            }
+        }
         UpdateAvailablePiecesList();
     }
 
@@ -592,7 +560,7 @@ public partial class Player : Humanoid
 
     public bool IsPieceAvailable(Piece piece)
     {
-        return piece && m_buildPieces && m_buildPieces.IsPieceAvailable(piece);
+        return piece && m_knownRecipes.Contains(piece.m_name);
     }
 
     // Places a piece in front of the player, as the hammer does, taking its resources.
@@ -634,14 +602,35 @@ public partial class Player : Humanoid
         return m_hovering;
     }
 
-    public void SetHoverObject(GameObject hover)
+    // What the player looks at within reach: the nearest collider ahead that belongs to something hoverable.
+    private void UpdateHover()
     {
-        m_hovering = hover;
+        m_hovering = null;
+        Vector3 eye = GetEyePoint();
+        Vector3 look = this == m_localPlayer && Camera.main ? Camera.main.transform.forward : transform.forward;
+        float best = float.MaxValue;
+        foreach (RaycastHit hit in Physics.RaycastAll(eye, look, 3.5f))
+        {
+            if (!hit.collider || hit.collider.transform.IsChildOf(transform) || hit.distance >= best)
+            {
+                continue;
+            }
+            best = hit.distance;
+            Hoverable hoverable = hit.collider.GetComponentInParent<Hoverable>();
+            m_hovering = hoverable != null ? ((Component)hoverable).gameObject : null;
+        }
     }
 
     public bool IsTeleportable(bool checkDistance = false)
     {
-        return m_inventory.IsTeleportable();
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
+        {
+            if (!item.IsTeleportable())
+            {
+                return false;
+            }
+        }
+        return true;
     }
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
@@ -669,17 +658,6 @@ public partial class Player : Humanoid
     public void SetGuardianPower(string name)
     {
         m_guardianPower = name;
-    }
-
-    public string GetGuardianPowerName()
-    {
-        return m_guardianPower;
-    }
-
-    public void GetGuardianPowerHUD(out StatusEffect se, out float cooldown)
-    {
-        se = ObjectDB.instance && !string.IsNullOrEmpty(m_guardianPower) ? ObjectDB.instance.GetStatusEffect(m_guardianPower.GetStableHashCode()) : null;
-        cooldown = m_guardianPowerCooldown;
     }
 
     public bool StartGuardianPower()
@@ -729,6 +707,7 @@ public partial class Player : Humanoid
             transform.position = m_attachPoint.TransformPoint(m_detachOffset);
         }
         m_zanim?.SetBool(m_attachAnimation, false);
+        StopShipControl();
         m_attached = false;
         m_attachedToShip = false;
         m_attachPoint = null;
@@ -738,11 +717,6 @@ public partial class Player : Humanoid
     public bool IsAttached()
     {
         return m_attached;
-    }
-
-    public bool IsAttachedToShip()
-    {
-        return m_attached && m_attachedToShip;
     }
 
     private void UpdateAttach()
@@ -764,13 +738,43 @@ public partial class Player : Humanoid
         }
     }
 
+    // Steering: the player sits at the rudder and the movement keys go to the ship.
+    public void StartShipControl(ShipControlls shipControl)
+    {
+        m_shipControl = shipControl;
+        if (shipControl.m_attachPoint)
+        {
+            AttachStart(shipControl.m_attachPoint, null, false, false, true, shipControl.m_attachAnimation, shipControl.m_detachOffset, null);
+        }
+    }
+
+    public void StopShipControl()
+    {
+        if (m_shipControl)
+        {
+            m_shipControl.OnUseStop(this);
+            m_shipControl = null;
+        }
+    }
+
     public Ship GetControlledShip()
     {
-        if (!m_attached || !m_attachedToShip || !m_attachPoint)
+        return m_shipControl ? m_shipControl.GetShip() : null;
+    }
+
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
+    {
+        foreach (Piece.Requirement req in requirements)
         {
-            return null;
+            if (req.m_resItem)
+            {
+                int amount = req.GetAmount(qualityLevel) * multiplier;
+                if (amount > 0)
+                {
+                    m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, amount, itemQuality);
+                }
+            }
         }
-        return m_attachPoint.GetComponentInParent<ShipControlls>() ? m_attachPoint.GetComponentInParent<Ship>() : null;
     }
 
     public Ship GetStandingOnShip()
@@ -791,7 +795,6 @@ public partial class Player : Humanoid
         }
         m_emoteID++;
         m_emoteState = emote;
-        m_emoteOneshot = oneshot;
         m_zanim?.SetInt("emoteID", m_emoteID);
         return true;
     }
@@ -803,7 +806,6 @@ public partial class Player : Humanoid
             return;
         }
         m_emoteState = "";
-        m_emoteOneshot = false;
     }
 
     public bool InEmote()
@@ -820,6 +822,12 @@ public partial class Player : Humanoid
 
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
+        Ship ship = GetControlledShip();
+        if (ship && !jump)
+        {
+            ship.ApplyControlls(Quaternion.Inverse(transform.rotation) * movedir);
+            movedir = Vector3.zero;
+        }
         if ((movedir.magnitude > 0.05f || jump || dodge || attack || secondaryAttack) && IsAttached())
         {
             AttachStop();
@@ -835,18 +843,20 @@ public partial class Player : Humanoid
             m_crouchToggled = !m_crouchToggled;
         }
         m_blocking = blockHold;
-        m_attackHold = attackHold;
-        if (attack)
+        if ((attack || secondaryAttack || block) && !IsAttached() && !(IsSwimming() && !IsOnGround()))
         {
-            ItemDrop.ItemData weapon = GetCurrentWeapon();
-            if (weapon != null && weapon.m_shared.m_attack != null && weapon.m_shared.m_attack.m_requiresReload && !IsWeaponLoaded())
-            {
-                QueueReloadAction(weapon);
-            }
-            else
-            {
-                StartAttack(null, false);
-            }
+            ShowHandItems(false, true);
+        }
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        bool drawn = weapon != null && weapon.m_shared.m_attack != null && weapon.m_shared.m_attack.m_drawDurationMin > 0f;
+        if (drawn && m_attackHold && !attackHold && m_attackDrawTime > 0f)
+        {
+            StartAttack(null, false);
+        }
+        m_attackHold = attackHold;
+        if (attack && !drawn && IsWeaponLoaded())
+        {
+            StartAttack(null, false);
         }
         else if (secondaryAttack)
         {
@@ -894,6 +904,13 @@ public partial class Player : Humanoid
         m_attackDrawTime += dt;
     }
 
+    public override float GetAttackDrawPercentage()
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        float min = weapon != null && weapon.m_shared.m_attack != null ? weapon.m_shared.m_attack.m_drawDurationMin : 0f;
+        return min > 0f ? Mathf.Clamp01(m_attackDrawTime / min) : 1f;
+    }
+
     public bool IsWeaponLoaded()
     {
         ItemDrop.ItemData weapon = GetCurrentWeapon();
@@ -908,6 +925,15 @@ public partial class Player : Humanoid
     private void SetWeaponLoaded(ItemDrop.ItemData weapon)
     {
         m_weaponLoaded = weapon;
+    }
+
+    // A crossbow that has fired is reloaded by itself through the action queue.
+    private void UpdateWeaponLoading(ItemDrop.ItemData weapon)
+    {
+        if (weapon != null && weapon.m_shared.m_attack != null && weapon.m_shared.m_attack.m_requiresReload && !IsWeaponLoaded() && !InAttack())
+        {
+            QueueReloadAction(weapon);
+        }
     }
 
     public void QueueReloadAction(ItemDrop.ItemData weapon)
@@ -963,7 +989,6 @@ public partial class Player : Humanoid
     // Regeneration of health, stamina and Eitr.
     private void UpdateStats(float dt)
     {
-        m_seman?.Update(dt);
         m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
         m_staminaRegenTimer -= dt;
         if (m_staminaRegenTimer <= 0f && m_stamina < m_maxStamina)
@@ -999,16 +1024,15 @@ public partial class Player : Humanoid
         {
             return;
         }
-        foreach (ItemDrop item in ItemDrop.GetAllInstances())
+        foreach (ItemDrop item in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
         {
             if (!item || !item.m_autoPickup || item.transform.parent != null
                 || Vector3.Distance(item.transform.position, transform.position + Vector3.up) > m_autoPickupRange)
             {
                 continue;
             }
-            if (m_inventory.CanAddItem(item.m_itemData, -1))
+            if (m_inventory.CanAddItem(item.m_itemData, -1) && item.Interact(this, false, false))
             {
-                item.Pickup(this);
                 AddKnownItem(item.m_itemData);
                 break;
             }
@@ -1023,7 +1047,9 @@ public partial class Player : Humanoid
         }
         float dt = Time.deltaTime;
         UpdateAttach();
+        UpdateHover();
         UpdateAttack(dt);
+        UpdateWeaponLoading(GetCurrentWeapon());
         UpdateActionQueue(dt);
         UpdateAttackBowDraw(GetCurrentWeapon(), dt);
         UpdateEquipment(dt);
