@@ -223,7 +223,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public bool m_teleportable = true;
             public bool m_questItem;
             public int m_variants;
-            public Vector2Int m_trophyPos;
             public float m_equipDuration = 1f;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
@@ -269,6 +268,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_attackStatusEffectChance = 1f;
             public StatusEffect m_perfectBlockStatusEffect;
             public GameObject m_attachOverride;
+            public PieceTable m_buildPieces;
             public float m_breakChance;
             public float m_upgradeChance;
         }

@@ -220,9 +220,9 @@ public partial class EnvMan : MonoBehaviour
     public bool m_debugWind;
     public float m_debugWindAngle;
     public float m_debugWindIntensity = 1f;
-    public GameObject m_clouds;
-    public GameObject m_rainClouds;
-    public GameObject m_rainCloudsDownside;
+    public MeshRenderer m_clouds;
+    public MeshRenderer m_rainClouds;
+    public MeshRenderer m_rainCloudsDownside;
     private string m_forceEnv = "";
     private EnvSetup m_currentEnv;
     private Vector4 m_wind = new Vector4(0f, 0f, 1f, 0.5f);
