@@ -8,15 +8,10 @@ using UnityEngine;
 public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
-    public World m_world = new World();
+    private static World m_world = new World("StandInWorld", 1L);
     private List<string> m_adminList = new List<string>();
-    private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
-    private readonly DateTime m_startTime = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
-    public partial class World
-    {
-        public string m_name = "StandInWorld";
-        public long m_uid = "StandInWorld".GetStableHashCode();
-    }
+    private List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    private static readonly DateTime m_startTime = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
 
     private void Awake()
     {
@@ -25,7 +20,12 @@ public partial class ZNet : MonoBehaviour
         if (ZRoutedRpc.instance == null) new ZRoutedRpc();
     }
     private void OnDestroy() { if (instance == this) instance = null; }
-    public void SetWorld(string name, long uid) { m_world.m_name = name; m_world.m_uid = uid; }
+    // The host names the world before the ZNet object is created; here every world is a local, closed server.
+    public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
+    {
+        m_world = world ?? m_world;
+    }
+
     public bool IsServer() => true;
     public bool IsDedicated() => false;
     public static bool IsOpenServer() => false;
@@ -39,6 +39,18 @@ public partial class ZNet : MonoBehaviour
     public DateTime GetTime() => m_startTime.AddSeconds(Time.timeAsDouble);
     public double GetTimeSeconds() => GetTime().Ticks / 10000000.0;
     public void Shutdown() { Debug.Log("ZNet: shutdown"); }
+}
+
+public partial class World
+{
+    public string m_name;
+    public long m_uid;
+
+    public World(string name, long uid)
+    {
+        m_name = name;
+        m_uid = uid;
+    }
 }
 
 public partial class ZNetPeer
