@@ -1,6 +1,7 @@
 // Stand-in for Valheim's building and crafting types (Piece, PieceTable, Recipe, CraftingStation, WearNTear, Destructible, Chair, ItemStand, Plant): they store, look up and take damage for real.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class Piece : MonoBehaviour
@@ -39,6 +40,7 @@ public partial class Piece : MonoBehaviour
     public bool IsPlacedByPlayer() => m_creator != 0L;
 
     // Spawns the recoverable build materials where the piece stands.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DropResources()
     {
         foreach (Requirement req in m_resources)
@@ -67,6 +69,7 @@ public partial class PieceTable : MonoBehaviour
     private Piece.PieceCategory m_selectedCategory;
     private Piece m_selectedPiece;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)
     {
         m_availablePieces = new List<Piece>();
@@ -109,6 +112,7 @@ public partial class Recipe : ScriptableObject
     public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + (quality - 1);
 
     public int GetAmount(int quality, out int need, out ItemDrop.ItemData singleReqItem, int craftMultiplier = 1)
@@ -198,18 +202,21 @@ public partial class WearNTear : MonoBehaviour, IDestructible
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
     public float GetHealthPercentage() => m_nview != null && m_nview.IsValid() ? Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health) : 1f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_WNTDamage", hit);
         else RPC_Damage(0L, hit);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
         ApplyDamage(hit.GetTotalDamage(), hit);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ApplyDamage(float damage, HitData hitData = null)
     {
         if (damage <= 0f) return false;
@@ -222,6 +229,7 @@ public partial class WearNTear : MonoBehaviour, IDestructible
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Destroy(HitData hitData = null, bool blockDrop = false)
     {
         m_onDestroyed?.Invoke();
@@ -263,6 +271,7 @@ public partial class Destructible : MonoBehaviour, IDestructible
 
     public DestructibleType GetDestructibleType() => m_destructibleType;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (m_destroyed) return;
@@ -270,6 +279,7 @@ public partial class Destructible : MonoBehaviour, IDestructible
         else RPC_Damage(0L, hit);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_destroyed || (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())) return;
@@ -283,6 +293,7 @@ public partial class Destructible : MonoBehaviour, IDestructible
         if (health <= 0f) Destroy(hit);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Destroy(HitData hit = null)
     {
         if (m_destroyed) return;
@@ -291,6 +302,7 @@ public partial class Destructible : MonoBehaviour, IDestructible
         DestroyNow();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DestroyNow()
     {
         if (m_destroyed) return;
@@ -314,6 +326,7 @@ public partial class Chair : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => m_name;
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid human, bool hold, bool alt)
     {
         if (hold || !(human is Player player) || IsInUse() || player.IsAttached()) return false;
@@ -344,6 +357,7 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
 
     public bool HaveAttachment() => m_item != null;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanAttach(ItemDrop.ItemData item)
     {
         if (item?.m_dropPrefab == null) return false;

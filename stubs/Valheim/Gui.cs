@@ -1,6 +1,7 @@
 // Stand-in for Valheim's UI (MessageHud, Chat, Terminal, Console, Minimap, Hud, Menu, InventoryGui): nothing is drawn; what is shown, said, pinned or typed is kept, logged and run.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Globalization;
 using UnityEngine;
 
@@ -14,6 +15,7 @@ public partial class MessageHud : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool insertFront = false)
     {
         text = Localization.instance.Localize(text);
@@ -170,6 +172,7 @@ public partial class Chat : Terminal
     public bool HasFocus() => m_focused;
     public void SetFocus(bool focused) => m_focused = focused;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SendText(Talker.Type type, string text)
     {
         m_hideTimer = 0f;
@@ -287,6 +290,7 @@ public partial class InventoryGui : MonoBehaviour
         m_craftRecipe = null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoCrafting(Player player)
     {
         if (m_craftRecipe == null || m_craftRecipe.m_item == null) return;
@@ -317,6 +321,7 @@ public partial class InventoryGui : MonoBehaviour
         player.Message(MessageHud.MessageType.TopLeft, "$msg_crafted " + m_craftRecipe.m_item.m_itemData.m_shared.m_name, m_craftRecipe.m_amount);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnRightClickItem(ItemDrop.ItemData item)
     {
         Player player = Player.m_localPlayer;

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's ItemDrop with ItemData and SharedData: item records that really store, clone and save to their ZDO.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Globalization;
 using UnityEngine;
 
@@ -71,6 +72,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             m_itemData.m_customData[zdo.GetString("data_" + i, "")] = zdo.GetString("data__" + i, "");
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPlayerDrop() { m_autoPickup = false; }
 
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
@@ -180,10 +182,13 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return icons[Mathf.Clamp(m_variant, 0, icons.Length - 1)];
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetName() => Localization.instance.Localize(m_shared.m_name);
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride);
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1)
         {
             var inv = CultureInfo.InvariantCulture;

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's network layer (ZNet, ZNetPeer, ZNetView, ZDO, ZDOID, ZDOMan, ZDOVars, ZRoutedRpc, ZPackage): a local singleplayer server that keeps data and delivers RPCs in-process.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
@@ -38,6 +39,7 @@ public partial class ZNet : MonoBehaviour
     public long GetUID() => ZDOMan.GetSessionID();
     public DateTime GetTime() => m_startTime.AddSeconds(Time.timeAsDouble);
     public double GetTimeSeconds() => GetTime().Ticks / 10000000.0;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shutdown() { Debug.Log("ZNet: shutdown"); }
 }
 

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's services (Localization, AudioMan, MusicMan, Settings, ZInput, string hashing): only the members the mod calls.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Text;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -37,6 +38,7 @@ public partial class Localization
 
     public string GetSelectedLanguage() => m_language;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetLanguage(string language)
     {
         m_language = string.IsNullOrEmpty(language) ? "English" : language;
@@ -45,6 +47,7 @@ public partial class Localization
     public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
 
     // Replaces each $token by its translation; unknown tokens keep their name without the '$'.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0) return text;
@@ -81,6 +84,7 @@ public partial class MusicMan : MonoBehaviour
     private string m_currentMusic;
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartMusic(string name) { m_currentMusic = name; Debug.Log("MusicMan: start " + name); }
     public void StopMusic() { if (m_currentMusic != null) Debug.Log("MusicMan: stop " + m_currentMusic); m_currentMusic = null; }
     public string GetCurrentMusic() => m_currentMusic;
@@ -95,6 +99,7 @@ public partial class Settings : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     public void BlockNavigation(bool block) { m_navigationBlocked = block; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         if (!m_navigationBlocked && Input.GetKeyDown(KeyCode.Escape)) gameObject.SetActive(false);

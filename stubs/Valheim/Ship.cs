@@ -1,6 +1,7 @@
 // Stand-in for Valheim's Ship and ShipControlls: a boat driven by its speed setting, the wind in its sail and the helm's rudder.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public interface IMonoUpdater
@@ -66,10 +67,12 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
         m_rudderValue = Mathf.Clamp(m_rudderValue + dir.x * m_rudderSpeed * Time.fixedDeltaTime, -1f, 1f);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Forward() { if (m_nview != null) m_nview.InvokeRPC("Forward"); else RPC_Forward(0L); }
     public void Backward() { if (m_nview != null) m_nview.InvokeRPC("Backward"); else RPC_Backward(0L); }
     public void Stop() { if (m_nview != null) m_nview.InvokeRPC("Stop"); else RPC_Stop(0L); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Forward(long sender)
     {
         if (m_speed == Speed.Stop) m_speed = Speed.Slow;
@@ -95,6 +98,7 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     }
 
     // The sail pushes along the bow by the share of the wind that comes from behind.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetSailForce(float sailSize, float dt)
     {
         Vector3 wind = EnvMan.instance != null ? EnvMan.instance.GetWindDir() : Vector3.forward;
@@ -103,6 +107,7 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
         return transform.forward * (along * intensity * sailSize * m_sailForceFactor * 1000f * dt);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         UpdateOnboard();
@@ -135,6 +140,7 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     public bool HasPlayerOnboard() => m_players.Count > 0;
     public List<Player> GetPlayers() => m_players;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsPlayerInBoat(long playerID)
     {
         foreach (Player player in m_players) if (player != null && player.GetPlayerID() == playerID) return true;
@@ -167,6 +173,7 @@ public partial class ShipControlls : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => m_hoverText;
     public string GetHoverText() => Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] " + m_hoverText);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         if (repeat || !(character is Player player) || player.IsAttached()) return false;

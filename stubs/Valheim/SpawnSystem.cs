@@ -1,6 +1,7 @@
 // Stand-in for Valheim's SpawnSystem: spawns the listed creatures near the local player at their intervals on good ground.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class SpawnSystem : MonoBehaviour
@@ -42,6 +43,7 @@ public partial class SpawnSystem : MonoBehaviour
             if (list != null) UpdateSpawnList(list.m_spawners, ZNet.instance.GetTime(), false, false);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateSpawnList(List<SpawnData> spawners, DateTime currentTime, bool eventSpawners, bool forceSpawn)
     {
         Player player = Player.m_localPlayer;
@@ -59,6 +61,7 @@ public partial class SpawnSystem : MonoBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool IsSpawnPointGood(SpawnData spawn, ref Vector3 spawnPoint)
     {
         spawnPoint.y = ZoneSystem.TerrainHeight(spawnPoint.x, spawnPoint.z);
@@ -70,6 +73,7 @@ public partial class SpawnSystem : MonoBehaviour
         return night ? spawn.m_spawnAtNight : spawn.m_spawnAtDay;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner)
     {
         GameObject spawned = Instantiate(critter.m_prefab, spawnPoint, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's world (ZoneSystem, Heightmap, WorldGenerator, WaterVolume, EnvMan, EnvSetup, GlobalKeys, RandEventSystem): one plain terrain formula, land near the centre and deep ocean beyond it, water level 30.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class ZoneSystem : MonoBehaviour
@@ -142,6 +143,7 @@ public partial class WaterVolume : MonoBehaviour
     private void OnDisable() => Instances.Remove(this);
 
     // A sum of two travelling sines, damped where the water is shallow; the mod's patch may rescale it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static float CalcWave(Vector3 worldPos, float depth, float waveTime, float waveFactor, float waveSmooth)
     {
         float shallow = Mathf.Clamp01(depth / 4f);
