@@ -64,6 +64,7 @@ public partial class Terminal : MonoBehaviour
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
     {
         if (string.IsNullOrWhiteSpace(text)) return;
+        AddString("> " + text.Trim());
         string[] words = text.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (!commands.TryGetValue(words[0], out ConsoleCommand command))
         {

@@ -24,8 +24,14 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         // Instances get their own record; the shared data stays shared with the prefab.
         m_itemData = m_itemData.Clone();
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
-            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(GetPrefabName(gameObject.name));
+        // A copy's reference to its own root points at the copy; the drop prefab is the registered original.
+        if (m_itemData.m_dropPrefab == null || m_itemData.m_dropPrefab == gameObject)
+        {
+            string prefab = GetPrefabName(gameObject.name);
+            GameObject registered = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
+            if (registered == null && ZNetScene.instance != null) registered = ZNetScene.instance.GetPrefab(prefab);
+            if (registered != null) m_itemData.m_dropPrefab = registered;
+        }
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null && m_nview.IsValid()) Load();
     }
