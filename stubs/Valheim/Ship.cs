@@ -20,11 +20,11 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     public float m_sailForceOffset;
     public float m_stearForce = 0.5f;
     public float m_stearVelForceFactor = 0.1f;
-    public float m_backwardForce = 50f;
+    public float m_backwardForce = 2f;
     public float m_rudderSpeed = 0.5f;
     public float m_waterImpactDamage = 10f;
     public float m_upsideDownDmg = 20f;
-    public float m_damping = 0.05f;
+    public float m_damping = 0.5f;
     public bool m_ashlandsReady;
     public Vector3 m_deckSize = new Vector3(3f, 4f, 10f);
     public Rigidbody m_body;
@@ -97,14 +97,14 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
         return -Mathf.Atan2(Vector3.Dot(transform.right, wind), Vector3.Dot(transform.forward, wind)) * Mathf.Rad2Deg;
     }
 
-    // The sail pushes along the bow by the share of the wind that comes from behind.
+    // The velocity change the sail gives in one physics step: along the bow, by the share of the wind from behind.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetSailForce(float sailSize, float dt)
     {
         Vector3 wind = EnvMan.instance != null ? EnvMan.instance.GetWindDir() : Vector3.forward;
         float intensity = EnvMan.instance != null ? EnvMan.instance.GetWindIntensity() : 0.5f;
         float along = Mathf.Clamp01(0.5f + 0.5f * Vector3.Dot(wind, transform.forward) + m_sailForceOffset);
-        return transform.forward * (along * intensity * sailSize * m_sailForceFactor * 1000f * dt);
+        return transform.forward * (along * intensity * sailSize * m_sailForceFactor);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -114,11 +114,12 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
         if (m_body == null || !IsOwner()) return;
         float dt = Time.fixedDeltaTime;
         float sail = m_speed == Speed.Half ? 0.5f : m_speed == Speed.Full ? 1f : 0f;
-        Vector3 force = sail > 0f ? GetSailForce(sail, dt) : Vector3.zero;
-        if (m_speed == Speed.Slow) force += transform.forward * (m_backwardForce * dt);
-        if (m_speed == Speed.Back) force -= transform.forward * (m_backwardForce * dt);
-        Vector3 velocity = m_body.linearVelocity + force * (1f / Mathf.Max(1f, m_body.mass));
-        velocity -= velocity * Mathf.Clamp01(m_damping * dt);
+        // Sail and oars change the velocity each step; the water drags it back (10 m/s at full sail in full wind).
+        Vector3 push = sail > 0f ? GetSailForce(sail, dt) : Vector3.zero;
+        if (m_speed == Speed.Slow) push += transform.forward * (m_backwardForce * dt);
+        if (m_speed == Speed.Back) push -= transform.forward * (m_backwardForce * dt);
+        Vector3 velocity = m_body.linearVelocity + push;
+        velocity -= new Vector3(velocity.x, 0f, velocity.z) * Mathf.Clamp01(m_damping * dt);
         m_body.linearVelocity = velocity;
         float forwardSpeed = Vector3.Dot(velocity, transform.forward);
         transform.rotation = Quaternion.Euler(0f, -m_rudderValue * m_stearForce * (1f + Mathf.Abs(forwardSpeed) * m_stearVelForceFactor) * dt * Mathf.Rad2Deg, 0f) * transform.rotation;
