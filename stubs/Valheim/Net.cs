@@ -221,15 +221,11 @@ public partial class ZNetView : MonoBehaviour
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     // Singleplayer: every target is this process, so the handler runs at once with the local peer as sender.
-    public void InvokeRPC(long targetID, string method, params object[] parameters) => Deliver(method, parameters);
-    public void InvokeRPC(string method, params object[] parameters) => Deliver(method, parameters);
-    private void Deliver(string method, object[] parameters)
+    public void InvokeRPC(long targetID, string method, params object[] parameters) => InvokeRPC(method, parameters);
+
+    public void InvokeRPC(string method, params object[] parameters)
     {
-        if (!m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f)) return;
-        object[] args = new object[parameters.Length + 1];
-        args[0] = ZDOMan.GetSessionID();
-        Array.Copy(parameters, 0, args, 1, parameters.Length);
-        ZRoutedRpc.Invoke(f, args);
+        if (m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f)) ZRoutedRpc.Deliver(method, f, parameters);
     }
 }
 
@@ -253,22 +249,40 @@ public partial class ZRoutedRpc
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
-        if (!m_functions.TryGetValue(methodName.GetStableHashCode(), out Delegate f)) return;
-        // Each argument makes a round trip through a package, as it would over the wire.
-        var pkg = new ZPackage();
-        foreach (object p in parameters) pkg.WriteObject(p);
-        pkg.SetPos(0);
-        ParameterInfo[] info = f.Method.GetParameters();
-        object[] args = new object[info.Length];
-        args[0] = ZDOMan.GetSessionID();
-        for (int i = 1; i < info.Length; i++) args[i] = pkg.ReadObject(info[i].ParameterType);
-        Invoke(f, args);
+        if (m_functions.TryGetValue(methodName.GetStableHashCode(), out Delegate f)) Deliver(methodName, f, parameters);
     }
 
-    internal static void Invoke(Delegate f, object[] args)
+    // Each argument makes a round trip through a package as the handler's parameter type, as it would over the wire;
+    // the sender is the local peer.
+    internal static void Deliver(string name, Delegate f, object[] parameters)
     {
+        ParameterInfo[] info = f.Method.GetParameters();
+        if (parameters.Length != info.Length - 1)
+        {
+            Debug.LogWarning("RPC " + name + ": " + parameters.Length + " arguments for " + (info.Length - 1) + " parameters");
+            return;
+        }
+        object[] args = new object[info.Length];
+        args[0] = ZDOMan.GetSessionID();
+        try
+        {
+            var pkg = new ZPackage();
+            for (int i = 1; i < info.Length; i++)
+            {
+                object p = parameters[i - 1];
+                Type t = info[i].ParameterType;
+                pkg.WriteObject(p is IConvertible && !t.IsInstanceOfType(p) ? Convert.ChangeType(p, t) : p);
+            }
+            pkg.SetPos(0);
+            for (int i = 1; i < info.Length; i++) args[i] = pkg.ReadObject(info[i].ParameterType);
+        }
+        catch (Exception e) when (e is ArgumentException || e is InvalidCastException || e is FormatException)
+        {
+            Debug.LogWarning("RPC " + name + ": bad arguments: " + e.Message);
+            return;
+        }
         try { f.DynamicInvoke(args); }
-        catch (TargetInvocationException e) { Debug.LogError("RPC " + f.Method.Name + " failed: " + e.InnerException); }
+        catch (TargetInvocationException e) { Debug.LogError("RPC " + name + " failed: " + e.InnerException); }
     }
 }
 
@@ -337,6 +351,7 @@ public partial class ZPackage
             case Quaternion v: Write(v); break;
             case ZDOID v: Write(v); break;
             case ZPackage v: Write(v); break;
+            case HitData v: { ZPackage self = this; v.Serialize(ref self); break; }
             default: throw new ArgumentException("ZPackage can't write " + (o == null ? "null" : o.GetType().Name));
         }
     }
@@ -357,6 +372,7 @@ public partial class ZPackage
         if (t == typeof(Quaternion)) return ReadQuaternion();
         if (t == typeof(ZDOID)) return ReadZDOID();
         if (t == typeof(ZPackage)) return ReadPackage();
+        if (t == typeof(HitData)) { var hit = new HitData(); ZPackage self = this; hit.Deserialize(ref self); return hit; }
         throw new ArgumentException("ZPackage can't read " + t.Name);
     }
 }
