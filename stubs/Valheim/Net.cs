@@ -200,6 +200,14 @@ public partial class ZNetView : MonoBehaviour
     }
     private void OnDestroy() { ResetZDO(); }
 
+    // The owner keeps the ZDO at the object's pose, as the game's transform sync does.
+    private void LateUpdate()
+    {
+        if (m_zdo == null || !m_zdo.IsOwner()) return;
+        m_zdo.SetPosition(transform.position);
+        m_zdo.SetRotation(transform.rotation);
+    }
+
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
