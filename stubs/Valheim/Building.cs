@@ -11,12 +11,8 @@ public partial class Piece : MonoBehaviour
     public Sprite m_icon;
     public bool m_enabled = true;
     public PieceCategory m_category;
-    public bool m_isUpgrade;
     public int m_comfort;
     public bool m_canBeRemoved = true;
-    public bool m_groundPiece;
-    public bool m_waterPiece;
-    public bool m_onlyInTeleportArea;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
     private long m_creator;
@@ -28,7 +24,6 @@ public partial class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
 
@@ -36,8 +31,6 @@ public partial class Piece : MonoBehaviour
     }
 
     public void SetCreator(long uid) => m_creator = uid;
-    public long GetCreator() => m_creator;
-    public bool IsPlacedByPlayer() => m_creator != 0L;
 
     // Spawns the recoverable build materials where the piece stands.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -62,12 +55,8 @@ public partial class Piece : MonoBehaviour
 public partial class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
     private List<Piece> m_availablePieces = new List<Piece>();
     private List<List<Piece>> m_availablePiecesByCategory = new List<List<Piece>>();
-    private Piece.PieceCategory m_selectedCategory;
-    private Piece m_selectedPiece;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)
@@ -84,19 +73,8 @@ public partial class PieceTable : MonoBehaviour
             int category = (int)piece.m_category;
             if (category >= 0 && category < m_availablePiecesByCategory.Count) m_availablePiecesByCategory[category].Add(piece);
         }
-        if (m_selectedPiece != null && !m_availablePieces.Contains(m_selectedPiece)) m_selectedPiece = null;
     }
 
-    public List<Piece> GetPiecesInSelectedCategory()
-    {
-        int category = (int)m_selectedCategory;
-        return category >= 0 && category < m_availablePiecesByCategory.Count ? m_availablePiecesByCategory[category] : m_availablePieces;
-    }
-
-    public Piece GetSelectedPiece() => m_selectedPiece;
-    public void SetSelected(Piece piece) => m_selectedPiece = piece;
-    public Piece.PieceCategory GetSelectedCategory() => m_selectedCategory;
-    public void SetCategory(int index) => m_selectedCategory = (Piece.PieceCategory)index;
 }
 
 public partial class Recipe : ScriptableObject
@@ -104,12 +82,9 @@ public partial class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
-    public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
-    public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -127,17 +102,8 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
     public Sprite m_icon;
-    public float m_discoverRange = 4f;
-    public float m_rangeBuild = 10f;
     public bool m_craftRequireRoof = true;
-    public bool m_craftRequireFire = true;
-    public bool m_showBasicRecipies;
     public float m_useDistance = 2f;
-    public int m_useAnimation;
-    private static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
-
-    private void OnEnable() { if (!m_allStations.Contains(this)) m_allStations.Add(this); }
-    private void OnDisable() { m_allStations.Remove(this); }
 
     // No station extensions exist here, so every station is at its base level.
     public int GetLevel(bool checkExtensions = true) => 1;
@@ -155,19 +121,6 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
-    public static CraftingStation GetCraftingStation(Vector3 point)
-    {
-        foreach (CraftingStation station in m_allStations)
-            if (station != null && Vector3.Distance(station.transform.position, point) < station.m_rangeBuild) return station;
-        return null;
-    }
-
-    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
-    {
-        foreach (CraftingStation station in m_allStations)
-            if (station != null && station.m_name == name && Vector3.Distance(station.transform.position, point) < station.m_rangeBuild) return station;
-        return null;
-    }
 }
 
 public partial class EffectArea : MonoBehaviour
@@ -200,7 +153,6 @@ public partial class WearNTear : MonoBehaviour, IDestructible
     }
 
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
-    public float GetHealthPercentage() => m_nview != null && m_nview.IsValid() ? Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health) : 1f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
@@ -250,7 +202,6 @@ public partial class Destructible : MonoBehaviour, IDestructible
     public float m_health = 1f;
     public HitData.DamageModifiers m_damages;
     public float m_minDamageTreshold;
-    public int m_minToolTier;
     public float m_ttl;
     public GameObject m_spawnWhenDestroyed;
     private ZNetView m_nview;
@@ -345,7 +296,6 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
     public string m_name = "";
     public Transform m_attachPoint;
     public bool m_canBeRemoved = true;
-    public bool m_autoAttach;
     public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
     public List<ItemDrop> m_unsupportedItems = new List<ItemDrop>();
     public List<ItemDrop> m_supportedItems = new List<ItemDrop>();
@@ -355,7 +305,6 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => m_name;
     public string GetHoverText() => Localization.instance.Localize(m_name + (m_item != null ? " ( " + m_item.m_shared.m_name + " )" : " ( $piece_itemstand_empty )"));
 
-    public bool HaveAttachment() => m_item != null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanAttach(ItemDrop.ItemData item)
@@ -396,10 +345,6 @@ public partial class Plant : MonoBehaviour, Hoverable
     public float m_growTime = 10f;
     public float m_growTimeMax = 2000f;
     public GameObject[] m_grownPrefabs = new GameObject[0];
-    public float m_minScale = 1f;
-    public float m_maxScale = 1f;
-    public float m_growRadius = 1f;
-    public bool m_needCultivatedGround;
     public Heightmap.Biome m_biome;
     private Status m_status;
     private ZNetView m_nview;

@@ -25,8 +25,6 @@ public partial class MessageHud : MonoBehaviour
         Debug.Log("MessageHud: [" + type + "] " + text);
     }
 
-    public void QueueUnlockMsg(Sprite icon, string topic, string description) => ShowMessage(MessageType.TopLeft, topic + ": " + description, 0, icon);
-    public void ShowBiomeFoundMsg(string text, bool playStinger) => ShowMessage(MessageType.Center, text);
 }
 
 public partial class Terminal : MonoBehaviour
@@ -134,17 +132,6 @@ public partial class Terminal : MonoBehaviour
         public int Length => Args.Length;
         public string this[int i] => Args[i];
 
-        public bool TryParameterInt(int parameterIndex, out int value, int defaultValue = 0)
-        {
-            value = defaultValue;
-            return parameterIndex < Args.Length && int.TryParse(Args[parameterIndex], NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
-        }
-
-        public bool TryParameterFloat(int parameterIndex, out float value, float defaultValue = 0f)
-        {
-            value = defaultValue;
-            return parameterIndex < Args.Length && float.TryParse(Args[parameterIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out value);
-        }
     }
 }
 
@@ -163,20 +150,16 @@ public partial class Console : Terminal
 public partial class Chat : Terminal
 {
     public static Chat instance;
-    public float m_hideDelay = 10f;
-    private float m_hideTimer = 9999f;
     private bool m_focused;
     private readonly List<string> m_npcTexts = new List<string>();
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     public bool HasFocus() => m_focused;
-    public void SetFocus(bool focused) => m_focused = focused;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SendText(Talker.Type type, string text)
     {
-        m_hideTimer = 0f;
         Player player = Player.m_localPlayer;
         AddString("[" + type + "] " + (player != null ? player.GetPlayerName() : "") + ": " + text);
     }
@@ -232,7 +215,6 @@ public partial class Hud : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
-    public static bool IsPieceSelectionVisible() => false;
 }
 
 public partial class Menu : MonoBehaviour

@@ -22,10 +22,8 @@ public partial class Inventory
     }
 
     public string GetName() => m_name;
-    public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public int NrOfItems() => m_inventory.Count;
     public float GetTotalWeight() => m_totalWeight;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
@@ -60,7 +58,6 @@ public partial class Inventory
     }
 
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
 
     private int FreeStackSpace(string name, int quality)
     {
@@ -174,7 +171,6 @@ public partial class Inventory
         Changed();
     }
 
-    public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
 
     public int CountItems(string name, int quality = -1)
     {
@@ -184,7 +180,6 @@ public partial class Inventory
         return count;
     }
 
-    public bool HaveItem(string name) => CountItems(name) > 0;
 
     public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
     {
@@ -251,12 +246,6 @@ public partial class ObjectDB : MonoBehaviour
         return null;
     }
 
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe recipe in m_recipes)
-            if (recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return recipe;
-        return null;
-    }
 }
 
 public partial class ZNetScene : MonoBehaviour
@@ -317,6 +306,4 @@ public partial class ZNetScene : MonoBehaviour
         UnityEngine.Object.Destroy(go);
     }
 
-    public bool IsAreaReady(Vector3 point) => true;
-    public bool InActiveArea(Vector3 point) => true;
 }

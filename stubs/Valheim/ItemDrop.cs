@@ -140,7 +140,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public long m_crafterID;
         public string m_crafterName = "";
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
-        public float m_lastAttackTime;
 
         public ItemData Clone()
         {
@@ -171,7 +170,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public bool IsTwoHanded() => m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Bow;
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
-        public float GetDurabilityPercentage() { float max = GetMaxDurability(); return max <= 0f ? 1f : Mathf.Clamp01(m_durability / max); }
         public float GetArmor() => GetArmor(m_quality);
         public float GetArmor(int quality) => m_shared.m_armor + Mathf.Max(0, quality - 1) * m_shared.m_armorPerLevel;
         public float GetBaseBlockPower() => GetBaseBlockPower(m_quality);
@@ -221,26 +219,17 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public partial class SharedData
         {
             public string m_name = "";
-            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
             public string m_description = "";
             public int m_maxStackSize = 1;
-            public bool m_autoStack = true;
             public int m_maxQuality = 1;
-            public float m_scaleByQuality;
             public float m_weight = 1f;
             public int m_value;
             public bool m_teleportable = true;
-            public bool m_questItem;
-            public int m_variants;
-            public float m_equipDuration = 1f;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public float m_useDurabilityDrain = 1f;
-            public float m_durabilityDrain;
-            public bool m_destroyBroken = true;
             public bool m_canBeReparied = true;
             public float m_armor = 10f;
             public float m_armorPerLevel = 1f;
@@ -252,10 +241,8 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_blockPower = 10f;
             public float m_blockPowerPerLevel;
             public float m_deflectionForce;
-            public float m_deflectionForcePerLevel;
             public float m_timedBlockBonus = 1.5f;
             public float m_movementModifier;
-            public float m_eitrRegenModifier;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
@@ -266,10 +253,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public Attack m_attack;
             public Attack m_secondaryAttack;
             public string m_ammoType = "";
-            public float m_aiAttackRange = 2f;
-            public float m_aiAttackRangeMin;
-            public float m_aiAttackInterval = 2f;
-            public float m_aiAttackMaxAngle = 5f;
             public string m_setName = "";
             public int m_setSize;
             public StatusEffect m_setStatusEffect;
@@ -278,7 +261,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public StatusEffect m_attackStatusEffect;
             public float m_attackStatusEffectChance = 1f;
             public StatusEffect m_perfectBlockStatusEffect;
-            public GameObject m_attachOverride;
             public PieceTable m_buildPieces;
             public float m_breakChance;
             public float m_upgradeChance;

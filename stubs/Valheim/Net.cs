@@ -34,9 +34,7 @@ public partial class ZNet : MonoBehaviour
     public string GetWorldName() => m_world.m_name;
     public int GetNrOfPlayers() => 1;
     public List<ZNetPeer> GetPeers() => m_peers;
-    public List<ZNetPeer> GetConnectedPeers() => m_peers;
     public ZNetPeer GetServerPeer() => null;
-    public long GetUID() => ZDOMan.GetSessionID();
     public DateTime GetTime() => m_startTime.AddSeconds(Time.timeAsDouble);
     public double GetTimeSeconds() => GetTime().Ticks / 10000000.0;
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -83,7 +81,6 @@ public static partial class ZDOVars
 {
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
-    public static readonly int s_playerName = "playerName".GetStableHashCode();
 }
 
 public partial class ZDO
@@ -179,9 +176,7 @@ public partial class ZDOMan
 public partial class ZNetView : MonoBehaviour
 {
     public bool m_persistent;
-    public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
     public static bool m_forceDisableInit;
     private ZDO m_zdo;
     private Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
@@ -212,7 +207,6 @@ public partial class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
     public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
-    public void ClaimOwnership() { if (m_zdo != null) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO()
     {
         if (m_zdo == null) return;
@@ -226,7 +220,6 @@ public partial class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     // Singleplayer: every target is this process, so the handler runs at once with the local peer as sender.
     public void InvokeRPC(long targetID, string method, params object[] parameters) => InvokeRPC(method, parameters);
@@ -302,14 +295,11 @@ public partial class ZPackage
 
     public ZPackage() { m_writer = new BinaryWriter(m_stream); m_reader = new BinaryReader(m_stream); }
     public ZPackage(byte[] data) : this() { m_writer.Write(data); m_stream.Position = 0; }
-    public ZPackage(string base64) : this(Convert.FromBase64String(base64)) { }
 
     public void Clear() { m_stream.SetLength(0); m_stream.Position = 0; }
     public int Size() => (int)m_stream.Length;
-    public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public string GetBase64() => Convert.ToBase64String(GetArray());
 
     public void Write(int v) => m_writer.Write(v);
     public void Write(uint v) => m_writer.Write(v);

@@ -87,7 +87,6 @@ public partial class MusicMan : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartMusic(string name) { m_currentMusic = name; Debug.Log("MusicMan: start " + name); }
     public void StopMusic() { if (m_currentMusic != null) Debug.Log("MusicMan: stop " + m_currentMusic); m_currentMusic = null; }
-    public string GetCurrentMusic() => m_currentMusic;
 }
 
 public partial class Settings : MonoBehaviour

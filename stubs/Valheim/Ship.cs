@@ -13,9 +13,6 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
     public GameObject m_sailObject;
     public GameObject m_mastObject;
-    public GameObject m_rudderObject;
-    public ShipControlls m_shipControlls;
-    public Transform m_controlGuiPos;
     public float m_sailForceFactor = 0.1f;
     public float m_sailForceOffset;
     public float m_stearForce = 0.5f;
@@ -55,7 +52,6 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
 
     public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
     public Speed GetSpeedSetting() => m_speed;
-    public float GetRudderValue() => m_rudderValue;
 
     public void ApplyControlls(Vector3 dir)
     {
@@ -90,12 +86,6 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     }
 
     private void RPC_Stop(long sender) => m_speed = Speed.Stop;
-
-    public float GetWindAngle()
-    {
-        Vector3 wind = EnvMan.instance != null ? EnvMan.instance.GetWindDir() : Vector3.forward;
-        return -Mathf.Atan2(Vector3.Dot(transform.right, wind), Vector3.Dot(transform.forward, wind)) * Mathf.Rad2Deg;
-    }
 
     // The velocity change the sail gives in one physics step: along the bow, by the share of the wind from behind.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -139,7 +129,6 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     }
 
     public bool HasPlayerOnboard() => m_players.Count > 0;
-    public List<Player> GetPlayers() => m_players;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsPlayerInBoat(long playerID)
@@ -214,6 +203,5 @@ public partial class ShipControlls : MonoBehaviour, Hoverable, Interactable
     }
 
     public Ship GetShip() => m_ship;
-    public Transform GetControlledComponent() => m_ship != null ? m_ship.transform : null;
     public Vector3 GetPosition() => transform.position;
 }

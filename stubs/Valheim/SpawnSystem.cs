@@ -18,21 +18,17 @@ public partial class SpawnSystem : MonoBehaviour
         public bool m_enabled = true;
         public GameObject m_prefab;
         public Heightmap.Biome m_biome = Heightmap.Biome.All;
-        public int m_maxSpawned = 1;
         public float m_spawnInterval = 60f;
         public float m_spawnChance = 100f;
         public float m_spawnDistance = 10f;
         public float m_spawnRadiusMin = 20f;
         public float m_spawnRadiusMax = 40f;
         public string m_requiredGlobalKey = "";
-        public string m_requiredEnvironments = "";
         public string m_requiredPersistentEvent = "";
         public bool m_spawnAtNight = true;
         public bool m_spawnAtDay = true;
         public float m_minAltitude = -1000f;
         public float m_maxAltitude = 1000f;
-        public bool m_inForest = true;
-        public bool m_outsideForest = true;
     }
 
     private void Update()

@@ -9,7 +9,6 @@ public partial class ZoneSystem : MonoBehaviour
     public const float WaterLevel = 30f;
     public static ZoneSystem instance;
     public float m_waterLevel = WaterLevel;
-    public float m_zoneSize = 64f;
     private readonly Dictionary<GlobalKeys, string> m_globalKeysValues = new Dictionary<GlobalKeys, string>();
     private readonly HashSet<string> m_globalKeys = new HashSet<string>();
 
@@ -42,21 +41,8 @@ public partial class ZoneSystem : MonoBehaviour
     public float GetSolidHeight(Vector3 p) => TerrainHeight(p.x, p.z);
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = TerrainHeight(p.x, p.z); return true; }
 
-    public bool GetGroundData(ref Vector3 p, out Vector3 normal, out Heightmap.Biome biome, out Heightmap.BiomeArea biomeArea, out Heightmap hmap)
-    {
-        p.y = TerrainHeight(p.x, p.z);
-        normal = Heightmap.Normal(p.x, p.z);
-        biome = WorldGenerator.BiomeAt(p.x, p.z);
-        biomeArea = Heightmap.BiomeArea.Median;
-        hmap = Heightmap.FindHeightmap(p);
-        return true;
-    }
-
-    public Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + m_zoneSize / 2f) / m_zoneSize), Mathf.FloorToInt((point.z + m_zoneSize / 2f) / m_zoneSize));
-    public Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * m_zoneSize, 0f, id.y * m_zoneSize);
     public bool IsZoneLoaded(Vector3 point) => true;
     public bool IsZoneLoaded(Vector2i zoneID) => true;
-    public bool IsBlocked(Vector3 p) => false;
 
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeysValues.ContainsKey(key);
     public bool GetGlobalKey(GlobalKeys key, out string value) => m_globalKeysValues.TryGetValue(key, out value);
@@ -70,7 +56,6 @@ public partial class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
     public void SetGlobalKey(string name) { m_globalKeys.Add(name.ToLowerInvariant()); Debug.Log("ZoneSystem: global key " + name); }
     public void SetGlobalKey(GlobalKeys key, float value) => m_globalKeysValues[key] = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeysValues.Remove(key);
 }
 
 public partial class Heightmap : MonoBehaviour
@@ -80,9 +65,6 @@ public partial class Heightmap : MonoBehaviour
     {
         None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895
     }
-
-    [Flags]
-    public enum BiomeArea { Edge = 1, Median = 2, Everything = 3 }
 
     private static Heightmap s_terrain;
 
@@ -94,20 +76,8 @@ public partial class Heightmap : MonoBehaviour
     }
 
     public static Biome FindBiome(Vector3 point) => WorldGenerator.BiomeAt(point.x, point.z);
-    public static bool IsLodObject(GameObject go) => false;
 
-    internal static Vector3 Normal(float x, float z)
-    {
-        const float d = 0.5f;
-        float dx = ZoneSystem.TerrainHeight(x + d, z) - ZoneSystem.TerrainHeight(x - d, z);
-        float dz = ZoneSystem.TerrainHeight(x, z + d) - ZoneSystem.TerrainHeight(x, z - d);
-        return new Vector3(-dx, 2f * d, -dz).normalized;
-    }
-
-    public bool IsDistantLod() => false;
     public float GetHeight(Vector3 worldPos) => ZoneSystem.TerrainHeight(worldPos.x, worldPos.z);
-    public bool GetWorldHeight(Vector3 worldPos, out float height) { height = ZoneSystem.TerrainHeight(worldPos.x, worldPos.z); return true; }
-    public Vector3 GetWorldNormal(Vector3 worldPos) => Normal(worldPos.x, worldPos.z);
     public Biome GetBiome(Vector3 point) => FindBiome(point);
 }
 
@@ -164,21 +134,12 @@ public partial class EnvSetup
     public string m_name = "";
     public bool m_default;
     public bool m_isWet;
-    public bool m_isFreezing;
-    public bool m_isFreezingAtNight;
-    public bool m_isCold;
-    public bool m_isColdAtNight;
-    public bool m_alwaysDark;
     public Color m_ambColorNight = Color.white;
     public Color m_ambColorDay = Color.white;
     public Color m_fogColorNight = Color.white;
     public Color m_fogColorMorning = Color.white;
     public Color m_fogColorDay = Color.white;
     public Color m_fogColorEvening = Color.white;
-    public Color m_fogColorSunNight = Color.white;
-    public Color m_fogColorSunMorning = Color.white;
-    public Color m_fogColorSunDay = Color.white;
-    public Color m_fogColorSunEvening = Color.white;
     public float m_fogDensityNight = 0.01f;
     public float m_fogDensityMorning = 0.01f;
     public float m_fogDensityDay = 0.01f;
@@ -189,22 +150,16 @@ public partial class EnvSetup
     public Color m_sunColorEvening = Color.white;
     public float m_lightIntensityDay = 1.2f;
     public float m_lightIntensityNight;
-    public float m_sunAngle = 60f;
     public float m_windMin;
     public float m_windMax = 1f;
     public GameObject m_envObject;
     public GameObject[] m_psystems = new GameObject[0];
-    public bool m_psystemsOutsideOnly;
     public float m_rainCloudAlpha;
     public float m_cloudOpacityNight;
     public float m_cloudOpacityMorning;
     public float m_cloudOpacityDay;
     public float m_cloudOpacityEvening;
     public string m_ambientList = "";
-    public float m_musicMorning;
-    public string m_musicEvening = "";
-    public string m_musicDay = "";
-    public string m_musicNight = "";
 
     public EnvSetup Clone()
     {
@@ -264,7 +219,6 @@ public partial class EnvMan : MonoBehaviour
 
     private EnvSetup GetEnv(string name) => m_environments.Find(e => e.m_name == name);
     public EnvSetup GetCurrentEnvironment() => m_currentEnv;
-    public string GetCurrentEnvironmentName() => m_currentEnv?.m_name ?? "";
     public void AppendEnvironment(EnvSetup env) => m_environments.Add(env);
     public void SetForceEnvironment(string env) { m_forceEnv = env ?? ""; }
     public void ForceInstantEnvironmentSwitch() { Update(); }
@@ -272,10 +226,8 @@ public partial class EnvMan : MonoBehaviour
     public void ResetDebugWind() { m_debugWind = false; UpdateWind(); }
     public Vector3 GetWindDir() => new Vector3(m_wind.x, m_wind.y, m_wind.z);
     public float GetWindIntensity() => m_wind.w;
-    public Vector4 GetWindForce() => m_wind;
     public float GetDayFraction() => (float)(ZNet.instance != null ? ZNet.instance.GetTimeSeconds() % m_dayLengthSec / m_dayLengthSec : 0.5);
     public bool IsNight() { float f = GetDayFraction(); return f < 0.25f || f > 0.75f; }
-    public bool IsDay() => !IsNight();
 }
 
 // Only the keys the mod names, with the game's numbers.
