@@ -112,13 +112,17 @@ public partial class Inventory
                 left -= move;
             }
         }
-        if (left > 0)
+        // The record itself takes the first free slot; any overflow past a full stack goes to copies.
+        ItemDrop.ItemData next = item;
+        while (left > 0)
         {
             Vector2i slot = FindEmptySlot(true);
-            if (slot.x < 0) return false;
-            item.m_stack = left;
-            item.m_gridPos = slot;
-            m_inventory.Add(item);
+            if (slot.x < 0) break;
+            next.m_stack = Math.Min(left, Math.Max(1, item.m_shared.m_maxStackSize));
+            next.m_gridPos = slot;
+            m_inventory.Add(next);
+            left -= next.m_stack;
+            next = item.Clone();
         }
         Changed();
         return true;
@@ -150,8 +154,8 @@ public partial class Inventory
 
     public bool RemoveItem(ItemDrop.ItemData item, int amount)
     {
-        if (amount <= 0 || !m_inventory.Contains(item) || item.m_stack < amount) return false;
-        item.m_stack -= amount;
+        if (amount <= 0 || !m_inventory.Contains(item)) return false;
+        item.m_stack -= Math.Min(item.m_stack, amount);
         if (item.m_stack <= 0) m_inventory.Remove(item);
         Changed();
         return true;
