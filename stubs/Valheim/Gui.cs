@@ -1,6 +1,7 @@
 // Stand-in for Valheim's UI (MessageHud, Chat, Terminal, Console, Minimap, Hud, Menu, InventoryGui): nothing is drawn; what is shown, said, pinned or typed is kept, logged and run.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Globalization;
 using UnityEngine;
 
@@ -14,6 +15,7 @@ public partial class MessageHud : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool insertFront = false)
     {
         text = Localization.instance.Localize(text);
@@ -23,8 +25,6 @@ public partial class MessageHud : MonoBehaviour
         Debug.Log("MessageHud: [" + type + "] " + text);
     }
 
-    public void QueueUnlockMsg(Sprite icon, string topic, string description) => ShowMessage(MessageType.TopLeft, topic + ": " + description, 0, icon);
-    public void ShowBiomeFoundMsg(string text, bool playStinger) => ShowMessage(MessageType.Center, text);
 }
 
 public partial class Terminal : MonoBehaviour
@@ -62,6 +62,7 @@ public partial class Terminal : MonoBehaviour
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
     {
         if (string.IsNullOrWhiteSpace(text)) return;
+        AddString("> " + text.Trim());
         string[] words = text.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (!commands.TryGetValue(words[0], out ConsoleCommand command))
         {
@@ -131,17 +132,6 @@ public partial class Terminal : MonoBehaviour
         public int Length => Args.Length;
         public string this[int i] => Args[i];
 
-        public bool TryParameterInt(int parameterIndex, out int value, int defaultValue = 0)
-        {
-            value = defaultValue;
-            return parameterIndex < Args.Length && int.TryParse(Args[parameterIndex], NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
-        }
-
-        public bool TryParameterFloat(int parameterIndex, out float value, float defaultValue = 0f)
-        {
-            value = defaultValue;
-            return parameterIndex < Args.Length && float.TryParse(Args[parameterIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out value);
-        }
     }
 }
 
@@ -160,19 +150,16 @@ public partial class Console : Terminal
 public partial class Chat : Terminal
 {
     public static Chat instance;
-    public float m_hideDelay = 10f;
-    private float m_hideTimer = 9999f;
     private bool m_focused;
     private readonly List<string> m_npcTexts = new List<string>();
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     public bool HasFocus() => m_focused;
-    public void SetFocus(bool focused) => m_focused = focused;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SendText(Talker.Type type, string text)
     {
-        m_hideTimer = 0f;
         Player player = Player.m_localPlayer;
         AddString("[" + type + "] " + (player != null ? player.GetPlayerName() : "") + ": " + text);
     }
@@ -228,7 +215,6 @@ public partial class Hud : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
-    public static bool IsPieceSelectionVisible() => false;
 }
 
 public partial class Menu : MonoBehaviour
@@ -287,6 +273,7 @@ public partial class InventoryGui : MonoBehaviour
         m_craftRecipe = null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoCrafting(Player player)
     {
         if (m_craftRecipe == null || m_craftRecipe.m_item == null) return;
@@ -317,6 +304,7 @@ public partial class InventoryGui : MonoBehaviour
         player.Message(MessageHud.MessageType.TopLeft, "$msg_crafted " + m_craftRecipe.m_item.m_itemData.m_shared.m_name, m_craftRecipe.m_amount);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnRightClickItem(ItemDrop.ItemData item)
     {
         Player player = Player.m_localPlayer;

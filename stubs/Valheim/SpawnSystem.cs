@@ -1,6 +1,7 @@
 // Stand-in for Valheim's SpawnSystem: spawns the listed creatures near the local player at their intervals on good ground.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class SpawnSystem : MonoBehaviour
@@ -17,21 +18,17 @@ public partial class SpawnSystem : MonoBehaviour
         public bool m_enabled = true;
         public GameObject m_prefab;
         public Heightmap.Biome m_biome = Heightmap.Biome.All;
-        public int m_maxSpawned = 1;
         public float m_spawnInterval = 60f;
         public float m_spawnChance = 100f;
         public float m_spawnDistance = 10f;
         public float m_spawnRadiusMin = 20f;
         public float m_spawnRadiusMax = 40f;
         public string m_requiredGlobalKey = "";
-        public string m_requiredEnvironments = "";
         public string m_requiredPersistentEvent = "";
         public bool m_spawnAtNight = true;
         public bool m_spawnAtDay = true;
         public float m_minAltitude = -1000f;
         public float m_maxAltitude = 1000f;
-        public bool m_inForest = true;
-        public bool m_outsideForest = true;
     }
 
     private void Update()
@@ -42,6 +39,7 @@ public partial class SpawnSystem : MonoBehaviour
             if (list != null) UpdateSpawnList(list.m_spawners, ZNet.instance.GetTime(), false, false);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateSpawnList(List<SpawnData> spawners, DateTime currentTime, bool eventSpawners, bool forceSpawn)
     {
         Player player = Player.m_localPlayer;
@@ -59,6 +57,7 @@ public partial class SpawnSystem : MonoBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool IsSpawnPointGood(SpawnData spawn, ref Vector3 spawnPoint)
     {
         spawnPoint.y = ZoneSystem.TerrainHeight(spawnPoint.x, spawnPoint.z);
@@ -70,6 +69,7 @@ public partial class SpawnSystem : MonoBehaviour
         return night ? spawn.m_spawnAtNight : spawn.m_spawnAtDay;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner)
     {
         GameObject spawned = Instantiate(critter.m_prefab, spawnPoint, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
