@@ -1,7 +1,5 @@
 // Stand-in only (no Jotunn counterpart): the host raises the game's start here, and Jotunn's managers register the mod's content in Jotunn's order.
 using System;
-using System.Collections.Generic;
-using System.Reflection;
 using BepInEx.Logging;
 using Jotunn.Entities;
 using Jotunn.Managers;
@@ -52,7 +50,6 @@ namespace Jotunn
                 Log.LogWarning("No ZNetScene: custom prefabs not registered");
                 return;
             }
-            var named = typeof(ZNetScene).GetField("m_namedPrefabs", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(scene) as IDictionary<int, GameObject>;
             foreach (CustomPrefab custom in PrefabManager.Instance.Prefabs.Values)
             {
                 GameObject prefab = custom.Prefab;
@@ -64,7 +61,7 @@ namespace Jotunn
                     continue;
                 }
                 scene.m_prefabs.Add(prefab);
-                if (named != null) named[prefab.name.GetStableHashCode()] = prefab;
+                scene.m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
             }
         }
 
@@ -87,7 +84,7 @@ namespace Jotunn
                 }
                 db.m_items.Add(item.ItemPrefab);
             }
-            UpdateRegisters(db);
+            db.UpdateRegisters();
             foreach (CustomRecipe recipe in ItemManager.Instance.Recipes)
             {
                 recipe.Config.Resolve(recipe.Recipe);
@@ -95,7 +92,7 @@ namespace Jotunn
             }
             foreach (CustomStatusEffect effect in ItemManager.Instance.StatusEffects)
                 if (effect.StatusEffect && !db.m_StatusEffects.Contains(effect.StatusEffect)) db.m_StatusEffects.Add(effect.StatusEffect);
-            UpdateRegisters(db);
+            db.UpdateRegisters();
         }
 
         private static void RegisterPieces()
@@ -109,12 +106,6 @@ namespace Jotunn
                 if (!table) Log.LogWarning("Piece table " + piece.PieceTable + " not found for " + piece.PiecePrefab.name);
                 else if (!table.m_pieces.Contains(piece.PiecePrefab)) table.m_pieces.Add(piece.PiecePrefab);
             }
-        }
-
-        // ObjectDB rebuilds its lookups (the game's private UpdateRegisters) after items and effects are added.
-        private static void UpdateRegisters(ObjectDB db)
-        {
-            typeof(ObjectDB).GetMethod("UpdateRegisters", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(db, null);
         }
 
         // A piece table is named by its tool item ("Hammer") or by its own name ("_HammerPieceTable").
