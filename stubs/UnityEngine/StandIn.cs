@@ -33,12 +33,12 @@ namespace UnityEngine
             {
                 RunStarts();
                 Call("FixedUpdate");
-                Coroutines.Resume(Coroutines.Phase.Fixed);
                 Time.EndFixedStep();
             }
             Coroutines.Resume(Coroutines.Phase.Update);
             Call("LateUpdate");
             Call("OnGUI");
+            Event.current = null; // a fresh Repaint event for the next frame
             Coroutines.Resume(Coroutines.Phase.EndOfFrame);
             ProcessDestroys(false);
             Input.EndFrame();
@@ -63,7 +63,12 @@ namespace UnityEngine
         public static void SetKey(KeyCode key, bool held) => Input.Set(key, held);
 
         // Marks a GameObject hierarchy as an asset (a prefab outside the scene): no life cycle, not found by Find*.
-        public static void MakeAsset(GameObject go) => go.isAsset = true;
+        public static void MakeAsset(GameObject go)
+        {
+            bool before = Live(go);
+            go.isAsset = true;
+            ActivityChanged(go, before);
+        }
 
         internal static void Register(Object o)
         {

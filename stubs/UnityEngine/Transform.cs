@@ -4,12 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space
-    {
-        World = 0,
-        Self = 1
-    }
-
     public partial class Transform : Component, IEnumerable
     {
         internal Transform parentTransform;
@@ -33,8 +27,6 @@ namespace UnityEngine
             foreach (Transform c in children) c.parentTransform = this;
             other.children.Clear();
         }
-
-        public bool hasChanged { get; set; } = true;
 
         public Transform parent
         {
@@ -62,7 +54,7 @@ namespace UnityEngine
                 Vector3 ps = parent == null ? Vector3.one : parent.lossyScale;
                 localScl = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             }
-            hasChanged = true;
+            if (!worldPositionStays && this is RectTransform rect) rect.Apply();
             StandIn.ActivityChanged(gameObject, before);
         }
 
@@ -71,19 +63,19 @@ namespace UnityEngine
         public Vector3 localPosition
         {
             get { return localPos; }
-            set { localPos = value; hasChanged = true; }
+            set { localPos = value; }
         }
 
         public Quaternion localRotation
         {
             get { return localRot; }
-            set { localRot = value; hasChanged = true; }
+            set { localRot = value; }
         }
 
         public Vector3 localScale
         {
             get { return localScl; }
-            set { localScl = value; hasChanged = true; }
+            set { localScl = value; }
         }
 
         public Vector3 position
@@ -112,23 +104,11 @@ namespace UnityEngine
 
         public Vector3 lossyScale => parentTransform == null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);
 
-        public Vector3 forward
-        {
-            get { return rotation * Vector3.forward; }
-            set { rotation = Quaternion.LookRotation(value); }
-        }
+        public Vector3 forward => rotation * Vector3.forward;
 
-        public Vector3 right
-        {
-            get { return rotation * Vector3.right; }
-            set { rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        }
+        public Vector3 right => rotation * Vector3.right;
 
-        public Vector3 up
-        {
-            get { return rotation * Vector3.up; }
-            set { rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        }
+        public Vector3 up => rotation * Vector3.up;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -147,8 +127,6 @@ namespace UnityEngine
             return parentTransform == null ? v : parentTransform.TransformPoint(v);
         }
 
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
-
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             if (parentTransform != null) p = parentTransform.InverseTransformPoint(p);
@@ -156,8 +134,6 @@ namespace UnityEngine
         }
 
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
 
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
@@ -185,55 +161,9 @@ namespace UnityEngine
         {
             localPos = localPosition;
             localRot = localRotation;
-            hasChanged = true;
         }
 
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation)
-        {
-            position = this.position;
-            rotation = this.rotation;
-        }
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
-
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = localRot * q;
-            else rotation = q * rotation;
-        }
-
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) localRotation = localRot * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-
-        public void Translate(Vector3 translation, Space relativeTo = Space.Self)
-        {
-            position = relativeTo == Space.Self ? position + TransformDirection(translation) : position + translation;
-        }
-
-        public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
+        public void Rotate(float xAngle, float yAngle, float zAngle) => localRotation = localRot * Quaternion.Euler(xAngle, yAngle, zAngle);
 
         public int childCount => children.Count;
 
@@ -270,55 +200,112 @@ namespace UnityEngine
             return false;
         }
 
-        public void DetachChildren()
-        {
-            foreach (Transform c in children.ToArray()) c.SetParent(null, true);
-        }
-
-        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
-
-        public void SetSiblingIndex(int index)
+        public void SetAsLastSibling()
         {
             if (parentTransform == null) return;
-            List<Transform> list = parentTransform.children;
-            list.Remove(this);
-            list.Insert(System.Math.Clamp(index, 0, list.Count), this);
+            parentTransform.children.Remove(this);
+            parentTransform.children.Add(this);
         }
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     }
 
     public partial class RectTransform : Transform
     {
+        private Vector2 min = new Vector2(0.5f, 0.5f), max = new Vector2(0.5f, 0.5f), pivotPoint = new Vector2(0.5f, 0.5f), position2, size;
+
         internal RectTransform()
         {
         }
 
-        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMin
+        {
+            get { return min; }
+            set { min = value; Apply(); }
+        }
 
-        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMax
+        {
+            get { return max; }
+            set { max = value; Apply(); }
+        }
 
-        public Vector2 offsetMin { get; set; }
+        public Vector2 pivot
+        {
+            get { return pivotPoint; }
+            set { pivotPoint = value; Apply(); }
+        }
 
-        public Vector2 offsetMax { get; set; }
+        public Vector2 anchoredPosition
+        {
+            get { return position2; }
+            set { position2 = value; Apply(); }
+        }
 
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 sizeDelta
+        {
+            get { return size; }
+            set { size = value; Apply(); }
+        }
 
-        // The size follows the parent's rect through the anchors; a root rect spans the screen.
+        public Vector2 offsetMin
+        {
+            get { return position2 - size * pivotPoint; }
+            set
+            {
+                Vector2 d = value - offsetMin;
+                size -= d;
+                position2 += d * (Vector2.one - pivotPoint);
+                Apply();
+            }
+        }
+
+        public Vector2 offsetMax
+        {
+            get { return position2 + size * (Vector2.one - pivotPoint); }
+            set
+            {
+                Vector2 d = value - offsetMax;
+                size += d;
+                position2 += d * pivotPoint;
+                Apply();
+            }
+        }
+
+        // The size follows the parent's rect through the anchors; a rect without a RectTransform parent spans the screen.
         public Rect rect
         {
             get
             {
-                var p = parent as RectTransform;
-                float pw = p != null ? p.rect.width : Screen.width, ph = p != null ? p.rect.height : Screen.height;
-                float w = pw * (anchorMax.x - anchorMin.x) + offsetMax.x - offsetMin.x;
-                float h = ph * (anchorMax.y - anchorMin.y) + offsetMax.y - offsetMin.y;
-                return new Rect(-pivot.x * w, -pivot.y * h, w, h);
+                Rect p = ParentRect();
+                float w = p.width * (max.x - min.x) + size.x, h = p.height * (max.y - min.y) + size.y;
+                return new Rect(-pivotPoint.x * w, -pivotPoint.y * h, w, h);
             }
+        }
+
+        private Rect ParentRect() => parent is RectTransform p ? p.rect : new Rect(0f, 0f, Screen.width, Screen.height);
+
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            Rect r = rect;
+            fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
+            fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
+            fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
+            fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
+        }
+
+        // Places the rect inside its parent's rect as Unity's layout does, then re-places the child rects.
+        internal void Apply()
+        {
+            if (parent is RectTransform)
+            {
+                Rect p = ParentRect();
+                float x = p.x + p.width * (min.x + (max.x - min.x) * pivotPoint.x) + position2.x;
+                float y = p.y + p.height * (min.y + (max.y - min.y) * pivotPoint.y) + position2.y;
+                localPosition = new Vector3(x, y, localPosition.z);
+            }
+            foreach (Transform c in children)
+                if (c is RectTransform r) r.Apply();
         }
     }
 }

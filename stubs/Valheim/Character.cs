@@ -50,11 +50,22 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     protected virtual void Awake()
     {
         s_characters.Add(this);
-        m_body = GetComponent<Rigidbody>();
-        m_animator = GetComponentInChildren<Animator>();
-        m_zanim = GetComponent<ZSyncAnimation>();
-        m_nview = GetComponent<ZNetView>();
+        CacheComponents();
         m_seman = new SEMan(this, m_nview);
+    }
+
+    // Components added after this one are picked up at Start.
+    protected virtual void Start()
+    {
+        CacheComponents();
+    }
+
+    protected virtual void CacheComponents()
+    {
+        m_body = m_body ? m_body : GetComponent<Rigidbody>();
+        m_animator = m_animator ? m_animator : GetComponentInChildren<Animator>();
+        m_zanim = m_zanim ? m_zanim : GetComponent<ZSyncAnimation>();
+        m_nview = m_nview ? m_nview : GetComponent<ZNetView>();
     }
 
     protected virtual void OnDestroy()
@@ -66,11 +77,6 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     {
         ZDO zdo = m_nview ? m_nview.GetZDO() : null;
         return zdo != null ? zdo.m_uid : ZDOID.None;
-    }
-
-    public ZNetView GetNView()
-    {
-        return m_nview;
     }
 
     public virtual bool IsPlayer()
@@ -113,11 +119,6 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         return m_seman;
     }
 
-    public int GetLevel()
-    {
-        return 1;
-    }
-
     public Vector3 GetCenterPoint()
     {
         return transform.position + Vector3.up;
@@ -158,12 +159,6 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             m_currentHealth = health;
         }
-    }
-
-    public float GetHealthPercentage()
-    {
-        float max = GetMaxHealth();
-        return max > 0f ? GetHealth() / max : 0f;
     }
 
     public void Heal(float hp, bool showText = true)
@@ -212,6 +207,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
         hit.m_damage.ApplyModifiers(GetDamageModifiers());
         hit.ApplyArmor(GetBodyArmor());
+        (this as Player)?.DamageArmorDurability(hit);
         if (hit.m_statusEffectHash != 0 && m_seman != null)
         {
             m_seman.AddStatusEffect(hit.m_statusEffectHash, true, 0, 0f);
@@ -304,7 +300,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
 
     public bool IsSwimming()
     {
-        return !m_groundContact && GetWaterLevel() - transform.position.y > m_swimDepth;
+        return !m_groundContact && GetWaterLevel() - transform.position.y > m_swimDepth - 0.2f;
     }
 
     public bool IsOnGround()
@@ -389,6 +385,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
             return;
         }
         float dt = Time.fixedDeltaTime;
+        m_seman?.Update(dt);
         UpdateGroundContact(dt);
         UpdateMotion(dt);
     }
@@ -402,7 +399,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         m_lastGroundCollider = null;
         foreach (RaycastHit hit in Physics.RaycastAll(p + Vector3.up * 0.5f, Vector3.down, 0.65f))
         {
-            if (hit.collider && !hit.collider.isTrigger && !hit.collider.transform.IsChildOf(transform))
+            if (hit.collider && !hit.collider.isTrigger && hit.collider.gameObject.layer != Physics.WaterLayer && !hit.collider.transform.IsChildOf(transform))
             {
                 contact = true;
                 m_lastGroundCollider = hit.collider;
@@ -420,7 +417,9 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
             if (fall > 4f && !InWater() && !IsDebugFlying())
             {
                 HitData hit = new HitData();
-                hit.m_damage.m_damage = Mathf.Clamp01((fall - 4f) / 16f) * 100f;
+                float damage = Mathf.Clamp01((fall - 4f) / 16f) * 100f;
+                m_seman?.ModifyFallDamage(damage, ref damage);
+                hit.m_damage.m_damage = damage;
                 hit.m_point = transform.position;
                 hit.m_dir = Vector3.up;
                 Damage(hit);
@@ -429,6 +428,13 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         if (contact || IsSwimming())
         {
             m_maxAirAltitude = contact ? -10000f : transform.position.y;
+        }
+        float maxFall = m_seman != null ? m_seman.GetMaxFallSpeed() : 0f;
+        if (!contact && maxFall > 0f && m_body && m_body.linearVelocity.y < -maxFall)
+        {
+            Vector3 v = m_body.linearVelocity;
+            m_body.linearVelocity = new Vector3(v.x, -maxFall, v.z);
+            m_maxAirAltitude = transform.position.y;
         }
         m_groundContact = contact;
     }
@@ -445,16 +451,29 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
     }
 
+    // A swimmer floats with the head out: the body is held at the swim depth below the surface.
     private void UpdateSwimming(float dt)
     {
         ApplyMove(m_swimSpeed);
+        if (m_body)
+        {
+            m_body.useGravity = false;
+            Vector3 v = m_body.linearVelocity;
+            float target = GetWaterLevel() - m_swimDepth;
+            m_body.linearVelocity = new Vector3(v.x, Mathf.Clamp((target - transform.position.y) * 2f, -3f, 3f), v.z);
+        }
         m_zanim?.SetBool("inWater", true);
     }
 
     private void UpdateWalking(float dt)
     {
         float speed = m_crouchToggled ? m_crouchSpeed : m_run ? m_runSpeed : m_speed;
+        m_seman?.ModifySpeed(speed, ref speed);
         ApplyMove(speed);
+        if (m_body)
+        {
+            m_body.useGravity = true;
+        }
         m_zanim?.SetBool("inWater", false);
     }
 

@@ -20,11 +20,12 @@ public partial class Humanoid : Character
     protected Attack m_currentAttack;
     protected VisEquipment m_visEquipment;
     protected float m_lastCombatTimer = 999f;
+    private readonly HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
 
-    protected override void Awake()
+    protected override void CacheComponents()
     {
-        base.Awake();
-        m_visEquipment = GetComponent<VisEquipment>();
+        base.CacheComponents();
+        m_visEquipment = m_visEquipment ? m_visEquipment : GetComponent<VisEquipment>();
     }
 
     public Inventory GetInventory()
@@ -45,16 +46,6 @@ public partial class Humanoid : Character
         return m_unarmedWeapon ? m_unarmedWeapon.m_itemData : null;
     }
 
-    public ItemDrop.ItemData GetRightItem()
-    {
-        return m_rightItem;
-    }
-
-    public ItemDrop.ItemData GetLeftItem()
-    {
-        return m_leftItem;
-    }
-
     public ItemDrop.ItemData GetAmmoItem()
     {
         return m_ammoItem;
@@ -68,6 +59,12 @@ public partial class Humanoid : Character
             inventory = m_inventory;
         }
         if (item == null || !inventory.ContainsItem(item))
+        {
+            return;
+        }
+        GameObject hover = (this as Player)?.GetHoverObject();
+        Interactable target = hover ? hover.GetComponentInParent<Interactable>() : null;
+        if (target != null && target.UseItem(this, item))
         {
             return;
         }
@@ -209,14 +206,6 @@ public partial class Humanoid : Character
         SetupEquipment();
     }
 
-    public void UnequipAllItems()
-    {
-        foreach (ItemDrop.ItemData item in GetEquippedItems())
-        {
-            UnequipItem(item, false);
-        }
-    }
-
     public bool IsItemEquipped(ItemDrop.ItemData item)
     {
         return item != null && (m_rightItem == item || m_leftItem == item || m_helmetItem == item || m_chestItem == item
@@ -251,6 +240,7 @@ public partial class Humanoid : Character
 
     protected virtual void SetupEquipment()
     {
+        UpdateEquipmentStatusEffects();
         if (!m_visEquipment)
         {
             return;
@@ -261,6 +251,48 @@ public partial class Humanoid : Character
         m_visEquipment.SetChestItem(m_chestItem != null && m_chestItem.m_dropPrefab ? m_chestItem.m_dropPrefab.name : "");
         m_visEquipment.SetLegItem(m_legItem != null && m_legItem.m_dropPrefab ? m_legItem.m_dropPrefab.name : "");
         m_visEquipment.SetShoulderItem(m_shoulderItem != null && m_shoulderItem.m_dropPrefab ? m_shoulderItem.m_dropPrefab.name : "");
+    }
+
+    // Equipped items grant their equip effect; a full set (m_setSize pieces of one m_setName) grants its set effect.
+    private void UpdateEquipmentStatusEffects()
+    {
+        if (m_seman == null)
+        {
+            return;
+        }
+        HashSet<StatusEffect> wanted = new HashSet<StatusEffect>();
+        Dictionary<string, int> sets = new Dictionary<string, int>();
+        foreach (ItemDrop.ItemData item in GetEquippedItems())
+        {
+            if (item.m_shared.m_equipStatusEffect)
+            {
+                wanted.Add(item.m_shared.m_equipStatusEffect);
+            }
+            if (!string.IsNullOrEmpty(item.m_shared.m_setName))
+            {
+                sets.TryGetValue(item.m_shared.m_setName, out int count);
+                sets[item.m_shared.m_setName] = ++count;
+                if (item.m_shared.m_setStatusEffect && count >= item.m_shared.m_setSize)
+                {
+                    wanted.Add(item.m_shared.m_setStatusEffect);
+                }
+            }
+        }
+        foreach (StatusEffect se in new List<StatusEffect>(m_equipmentStatusEffects))
+        {
+            if (!wanted.Contains(se))
+            {
+                m_seman.RemoveStatusEffect(se.NameHash(), false);
+                m_equipmentStatusEffects.Remove(se);
+            }
+        }
+        foreach (StatusEffect se in wanted)
+        {
+            if (m_equipmentStatusEffects.Add(se))
+            {
+                m_seman.AddStatusEffect(se, false, 0, 0f);
+            }
+        }
     }
 
     // Puts the hand items away (into the hidden slots); true when something was hidden.
@@ -363,7 +395,7 @@ public partial class Humanoid : Character
             return false;
         }
         attack = attack.Clone();
-        if (!attack.Start(this, m_body, m_zanim, null, m_visEquipment, weapon, m_currentAttack, m_lastCombatTimer, 1f))
+        if (!attack.Start(this, m_body, m_zanim, null, m_visEquipment, weapon, m_currentAttack, m_lastCombatTimer, GetAttackDrawPercentage()))
         {
             return false;
         }
@@ -380,7 +412,7 @@ public partial class Humanoid : Character
         {
             return false;
         }
-        float power = shield.GetBlockPower(GetSkillFactor(Skills.SkillType.Blocking));
+        float power = shield.GetBaseBlockPower() * (1f + GetSkillFactor(Skills.SkillType.Blocking) * 0.5f);
         float total = hit.m_damage.GetTotalBlockableDamage();
         if (total <= 0f)
         {
@@ -390,6 +422,11 @@ public partial class Humanoid : Character
         hit.m_damage.Modify(left / total);
         ApplyDamage(hit, true, false, HitData.DamageModifier.Normal);
         return true;
+    }
+
+    public virtual float GetAttackDrawPercentage()
+    {
+        return 1f;
     }
 
     public virtual bool IsBlocking()

@@ -22,10 +22,8 @@ public partial class Inventory
     }
 
     public string GetName() => m_name;
-    public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public int NrOfItems() => m_inventory.Count;
     public float GetTotalWeight() => m_totalWeight;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
@@ -60,7 +58,6 @@ public partial class Inventory
     }
 
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
 
     private int FreeStackSpace(string name, int quality)
     {
@@ -115,13 +112,17 @@ public partial class Inventory
                 left -= move;
             }
         }
-        if (left > 0)
+        // The record itself takes the first free slot; any overflow past a full stack goes to copies.
+        ItemDrop.ItemData next = item;
+        while (left > 0)
         {
             Vector2i slot = FindEmptySlot(true);
-            if (slot.x < 0) return false;
-            item.m_stack = left;
-            item.m_gridPos = slot;
-            m_inventory.Add(item);
+            if (slot.x < 0) break;
+            next.m_stack = Math.Min(left, Math.Max(1, item.m_shared.m_maxStackSize));
+            next.m_gridPos = slot;
+            m_inventory.Add(next);
+            left -= next.m_stack;
+            next = item.Clone();
         }
         Changed();
         return true;
@@ -153,8 +154,8 @@ public partial class Inventory
 
     public bool RemoveItem(ItemDrop.ItemData item, int amount)
     {
-        if (amount <= 0 || !m_inventory.Contains(item) || item.m_stack < amount) return false;
-        item.m_stack -= amount;
+        if (amount <= 0 || !m_inventory.Contains(item)) return false;
+        item.m_stack -= Math.Min(item.m_stack, amount);
         if (item.m_stack <= 0) m_inventory.Remove(item);
         Changed();
         return true;
@@ -174,7 +175,6 @@ public partial class Inventory
         Changed();
     }
 
-    public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
 
     public int CountItems(string name, int quality = -1)
     {
@@ -184,7 +184,6 @@ public partial class Inventory
         return count;
     }
 
-    public bool HaveItem(string name) => CountItems(name) > 0;
 
     public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
     {
@@ -251,12 +250,6 @@ public partial class ObjectDB : MonoBehaviour
         return null;
     }
 
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe recipe in m_recipes)
-            if (recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return recipe;
-        return null;
-    }
 }
 
 public partial class ZNetScene : MonoBehaviour
@@ -317,6 +310,4 @@ public partial class ZNetScene : MonoBehaviour
         UnityEngine.Object.Destroy(go);
     }
 
-    public bool IsAreaReady(Vector3 point) => true;
-    public bool InActiveArea(Vector3 point) => true;
 }

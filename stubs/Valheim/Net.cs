@@ -1,6 +1,7 @@
 // Stand-in for Valheim's network layer (ZNet, ZNetPeer, ZNetView, ZDO, ZDOID, ZDOMan, ZDOVars, ZRoutedRpc, ZPackage): a local singleplayer server that keeps data and delivers RPCs in-process.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
@@ -8,15 +9,10 @@ using UnityEngine;
 public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
-    public World m_world = new World();
+    private static World m_world = new World("StandInWorld", 1L);
     private List<string> m_adminList = new List<string>();
-    private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
-    private readonly DateTime m_startTime = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
-    public partial class World
-    {
-        public string m_name = "StandInWorld";
-        public long m_uid = "StandInWorld".GetStableHashCode();
-    }
+    private List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    private static readonly DateTime m_startTime = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
 
     private void Awake()
     {
@@ -25,7 +21,12 @@ public partial class ZNet : MonoBehaviour
         if (ZRoutedRpc.instance == null) new ZRoutedRpc();
     }
     private void OnDestroy() { if (instance == this) instance = null; }
-    public void SetWorld(string name, long uid) { m_world.m_name = name; m_world.m_uid = uid; }
+    // The host names the world before the ZNet object is created; here every world is a local, closed server.
+    public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
+    {
+        m_world = world ?? m_world;
+    }
+
     public bool IsServer() => true;
     public bool IsDedicated() => false;
     public static bool IsOpenServer() => false;
@@ -33,12 +34,23 @@ public partial class ZNet : MonoBehaviour
     public string GetWorldName() => m_world.m_name;
     public int GetNrOfPlayers() => 1;
     public List<ZNetPeer> GetPeers() => m_peers;
-    public List<ZNetPeer> GetConnectedPeers() => m_peers;
     public ZNetPeer GetServerPeer() => null;
-    public long GetUID() => ZDOMan.GetSessionID();
     public DateTime GetTime() => m_startTime.AddSeconds(Time.timeAsDouble);
     public double GetTimeSeconds() => GetTime().Ticks / 10000000.0;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shutdown() { Debug.Log("ZNet: shutdown"); }
+}
+
+public partial class World
+{
+    public string m_name;
+    public long m_uid;
+
+    public World(string name, long uid)
+    {
+        m_name = name;
+        m_uid = uid;
+    }
 }
 
 public partial class ZNetPeer
@@ -69,7 +81,6 @@ public static partial class ZDOVars
 {
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
-    public static readonly int s_playerName = "playerName".GetStableHashCode();
 }
 
 public partial class ZDO
@@ -165,9 +176,7 @@ public partial class ZDOMan
 public partial class ZNetView : MonoBehaviour
 {
     public bool m_persistent;
-    public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
     public static bool m_forceDisableInit;
     private ZDO m_zdo;
     private Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
@@ -186,11 +195,18 @@ public partial class ZNetView : MonoBehaviour
     }
     private void OnDestroy() { ResetZDO(); }
 
+    // The owner keeps the ZDO at the object's pose, as the game's transform sync does.
+    private void LateUpdate()
+    {
+        if (m_zdo == null || !m_zdo.IsOwner()) return;
+        m_zdo.SetPosition(transform.position);
+        m_zdo.SetRotation(transform.rotation);
+    }
+
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
     public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
-    public void ClaimOwnership() { if (m_zdo != null) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO()
     {
         if (m_zdo == null) return;
@@ -204,18 +220,13 @@ public partial class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     // Singleplayer: every target is this process, so the handler runs at once with the local peer as sender.
-    public void InvokeRPC(long targetID, string method, params object[] parameters) => Deliver(method, parameters);
-    public void InvokeRPC(string method, params object[] parameters) => Deliver(method, parameters);
-    private void Deliver(string method, object[] parameters)
+    public void InvokeRPC(long targetID, string method, params object[] parameters) => InvokeRPC(method, parameters);
+
+    public void InvokeRPC(string method, params object[] parameters)
     {
-        if (!m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f)) return;
-        object[] args = new object[parameters.Length + 1];
-        args[0] = ZDOMan.GetSessionID();
-        Array.Copy(parameters, 0, args, 1, parameters.Length);
-        ZRoutedRpc.Invoke(f, args);
+        if (m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f)) ZRoutedRpc.Deliver(method, f, parameters);
     }
 }
 
@@ -239,22 +250,40 @@ public partial class ZRoutedRpc
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
-        if (!m_functions.TryGetValue(methodName.GetStableHashCode(), out Delegate f)) return;
-        // Each argument makes a round trip through a package, as it would over the wire.
-        var pkg = new ZPackage();
-        foreach (object p in parameters) pkg.WriteObject(p);
-        pkg.SetPos(0);
-        ParameterInfo[] info = f.Method.GetParameters();
-        object[] args = new object[info.Length];
-        args[0] = ZDOMan.GetSessionID();
-        for (int i = 1; i < info.Length; i++) args[i] = pkg.ReadObject(info[i].ParameterType);
-        Invoke(f, args);
+        if (m_functions.TryGetValue(methodName.GetStableHashCode(), out Delegate f)) Deliver(methodName, f, parameters);
     }
 
-    internal static void Invoke(Delegate f, object[] args)
+    // Each argument makes a round trip through a package as the handler's parameter type, as it would over the wire;
+    // the sender is the local peer.
+    internal static void Deliver(string name, Delegate f, object[] parameters)
     {
+        ParameterInfo[] info = f.Method.GetParameters();
+        if (parameters.Length != info.Length - 1)
+        {
+            Debug.LogWarning("RPC " + name + ": " + parameters.Length + " arguments for " + (info.Length - 1) + " parameters");
+            return;
+        }
+        object[] args = new object[info.Length];
+        args[0] = ZDOMan.GetSessionID();
+        try
+        {
+            var pkg = new ZPackage();
+            for (int i = 1; i < info.Length; i++)
+            {
+                object p = parameters[i - 1];
+                Type t = info[i].ParameterType;
+                pkg.WriteObject(p is IConvertible && !t.IsInstanceOfType(p) ? Convert.ChangeType(p, t) : p);
+            }
+            pkg.SetPos(0);
+            for (int i = 1; i < info.Length; i++) args[i] = pkg.ReadObject(info[i].ParameterType);
+        }
+        catch (Exception e) when (e is ArgumentException || e is InvalidCastException || e is FormatException)
+        {
+            Debug.LogWarning("RPC " + name + ": bad arguments: " + e.Message);
+            return;
+        }
         try { f.DynamicInvoke(args); }
-        catch (TargetInvocationException e) { Debug.LogError("RPC " + f.Method.Name + " failed: " + e.InnerException); }
+        catch (TargetInvocationException e) { Debug.LogError("RPC " + name + " failed: " + e.InnerException); }
     }
 }
 
@@ -266,14 +295,11 @@ public partial class ZPackage
 
     public ZPackage() { m_writer = new BinaryWriter(m_stream); m_reader = new BinaryReader(m_stream); }
     public ZPackage(byte[] data) : this() { m_writer.Write(data); m_stream.Position = 0; }
-    public ZPackage(string base64) : this(Convert.FromBase64String(base64)) { }
 
     public void Clear() { m_stream.SetLength(0); m_stream.Position = 0; }
     public int Size() => (int)m_stream.Length;
-    public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public string GetBase64() => Convert.ToBase64String(GetArray());
 
     public void Write(int v) => m_writer.Write(v);
     public void Write(uint v) => m_writer.Write(v);
@@ -323,6 +349,7 @@ public partial class ZPackage
             case Quaternion v: Write(v); break;
             case ZDOID v: Write(v); break;
             case ZPackage v: Write(v); break;
+            case HitData v: { ZPackage self = this; v.Serialize(ref self); break; }
             default: throw new ArgumentException("ZPackage can't write " + (o == null ? "null" : o.GetType().Name));
         }
     }
@@ -343,6 +370,7 @@ public partial class ZPackage
         if (t == typeof(Quaternion)) return ReadQuaternion();
         if (t == typeof(ZDOID)) return ReadZDOID();
         if (t == typeof(ZPackage)) return ReadPackage();
+        if (t == typeof(HitData)) { var hit = new HitData(); ZPackage self = this; hit.Deserialize(ref self); return hit; }
         throw new ArgumentException("ZPackage can't read " + t.Name);
     }
 }

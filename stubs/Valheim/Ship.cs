@@ -1,6 +1,7 @@
 // Stand-in for Valheim's Ship and ShipControlls: a boat driven by its speed setting, the wind in its sail and the helm's rudder.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public interface IMonoUpdater
@@ -12,18 +13,15 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
     public GameObject m_sailObject;
     public GameObject m_mastObject;
-    public GameObject m_rudderObject;
-    public ShipControlls m_shipControlls;
-    public Transform m_controlGuiPos;
     public float m_sailForceFactor = 0.1f;
     public float m_sailForceOffset;
     public float m_stearForce = 0.5f;
     public float m_stearVelForceFactor = 0.1f;
-    public float m_backwardForce = 50f;
+    public float m_backwardForce = 2f;
     public float m_rudderSpeed = 0.5f;
     public float m_waterImpactDamage = 10f;
     public float m_upsideDownDmg = 20f;
-    public float m_damping = 0.05f;
+    public float m_damping = 0.5f;
     public bool m_ashlandsReady;
     public Vector3 m_deckSize = new Vector3(3f, 4f, 10f);
     public Rigidbody m_body;
@@ -54,7 +52,6 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
 
     public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
     public Speed GetSpeedSetting() => m_speed;
-    public float GetRudderValue() => m_rudderValue;
 
     public void ApplyControlls(Vector3 dir)
     {
@@ -66,10 +63,12 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
         m_rudderValue = Mathf.Clamp(m_rudderValue + dir.x * m_rudderSpeed * Time.fixedDeltaTime, -1f, 1f);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Forward() { if (m_nview != null) m_nview.InvokeRPC("Forward"); else RPC_Forward(0L); }
     public void Backward() { if (m_nview != null) m_nview.InvokeRPC("Backward"); else RPC_Backward(0L); }
     public void Stop() { if (m_nview != null) m_nview.InvokeRPC("Stop"); else RPC_Stop(0L); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Forward(long sender)
     {
         if (m_speed == Speed.Stop) m_speed = Speed.Slow;
@@ -88,32 +87,29 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
 
     private void RPC_Stop(long sender) => m_speed = Speed.Stop;
 
-    public float GetWindAngle()
-    {
-        Vector3 wind = EnvMan.instance != null ? EnvMan.instance.GetWindDir() : Vector3.forward;
-        return -Mathf.Atan2(Vector3.Dot(transform.right, wind), Vector3.Dot(transform.forward, wind)) * Mathf.Rad2Deg;
-    }
-
-    // The sail pushes along the bow by the share of the wind that comes from behind.
+    // The velocity change the sail gives in one physics step: along the bow, by the share of the wind from behind.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetSailForce(float sailSize, float dt)
     {
         Vector3 wind = EnvMan.instance != null ? EnvMan.instance.GetWindDir() : Vector3.forward;
         float intensity = EnvMan.instance != null ? EnvMan.instance.GetWindIntensity() : 0.5f;
         float along = Mathf.Clamp01(0.5f + 0.5f * Vector3.Dot(wind, transform.forward) + m_sailForceOffset);
-        return transform.forward * (along * intensity * sailSize * m_sailForceFactor * 1000f * dt);
+        return transform.forward * (along * intensity * sailSize * m_sailForceFactor);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         UpdateOnboard();
         if (m_body == null || !IsOwner()) return;
         float dt = Time.fixedDeltaTime;
         float sail = m_speed == Speed.Half ? 0.5f : m_speed == Speed.Full ? 1f : 0f;
-        Vector3 force = sail > 0f ? GetSailForce(sail, dt) : Vector3.zero;
-        if (m_speed == Speed.Slow) force += transform.forward * (m_backwardForce * dt);
-        if (m_speed == Speed.Back) force -= transform.forward * (m_backwardForce * dt);
-        Vector3 velocity = m_body.linearVelocity + force * (1f / Mathf.Max(1f, m_body.mass));
-        velocity -= velocity * Mathf.Clamp01(m_damping * dt);
+        // Sail and oars change the velocity each step; the water drags it back (10 m/s at full sail in full wind).
+        Vector3 push = sail > 0f ? GetSailForce(sail, dt) : Vector3.zero;
+        if (m_speed == Speed.Slow) push += transform.forward * (m_backwardForce * dt);
+        if (m_speed == Speed.Back) push -= transform.forward * (m_backwardForce * dt);
+        Vector3 velocity = m_body.linearVelocity + push;
+        velocity -= new Vector3(velocity.x, 0f, velocity.z) * Mathf.Clamp01(m_damping * dt);
         m_body.linearVelocity = velocity;
         float forwardSpeed = Vector3.Dot(velocity, transform.forward);
         transform.rotation = Quaternion.Euler(0f, -m_rudderValue * m_stearForce * (1f + Mathf.Abs(forwardSpeed) * m_stearVelForceFactor) * dt * Mathf.Rad2Deg, 0f) * transform.rotation;
@@ -133,8 +129,8 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     }
 
     public bool HasPlayerOnboard() => m_players.Count > 0;
-    public List<Player> GetPlayers() => m_players;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsPlayerInBoat(long playerID)
     {
         foreach (Player player in m_players) if (player != null && player.GetPlayerID() == playerID) return true;
@@ -167,6 +163,7 @@ public partial class ShipControlls : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => m_hoverText;
     public string GetHoverText() => Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] " + m_hoverText);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         if (repeat || !(character is Player player) || player.IsAttached()) return false;
@@ -206,6 +203,5 @@ public partial class ShipControlls : MonoBehaviour, Hoverable, Interactable
     }
 
     public Ship GetShip() => m_ship;
-    public Transform GetControlledComponent() => m_ship != null ? m_ship.transform : null;
     public Vector3 GetPosition() => transform.position;
 }

@@ -62,16 +62,6 @@ public partial class StatusEffect : ScriptableObject
         m_time = 0f;
     }
 
-    public float GetRemaningTime()
-    {
-        return m_ttl - m_time;
-    }
-
-    public float GetDuration()
-    {
-        return m_time;
-    }
-
     public virtual void Stop()
     {
         if (m_character && !string.IsNullOrEmpty(m_stopMessage))
@@ -88,11 +78,6 @@ public partial class StatusEffect : ScriptableObject
     public virtual string GetTooltip()
     {
         return GetTooltipString();
-    }
-
-    public virtual string GetIconText()
-    {
-        return m_ttl > 0f ? Mathf.CeilToInt(m_ttl - m_time).ToString() : "";
     }
 
     public Sprite GetIcon()
@@ -126,6 +111,15 @@ public partial class StatusEffect : ScriptableObject
 
     public virtual void ModifyDamageMods(List<HitData.DamageModPair> mods)
     {
+    }
+
+    public virtual void ModifyFallDamage(float baseDamage, ref float damage)
+    {
+    }
+
+    public virtual float MaxFallSpeed()
+    {
+        return 0f;
     }
 }
 
@@ -220,6 +214,16 @@ public partial class SE_Stats : StatusEffect
         {
             mods.AddRange(m_mods);
         }
+    }
+
+    public override void ModifyFallDamage(float baseDamage, ref float damage)
+    {
+        damage = Mathf.Max(0f, damage + baseDamage * m_fallDamageModifier);
+    }
+
+    public override float MaxFallSpeed()
+    {
+        return m_maxMaxFallSpeed;
     }
 }
 
@@ -338,14 +342,6 @@ public partial class SEMan
         return false;
     }
 
-    public void RemoveAllStatusEffects(bool quiet = false)
-    {
-        for (int i = m_statusEffects.Count - 1; i >= 0; i--)
-        {
-            RemoveStatusEffect(m_statusEffects[i], quiet);
-        }
-    }
-
     public bool HaveStatusEffect(int nameHash)
     {
         return GetStatusEffect(nameHash) != null;
@@ -437,6 +433,29 @@ public partial class SEMan
         {
             se.ModifyAttack(skill, ref hitData);
         }
+    }
+
+    public void ModifyFallDamage(float baseDamage, ref float damage)
+    {
+        foreach (StatusEffect se in m_statusEffects)
+        {
+            se.ModifyFallDamage(baseDamage, ref damage);
+        }
+    }
+
+    // The lowest fall speed cap of the running effects (a feather cape's), 0 when none caps it.
+    public float GetMaxFallSpeed()
+    {
+        float cap = 0f;
+        foreach (StatusEffect se in m_statusEffects)
+        {
+            float c = se.MaxFallSpeed();
+            if (c > 0f && (cap <= 0f || c < cap))
+            {
+                cap = c;
+            }
+        }
+        return cap;
     }
 
     public void ApplyDamageModifiers(List<HitData.DamageModPair> mods)
