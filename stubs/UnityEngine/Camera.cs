@@ -10,29 +10,31 @@ namespace UnityEngine
         public delegate void CameraCallback(Camera cam);
         public static CameraCallback onPreCull;
 
+        private static readonly List<Camera> cameras = new List<Camera>();
         private readonly Dictionary<CameraEvent, List<CommandBuffer>> buffers = new Dictionary<CameraEvent, List<CommandBuffer>>();
 
-        // The first enabled camera tagged MainCamera, else the first enabled camera found.
+        public Camera() { cameras.Add(this); }
+
+        // The first enabled camera tagged MainCamera in the scene, else the first enabled camera found.
         public static Camera main
         {
             get
             {
+                cameras.RemoveAll(c => !c);
                 Camera first = null;
-                foreach (Camera c in FindObjectsOfType<Camera>())
+                foreach (Camera c in cameras)
                 {
-                    if (!c.enabled) continue;
+                    if (!c.isActiveAndEnabled || !c.gameObject.scene.IsValid()) continue;
                     if (c.CompareTag("MainCamera")) return c;
                     if (first == null) first = c;
                 }
                 return first;
             }
         }
-        public static Camera current { get; private set; }
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public float depth { get; set; }
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         public float aspect { get => pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight; set { } }
@@ -44,13 +46,8 @@ namespace UnityEngine
         }
         public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (buffers.TryGetValue(evt, out var list)) list.Remove(buffer); }
 
-        // Nothing is drawn: rendering only raises the callbacks.
-        public void Render()
-        {
-            current = this;
-            onPreCull?.Invoke(this);
-            current = null;
-        }
+        // Nothing is drawn: rendering only raises onPreCull (the host may render the main camera each frame).
+        public void Render() => onPreCull?.Invoke(this);
 
         private float TanHalf => (float)Math.Tan(fieldOfView * 0.5f * Math.PI / 180.0);
 
