@@ -89,11 +89,9 @@ namespace BepInEx.Bootstrap
     }
 }
 
-namespace HarmonyLib
+// HarmonyX's Harmony.UnpatchSelf(), which Lib.Harmony lacks. In the global namespace, so that callers find it
+// with or without `using HarmonyLib;` (Plugin.cs and JormungandrWandererBuildingKnowledge.cs have none).
+public static partial class HarmonyXExtensions
 {
-    // HarmonyX's Harmony.UnpatchSelf(), which Lib.Harmony lacks.
-    public static partial class HarmonyXExtensions
-    {
-        public static void UnpatchSelf(this Harmony h) => h.UnpatchAll(h.Id);
-    }
+    public static void UnpatchSelf(this HarmonyLib.Harmony h) => h.UnpatchAll(h.Id);
 }
