@@ -1,0 +1,244 @@
+// Stand-in for the game and BepInEx (neither can be had here): makes a singleplayer world with the local player and the
+// vanilla prefabs the mod clones or names, loads the plug-in as BepInEx does, raises the start events and runs frames.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace ValheimHost
+{
+    public static class Host
+    {
+        public const float FrameSeconds = 0.02f;
+        public static Player LocalPlayer { get; private set; }
+        public static BaseUnityPlugin Plugin { get; private set; }
+        static readonly CultureInfo I = CultureInfo.InvariantCulture;
+
+        // Vanilla items as name:type[:skill]; the mod clones them or names them in its recipes.
+        static readonly string[] Items =
+        {
+            "Wood:Material", "FineWood:Material", "Stone:Material", "Resin:Material", "Coal:Material", "Bronze:Material",
+            "Iron:Material", "Copper:Material", "CopperOre:Material", "BoneFragments:Material", "LeatherScraps:Material",
+            "LinenThread:Material", "Eitr:Material", "Softtissue:Material", "AmberPearl:Material", "Amber:Material",
+            "Crystal:Material", "BlackCore:Material", "Coins:Material", "SerpentScale:Material", "Flint:Material",
+            "TrophySerpent:Trophy", "FishRaw:Consumable", "Fish1:Consumable", "Fish2:Consumable", "SerpentMeat:Consumable",
+            "MeadHealthMedium:Consumable", "MeadStaminaMedium:Consumable", "TankardAnniversary:OneHandedWeapon",
+            "GrapplingHook:Tool", "Hammer:Tool", "Hoe:Tool", "Cultivator:Tool", "PickaxeIron:TwoHandedWeapon:Pickaxes",
+            "SwordIron:OneHandedWeapon:Swords", "SwordBronze:OneHandedWeapon:Swords", "THSwordKrom:TwoHandedWeapon:Swords",
+            "KnifeSkollAndHati:OneHandedWeapon:Knives", "AxeIron:OneHandedWeapon:Axes", "AxeBronze:OneHandedWeapon:Axes",
+            "BattleaxeIron:TwoHandedWeapon:Axes", "Battleaxe:TwoHandedWeapon:Axes", "MaceIron:OneHandedWeapon:Clubs",
+            "SledgeIron:TwoHandedWeapon:Clubs", "SpearBronze:OneHandedWeapon:Spears", "AtgeirIron:TwoHandedWeapon:Polearms",
+            "Bow:Bow:Bows", "BowFineWood:Bow:Bows", "CrossbowArbalest:TwoHandedWeapon:Crossbows", "FistFenrirClaw:TwoHandedWeapon:Unarmed",
+            "StaffPoison:TwoHandedWeapon:ElementalMagic", "StaffFireball:TwoHandedWeapon:ElementalMagic",
+            "StaffLightning:TwoHandedWeapon:ElementalMagic", "ShieldBanded:Shield:Blocking", "ShieldIronTower:Shield:Blocking",
+            "ArrowWood:Ammo:Bows", "ArrowFlint:Ammo:Bows", "BoltBone:Ammo:Crossbows", "BoltIron:Ammo:Crossbows",
+            "HelmetIron:Helmet", "ArmorIronChest:Chest", "ArmorIronLegs:Legs", "CapeWolf:Shoulder"
+        };
+        // Vanilla pieces and other prefabs the mod clones or names.
+        static readonly string[] Pieces = { "piece_workbench", "forge", "stone_floor", "piece_banner01", "piece_table", "piece_chest_wood" };
+
+        public static string Root { get; private set; }
+
+        /// <summary>Makes the world, loads the plug-in and raises the start events in the game's order.</summary>
+        public static void Start(string root)
+        {
+            Root = Path.GetFullPath(root);
+            Directory.CreateDirectory(Root);
+            StandIn.DataPath = Root;
+            Paths.SetRoot(Root);
+            // The start scene: the game's databases with the vanilla prefabs.
+            GameObject game = new GameObject("_GameMain");
+            ObjectDB db = game.AddComponent<ObjectDB>();
+            ZNetScene scene = game.AddComponent<ZNetScene>();
+            PieceTable hammerTable = Prefab("_HammerPieceTable").AddComponent<PieceTable>();
+            foreach (string row in Items)
+            {
+                string[] cell = row.Split(':');
+                GameObject item = Prefab(cell[0]);
+                item.AddComponent<Rigidbody>(); item.AddComponent<BoxCollider>(); item.AddComponent<ZNetView>();
+                ItemDrop drop = item.AddComponent<ItemDrop>();
+                drop.m_itemData.m_dropPrefab = item;
+                ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
+                shared.m_name = "$item_" + cell[0].ToLowerInvariant();
+                shared.m_itemType = (ItemDrop.ItemData.ItemType)Enum.Parse(typeof(ItemDrop.ItemData.ItemType), cell[1]);
+                shared.m_maxStackSize = cell[1] == "Material" || cell[1] == "Ammo" || cell[1] == "Consumable" ? 50 : 1;
+                if (cell.Length > 2) shared.m_skillType = (Skills.SkillType)Enum.Parse(typeof(Skills.SkillType), cell[2]);
+                if (cell[0] == "Hammer") shared.m_buildPieces = hammerTable;
+                db.m_items.Add(item); scene.m_prefabs.Add(item);
+            }
+            foreach (string name in Pieces)
+            {
+                GameObject go = Prefab(name);
+                go.AddComponent<BoxCollider>(); go.AddComponent<ZNetView>(); go.AddComponent<WearNTear>();
+                Piece piece = go.AddComponent<Piece>(); piece.m_name = "$piece_" + name;
+                if (name == "piece_workbench" || name == "forge") go.AddComponent<CraftingStation>().m_name = "$piece_" + name;
+                scene.m_prefabs.Add(go); hammerTable.m_pieces.Add(go);
+            }
+            foreach (string name in new[] { "VikingShip", "Raft" })
+            {
+                GameObject go = Prefab(name);
+                Rigidbody hull = go.AddComponent<Rigidbody>(); hull.mass = 1000f;
+                go.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 12f); go.AddComponent<ZNetView>();
+                Ship ship = go.AddComponent<Ship>(); ship.m_body = hull;
+                GameObject helm = new GameObject("rudder"); helm.transform.SetParent(go.transform, false);
+                helm.AddComponent<ShipControlls>().m_ship = ship;
+                scene.m_prefabs.Add(go);
+            }
+            db.UpdateRegisters();
+            // BepInEx loads the plug-in before any world exists.
+            GameObject manager = new GameObject("BepInEx_Manager");
+            Type pluginType = typeof(JormungandrWorldSerpent.Plugin).Assembly.GetTypes()
+                .First(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
+            Plugin = (BaseUnityPlugin)manager.AddComponent(pluginType);
+            Jotunn.StandIn.RaiseGameStart();
+            // The world: a local singleplayer server, its systems, the HUD and the local player.
+            GameObject world = new GameObject("_World");
+            foreach (Type system in new[] { typeof(ZNet), typeof(ZoneSystem), typeof(EnvMan), typeof(MessageHud),
+                typeof(Chat), typeof(Minimap), typeof(Hud), typeof(Menu), typeof(InventoryGui), typeof(GameCamera), typeof(Console),
+                typeof(AudioMan), typeof(MusicMan) })
+                world.AddComponent(system);
+            new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+            GameObject body = new GameObject("Player");
+            body.layer = LayerMask.NameToLayer("character");
+            body.AddComponent<Rigidbody>(); body.AddComponent<ZNetView>();
+            CapsuleCollider capsule = body.AddComponent<CapsuleCollider>(); capsule.height = 1.8f; capsule.radius = .4f; capsule.center = Vector3.up * .9f;
+            LocalPlayer = body.AddComponent<Player>();
+            LocalPlayer.SetLocalPlayer();
+            LocalPlayer.transform.position = new Vector3(0f, ZoneSystem.TerrainHeight(0f, 0f), 0f);
+            LocalPlayer.GetInventory().AddItem(db.GetItemPrefab("Hammer"), 1);
+            Frames(1);
+        }
+
+        /// <summary>Leaves the world as the game does on exit: ZNet shuts down, then every object is destroyed.</summary>
+        public static void Stop()
+        {
+            if (ZNet.instance != null) ZNet.instance.Shutdown();
+            StandIn.Reset();
+        }
+
+        static GameObject Prefab(string name)
+        {
+            GameObject go = new GameObject(name);
+            StandIn.MakeAsset(go);
+            return go;
+        }
+
+        public static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) StandIn.Frame(FrameSeconds);
+        }
+
+        public static void Wait(float seconds) { Frames(Mathf.Max(1, Mathf.RoundToInt(seconds / FrameSeconds))); }
+
+        /// <summary>Runs one script line; false on `quit`.</summary>
+        public static bool Run(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line[0] == '#') return true;
+            int space = line.IndexOf(' ');
+            string verb = space < 0 ? line : line.Substring(0, space), rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+            string[] args = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            Player p = LocalPlayer;
+            switch (verb)
+            {
+                case "quit": return false;
+                case "wait": Wait(F(args[0])); break;
+                case "key": StandIn.KeyDown(Key(args[0])); Frames(1); break;
+                case "hold": StandIn.SetKey(Key(args[0]), true); Wait(F(args[1])); StandIn.SetKey(Key(args[0]), false); Frames(1); break;
+                case "console": Console.instance.TryRunCommand(rest); Frames(1); break;
+                case "goto":
+                    float x = F(args[0]), z = F(args[1]);
+                    p.TeleportTo(new Vector3(x, Mathf.Max(ZoneSystem.TerrainHeight(x, z), ZoneSystem.WaterLevel), z), p.transform.rotation, true);
+                    Frames(1); break;
+                case "give":
+                    GameObject prefab = ObjectDB.instance.GetItemPrefab(args[0]);
+                    if (prefab == null) Debug.LogWarning("Host: no item " + args[0]);
+                    else p.GetInventory().AddItem(prefab, args.Length > 1 ? int.Parse(args[1], I) : 1);
+                    Frames(1); break;
+                case "use":
+                    ItemDrop.ItemData item = Find(p.GetInventory(), args[0]);
+                    if (item == null) Debug.LogWarning("Host: no " + args[0] + " in the inventory");
+                    else p.UseItem(p.GetInventory(), item, false);
+                    Frames(1); break;
+                case "craft": Craft(p, args[0]); Frames(1); break;
+                case "build": Build(p, args[0]); Frames(1); break;
+                case "interact":
+                    Interactable target = Nearest(args[0], p.transform.position)?.GetComponentInParent<Interactable>();
+                    if (target == null) Debug.LogWarning("Host: nothing to interact with named " + args[0]);
+                    else target.Interact(p, false, false);
+                    Frames(1); break;
+                case "hit": Hit(p, args[0], F(args[1])); Frames(1); break;
+                case "click": GUI.StandInClick(rest); Frames(1); break;
+                default: Debug.LogWarning("Host: unknown line " + line); break;
+            }
+            return true;
+        }
+
+        static float F(string s) => float.Parse(s, I);
+        static KeyCode Key(string s) => (KeyCode)Enum.Parse(typeof(KeyCode), s, true);
+
+        static ItemDrop.ItemData Find(Inventory inventory, string name) =>
+            inventory.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == name || i.m_shared.m_name == name);
+
+        static GameObject Nearest(string name, Vector3 from)
+        {
+            GameObject best = null;
+            foreach (Transform t in Object.FindObjectsOfType<Transform>())
+            {
+                string n = t.name.Replace("(Clone)", "");
+                if (n != name || (best != null && (t.position - from).sqrMagnitude >= (best.transform.position - from).sqrMagnitude)) continue;
+                best = t.gameObject;
+            }
+            return best;
+        }
+
+        // Crafts at the station the recipe needs, through the crafting panel.
+        static void Craft(Player p, string name)
+        {
+            Recipe recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r != null && r.m_item != null && r.m_item.name == name);
+            if (recipe == null) { Debug.LogWarning("Host: no recipe for " + name); return; }
+            CraftingStation station = null;
+            if (recipe.m_craftingStation != null)
+            {
+                station = Object.FindObjectsOfType<CraftingStation>().Where(s => s.m_name == recipe.m_craftingStation.m_name)
+                    .OrderBy(s => (s.transform.position - p.transform.position).sqrMagnitude).FirstOrDefault();
+                if (station == null) { Debug.LogWarning("Host: no " + recipe.m_craftingStation.m_name + " near the player"); return; }
+            }
+            p.SetCraftingStation(station);
+            InventoryGui gui = InventoryGui.instance;
+            gui.Show(null);
+            int index = gui.m_availableRecipes.IndexOf(recipe);
+            if (index < 0) Debug.LogWarning("Host: " + name + " is not craftable here");
+            gui.SetRecipe(index, false);
+            gui.OnCraftPressed();
+            gui.Hide();
+        }
+
+        static void Build(Player p, string name)
+        {
+            PieceTable table = p.GetInventory().GetAllItems().Select(i => i.m_shared.m_buildPieces).FirstOrDefault(t => t != null);
+            GameObject prefab = table?.m_pieces.FirstOrDefault(g => g != null && g.name == name);
+            if (prefab == null) { Debug.LogWarning("Host: no piece " + name + " on the hammer"); return; }
+            if (!p.TryPlacePiece(prefab.GetComponent<Piece>())) Debug.LogWarning("Host: " + name + " was not placed");
+        }
+
+        static void Hit(Player p, string name, float damage)
+        {
+            GameObject target = Nearest(name, p.transform.position);
+            IDestructible destructible = target?.GetComponentInParent<IDestructible>();
+            if (destructible == null) { Debug.LogWarning("Host: nothing to hit named " + name); return; }
+            Collider collider = target.GetComponent<Collider>();
+            Vector3 point = collider != null ? collider.ClosestPoint(p.transform.position) : target.transform.position;
+            HitData hit = new HitData { m_point = point, m_dir = (point - p.transform.position).normalized, m_hitCollider = collider };
+            hit.m_damage.m_slash = damage;
+            hit.m_skill = p.GetCurrentWeapon()?.m_shared.m_skillType ?? Skills.SkillType.Swords;
+            hit.SetAttacker(p);
+            destructible.Damage(hit);
+        }
+    }
+}
