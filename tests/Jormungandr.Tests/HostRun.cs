@@ -1,0 +1,39 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Jormungandr.Tests
+{
+    // Runs the host program (stubs/ValheimHost) as its own process with a script, as the start command does.
+    internal sealed class HostRun
+    {
+        internal string Root { get; }
+        internal string Output { get; private set; } = "";
+
+        internal HostRun(string root = null)
+        {
+            Root = root ?? Path.Combine(Path.GetTempPath(), "jorm-" + Guid.NewGuid().ToString("N"));
+        }
+
+        internal string ConfigFile => Path.Combine(Root, "BepInEx", "config", "custom.jormungandr.worldserpent.cfg");
+        internal string SaveFolder => Path.Combine(Root, "BepInEx", "config", "JormungandrWorldSerpent");
+
+        internal HostRun Run(params string[] lines)
+        {
+            Directory.CreateDirectory(Root);
+            string script = Path.Combine(Root, "script" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllLines(script, lines);
+            string host = Path.Combine(AppContext.BaseDirectory, "ValheimHost.dll");
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            foreach (string a in new[] { host, "--root", Root, script }) start.ArgumentList.Add(a);
+            using Process process = Process.Start(start);
+            var error = process.StandardError.ReadToEndAsync();
+            Output = process.StandardOutput.ReadToEnd();
+            if (!process.WaitForExit(600000)) process.Kill(true);
+            Output += error.Result;
+            return this;
+        }
+
+        internal bool Logged(string text) => Output.Contains(text, StringComparison.Ordinal);
+    }
+}

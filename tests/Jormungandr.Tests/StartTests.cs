@@ -1,0 +1,20 @@
+using System.IO;
+using Xunit;
+
+namespace Jormungandr.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void J01_J02_J03_PluginLoadsWritesItsSettingsAndSavesOnExit()
+        {
+            HostRun run = new HostRun().Run("wait 1", "quit");
+            Assert.True(run.Logged("Jormungandr 0.13.513 / FinalSolo loaded"), run.Output);
+            string config = File.ReadAllText(run.ConfigFile);
+            Assert.Contains("[Development]", config);
+            Assert.Contains("[Boss]", config);
+            Assert.DoesNotContain("Jormungandr subsystem", run.Output);
+            Assert.True(run.Logged("ZNet: shutdown"), run.Output);
+        }
+    }
+}
