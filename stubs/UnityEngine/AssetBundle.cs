@@ -30,11 +30,6 @@ namespace UnityEngine
 
         public static AssetBundle LoadFromFile(string path) => File.Exists(path) ? LoadFromMemory(File.ReadAllBytes(path)) : null;
 
-        public static AssetBundle LoadFromStream(Stream stream)
-        {
-            using (var memory = new MemoryStream()) { stream.CopyTo(memory); return LoadFromMemory(memory.ToArray()); }
-        }
-
         public static AssetBundle LoadFromMemory(byte[] binary)
         {
             if (binary == null) return null;

@@ -10,38 +10,29 @@ namespace UnityEngine
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 7, Circle = 10, Edge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18 }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+    public enum ParticleSystemGradientMode { Color, Gradient }
 
     public partial struct MinMaxCurve
     {
-        public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; curveMultiplier = 1f; }
-        public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; curveMultiplier = 1f; }
-        public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; }
+        public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; }
+        public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
+        public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; constantMax = multiplier; this.curve = curve; }
         public ParticleSystemCurveMode mode { get; set; }
         public float constant { get => constantMax; set => constantMin = constantMax = value; }
         public float constantMin { get; set; }
         public float constantMax { get; set; }
-        public float curveMultiplier { get; set; }
-        public AnimationCurve curve { get => curveMax; set => curveMax = value; }
-        public AnimationCurve curveMax { get; set; }
-        public AnimationCurve curveMin { get; set; }
+        public AnimationCurve curve { get; set; }
         public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
     }
 
     public partial struct MinMaxGradient
     {
-        public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; colorMin = colorMax = color; }
-        public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
-        public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMax = gradient; }
+        public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; this.color = color; }
+        public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient; }
         public ParticleSystemGradientMode mode { get; set; }
-        public Color color { get => colorMax; set => colorMin = colorMax = value; }
-        public Color colorMin { get; set; }
-        public Color colorMax { get; set; }
-        public Gradient gradient { get => gradientMax; set => gradientMax = value; }
-        public Gradient gradientMax { get; set; }
-        public Gradient gradientMin { get; set; }
+        public Color color { get; set; }
+        public Gradient gradient { get; set; }
         public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-        public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
     }
 
     public sealed partial class ParticleSystem : Component
@@ -84,9 +75,7 @@ namespace UnityEngine
         public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(this);
 
         public bool isPlaying => playing && !paused;
-        public bool isPaused => paused;
-        public bool isStopped => !playing;
-        public bool isEmitting => playing && !paused && s.emissionEnabled;
+        private bool isEmitting => playing && !paused && s.emissionEnabled;
         public float time => playing ? Time.time - playStart : 0f;
 
         // A plain estimate: what was emitted in the last lifetime, capped by maxParticles.
@@ -202,7 +191,5 @@ namespace UnityEngine
     {
         public ParticleSystemRenderMode renderMode { get; set; }
         public Mesh mesh { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
     }
 }
