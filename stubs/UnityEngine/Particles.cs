@@ -76,7 +76,6 @@ namespace UnityEngine
 
         public bool isPlaying => playing && !paused;
         private bool isEmitting => playing && !paused && s.emissionEnabled;
-        public float time => playing ? Time.time - playStart : 0f;
 
         // A plain estimate: what was emitted in the last lifetime, capped by maxParticles.
         public int particleCount
