@@ -141,7 +141,13 @@ public partial class Console : Terminal
     public RectTransform m_chatWindow;
     private bool m_visible;
 
-    private void Awake() { instance = this; }
+    // A new game starts with dev commands off.
+    private void Awake()
+    {
+        instance = this;
+        m_cheat = false;
+    }
+
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsVisible() => instance != null && instance.m_visible;
     public void SetVisible(bool visible) => m_visible = visible;

@@ -250,8 +250,8 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_foodRegen;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public int m_toolTier;
-            public Attack m_attack;
-            public Attack m_secondaryAttack;
+            public Attack m_attack = new Attack();
+            public Attack m_secondaryAttack = new Attack();
             public string m_ammoType = "";
             public string m_setName = "";
             public int m_setSize;

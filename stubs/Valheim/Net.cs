@@ -20,7 +20,15 @@ public partial class ZNet : MonoBehaviour
         if (ZDOMan.instance == null) new ZDOMan();
         if (ZRoutedRpc.instance == null) new ZRoutedRpc();
     }
-    private void OnDestroy() { if (instance == this) instance = null; }
+    // Leaving the world ends its session: the next ZNet starts with no objects and no RPC handlers.
+    private void OnDestroy()
+    {
+        if (instance != this) return;
+        instance = null;
+        ZDOMan.instance = null;
+        ZRoutedRpc.instance = null;
+    }
+
     // The host names the world before the ZNet object is created; here every world is a local, closed server.
     public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
     {
