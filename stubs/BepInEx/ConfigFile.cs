@@ -278,7 +278,7 @@ namespace BepInEx.Configuration
                 {
                     sb.AppendLine("[" + group.Key + "]");
                     sb.AppendLine();
-                    foreach (var (definition, entry, orphan) in group.OrderBy(x => x.Item1.Key, StringComparer.Ordinal))
+                    foreach (var (definition, entry, orphan) in group)
                     {
                         entry?.WriteDescription(sb);
                         sb.AppendLine(definition.Key + " = " + (entry != null ? entry.GetSerializedValue() : orphan));

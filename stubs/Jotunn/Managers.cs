@@ -41,7 +41,7 @@ namespace Jotunn.Managers
             return prefab;
         }
 
-        // Clones sit under an inactive container, so they stay prefabs: no Awake, not in the scene's updates.
+        // Clones sit under an inactive asset container, so they stay prefabs: no Awake, no updates, not found in the scene.
         public GameObject CreateClonedPrefab(string name, string baseName)
         {
             GameObject source = GetPrefab(baseName);
@@ -54,6 +54,7 @@ namespace Jotunn.Managers
             {
                 container = new GameObject("Jotunn_PrefabContainer");
                 container.SetActive(false);
+                UnityEngine.StandIn.MakeAsset(container);
             }
             GameObject clone = UnityEngine.Object.Instantiate(source, container.transform);
             clone.name = name;
