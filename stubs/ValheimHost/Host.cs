@@ -26,6 +26,8 @@ namespace ValheimHost
             "Iron:Material", "Copper:Material", "CopperOre:Material", "BoneFragments:Material", "LeatherScraps:Material",
             "LinenThread:Material", "Eitr:Material", "Softtissue:Material", "AmberPearl:Material", "Amber:Material",
             "Crystal:Material", "BlackCore:Material", "Coins:Material", "SerpentScale:Material", "Flint:Material",
+            "SurtlingCore:Material", "Feathers:Material", "Chain:Material", "GreydwarfEye:Material", "DragonTear:Material",
+            "Ruby:Material", "JuteRed:Material", "CarrotSeeds:Material", "RoundLog:Material",
             "TrophySerpent:Trophy", "FishRaw:Consumable", "Fish1:Consumable", "Fish2:Consumable", "SerpentMeat:Consumable",
             "MeadHealthMedium:Consumable", "MeadStaminaMedium:Consumable", "TankardAnniversary:OneHandedWeapon",
             "GrapplingHook:Tool", "Hammer:Tool", "Hoe:Tool", "Cultivator:Tool", "PickaxeIron:TwoHandedWeapon:Pickaxes",
@@ -40,7 +42,8 @@ namespace ValheimHost
             "HelmetIron:Helmet", "ArmorIronChest:Chest", "ArmorIronLegs:Legs", "CapeWolf:Shoulder"
         };
         // Vanilla pieces and other prefabs the mod clones or names.
-        static readonly string[] Pieces = { "piece_workbench", "forge", "stone_floor", "piece_banner01", "piece_table", "piece_chest_wood" };
+        static readonly string[] Pieces = { "piece_workbench", "forge", "stone_floor", "piece_banner01", "piece_table", "piece_chest_wood",
+            "rug_deer", "piece_cloth_hanging_door", "piece_throne01", "wood_dragon1", "itemstandh" };
 
         public static string Root { get; private set; }
 
@@ -77,13 +80,18 @@ namespace ValheimHost
                 go.AddComponent<BoxCollider>(); go.AddComponent<ZNetView>(); go.AddComponent<WearNTear>();
                 Piece piece = go.AddComponent<Piece>(); piece.m_name = "$piece_" + name;
                 if (name == "piece_workbench" || name == "forge") go.AddComponent<CraftingStation>().m_name = "$piece_" + name;
+                if (name == "piece_throne01")
+                {
+                    Chair chair = go.AddComponent<Chair>(); chair.m_name = "$piece_throne01";
+                    chair.m_attachPoint = new GameObject("attachpoint").transform; chair.m_attachPoint.SetParent(go.transform, false);
+                }
                 scene.m_prefabs.Add(go); hammerTable.m_pieces.Add(go);
             }
             foreach (string name in new[] { "VikingShip", "Raft" })
             {
                 GameObject go = Prefab(name);
                 Rigidbody hull = go.AddComponent<Rigidbody>(); hull.mass = 1000f;
-                go.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 12f); go.AddComponent<ZNetView>();
+                go.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 12f); go.AddComponent<ZNetView>(); go.AddComponent<WearNTear>();
                 Ship ship = go.AddComponent<Ship>(); ship.m_body = hull;
                 GameObject helm = new GameObject("rudder"); helm.transform.SetParent(go.transform, false);
                 helm.AddComponent<ShipControlls>().m_ship = ship;
