@@ -50,8 +50,6 @@ namespace UnityEngine
 
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>(false);
 
-        public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
-
         public T[] GetComponentsInParent<T>() => owner.GetComponentsInParent<T>(false);
 
         public T[] GetComponentsInParent<T>(bool includeInactive) => owner.GetComponentsInParent<T>(includeInactive);

@@ -12,10 +12,6 @@ namespace UnityEngine
         internal bool isAsset;
         private Transform ownTransform;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name) : this(name, Array.Empty<Type>())
         {
         }
@@ -40,8 +36,6 @@ namespace UnityEngine
         }
 
         public Transform transform => ownTransform;
-
-        public GameObject gameObject => this;
 
         public int layer { get; set; }
 
