@@ -322,9 +322,11 @@ public partial class GameCamera : MonoBehaviour
         }
         m_distance = Mathf.Clamp(m_distance, m_minDistance, m_maxDistance);
         Player player = Player.m_localPlayer;
-        if (player)
+        Transform view = GetComponent<Camera>() ? transform : Camera.main ? Camera.main.transform : null;
+        if (player && view)
         {
-            transform.position = player.GetEyePoint() - transform.forward * m_distance;
+            view.rotation = player.transform.rotation;
+            view.position = player.GetEyePoint() - view.forward * m_distance;
         }
     }
 
