@@ -277,6 +277,10 @@ public partial class PlayerController : MonoBehaviour
             Input.GetKeyDown(KeyCode.Mouse2), Input.GetKey(KeyCode.Mouse2), Input.GetKeyDown(KeyCode.Mouse1), Input.GetKey(KeyCode.Mouse1),
             Input.GetKeyDown(KeyCode.Space), Input.GetKeyDown(KeyCode.LeftControl), Input.GetKey(KeyCode.LeftShift), false,
             Input.GetKeyDown(KeyCode.LeftAlt));
+        if (Input.GetKeyDown(KeyCode.F))
+        {
+            m_character.StartGuardianPower();
+        }
     }
 }
 
