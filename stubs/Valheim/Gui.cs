@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using System.Globalization;
 using UnityEngine;
 
 public partial class MessageHud : MonoBehaviour

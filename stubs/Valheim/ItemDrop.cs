@@ -1,8 +1,8 @@
 // Stand-in for Valheim's ItemDrop with ItemData and SharedData: item records that really store, clone and save to their ZDO.
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Globalization;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable

@@ -1,9 +1,9 @@
 // Stand-in for Valheim's network layer (ZNet, ZNetPeer, ZNetView, ZDO, ZDOID, ZDOMan, ZDOVars, ZRoutedRpc, ZPackage): a local singleplayer server that keeps data and delivers RPCs in-process.
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class ZNet : MonoBehaviour
@@ -20,6 +20,7 @@ public partial class ZNet : MonoBehaviour
         if (ZDOMan.instance == null) new ZDOMan();
         if (ZRoutedRpc.instance == null) new ZRoutedRpc();
     }
+
     // Leaving the world ends its session: the next ZNet starts with no objects and no RPC handlers.
     private void OnDestroy()
     {
@@ -66,7 +67,6 @@ public partial class ZNetPeer
     public long m_uid;
     public ZDOID m_characterID = ZDOID.None;
     public Vector3 m_refPos;
-    public string m_playerName = "";
     public bool IsReady() => true;
 }
 
@@ -187,12 +187,11 @@ public partial class ZNetView : MonoBehaviour
     public ZDO.ObjectType m_type;
     public static bool m_forceDisableInit;
     private ZDO m_zdo;
-    private Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     // Prefabs built while m_forceDisableInit is set get no ZDO; every live instance gets its own.
     private void Awake()
     {
-        m_functions = new Dictionary<int, Delegate>();
         if (m_forceDisableInit) return;
         if (ZDOMan.instance == null) new ZDOMan();
         string prefab = gameObject.name.EndsWith("(Clone)", StringComparison.Ordinal) ? gameObject.name.Substring(0, gameObject.name.Length - 7) : gameObject.name;

@@ -1,5 +1,4 @@
 // Stand-in for Valheim's services (Localization, AudioMan, MusicMan, Settings, ZInput, string hashing): only the members the mod calls.
-using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text;

@@ -1,5 +1,4 @@
 // Stand-in for Valheim's Ship and ShipControlls: a boat driven by its speed setting, the wind in its sail and the helm's rudder.
-using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
