@@ -74,7 +74,6 @@ public partial class PieceTable : MonoBehaviour
             if (category >= 0 && category < m_availablePiecesByCategory.Count) m_availablePiecesByCategory[category].Add(piece);
         }
     }
-
 }
 
 public partial class Recipe : ScriptableObject
@@ -89,13 +88,6 @@ public partial class Recipe : ScriptableObject
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + (quality - 1);
-
-    public int GetAmount(int quality, out int need, out ItemDrop.ItemData singleReqItem, int craftMultiplier = 1)
-    {
-        need = 0;
-        singleReqItem = null;
-        return m_amount * craftMultiplier;
-    }
 }
 
 public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
@@ -120,7 +112,6 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
 }
 
 public partial class EffectArea : MonoBehaviour
@@ -165,7 +156,7 @@ public partial class WearNTear : MonoBehaviour, IDestructible
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
-        ApplyDamage(hit.GetTotalDamage(), hit);
+        ApplyDamage(Resistance.Damage(hit, m_damages), hit);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -192,6 +183,20 @@ public partial class WearNTear : MonoBehaviour, IDestructible
     }
 
     public void Remove(bool blockDrop = false) => Destroy(null, blockDrop);
+}
+
+// The damage a hit deals after the target's resistances.
+internal static class Resistance
+{
+    internal static float Damage(HitData hit, HitData.DamageModifiers m)
+    {
+        HitData.DamageTypes d = hit.m_damage;
+        return d.m_damage + d.m_blunt * F(m.m_blunt) + d.m_slash * F(m.m_slash) + d.m_pierce * F(m.m_pierce) + d.m_chop * F(m.m_chop)
+            + d.m_pickaxe * F(m.m_pickaxe) + d.m_fire * F(m.m_fire) + d.m_frost * F(m.m_frost) + d.m_lightning * F(m.m_lightning)
+            + d.m_poison * F(m.m_poison) + d.m_spirit * F(m.m_spirit);
+    }
+
+    private static float F(HitData.DamageModifier mod) => HitData.DamageTypes.Factor(mod);
 }
 
 public partial class Destructible : MonoBehaviour, IDestructible
@@ -234,7 +239,7 @@ public partial class Destructible : MonoBehaviour, IDestructible
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_destroyed || (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())) return;
-        float damage = hit.GetTotalDamage();
+        float damage = Resistance.Damage(hit, m_damages);
         if (damage <= m_minDamageTreshold) return;
         ZDO zdo = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
         float health = (zdo != null ? zdo.GetFloat(ZDOVars.s_health, m_health) : m_health) - damage;
@@ -304,7 +309,6 @@ public partial class ItemStand : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverName() => m_name;
     public string GetHoverText() => Localization.instance.Localize(m_name + (m_item != null ? " ( " + m_item.m_shared.m_name + " )" : " ( $piece_itemstand_empty )"));
-
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanAttach(ItemDrop.ItemData item)

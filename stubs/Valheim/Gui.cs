@@ -23,7 +23,6 @@ public partial class MessageHud : MonoBehaviour
         if (m_messages.Count > 100) m_messages.RemoveAt(0);
         Debug.Log("MessageHud: [" + type + "] " + text);
     }
-
 }
 
 public partial class Terminal : MonoBehaviour
@@ -130,7 +129,6 @@ public partial class Terminal : MonoBehaviour
 
         public int Length => Args.Length;
         public string this[int i] => Args[i];
-
     }
 }
 

@@ -175,7 +175,6 @@ public partial class Inventory
         Changed();
     }
 
-
     public int CountItems(string name, int quality = -1)
     {
         int count = 0;
@@ -183,7 +182,6 @@ public partial class Inventory
             if ((name == null || item.m_shared.m_name == name) && (quality < 0 || item.m_quality == quality)) count += item.m_stack;
         return count;
     }
-
 
     public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
     {
@@ -249,7 +247,6 @@ public partial class ObjectDB : MonoBehaviour
             if (se != null && se.name.GetStableHashCode() == nameHash) return se;
         return null;
     }
-
 }
 
 public partial class ZNetScene : MonoBehaviour
@@ -309,5 +306,4 @@ public partial class ZNetScene : MonoBehaviour
         if (view != null) view.ResetZDO();
         UnityEngine.Object.Destroy(go);
     }
-
 }
