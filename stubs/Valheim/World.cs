@@ -172,7 +172,12 @@ public partial class EnvSetup
 public partial class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
-    public List<EnvSetup> m_environments = new List<EnvSetup>();
+    // The weathers every world has; the host may add more.
+    public List<EnvSetup> m_environments = new List<EnvSetup>
+    {
+        new EnvSetup { m_name = "Clear", m_default = true },
+        new EnvSetup { m_name = "Rain", m_isWet = true, m_windMin = 0.5f, m_rainCloudAlpha = 1f }
+    };
     public long m_dayLengthSec = 1200L;
     public bool m_debugWind;
     public float m_debugWindAngle;
