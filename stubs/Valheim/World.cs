@@ -37,15 +37,8 @@ public partial class ZoneSystem : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public float GetGroundHeight(Vector3 p) => TerrainHeight(p.x, p.z);
-    public bool GetGroundHeight(Vector3 p, out float height) { height = TerrainHeight(p.x, p.z); return true; }
-    public float GetSolidHeight(Vector3 p) => TerrainHeight(p.x, p.z);
-    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = TerrainHeight(p.x, p.z); return true; }
-
-    public bool IsZoneLoaded(Vector3 point) => true;
-    public bool IsZoneLoaded(Vector2i zoneID) => true;
 
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeysValues.ContainsKey(key);
-    public bool GetGlobalKey(GlobalKeys key, out string value) => m_globalKeysValues.TryGetValue(key, out value);
 
     public bool GetGlobalKey(GlobalKeys key, out float value)
     {
@@ -77,8 +70,6 @@ public partial class Heightmap : MonoBehaviour
 
     public static Biome FindBiome(Vector3 point) => WorldGenerator.BiomeAt(point.x, point.z);
 
-    public float GetHeight(Vector3 worldPos) => ZoneSystem.TerrainHeight(worldPos.x, worldPos.z);
-    public Biome GetBiome(Vector3 point) => FindBiome(point);
 }
 
 public partial class WorldGenerator
@@ -91,8 +82,6 @@ public partial class WorldGenerator
 
     public Heightmap.Biome GetBiome(Vector3 point) => BiomeAt(point.x, point.z);
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => BiomeAt(wx, wy);
-    public float GetHeight(float wx, float wy) => ZoneSystem.TerrainHeight(wx, wy);
-    public float GetHeight(float wx, float wy, out Color mask) { mask = Color.black; return ZoneSystem.TerrainHeight(wx, wy); }
 
     public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy, out Color mask, bool preGeneration = false, bool shallowOcean = false)
     {
