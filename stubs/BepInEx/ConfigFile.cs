@@ -31,12 +31,10 @@ namespace BepInEx.Configuration
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract partial class AcceptableValueBase
@@ -48,7 +46,6 @@ namespace BepInEx.Configuration
 
         public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -72,7 +69,6 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() => "# Acceptable value range: From " + TomlConverter.Write(MinValue) + " to " + TomlConverter.Write(MaxValue);
     }
 
@@ -87,8 +83,7 @@ namespace BepInEx.Configuration
 
         public T[] AcceptableValues { get; }
 
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
+        public override object Clamp(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v)) ? value : AcceptableValues[0];
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => TomlConverter.Write(x)));
     }
 
@@ -116,13 +111,20 @@ namespace BepInEx.Configuration
 
         public void SetSerializedValue(string value)
         {
+            object parsed = Parse(value);
+            if (parsed != null) BoxedValue = parsed;
+        }
+
+        internal object Parse(string value)
+        {
             try
             {
-                BoxedValue = TomlConverter.Read(value, SettingType);
+                return TomlConverter.Read(value, SettingType);
             }
             catch (Exception e)
             {
                 ConfigFile.Log.LogWarning($"Config value of setting \"{Definition}\" could not be parsed and will be ignored. Reason: {e.Message}; Value: {value}");
+                return null;
             }
         }
 
@@ -179,16 +181,11 @@ namespace BepInEx.Configuration
             set => Value = (T)value;
         }
 
+        // Takes the value read from the file at Bind, without raising SettingChanged.
         internal void Load(string serialized)
         {
-            try
-            {
-                typedValue = ClampValue((T)TomlConverter.Read(serialized, typeof(T)));
-            }
-            catch (Exception e)
-            {
-                ConfigFile.Log.LogWarning($"Config value of setting \"{Definition}\" could not be parsed and will be ignored. Reason: {e.Message}; Value: {serialized}");
-            }
+            object parsed = Parse(serialized);
+            if (parsed != null) typedValue = ClampValue((T)parsed);
         }
     }
 

@@ -30,7 +30,7 @@ namespace Jotunn.Entities
 
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
-        public CustomRecipe Recipe { get; set; }
+        public CustomRecipe Recipe { get; }
     }
 
     public partial class CustomPiece
