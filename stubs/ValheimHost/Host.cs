@@ -156,7 +156,7 @@ namespace ValheimHost
             {
                 case "quit": return false;
                 case "wait": Wait(F(args[0])); break;
-                case "key": StandIn.KeyDown(Key(args[0])); Frames(1); break;
+                case "key": foreach (string k in args[0].Split('+')) StandIn.KeyDown(Key(k)); Frames(1); break;
                 case "hold": StandIn.SetKey(Key(args[0]), true); Wait(F(args[1])); StandIn.SetKey(Key(args[0]), false); Frames(1); break;
                 case "console": Console.instance.TryRunCommand(rest); Frames(1); break;
                 case "goto":
