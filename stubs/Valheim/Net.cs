@@ -10,6 +10,7 @@ public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private static World m_world = new World("StandInWorld", 1L);
+    private static bool m_openServer;
     private List<string> m_adminList = new List<string>();
     private List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private static readonly DateTime m_startTime = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
@@ -30,15 +31,16 @@ public partial class ZNet : MonoBehaviour
         ZRoutedRpc.instance = null;
     }
 
-    // The host names the world before the ZNet object is created; here every world is a local, closed server.
+    // The host names the world before the ZNet object is created; it is a local server, open to others only when asked.
     public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
     {
         m_world = world ?? m_world;
+        m_openServer = openServer;
     }
 
     public bool IsServer() => true;
     public bool IsDedicated() => false;
-    public static bool IsOpenServer() => false;
+    public static bool IsOpenServer() => m_openServer;
     public long GetWorldUID() => m_world.m_uid;
     public string GetWorldName() => m_world.m_name;
     public int GetNrOfPlayers() => 1;

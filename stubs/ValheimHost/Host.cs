@@ -48,7 +48,7 @@ namespace ValheimHost
         public static string Root { get; private set; }
 
         /// <summary>Makes the world, loads the plug-in and raises the start events in the game's order.</summary>
-        public static void Start(string root)
+        public static void Start(string root, bool openServer = false)
         {
             Root = Path.GetFullPath(root);
             Directory.CreateDirectory(Root);
@@ -104,7 +104,8 @@ namespace ValheimHost
                 .First(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
             Plugin = (BaseUnityPlugin)manager.AddComponent(pluginType);
             Jotunn.StandIn.RaiseGameStart();
-            // The world: a local singleplayer server, its systems, the HUD and the local player.
+            // The world: a local server (closed unless asked open), its systems, the HUD and the local player.
+            ZNet.SetServer(true, openServer, false, "StandInWorld", "", null);
             GameObject world = new GameObject("_World");
             foreach (Type system in new[] { typeof(ZNet), typeof(ZoneSystem), typeof(EnvMan), typeof(MessageHud),
                 typeof(Chat), typeof(Minimap), typeof(Hud), typeof(Menu), typeof(InventoryGui), typeof(GameCamera), typeof(Console),

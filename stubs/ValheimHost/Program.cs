@@ -1,4 +1,4 @@
-// Stand-in for the game's executable: `ValheimHost [--root DIR] [SCRIPT]` starts the world and runs the script lines
+// Stand-in for the game's executable: `ValheimHost [--root DIR] [--open] [SCRIPT]` starts the world and runs the script lines
 // (from the file, else from standard input); every log line goes to standard output.
 using System.IO;
 
@@ -9,12 +9,14 @@ namespace ValheimHost
         public static int Main(string[] args)
         {
             string root = "run", script = null;
+            bool open = false;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--root" && i + 1 < args.Length) root = args[++i];
+                else if (args[i] == "--open") open = true;
                 else script = args[i];
             }
-            Host.Start(root);
+            Host.Start(root, open);
             using (TextReader reader = script != null ? File.OpenText(script) : System.Console.In)
             {
                 string line;

@@ -9,6 +9,7 @@ namespace Jormungandr.Tests
     {
         internal string Root { get; }
         internal string Output { get; private set; } = "";
+        internal bool Open { get; set; }
 
         internal HostRun(string root = null)
         {
@@ -26,6 +27,7 @@ namespace Jormungandr.Tests
             string host = Path.Combine(AppContext.BaseDirectory, "ValheimHost.dll");
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             foreach (string a in new[] { host, "--root", Root, script }) start.ArgumentList.Add(a);
+            if (Open) start.ArgumentList.Add("--open");
             using Process process = Process.Start(start);
             var error = process.StandardError.ReadToEndAsync();
             Output = process.StandardOutput.ReadToEnd();

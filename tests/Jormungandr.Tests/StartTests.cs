@@ -16,5 +16,14 @@ namespace Jormungandr.Tests
             Assert.DoesNotContain("Jormungandr subsystem", run.Output);
             Assert.True(run.Logged("ZNet: shutdown"), run.Output);
         }
+
+        [Fact]
+        public void J04_AWorldOpenToOthersGetsTheSingleplayerWarningOnce()
+        {
+            HostRun run = new HostRun { Open = true }.Run("wait 3", "quit");
+            string warning = "Jormungandr: SINGLEPLAYER ONLY — start a local world without a server.";
+            Assert.Single(run.Output.Split('\n'), l => l.Contains(warning));
+            Assert.DoesNotContain(warning, new HostRun().Run("wait 3", "quit").Output);
+        }
     }
 }
