@@ -227,8 +227,6 @@ public partial class Menu : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsVisible() => instance != null && instance.m_visible;
-    public void Show() => m_visible = true;
-    public void Hide() => m_visible = false;
 }
 
 public partial class InventoryGui : MonoBehaviour
@@ -237,8 +235,6 @@ public partial class InventoryGui : MonoBehaviour
     public List<Recipe> m_availableRecipes = new List<Recipe>();
     private Recipe m_selectedRecipe;
     private Recipe m_craftRecipe;
-    private ItemDrop.ItemData m_craftUpgradeItem;
-    private int m_craftVariant;
     private bool m_visible;
 
     private void Awake() { instance = this; }
@@ -270,8 +266,6 @@ public partial class InventoryGui : MonoBehaviour
     {
         if (m_selectedRecipe == null || Player.m_localPlayer == null) return;
         m_craftRecipe = m_selectedRecipe;
-        m_craftUpgradeItem = null;
-        m_craftVariant = 0;
         DoCrafting(Player.m_localPlayer);
         m_craftRecipe = null;
     }
@@ -280,31 +274,28 @@ public partial class InventoryGui : MonoBehaviour
     private void DoCrafting(Player player)
     {
         if (m_craftRecipe == null || m_craftRecipe.m_item == null) return;
-        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
-        if (!player.HaveRequirements(m_craftRecipe, false, quality))
+        if (!player.HaveRequirements(m_craftRecipe, false, 1))
         {
             player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
             return;
         }
         Inventory inventory = player.GetInventory();
         GameObject prefab = m_craftRecipe.m_item.gameObject;
-        if (m_craftUpgradeItem == null && !inventory.CanAddItem(prefab, m_craftRecipe.m_amount))
+        ItemDrop.ItemData item = m_craftRecipe.m_item.m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = m_craftRecipe.m_amount;
+        item.m_quality = 1;
+        item.m_durability = item.GetMaxDurability();
+        item.m_crafterID = player.GetPlayerID();
+        item.m_crafterName = player.GetPlayerName();
+        if (!inventory.CanAddItem(item) || !inventory.AddItem(item))
         {
             player.Message(MessageHud.MessageType.Center, "$inventory_full");
             return;
         }
-        if (m_craftUpgradeItem != null)
-        {
-            m_craftUpgradeItem.m_quality = quality;
-            m_craftUpgradeItem.m_durability = m_craftUpgradeItem.GetMaxDurability();
-        }
-        else if (inventory.AddItem(prefab.name, m_craftRecipe.m_amount, quality, m_craftVariant, player.GetPlayerID(), player.GetPlayerName()) == null)
-        {
-            return;
-        }
-        player.ConsumeResources(m_craftRecipe.m_resources, quality, -1, 1);
-        Debug.Log("InventoryGui: crafted " + prefab.name + " x" + m_craftRecipe.m_amount + " quality " + quality);
-        player.Message(MessageHud.MessageType.TopLeft, "$msg_crafted " + m_craftRecipe.m_item.m_itemData.m_shared.m_name, m_craftRecipe.m_amount);
+        player.ConsumeResources(m_craftRecipe.m_resources, 1, -1, 1);
+        Debug.Log("InventoryGui: crafted " + prefab.name + " x" + m_craftRecipe.m_amount);
+        player.Message(MessageHud.MessageType.TopLeft, "$msg_crafted " + item.m_shared.m_name, m_craftRecipe.m_amount);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

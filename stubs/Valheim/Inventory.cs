@@ -128,23 +128,6 @@ public partial class Inventory
         return true;
     }
 
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false)
-    {
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null) return null;
-        ItemDrop.ItemData item = drop.m_itemData.Clone();
-        item.m_dropPrefab = prefab;
-        item.m_stack = stack;
-        item.m_quality = quality;
-        item.m_variant = variant;
-        item.m_crafterID = crafterID;
-        item.m_crafterName = crafterName;
-        item.m_pickedUp = pickedUp;
-        item.m_durability = item.GetMaxDurability(quality);
-        return AddItem(item) ? item : null;
-    }
-
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         if (!m_inventory.Remove(item)) return false;
