@@ -36,11 +36,9 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_players = new List<Player>();
         if (m_body == null) m_body = GetComponent<Rigidbody>();
         if (m_nview != null && m_nview.IsValid())
         {
-            m_nview.Register("Stop", RPC_Stop);
             m_nview.Register("Forward", RPC_Forward);
             m_nview.Register("Backward", RPC_Backward);
         }
@@ -63,9 +61,8 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Forward() { if (m_nview != null) m_nview.InvokeRPC("Forward"); else RPC_Forward(0L); }
-    public void Backward() { if (m_nview != null) m_nview.InvokeRPC("Backward"); else RPC_Backward(0L); }
-    public void Stop() { if (m_nview != null) m_nview.InvokeRPC("Stop"); else RPC_Stop(0L); }
+    public void Forward() { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("Forward"); else RPC_Forward(0L); }
+    public void Backward() { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("Backward"); else RPC_Backward(0L); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Forward(long sender)
@@ -83,8 +80,6 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
         else if (m_speed == Speed.Slow) m_speed = Speed.Stop;
         else if (m_speed == Speed.Stop) m_speed = Speed.Back;
     }
-
-    private void RPC_Stop(long sender) => m_speed = Speed.Stop;
 
     // The velocity change the sail gives in one physics step: along the bow, by the share of the wind from behind.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -127,11 +122,16 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
         }
     }
 
-    public bool HasPlayerOnboard() => m_players.Count > 0;
+    public bool HasPlayerOnboard()
+    {
+        UpdateOnboard();
+        return m_players.Count > 0;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsPlayerInBoat(long playerID)
     {
+        UpdateOnboard();
         foreach (Player player in m_players) if (player != null && player.GetPlayerID() == playerID) return true;
         return false;
     }
