@@ -1,0 +1,123 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Jormungandr.Tests
+{
+    // The development keys, menus, diagnostics and console commands, run from the start.
+    public class DevToolTests
+    {
+        const string Dev = "[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n";
+        const string F6 = "[Development - Combat Controller]\nEnableF6Menu = true\n";
+        const string Capture = "[Diagnostics]\nAllowDiagnosticCapture = true\nEnableDeepLogging = true\n";
+
+        static HostRun With(string settings)
+        {
+            var run = new HostRun();
+            Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
+            File.WriteAllText(run.ConfigFile, settings);
+            return run;
+        }
+
+        static string Diagnostics(HostRun run) => Path.Combine(run.SaveFolder, "Diagnostics");
+
+        [Fact]
+        public void J05_F7RaisesHealthStaminaAndEitrAndRestoresThem()
+        {
+            HostRun run = With(Dev).Run("wait 1", "key F7", "wait 1", "key F7", "wait 1", "quit");
+            Assert.True(run.Logged("F7 ON: HP max=10000 | stamina max=3000 | Eitr max=3000"), run.Output);
+            Assert.True(run.Logged("F7 HP initialized: current=10000 max=10000"), run.Output);
+            Assert.True(run.Logged("F7 Eitr initialized: current=3000 max=3000"), run.Output);
+            Assert.True(run.Logged("F7 OFF: HP max=25 | stamina max=50 | Eitr max=0"), run.Output);
+        }
+
+        [Fact]
+        public void J92_CaptureWritesJormdiagLinesAndAPartFile()
+        {
+            HostRun run = With(Capture).Run("wait 6", "quit");
+            Assert.True(run.Logged("[JORMDIAG]") && run.Logged("| BOOT | diagnostics=enabled"), run.Output);
+            string part = Directory.GetFiles(Diagnostics(run), "Jormungandr_0.13.513_client_*_part01.log").Single();
+            string text = File.ReadAllText(part);
+            Assert.Contains("| BOSS | absent", text);
+            Assert.Contains("| SHUTDOWN |", text);
+        }
+
+        [Fact]
+        public void J92_AnIoErrorStopsOnlyTheFileOutput()
+        {
+            HostRun run = With(Capture);
+            Directory.CreateDirectory(run.SaveFolder);
+            File.WriteAllText(Diagnostics(run), "not a folder");
+            run.Run("wait 6", "quit");
+            Assert.True(run.Logged("[JORMDIAG] File logging disabled after IO error"), run.Output);
+            Assert.True(run.Logged("| SHUTDOWN | diagnostics closed"), run.Output);
+        }
+
+        [Fact]
+        public void J93_F12MenuSwitchesCaptureOnMarksTracesAndExportsAZip()
+        {
+            HostRun run = With("[Diagnostics]\nEnableDiagnosticMenu = true\n").Run("wait 1", "key F12", "click Enable capture", "wait 1",
+                "click Place log marker", "click 90 second extreme trace", "wait 1", "click Export logs as ZIP", "key F12", "quit");
+            Assert.True(run.Logged("| LIVE_CAPTURE_START | local=true"), run.Output);
+            Assert.True(run.Logged("| USER_MARKER | number=001"), run.Output);
+            Assert.True(run.Logged("| EXTREME_TRACE_START | seconds=90"), run.Output);
+            Assert.Single(Directory.GetFiles(Path.Combine(Diagnostics(run), "Exports"), "*.zip"));
+        }
+
+        [Fact]
+        public void J93_F12WithoutTheMenuSettingOpensNothing()
+        {
+            HostRun run = new HostRun().Run("wait 1", "key F12", "click Enable capture", "wait 1", "quit");
+            Assert.False(run.Logged("LIVE_CAPTURE_START"), run.Output);
+            Assert.False(Directory.Exists(Diagnostics(run)));
+        }
+
+        [Fact]
+        public void J94_to_J98_ConsoleCommands()
+        {
+            HostRun run = With(Dev).Run("wait 1", "console jrm_net_motion_test", "console jrm_wanderer_reset", "console devcommands",
+                "console jrm_wanderer_trust_test", "console jrm_wanderer_trust_test", "console jrm_wanderer_trust_status",
+                "console jrm_wanderer_attention_test", "console jrm_wanderer_memory_finale", "console jrm_wanderer_reset", "wait 1", "quit");
+            Assert.True(run.Logged("[Jormungandr] NET_MOTION_TEST PASS samples="), run.Output);
+            Assert.True(run.Logged("Command requires devcommands: jrm_wanderer_reset"), run.Output);
+            Assert.True(run.Logged("Wanderer test trust: 40.") && run.Logged("Wanderer test trust: 100."), run.Output);
+            Assert.True(run.Logged("WANDERER_TRUST_TEST: Wanderer trust=100/350 tier=2"), run.Output);
+            Assert.True(run.Logged("Wanderer: all 20 attention topics queued. Use a disposable test character."), run.Output);
+            Assert.True(run.Logged("Memory miniature: original age 570/720; supernova in 15 seconds."), run.Output);
+            Assert.True(run.Logged("WANDERER_CHRONICLE_RESET:") && run.Logged("Wanderer: 0/5. Character chronicle"), run.Output);
+        }
+
+        [Fact]
+        public void J10_F6MenuOpensAndClosesAltF6MarksAltShiftF6ExportsAZip()
+        {
+            HostRun run = With(Dev + F6 + Capture).Run("wait 1", "key F6", "wait 1", "key F6", "wait 1", "key LeftAlt+F6",
+                "key LeftAlt+LeftShift+F6", "wait 1", "quit");
+            Assert.True(run.Logged("| COMBAT_UI | open=true"), run.Output);
+            Assert.True(run.Logged("| COMBAT_UI | open=false reason=menu_closed"), run.Output);
+            Assert.True(run.Logged("MessageHud: [Center] Logmarke #001"), run.Output);
+            Assert.True(run.Logged("MessageHud: [Center] Testlogs gesichert:"), run.Output);
+            Assert.Single(Directory.GetFiles(Path.Combine(Diagnostics(run), "Exports"), "*.zip"));
+        }
+
+        [Fact]
+        public void J13_ShieldProbeAndTheDamageRunOverAllProfiles()
+        {
+            HostRun run = With(Dev + F6 + Capture).Run("wait 1", "key F7", "wait 1", "key F6", "click Werkzeuge", "click Schadensproben",
+                "click Schildprobe · 80 Wuchtschaden in 3 s", "wait 4", "key F6", "click Werkzeuge", "click Schadensproben",
+                "click DMG-Lauf · alle Profile", "wait 200", "quit");
+            Assert.True(run.Logged("| F6_SHIELD_PROBE | rawDamage=80 channel=Blunt"), run.Output);
+            Assert.True(run.Logged("status=COMPLETE completed=113 expected=113 hpLoss=113"), run.Output);
+        }
+
+        [Fact]
+        public void J13_TheDamageRunNeedsTheF7CapAndF7OnlyStopsIt()
+        {
+            HostRun run = With(Dev + F6 + Capture).Run("wait 1", "key F6", "click Werkzeuge", "click Schadensproben",
+                "click DMG-Lauf · alle Profile", "key F6", "key F7", "wait 1", "key F6", "click Werkzeuge", "click Schadensproben",
+                "click DMG-Lauf · alle Profile", "wait 5", "key F7", "wait 1", "quit");
+            Assert.Single(run.Output.Split('\n'), l => l.Contains("F6_DMG_RUN_BEGIN"));
+            Assert.True(run.Logged("status=ABORTED") && run.Logged("reason=F7_cancel_cap_retained"), run.Output);
+            Assert.DoesNotContain("F7 OFF", run.Output.Substring(0, run.Output.IndexOf("ZNet: shutdown")));
+        }
+    }
+}
