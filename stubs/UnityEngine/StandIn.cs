@@ -25,18 +25,22 @@ namespace UnityEngine
 
         public static void Frame(float deltaTime)
         {
+            // Destroys asked for between frames (at load) take effect before the frame, as in Unity.
+            ProcessDestroys(false);
             Time.BeginFrame(deltaTime);
             Input.BeginFrame();
             RunStarts();
-            Call("Update");
             while (Time.NextFixedStep())
             {
                 RunStarts();
                 Call("FixedUpdate");
+                Physics.Simulate(Time.fixedDeltaTime);
                 Time.EndFixedStep();
             }
+            Call("Update");
             Coroutines.Resume(Coroutines.Phase.Update);
             Call("LateUpdate");
+            if (Camera.main != null) Camera.main.Render();
             Call("OnGUI");
             Event.current = null; // a fresh Repaint event for the next frame
             Coroutines.Resume(Coroutines.Phase.EndOfFrame);
