@@ -116,6 +116,21 @@ namespace ValheimHost
             body.layer = LayerMask.NameToLayer("character");
             body.AddComponent<Rigidbody>(); body.AddComponent<ZNetView>();
             CapsuleCollider capsule = body.AddComponent<CapsuleCollider>(); capsule.height = 1.8f; capsule.radius = .4f; capsule.center = Vector3.up * .9f;
+            // The player's model: a skinned body on the game's rig, Visual/Armature/Hips/Spine/Spine1/Spine2/Neck/Head.
+            Transform bone = new GameObject("Visual").transform, visual = bone;
+            bone.SetParent(body.transform, false);
+            var rig = new List<Transform>();
+            foreach (string name in new[] { "Armature", "Hips", "Spine", "Spine1", "Spine2", "Neck", "Head" })
+            {
+                Transform next = new GameObject(name).transform; next.SetParent(bone, false);
+                next.localPosition = name == "Hips" ? Vector3.up : name == "Armature" ? Vector3.zero : Vector3.up * .15f;
+                if (name != "Armature") rig.Add(next);
+                bone = next;
+            }
+            SkinnedMeshRenderer skin = new GameObject("body").AddComponent<SkinnedMeshRenderer>();
+            skin.transform.SetParent(visual, false);
+            skin.rootBone = rig[0]; skin.bones = rig.ToArray();
+            skin.sharedMesh = new Mesh { name = "body", bindposes = rig.Select(b => b.worldToLocalMatrix * skin.transform.localToWorldMatrix).ToArray() };
             LocalPlayer = body.AddComponent<Player>();
             LocalPlayer.SetLocalPlayer();
             LocalPlayer.transform.position = new Vector3(0f, ZoneSystem.TerrainHeight(0f, 0f), 0f);
