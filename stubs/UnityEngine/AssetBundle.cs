@@ -5,7 +5,8 @@
 //   asset <path> [name=<Root>]              starts a prefab: a root GameObject named after the file name without extension
 //   go <a/b/c> [pos x y z] [rot x y z] [scale x y z] [inactive]   a child under the prefab root by slash path (parents made as needed)
 //   comp <path|.> <Kind> key=value ...      adds a UnityEngine component to the object at the path ("." = root; made as needed), then:
-//       box=sx,sy,sz        a box mesh (MeshRenderer also gets a MeshFilter; SkinnedMeshRenderer and MeshCollider take it as sharedMesh)
+//       box=sx,sy,sz[@x,y,z][;...]  a box mesh, or several boxes offset by @x,y,z in one mesh (MeshRenderer also gets a MeshFilter;
+//                           SkinnedMeshRenderer and MeshCollider take it as sharedMesh)
 //       material=<name>     a shared "Standard" material of that name on a renderer
 //       bones=<p;p;...>     SkinnedMeshRenderer bones by path, bound in the loaded pose, each vertex to its nearest bone; root=<path> the root bone
 //       clips=<c1,c2,...>   Animation states in this order (the bundle's clips of those names, else looping 1 s clips)
@@ -211,7 +212,7 @@ namespace UnityEngine
                     string key = field.Substring(0, eq), value = field.Substring(eq + 1);
                     switch (key)
                     {
-                        case "box": Box(c, Vec(value)); break;
+                        case "box": Box(c, Boxes(value)); break;
                         case "material": ((Renderer)c).sharedMaterial = Material(value); break;
                         case "bones": Bind((SkinnedMeshRenderer)c, value.Split(';')); break;
                         case "root": ((SkinnedMeshRenderer)c).rootBone = At(value, false); break;
@@ -227,9 +228,23 @@ namespace UnityEngine
                 return m;
             }
 
-            private static void Box(Component c, Vector3 size)
+            private static Mesh Boxes(string value)
             {
-                Mesh mesh = PrimitiveFactory.BoxMesh(size);
+                string[] parts = value.Split(';');
+                var combine = new CombineInstance[parts.Length];
+                for (int i = 0; i < parts.Length; i++)
+                {
+                    string[] so = parts[i].Split('@');
+                    combine[i] = new CombineInstance { mesh = PrimitiveFactory.BoxMesh(Vec(so[0])), transform = Matrix4x4.Translate(so.Length > 1 ? Vec(so[1]) : Vector3.zero) };
+                }
+                if (parts.Length == 1 && combine[0].transform == Matrix4x4.identity) return combine[0].mesh;
+                var mesh = new Mesh { name = "Box" };
+                mesh.CombineMeshes(combine, true, true);
+                return mesh;
+            }
+
+            private static void Box(Component c, Mesh mesh)
+            {
                 switch (c)
                 {
                     case MeshRenderer r: (r.GetComponent<MeshFilter>() ?? r.gameObject.AddComponent<MeshFilter>()).sharedMesh = mesh; break;
