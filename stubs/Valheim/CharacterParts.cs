@@ -277,6 +277,10 @@ public partial class PlayerController : MonoBehaviour
             Input.GetKeyDown(KeyCode.Mouse2), Input.GetKey(KeyCode.Mouse2), Input.GetKeyDown(KeyCode.Mouse1), Input.GetKey(KeyCode.Mouse1),
             Input.GetKeyDown(KeyCode.Space), Input.GetKeyDown(KeyCode.LeftControl), Input.GetKey(KeyCode.LeftShift), false,
             Input.GetKeyDown(KeyCode.LeftAlt));
+        if (Input.GetKeyDown(KeyCode.F))
+        {
+            m_character.StartGuardianPower();
+        }
     }
 }
 
@@ -322,9 +326,11 @@ public partial class GameCamera : MonoBehaviour
         }
         m_distance = Mathf.Clamp(m_distance, m_minDistance, m_maxDistance);
         Player player = Player.m_localPlayer;
-        if (player)
+        Transform view = GetComponent<Camera>() ? transform : Camera.main ? Camera.main.transform : null;
+        if (player && view)
         {
-            transform.position = player.GetEyePoint() - transform.forward * m_distance;
+            view.rotation = player.transform.rotation;
+            view.position = player.GetEyePoint() - view.forward * m_distance;
         }
     }
 

@@ -128,23 +128,6 @@ public partial class Inventory
         return true;
     }
 
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false)
-    {
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null) return null;
-        ItemDrop.ItemData item = drop.m_itemData.Clone();
-        item.m_dropPrefab = prefab;
-        item.m_stack = stack;
-        item.m_quality = quality;
-        item.m_variant = variant;
-        item.m_crafterID = crafterID;
-        item.m_crafterName = crafterName;
-        item.m_pickedUp = pickedUp;
-        item.m_durability = item.GetMaxDurability(quality);
-        return AddItem(item) ? item : null;
-    }
-
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         if (!m_inventory.Remove(item)) return false;
@@ -175,7 +158,6 @@ public partial class Inventory
         Changed();
     }
 
-
     public int CountItems(string name, int quality = -1)
     {
         int count = 0;
@@ -183,7 +165,6 @@ public partial class Inventory
             if ((name == null || item.m_shared.m_name == name) && (quality < 0 || item.m_quality == quality)) count += item.m_stack;
         return count;
     }
-
 
     public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
     {
@@ -249,7 +230,6 @@ public partial class ObjectDB : MonoBehaviour
             if (se != null && se.name.GetStableHashCode() == nameHash) return se;
         return null;
     }
-
 }
 
 public partial class ZNetScene : MonoBehaviour
@@ -309,5 +289,4 @@ public partial class ZNetScene : MonoBehaviour
         if (view != null) view.ResetZDO();
         UnityEngine.Object.Destroy(go);
     }
-
 }

@@ -1,15 +1,16 @@
 // Stand-in for Valheim's network layer (ZNet, ZNetPeer, ZNetView, ZDO, ZDOID, ZDOMan, ZDOVars, ZRoutedRpc, ZPackage): a local singleplayer server that keeps data and delivers RPCs in-process.
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private static World m_world = new World("StandInWorld", 1L);
+    private static bool m_openServer;
     private List<string> m_adminList = new List<string>();
     private List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private static readonly DateTime m_startTime = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
@@ -20,6 +21,7 @@ public partial class ZNet : MonoBehaviour
         if (ZDOMan.instance == null) new ZDOMan();
         if (ZRoutedRpc.instance == null) new ZRoutedRpc();
     }
+
     // Leaving the world ends its session: the next ZNet starts with no objects and no RPC handlers.
     private void OnDestroy()
     {
@@ -29,15 +31,16 @@ public partial class ZNet : MonoBehaviour
         ZRoutedRpc.instance = null;
     }
 
-    // The host names the world before the ZNet object is created; here every world is a local, closed server.
+    // The host names the world before the ZNet object is created; it is a local server, open to others only when asked.
     public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
     {
         m_world = world ?? m_world;
+        m_openServer = openServer;
     }
 
     public bool IsServer() => true;
     public bool IsDedicated() => false;
-    public static bool IsOpenServer() => false;
+    public static bool IsOpenServer() => m_openServer;
     public long GetWorldUID() => m_world.m_uid;
     public string GetWorldName() => m_world.m_name;
     public int GetNrOfPlayers() => 1;
@@ -66,7 +69,6 @@ public partial class ZNetPeer
     public long m_uid;
     public ZDOID m_characterID = ZDOID.None;
     public Vector3 m_refPos;
-    public string m_playerName = "";
     public bool IsReady() => true;
 }
 
@@ -187,12 +189,11 @@ public partial class ZNetView : MonoBehaviour
     public ZDO.ObjectType m_type;
     public static bool m_forceDisableInit;
     private ZDO m_zdo;
-    private Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     // Prefabs built while m_forceDisableInit is set get no ZDO; every live instance gets its own.
     private void Awake()
     {
-        m_functions = new Dictionary<int, Delegate>();
         if (m_forceDisableInit) return;
         if (ZDOMan.instance == null) new ZDOMan();
         string prefab = gameObject.name.EndsWith("(Clone)", StringComparison.Ordinal) ? gameObject.name.Substring(0, gameObject.name.Length - 7) : gameObject.name;
