@@ -21,6 +21,45 @@ namespace Jormungandr.Tests
 
         static string Diagnostics(HostRun run) => Path.Combine(run.SaveFolder, "Diagnostics");
 
+        static readonly string[] Serpent = { "wait 1", "goto -1100 0", "wait 2", "key F8", "wait 30", "key F8", "wait 20" };
+        static string[] WithSerpent(params string[] lines) => Serpent.Concat(lines).Append("quit").ToArray();
+
+        [Fact]
+        public void J09_F11ShowsAllFourArmourPiecesUntilPressedAgain()
+        {
+            HostRun run = With(Dev).Run("wait 1", "key F11", "wait 1", "key F11", "wait 1", "key F11", "wait 1", "quit");
+            Assert.True(run.Logged("[Jormungandr] Anprobe-Bindung: 4/4; fehlende Knochen: "), run.Output);
+            Assert.Equal(2, run.Output.Split('\n').Count(l => l.Contains("[Jormungandr] Rüstungsanprobe: 4 gebundene Meshes.")));
+        }
+
+        [Fact]
+        public void J11_F6ButtonsRunTheRealAttackAndTheQueuedDiveOnTheSerpent()
+        {
+            HostRun run = With(Dev + F6 + Capture).Run(WithSerpent("goto -1060 0", "key F7", "key F9", "wait 3", "key F6", "click Biss", "wait 5",
+                "key F6", "click Dive", "click Dive-Komplettdemo", "wait 1", "key F6", "wait 20"));
+            Assert.True(run.Logged("| F6_REAL_ATTACK | id=Head_Biss started=True"), run.Output);
+            Assert.True(run.Logged("| F6_QUEUE_START | name=Dive-Komplettdemo kind=Dive damage=True"), run.Output);
+            Assert.True(run.Logged("| F6_QUEUE_END | name=Dive-Komplettdemo started=true"), run.Output);
+            Assert.True(run.Logged("| DIVE_SKILL_START | skill=HeadBurst"), run.Output);
+        }
+
+        [Fact]
+        public void J12_F6WorldButtons()
+        {
+            HostRun preview = With(Dev + F6 + Capture).Run("wait 1", "key F6", "click Werkzeuge", "click Ragnarök auslösen", "wait 2",
+                "click Falscher Morgen · 10:49", "click Diagnose", "click Extremaufnahme · 90 s", "wait 1", "quit");
+            Assert.True(preview.Logged("| RAGNAROK_F6_START | hatred=False preview=true rewards=false"), preview.Output);
+            Assert.True(preview.Logged("| RAGNAROK_DEBUG_SEEK | seconds=649.0"), preview.Output);
+            Assert.True(preview.Logged("| EXTREME_TRACE_START | seconds=90"), preview.Output);
+            HostRun run = With(Dev + F6 + Capture).Run(WithSerpent("key F6", "click Werkzeuge", "click Segen-Testfreigabe zurücksetzen",
+                "click Fernkampf-Beule erzeugen", "click Boss sofort töten · Ragnarök testen", "wait 5", "key F6", "click Werkzeuge",
+                "click Boss-Respawn-Cooldown zurücksetzen", "wait 1"));
+            Assert.True(run.Logged("| DEBUG_BLESSING_RESET |"), run.Output);
+            Assert.True(run.Logged("| RANGED_BLOB_DEBUG_SPAWN |"), run.Output);
+            Assert.True(run.Logged("| RAGNAROK_DEBUG_KILL |") && run.Logged("| RAGNAROK_START | variant=normal preview=False"), run.Output);
+            Assert.True(run.Logged("| RESPAWN_DEBUG_RESET | scope=local"), run.Output);
+        }
+
         [Fact]
         public void J05_F7RaisesHealthStaminaAndEitrAndRestoresThem()
         {
