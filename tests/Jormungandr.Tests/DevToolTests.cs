@@ -139,13 +139,17 @@ namespace Jormungandr.Tests
         }
 
         [Fact]
-        public void J13_ShieldProbeAndTheDamageRunOverAllProfiles()
+        public void J13_ShieldProbeDamageRunOverAllProfilesAndProfileProbe()
         {
             HostRun run = With(Dev + F6 + Capture).Run("wait 1", "key F7", "wait 1", "key F6", "click Werkzeuge", "click Schadensproben",
                 "click Schildprobe · 80 Wuchtschaden in 3 s", "wait 4", "key F6", "click Werkzeuge", "click Schadensproben",
                 "click DMG-Lauf · alle Profile", "wait 200", "quit");
             Assert.True(run.Logged("| F6_SHIELD_PROBE | rawDamage=80 channel=Blunt"), run.Output);
             Assert.True(run.Logged("status=COMPLETE completed=113 expected=113 hpLoss=113"), run.Output);
+            HostRun probe = With(Dev + F6 + Capture).Run(WithSerpent("goto -1060 0", "key F7", "key F6", "click Werkzeuge", "click Schadensproben",
+                "click Fight_Zone_Heckwasser · 48", "wait 4"));
+            Assert.True(probe.Logged("| F6_DAMAGE_PROBE | source=Fight_Zone_Heckwasser sample=16"), probe.Output);
+            Assert.True(probe.Logged("| DAMAGE_RESULT | source=Fight_Zone_Heckwasser before=10000.000 after=9928.000"), probe.Output);
         }
 
         [Fact]
