@@ -162,5 +162,31 @@ namespace Jormungandr.Tests
             Assert.True(run.Logged("status=ABORTED") && run.Logged("reason=F7_cancel_cap_retained"), run.Output);
             Assert.DoesNotContain("F7 OFF", run.Output.Substring(0, run.Output.IndexOf("ZNet: shutdown")));
         }
+        [Fact]
+        public void F7CapsAreClampedToTheirRanges()
+        {
+            HostRun run = With(Dev + "[Development - Health Test]\nMaximumHealth = 50\nMaximumStamina = 50000\nMaximumEitr = 99999\n")
+                .Run("wait 1", "key F7", "wait 1", "quit");
+            Assert.True(run.Logged("F7 ON: HP max=100 | stamina max=20000 | Eitr max=20000"), run.Output);
+            Assert.True(run.Logged("F7 status: HP 100/100 | stamina 20000/20000 | Eitr 20000/20000"), run.Output);
+        }
+
+        [Fact]
+        public void DeepLoggingWithoutTheCaptureOptInWritesNothing()
+        {
+            HostRun run = With("[Diagnostics]\nEnableDeepLogging = true\n").Run("wait 6", "quit");
+            Assert.False(run.Logged("[JORMDIAG]"), run.Output);
+            Assert.False(Directory.Exists(Diagnostics(run)));
+        }
+
+        [Fact]
+        public void WithoutDevelopmentToolsOnlyTheWandererResetIsRegistered()
+        {
+            HostRun run = new HostRun().Run("wait 1", "console devcommands", "console jrm_net_motion_test", "console jrm_wanderer_trust_test",
+                "console jrm_wanderer_attention_test", "console jrm_wanderer_reset", "quit");
+            Assert.True(run.Logged("Unknown command: jrm_net_motion_test") && run.Logged("Unknown command: jrm_wanderer_trust_test"), run.Output);
+            Assert.True(run.Logged("Unknown command: jrm_wanderer_attention_test"), run.Output);
+            Assert.True(run.Logged("Wanderer: 0/5. Character chronicle"), run.Output);
+        }
     }
 }
