@@ -96,7 +96,6 @@ public partial class WaterVolume : MonoBehaviour
     public float m_waterLevel = ZoneSystem.WaterLevel;
     public float m_waveScale = 1f;
     public MeshRenderer m_waterSurface;
-    private static float s_waterTime;
 
     private void OnEnable() => Instances.Add(this);
     private void OnDisable() => Instances.Remove(this);
@@ -112,9 +111,8 @@ public partial class WaterVolume : MonoBehaviour
 
     public float GetWaterSurface(Vector3 point, float waveFactor = 1f)
     {
-        s_waterTime = Time.time;
         float depth = m_waterLevel - ZoneSystem.TerrainHeight(point.x, point.z);
-        return m_waterLevel + CalcWave(point, depth, s_waterTime, waveFactor * m_waveScale, 0f);
+        return m_waterLevel + CalcWave(point, depth, Time.time, waveFactor * m_waveScale, 0f);
     }
 }
 
