@@ -135,7 +135,6 @@ public partial class Terminal : MonoBehaviour
 public partial class Console : Terminal
 {
     public static Console instance;
-    public RectTransform m_chatWindow;
     private bool m_visible;
 
     // A new game starts with dev commands off.

@@ -22,7 +22,6 @@ public partial class Inventory
     }
 
     public string GetName() => m_name;
-    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public float GetTotalWeight() => m_totalWeight;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);

@@ -133,7 +133,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public int m_variant;
         public int m_worldLevel;
         public bool m_equipped;
-        public bool m_pickedUp;
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
         public Vector2i m_gridPos;

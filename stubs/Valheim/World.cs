@@ -210,7 +210,6 @@ public partial class EnvMan : MonoBehaviour
     }
 
     private EnvSetup GetEnv(string name) => m_environments.Find(e => e.m_name == name);
-    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
     public void AppendEnvironment(EnvSetup env) => m_environments.Add(env);
     public void SetForceEnvironment(string env) { m_forceEnv = env ?? ""; }
     public void ForceInstantEnvironmentSwitch() { Update(); }
@@ -236,6 +235,5 @@ public partial class RandEventSystem : MonoBehaviour
     private string m_bossEvent = "";
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
-    public void SetBossEvent(string name) => m_bossEvent = name ?? "";
     public string GetBossEvent() => m_bossEvent;
 }
