@@ -21,6 +21,8 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
     public float m_waterImpactDamage = 10f;
     public float m_upsideDownDmg = 20f;
     public float m_damping = 0.5f;
+    public float m_waterLevelOffset;
+    public float m_force = 1f;
     public bool m_ashlandsReady;
     public Vector3 m_deckSize = new Vector3(3f, 4f, 10f);
     public Rigidbody m_body;
@@ -104,6 +106,10 @@ public partial class Ship : MonoBehaviour, IMonoUpdater
         if (m_speed == Speed.Back) push -= transform.forward * (m_backwardForce * dt);
         Vector3 velocity = m_body.linearVelocity + push;
         velocity -= new Vector3(velocity.x, 0f, velocity.z) * Mathf.Clamp01(m_damping * dt);
+        // The hull floats: pushed up by how deep it lies below the surface, its bobbing damped.
+        float water = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : ZoneSystem.WaterLevel;
+        float depth = water - (transform.position.y + m_waterLevelOffset);
+        if (depth > 0f) velocity.y += (Mathf.Min(depth, 2f) * m_force * 20f - velocity.y * 3f) * dt;
         m_body.linearVelocity = velocity;
         float forwardSpeed = Vector3.Dot(velocity, transform.forward);
         transform.rotation = Quaternion.Euler(0f, -m_rudderValue * m_stearForce * (1f + Mathf.Abs(forwardSpeed) * m_stearVelForceFactor) * dt * Mathf.Rad2Deg, 0f) * transform.rotation;
