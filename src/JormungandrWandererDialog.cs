@@ -636,15 +636,15 @@ namespace JormungandrWorldSerpent
                 (JormungandrWandererEvents.Read(player, false) ? 1 : 0) +
                 (JormungandrWandererEvents.Read(player, true) ? 1 : 0);
             float optionHeight = 32f;
-            // Content height counts ten fixed rows plus one per known event, the echo row and the
+            // Content height counts eleven fixed rows plus one per known event, the echo row and the
             // archive row, at 35 units each (a 32-unit button plus a 3-unit gap). Two events and
-            // the echo give 13 × 35 = 455.
+            // the echo give 14 × 35 = 490.
             float scrollHeight = Mathf.Max(30f, height - divider - 53f);
             float scrollPane = width - 50;
             mainScroll = GUI.BeginScrollView(
                 new Rect(14, divider, width - 28, scrollHeight), mainScroll,
                 new Rect(0, 0, scrollPane, Mathf.Max(scrollHeight,
-                    (10 + mainEventCount +
+                    (11 + mainEventCount +
                      (echoKnown ? 1 : 0) +
                      (archiveCount > 0 ? 1 : 0)) * 35f)));
             divider = 0;
@@ -695,6 +695,10 @@ namespace JormungandrWorldSerpent
                 " (" + JormungandrWandererChronicle.CountKnown(player) + "/" +
                 5 + ")", choiceStyle))
                 { chronicle = true; trading = false; readingChapter = -1; chronicleScroll = Vector2.zero; tradeResult = null; resultChapter = -1; }
+            divider += optionHeight + 3;
+            if (GUI.Button(new Rect(6, divider, scrollPane - 12, optionHeight), JormungandrWanderer.T(
+                "Kleine Gefallen", "Small favors"), choiceStyle))
+                { favorOpen = true; favorNotice = null; }
             divider += optionHeight + 3;
             for (int index = 0; index < 2; index++) {
                 bool hatred = index == 1;

@@ -176,7 +176,8 @@ namespace ValheimHost
                 case "craft": Craft(p, args[0]); Frames(1); break;
                 case "build": Build(p, args[0]); Frames(1); break;
                 case "interact":
-                    Interactable target = Nearest(args[0], p.transform.position)?.GetComponentInParent<Interactable>();
+                    GameObject named = Nearest(args[0], p.transform.position);
+                    Interactable target = named?.GetComponentInParent<Interactable>() ?? named?.GetComponentInChildren<Interactable>();
                     if (target == null) Debug.LogWarning("Host: nothing to interact with named " + args[0]);
                     else target.Interact(p, false, false);
                     Frames(1); break;
@@ -232,7 +233,15 @@ namespace ValheimHost
             PieceTable table = p.GetInventory().GetAllItems().Select(i => i.m_shared.m_buildPieces).FirstOrDefault(t => t != null);
             GameObject prefab = table?.m_pieces.FirstOrDefault(g => g != null && g.name == name);
             if (prefab == null) { Debug.LogWarning("Host: no piece " + name + " on the hammer"); return; }
-            if (!p.TryPlacePiece(prefab.GetComponent<Piece>())) Debug.LogWarning("Host: " + name + " was not placed");
+            // The hammer's menu as the game keeps it: what the player holds is known, the table lists the known pieces.
+            foreach (ItemDrop.ItemData held in p.GetInventory().GetAllItems()) p.AddKnownItem(held);
+            p.m_buildPieces = table;
+            p.UpdateKnownRecipesList();
+            Piece piece = prefab.GetComponent<Piece>();
+            var menu = (List<Piece>)typeof(PieceTable).GetField("m_availablePieces", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(table);
+            if (!menu.Contains(piece)) Debug.LogWarning("Host: " + name + " is not in the build menu");
+            else if (!p.TryPlacePiece(piece)) Debug.LogWarning("Host: " + name + " was not placed");
+            else Debug.Log("Host: placed " + name);
         }
 
         static void Hit(Player p, string name, float damage)
