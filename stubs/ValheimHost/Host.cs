@@ -117,6 +117,7 @@ namespace ValheimHost
             body.AddComponent<Rigidbody>(); body.AddComponent<ZNetView>();
             CapsuleCollider capsule = body.AddComponent<CapsuleCollider>(); capsule.height = 1.8f; capsule.radius = .4f; capsule.center = Vector3.up * .9f;
             LocalPlayer = body.AddComponent<Player>();
+            body.AddComponent<PlayerController>();
             LocalPlayer.SetLocalPlayer();
             LocalPlayer.transform.position = new Vector3(0f, ZoneSystem.TerrainHeight(0f, 0f), 0f);
             LocalPlayer.GetInventory().AddItem(db.GetItemPrefab("Hammer"), 1);
