@@ -212,6 +212,10 @@ public partial class Floating : MonoBehaviour
 
     public static float GetWaterLevel(Vector3 p, ref WaterVolume previousAndOut)
     {
+        if (!previousAndOut && WaterVolume.Instances.Count > 0)
+        {
+            previousAndOut = WaterVolume.Instances[0];
+        }
         if (previousAndOut)
         {
             return previousAndOut.GetWaterSurface(p, 1f);

@@ -109,7 +109,7 @@ namespace ValheimHost
             GameObject world = new GameObject("_World");
             foreach (Type system in new[] { typeof(ZNet), typeof(ZoneSystem), typeof(EnvMan), typeof(MessageHud),
                 typeof(Chat), typeof(Minimap), typeof(Hud), typeof(Menu), typeof(InventoryGui), typeof(GameCamera), typeof(Console),
-                typeof(AudioMan), typeof(MusicMan) })
+                typeof(AudioMan), typeof(MusicMan), typeof(WaterVolume) })
                 world.AddComponent(system);
             new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             GameObject body = new GameObject("Player");
