@@ -23,6 +23,12 @@ public partial class MessageHud : MonoBehaviour
         if (m_messages.Count > 100) m_messages.RemoveAt(0);
         Debug.Log("MessageHud: [" + type + "] " + text);
     }
+
+    // The unlock banner (new item, material, trophy) is its own queue, apart from ShowMessage.
+    public void QueueUnlockMsg(Sprite icon, string topic, string description)
+    {
+        Debug.Log("MessageHud: [Unlock] " + Localization.instance.Localize(topic) + ": " + Localization.instance.Localize(description));
+    }
 }
 
 public partial class Terminal : MonoBehaviour

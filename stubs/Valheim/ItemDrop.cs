@@ -11,6 +11,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public bool m_autoPickup = true;
     public bool m_autoDestroy = true;
     private ZNetView m_nview;
+    private float m_spawnTime;
 
     private static readonly int s_durability = "durability".GetStableHashCode();
     private static readonly int s_stack = "stack".GetStableHashCode();
@@ -34,6 +35,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null && m_nview.IsValid()) Load();
+        m_spawnTime = Time.time;
     }
 
     public static string GetPrefabName(string name)
@@ -103,14 +105,16 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         Save();
     }
 
-    public bool CanPickup(bool autoPickupDelay = true) => m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();
+    // A fresh drop waits half a second before it can be picked up automatically.
+    public bool CanPickup(bool autoPickupDelay = true) => m_nview == null || !m_nview.IsValid() || (!autoPickupDelay || Time.time - m_spawnTime >= 0.5f) && m_nview.IsOwner();
 
     // Moves the item into the character's inventory and removes it from the world.
     public void Pickup(Humanoid character)
     {
-        if (!CanPickup() || character == null || character.GetInventory() == null) return;
+        if (m_nview != null && !m_nview.IsValid() || !CanPickup(false) || character == null || character.GetInventory() == null) return;
         if (!character.GetInventory().AddItem(m_itemData)) return;
         Debug.Log("ItemDrop: picked up " + m_itemData.m_shared.m_name + " x" + m_itemData.m_stack);
+        if (character is Player player) player.Message(MessageHud.MessageType.TopLeft, "$msg_added " + m_itemData.m_shared.m_name, m_itemData.m_stack, m_itemData.GetIcon());
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
     }

@@ -425,7 +425,7 @@ public partial class Player : Humanoid
         m_knownMaterial.Add(item.m_shared.m_name);
         if (this == m_localPlayer)
         {
-            Message(MessageHud.MessageType.TopLeft, "$msg_newitem: " + item.m_shared.m_name, 0, item.GetIcon());
+            MessageHud.instance?.QueueUnlockMsg(item.GetIcon(), item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Material ? "$msg_newmaterial" : "$msg_newitem", item.m_shared.m_name);
         }
     }
 
@@ -1026,7 +1026,7 @@ public partial class Player : Humanoid
         }
         foreach (ItemDrop item in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
         {
-            if (!item || !item.m_autoPickup || item.transform.parent != null
+            if (!item || !item.m_autoPickup || !item.CanPickup() || item.transform.parent != null
                 || Vector3.Distance(item.transform.position, transform.position + Vector3.up) > m_autoPickupRange)
             {
                 continue;

@@ -98,6 +98,16 @@ namespace ValheimHost
                 scene.m_prefabs.Add(go);
             }
             db.UpdateRegisters();
+            // The game's cheat `spawn NAME [AMOUNT]`: the prefab appears 2 m ahead of the player, a metre up.
+            new Terminal.ConsoleCommand("spawn", "[amount] - spawn something", args =>
+            {
+                GameObject thing = ZNetScene.instance.GetPrefab(args.Args[1]);
+                if (thing == null) { args.Context.AddString("Missing object " + args.Args[1]); return; }
+                Transform p = Player.m_localPlayer.transform;
+                for (int i = args.Args.Length > 2 ? int.Parse(args.Args[2], I) : 1; i > 0; i--)
+                    Object.Instantiate(thing, p.position + p.forward * 2f + Vector3.up, Quaternion.identity);
+                args.Context.AddString("Spawning object " + args.Args[1]);
+            }, isCheat: true);
             // BepInEx loads the plug-in before any world exists.
             GameObject manager = new GameObject("BepInEx_Manager");
             Type pluginType = typeof(JormungandrWorldSerpent.Plugin).Assembly.GetTypes()
@@ -182,7 +192,10 @@ namespace ValheimHost
                     else target.Interact(p, false, false);
                     Frames(1); break;
                 case "hit": Hit(p, args[0], F(args[1])); Frames(1); break;
-                case "click": GUI.StandInClick(rest); Frames(1); break;
+                case "click": if (!ClickButton(rest)) GUI.StandInClick(rest); Frames(1); break;
+                case "slide": Slide(int.Parse(args[0], I), F(args[1])); Frames(1); break;
+                case "settings": OpenSettings(); Frames(1); break;
+                case "language": Localization.instance.SetLanguage(rest); Frames(1); break;
                 default: Debug.LogWarning("Host: unknown line " + line); break;
             }
             return true;
@@ -234,6 +247,46 @@ namespace ValheimHost
             GameObject prefab = table?.m_pieces.FirstOrDefault(g => g != null && g.name == name);
             if (prefab == null) { Debug.LogWarning("Host: no piece " + name + " on the hammer"); return; }
             if (!p.TryPlacePiece(prefab.GetComponent<Piece>())) Debug.LogWarning("Host: " + name + " was not placed");
+        }
+
+        // A visible uGUI button whose caption is the label is clicked as the pointer does; else the label goes to IMGUI.
+        static bool ClickButton(string label)
+        {
+            UnityEngine.UI.Button button = Object.FindObjectsOfType<UnityEngine.UI.Button>().FirstOrDefault(b =>
+                b.gameObject.activeInHierarchy && b.interactable && b.GetComponentInChildren<UnityEngine.UI.Text>()?.text == label);
+            button?.onClick.Invoke();
+            return button != null;
+        }
+
+        // Drags the n-th visible uGUI slider (from 1, in the order they were made) to a value.
+        static void Slide(int n, float value)
+        {
+            UnityEngine.UI.Slider slider = Object.FindObjectsOfType<UnityEngine.UI.Slider>().Where(s => s.gameObject.activeInHierarchy).ElementAtOrDefault(n - 1);
+            if (slider == null) Debug.LogWarning("Host: no slider " + n);
+            else slider.value = value;
+        }
+
+        // The game's settings page as Menu → Settings opens it: a panel with the audio tab's music and SFX sliders and OK.
+        static void OpenSettings()
+        {
+            GameObject page = new GameObject("Settings", typeof(RectTransform));
+            Settings settings = page.AddComponent<Settings>();
+            settings.m_settingsPanel = UiChild(page, "Panel");
+            GameObject tab = UiChild(settings.m_settingsPanel, "Audio");
+            Valheim.SettingsGui.AudioSettings audio = tab.AddComponent<Valheim.SettingsGui.AudioSettings>();
+            audio.m_musicVolumeSlider = UiChild(tab, "Music").AddComponent<UnityEngine.UI.Slider>();
+            audio.m_sfxVolumeSlider = UiChild(tab, "SFX").AddComponent<UnityEngine.UI.Slider>();
+            ((RectTransform)audio.m_sfxVolumeSlider.transform).anchoredPosition = new Vector2(0f, -40f);
+            settings.m_okButton = UiChild(settings.m_settingsPanel, "OK").AddComponent<UnityEngine.UI.Button>();
+            UiChild(settings.m_okButton.gameObject, "Label").AddComponent<UnityEngine.UI.Text>().text = "OK";
+        }
+
+        static GameObject UiChild(GameObject parent, string name)
+        {
+            GameObject child = new GameObject(name, typeof(RectTransform));
+            child.transform.SetParent(parent.transform, false);
+            ((RectTransform)child.transform).sizeDelta = new Vector2(300f, 30f);
+            return child;
         }
 
         static void Hit(Player p, string name, float damage)
