@@ -251,6 +251,9 @@ public partial class InventoryGui : MonoBehaviour
     {
         m_visible = true;
         UpdateCraftingPanel();
+        CraftingStation station = Player.m_localPlayer ? Player.m_localPlayer.GetCurrentCraftingStation() : null;
+        Debug.Log("InventoryGui: open" + (station ? " at " + Localization.instance.Localize(station.m_name) : "") + ", recipes: "
+            + string.Join(", ", m_availableRecipes.ConvertAll(r => r.m_item.name)));
     }
 
     public void Hide() => m_visible = false;

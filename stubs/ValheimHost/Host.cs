@@ -182,13 +182,14 @@ namespace ValheimHost
                 case "use":
                     ItemDrop.ItemData item = Find(p.GetInventory(), args[0]);
                     if (item == null) Debug.LogWarning("Host: no " + args[0] + " in the inventory");
-                    else p.UseItem(p.GetInventory(), item, false);
+                    else if (args.Length < 2 || Nearest(string.Join(" ", args.Skip(1)), p.transform.position)?.GetComponentInParent<Interactable>()?.UseItem(p, item) != true)
+                        p.UseItem(p.GetInventory(), item, false);
                     Frames(1); break;
                 case "craft": Craft(p, args[0]); Frames(1); break;
                 case "build": Build(p, args[0]); Frames(1); break;
                 case "interact":
-                    Interactable target = Nearest(args[0], p.transform.position)?.GetComponentInParent<Interactable>();
-                    if (target == null) Debug.LogWarning("Host: nothing to interact with named " + args[0]);
+                    Interactable target = Nearest(rest, p.transform.position)?.GetComponentInParent<Interactable>();
+                    if (target == null) Debug.LogWarning("Host: nothing to interact with named " + rest);
                     else target.Interact(p, false, false);
                     Frames(1); break;
                 case "hit": Hit(p, args[0], F(args[1])); Frames(1); break;
