@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's immediate-mode GUI (Unity can't be had here): nothing is laid out or drawn; a button returns true once for the label the host clicked.
+// Stand-in for UnityEngine's immediate-mode GUI (Unity can't be had here): nothing is laid out or drawn; a button returns true once for the label the host clicked, a toggle so labelled flips once.
 using System;
 using System.Collections.Generic;
 
@@ -166,8 +166,8 @@ namespace UnityEngine
         public static bool Button(Rect position, string text, GUIStyle style) => Clicked(text);
         public static bool Button(Rect position, GUIContent content) => Clicked(content?.text);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => Clicked(content?.text);
-        public static bool Toggle(Rect position, bool value, string text) => value;
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => value;
+        public static bool Toggle(Rect position, bool value, string text) => Clicked(text) ? !value : value;
+        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Clicked(text) ? !value : value;
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
         public static string TextField(Rect position, string text) => text;
         public static string TextField(Rect position, string text, GUIStyle style) => text;
@@ -207,8 +207,8 @@ namespace UnityEngine
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(text);
         public static bool Button(GUIContent content, params GUILayoutOption[] options) => GUI.Clicked(content?.text);
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(content?.text);
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => value;
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Clicked(text) ? !value : value;
+        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(text) ? !value : value;
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
         public static string TextField(string text, params GUILayoutOption[] options) => text;
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => text;

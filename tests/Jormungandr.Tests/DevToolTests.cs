@@ -36,11 +36,12 @@ namespace Jormungandr.Tests
         public void J11_F6ButtonsRunTheRealAttackAndTheQueuedDiveOnTheSerpent()
         {
             HostRun run = With(Dev + F6 + Capture).Run(WithSerpent("goto -1060 0", "key F7", "key F9", "key F6", "click Aktionen abbrechen", "wait 6", "click Biss", "wait 5",
-                "key F6", "click Dive", "click Dive-Komplettdemo", "wait 1", "key F6", "wait 20"));
+                "key F6", "click Dive", "click Dive-Komplettdemo", "wait 20", "key F6", "click Automatischer Kampf", "wait 1"));
             Assert.True(run.Logged("| F6_REAL_ATTACK | id=Head_Biss started=True"), run.Output);
             Assert.True(run.Logged("| F6_QUEUE_START | name=Dive-Komplettdemo kind=Dive damage=True"), run.Output);
             Assert.True(run.Logged("| F6_QUEUE_END | name=Dive-Komplettdemo started=true"), run.Output);
             Assert.True(run.Logged("| DIVE_SKILL_START | skill=HeadBurst"), run.Output);
+            Assert.True(run.Logged("| COMBAT_AUTO_STATE | enabled=True hatred=False menuOpen=True"), run.Output);
         }
 
         [Fact]
