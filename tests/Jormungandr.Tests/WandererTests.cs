@@ -182,3 +182,44 @@ namespace Jormungandr.Tests
         }
     }
 }
+
+namespace Jormungandr.Tests
+{
+    using JormungandrWorldSerpent;
+    using UnityEngine;
+    using ValheimHost;
+
+    // The Wanderer's pieces in the world started in this process: the placement gate and the orb's motion.
+    [Collection("in-process world")]
+    public class WandererWorldTests
+    {
+        [Fact]
+        public void LockedWandererPieceIsRefusedAtPlacementUntilLearned()
+        {
+            Player p = Host.LocalPlayer;
+            Piece banner = ZNetScene.instance.GetPrefab("Jormungandr_WorldSerpentBanner").GetComponent<Piece>();
+            Host.Run("give JuteRed 8"); Host.Run("give Wood 6");
+            Assert.False(p.TryPlacePiece(banner));
+            Assert.Contains("Learn the building recipe from the Wanderer.", MessageHud.instance.m_messages);
+            Assert.True(JormungandrWandererBuildingKnowledge.Grant(p, "Jormungandr_WorldSerpentBanner"));
+            Assert.True(p.TryPlacePiece(banner));
+            JormungandrWandererBuildingKnowledge.Clear(p);
+        }
+
+        [Fact]
+        public void PlacedWorldMemoryOrbFloatsAndLoopsItsRagnarok()
+        {
+            Player p = Host.LocalPlayer;
+            JormungandrWandererBuildingKnowledge.Grant(p, "Jormungandr_LostWorldMemory");
+            Host.Run("give Jormungandr_WorldMemoryFragment 1");
+            Host.Run("build Jormungandr_LostWorldMemory");
+            JormungandrWorldMemoryMotion orb = Object.FindObjectsOfType<JormungandrWorldMemoryMotion>().Single(o => o.transform.root.name.StartsWith("Jormungandr_LostWorldMemory"));
+            Vector3 before = orb.transform.localPosition;
+            float age = JormungandrMemoryHatredArt.CurrentAge;
+            Host.Wait(1.3f);
+            Assert.NotEqual(before.y, orb.transform.localPosition.y);
+            Assert.NotEqual(age, JormungandrMemoryHatredArt.CurrentAge);
+            Assert.Equal(0, JormungandrWandererTrade.Count(p, "Jormungandr_WorldMemoryFragment"));
+        }
+    }
+}
