@@ -38,6 +38,7 @@ namespace Jormungandr.Tests
             Assert.True(run.Logged("WANDERER_REGISTER: early shrine, Stone=20 Wood=10 Resin=5"), run.Output);
             Assert.True(run.Logged("WANDERER_MATERIAL_RECIPE: Jormungandr_ReformScale") && run.Logged("WANDERER_MATERIAL_RECIPE: Jormungandr_ReformOre"));
             Assert.DoesNotContain("Recipe Jormungandr_Reform", run.Output);
+            Assert.Equal(5, Count(run, "WANDERER_TRADE_REGISTER: fragment="));
             Assert.True(run.Logged("WANDERER_RELIC_REGISTER: kit=Jormungandr_WorldSerpentBannerKit piece=Jormungandr_WorldSerpentBanner"));
             Assert.True(run.Logged("WANDERER_MEMORY_REGISTER: item=Jormungandr_WorldMemoryFragment piece=Jormungandr_LostWorldMemory"));
             Assert.True(Count(run, "WANDERER_DECOR_REGISTER") >= 9);
