@@ -22,9 +22,11 @@ namespace Jormungandr.Tests
             Host.Wait(20f);
             JormungandrWorldBoss boss = Plugin.Instance.ActiveBoss;
             Assert.NotNull(boss);
+            // Calm idle moves pause the patrol; the F6 menu's toggle turns them off.
+            boss.GetComponent<JormungandrCombatController>().PeacefulAuto = false;
             Transform[] bones = boss.CoopBones;
             Vector3 head = bones[0].position, tail = bones[81].position;
-            Host.Wait(10f);
+            Host.Wait(15f);
             Assert.True((bones[0].position - head).magnitude > 5f, "the head swims on");
             Assert.True((bones[81].position - tail).magnitude > 5f, "the tail follows");
             for (int i = 1; i < 82; i++)
