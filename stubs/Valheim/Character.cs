@@ -463,6 +463,11 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
             m_body.linearVelocity = new Vector3(v.x, Mathf.Clamp((target - transform.position.y) * 2f, -3f, 3f), v.z);
         }
         m_zanim?.SetBool("inWater", true);
+        OnSwimming(dt);
+    }
+
+    protected virtual void OnSwimming(float dt)
+    {
     }
 
     private void UpdateWalking(float dt)

@@ -869,6 +869,15 @@ public partial class Player : Humanoid
         }
     }
 
+    // Swimming strokes cost stamina, less with a higher swim skill.
+    protected override void OnSwimming(float dt)
+    {
+        if (m_moveDir.magnitude > 0.1f)
+        {
+            UseStamina(Mathf.Lerp(m_swimStaminaDrainMinSkill, m_swimStaminaDrainMaxSkill, GetSkillFactor(Skills.SkillType.Swim)) * dt);
+        }
+    }
+
     public override bool IsBlocking()
     {
         return m_blocking;
