@@ -872,10 +872,19 @@ public partial class Player : Humanoid
     // Swimming strokes cost stamina, less with a higher swim skill.
     protected override void OnSwimming(float dt)
     {
-        if (m_moveDir.magnitude > 0.1f)
+        if (m_moveDir.magnitude <= 0.1f)
         {
-            UseStamina(Mathf.Lerp(m_swimStaminaDrainMinSkill, m_swimStaminaDrainMaxSkill, GetSkillFactor(Skills.SkillType.Swim)) * dt);
+            return;
         }
+        float drain = Mathf.Lerp(m_swimStaminaDrainMinSkill, m_swimStaminaDrainMaxSkill, GetSkillFactor(Skills.SkillType.Swim)) * dt;
+        foreach (StatusEffect se in m_seman.GetStatusEffects())
+        {
+            if (se is SE_Stats stats)
+            {
+                drain += drain * stats.m_swimStaminaUseModifier;
+            }
+        }
+        UseStamina(Mathf.Max(0f, drain));
     }
 
     public override bool IsBlocking()
