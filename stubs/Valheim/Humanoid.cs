@@ -408,7 +408,7 @@ public partial class Humanoid : Character
     public override bool BlockAttack(HitData hit, Character attacker)
     {
         ItemDrop.ItemData shield = m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield ? m_leftItem : null;
-        if (shield == null || !IsBlocking())
+        if (shield == null || !IsBlocking() || !PayBlockStamina())
         {
             return false;
         }
@@ -421,6 +421,11 @@ public partial class Humanoid : Character
         float left = Mathf.Max(0f, total - power);
         hit.m_damage.Modify(left / total);
         ApplyDamage(hit, true, false, HitData.DamageModifier.Normal);
+        return true;
+    }
+
+    protected virtual bool PayBlockStamina()
+    {
         return true;
     }
 

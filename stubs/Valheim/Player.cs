@@ -887,6 +887,26 @@ public partial class Player : Humanoid
         UseStamina(Mathf.Max(0f, drain));
     }
 
+    // A block costs 10 stamina, changed by status effects; without it the blow goes through.
+    protected override bool PayBlockStamina()
+    {
+        float cost = 10f;
+        foreach (StatusEffect se in m_seman.GetStatusEffects())
+        {
+            if (se is SE_Stats stats)
+            {
+                cost += 10f * stats.m_blockStaminaUseModifier;
+            }
+        }
+        cost = Mathf.Max(0f, cost);
+        if (!HaveStamina(cost))
+        {
+            return false;
+        }
+        UseStamina(cost);
+        return true;
+    }
+
     public override bool IsBlocking()
     {
         return m_blocking;
