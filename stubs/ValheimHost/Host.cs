@@ -74,6 +74,28 @@ namespace ValheimHost
                 if (cell[0] == "Hammer") shared.m_buildPieces = hammerTable;
                 db.m_items.Add(item); scene.m_prefabs.Add(item);
             }
+            // What some vanilla weapons carry: the ammunition's projectiles, the paired weapons' hand rig, the poison mist.
+            foreach (string[] ammo in new[] { new[] { "bow_projectile", "ArrowWood", "ArrowFlint" }, new[] { "arbalest_projectile_bone", "BoltBone", "BoltIron" } })
+            {
+                GameObject shot = Prefab(ammo[0]);
+                shot.AddComponent<ZNetView>(); shot.AddComponent<Projectile>();
+                scene.m_prefabs.Add(shot);
+                foreach (string arrow in ammo.Skip(1))
+                    db.m_items.First(g => g.name == arrow).GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = shot;
+            }
+            foreach (string name in new[] { "KnifeSkollAndHati", "FistFenrirClaw" })
+            {
+                GameObject skin = new GameObject("attach_skin");
+                skin.transform.SetParent(db.m_items.First(g => g.name == name).transform, false);
+                SkinnedMeshRenderer hands = skin.AddComponent<SkinnedMeshRenderer>();
+                hands.bones = new[] { "LeftHand", "RightHand" }.Select(bone =>
+                {
+                    Transform t = new GameObject(bone).transform; t.SetParent(skin.transform, false); return t;
+                }).ToArray();
+            }
+            GameObject mist = Prefab("vfx_poison");
+            mist.AddComponent<ParticleSystem>();
+            scene.m_prefabs.Add(mist);
             foreach (string name in Pieces)
             {
                 GameObject go = Prefab(name);
