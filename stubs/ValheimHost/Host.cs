@@ -149,6 +149,7 @@ namespace ValheimHost
             body.AddComponent<Rigidbody>(); body.AddComponent<ZNetView>();
             CapsuleCollider capsule = body.AddComponent<CapsuleCollider>(); capsule.height = 1.8f; capsule.radius = .4f; capsule.center = Vector3.up * .9f;
             LocalPlayer = body.AddComponent<Player>();
+            body.AddComponent<PlayerController>();
             LocalPlayer.SetLocalPlayer();
             LocalPlayer.transform.position = new Vector3(0f, ZoneSystem.TerrainHeight(0f, 0f), 0f);
             LocalPlayer.GetInventory().AddItem(db.GetItemPrefab("Hammer"), 1);
@@ -210,7 +211,8 @@ namespace ValheimHost
                 case "craft": Craft(p, args[0]); Frames(1); break;
                 case "build": Build(p, args[0]); Frames(1); break;
                 case "interact":
-                    Interactable target = Nearest(rest, p.transform.position)?.GetComponentInParent<Interactable>();
+                    GameObject named = Nearest(rest, p.transform.position);
+                    Interactable target = named?.GetComponentInParent<Interactable>() ?? named?.GetComponentInChildren<Interactable>();
                     if (target == null) Debug.LogWarning("Host: nothing to interact with named " + rest);
                     else target.Interact(p, false, false);
                     Frames(1); break;
@@ -269,7 +271,15 @@ namespace ValheimHost
             PieceTable table = p.GetInventory().GetAllItems().Select(i => i.m_shared.m_buildPieces).FirstOrDefault(t => t != null);
             GameObject prefab = table?.m_pieces.FirstOrDefault(g => g != null && g.name == name);
             if (prefab == null) { Debug.LogWarning("Host: no piece " + name + " on the hammer"); return; }
-            if (!p.TryPlacePiece(prefab.GetComponent<Piece>())) Debug.LogWarning("Host: " + name + " was not placed");
+            // The hammer's menu as the game keeps it: what the player holds is known, the table lists the known pieces.
+            foreach (ItemDrop.ItemData held in p.GetInventory().GetAllItems()) p.AddKnownItem(held);
+            p.m_buildPieces = table;
+            p.UpdateKnownRecipesList();
+            Piece piece = prefab.GetComponent<Piece>();
+            var menu = (List<Piece>)typeof(PieceTable).GetField("m_availablePieces", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(table);
+            if (!menu.Contains(piece)) Debug.LogWarning("Host: " + name + " is not in the build menu");
+            else if (!p.TryPlacePiece(piece)) Debug.LogWarning("Host: " + name + " was not placed");
+            else Debug.Log("Host: placed " + name);
         }
 
         // A visible uGUI button whose caption is the label is clicked as the pointer does; else the label goes to IMGUI.
