@@ -205,14 +205,12 @@ namespace ValheimHost
                 case "use":
                     ItemDrop.ItemData item = Find(p.GetInventory(), args[0]);
                     if (item == null) Debug.LogWarning("Host: no " + args[0] + " in the inventory");
-                    else if (args.Length < 2 || Nearest(string.Join(" ", args.Skip(1)), p.transform.position)?.GetComponentInParent<Interactable>()?.UseItem(p, item) != true)
-                        p.UseItem(p.GetInventory(), item, false);
+                    else if (args.Length < 2 || Usable(string.Join(" ", args.Skip(1)), p)?.UseItem(p, item) != true) p.UseItem(p.GetInventory(), item, false);
                     Frames(1); break;
                 case "craft": Craft(p, args[0]); Frames(1); break;
                 case "build": Build(p, args[0]); Frames(1); break;
                 case "interact":
-                    GameObject named = Nearest(rest, p.transform.position);
-                    Interactable target = named?.GetComponentInParent<Interactable>() ?? named?.GetComponentInChildren<Interactable>();
+                    Interactable target = Usable(rest, p);
                     if (target == null) Debug.LogWarning("Host: nothing to interact with named " + rest);
                     else target.Interact(p, false, false);
                     Frames(1); break;
@@ -231,6 +229,12 @@ namespace ValheimHost
 
         static ItemDrop.ItemData Find(Inventory inventory, string name) =>
             inventory.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == name || i.m_shared.m_name == name);
+
+        static Interactable Usable(string name, Player p)
+        {
+            GameObject named = Nearest(name, p.transform.position);
+            return named?.GetComponentInParent<Interactable>() ?? named?.GetComponentInChildren<Interactable>();
+        }
 
         static GameObject Nearest(string name, Vector3 from)
         {
