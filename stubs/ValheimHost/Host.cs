@@ -85,12 +85,12 @@ namespace ValheimHost
             }
             foreach (string name in new[] { "KnifeSkollAndHati", "FistFenrirClaw" })
             {
-                GameObject skin = new GameObject("attach_skin");
-                skin.transform.SetParent(db.m_items.First(g => g.name == name).transform, false);
-                SkinnedMeshRenderer hands = skin.AddComponent<SkinnedMeshRenderer>();
+                GameObject handRig = new GameObject("attach_skin");
+                handRig.transform.SetParent(db.m_items.First(g => g.name == name).transform, false);
+                SkinnedMeshRenderer hands = handRig.AddComponent<SkinnedMeshRenderer>();
                 hands.bones = new[] { "LeftHand", "RightHand" }.Select(bone =>
                 {
-                    Transform t = new GameObject(bone).transform; t.SetParent(skin.transform, false); return t;
+                    Transform t = new GameObject(bone).transform; t.SetParent(handRig.transform, false); return t;
                 }).ToArray();
             }
             GameObject mist = Prefab("vfx_poison");
