@@ -316,6 +316,7 @@ public partial class SEMan
         m_statusEffects.Add(clone);
         clone.Setup(m_character);
         clone.SetLevel(itemLevel, skillLevel);
+        if (m_character == Player.m_localPlayer) Debug.Log("SEMan: + " + statusEffect.name);
         return clone;
     }
 
@@ -332,6 +333,7 @@ public partial class SEMan
             {
                 StatusEffect se = m_statusEffects[i];
                 m_statusEffects.RemoveAt(i);
+                if (m_character == Player.m_localPlayer) Debug.Log("SEMan: - " + se.name);
                 if (!quiet)
                 {
                     se.Stop();
