@@ -161,7 +161,9 @@ namespace ValheimHost
                 case "hold": StandIn.SetKey(Key(args[0]), true); Wait(F(args[1])); StandIn.SetKey(Key(args[0]), false); Frames(1); break;
                 case "console": Console.instance.TryRunCommand(rest); Frames(1); break;
                 case "goto":
-                    float x = F(args[0]), z = F(args[1]);
+                    GameObject mark = args.Length == 1 ? Nearest(args[0], p.transform.position) : null;
+                    if (args.Length == 1 && mark == null) { Debug.LogWarning("Host: nothing named " + args[0]); break; }
+                    float x = mark != null ? mark.transform.position.x : F(args[0]), z = mark != null ? mark.transform.position.z : F(args[1]);
                     p.TeleportTo(new Vector3(x, Mathf.Max(ZoneSystem.TerrainHeight(x, z), ZoneSystem.WaterLevel), z), p.transform.rotation, true);
                     Frames(1); break;
                 case "give":

@@ -1,0 +1,219 @@
+using System;
+using System.IO;
+using System.Text;
+using JormungandrWorldSerpent;
+using UnityEngine;
+using Xunit;
+
+namespace Jormungandr.Tests
+{
+    // One world played twice: the horn is crafted and blown (first start), then the host restarts on the same folder,
+    // the saved serpent comes back, is killed from the F6 menu, and its storm runs to the end and the epilogue.
+    public sealed class SummonRuns
+    {
+        internal readonly HostRun Run = Config(new HostRun());
+        internal readonly string First, Restart, Encounter, Home;
+
+        internal static HostRun Config(HostRun run)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
+            File.WriteAllText(run.ConfigFile, "[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n" +
+                "[Development - Combat Controller]\nEnableF6Menu = true\n[Diagnostics]\nAllowDiagnosticCapture = true\nEnableDeepLogging = true\n");
+            return run;
+        }
+
+        internal static readonly string[] Kill = { "key F6", "wait 1", "click Werkzeuge", "wait 1", "click Boss sofort töten · Ragnarök testen" };
+        internal static readonly string[] SeekEnd = { "key F6", "wait 1", "click Werkzeuge", "wait 1", "click Letzte Sekunden · 11:53" };
+
+        public SummonRuns()
+        {
+            First = Run.Run("give Stone 40", "give Iron 16", "give Bronze 8", "give BoneFragments 20", "give Wood 10", "give Coal 8",
+                "build Jormungandr_Weltenschmiede_Rebuilt", "craft Jormungandr_HornDerTiefe", "use Jormungandr_HornDerTiefe", "wait 35",
+                "goto -1100 0", "wait 25", "use Jormungandr_HornDerTiefe", "wait 1", "quit").Output;
+            Encounter = File.ReadAllText(Path.Combine(Run.SaveFolder, "encounter_1.txt"));
+            Home = File.ReadAllText(Path.Combine(Run.SaveFolder, "worldhome_1.txt"));
+            Restart = Run.Run([ "goto -1100 0", "wait 5", "goto 500 0", "wait 12", "goto -1100 0", "wait 25", .. Kill, "wait 10",
+                "give Jormungandr_HornDerTiefe", "use Jormungandr_HornDerTiefe", "wait 55", .. SeekEnd, "wait 10", "key F6", "wait 1",
+                "goto Jormungandr_Tiefenschuppe", "wait 25", "goto -600 0", "wait 6", "quit" ]).Output;
+        }
+    }
+
+    public class SummonTests : IClassFixture<SummonRuns>
+    {
+        private readonly SummonRuns w;
+        public SummonTests(SummonRuns runs) { w = runs; }
+
+        private static void Has(string output, params string[] lines)
+        {
+            foreach (string line in lines) Assert.True(output.Contains(line, StringComparison.Ordinal), line + "\n" + output);
+        }
+
+        private static int At(string output, string line)
+        {
+            int i = output.IndexOf(line, StringComparison.Ordinal);
+            Assert.True(i >= 0, line + "\n" + output);
+            return i;
+        }
+
+        [Fact]
+        public void J14_TheHornCraftedAtTheForgeSummonsAndMarksTheSerpent()
+        {
+            Has(w.First, "InventoryGui: crafted Jormungandr_HornDerTiefe x1", "HORN_INPUT route=native_use",
+                "HORN OF THE DEEP - BOSS SUMMONED: Distance 1035 m · to the west", "HORN_ENCOUNTER_CREATED",
+                "Minimap: pin Boss 'Jormungandr - Boss'");
+            Assert.StartsWith("JORM4|", w.Encounter);
+        }
+
+        [Fact]
+        public void TheHornIsRefusedWhileASerpentIsTrackedAndDuringTheCooldown()
+        {
+            Assert.True(At(w.First, "JÖRMUNGANDR - BEREITS IN DER WELT") > At(w.First, "BOSS SUMMONED"));
+            Has(w.Restart, "HORN OF THE DEEP: Jörmungandr kehrt erst in 03:59:", "HORN_INPUT rejected (see HUD)");
+        }
+
+        [Fact]
+        public void J15_TheWorldHomeIsASafeDeepSeaCircleStoredForTheWorld()
+        {
+            Has(w.First, "[Jormungandr/v31.24 LOOP] Raster 1:", "BESTER KREIS GESPEICHERT: world=1 center=(-1435.0, 30.0, 0.0) radius=400m");
+            Assert.StartsWith("JORMHOME2|1|-1035|0|", w.Home);
+        }
+
+        [Fact]
+        public void J17_TheSerpentIsBuiltAndRisesBeforeItsContactsTurnOn()
+        {
+            Has(w.First, "82-bone rig, 320 skinned renderers, 41 nonblocking hit triggers", "| BOSS_INIT |",
+                "82 bones ascend over 15 seconds", "| EMERGENCE_END |");
+            Assert.True(At(w.First, "EMERGENCE] COMPLETE") > At(w.First, "EMERGENCE_BEGIN"));
+        }
+
+        [Fact]
+        public void J18_TheSaveHoldsTheCourseAndAFarIdleSerpentIsUnloaded()
+        {
+            string state = Encoding.UTF8.GetString(Convert.FromBase64String(w.Encounter.Split('|')[10]));
+            Assert.Contains("~PATROL445=", state);
+            Assert.Contains("~SWIM446=", state);
+            Has(w.First, "preserving saved encounter");
+            Has(w.Restart, "[Jormungandr/v31.10 REMOTE] 3D-Boss ausgeladen, Position und HP bleiben gespeichert.");
+        }
+
+        [Fact]
+        public void J16_TheSavedSerpentComesBackAfterARestart()
+        {
+            int back = At(w.Restart, "[Jormungandr] Resumed saved natural encounter near the player.");
+            Assert.True(back < At(w.Restart, "3D-Boss ausgeladen"));
+            Assert.True(w.Restart.IndexOf("Resumed saved natural encounter", back + 10, StringComparison.Ordinal) > 0);
+        }
+
+        [Fact]
+        public void J19_TheSerpentHasItsMapPinAndFarWaterSign()
+        {
+            Has(w.First, "[Jormungandr/v31.10 MAP] Marker erstellt: Jormungandr - Boss", "[Jormungandr/v31.19 FERNZEICHEN] BOSS");
+            Has(w.Restart, "Minimap: removed pin 'Jormungandr - Boss'");
+        }
+
+        [Fact]
+        public void J35_DeathStartsTheCooldownAndKeepsTheReward()
+        {
+            Has(w.Restart, "RESPAWN_STARTED | seconds=14400", "[Jormungandr] Boss besiegt. Todessequenz gestartet.", "RAGNAROK_REWARD_PENDING | stored=true");
+            Assert.True(File.Exists(Path.Combine(w.Run.SaveFolder, "respawn_1.txt")));
+            Assert.False(File.Exists(Path.Combine(w.Run.SaveFolder, "encounter_1.txt")));
+        }
+
+        [Fact]
+        public void J51_J52_TheStormRisesWithItsLootAndTheDepthScaleAtOneMinute()
+        {
+            Has(w.Restart, "RAGNAROK_START | variant=normal preview=False seconds=720", "EnvMan: environment Jormungandr_Ragnarok_",
+                "RAGNAROK_LOOT | item=Jormungandr_Kopftrophaee count=1", "RAGNAROK_LOOT | item=Schuppen count=20",
+                "RAGNAROK_LOOT | item=Sturmsaat count=1", "RAGNAROK_VORTEX_MOVE", "RAGNAROK_HIDDEN_SCALE | early=true seconds=60",
+                "DEEP SCALE: Aus den Tiefen des Meeres trat eine Schuppe ans Licht.", "Minimap: pin Icon3 'Deep scale'");
+        }
+
+        [Fact]
+        public void J53_TheStormEndsClearsTheRewardAndTheEpilogueFollows()
+        {
+            Assert.True(w.Restart.IndexOf("EnvMan: environment Clear", At(w.Restart, "RAGNAROK_DEBUG_SEEK | seconds=713.0"), StringComparison.Ordinal) > 0);
+            Has(w.Restart, "RAGNAROK_END", "msg_newitem: Deep scale", "Huginn: Die ist frisch.", "Huginn: Die hab ich schon mal gesehen.",
+                "RAGNAROK_SHORE_SOUND");
+            Assert.False(File.Exists(Path.Combine(w.Run.SaveFolder, "reward_1.txt")));
+        }
+    }
+
+    public class SummonStateTests
+    {
+        [Fact]
+        public void J51_APendingRewardResumesTheStormAfterARestartAndOwesTheHeart()
+        {
+            HostRun run = SummonRuns.Config(new HostRun());
+            Directory.CreateDirectory(run.SaveFolder);
+            EncounterPersistence.SaveAtomic(Path.Combine(run.SaveFolder, "reward_1.txt"), new EncounterSnapshot
+            {
+                Position = new Vector3(-1100f, 30f, 0f), Forward = Vector3.forward, Health = 1f, Maximum = 1f,
+                BrainState = JormungandrLifecycleRules.Reward(Guid.NewGuid().ToString("N"), JormungandrLifecycleRules.HeartRequired, 20, 0d)
+            });
+            string output = run.Run("goto -1100 0", "wait 20", "quit").Output;
+            Assert.Contains("RAGNAROK_REWARD_RESUME | issued=128", output);
+            Assert.Contains("SERPENT_HEART_DROP count=1", output);
+            Assert.Contains("RAGNAROK_START | variant=normal preview=False", output);
+            Assert.True(File.Exists(Path.Combine(run.SaveFolder, "reward_1.txt")));
+        }
+
+        [Fact]
+        public void J54_AHatredStormEndsInTheGreatDarkness()
+        {
+            string output = SummonRuns.Config(new HostRun()).Run([.. SummonRuns.SeekEnd[..^1], "click Hass-Ragnarök auslösen", "wait 5",
+                "click Letzte Sekunden · 11:53", "wait 10", "quit"]).Output;
+            Assert.Contains("RAGNAROK_START | variant=hatred preview=True", output);
+            Assert.Contains("[Jormungandr/CosmicNight] Sky handoff reused=True", output);
+            Assert.Contains("HASS_GREAT_DARKNESS | state=start seconds=1800", output);
+        }
+
+        [Fact]
+        public void AHandEditedRespawnRecordStopsTheHornWithItsOwnMessage()
+        {
+            var run = new HostRun();
+            Directory.CreateDirectory(run.SaveFolder);
+            File.WriteAllText(Path.Combine(run.SaveFolder, "respawn_1.txt"), "in 2 hours");
+            string output = run.Run("give Jormungandr_HornDerTiefe", "use Jormungandr_HornDerTiefe", "wait 1", "quit").Output;
+            Assert.Contains("HORN OF THE DEEP: Der gespeicherte Respawn-Zustand konnte nicht gelesen werden.", output);
+            Assert.DoesNotContain("BOSS SUMMONED", output);
+        }
+
+        [Fact]
+        public void ARewardRecordReadsBackAndImpossibleProgressIsRejected()
+        {
+            string token = Guid.NewGuid().ToString("N");
+            Assert.True(JormungandrLifecycleRules.TryReward(JormungandrLifecycleRules.Reward(token, 31, 20, 1797353903d),
+                out string back, out int issued, out int scales, out double start));
+            Assert.Equal((token, 31, 20, 1797353903d), (back, issued, scales, start));
+            Assert.False(JormungandrLifecycleRules.TryReward(token + ":16:20", out _, out _, out _, out _));
+            Assert.False(JormungandrLifecycleRules.TryReward(token + ":256:20:5", out _, out _, out _, out _));
+            Assert.False(JormungandrLifecycleRules.TryReward("not-a-token:1:20", out _, out _, out _, out _));
+            Assert.Equal(3d, JormungandrLifecycleRules.ResumeAge(100d, 103d, 14d));
+            Assert.Equal(-14d, JormungandrLifecycleRules.ResumeAge(0d, 103d, 14d));
+        }
+
+        [Fact]
+        public void TheStormEndsOnlyOnceEveryOwedRewardIsOut()
+        {
+            bool Ends(int scales, int flags) => JormRagnarokArtRules.CanFinish(false, false, (flags & 16) != 0, flags,
+                JormungandrPolishRules.RewardComplete(scales, flags) && JormungandrLifecycleRules.HeartComplete(flags));
+            Assert.True(Ends(20, 31));
+            Assert.False(Ends(20, 15));
+            Assert.False(Ends(20, 31 | 128));
+            Assert.True(Ends(20, 31 | 128 | 64));
+            Assert.False(Ends(60, 23));
+            Assert.True(Ends(60, 31));
+            Assert.True(JormRagnarokArtRules.CanFinish(true, false, false, 0, false));
+        }
+
+        [Fact]
+        public void TheRespawnCooldownIsFourHoursAndARepeatKillKeepsItsDeadline()
+        {
+            Assert.Equal(1000L + 14400L, JormungandrRespawnState.AfterDeath(0L, false, 1000L));
+            Assert.Equal(5000L, JormungandrRespawnState.AfterDeath(5000L, true, 9000L));
+            Assert.Equal("04:00:00", JormungandrRespawnState.Format(JormungandrRespawnState.Remaining(15400L, 1000L)));
+            Assert.Equal("00:00:01", JormungandrRespawnState.Format(.2));
+            Assert.False(JormungandrRespawnState.ValidDeadline(-1L));
+        }
+    }
+}
