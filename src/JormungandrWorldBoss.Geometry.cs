@@ -106,23 +106,24 @@ namespace JormungandrWorldSerpent
 
         /// <summary>
         /// The top of the head, deck units ahead of bone 0 and shifted by rightOffset, found by a
-        /// downward ray onto the solid skin.
+        /// downward ray onto the solid skin, or on the cross-section while the head's contacts are
+        /// off (a deep dive), so that the crests go down with it.
         /// </summary>
         internal bool TryHeadDeck(float deck, out Vector3 point, out Vector3 up, out Vector3 forward, float rightOffset = 0f)
         {
             point = up = forward = Vector3.zero;
             if (!ready || bones == null) return false;
-            SkinFrame(deck, out forward, out _, out Vector3 right);
+            SkinFrame(deck, out forward, out Vector3 top, out Vector3 right);
             Vector3 above = Point(deck) + right * rightOffset + Vector3.up * 40f;
             int count = Physics.RaycastNonAlloc(above, Vector3.down, headDeckHits, 80f, -1, QueryTriggerInteraction.Ignore);
             float best = float.MaxValue;
             for (int i = 0; i < count; i++)
             {
                 RaycastHit hit = headDeckHits[i];
-                if (hit.distance >= best || !IsSolidSkin(hit.collider)) continue;
+                if (hit.distance >= best || shell?.IsOurSolidCollider(hit.collider) != true) continue;
                 best = hit.distance; point = hit.point; up = hit.normal;
             }
-            if (best == float.MaxValue) return false;
+            if (best == float.MaxValue) { up = top; point = above - Vector3.up * 40f + top * SkinHeight(deck); }
             forward = Vector3.ProjectOnPlane(forward, up).normalized;
             return true;
         }
