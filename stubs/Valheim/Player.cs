@@ -869,6 +869,44 @@ public partial class Player : Humanoid
         }
     }
 
+    // Swimming strokes cost stamina, less with a higher swim skill.
+    protected override void OnSwimming(float dt)
+    {
+        if (m_moveDir.magnitude <= 0.1f)
+        {
+            return;
+        }
+        float drain = Mathf.Lerp(m_swimStaminaDrainMinSkill, m_swimStaminaDrainMaxSkill, GetSkillFactor(Skills.SkillType.Swim)) * dt;
+        foreach (StatusEffect se in m_seman.GetStatusEffects())
+        {
+            if (se is SE_Stats stats)
+            {
+                drain += drain * stats.m_swimStaminaUseModifier;
+            }
+        }
+        UseStamina(Mathf.Max(0f, drain));
+    }
+
+    // A block costs 10 stamina, changed by status effects; without it the blow goes through.
+    protected override bool PayBlockStamina()
+    {
+        float cost = 10f;
+        foreach (StatusEffect se in m_seman.GetStatusEffects())
+        {
+            if (se is SE_Stats stats)
+            {
+                cost += 10f * stats.m_blockStaminaUseModifier;
+            }
+        }
+        cost = Mathf.Max(0f, cost);
+        if (!HaveStamina(cost))
+        {
+            return false;
+        }
+        UseStamina(cost);
+        return true;
+    }
+
     public override bool IsBlocking()
     {
         return m_blocking;

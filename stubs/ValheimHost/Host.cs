@@ -74,6 +74,28 @@ namespace ValheimHost
                 if (cell[0] == "Hammer") shared.m_buildPieces = hammerTable;
                 db.m_items.Add(item); scene.m_prefabs.Add(item);
             }
+            // What some vanilla weapons carry: the ammunition's projectiles, the paired weapons' hand rig, the poison mist.
+            foreach (string[] ammo in new[] { new[] { "bow_projectile", "ArrowWood", "ArrowFlint" }, new[] { "arbalest_projectile_bone", "BoltBone", "BoltIron" } })
+            {
+                GameObject shot = Prefab(ammo[0]);
+                shot.AddComponent<ZNetView>(); shot.AddComponent<Projectile>();
+                scene.m_prefabs.Add(shot);
+                foreach (string arrow in ammo.Skip(1))
+                    db.m_items.First(g => g.name == arrow).GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = shot;
+            }
+            foreach (string name in new[] { "KnifeSkollAndHati", "FistFenrirClaw" })
+            {
+                GameObject handRig = new GameObject("attach_skin");
+                handRig.transform.SetParent(db.m_items.First(g => g.name == name).transform, false);
+                SkinnedMeshRenderer hands = handRig.AddComponent<SkinnedMeshRenderer>();
+                hands.bones = new[] { "LeftHand", "RightHand" }.Select(bone =>
+                {
+                    Transform t = new GameObject(bone).transform; t.SetParent(handRig.transform, false); return t;
+                }).ToArray();
+            }
+            GameObject mist = Prefab("vfx_poison");
+            mist.AddComponent<ParticleSystem>();
+            scene.m_prefabs.Add(mist);
             foreach (string name in Pieces)
             {
                 GameObject go = Prefab(name);
@@ -187,7 +209,9 @@ namespace ValheimHost
                 case "hold": StandIn.SetKey(Key(args[0]), true); Wait(F(args[1])); StandIn.SetKey(Key(args[0]), false); Frames(1); break;
                 case "console": Console.instance.TryRunCommand(rest); Frames(1); break;
                 case "goto":
-                    float x = F(args[0]), z = F(args[1]);
+                    GameObject mark = args.Length == 1 ? Nearest(args[0], p.transform.position) : null;
+                    if (args.Length == 1 && mark == null) { Debug.LogWarning("Host: nothing named " + args[0]); break; }
+                    float x = mark != null ? mark.transform.position.x : F(args[0]), z = mark != null ? mark.transform.position.z : F(args[1]);
                     p.TeleportTo(new Vector3(x, Mathf.Max(ZoneSystem.TerrainHeight(x, z), ZoneSystem.WaterLevel), z), p.transform.rotation, true);
                     Frames(1); break;
                 case "give":
@@ -198,14 +222,12 @@ namespace ValheimHost
                 case "use":
                     ItemDrop.ItemData item = Find(p.GetInventory(), args[0]);
                     if (item == null) Debug.LogWarning("Host: no " + args[0] + " in the inventory");
-                    else if (args.Length < 2 || Nearest(string.Join(" ", args.Skip(1)), p.transform.position)?.GetComponentInParent<Interactable>()?.UseItem(p, item) != true)
-                        p.UseItem(p.GetInventory(), item, false);
+                    else if (args.Length < 2 || Usable(string.Join(" ", args.Skip(1)), p)?.UseItem(p, item) != true) p.UseItem(p.GetInventory(), item, false);
                     Frames(1); break;
                 case "craft": Craft(p, args[0]); Frames(1); break;
                 case "build": Build(p, args[0]); Frames(1); break;
                 case "interact":
-                    GameObject named = Nearest(rest, p.transform.position);
-                    Interactable target = named?.GetComponentInParent<Interactable>() ?? named?.GetComponentInChildren<Interactable>();
+                    Interactable target = Usable(rest, p);
                     if (target == null) Debug.LogWarning("Host: nothing to interact with named " + rest);
                     else target.Interact(p, false, false);
                     Frames(1); break;
@@ -224,6 +246,12 @@ namespace ValheimHost
 
         static ItemDrop.ItemData Find(Inventory inventory, string name) =>
             inventory.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == name || i.m_shared.m_name == name);
+
+        static Interactable Usable(string name, Player p)
+        {
+            GameObject named = Nearest(name, p.transform.position);
+            return named?.GetComponentInParent<Interactable>() ?? named?.GetComponentInChildren<Interactable>();
+        }
 
         static GameObject Nearest(string name, Vector3 from)
         {
