@@ -47,10 +47,12 @@ namespace Jormungandr.Tests
         [Fact]
         public void J12_F6WorldButtons()
         {
-            HostRun preview = With(Dev + F6 + Capture).Run("wait 1", "key F6", "click Werkzeuge", "click Ragnarök auslösen", "wait 2",
-                "click Falscher Morgen · 10:49", "click Diagnose", "click Extremaufnahme · 90 s", "wait 1", "quit");
-            Assert.True(preview.Logged("| RAGNAROK_F6_START | hatred=False preview=true rewards=false"), preview.Output);
-            Assert.True(preview.Logged("| RAGNAROK_DEBUG_SEEK | seconds=649.0"), preview.Output);
+            HostRun preview = With(Dev + F6 + Capture).Run("wait 1", "key F6", "click Werkzeuge", "click Hass-Ragnarök auslösen", "wait 2",
+                "click Supernova · 9:55", "wait 1", "click Letzte Sekunden · 11:53", "wait 10", "click Diagnose", "click Extremaufnahme · 90 s",
+                "wait 1", "quit");
+            Assert.True(preview.Logged("| RAGNAROK_F6_START | hatred=True preview=true rewards=false"), preview.Output);
+            Assert.True(preview.Logged("| RAGNAROK_DEBUG_SEEK | seconds=595.0") && preview.Logged("| RAGNAROK_DEBUG_SEEK | seconds=713.0"), preview.Output);
+            Assert.True(preview.Logged("| HASS_GREAT_DARKNESS | state=start"), preview.Output);
             Assert.True(preview.Logged("| EXTREME_TRACE_START | seconds=90"), preview.Output);
             HostRun run = With(Dev + F6 + Capture).Run(WithSerpent("key F6", "click Werkzeuge", "click Segen-Testfreigabe zurücksetzen",
                 "click Fernkampf-Beule erzeugen", "click Boss sofort töten · Ragnarök testen", "wait 5", "key F6", "click Werkzeuge",
