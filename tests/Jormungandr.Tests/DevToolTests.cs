@@ -130,15 +130,23 @@ namespace Jormungandr.Tests
         }
 
         [Fact]
-        public void J10_F6MenuOpensAndClosesAltF6MarksAltShiftF6ExportsAZip()
+        public void J10_F6MenuOpensBlocksInputAndClosesAltF6MarksAltShiftF6ExportsAZip()
         {
             HostRun run = With(Dev + F6 + Capture).Run("wait 1", "key F6", "wait 1", "key F6", "wait 1", "key LeftAlt+F6",
-                "key LeftAlt+LeftShift+F6", "wait 1", "quit");
+                "key LeftAlt+LeftShift+F6", "wait 1", "key F6", "hold W 6", "key F6", "hold W 6", "quit");
             Assert.True(run.Logged("| COMBAT_UI | open=true"), run.Output);
             Assert.True(run.Logged("| COMBAT_UI | open=false reason=menu_closed"), run.Output);
             Assert.True(run.Logged("MessageHud: [Center] Logmarke #001"), run.Output);
             Assert.True(run.Logged("MessageHud: [Center] Testlogs gesichert:"), run.Output);
             Assert.Single(Directory.GetFiles(Path.Combine(Diagnostics(run), "Exports"), "*.zip"));
+            // W walks the player only while the menu is closed (samples every 5 s).
+            string[] log = File.ReadAllLines(Directory.GetFiles(Diagnostics(run), "*_part01.log").Single())
+                .Where(l => l.Contains("| COMBAT_UI | open=") || l.Contains("| PLAYER |")).ToArray();
+            bool open = false;
+            foreach (string line in log)
+                if (line.Contains("| COMBAT_UI |")) open = line.Contains("open=true");
+                else if (open) Assert.Contains("pos=(0.000,55.000,0.000)", line);
+            Assert.DoesNotContain("pos=(0.000,55.000,0.000)", log.Last());
         }
 
         [Fact]
