@@ -35,8 +35,8 @@ namespace Jormungandr.Tests
         [Fact]
         public void J11_F6ButtonsRunTheRealAttackAndTheQueuedDiveOnTheSerpent()
         {
-            HostRun run = With(Dev + F6 + Capture).Run(WithSerpent("goto -1060 0", "key F7", "key F9", "key F6", "click Aktionen abbrechen", "wait 6", "click Biss", "wait 5",
-                "key F6", "click Dive", "click Dive-Komplettdemo", "wait 20", "key F6", "click Automatischer Kampf", "wait 1"));
+            HostRun run = With(Dev + F6 + Capture).Run(WithSerpent("goto -1060 0", "key F7", "key F9", "key F6", "click Aktionen abbrechen",
+                "wait 6", "click Biss", "wait 5", "key F6", "click Dive", "click Dive-Komplettdemo", "wait 20", "key F6", "click Automatischer Kampf", "wait 1"));
             Assert.True(run.Logged("| F6_REAL_ATTACK | id=Head_Biss started=True"), run.Output);
             Assert.True(run.Logged("| F6_QUEUE_START | name=Dive-Komplettdemo kind=Dive damage=True"), run.Output);
             Assert.True(run.Logged("| F6_QUEUE_END | name=Dive-Komplettdemo started=true"), run.Output);
@@ -173,6 +173,7 @@ namespace Jormungandr.Tests
             Assert.True(run.Logged("status=ABORTED") && run.Logged("reason=F7_cancel_cap_retained"), run.Output);
             Assert.DoesNotContain("F7 OFF", run.Output.Substring(0, run.Output.IndexOf("ZNet: shutdown")));
         }
+
         [Fact]
         public void F7CapsAreClampedToTheirRanges()
         {
