@@ -140,7 +140,7 @@ namespace ValheimHost
             ZNet.SetServer(true, openServer, false, "StandInWorld", "", null);
             GameObject world = new GameObject("_World");
             foreach (Type system in new[] { typeof(ZNet), typeof(ZoneSystem), typeof(EnvMan), typeof(MessageHud),
-                typeof(Chat), typeof(Minimap), typeof(Hud), typeof(Menu), typeof(InventoryGui), typeof(GameCamera), typeof(Console),
+                typeof(Chat), typeof(DamageText), typeof(Minimap), typeof(Hud), typeof(Menu), typeof(InventoryGui), typeof(GameCamera), typeof(Console),
                 typeof(AudioMan), typeof(MusicMan), typeof(WaterVolume) })
                 world.AddComponent(system);
             new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
@@ -164,7 +164,7 @@ namespace ValheimHost
             skin.rootBone = rig[0]; skin.bones = rig.ToArray();
             skin.sharedMesh = new Mesh { name = "body", bindposes = rig.Select(b => b.worldToLocalMatrix * skin.transform.localToWorldMatrix).ToArray() };
             LocalPlayer = body.AddComponent<Player>();
-            body.AddComponent<PlayerController>();
+            body.AddComponent<PlayerController>(); body.AddComponent<Skills>(); body.AddComponent<ZSyncAnimation>(); body.AddComponent<VisEquipment>();
             LocalPlayer.SetLocalPlayer();
             LocalPlayer.transform.position = new Vector3(0f, ZoneSystem.TerrainHeight(0f, 0f), 0f);
             LocalPlayer.GetInventory().AddItem(db.GetItemPrefab("Hammer"), 1);
