@@ -72,6 +72,7 @@ namespace ValheimHost
                 shared.m_maxStackSize = cell[1] == "Material" || cell[1] == "Ammo" || cell[1] == "Consumable" ? 50 : 1;
                 if (cell.Length > 2) shared.m_skillType = (Skills.SkillType)Enum.Parse(typeof(Skills.SkillType), cell[2]);
                 if (cell[0] == "Hammer") shared.m_buildPieces = hammerTable;
+                if (cell[0] == "TrophySerpent") new GameObject("attach").transform.SetParent(item.transform, false);
                 db.m_items.Add(item); scene.m_prefabs.Add(item);
             }
             // What some vanilla weapons carry: the ammunition's projectiles, the paired weapons' hand rig, the poison mist.
@@ -130,6 +131,9 @@ namespace ValheimHost
                     Object.Instantiate(thing, p.position + p.forward * 2f + Vector3.up, Quaternion.identity);
                 args.Context.AddString("Spawning object " + args.Args[1]);
             }, isCheat: true);
+            // The game's emotes, typed as /bow in chat; sitting, resting and dancing last until stopped.
+            foreach (string emote in new[] { "bow", "challenge", "wave", "toast", "blowkiss", "despair", "loveyou", "sit", "rest", "relax", "dance", "headbang" })
+                new Terminal.ConsoleCommand(emote, "emote", args => Player.m_localPlayer?.StartEmote(emote, !new[] { "sit", "rest", "relax", "dance", "headbang" }.Contains(emote)));
             // BepInEx loads the plug-in before any world exists.
             GameObject manager = new GameObject("BepInEx_Manager");
             Type pluginType = typeof(JormungandrWorldSerpent.Plugin).Assembly.GetTypes()
@@ -208,6 +212,12 @@ namespace ValheimHost
                 case "key": foreach (string k in args[0].Split('+')) StandIn.KeyDown(Key(k)); Frames(1); break;
                 case "hold": StandIn.SetKey(Key(args[0]), true); Wait(F(args[1])); StandIn.SetKey(Key(args[0]), false); Frames(1); break;
                 case "console": Console.instance.TryRunCommand(rest); Frames(1); break;
+                case "goto" when args.Length == 1:
+                    // Onto the top of the nearest object of that name, e.g. a part of the serpent's body.
+                    GameObject onto = Nearest(args[0], p.transform.position);
+                    Bounds top = onto?.GetComponent<Collider>()?.bounds ?? new Bounds(onto ? onto.transform.position : p.transform.position, Vector3.zero);
+                    p.TeleportTo(new Vector3(top.center.x, top.max.y + .5f, top.center.z), p.transform.rotation, true);
+                    Frames(1); break;
                 case "goto":
                     float x = F(args[0]), z = F(args[1]);
                     p.TeleportTo(new Vector3(x, Mathf.Max(ZoneSystem.TerrainHeight(x, z), ZoneSystem.WaterLevel), z), p.transform.rotation, true);
