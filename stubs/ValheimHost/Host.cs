@@ -219,7 +219,9 @@ namespace ValheimHost
                     p.TeleportTo(new Vector3(top.center.x, top.max.y + .5f, top.center.z), p.transform.rotation, true);
                     Frames(1); break;
                 case "goto":
-                    float x = F(args[0]), z = F(args[1]);
+                    GameObject mark = args.Length == 1 ? Nearest(args[0], p.transform.position) : null;
+                    if (args.Length == 1 && mark == null) { Debug.LogWarning("Host: nothing named " + args[0]); break; }
+                    float x = mark != null ? mark.transform.position.x : F(args[0]), z = mark != null ? mark.transform.position.z : F(args[1]);
                     p.TeleportTo(new Vector3(x, Mathf.Max(ZoneSystem.TerrainHeight(x, z), ZoneSystem.WaterLevel), z), p.transform.rotation, true);
                     Frames(1); break;
                 case "give":
