@@ -187,9 +187,18 @@ namespace ValheimHost
                 case "hold": StandIn.SetKey(Key(args[0]), true); Wait(F(args[1])); StandIn.SetKey(Key(args[0]), false); Frames(1); break;
                 case "console": Console.instance.TryRunCommand(rest); Frames(1); break;
                 case "goto":
-                    GameObject mark = args.Length == 1 ? Nearest(args[0], p.transform.position) : null;
-                    if (args.Length == 1 && mark == null) { Debug.LogWarning("Host: nothing named " + args[0]); break; }
-                    float x = mark != null ? mark.transform.position.x : F(args[0]), z = mark != null ? mark.transform.position.z : F(args[1]);
+                    // `goto NAME [SHORT]` goes to the nearest object of that name, stopping SHORT metres before it.
+                    Vector3 to = new Vector3(0f, 0f, 0f);
+                    if (float.TryParse(args[0], NumberStyles.Float, I, out to.x)) to.z = F(args[1]);
+                    else
+                    {
+                        GameObject mark = Nearest(args[0], p.transform.position);
+                        if (mark == null) { Debug.LogWarning("Host: nothing named " + args[0]); break; }
+                        Vector3 back = p.transform.position - mark.transform.position;
+                        back.y = 0f;
+                        to = mark.transform.position + back.normalized * Mathf.Min(back.magnitude, args.Length > 1 ? F(args[1]) : 0f);
+                    }
+                    float x = to.x, z = to.z;
                     p.TeleportTo(new Vector3(x, Mathf.Max(ZoneSystem.TerrainHeight(x, z), ZoneSystem.WaterLevel), z), p.transform.rotation, true);
                     Frames(1); break;
                 case "give":

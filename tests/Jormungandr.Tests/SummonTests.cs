@@ -32,9 +32,9 @@ namespace Jormungandr.Tests
                 "goto -1100 0", "wait 25", "use Jormungandr_HornDerTiefe", "wait 1", "quit").Output;
             Encounter = File.ReadAllText(Path.Combine(Run.SaveFolder, "encounter_1.txt"));
             Home = File.ReadAllText(Path.Combine(Run.SaveFolder, "worldhome_1.txt"));
-            Restart = Run.Run([ "goto -1100 0", "wait 5", "goto 500 0", "wait 12", "goto -1100 0", "wait 25", .. Kill, "wait 10",
+            Restart = Run.Run([ "goto -1100 0", "wait 5", "goto 500 0", "wait 12", "goto -300 0", "wait 2", "goto -1100 0", "wait 25", .. Kill, "wait 10",
                 "give Jormungandr_HornDerTiefe", "use Jormungandr_HornDerTiefe", "wait 55", .. SeekEnd, "wait 10", "key F6", "wait 1",
-                "goto Jormungandr_Tiefenschuppe", "wait 25", "goto -600 0", "wait 6", "quit" ]).Output;
+                "goto Jormungandr_Tiefenschuppe 15.5", "wait 9", "goto Jormungandr_Tiefenschuppe", "wait 12", "goto -600 0", "wait 6", "quit" ]).Output;
         }
     }
 
@@ -91,7 +91,7 @@ namespace Jormungandr.Tests
         {
             string state = Encoding.UTF8.GetString(Convert.FromBase64String(w.Encounter.Split('|')[10]));
             Assert.Contains("~PATROL445=", state);
-            Assert.Contains("~SWIM446=", state);
+            Assert.Contains("~STAGGER=", state);
             Has(w.First, "preserving saved encounter");
             Has(w.Restart, "[Jormungandr/v31.10 REMOTE] 3D-Boss ausgeladen, Position und HP bleiben gespeichert.");
         }
@@ -108,7 +108,8 @@ namespace Jormungandr.Tests
         public void J19_TheSerpentHasItsMapPinAndFarWaterSign()
         {
             Has(w.First, "[Jormungandr/v31.10 MAP] Marker erstellt: Jormungandr - Boss", "[Jormungandr/v31.19 FERNZEICHEN] BOSS");
-            Has(w.Restart, "Minimap: removed pin 'Jormungandr - Boss'");
+            int far = w.Restart.IndexOf("FERNZEICHEN] BOSS Oberflaechenbewegung sichtbar bei 7", At(w.Restart, "3D-Boss ausgeladen"), StringComparison.Ordinal);
+            Assert.True(far > 0 && far < At(w.Restart, "RAGNAROK_DEBUG_KILL"), w.Restart);
         }
 
         [Fact]
@@ -132,7 +133,7 @@ namespace Jormungandr.Tests
         public void J53_TheStormEndsClearsTheRewardAndTheEpilogueFollows()
         {
             Assert.True(w.Restart.IndexOf("EnvMan: environment Clear", At(w.Restart, "RAGNAROK_DEBUG_SEEK | seconds=713.0"), StringComparison.Ordinal) > 0);
-            Has(w.Restart, "RAGNAROK_END", "msg_newitem: Deep scale", "Huginn: Die ist frisch.", "Huginn: Die hab ich schon mal gesehen.",
+            Has(w.Restart, "RAGNAROK_END", "ItemDrop: picked up Tiefenschuppe x1", "Huginn: Die ist frisch.", "Huginn: Die hab ich schon mal gesehen.",
                 "RAGNAROK_SHORE_SOUND");
             Assert.False(File.Exists(Path.Combine(w.Run.SaveFolder, "reward_1.txt")));
         }
