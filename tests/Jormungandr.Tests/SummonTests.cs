@@ -22,8 +22,7 @@ namespace Jormungandr.Tests
             return run;
         }
 
-        internal static readonly string[] Kill = { "key F6", "wait 1", "click Werkzeuge", "wait 1", "click Boss sofort töten · Ragnarök testen" };
-        internal static readonly string[] SeekEnd = { "key F6", "wait 1", "click Werkzeuge", "wait 1", "click Letzte Sekunden · 11:53" };
+        internal static readonly string[] Menu = { "key F6", "wait 1", "click Werkzeuge", "wait 1" };
 
         public SummonRuns()
         {
@@ -32,8 +31,8 @@ namespace Jormungandr.Tests
                 "goto -1100 0", "wait 25", "use Jormungandr_HornDerTiefe", "wait 1", "quit").Output;
             Encounter = File.ReadAllText(Path.Combine(Run.SaveFolder, "encounter_1.txt"));
             Home = File.ReadAllText(Path.Combine(Run.SaveFolder, "worldhome_1.txt"));
-            Restart = Run.Run([ "goto -1100 0", "wait 5", "goto 500 0", "wait 12", "goto -300 0", "wait 2", "goto -1100 0", "wait 25", .. Kill, "wait 10",
-                "give Jormungandr_HornDerTiefe", "use Jormungandr_HornDerTiefe", "wait 55", .. SeekEnd, "wait 10", "key F6", "wait 1",
+            Restart = Run.Run([ "goto -1100 0", "wait 5", "goto 500 0", "wait 12", "goto -300 0", "wait 2", "goto -1100 0", "wait 25", .. Menu, "click Boss sofort töten · Ragnarök testen", "wait 10",
+                "give Jormungandr_HornDerTiefe", "use Jormungandr_HornDerTiefe", "wait 55", .. Menu, "click Falscher Morgen · 10:49", "wait 75", "key F6", "wait 1",
                 "goto Jormungandr_Tiefenschuppe 15.5", "wait 9", "goto Jormungandr_Tiefenschuppe", "wait 12", "goto -600 0", "wait 6", "quit" ]).Output;
         }
     }
@@ -132,7 +131,7 @@ namespace Jormungandr.Tests
         [Fact]
         public void J53_TheStormEndsClearsTheRewardAndTheEpilogueFollows()
         {
-            Assert.True(w.Restart.IndexOf("EnvMan: environment Clear", At(w.Restart, "RAGNAROK_DEBUG_SEEK | seconds=713.0"), StringComparison.Ordinal) > 0);
+            Assert.True(w.Restart.IndexOf("EnvMan: environment Clear", At(w.Restart, "RAGNAROK_FALSE_DAWN | age=650"), StringComparison.Ordinal) > 0);
             Has(w.Restart, "RAGNAROK_END", "ItemDrop: picked up Tiefenschuppe x1", "Huginn: Die ist frisch.", "Huginn: Die hab ich schon mal gesehen.",
                 "RAGNAROK_SHORE_SOUND");
             Assert.False(File.Exists(Path.Combine(w.Run.SaveFolder, "reward_1.txt")));
@@ -161,7 +160,7 @@ namespace Jormungandr.Tests
         [Fact]
         public void J54_AHatredStormEndsInTheGreatDarkness()
         {
-            string output = SummonRuns.Config(new HostRun()).Run([.. SummonRuns.SeekEnd[..^1], "click Hass-Ragnarök auslösen", "wait 5",
+            string output = SummonRuns.Config(new HostRun()).Run([.. SummonRuns.Menu, "click Hass-Ragnarök auslösen", "wait 5",
                 "click Letzte Sekunden · 11:53", "wait 10", "quit"]).Output;
             Assert.Contains("RAGNAROK_START | variant=hatred preview=True", output);
             Assert.Contains("[Jormungandr/CosmicNight] Sky handoff reused=True", output);
