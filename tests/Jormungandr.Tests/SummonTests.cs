@@ -207,6 +207,21 @@ namespace Jormungandr.Tests
         }
 
         [Fact]
+        public void ThePatrolCourseHeadsAlongItsCircleAndRebasesWithoutAJump()
+        {
+            var course = OceanPatrolLoop.Make(new Vector3(-1435f, 30f, 0f), 400f, -1, 0f);
+            Assert.Equal(new Vector3(-1035f, 30f, 0f), course.Position(0f));
+            foreach (float t in new[] { 0f, 300f, 1900f })
+            {
+                Vector3 step = (course.Position(t + .5f) - course.Position(t)) / .5f;
+                Assert.True((step - course.Forward(t)).magnitude < .01f, t + ": " + step + " vs " + course.Forward(t));
+                Assert.True((course.Rebase(t).Position(0f) - course.Position(t)).magnitude < .01f);
+            }
+            Assert.True((course.Position(2f * Mathf.PI * 400f) - course.Position(0f)).magnitude < .05f);
+            Assert.Equal(1, OceanPatrolLoop.Make(Vector3.zero, 400f, 0, 0f).Sign);
+        }
+
+        [Fact]
         public void TheRespawnCooldownIsFourHoursAndARepeatKillKeepsItsDeadline()
         {
             Assert.Equal(1000L + 14400L, JormungandrRespawnState.AfterDeath(0L, false, 1000L));
