@@ -22,8 +22,7 @@ namespace Jormungandr.Tests
             return run;
         }
 
-        internal static readonly string[] Kill = { "key F6", "wait 1", "click Werkzeuge", "wait 1", "click Boss sofort töten · Ragnarök testen" };
-        internal static readonly string[] SeekEnd = { "key F6", "wait 1", "click Werkzeuge", "wait 1", "click Letzte Sekunden · 11:53" };
+        internal static readonly string[] Menu = { "key F6", "wait 1", "click Werkzeuge", "wait 1" };
 
         public SummonRuns()
         {
@@ -32,9 +31,9 @@ namespace Jormungandr.Tests
                 "goto -1100 0", "wait 25", "use Jormungandr_HornDerTiefe", "wait 1", "quit").Output;
             Encounter = File.ReadAllText(Path.Combine(Run.SaveFolder, "encounter_1.txt"));
             Home = File.ReadAllText(Path.Combine(Run.SaveFolder, "worldhome_1.txt"));
-            Restart = Run.Run([ "goto -1100 0", "wait 5", "goto 500 0", "wait 12", "goto -1100 0", "wait 25", .. Kill, "wait 10",
-                "give Jormungandr_HornDerTiefe", "use Jormungandr_HornDerTiefe", "wait 55", .. SeekEnd, "wait 10", "key F6", "wait 1",
-                "goto Jormungandr_Tiefenschuppe", "wait 25", "goto -600 0", "wait 6", "quit" ]).Output;
+            Restart = Run.Run([ "goto -1100 0", "wait 5", "goto 500 0", "wait 12", "goto -300 0", "wait 2", "goto -1100 0", "wait 25", .. Menu, "click Boss sofort töten · Ragnarök testen", "wait 10",
+                "give Jormungandr_HornDerTiefe", "use Jormungandr_HornDerTiefe", "wait 55", .. Menu, "click Falscher Morgen · 10:49", "wait 75", "key F6", "wait 1",
+                "goto Jormungandr_Tiefenschuppe 15.5", "wait 9", "goto Jormungandr_Tiefenschuppe", "wait 12", "goto -600 0", "wait 6", "quit" ]).Output;
         }
     }
 
@@ -91,7 +90,7 @@ namespace Jormungandr.Tests
         {
             string state = Encoding.UTF8.GetString(Convert.FromBase64String(w.Encounter.Split('|')[10]));
             Assert.Contains("~PATROL445=", state);
-            Assert.Contains("~SWIM446=", state);
+            Assert.Contains("~STAGGER=", state);
             Has(w.First, "preserving saved encounter");
             Has(w.Restart, "[Jormungandr/v31.10 REMOTE] 3D-Boss ausgeladen, Position und HP bleiben gespeichert.");
         }
@@ -108,7 +107,8 @@ namespace Jormungandr.Tests
         public void J19_TheSerpentHasItsMapPinAndFarWaterSign()
         {
             Has(w.First, "[Jormungandr/v31.10 MAP] Marker erstellt: Jormungandr - Boss", "[Jormungandr/v31.19 FERNZEICHEN] BOSS");
-            Has(w.Restart, "Minimap: removed pin 'Jormungandr - Boss'");
+            int far = w.Restart.IndexOf("FERNZEICHEN] BOSS Oberflaechenbewegung sichtbar bei 7", At(w.Restart, "3D-Boss ausgeladen"), StringComparison.Ordinal);
+            Assert.True(far > 0 && far < At(w.Restart, "RAGNAROK_DEBUG_KILL"), w.Restart);
         }
 
         [Fact]
@@ -131,8 +131,8 @@ namespace Jormungandr.Tests
         [Fact]
         public void J53_TheStormEndsClearsTheRewardAndTheEpilogueFollows()
         {
-            Assert.True(w.Restart.IndexOf("EnvMan: environment Clear", At(w.Restart, "RAGNAROK_DEBUG_SEEK | seconds=713.0"), StringComparison.Ordinal) > 0);
-            Has(w.Restart, "RAGNAROK_END", "msg_newitem: Deep scale", "Huginn: Die ist frisch.", "Huginn: Die hab ich schon mal gesehen.",
+            Assert.True(w.Restart.IndexOf("EnvMan: environment Clear", At(w.Restart, "RAGNAROK_FALSE_DAWN | age=650"), StringComparison.Ordinal) > 0);
+            Has(w.Restart, "RAGNAROK_END", "ItemDrop: picked up Tiefenschuppe x1", "Huginn: Die ist frisch.", "Huginn: Die hab ich schon mal gesehen.",
                 "RAGNAROK_SHORE_SOUND");
             Assert.False(File.Exists(Path.Combine(w.Run.SaveFolder, "reward_1.txt")));
         }
@@ -160,7 +160,7 @@ namespace Jormungandr.Tests
         [Fact]
         public void J54_AHatredStormEndsInTheGreatDarkness()
         {
-            string output = SummonRuns.Config(new HostRun()).Run([.. SummonRuns.SeekEnd[..^1], "click Hass-Ragnarök auslösen", "wait 5",
+            string output = SummonRuns.Config(new HostRun()).Run([.. SummonRuns.Menu, "click Hass-Ragnarök auslösen", "wait 5",
                 "click Letzte Sekunden · 11:53", "wait 10", "quit"]).Output;
             Assert.Contains("RAGNAROK_START | variant=hatred preview=True", output);
             Assert.Contains("[Jormungandr/CosmicNight] Sky handoff reused=True", output);
@@ -204,6 +204,21 @@ namespace Jormungandr.Tests
             Assert.False(Ends(60, 23));
             Assert.True(Ends(60, 31));
             Assert.True(JormRagnarokArtRules.CanFinish(true, false, false, 0, false));
+        }
+
+        [Fact]
+        public void ThePatrolCourseHeadsAlongItsCircleAndRebasesWithoutAJump()
+        {
+            var course = OceanPatrolLoop.Make(new Vector3(-1435f, 30f, 0f), 400f, -1, 0f);
+            Assert.Equal(new Vector3(-1035f, 30f, 0f), course.Position(0f));
+            foreach (float t in new[] { 0f, 300f, 1900f })
+            {
+                Vector3 step = (course.Position(t + .5f) - course.Position(t)) / .5f;
+                Assert.True((step - course.Forward(t)).magnitude < .01f, t + ": " + step + " vs " + course.Forward(t));
+                Assert.True((course.Rebase(t).Position(0f) - course.Position(t)).magnitude < .01f);
+            }
+            Assert.True((course.Position(2f * Mathf.PI * 400f) - course.Position(0f)).magnitude < .05f);
+            Assert.Equal(1, OceanPatrolLoop.Make(Vector3.zero, 400f, 0, 0f).Sign);
         }
 
         [Fact]
