@@ -72,6 +72,7 @@ namespace ValheimHost
                 shared.m_maxStackSize = cell[1] == "Material" || cell[1] == "Ammo" || cell[1] == "Consumable" ? 50 : 1;
                 if (cell.Length > 2) shared.m_skillType = (Skills.SkillType)Enum.Parse(typeof(Skills.SkillType), cell[2]);
                 if (cell[0] == "Hammer") shared.m_buildPieces = hammerTable;
+                if (cell[0] == "TrophySerpent") new GameObject("attach").transform.SetParent(item.transform, false);
                 db.m_items.Add(item); scene.m_prefabs.Add(item);
             }
             // What some vanilla weapons carry: the ammunition's projectiles, the paired weapons' hand rig, the poison mist.
@@ -130,6 +131,9 @@ namespace ValheimHost
                     Object.Instantiate(thing, p.position + p.forward * 2f + Vector3.up, Quaternion.identity);
                 args.Context.AddString("Spawning object " + args.Args[1]);
             }, isCheat: true);
+            // The game's emotes, typed as /bow in chat; sitting, resting and dancing last until stopped.
+            foreach (string emote in new[] { "bow", "challenge", "wave", "toast", "blowkiss", "despair", "loveyou", "sit", "rest", "relax", "dance", "headbang" })
+                new Terminal.ConsoleCommand(emote, "emote", args => Player.m_localPlayer?.StartEmote(emote, !new[] { "sit", "rest", "relax", "dance", "headbang" }.Contains(emote)));
             // BepInEx loads the plug-in before any world exists.
             GameObject manager = new GameObject("BepInEx_Manager");
             Type pluginType = typeof(JormungandrWorldSerpent.Plugin).Assembly.GetTypes()
@@ -140,7 +144,7 @@ namespace ValheimHost
             ZNet.SetServer(true, openServer, false, "StandInWorld", "", null);
             GameObject world = new GameObject("_World");
             foreach (Type system in new[] { typeof(ZNet), typeof(ZoneSystem), typeof(EnvMan), typeof(MessageHud),
-                typeof(Chat), typeof(Minimap), typeof(Hud), typeof(Menu), typeof(InventoryGui), typeof(GameCamera), typeof(Console),
+                typeof(Chat), typeof(DamageText), typeof(Minimap), typeof(Hud), typeof(Menu), typeof(InventoryGui), typeof(GameCamera), typeof(Console),
                 typeof(AudioMan), typeof(MusicMan), typeof(WaterVolume) })
                 world.AddComponent(system);
             new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
@@ -164,7 +168,7 @@ namespace ValheimHost
             skin.rootBone = rig[0]; skin.bones = rig.ToArray();
             skin.sharedMesh = new Mesh { name = "body", bindposes = rig.Select(b => b.worldToLocalMatrix * skin.transform.localToWorldMatrix).ToArray() };
             LocalPlayer = body.AddComponent<Player>();
-            body.AddComponent<PlayerController>();
+            body.AddComponent<PlayerController>(); body.AddComponent<Skills>(); body.AddComponent<ZSyncAnimation>(); body.AddComponent<VisEquipment>();
             LocalPlayer.SetLocalPlayer();
             LocalPlayer.transform.position = new Vector3(0f, ZoneSystem.TerrainHeight(0f, 0f), 0f);
             LocalPlayer.GetInventory().AddItem(db.GetItemPrefab("Hammer"), 1);
@@ -208,10 +212,25 @@ namespace ValheimHost
                 case "key": foreach (string k in args[0].Split('+')) StandIn.KeyDown(Key(k)); Frames(1); break;
                 case "hold": StandIn.SetKey(Key(args[0]), true); Wait(F(args[1])); StandIn.SetKey(Key(args[0]), false); Frames(1); break;
                 case "console": Console.instance.TryRunCommand(rest); Frames(1); break;
+                case "goto" when args.Length == 1:
+                    // Onto the top of the nearest object of that name, e.g. a part of the serpent's body.
+                    GameObject onto = Nearest(args[0], p.transform.position);
+                    Bounds top = onto?.GetComponent<Collider>()?.bounds ?? new Bounds(onto ? onto.transform.position : p.transform.position, Vector3.zero);
+                    p.TeleportTo(new Vector3(top.center.x, top.max.y + .5f, top.center.z), p.transform.rotation, true);
+                    Frames(1); break;
                 case "goto":
-                    GameObject mark = args.Length == 1 ? Nearest(args[0], p.transform.position) : null;
-                    if (args.Length == 1 && mark == null) { Debug.LogWarning("Host: nothing named " + args[0]); break; }
-                    float x = mark != null ? mark.transform.position.x : F(args[0]), z = mark != null ? mark.transform.position.z : F(args[1]);
+                    // `goto NAME [SHORT]` goes to the nearest object of that name, stopping SHORT metres before it.
+                    Vector3 to = new Vector3(0f, 0f, 0f);
+                    if (float.TryParse(args[0], NumberStyles.Float, I, out to.x)) to.z = F(args[1]);
+                    else
+                    {
+                        GameObject mark = Nearest(args[0], p.transform.position);
+                        if (mark == null) { Debug.LogWarning("Host: nothing named " + args[0]); break; }
+                        Vector3 back = p.transform.position - mark.transform.position;
+                        back.y = 0f;
+                        to = mark.transform.position + back.normalized * Mathf.Min(back.magnitude, args.Length > 1 ? F(args[1]) : 0f);
+                    }
+                    float x = to.x, z = to.z;
                     p.TeleportTo(new Vector3(x, Mathf.Max(ZoneSystem.TerrainHeight(x, z), ZoneSystem.WaterLevel), z), p.transform.rotation, true);
                     Frames(1); break;
                 case "give":
