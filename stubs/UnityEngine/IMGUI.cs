@@ -153,12 +153,16 @@ namespace UnityEngine
             }
         }
 
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
+        // Stand-in API: the frame in which each text was last shown by GUI.Label or GUI.Box (nothing is drawn).
+        public static readonly Dictionary<string, int> StandInShown = new Dictionary<string, int>();
+        private static void Shown(string text) { if (text != null) lock (StandInShown) StandInShown[text] = Time.frameCount; }
+
+        public static void Label(Rect position, string text) => Shown(text);
+        public static void Label(Rect position, string text, GUIStyle style) => Shown(text);
         public static void Label(Rect position, GUIContent content) { }
         public static void Label(Rect position, GUIContent content, GUIStyle style) { }
         public static void Label(Rect position, Texture image) { }
-        public static void Box(Rect position, string text) { }
+        public static void Box(Rect position, string text) => Shown(text);
         public static void Box(Rect position, string text, GUIStyle style) { }
         public static void Box(Rect position, GUIContent content) { }
         public static void Box(Rect position, GUIContent content, GUIStyle style) { }

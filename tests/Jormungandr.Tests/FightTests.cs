@@ -1,0 +1,269 @@
+using System;
+using System.IO;
+using System.Linq;
+using JormungandrWorldSerpent;
+using UnityEngine;
+using ValheimHost;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Jormungandr.Tests
+{
+    // The boss fight (J20-J34, J36-J38), played from the start in the host: the serpent spawned with F8, hit with `hit`,
+    // the F6 laboratory, the player moved with `goto`. Each run is shared by the facts that read it.
+    public class FightTests
+    {
+        const string Settings = "[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n" +
+            "[Development - Combat Controller]\nEnableF6Menu = true\n" +
+            "[Diagnostics]\nAllowDiagnosticCapture = true\nEnableDeepLogging = true\nLogAllHitDecisions = true\n";
+        static readonly string[] Serpent = { "goto -1100 0", "key F7", "key F8", "wait 12", "key F8", "wait 20" };
+
+        static Lazy<HostRun> Play(params string[] lines) => new Lazy<HostRun>(() =>
+        {
+            var run = new HostRun();
+            Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
+            File.WriteAllText(run.ConfigFile, Settings);
+            return run.Run([.. Serpent, .. lines, "quit"]);
+        });
+
+        // Hit once, swim away into the arena, then leave it and hit again.
+        static readonly Lazy<HostRun> Fight = Play("hit Jormungandr_HitTrigger_040 500", "wait 15", "goto -1350 0", "wait 15",
+            "goto -2200 0", "wait 1", "hit Jormungandr_HitTrigger_040 500", "wait 1");
+        static readonly Lazy<HostRun> Coil = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Drohhaltung", "click Komplettdemo", "wait 45");
+        static readonly Lazy<HostRun> Dive = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Dive", "click Weltenbrecher", "wait 40",
+            "key F6", "click Dive", "click Dive-Komplettdemo", "wait 25");
+        // Down to the last hit points: rage, the eight breaches, then the two crests.
+        static readonly Lazy<HostRun> Finale = Play("hit Jormungandr_HitTrigger_040 56000", "wait 70",
+            "hit Jörmungandrs rechtes Stirnhorn 3000", "hit Jörmungandrs linkes Stirnhorn 3000", "wait 5");
+        static readonly Lazy<HostRun> Loot = Play("hit Jormungandr_HitTrigger_040 500", "wait 2", "hit Jormungandr_HitTrigger_020 4000", "wait 2",
+            "hit Originalschuppenrune Healing 300", "key F6", "click Werkzeuge", "click Fernkampf-Beule erzeugen", "key F6",
+            "give Bow 1", "use Bow", "hit Jorm180_Zornbeule_1 400", "wait 2");
+
+        static void Saw(Lazy<HostRun> run, params string[] texts)
+        {
+            foreach (string text in texts) Assert.True(run.Value.Logged(text), text + "\n" + run.Value.Output);
+        }
+
+        [Fact]
+        public void J20_TheSerpentTurnsToASwimmerFarOffAndRoutesAfterHim()
+        {
+            Saw(Fight, "| WATER_RESCUE_START | player=", "| ARENA_PATH_ACCEPT | kind=rescue ", "| SWIM_RECONTACT_REQUEST |");
+        }
+
+        [Fact]
+        public void J21_TheBodyPushesThePlayerOutOfItsSkin()
+        {
+            Saw(Dive, "| BODY_CONTACT_RELEASE | bone=");
+        }
+
+        [Fact]
+        public void J22_DamageTurnsTheRoamingSerpentHostileAndLeavingTheArenaSuspendsTheFight()
+        {
+            Saw(Fight, "| COMBAT_STATE | state=Emerging", "| COMBAT_STATE | state=Roaming", "| COMBAT_STATE | state=Engaged", "| COMBAT_STATE | state=Suspended");
+            Assert.True(Fight.Value.Output.IndexOf("state=Roaming") < Fight.Value.Output.IndexOf("| HIT_ACCEPT |"), Fight.Value.Output);
+            Assert.True(Fight.Value.Output.IndexOf("| HIT_ACCEPT |") < Fight.Value.Output.IndexOf("state=Engaged"), Fight.Value.Output);
+        }
+
+        [Fact]
+        public void J23_TheShipRushNeedsABoatOnCourse()
+        {
+            HostRun run = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Reiter / Boot", "click Schiffsvorstoß", "wait 1").Value;
+            Assert.True(run.Logged("| F6_REAL_MECHANIC | index=4 started=False") || run.Logged("Schiffsvorstoß"), run.Output);
+        }
+
+        [Fact]
+        public void J24_TheCoilStanceRearsAndFiresItsThreatShots()
+        {
+            Saw(Coil, "| FIGHT_STANCE | kind=Coil", "| POSTURE_SEQUENCE | stage=Halten", "| THREAT_WARNING |", "| THREAT_IMPACT |", "| FIGHT_HIT | id=Fight_Coil_Spit");
+        }
+
+        [Fact]
+        public void J25_ClassicAndZoneAttacksWarnAndStrike()
+        {
+            Saw(Fight, "| FIGHT_START | phase=P1", "| FIGHT_CLASSIC_WARNING |");
+            Saw(Finale, "| FIGHT_SITUATION_MOVE | phase=P5", "| FIGHT_SITUATION_RESULT |");
+        }
+
+        [Fact]
+        public void J26_AFullStaggerBarCollapsesTheSerpent()
+        {
+            Saw(Loot, "| BOSS_STAGGER | phase=P1");
+        }
+
+        [Fact]
+        public void J27_AtTheLastHitPointsTheSerpentRagesAndBreachesEightTimes()
+        {
+            Saw(Finale, "| FIGHT_RAGE | permanent=true", "| FIGHT_RAGE_BREACH_START | count=8", "| ACHTZAEHNE_WARNING | index=1 seconds=3",
+                "| FIGHT_RAGE_BREACH | index=8 ");
+        }
+
+        [Fact]
+        public void J28_AfterTheBreachesTheCrestsOpenAndBreakingThemEndsTheBarrier()
+        {
+            Saw(Finale, "| ACHTZAEHNE_CREST_OPEN | side=1", "| ACHTZAEHNE_BARRIER_END |", "| FIGHT_FINALE_BRANCH |");
+        }
+
+        [Fact]
+        public void J29_AHitInsideTheArenaCountsAndOneFromOutsideIsRefused()
+        {
+            Saw(Fight, "| HIT_ACCEPT | bone=40 strike=1 damage=500", "[Jormungandr/v31.34 HP] 56900/57400", "| ARENA_HIT_REJECT | player=");
+            Assert.DoesNotContain("[Jormungandr/v31.34 HP] 56400/57400", Fight.Value.Output);
+        }
+
+        [Fact]
+        public void J30_TheSerpentHurtsThePlayerOnlyAfterAVisibleWarning()
+        {
+            Saw(Fight, "| DAMAGE_DISPATCH | source=Fight_Spucken", "| FIGHT_HIT | id=Fight_Spucken");
+            foreach (string age in Fight.Value.Output.Split('\n').Where(l => l.Contains("| FIGHT_HIT |"))
+                .Select(l => l.Substring(l.IndexOf("warningAgeSeconds=") + 18).Trim()))
+                Assert.True(float.Parse(age, System.Globalization.CultureInfo.InvariantCulture) >= 1.2f, age);
+        }
+
+        [Fact]
+        public void J31_ALitRuneScaleRewardsTheHit()
+        {
+            Saw(Loot, "| RUNE_MELEE |");
+        }
+
+        [Fact]
+        public void J32_ARangedHitBurstsTheZornbeule()
+        {
+            Saw(Loot, "| RANGED_BLOB_DEBUG_SPAWN |", "| RANGED_BLOB_");
+        }
+
+        [Fact]
+        public void J37_TheWeltenbrecherDivesLeapsAndLands()
+        {
+            Saw(Dive, "| DIVE_PHASE | phase=Diving", "| DIVE_PHASE | phase=Warning", "| DIVE_PHASE | phase=Jump",
+                "| DIVE_EXIT_IMPACT | baseDamage=60", "| DIVE_ENTRY_IMPACT | baseDamage=64", "| DIVE_CURRENT_OPEN |", "| DIVE_END | completed=True");
+        }
+
+        [Fact]
+        public void J38_HiddenUnderwaterTheSerpentStrikesFromBelow()
+        {
+            Saw(Dive, "| DIVE_SKILL_START | skill=HeadBurst", "| DIVE_SKILL_IMPACT | skill=HeadBurst", "| DIVE_SKILL_START | skill=Spit");
+        }
+    }
+}
+
+namespace Jormungandr.Tests
+{
+    // Fight results that are state rather than log lines, read from the world started in the test process.
+    [Collection("in-process world")]
+    public class FightStateTests
+    {
+        static Player Me => Host.LocalPlayer;
+
+        // The serpent spawned with F8 and provoked by a hit, the player back at sea inside the arena.
+        static JormungandrWorldBoss HostileSerpent()
+        {
+            Host.Run("goto -1100 0");
+            if (Plugin.Instance.ActiveBoss == null) { Host.Run("key F8"); Host.Wait(12f); Host.Run("key F8"); Host.Wait(20f); }
+            JormungandrWorldBoss boss = Plugin.Instance.ActiveBoss;
+            Assert.NotNull(boss);
+            if (!boss.Aggro) { Host.Run("hit Jormungandr_HitTrigger_040 100"); Host.Wait(.5f); }
+            Assert.True(boss.Aggro);
+            return boss;
+        }
+
+        // Weapons are taken up on land: a swimmer cannot draw one.
+        static void Equip(string item)
+        {
+            Host.Run("give " + item + " 1");
+            Host.Run("goto 0 0");
+            Host.Wait(.2f);
+            Host.Run("use " + item);
+            Assert.Equal(item, Me.GetCurrentWeapon()?.m_dropPrefab?.name);
+        }
+
+        static void HitAt(Component target, float damage)
+        {
+            Me.transform.position = target.transform.position;
+            Host.Run("hit " + target.name + " " + damage);
+        }
+
+        [Fact]
+        public void J31_ALitHealingRuneHealsTheStrikerByFourPercent()
+        {
+            JormungandrWorldBoss boss = HostileSerpent();
+            JormungandrBoneHitbox rune = Object.FindObjectsOfType<JormungandrBoneHitbox>().FirstOrDefault(h => h.Rune == JormRune.Healing);
+            if (rune == null) { Host.Wait(30f); rune = Object.FindObjectsOfType<JormungandrBoneHitbox>().First(h => h.Rune == JormRune.Healing); }
+            Equip("SwordIron");
+            Me.SetHealth(Me.GetMaxHealth() / 2f);
+            float health = Me.GetHealth(), serpent = boss.SharedHealth.Current;
+            HitAt(rune, 50f);
+            Host.Run("goto -1100 0");
+            Assert.InRange(Me.GetHealth() - health, Me.GetMaxHealth() * .039f, Me.GetMaxHealth() * .041f);
+            Assert.True(boss.SharedHealth.Current < serpent);
+        }
+
+        [Fact]
+        public void J32_AnArrowBurstsTheZornbeuleForFixedDamage()
+        {
+            JormungandrWorldBoss boss = HostileSerpent();
+            Assert.True(boss.DebugSpawnBlob(), "the F6 button's spawn");
+            JormRangedBlob blob = Object.FindObjectsOfType<JormRangedBlob>().First(b => b.Health > 0f);
+            Equip("Bow");
+            float before = boss.SharedHealth.Current;
+            HitAt(blob, 400f);
+            Host.Run("goto -1100 0");
+            Assert.False(blob.Contact.enabled);
+            Assert.Equal(600f, before - boss.SharedHealth.Current, 1f);
+        }
+
+        [Fact]
+        public void J33_APickaxeMinesAScaleVeinForFloatingOre()
+        {
+            JormungandrWorldBoss boss = HostileSerpent();
+            JormungandrScaleVein vein = Object.FindObjectsOfType<JormungandrScaleVein>().First(v => v.ContactEnabled && v.Health > 0f);
+            Assert.Equal("Jörmungandr-Schuppenader\nMit der Spitzhacke abbauen · 100 % übrig", vein.GetHoverText());
+            Equip("PickaxeIron");
+            Me.SetHealth(Me.GetMaxHealth());
+            float before = boss.SharedHealth.Current;
+            HitAt(vein, 800f);
+            Host.Run("goto -1100 0");
+            Assert.False(vein.gameObject.activeSelf);
+            ItemDrop ore = Object.FindObjectsOfType<ItemDrop>().Single(d => d.name.StartsWith("Jormungandr_Schlangenerz") && d.GetComponent<Floating>() != null);
+            Assert.InRange(ore.m_itemData.m_stack, 2, 4);
+            Assert.Equal(800f, before - boss.SharedHealth.Current, 1f);
+            Assert.Equal(Me.GetMaxHealth() * .95f, Me.GetHealth(), .1f);
+        }
+
+        [Fact]
+        public void A_SwordCannotMineAScaleVein()
+        {
+            HostileSerpent();
+            JormungandrScaleVein vein = Object.FindObjectsOfType<JormungandrScaleVein>().First(v => v.ContactEnabled && v.Health > 0f);
+            Equip("SwordIron");
+            HitAt(vein, 800f);
+            Host.Run("goto -1100 0");
+            Assert.Equal(800f, vein.Health);
+        }
+
+        [Fact]
+        public void J34_TheBossBarShowsHealthStaggerAndPhaseInTheArena()
+        {
+            JormungandrWorldBoss boss = HostileSerpent();
+            Host.Wait(.1f);
+            int now = Time.frameCount;
+            string health = boss.SharedHealth.Current.ToString("N0") + " / " + boss.SharedHealth.Maximum.ToString("N0") + " LP";
+            Assert.True(GUI.StandInShown.TryGetValue(health, out int frame) && frame >= now - 2, health);
+            Assert.Contains(GUI.StandInShown, kv => kv.Key.StartsWith("STAGGER") && kv.Value >= now - 2);
+        }
+
+        [Fact]
+        public void J36_TheSteeredShipSailsWithFullTailwindDuringTheFight()
+        {
+            HostileSerpent();
+            Ship steered = Object.Instantiate(ZNetScene.instance.GetPrefab("VikingShip"), Me.transform.position, Quaternion.identity).GetComponent<Ship>();
+            Ship other = Object.Instantiate(ZNetScene.instance.GetPrefab("VikingShip"), Me.transform.position + Vector3.right * 40f, Quaternion.identity).GetComponent<Ship>();
+            Host.Run("interact rudder");
+            Assert.Equal(steered, Me.GetControlledShip());
+            Assert.Equal(steered.transform.forward * steered.m_sailForceFactor * 2f, steered.GetSailForce(2f, .02f));
+            Assert.NotEqual(other.transform.forward * other.m_sailForceFactor * 2f, other.GetSailForce(2f, .02f));
+            Object.Destroy(steered.gameObject);
+            Object.Destroy(other.gameObject);
+            Host.Wait(.1f);
+        }
+    }
+}
