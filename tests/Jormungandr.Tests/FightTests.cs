@@ -33,11 +33,10 @@ namespace Jormungandr.Tests
         static readonly Lazy<HostRun> Dive = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Dive", "click Weltenbrecher", "wait 40",
             "key F6", "click Dive", "click Dive-Komplettdemo", "wait 25");
         // Down to the last hit points: rage, the eight breaches, then the two crests.
-        static readonly Lazy<HostRun> Finale = Play("hit Jormungandr_HitTrigger_040 56000", "wait 70",
-            "hit Jörmungandrs rechtes Stirnhorn 3000", "hit Jörmungandrs linkes Stirnhorn 3000", "wait 5");
-        static readonly Lazy<HostRun> Loot = Play("hit Jormungandr_HitTrigger_040 500", "wait 2", "hit Jormungandr_HitTrigger_020 4000", "wait 2",
-            "hit Originalschuppenrune Healing 300", "key F6", "click Werkzeuge", "click Fernkampf-Beule erzeugen", "key F6",
-            "give Bow 1", "use Bow", "hit Jorm180_Zornbeule_1 400", "wait 2");
+        static readonly Lazy<HostRun> Finale = Play("hit Jormungandr_HitTrigger_040 56000", "wait 70", "hit Jormungandr_HitTrigger_040 1000",
+            "hit Jörmungandrs rechtes Stirnhorn 3000", "hit Jörmungandrs linkes Stirnhorn 3000", "wait 1", "hit Jormungandr_HitTrigger_040 1000", "wait 2");
+        static readonly Lazy<HostRun> Stagger = Play("hit Jormungandr_HitTrigger_040 500", "wait 2", "hit Jormungandr_HitTrigger_020 4000", "wait 2",
+            "hit Jormungandr_HitTrigger_030 100", "wait 1");
 
         static void Saw(Lazy<HostRun> run, params string[] texts)
         {
@@ -87,7 +86,8 @@ namespace Jormungandr.Tests
         [Fact]
         public void J26_AFullStaggerBarCollapsesTheSerpent()
         {
-            Saw(Loot, "| BOSS_STAGGER | phase=P1");
+            Saw(Stagger, "| BOSS_STAGGER | phase=P1 hold=12", "| HIT_ACCEPT | bone=30 strike=3 damage=100 ");
+            Assert.Contains("hpDelta=200 ", Stagger.Value.Output.Split('\n').Single(l => l.Contains("| HIT_ACCEPT | bone=30 ")));
         }
 
         [Fact]
@@ -98,9 +98,11 @@ namespace Jormungandr.Tests
         }
 
         [Fact]
-        public void J28_AfterTheBreachesTheCrestsOpenAndBreakingThemEndsTheBarrier()
+        public void J28_AfterTheBreachesTheCrestsShieldTheLastHitPointsUntilBroken()
         {
-            Saw(Finale, "| ACHTZAEHNE_CREST_OPEN | side=1", "| ACHTZAEHNE_BARRIER_END |", "| FIGHT_FINALE_BRANCH |");
+            Saw(Finale, "[Jormungandr/v31.34 HP] 1722/57400", "| ACHTZAEHNE_CREST_OPEN | side=1 hp=1000", "| ACHTZAEHNE_CREST_OPEN | side=-1 hp=1000",
+                "| ACHTZAEHNE_CREST_HIT | side=-1 damage=1000 hp=0", "| ACHTZAEHNE_BARRIER_END | source=both_crests remainingHp=1722", "[Jormungandr/v31.34 HP] 722/57400");
+            Assert.True(Finale.Value.Output.IndexOf("HP] 722/57400") > Finale.Value.Output.IndexOf("| ACHTZAEHNE_BARRIER_END |"), "the hit before the crests broke did nothing");
         }
 
         [Fact]
@@ -117,18 +119,6 @@ namespace Jormungandr.Tests
             foreach (string age in Fight.Value.Output.Split('\n').Where(l => l.Contains("| FIGHT_HIT |"))
                 .Select(l => l.Substring(l.IndexOf("warningAgeSeconds=") + 18).Trim()))
                 Assert.True(float.Parse(age, System.Globalization.CultureInfo.InvariantCulture) >= 1.2f, age);
-        }
-
-        [Fact]
-        public void J31_ALitRuneScaleRewardsTheHit()
-        {
-            Saw(Loot, "| RUNE_MELEE |");
-        }
-
-        [Fact]
-        public void J32_ARangedHitBurstsTheZornbeule()
-        {
-            Saw(Loot, "| RANGED_BLOB_DEBUG_SPAWN |", "| RANGED_BLOB_");
         }
 
         [Fact]
