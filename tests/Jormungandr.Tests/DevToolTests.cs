@@ -35,7 +35,7 @@ namespace Jormungandr.Tests
         [Fact]
         public void J11_F6ButtonsRunTheRealAttackAndTheQueuedDiveOnTheSerpent()
         {
-            HostRun run = With(Dev + F6 + Capture).Run(WithSerpent("goto -1060 0", "key F7", "key F9", "wait 3", "key F6", "click Biss", "wait 5",
+            HostRun run = With(Dev + F6 + Capture).Run(WithSerpent("goto -1060 0", "key F7", "key F9", "key F6", "click Aktionen abbrechen", "wait 6", "click Biss", "wait 5",
                 "key F6", "click Dive", "click Dive-Komplettdemo", "wait 1", "key F6", "wait 20"));
             Assert.True(run.Logged("| F6_REAL_ATTACK | id=Head_Biss started=True"), run.Output);
             Assert.True(run.Logged("| F6_QUEUE_START | name=Dive-Komplettdemo kind=Dive damage=True"), run.Output);
@@ -161,6 +161,32 @@ namespace Jormungandr.Tests
             Assert.Single(run.Output.Split('\n'), l => l.Contains("F6_DMG_RUN_BEGIN"));
             Assert.True(run.Logged("status=ABORTED") && run.Logged("reason=F7_cancel_cap_retained"), run.Output);
             Assert.DoesNotContain("F7 OFF", run.Output.Substring(0, run.Output.IndexOf("ZNet: shutdown")));
+        }
+        [Fact]
+        public void F7CapsAreClampedToTheirRanges()
+        {
+            HostRun run = With(Dev + "[Development - Health Test]\nMaximumHealth = 50\nMaximumStamina = 50000\nMaximumEitr = 99999\n")
+                .Run("wait 1", "key F7", "wait 1", "quit");
+            Assert.True(run.Logged("F7 ON: HP max=100 | stamina max=20000 | Eitr max=20000"), run.Output);
+            Assert.True(run.Logged("F7 status: HP 100/100 | stamina 20000/20000 | Eitr 20000/20000"), run.Output);
+        }
+
+        [Fact]
+        public void DeepLoggingWithoutTheCaptureOptInWritesNothing()
+        {
+            HostRun run = With("[Diagnostics]\nEnableDeepLogging = true\n").Run("wait 6", "quit");
+            Assert.False(run.Logged("[JORMDIAG]"), run.Output);
+            Assert.False(Directory.Exists(Diagnostics(run)));
+        }
+
+        [Fact]
+        public void WithoutDevelopmentToolsOnlyTheWandererResetIsRegistered()
+        {
+            HostRun run = new HostRun().Run("wait 1", "console devcommands", "console jrm_net_motion_test", "console jrm_wanderer_trust_test",
+                "console jrm_wanderer_attention_test", "console jrm_wanderer_reset", "quit");
+            Assert.True(run.Logged("Unknown command: jrm_net_motion_test") && run.Logged("Unknown command: jrm_wanderer_trust_test"), run.Output);
+            Assert.True(run.Logged("Unknown command: jrm_wanderer_attention_test"), run.Output);
+            Assert.True(run.Logged("Wanderer: 0/5. Character chronicle"), run.Output);
         }
     }
 }
