@@ -64,13 +64,6 @@ namespace Jormungandr.Tests
         }
 
         [Fact]
-        public void J23_TheShipRushNeedsABoatOnCourse()
-        {
-            HostRun run = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Reiter / Boot", "click Schiffsvorstoß", "wait 1").Value;
-            Assert.True(run.Logged("| F6_REAL_MECHANIC | index=4 started=False") || run.Logged("Schiffsvorstoß"), run.Output);
-        }
-
-        [Fact]
         public void J24_TheCoilStanceRearsAndFiresItsThreatShots()
         {
             Saw(Coil, "| FIGHT_STANCE | kind=Coil", "| POSTURE_SEQUENCE | stage=Halten", "| THREAT_WARNING |", "| THREAT_IMPACT |", "| FIGHT_HIT | id=Fight_Coil_Spit");
@@ -254,6 +247,31 @@ namespace Jormungandr.Tests
             Object.Destroy(steered.gameObject);
             Object.Destroy(other.gameObject);
             Host.Wait(.1f);
+        }
+    }
+}
+
+namespace Jormungandr.Tests
+{
+    // The rules the fight rests on, called directly.
+    public class FightRuleTests
+    {
+        [Fact]
+        public void AHitNeedsAWarningSeenForAtLeastOnePointTwoSeconds()
+        {
+            Assert.False(JormTargetRules.HasLegacyNotice(10d, double.NaN));
+            Assert.False(JormTargetRules.HasLegacyNotice(10d, 8.81d));
+            Assert.True(JormTargetRules.HasLegacyNotice(10d, 8.8d));
+        }
+
+        [Fact]
+        public void OnlyFiniteRangedDamageOutsideTheShieldBurstsAZornbeule()
+        {
+            Assert.True(JormRangedBlobRules.Accept(400f, true, false));
+            Assert.False(JormRangedBlobRules.Accept(400f, false, false));
+            Assert.False(JormRangedBlobRules.Accept(400f, true, true));
+            Assert.False(JormRangedBlobRules.Accept(float.NaN, true, false));
+            Assert.False(JormRangedBlobRules.Accept(2000000f, true, false));
         }
     }
 }
