@@ -361,8 +361,10 @@ namespace UnityEngine
                     Separate(mine, shapes[j], out Vector3 n, out float gap, out _);
                     if (gap < 0f)
                     {
-                        body.Push(n, -gap);
-                        mine = mine.Moved(n * -gap);
+                        // Two moving bodies share the push by mass: the lighter one yields more.
+                        float share = owners[j] && !owners[j].isKinematic ? owners[j].mass / (body.mass + owners[j].mass) : 1f;
+                        body.Push(n, -gap * share);
+                        mine = mine.Moved(n * (-gap * share));
                     }
                 }
             }

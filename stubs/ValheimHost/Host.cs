@@ -97,6 +97,8 @@ namespace ValheimHost
                 helm.AddComponent<ShipControlls>().m_ship = ship;
                 scene.m_prefabs.Add(go);
             }
+            GameObject raven = Prefab("Raven");
+            raven.AddComponent<Raven>(); scene.m_prefabs.Add(raven);
             db.UpdateRegisters();
             // The game's cheat `spawn NAME [AMOUNT]`: the prefab appears 2 m ahead of the player, a metre up.
             new Terminal.ConsoleCommand("spawn", "[amount] - spawn something", args =>
@@ -200,6 +202,11 @@ namespace ValheimHost
                     if (item == null) Debug.LogWarning("Host: no " + args[0] + " in the inventory");
                     else if (args.Length < 2 || Nearest(string.Join(" ", args.Skip(1)), p.transform.position)?.GetComponentInParent<Interactable>()?.UseItem(p, item) != true)
                         p.UseItem(p.GetInventory(), item, false);
+                    Frames(1); break;
+                case "drop":
+                    ItemDrop.ItemData held = Find(p.GetInventory(), args[0]);
+                    if (held == null) Debug.LogWarning("Host: no " + args[0] + " in the inventory");
+                    else p.DropItem(p.GetInventory(), held, args.Length > 1 ? int.Parse(args[1], I) : held.m_stack);
                     Frames(1); break;
                 case "craft": Craft(p, args[0]); Frames(1); break;
                 case "build": Build(p, args[0]); Frames(1); break;
