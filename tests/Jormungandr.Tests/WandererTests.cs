@@ -38,6 +38,7 @@ namespace Jormungandr.Tests
             Assert.True(run.Logged("WANDERER_REGISTER: early shrine, Stone=20 Wood=10 Resin=5"), run.Output);
             Assert.True(run.Logged("WANDERER_MATERIAL_RECIPE: Jormungandr_ReformScale") && run.Logged("WANDERER_MATERIAL_RECIPE: Jormungandr_ReformOre"));
             Assert.DoesNotContain("Recipe Jormungandr_Reform", run.Output);
+            Assert.Equal(5, Count(run, "WANDERER_TRADE_REGISTER: fragment="));
             Assert.True(run.Logged("WANDERER_RELIC_REGISTER: kit=Jormungandr_WorldSerpentBannerKit piece=Jormungandr_WorldSerpentBanner"));
             Assert.True(run.Logged("WANDERER_MEMORY_REGISTER: item=Jormungandr_WorldMemoryFragment piece=Jormungandr_LostWorldMemory"));
             Assert.True(Count(run, "WANDERER_DECOR_REGISTER") >= 9);
@@ -179,6 +180,47 @@ namespace Jormungandr.Tests
             Assert.True(run.Logged("Host: Jormungandr_LostWorldMemory is not in the build menu"), run.Output);
             Assert.True(run.Logged("WANDERER_GIFT: item=Jormungandr_WorldMemoryFragment amount=1 status=ok uniqueClaimed=True"), run.Output);
             Assert.True(run.Logged("Host: placed Jormungandr_LostWorldMemory"), run.Output);
+        }
+    }
+}
+
+namespace Jormungandr.Tests
+{
+    using JormungandrWorldSerpent;
+    using UnityEngine;
+    using ValheimHost;
+
+    // The Wanderer's pieces in the world started in this process: the placement gate and the orb's motion.
+    [Collection("in-process world")]
+    public class WandererWorldTests
+    {
+        [Fact]
+        public void LockedWandererPieceIsRefusedAtPlacementUntilLearned()
+        {
+            Player p = Host.LocalPlayer;
+            Piece banner = ZNetScene.instance.GetPrefab("Jormungandr_WorldSerpentBanner").GetComponent<Piece>();
+            Host.Run("give JuteRed 8"); Host.Run("give Wood 6");
+            Assert.False(p.TryPlacePiece(banner));
+            Assert.Contains("Learn the building recipe from the Wanderer.", MessageHud.instance.m_messages);
+            Assert.True(JormungandrWandererBuildingKnowledge.Grant(p, "Jormungandr_WorldSerpentBanner"));
+            Assert.True(p.TryPlacePiece(banner));
+            JormungandrWandererBuildingKnowledge.Clear(p);
+        }
+
+        [Fact]
+        public void PlacedWorldMemoryOrbFloatsAndLoopsItsRagnarok()
+        {
+            Player p = Host.LocalPlayer;
+            JormungandrWandererBuildingKnowledge.Grant(p, "Jormungandr_LostWorldMemory");
+            Host.Run("give Jormungandr_WorldMemoryFragment 1");
+            Host.Run("build Jormungandr_LostWorldMemory");
+            JormungandrWorldMemoryMotion orb = Object.FindObjectsOfType<JormungandrWorldMemoryMotion>().Single(o => o.transform.root.name.StartsWith("Jormungandr_LostWorldMemory"));
+            Vector3 before = orb.transform.localPosition;
+            float age = JormungandrMemoryHatredArt.CurrentAge;
+            Host.Wait(1.3f);
+            Assert.NotEqual(before.y, orb.transform.localPosition.y);
+            Assert.NotEqual(age, JormungandrMemoryHatredArt.CurrentAge);
+            Assert.Equal(0, JormungandrWandererTrade.Count(p, "Jormungandr_WorldMemoryFragment"));
         }
     }
 }
