@@ -119,6 +119,15 @@ namespace ValheimHost
                 helm.AddComponent<ShipControlls>().m_ship = ship;
                 scene.m_prefabs.Add(go);
             }
+            // A forest monster and a carrot sprout: what the relics act on (enemies, plants).
+            GameObject grey = Prefab("Greydwarf");
+            grey.AddComponent<Rigidbody>(); grey.AddComponent<CapsuleCollider>(); grey.AddComponent<ZNetView>();
+            Humanoid greydwarf = grey.AddComponent<Humanoid>(); greydwarf.m_name = "$enemy_greydwarf"; greydwarf.m_faction = Character.Faction.ForestMonsters;
+            grey.AddComponent<MonsterAI>();
+            GameObject carrot = Prefab("Pickable_Carrot"), sprout = Prefab("sapling_carrot");
+            carrot.AddComponent<ZNetView>(); sprout.AddComponent<ZNetView>();
+            sprout.AddComponent<Plant>().m_grownPrefabs = new[] { carrot };
+            scene.m_prefabs.AddRange(new[] { grey, carrot, sprout });
             db.UpdateRegisters();
             // The game's cheat `spawn NAME [AMOUNT]`: the prefab appears 2 m ahead of the player, a metre up.
             new Terminal.ConsoleCommand("spawn", "[amount] - spawn something", args =>
