@@ -1,0 +1,60 @@
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using ValheimHost;
+using Xunit;
+
+namespace Jormungandr.Tests
+{
+    // The Hatred of the Sea (J55-J59): the Sturmhorn at the serpent, the hatred fight and look, the hate rune and the forge.
+    public class HatredTests
+    {
+        const string Capture = "[Diagnostics]\nAllowDiagnosticCapture = true\nEnableDeepLogging = true\n";
+        internal static readonly string[] Forge = { "wait 1", "give Stone 40", "give Iron 16", "give Bronze 6", "give BoneFragments 12", "give Wood 10",
+            "give Coal 8", "build Jormungandr_Weltenschmiede_Rebuilt", "wait 1" };
+
+        static HostRun With(string settings)
+        {
+            var run = new HostRun();
+            Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
+            File.WriteAllText(run.ConfigFile, settings);
+            return run;
+        }
+
+        static float Combat(HostRun run, string prefab)
+        {
+            string line = run.Output.Split('\n').First(l => l.Contains("EQUIPMENT_BALANCE | prefab=" + prefab + " "));
+            string value = line.Substring(line.IndexOf("baseCombat=") + 11).Split(' ')[0];
+            return float.Parse(value, CultureInfo.InvariantCulture);
+        }
+
+        [Fact]
+        public void J59_TheForgeMakesTheWineRedSwordOnlyOnceTheHateRuneIsKnown()
+        {
+            HostRun run = With(Capture).Run(Forge.Concat(new[] { "give JRM_Einhandschwert 1", "craft JRM_Einhandschwert_Hass",
+                "give Jormungandr_HassRune 1", "wait 2", "craft JRM_Einhandschwert_Hass", "quit" }).ToArray());
+            Assert.True(run.Logged("Host: JRM_Einhandschwert_Hass is not craftable here"), run.Output);
+            Assert.True(run.Logged("InventoryGui: crafted JRM_Einhandschwert_Hass x1"), run.Output);
+            Assert.Equal(1.3f, Combat(run, "JRM_Einhandschwert_Hass") / Combat(run, "JRM_Einhandschwert"), 2);
+        }
+    }
+
+    [Collection("in-process world")]
+    public class HatredRuleTests
+    {
+        [Fact]
+        public void TheHatredCopyKeepsTheQualityAndCrafterOfTheSwordItReplaces()
+        {
+            Host.Run("goto 300 300");
+            foreach (string line in HatredTests.Forge.Concat(new[] { "give JRM_Einhandschwert 1", "give Jormungandr_HassRune 1", "wait 2" })) Host.Run(line);
+            Inventory inventory = Player.m_localPlayer.GetInventory();
+            ItemDrop.ItemData sword = inventory.GetAllItems().First(i => i.m_dropPrefab.name == "JRM_Einhandschwert");
+            sword.m_quality = 3; sword.m_crafterName = "Sigrun";
+            Host.Run("craft JRM_Einhandschwert_Hass");
+            ItemDrop.ItemData red = inventory.GetAllItems().First(i => i.m_dropPrefab.name == "JRM_Einhandschwert_Hass");
+            Assert.Equal(3, red.m_quality);
+            Assert.Equal("Sigrun", red.m_crafterName);
+            Assert.DoesNotContain(sword, inventory.GetAllItems());
+        }
+    }
+}
