@@ -233,6 +233,11 @@ namespace ValheimHost
                     if (item == null) Debug.LogWarning("Host: no " + args[0] + " in the inventory");
                     else if (args.Length < 2 || Usable(string.Join(" ", args.Skip(1)), p)?.UseItem(p, item) != true) p.UseItem(p.GetInventory(), item, false);
                     Frames(1); break;
+                case "drop":
+                    ItemDrop.ItemData dropped = Find(p.GetInventory(), args[0]);
+                    if (dropped == null) Debug.LogWarning("Host: no " + args[0] + " in the inventory");
+                    else p.DropItem(p.GetInventory(), dropped, dropped.m_stack);
+                    Frames(1); break;
                 case "craft": Craft(p, args[0]); Frames(1); break;
                 case "build": Build(p, args[0]); Frames(1); break;
                 case "interact":

@@ -29,6 +29,17 @@ namespace Jormungandr.Tests
         }
 
         [Fact]
+        public void J58_TheHateRuneDroppedIntoDeepSeaBecomesTheHatredBoatButNotOnLand()
+        {
+            HostRun run = With(Capture).Run("wait 1", "give Jormungandr_HassRune 1", "drop Jormungandr_HassRune", "wait 2", "console on land",
+                "goto -1100 0", "give Jormungandr_HassRune 1", "drop Jormungandr_HassRune", "wait 2", "quit");
+            int land = run.Output.IndexOf("> on land"), vessel = run.Output.IndexOf("HATE_RUNE_VESSEL | created=true consumed=1");
+            Assert.True(land > 0 && vessel > land, run.Output);
+            Assert.Equal(vessel, run.Output.LastIndexOf("HATE_RUNE_VESSEL"));
+            Assert.True(run.Logged("ATTENTION_UNLOCK: rune_used"), run.Output);
+        }
+
+        [Fact]
         public void J59_TheForgeMakesTheWineRedSwordOnlyOnceTheHateRuneIsKnown()
         {
             HostRun run = With(Capture).Run(Forge.Concat(new[] { "give JRM_Einhandschwert 1", "craft JRM_Einhandschwert_Hass",
