@@ -1,6 +1,9 @@
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using JormungandrWorldSerpent;
+using UnityEngine;
 using ValheimHost;
 using Xunit;
 
@@ -28,6 +31,22 @@ namespace Jormungandr.Tests
             return float.Parse(value, CultureInfo.InvariantCulture);
         }
 
+        // At sea, the development serpent spawned with F8 (the first press starts the sea-course search).
+        static readonly string[] Serpent = { "goto -1100 0", "wait 2", "key F8", "wait 12", "key F8", "wait 20" };
+        const string Dev = "[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n";
+
+        [Fact]
+        public void J55_TheSturmhornAwakensTheHatredOnceAndOnlyWithTheSerpentNear()
+        {
+            HostRun run = With(Dev + Capture).Run(new[] { "give Jormungandr_Sturmhorn 3", "use Jormungandr_Sturmhorn" }.Concat(Serpent)
+                .Concat(new[] { "use Jormungandr_Sturmhorn", "wait 1", "use Jormungandr_Sturmhorn", "wait 1", "quit" }).ToArray());
+            Assert.True(run.Logged("[Center] Kein lebender Jörmungandr in Rufweite."), run.Output);
+            Assert.True(run.Logged("[Center] <size=38><b>Hatred of the Sea awakened</b></size>"), run.Output);
+            Assert.True(run.Logged("STORM_HATRED_AWAKENED"), run.Output);
+            Assert.True(run.Logged("[Center] Der Hass des Meeres ist bereits erwacht."), run.Output);
+            Assert.True(run.Logged("ARENA_VISIBLE | center=(-1435.00, 28.80, 0.00) inner=520 wall=570 escape=670 hatred=True"), run.Output);
+        }
+
         [Fact]
         public void J58_TheHateRuneDroppedIntoDeepSeaBecomesTheHatredBoatButNotOnLand()
         {
@@ -53,6 +72,36 @@ namespace Jormungandr.Tests
     [Collection("in-process world")]
     public class HatredRuleTests
     {
+        [Fact]
+        public void TheCallIsRefusedOnceTheFightHasBegunOrOutsideTheArena()
+        {
+            Assert.Null(JormungandrSecretRules.HatredFailure(true, true, false, false, false));
+            Assert.Equal("Der Ruf muss vor Kampfbeginn erklingen.", JormungandrSecretRules.HatredFailure(true, true, true, false, false));
+            Assert.Equal("Du bist außerhalb von Jörmungandrs Aktionsradius.", JormungandrSecretRules.HatredFailure(true, false, true, false, false));
+        }
+
+        // The serpent of the shared world is used if one swims; it is removed with F10 at the end, as F8 needs none.
+        [Fact]
+        public void J57_TheAwakenedSerpentTurnsRedSpeedsItsClockAndWearsTheHatredFrame()
+        {
+            Host.Run("goto -1100 0");
+            if (Plugin.Instance.ActiveBoss == null) foreach (string line in new[] { "key F8", "wait 12", "key F8", "wait 20" }) Host.Run(line);
+            JormungandrWorldBoss boss = Plugin.Instance.ActiveBoss;
+            Assert.NotNull(boss);
+            Host.Run("give Jormungandr_Sturmhorn 1");
+            Host.Run("use Jormungandr_Sturmhorn");
+            Host.Wait(1f);
+            Assert.True(boss.Emotes.SeaHatred);
+            Assert.Equal(1.75f, JormungandrCombatClock.Rate);
+            Assert.Contains(boss.GetComponentsInChildren<SkinnedMeshRenderer>(true).SelectMany(r => r.sharedMaterials),
+                m => m && m.name.StartsWith("Jorm146_HatredHide_JOR_v30_"));
+            var frame = (Texture2D)typeof(JormungandrCombatController).GetField("hateFrame", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Equal("HassBossrahmen", frame?.name);
+            Host.Run("key F10");
+            Host.Wait(1f);
+            Assert.Null(Plugin.Instance.ActiveBoss);
+        }
+
         [Fact]
         public void TheHatredCopyKeepsTheQualityAndCrafterOfTheSwordItReplaces()
         {
