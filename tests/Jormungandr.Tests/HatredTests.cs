@@ -39,7 +39,7 @@ namespace Jormungandr.Tests
         public void J55_TheSturmhornAwakensTheHatredOnceAndOnlyWithTheSerpentNear()
         {
             HostRun run = With(Dev + Capture).Run(new[] { "give Jormungandr_Sturmhorn 3", "use Jormungandr_Sturmhorn" }.Concat(Serpent)
-                .Concat(new[] { "use Jormungandr_Sturmhorn", "wait 1", "use Jormungandr_Sturmhorn", "wait 1", "quit" }).ToArray());
+                .Concat(new[] { "use Jormungandr_Sturmhorn", "wait 3", "use Jormungandr_Sturmhorn", "wait 1", "quit" }).ToArray());
             Assert.True(run.Logged("[Center] Kein lebender Jörmungandr in Rufweite."), run.Output);
             Assert.True(run.Logged("[Center] <size=38><b>Hatred of the Sea awakened</b></size>"), run.Output);
             Assert.True(run.Logged("STORM_HATRED_AWAKENED"), run.Output);
