@@ -1,0 +1,120 @@
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using JormungandrWorldSerpent;
+using UnityEngine;
+using ValheimHost;
+using Xunit;
+
+namespace Jormungandr.Tests
+{
+    // The Hatred of the Sea (J55-J59): the Sturmhorn at the serpent, the hatred fight and look, the hate rune and the forge.
+    public class HatredTests
+    {
+        const string Capture = "[Diagnostics]\nAllowDiagnosticCapture = true\nEnableDeepLogging = true\n";
+        internal static readonly string[] Forge = { "wait 1", "give Stone 40", "give Iron 16", "give Bronze 6", "give BoneFragments 12", "give Wood 10",
+            "give Coal 8", "build Jormungandr_Weltenschmiede_Rebuilt", "wait 1" };
+
+        static HostRun With(string settings)
+        {
+            var run = new HostRun();
+            Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
+            File.WriteAllText(run.ConfigFile, settings);
+            return run;
+        }
+
+        static float Combat(HostRun run, string prefab)
+        {
+            string line = run.Output.Split('\n').First(l => l.Contains("EQUIPMENT_BALANCE | prefab=" + prefab + " "));
+            string value = line.Substring(line.IndexOf("baseCombat=") + 11).Split(' ')[0];
+            return float.Parse(value, CultureInfo.InvariantCulture);
+        }
+
+        // At sea, the development serpent spawned with F8 (the first press starts the sea-course search).
+        static readonly string[] Serpent = { "goto -1100 0", "wait 2", "key F8", "wait 12", "key F8", "wait 20" };
+        const string Dev = "[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n";
+
+        [Fact]
+        public void J55_TheSturmhornAwakensTheHatredOnceAndOnlyWithTheSerpentNear()
+        {
+            HostRun run = With(Dev + Capture).Run(new[] { "give Jormungandr_Sturmhorn 3", "use Jormungandr_Sturmhorn" }.Concat(Serpent)
+                .Concat(new[] { "use Jormungandr_Sturmhorn", "wait 3", "use Jormungandr_Sturmhorn", "wait 1", "quit" }).ToArray());
+            Assert.True(run.Logged("[Center] Kein lebender Jörmungandr in Rufweite."), run.Output);
+            Assert.True(run.Logged("[Center] <size=38><b>Hatred of the Sea awakened</b></size>"), run.Output);
+            Assert.True(run.Logged("STORM_HATRED_AWAKENED"), run.Output);
+            Assert.True(run.Logged("[Center] Der Hass des Meeres ist bereits erwacht."), run.Output);
+            Assert.True(run.Logged("ARENA_VISIBLE | center=(-1435.00, 28.80, 0.00) inner=520 wall=570 escape=670 hatred=True"), run.Output);
+        }
+
+        [Fact]
+        public void J58_TheHateRuneDroppedIntoDeepSeaBecomesTheHatredBoatButNotOnLand()
+        {
+            HostRun run = With(Capture).Run("wait 1", "give Jormungandr_HassRune 1", "drop Jormungandr_HassRune", "wait 2", "console on land",
+                "goto -1100 0", "give Jormungandr_HassRune 1", "drop Jormungandr_HassRune", "wait 2", "quit");
+            int land = run.Output.IndexOf("> on land"), vessel = run.Output.IndexOf("HATE_RUNE_VESSEL | created=true consumed=1");
+            Assert.True(land > 0 && vessel > land, run.Output);
+            Assert.Equal(vessel, run.Output.LastIndexOf("HATE_RUNE_VESSEL"));
+            Assert.True(run.Logged("ATTENTION_UNLOCK: rune_used"), run.Output);
+        }
+
+        [Fact]
+        public void J59_TheForgeMakesTheWineRedSwordOnlyOnceTheHateRuneIsKnown()
+        {
+            HostRun run = With(Capture).Run(Forge.Concat(new[] { "give JRM_Einhandschwert 1", "craft JRM_Einhandschwert_Hass",
+                "give Jormungandr_HassRune 1", "wait 2", "craft JRM_Einhandschwert_Hass", "quit" }).ToArray());
+            Assert.True(run.Logged("Host: JRM_Einhandschwert_Hass is not craftable here"), run.Output);
+            Assert.True(run.Logged("InventoryGui: crafted JRM_Einhandschwert_Hass x1"), run.Output);
+            Assert.Equal(1.3f, Combat(run, "JRM_Einhandschwert_Hass") / Combat(run, "JRM_Einhandschwert"), 2);
+        }
+    }
+
+    [Collection("in-process world")]
+    public class HatredRuleTests
+    {
+        [Fact]
+        public void TheCallIsRefusedOnceTheFightHasBegunOrOutsideTheArena()
+        {
+            Assert.Null(JormungandrSecretRules.HatredFailure(true, true, false, false, false));
+            Assert.Equal("Der Ruf muss vor Kampfbeginn erklingen.", JormungandrSecretRules.HatredFailure(true, true, true, false, false));
+            Assert.Equal("Du bist außerhalb von Jörmungandrs Aktionsradius.", JormungandrSecretRules.HatredFailure(true, false, true, false, false));
+        }
+
+        // The serpent of the shared world is used if one swims; it is removed with F10 at the end, as F8 needs none.
+        [Fact]
+        public void J57_TheAwakenedSerpentTurnsRedSpeedsItsClockAndWearsTheHatredFrame()
+        {
+            Host.Run("goto -1100 0");
+            if (Plugin.Instance.ActiveBoss == null) foreach (string line in new[] { "key F8", "wait 12", "key F8", "wait 20" }) Host.Run(line);
+            JormungandrWorldBoss boss = Plugin.Instance.ActiveBoss;
+            Assert.NotNull(boss);
+            Host.Run("give Jormungandr_Sturmhorn 1");
+            Host.Run("use Jormungandr_Sturmhorn");
+            Host.Wait(1f);
+            Assert.True(boss.Emotes.SeaHatred);
+            Assert.Equal(1.75f, JormungandrCombatClock.Rate);
+            Assert.Contains(boss.GetComponentsInChildren<SkinnedMeshRenderer>(true).SelectMany(r => r.sharedMaterials),
+                m => m && m.name.StartsWith("Jorm146_HatredHide_JOR_v30_"));
+            var frame = (Texture2D)typeof(JormungandrCombatController).GetField("hateFrame", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Equal("HassBossrahmen", frame?.name);
+            Host.Run("key F10");
+            Host.Wait(1f);
+            Assert.Null(Plugin.Instance.ActiveBoss);
+        }
+
+        [Fact]
+        public void TheHatredCopyKeepsTheQualityAndCrafterOfTheSwordItReplaces()
+        {
+            Host.Run("goto 300 300");
+            foreach (string line in HatredTests.Forge.Concat(new[] { "give JRM_Einhandschwert 1", "give Jormungandr_HassRune 1", "wait 2" })) Host.Run(line);
+            Inventory inventory = Player.m_localPlayer.GetInventory();
+            ItemDrop.ItemData sword = inventory.GetAllItems().First(i => i.m_dropPrefab.name == "JRM_Einhandschwert");
+            sword.m_quality = 3; sword.m_crafterName = "Sigrun";
+            Host.Run("craft JRM_Einhandschwert_Hass");
+            ItemDrop.ItemData red = inventory.GetAllItems().First(i => i.m_dropPrefab.name == "JRM_Einhandschwert_Hass");
+            Assert.Equal(3, red.m_quality);
+            Assert.Equal("Sigrun", red.m_crafterName);
+            Assert.DoesNotContain(sword, inventory.GetAllItems());
+        }
+    }
+}
