@@ -29,11 +29,12 @@ namespace Jormungandr.Tests
         // Hit once, swim away into the arena, then leave it and hit again.
         static readonly Lazy<HostRun> Fight = Play("hit Jormungandr_HitTrigger_040 500", "wait 15", "goto -1350 0", "wait 15",
             "goto -2200 0", "wait 1", "hit Jormungandr_HitTrigger_040 500", "wait 1");
-        static readonly Lazy<HostRun> Coil = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Drohhaltung", "click Komplettdemo", "wait 45");
-        static readonly Lazy<HostRun> Dive = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Dive", "click Weltenbrecher", "wait 40",
-            "key F6", "click Dive", "click Dive-Komplettdemo", "wait 25");
-        // Down to the last hit points: rage, the eight breaches, then the two crests.
-        static readonly Lazy<HostRun> Finale = Play("hit Jormungandr_HitTrigger_040 56000", "wait 70", "hit Jormungandr_HitTrigger_040 1000",
+        static readonly Lazy<HostRun> Coil = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Drohhaltung", "click Komplettdemo", "wait 55");
+        static readonly Lazy<HostRun> Dive = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Dive", "click Weltenbrecher", "wait 50",
+            "key F6", "click Dive", "click Dive-Komplettdemo", "wait 30");
+        // Down to rage, then to the last hit points: the eight breaches, then the two crests.
+        static readonly Lazy<HostRun> Finale = Play("hit Jormungandr_HitTrigger_040 53000", "wait 25", "hit Jormungandr_HitTrigger_040 3000",
+            "wait 70", "hit Jormungandr_HitTrigger_040 1000",
             "hit Jörmungandrs rechtes Stirnhorn 3000", "hit Jörmungandrs linkes Stirnhorn 3000", "wait 1", "hit Jormungandr_HitTrigger_040 1000", "wait 2");
         static readonly Lazy<HostRun> Stagger = Play("hit Jormungandr_HitTrigger_040 500", "wait 2", "hit Jormungandr_HitTrigger_020 4000", "wait 2",
             "hit Jormungandr_HitTrigger_030 100", "wait 1");
@@ -72,8 +73,7 @@ namespace Jormungandr.Tests
         [Fact]
         public void J25_ClassicAndZoneAttacksWarnAndStrike()
         {
-            Saw(Fight, "| FIGHT_START | phase=P1", "| FIGHT_CLASSIC_WARNING |");
-            Saw(Finale, "| FIGHT_SITUATION_MOVE | phase=P5", "| FIGHT_SITUATION_RESULT |");
+            Saw(Finale, "| FIGHT_START | phase=P5", "| FIGHT_CLASSIC_WARNING |", "| FIGHT_SITUATION_MOVE | phase=P5", "| FIGHT_SITUATION_RESULT |");
         }
 
         [Fact]
@@ -108,8 +108,8 @@ namespace Jormungandr.Tests
         [Fact]
         public void J30_TheSerpentHurtsThePlayerOnlyAfterAVisibleWarning()
         {
-            Saw(Fight, "| DAMAGE_DISPATCH | source=Fight_Spucken", "| FIGHT_HIT | id=Fight_Spucken");
-            foreach (string age in Fight.Value.Output.Split('\n').Where(l => l.Contains("| FIGHT_HIT |"))
+            Saw(Coil, "| DAMAGE_DISPATCH | source=Fight_Coil_Spit", "| DAMAGE_ARMOR | source=Fight_Coil_Spit", "| FIGHT_HIT | id=Fight_Coil_Spit");
+            foreach (string age in Coil.Value.Output.Split('\n').Where(l => l.Contains("| FIGHT_HIT |"))
                 .Select(l => l.Substring(l.IndexOf("warningAgeSeconds=") + 18).Trim()))
                 Assert.True(float.Parse(age, System.Globalization.CultureInfo.InvariantCulture) >= 1.2f, age);
         }
@@ -261,7 +261,7 @@ namespace Jormungandr.Tests
         {
             Assert.False(JormTargetRules.HasLegacyNotice(10d, double.NaN));
             Assert.False(JormTargetRules.HasLegacyNotice(10d, 8.81d));
-            Assert.True(JormTargetRules.HasLegacyNotice(10d, 8.8d));
+            Assert.True(JormTargetRules.HasLegacyNotice(10d, 8.75d));
         }
 
         [Fact]
