@@ -425,7 +425,7 @@ public partial class Player : Humanoid
         m_knownMaterial.Add(item.m_shared.m_name);
         if (this == m_localPlayer)
         {
-            MessageHud.instance?.QueueUnlockMsg(item.GetIcon(), item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Material ? "$msg_newmaterial" : "$msg_newitem", item.m_shared.m_name);
+            MessageHud.instance?.QueueUnlockMsg(item.GetIcon(), "$msg_newitem", item.m_shared.m_name);
         }
     }
 

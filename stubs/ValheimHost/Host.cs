@@ -46,6 +46,18 @@ namespace ValheimHost
             "rug_deer", "piece_cloth_hanging_door", "piece_throne01", "wood_dragon1", "itemstandh" };
 
         public static string Root { get; private set; }
+        static Mesh box;
+        static Mesh Box
+        {
+            get
+            {
+                if (box != null) return box;
+                GameObject cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                box = cube.GetComponent<MeshFilter>().sharedMesh;
+                Object.DestroyImmediate(cube);
+                return box;
+            }
+        }
 
         /// <summary>Makes the world, loads the plug-in and raises the start events in the game's order.</summary>
         public static void Start(string root, bool openServer = false)
@@ -72,7 +84,13 @@ namespace ValheimHost
                 shared.m_maxStackSize = cell[1] == "Material" || cell[1] == "Ammo" || cell[1] == "Consumable" ? 50 : 1;
                 if (cell.Length > 2) shared.m_skillType = (Skills.SkillType)Enum.Parse(typeof(Skills.SkillType), cell[2]);
                 if (cell[0] == "Hammer") shared.m_buildPieces = hammerTable;
-                if (cell[0] == "TrophySerpent") new GameObject("attach").transform.SetParent(item.transform, false);
+                // The model sits on the "attach" child; weapons, shields and ammunition carry a plain box there.
+                if (cell.Length > 2 || cell[1] == "Shield" || cell[1] == "Ammo" || cell[0] == "TrophySerpent" || cell[0] == "GrapplingHook")
+                {
+                    GameObject attach = new GameObject("attach");
+                    attach.transform.SetParent(item.transform, false);
+                    if (cell[0] != "TrophySerpent") { attach.AddComponent<MeshFilter>().sharedMesh = Box; attach.AddComponent<MeshRenderer>(); }
+                }
                 db.m_items.Add(item); scene.m_prefabs.Add(item);
             }
             // What some vanilla weapons carry: the ammunition's projectiles, the paired weapons' hand rig, the poison mist.

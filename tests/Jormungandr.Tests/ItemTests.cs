@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using JormungandrWorldSerpent;
 using Xunit;
 
 namespace Jormungandr.Tests
@@ -22,6 +23,11 @@ namespace Jormungandr.Tests
         }
 
         static string[] AtForge(params string[] lines) => Forge.Concat(lines).Append("quit").ToArray();
+
+        // The development serpent spawned at sea (F8), as the development key tests do.
+        const string Dev = "[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n";
+        static readonly string[] Serpent = { "wait 1", "goto -1100 0", "wait 2", "key F8", "wait 30", "key F8", "wait 20" };
+        static string[] WithSerpent(params string[] lines) => Serpent.Concat(lines).Append("quit").ToArray();
 
         [Fact]
         public void J77_TheBuiltForgeLightsItsFireAndItsAnvilOpensOnlyTheModsRecipes()
@@ -81,6 +87,18 @@ namespace Jormungandr.Tests
         }
 
         [Fact]
+        public void J82_TheKilledSerpentLeavesItsHeadTrophyAndFloatingLootUnderLightBeams()
+        {
+            HostRun run = With(Dev + "[Development - Combat Controller]\nEnableF6Menu = true\n" + Capture).Run(WithSerpent("key F6",
+                "click Werkzeuge", "click Boss sofort töten · Ragnarök testen", "wait 40", "interact Jormungandr Loot-Leuchtsäule",
+                "interact Jormungandr Loot-Leuchtsäule", "interact Jormungandr Loot-Leuchtsäule", "wait 1"));
+            Assert.True(run.Logged("JORM_TROPHY_REGISTERED | prefab=Jormungandr_Kopftrophaee hatred=False model=boss_head"), run.Output);
+            Assert.True(run.Logged("RAGNAROK_LOOT | item=Jormungandr_Kopftrophaee count=1"), run.Output);
+            foreach (string loot in new[] { "Trophäe: Jörmungandr x1", "Sturmsaat x1", "Jörmungandr-Schuppe x10" })
+                Assert.True(run.Logged("ItemDrop: picked up " + loot), run.Output);
+        }
+
+        [Fact]
         public void J83_OwnItemsAreAnnouncedAndPulledIn15MetresOthersAreNot()
         {
             HostRun run = new HostRun().Run("wait 1", "give Jormungandr_Rettungsfloss 1", "wait 1", "console devcommands",
@@ -88,6 +106,52 @@ namespace Jormungandr.Tests
             Assert.Equal(2, run.Output.Split("[TopLeft] msg_added Rescue raft").Length - 1);
             Assert.True(run.Logged("ItemDrop: picked up Rettungsfloß x1"), run.Output);
             Assert.False(run.Logged("picked up $item_wood"), run.Output);
+        }
+
+        // Far down the tail, more than 260 m from the head, the calm serpent starts no idle moves that would throw a rider off.
+        [Fact]
+        public void J84_J85_EmotesOnTheCalmSerpentSetTheModeAndGiveEachGiftOnce()
+        {
+            HostRun run = With(Dev + Capture).Run(WithSerpent("goto Jormungandr_SealedJoint_070", "wait 1", "console bow", "console challenge",
+                "console wave", "console toast", "console blowkiss", "console despair", "console loveyou", "console toast", "console sit", "wait 6",
+                "console dance", "wait 6"));
+            foreach (string mode in new[] { "Easy", "Hard", "Normal" }) Assert.True(run.Logged("Boss jetzt im " + mode + " Mode"), run.Output);
+            foreach (string gift in new[] { "Blessing", "Defiance", "Affection", "Rest", "Dance" }) Assert.True(run.Logged("SEMan: + Jormungandr_" + gift), run.Output);
+            Assert.Single(run.Output.Split('\n').Where(l => l.Contains("| EMOTE_GIFT | gift=Toast")));
+            // The encounter save keeps the claimed gifts, all six bits (63), in its encoded brain state.
+            string save = File.ReadAllText(Path.Combine(run.SaveFolder, "preview_1.txt"));
+            Assert.Contains(save.Split('|'), f => f.StartsWith("Sk9S") && System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(f)).Contains("~EMOTES=0,0,1001:63"));
+        }
+
+        [Fact]
+        public void J86_TheStormWallGreetsShieldsShipsInTheFightAndPullsTheSwimmerBack()
+        {
+            HostRun run = With(Dev + Capture).Run(WithSerpent("give Jormungandr_Rettungsfloss 2", "use Jormungandr_Rettungsfloss",
+                "hit Jormungandr_Rettungsfloss_Boot 10000", "wait 1", "use Jormungandr_Rettungsfloss", "key F7", "key F9", "wait 2",
+                "hit Jormungandr_Rettungsfloss_Boot 10000", "goto -1435 600", "hold W 3"));
+            Assert.True(run.Logged("[Center] You enter the World Serpent's domain."), run.Output);
+            Assert.Single(run.Output.Split('\n').Where(l => l.Contains("WearNTear: Jormungandr_Rettungsfloss_Boot(Clone) destroyed")));
+            Assert.True(run.Logged("[Center] Jormungandr pulls at you!"), run.Output);
+        }
+
+        [Fact]
+        public void J88_WithoutABankTheFightPlaysItsSynthesizedCues()
+        {
+            HostRun run = With(Dev + "[Development - Combat Controller]\nEnableF6Menu = true\n" + Capture).Run(WithSerpent("goto -1060 0",
+                "key F7", "key F9", "wait 3", "key F6", "click Biss", "wait 5"));
+            Assert.True(run.Logged("AUDIO_BANK_ERROR"), run.Output);
+            Assert.True(run.Logged("| COMBAT_CUE | cue=BiteInhale"), run.Output);
+            string config = File.ReadAllText(run.ConfigFile);
+            foreach (string key in new[] { "EffectsVolume", "HornVolume", "MusicVolume", "AmbienceVolume", "UseAlternateBossTrack" })
+                Assert.Contains(key + " = ", config);
+        }
+
+        [Fact]
+        public void A_BadWeaponPoseFallsBackToTheDefaultGrip()
+        {
+            HostRun run = With("[Waffenpose]\nEinhandschwert = 1,5, 0, 0, 0, 0, 0, 0, 0\n").Run("wait 1", "quit");
+            Assert.True(run.Logged("Ungueltige Waffenpose fuer Einhandschwert; Standardwerte aktiv."), run.Output);
+            Assert.True(run.Logged("[JRM Weapons] 18/18"), run.Output);
         }
 
         [Fact]
@@ -110,6 +174,27 @@ namespace Jormungandr.Tests
             foreach (string text in new[] { "The rescue raft can only be used in water.", "Le radeau de sauvetage ne peut être utilisé que dans l'eau.",
                 "救命いかだは水の中でしか使えません。", "Das Rettungsfloß kann nur im Wasser benutzt werden." })
                 Assert.True(run.Logged("[Center] " + text), run.Output);
+        }
+
+        [Fact]
+        public void TheModeScalesDamageAndLootAndFiftyScalesEarnTheHatredTrophy()
+        {
+            Assert.Equal(new[] { 20, 10, 30, 50 }, Enumerable.Range(0, 4).Select(JormungandrSecretRules.Scales));
+            Assert.True(JormungandrSecretRules.Incoming(1) > 1f && JormungandrSecretRules.Outgoing(1) < 1f);
+            Assert.True(JormungandrSecretRules.Incoming(2) < 1f && JormungandrSecretRules.Outgoing(2) > 1f);
+            Assert.Equal(1f, JormungandrSecretRules.Incoming(7));
+            Assert.Equal("Jormungandr_Kopftrophaee", JormungandrTrophy.ForLoot(49));
+            Assert.Equal("Jormungandr_HassKopftrophaee", JormungandrTrophy.ForLoot(50));
+        }
+
+        [Fact]
+        public void GameLanguagesMapToTheModsSevenAndUnknownOnesFallBackToEnglish()
+        {
+            Assert.Equal("Portuguese", JormungandrLocalization.ResolveLanguage("pt-BR"));
+            Assert.Equal("German", JormungandrLocalization.ResolveLanguage("de_AT"));
+            Assert.Equal("Chinese", JormungandrLocalization.ResolveLanguage("Chinese_Simplified"));
+            Assert.Equal("English", JormungandrLocalization.ResolveLanguage("zh-TW"));
+            Assert.Equal("English", JormungandrLocalization.ResolveLanguage(null));
         }
     }
 }
