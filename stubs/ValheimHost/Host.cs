@@ -162,7 +162,7 @@ namespace ValheimHost
             ZNet.SetServer(true, openServer, false, "StandInWorld", "", null);
             GameObject world = new GameObject("_World");
             foreach (Type system in new[] { typeof(ZNet), typeof(ZoneSystem), typeof(EnvMan), typeof(MessageHud),
-                typeof(Chat), typeof(Minimap), typeof(Hud), typeof(Menu), typeof(InventoryGui), typeof(GameCamera), typeof(Console),
+                typeof(Chat), typeof(DamageText), typeof(Minimap), typeof(Hud), typeof(Menu), typeof(InventoryGui), typeof(GameCamera), typeof(Console),
                 typeof(AudioMan), typeof(MusicMan), typeof(WaterVolume) })
                 world.AddComponent(system);
             new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
@@ -186,7 +186,7 @@ namespace ValheimHost
             skin.rootBone = rig[0]; skin.bones = rig.ToArray();
             skin.sharedMesh = new Mesh { name = "body", bindposes = rig.Select(b => b.worldToLocalMatrix * skin.transform.localToWorldMatrix).ToArray() };
             LocalPlayer = body.AddComponent<Player>();
-            body.AddComponent<PlayerController>();
+            body.AddComponent<PlayerController>(); body.AddComponent<Skills>(); body.AddComponent<ZSyncAnimation>(); body.AddComponent<VisEquipment>();
             LocalPlayer.SetLocalPlayer();
             LocalPlayer.transform.position = new Vector3(0f, ZoneSystem.TerrainHeight(0f, 0f), 0f);
             LocalPlayer.GetInventory().AddItem(db.GetItemPrefab("Hammer"), 1);
@@ -237,9 +237,18 @@ namespace ValheimHost
                     p.TeleportTo(new Vector3(top.center.x, top.max.y + .5f, top.center.z), p.transform.rotation, true);
                     Frames(1); break;
                 case "goto":
-                    GameObject mark = args.Length == 1 ? Nearest(args[0], p.transform.position) : null;
-                    if (args.Length == 1 && mark == null) { Debug.LogWarning("Host: nothing named " + args[0]); break; }
-                    float x = mark != null ? mark.transform.position.x : F(args[0]), z = mark != null ? mark.transform.position.z : F(args[1]);
+                    // `goto NAME [SHORT]` goes to the nearest object of that name, stopping SHORT metres before it.
+                    Vector3 to = new Vector3(0f, 0f, 0f);
+                    if (float.TryParse(args[0], NumberStyles.Float, I, out to.x)) to.z = F(args[1]);
+                    else
+                    {
+                        GameObject mark = Nearest(args[0], p.transform.position);
+                        if (mark == null) { Debug.LogWarning("Host: nothing named " + args[0]); break; }
+                        Vector3 back = p.transform.position - mark.transform.position;
+                        back.y = 0f;
+                        to = mark.transform.position + back.normalized * Mathf.Min(back.magnitude, args.Length > 1 ? F(args[1]) : 0f);
+                    }
+                    float x = to.x, z = to.z;
                     p.TeleportTo(new Vector3(x, Mathf.Max(ZoneSystem.TerrainHeight(x, z), ZoneSystem.WaterLevel), z), p.transform.rotation, true);
                     Frames(1); break;
                 case "give":
@@ -259,7 +268,7 @@ namespace ValheimHost
                     if (target == null) Debug.LogWarning("Host: nothing to interact with named " + rest);
                     else target.Interact(p, false, false);
                     Frames(1); break;
-                case "hit": Hit(p, args[0], F(args[1])); Frames(1); break;
+                case "hit": Hit(p, rest.Substring(0, rest.LastIndexOf(' ')).Trim(), F(args[args.Length - 1])); Frames(1); break;
                 case "click": if (!ClickButton(rest)) GUI.StandInClick(rest); Frames(1); break;
                 case "slide": Slide(int.Parse(args[0], I), F(args[1])); Frames(1); break;
                 case "settings": OpenSettings(); Frames(1); break;
