@@ -230,7 +230,7 @@ namespace ValheimHost
                 case "key": foreach (string k in args[0].Split('+')) StandIn.KeyDown(Key(k)); Frames(1); break;
                 case "hold": StandIn.SetKey(Key(args[0]), true); Wait(F(args[1])); StandIn.SetKey(Key(args[0]), false); Frames(1); break;
                 case "console": Console.instance.TryRunCommand(rest); Frames(1); break;
-                case "goto" when args.Length == 1:
+                case "onto":
                     // Onto the top of the nearest object of that name, e.g. a part of the serpent's body.
                     GameObject onto = Nearest(args[0], p.transform.position);
                     Bounds top = onto?.GetComponent<Collider>()?.bounds ?? new Bounds(onto ? onto.transform.position : p.transform.position, Vector3.zero);

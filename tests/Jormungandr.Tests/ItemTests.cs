@@ -112,7 +112,7 @@ namespace Jormungandr.Tests
         [Fact]
         public void J84_J85_EmotesOnTheCalmSerpentSetTheModeAndGiveEachGiftOnce()
         {
-            HostRun run = With(Dev + Capture).Run(WithSerpent("goto Jormungandr_SealedJoint_070", "wait 1", "console bow", "console challenge",
+            HostRun run = With(Dev + Capture).Run(WithSerpent("onto Jormungandr_SealedJoint_070", "wait 1", "console bow", "console challenge",
                 "console wave", "console toast", "console blowkiss", "console despair", "console loveyou", "console toast", "console sit", "wait 6",
                 "console dance", "wait 6"));
             foreach (string mode in new[] { "Easy", "Hard", "Normal" }) Assert.True(run.Logged("Boss jetzt im " + mode + " Mode"), run.Output);
