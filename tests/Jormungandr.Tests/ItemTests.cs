@@ -108,16 +108,18 @@ namespace Jormungandr.Tests
             Assert.False(run.Logged("picked up $item_wood"), run.Output);
         }
 
-        // Far down the tail, more than 260 m from the head, the calm serpent starts no idle moves that would throw a rider off.
+        // Far down the tail, more than 260 m from the head, the calm serpent starts no idle moves that would throw a rider off:
+        // the player waits there in the water while it rises, then climbs onto it.
         [Fact]
         public void J84_J85_EmotesOnTheCalmSerpentSetTheModeAndGiveEachGiftOnce()
         {
-            HostRun run = With(Dev + Capture).Run(WithSerpent("onto Jormungandr_SealedJoint_070", "wait 1", "console bow", "console challenge",
+            string[] rise = { "wait 1", "goto -1100 0", "wait 2", "key F8", "wait 30", "key F8", "wait 10", "goto Jormungandr_SealedJoint_070", "wait 10" };
+            HostRun run = With(Dev + Capture).Run(rise.Concat(new[] { "onto Jormungandr_SealedJoint_070", "wait 1", "console bow", "console challenge",
                 "console wave", "console toast", "console blowkiss", "console despair", "console loveyou", "console toast", "console sit", "wait 6",
-                "console dance", "wait 6"));
+                "console dance", "wait 6", "quit" }).ToArray());
             foreach (string mode in new[] { "Easy", "Hard", "Normal" }) Assert.True(run.Logged("Boss jetzt im " + mode + " Mode"), run.Output);
             foreach (string gift in new[] { "Blessing", "Defiance", "Affection", "Rest", "Dance" }) Assert.True(run.Logged("SEMan: + Jormungandr_" + gift), run.Output);
-            Assert.Single(run.Output.Split('\n').Where(l => l.Contains("| EMOTE_GIFT | gift=Toast")));
+            Assert.Single(run.Output.Split('\n'), l => l.Contains("| EMOTE_GIFT | gift=Toast"));
             // The encounter save keeps the claimed gifts, all six bits (63), in its encoded brain state.
             string save = File.ReadAllText(Path.Combine(run.SaveFolder, "preview_1.txt"));
             Assert.Contains(save.Split('|'), f => f.StartsWith("Sk9S") && System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(f)).Contains("~EMOTES=0,0,1001:63"));
@@ -130,8 +132,19 @@ namespace Jormungandr.Tests
                 "hit Jormungandr_Rettungsfloss_Boot 10000", "wait 1", "use Jormungandr_Rettungsfloss", "key F7", "key F9", "wait 2",
                 "hit Jormungandr_Rettungsfloss_Boot 10000", "goto -1435 600", "hold W 3"));
             Assert.True(run.Logged("[Center] You enter the World Serpent's domain."), run.Output);
-            Assert.Single(run.Output.Split('\n').Where(l => l.Contains("WearNTear: Jormungandr_Rettungsfloss_Boot(Clone) destroyed")));
+            Assert.Single(run.Output.Split('\n'), l => l.Contains("WearNTear: Jormungandr_Rettungsfloss_Boot(Clone) destroyed"));
             Assert.True(run.Logged("[Center] Jormungandr pulls at you!"), run.Output);
+        }
+
+        // "Aktionen abbrechen" stops the idle move and the automatic fight, so the menu may start the eight-fang breach.
+        [Fact]
+        public void J87_TheEightFangsSealTheDomainAndATeleportOutIsRefused()
+        {
+            HostRun run = With(Dev + "[Development - Combat Controller]\nEnableF6Menu = true\n" + Capture).Run(WithSerpent("key F7", "key F9",
+                "wait 1", "key F6", "click Aktionen abbrechen", "wait 8", "click Spezial", "click Achtzähne · acht Einschläge", "wait 2", "goto 0 0", "wait 1"));
+            Assert.True(run.Logged("[Center] EIGHT FANGS · The domain is sealed!"), run.Output);
+            Assert.True(run.Logged("| ARENA_SEAL_BLOCK | attack=1 player=1001 kind=teleport"), run.Output);
+            Assert.True(run.Logged("[Center] The domain is sealed!"), run.Output);
         }
 
         [Fact]
