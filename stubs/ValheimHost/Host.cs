@@ -138,6 +138,17 @@ namespace ValheimHost
                 helm.AddComponent<ShipControlls>().m_ship = ship;
                 scene.m_prefabs.Add(go);
             }
+            GameObject raven = Prefab("Raven");
+            raven.AddComponent<Raven>(); scene.m_prefabs.Add(raven);
+            // A forest monster and a carrot sprout: what the relics act on (enemies, plants).
+            GameObject grey = Prefab("Greydwarf");
+            grey.AddComponent<Rigidbody>(); grey.AddComponent<CapsuleCollider>(); grey.AddComponent<ZNetView>();
+            Humanoid greydwarf = grey.AddComponent<Humanoid>(); greydwarf.m_name = "$enemy_greydwarf"; greydwarf.m_faction = Character.Faction.ForestMonsters;
+            grey.AddComponent<MonsterAI>();
+            GameObject carrot = Prefab("Pickable_Carrot"), sprout = Prefab("sapling_carrot");
+            carrot.AddComponent<ZNetView>(); sprout.AddComponent<ZNetView>();
+            sprout.AddComponent<Plant>().m_grownPrefabs = new[] { carrot };
+            scene.m_prefabs.AddRange(new[] { grey, carrot, sprout });
             db.UpdateRegisters();
             // The game's cheat `spawn NAME [AMOUNT]`: the prefab appears 2 m ahead of the player, a metre up.
             new Terminal.ConsoleCommand("spawn", "[amount] - spawn something", args =>
@@ -260,6 +271,11 @@ namespace ValheimHost
                     ItemDrop.ItemData item = Find(p.GetInventory(), args[0]);
                     if (item == null) Debug.LogWarning("Host: no " + args[0] + " in the inventory");
                     else if (args.Length < 2 || Usable(string.Join(" ", args.Skip(1)), p)?.UseItem(p, item) != true) p.UseItem(p.GetInventory(), item, false);
+                    Frames(1); break;
+                case "drop":
+                    ItemDrop.ItemData held = Find(p.GetInventory(), args[0]);
+                    if (held == null) Debug.LogWarning("Host: no " + args[0] + " in the inventory");
+                    else p.DropItem(p.GetInventory(), held, args.Length > 1 ? int.Parse(args[1], I) : held.m_stack);
                     Frames(1); break;
                 case "craft": Craft(p, args[0]); Frames(1); break;
                 case "build": Build(p, args[0]); Frames(1); break;
