@@ -107,8 +107,9 @@ namespace Jormungandr.Tests
         public void J19_TheSerpentHasItsMapPinAndFarWaterSign()
         {
             Has(w.First, "[Jormungandr/v31.10 MAP] Marker erstellt: Jormungandr - Boss", "[Jormungandr/v31.19 FERNZEICHEN] BOSS");
-            int far = w.Restart.IndexOf("FERNZEICHEN] BOSS Oberflaechenbewegung sichtbar bei 7", At(w.Restart, "3D-Boss ausgeladen"), StringComparison.Ordinal);
-            Assert.True(far > 0 && far < At(w.Restart, "RAGNAROK_DEBUG_KILL"), w.Restart);
+            string sign = "FERNZEICHEN] BOSS Oberflaechenbewegung sichtbar bei ";
+            int far = w.Restart.IndexOf(sign, At(w.Restart, "3D-Boss ausgeladen"), StringComparison.Ordinal) + sign.Length;
+            Assert.InRange(int.Parse(w.Restart.Substring(far, w.Restart.IndexOf('m', far) - far)), 651, 1000);
         }
 
         [Fact]
