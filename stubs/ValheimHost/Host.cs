@@ -240,7 +240,7 @@ namespace ValheimHost
                     if (target == null) Debug.LogWarning("Host: nothing to interact with named " + rest);
                     else target.Interact(p, false, false);
                     Frames(1); break;
-                case "hit": Hit(p, args[0], F(args[1])); Frames(1); break;
+                case "hit": Hit(p, string.Join(" ", args, 0, args.Length - 1), F(args[args.Length - 1])); Frames(1); break;
                 case "click": if (!ClickButton(rest)) GUI.StandInClick(rest); Frames(1); break;
                 case "slide": Slide(int.Parse(args[0], I), F(args[1])); Frames(1); break;
                 case "settings": OpenSettings(); Frames(1); break;

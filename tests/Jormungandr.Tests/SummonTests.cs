@@ -14,10 +14,10 @@ namespace Jormungandr.Tests
         internal readonly HostRun Run = Config(new HostRun());
         internal readonly string First, Restart, Encounter, Home;
 
-        internal static HostRun Config(HostRun run)
+        internal static HostRun Config(HostRun run, string development = "")
         {
             Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
-            File.WriteAllText(run.ConfigFile, "[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n" +
+            File.WriteAllText(run.ConfigFile, "[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n" + development +
                 "[Development - Combat Controller]\nEnableF6Menu = true\n[Diagnostics]\nAllowDiagnosticCapture = true\nEnableDeepLogging = true\n");
             return run;
         }
@@ -113,7 +113,7 @@ namespace Jormungandr.Tests
         }
 
         [Fact]
-        public void J35_DeathStartsTheCooldownAndKeepsTheReward()
+        public void J35_AnF6KillStartsTheCooldownAndKeepsTheReward()
         {
             Has(w.Restart, "RESPAWN_STARTED | seconds=14400", "[Jormungandr] Boss besiegt. Todessequenz gestartet.", "RAGNAROK_REWARD_PENDING | stored=true");
             Assert.True(File.Exists(Path.Combine(w.Run.SaveFolder, "respawn_1.txt")));
@@ -141,21 +141,24 @@ namespace Jormungandr.Tests
 
     public class SummonStateTests
     {
+        // F9 takes the serpent down to its floor, the Achtzaehne follows, both opened crests are broken, and F9 kills it.
         [Fact]
-        public void J51_APendingRewardResumesTheStormAfterARestartAndOwesTheHeart()
+        public void J35_J51_ARealKillOwesTheHeartAndItsStormResumesAfterARestart()
         {
-            HostRun run = SummonRuns.Config(new HostRun());
-            Directory.CreateDirectory(run.SaveFolder);
-            EncounterPersistence.SaveAtomic(Path.Combine(run.SaveFolder, "reward_1.txt"), new EncounterSnapshot
-            {
-                Position = new Vector3(-1100f, 30f, 0f), Forward = Vector3.forward, Health = 1f, Maximum = 1f,
-                BrainState = JormungandrLifecycleRules.Reward(Guid.NewGuid().ToString("N"), JormungandrLifecycleRules.HeartRequired, 20, 0d)
-            });
-            string output = run.Run("goto -1100 0", "wait 20", "quit").Output;
-            Assert.Contains("RAGNAROK_REWARD_RESUME | issued=128", output);
-            Assert.Contains("SERPENT_HEART_DROP count=1", output);
-            Assert.Contains("RAGNAROK_START | variant=normal preview=False", output);
-            Assert.True(File.Exists(Path.Combine(run.SaveFolder, "reward_1.txt")));
+            HostRun run = SummonRuns.Config(new HostRun(), "SimulatedHitDamage = 56000\n");
+            string kill = run.Run("give Jormungandr_HornDerTiefe", "goto -1100 0", "use Jormungandr_HornDerTiefe", "wait 55", "key F7", "key F9",
+                "wait 70", "hit Jörmungandrs rechtes Stirnhorn 1000", "wait 1", "hit Jörmungandrs linkes Stirnhorn 1000", "wait 3", "key F9",
+                "wait 25", "quit").Output;
+            foreach (string line in new[] { "ACHTZAEHNE_BARRIER_END | source=both_crests", "BOSS_DEATH_SEQUENCE | duration=14",
+                "[Jormungandr] Boss besiegt.", "RAGNAROK_CHARACTER_UNLOCK: variant=normal", "SERPENT_HEART_DROP count=1" })
+                Assert.Contains(line, kill);
+            Assert.True(kill.IndexOf("RAGNAROK_START", StringComparison.Ordinal) > kill.IndexOf("SERPENT_HEART_DROP", StringComparison.Ordinal));
+            string again = run.Run("wait 5", "quit").Output;
+            string issued = again.Substring(again.IndexOf("RAGNAROK_REWARD_RESUME | issued=", StringComparison.Ordinal) + 32).Split('\n')[0];
+            Assert.Equal(128 | 64 | 4 | 2 | 1, int.Parse(issued.Trim()) & (128 | 64 | 4 | 2 | 1));
+            Assert.Contains("RAGNAROK_START | variant=normal preview=False", again);
+            Assert.DoesNotContain("RAGNAROK_LOOT", again);
+            Assert.DoesNotContain("SERPENT_HEART_DROP", again);
         }
 
         [Fact]
