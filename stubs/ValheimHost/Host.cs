@@ -30,7 +30,7 @@ namespace ValheimHost
             "Ruby:Material", "JuteRed:Material", "CarrotSeeds:Material", "RoundLog:Material",
             "TrophySerpent:Trophy", "FishRaw:Consumable", "Fish1:Consumable", "Fish2:Consumable", "SerpentMeat:Consumable",
             "MeadHealthMedium:Consumable", "MeadStaminaMedium:Consumable", "TankardAnniversary:OneHandedWeapon",
-            "GrapplingHook:Tool", "Hammer:Tool", "Hoe:Tool", "Cultivator:Tool", "PickaxeIron:TwoHandedWeapon:Pickaxes",
+            "GrapplingHook:TwoHandedWeapon", "Hammer:Tool", "Hoe:Tool", "Cultivator:Tool", "PickaxeIron:TwoHandedWeapon:Pickaxes",
             "SwordIron:OneHandedWeapon:Swords", "SwordBronze:OneHandedWeapon:Swords", "THSwordKrom:TwoHandedWeapon:Swords",
             "KnifeSkollAndHati:OneHandedWeapon:Knives", "AxeIron:OneHandedWeapon:Axes", "AxeBronze:OneHandedWeapon:Axes",
             "BattleaxeIron:TwoHandedWeapon:Axes", "Battleaxe:TwoHandedWeapon:Axes", "MaceIron:OneHandedWeapon:Clubs",
