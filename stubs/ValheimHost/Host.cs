@@ -132,6 +132,11 @@ namespace ValheimHost
                     Object.Instantiate(thing, p.position + p.forward * 2f + Vector3.up, Quaternion.identity);
                 args.Context.AddString("Spawning object " + args.Args[1]);
             }, isCheat: true);
+            new Terminal.ConsoleCommand("god", "- invincible", args =>
+            {
+                Player.m_localPlayer.SetGodMode(!Player.m_localPlayer.InGodMode());
+                args.Context.AddString("God mode:" + Player.m_localPlayer.InGodMode());
+            }, isCheat: true);
             // BepInEx loads the plug-in before any world exists.
             GameObject manager = new GameObject("BepInEx_Manager");
             Type pluginType = typeof(JormungandrWorldSerpent.Plugin).Assembly.GetTypes()

@@ -295,7 +295,7 @@ namespace Jormungandr.Tests
         }
     }
 
-    // The storm seed, the calm idle moves and the whistle, each from the program's start.
+    // Boarding windows, the storm seed, the calm idle moves and the whistle, each from the program's start.
     public class RideRuns
     {
         const string Config = "[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n" +
@@ -308,6 +308,15 @@ namespace Jormungandr.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
             File.WriteAllText(run.ConfigFile, Config);
             return run.Run([.. lines, "quit"]);
+        }
+
+        [Fact]
+        public void J40_AProvokedSerpentFetchesAFarSwimmerAndOpensABoardingWindow()
+        {
+            HostRun run = Run([.. Serpent, "console devcommands", "console god", "key F9", "wait 2", "goto -1200 200", "wait 65"]);
+            Assert.True(run.Logged("| WATER_RESCUE_START | player="), run.Output);
+            Assert.True(run.Logged("| FIGHT_BOARDING_OPEN | reason=water_rescue seconds=14"), run.Output);
+            Assert.True(run.Logged("| FIGHT_BOARDING_MARKER | source=water_rescue"), run.Output);
         }
 
         [Fact]
