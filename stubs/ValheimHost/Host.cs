@@ -30,7 +30,7 @@ namespace ValheimHost
             "Ruby:Material", "JuteRed:Material", "CarrotSeeds:Material", "RoundLog:Material",
             "TrophySerpent:Trophy", "FishRaw:Consumable", "Fish1:Consumable", "Fish2:Consumable", "SerpentMeat:Consumable",
             "MeadHealthMedium:Consumable", "MeadStaminaMedium:Consumable", "TankardAnniversary:OneHandedWeapon",
-            "GrapplingHook:Tool", "Hammer:Tool", "Hoe:Tool", "Cultivator:Tool", "PickaxeIron:TwoHandedWeapon:Pickaxes",
+            "GrapplingHook:TwoHandedWeapon", "Hammer:Tool", "Hoe:Tool", "Cultivator:Tool", "PickaxeIron:TwoHandedWeapon:Pickaxes",
             "SwordIron:OneHandedWeapon:Swords", "SwordBronze:OneHandedWeapon:Swords", "THSwordKrom:TwoHandedWeapon:Swords",
             "KnifeSkollAndHati:OneHandedWeapon:Knives", "AxeIron:OneHandedWeapon:Axes", "AxeBronze:OneHandedWeapon:Axes",
             "BattleaxeIron:TwoHandedWeapon:Axes", "Battleaxe:TwoHandedWeapon:Axes", "MaceIron:OneHandedWeapon:Clubs",
@@ -163,6 +163,11 @@ namespace ValheimHost
             // The game's emotes, typed as /bow in chat; sitting, resting and dancing last until stopped.
             foreach (string emote in new[] { "bow", "challenge", "wave", "toast", "blowkiss", "despair", "loveyou", "sit", "rest", "relax", "dance", "headbang" })
                 new Terminal.ConsoleCommand(emote, "emote", args => Player.m_localPlayer?.StartEmote(emote, !new[] { "sit", "rest", "relax", "dance", "headbang" }.Contains(emote)));
+            new Terminal.ConsoleCommand("god", "- invincible", args =>
+            {
+                Player.m_localPlayer.SetGodMode(!Player.m_localPlayer.InGodMode());
+                args.Context.AddString("God mode:" + Player.m_localPlayer.InGodMode());
+            }, isCheat: true);
             // BepInEx loads the plug-in before any world exists.
             GameObject manager = new GameObject("BepInEx_Manager");
             Type pluginType = typeof(JormungandrWorldSerpent.Plugin).Assembly.GetTypes()
