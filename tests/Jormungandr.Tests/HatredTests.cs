@@ -47,6 +47,21 @@ namespace Jormungandr.Tests
             Assert.True(run.Logged("ARENA_VISIBLE | center=(-1435.00, 28.80, 0.00) inner=520 wall=570 escape=670 hatred=True"), run.Output);
         }
 
+        // Six hits of 7560: the fourth falls below 60 % (rage), the sixth to 25 % (the round's special, then the crown).
+        [Fact]
+        public void J56_UnderHatredTheWoundedSerpentRagesThenRunsEightFangsAndTheCrown()
+        {
+            string[] hits = Enumerable.Repeat(new[] { "key F9", "wait 1" }, 6).SelectMany(l => l).ToArray();
+            HostRun run = With(Dev + "SimulatedHitDamage = 12000\n" + Capture).Run(new[] { "key F7", "give Jormungandr_Sturmhorn 1" }.Concat(Serpent)
+                .Concat(new[] { "use Jormungandr_Sturmhorn", "wait 1" }).Concat(hits).Concat(new[] { "wait 50", "quit" }).ToArray());
+            int rage = run.Output.IndexOf("FIGHT_RAGE | permanent=true"), special = run.Output.IndexOf("HASS_SEQUENCE_START | round=0");
+            Assert.True(rage > run.Output.IndexOf("NEW boss HP 27160/57400") && run.Output.Contains("NEW boss HP 34720/57400"), run.Output);
+            Assert.True(special > run.Output.IndexOf("NEW boss HP 14350/57400") && special > rage, run.Output);
+            Assert.True(run.Logged("[Center] EIGHT FANGS · The domain is sealed!"), run.Output);
+            Assert.True(run.Logged("HASS_SEQUENCE_STEP | state=~HATE166=0,1,0 next=Barrier"), run.Output);
+            Assert.True(run.Logged("HASS_CROWN_IMPACT"), run.Output);
+        }
+
         [Fact]
         public void J58_TheHateRuneDroppedIntoDeepSeaBecomesTheHatredBoatButNotOnLand()
         {
