@@ -83,7 +83,7 @@ namespace Jormungandr.Tests
         }
 
         [Fact]
-        public void TheEyeLabelsEnemiesWithin60MetresOnly()
+        public void TheEyeLabelsEnemiesWithin60MetresOnlyAndItsTooltipCountsDown()
         {
             Host.Run("goto 200 200");
             Player p = Player.m_localPlayer;
@@ -92,6 +92,8 @@ namespace Jormungandr.Tests
             var targets = (IList)typeof(JormungandrChronicleRelics).Assembly.GetType("JormungandrWorldSerpent.JormungandrRelicVision")
                 .GetField("targets", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             var seen = targets.Cast<object>().Select(t => (Character)t.GetType().GetField("Creature", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(t)).ToList();
+            ItemDrop.ItemData eye = Player.m_localPlayer.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "Jormungandr_Relic_Eye");
+            Assert.Matches("(Relic cooldown|Relikt-Abklingzeit): 0[12]:[0-5][0-9]<", eye.GetTooltip());
             Assert.Contains(near, seen);
             Assert.DoesNotContain(far, seen);
             Object.Destroy(near.gameObject); Object.Destroy(far.gameObject);
