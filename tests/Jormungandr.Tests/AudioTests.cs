@@ -43,5 +43,31 @@ namespace Jormungandr.Tests
             Assert.False(JormAudioBank.Point("1|2|3|NaN|1", out _, out _, out _, out _, out _));
             Assert.False(JormAudioBank.Point("1|2|3|4", out _, out _, out _, out _, out _));
         }
+
+        // The plug-in reads audio/bank.tsv beside its DLL, so this run plays from a copy of the program with a bank of its own.
+        [Fact]
+        public void J89_WithABankTheBossTrackStreamsOnceTheFightStarts()
+        {
+            var run = new HostRun();
+            run.Bin = Path.Combine(run.Root, "bin");
+            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(run.Bin, Path.GetRelativePath(AppContext.BaseDirectory, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            string audio = Path.Combine(run.Bin, "audio");
+            Directory.CreateDirectory(audio);
+            File.WriteAllText(Path.Combine(audio, "bank.tsv"), "music_boss\tmusic\tboss.ogg\t0\t0\t1\t0\n");
+            var ogg = new byte[64];
+            "OggS"u8.CopyTo(ogg); BitConverter.GetBytes(44100L * 4).CopyTo(ogg, 6);
+            ogg[28] = 1; "vorbis"u8.CopyTo(ogg.AsSpan(29)); ogg[39] = 2; BitConverter.GetBytes(44100).CopyTo(ogg, 40);
+            File.WriteAllBytes(Path.Combine(audio, "boss.ogg"), ogg);
+            Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
+            File.WriteAllText(run.ConfigFile, "[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n[Diagnostics]\nAllowDiagnosticCapture = true\nEnableDeepLogging = true\n");
+            run.Run("wait 1", "goto -1100 0", "wait 2", "key F8", "wait 30", "key F8", "wait 20", "key F7", "key F9", "wait 6", "quit");
+            Assert.True(run.Logged("AUDIO_BANK_READY: entries=1"), run.Output);
+            Assert.True(run.Logged("| AUDIO_MUSIC_READY | music_boss seconds=4"), run.Output);
+        }
     }
 }

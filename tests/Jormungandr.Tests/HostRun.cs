@@ -16,6 +16,8 @@ namespace Jormungandr.Tests
             Root = root ?? Path.Combine(Path.GetTempPath(), "jorm-" + Guid.NewGuid().ToString("N"));
         }
 
+        // The folder the game and the plug-in run from; a test may give a copy that holds extra files beside the DLL.
+        internal string Bin { get; set; } = AppContext.BaseDirectory;
         internal string ConfigFile => Path.Combine(Root, "BepInEx", "config", "custom.jormungandr.worldserpent.cfg");
         internal string SaveFolder => Path.Combine(Root, "BepInEx", "config", "JormungandrWorldSerpent");
 
@@ -24,7 +26,7 @@ namespace Jormungandr.Tests
             Directory.CreateDirectory(Root);
             string script = Path.Combine(Root, "script" + Guid.NewGuid().ToString("N") + ".txt");
             File.WriteAllLines(script, lines);
-            string host = Path.Combine(AppContext.BaseDirectory, "ValheimHost.dll");
+            string host = Path.Combine(Bin, "ValheimHost.dll");
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             foreach (string a in new[] { host, "--root", Root, script }) start.ArgumentList.Add(a);
             if (Open) start.ArgumentList.Add("--open");
