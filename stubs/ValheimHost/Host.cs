@@ -30,7 +30,7 @@ namespace ValheimHost
             "Ruby:Material", "JuteRed:Material", "CarrotSeeds:Material", "RoundLog:Material",
             "TrophySerpent:Trophy", "FishRaw:Consumable", "Fish1:Consumable", "Fish2:Consumable", "SerpentMeat:Consumable",
             "MeadHealthMedium:Consumable", "MeadStaminaMedium:Consumable", "TankardAnniversary:OneHandedWeapon",
-            "GrapplingHook:Tool", "Hammer:Tool", "Hoe:Tool", "Cultivator:Tool", "PickaxeIron:TwoHandedWeapon:Pickaxes",
+            "GrapplingHook:TwoHandedWeapon", "Hammer:Tool", "Hoe:Tool", "Cultivator:Tool", "PickaxeIron:TwoHandedWeapon:Pickaxes",
             "SwordIron:OneHandedWeapon:Swords", "SwordBronze:OneHandedWeapon:Swords", "THSwordKrom:TwoHandedWeapon:Swords",
             "KnifeSkollAndHati:OneHandedWeapon:Knives", "AxeIron:OneHandedWeapon:Axes", "AxeBronze:OneHandedWeapon:Axes",
             "BattleaxeIron:TwoHandedWeapon:Axes", "Battleaxe:TwoHandedWeapon:Axes", "MaceIron:OneHandedWeapon:Clubs",
@@ -163,6 +163,11 @@ namespace ValheimHost
             // The game's emotes, typed as /bow in chat; sitting, resting and dancing last until stopped.
             foreach (string emote in new[] { "bow", "challenge", "wave", "toast", "blowkiss", "despair", "loveyou", "sit", "rest", "relax", "dance", "headbang" })
                 new Terminal.ConsoleCommand(emote, "emote", args => Player.m_localPlayer?.StartEmote(emote, !new[] { "sit", "rest", "relax", "dance", "headbang" }.Contains(emote)));
+            new Terminal.ConsoleCommand("god", "- invincible", args =>
+            {
+                Player.m_localPlayer.SetGodMode(!Player.m_localPlayer.InGodMode());
+                args.Context.AddString("God mode:" + Player.m_localPlayer.InGodMode());
+            }, isCheat: true);
             // BepInEx loads the plug-in before any world exists.
             GameObject manager = new GameObject("BepInEx_Manager");
             Type pluginType = typeof(JormungandrWorldSerpent.Plugin).Assembly.GetTypes()
@@ -248,7 +253,7 @@ namespace ValheimHost
                     p.TeleportTo(new Vector3(top.center.x, top.max.y + .5f, top.center.z), p.transform.rotation, true);
                     Frames(1); break;
                 case "goto":
-                    // `goto NAME [SHORT]` goes to the nearest object of that name, stopping SHORT metres before it.
+                    // `goto NAME SHORT` goes to the nearest object of that name, stopping SHORT metres before it.
                     Vector3 to = new Vector3(0f, 0f, 0f);
                     if (float.TryParse(args[0], NumberStyles.Float, I, out to.x)) to.z = F(args[1]);
                     else
@@ -257,7 +262,7 @@ namespace ValheimHost
                         if (mark == null) { Debug.LogWarning("Host: nothing named " + args[0]); break; }
                         Vector3 back = p.transform.position - mark.transform.position;
                         back.y = 0f;
-                        to = mark.transform.position + back.normalized * Mathf.Min(back.magnitude, args.Length > 1 ? F(args[1]) : 0f);
+                        to = mark.transform.position + back.normalized * Mathf.Min(back.magnitude, F(args[1]));
                     }
                     float x = to.x, z = to.z;
                     p.TeleportTo(new Vector3(x, Mathf.Max(ZoneSystem.TerrainHeight(x, z), ZoneSystem.WaterLevel), z), p.transform.rotation, true);
