@@ -253,7 +253,7 @@ namespace ValheimHost
                     p.TeleportTo(new Vector3(top.center.x, top.max.y + .5f, top.center.z), p.transform.rotation, true);
                     Frames(1); break;
                 case "goto":
-                    // `goto NAME SHORT` goes to the nearest object of that name, stopping SHORT metres before it.
+                    // `goto NAME [SHORT]` goes to the nearest object of that name, stopping SHORT metres before it.
                     Vector3 to = new Vector3(0f, 0f, 0f);
                     if (float.TryParse(args[0], NumberStyles.Float, I, out to.x)) to.z = F(args[1]);
                     else
@@ -262,7 +262,7 @@ namespace ValheimHost
                         if (mark == null) { Debug.LogWarning("Host: nothing named " + args[0]); break; }
                         Vector3 back = p.transform.position - mark.transform.position;
                         back.y = 0f;
-                        to = mark.transform.position + back.normalized * Mathf.Min(back.magnitude, F(args[1]));
+                        to = mark.transform.position + back.normalized * Mathf.Min(back.magnitude, args.Length > 1 ? F(args[1]) : 0f);
                     }
                     float x = to.x, z = to.z;
                     p.TeleportTo(new Vector3(x, Mathf.Max(ZoneSystem.TerrainHeight(x, z), ZoneSystem.WaterLevel), z), p.transform.rotation, true);
