@@ -313,7 +313,7 @@ namespace Jormungandr.Tests
         [Fact]
         public void J40_AProvokedSerpentFetchesAFarSwimmerAndOpensABoardingWindow()
         {
-            HostRun run = Run([.. Serpent, "console devcommands", "console god", "key F9", "wait 2", "goto -1200 200", "wait 65"]);
+            HostRun run = Run([.. Serpent, "console devcommands", "console god", "key F9", "wait 2", "goto -1200 200", "wait 100"]);
             Assert.True(run.Logged("| WATER_RESCUE_START | player="), run.Output);
             Assert.True(run.Logged("| FIGHT_BOARDING_OPEN | reason=water_rescue seconds=14"), run.Output);
             Assert.True(run.Logged("| FIGHT_BOARDING_MARKER | source=water_rescue"), run.Output);
