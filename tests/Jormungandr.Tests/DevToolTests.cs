@@ -35,21 +35,24 @@ namespace Jormungandr.Tests
         [Fact]
         public void J11_F6ButtonsRunTheRealAttackAndTheQueuedDiveOnTheSerpent()
         {
-            HostRun run = With(Dev + F6 + Capture).Run(WithSerpent("goto -1060 0", "key F7", "key F9", "key F6", "click Aktionen abbrechen", "wait 6", "click Biss", "wait 5",
-                "key F6", "click Dive", "click Dive-Komplettdemo", "wait 1", "key F6", "wait 20"));
+            HostRun run = With(Dev + F6 + Capture).Run(WithSerpent("goto -1060 0", "key F7", "key F9", "key F6", "click Aktionen abbrechen",
+                "wait 6", "click Biss", "wait 5", "key F6", "click Dive", "click Dive-Komplettdemo", "wait 20", "key F6", "click Automatischer Kampf", "wait 1"));
             Assert.True(run.Logged("| F6_REAL_ATTACK | id=Head_Biss started=True"), run.Output);
             Assert.True(run.Logged("| F6_QUEUE_START | name=Dive-Komplettdemo kind=Dive damage=True"), run.Output);
             Assert.True(run.Logged("| F6_QUEUE_END | name=Dive-Komplettdemo started=true"), run.Output);
             Assert.True(run.Logged("| DIVE_SKILL_START | skill=HeadBurst"), run.Output);
+            Assert.True(run.Logged("| COMBAT_AUTO_STATE | enabled=True hatred=False menuOpen=True"), run.Output);
         }
 
         [Fact]
         public void J12_F6WorldButtons()
         {
-            HostRun preview = With(Dev + F6 + Capture).Run("wait 1", "key F6", "click Werkzeuge", "click Ragnarök auslösen", "wait 2",
-                "click Falscher Morgen · 10:49", "click Diagnose", "click Extremaufnahme · 90 s", "wait 1", "quit");
-            Assert.True(preview.Logged("| RAGNAROK_F6_START | hatred=False preview=true rewards=false"), preview.Output);
-            Assert.True(preview.Logged("| RAGNAROK_DEBUG_SEEK | seconds=649.0"), preview.Output);
+            HostRun preview = With(Dev + F6 + Capture).Run("wait 1", "key F6", "click Werkzeuge", "click Hass-Ragnarök auslösen", "wait 2",
+                "click Supernova · 9:55", "wait 1", "click Letzte Sekunden · 11:53", "wait 10", "click Diagnose", "click Extremaufnahme · 90 s",
+                "wait 1", "quit");
+            Assert.True(preview.Logged("| RAGNAROK_F6_START | hatred=True preview=true rewards=false"), preview.Output);
+            Assert.True(preview.Logged("| RAGNAROK_DEBUG_SEEK | seconds=595.0") && preview.Logged("| RAGNAROK_DEBUG_SEEK | seconds=713.0"), preview.Output);
+            Assert.True(preview.Logged("| HASS_GREAT_DARKNESS | state=start"), preview.Output);
             Assert.True(preview.Logged("| EXTREME_TRACE_START | seconds=90"), preview.Output);
             HostRun run = With(Dev + F6 + Capture).Run(WithSerpent("key F6", "click Werkzeuge", "click Segen-Testfreigabe zurücksetzen",
                 "click Fernkampf-Beule erzeugen", "click Boss sofort töten · Ragnarök testen", "wait 5", "key F6", "click Werkzeuge",
@@ -127,15 +130,23 @@ namespace Jormungandr.Tests
         }
 
         [Fact]
-        public void J10_F6MenuOpensAndClosesAltF6MarksAltShiftF6ExportsAZip()
+        public void J10_F6MenuOpensBlocksInputAndClosesAltF6MarksAltShiftF6ExportsAZip()
         {
             HostRun run = With(Dev + F6 + Capture).Run("wait 1", "key F6", "wait 1", "key F6", "wait 1", "key LeftAlt+F6",
-                "key LeftAlt+LeftShift+F6", "wait 1", "quit");
+                "key LeftAlt+LeftShift+F6", "wait 1", "key F6", "hold W 6", "key F6", "hold W 6", "quit");
             Assert.True(run.Logged("| COMBAT_UI | open=true"), run.Output);
             Assert.True(run.Logged("| COMBAT_UI | open=false reason=menu_closed"), run.Output);
             Assert.True(run.Logged("MessageHud: [Center] Logmarke #001"), run.Output);
             Assert.True(run.Logged("MessageHud: [Center] Testlogs gesichert:"), run.Output);
             Assert.Single(Directory.GetFiles(Path.Combine(Diagnostics(run), "Exports"), "*.zip"));
+            // W walks the player only while the menu is closed (samples every 5 s).
+            string[] log = File.ReadAllLines(Directory.GetFiles(Diagnostics(run), "*_part01.log").Single())
+                .Where(l => l.Contains("| COMBAT_UI | open=") || l.Contains("| PLAYER |")).ToArray();
+            bool open = false;
+            foreach (string line in log)
+                if (line.Contains("| COMBAT_UI |")) open = line.Contains("open=true");
+                else if (open) Assert.Contains("pos=(0.000,55.000,0.000)", line);
+            Assert.DoesNotContain("pos=(0.000,55.000,0.000)", log.Last());
         }
 
         [Fact]
@@ -162,6 +173,7 @@ namespace Jormungandr.Tests
             Assert.True(run.Logged("status=ABORTED") && run.Logged("reason=F7_cancel_cap_retained"), run.Output);
             Assert.DoesNotContain("F7 OFF", run.Output.Substring(0, run.Output.IndexOf("ZNet: shutdown")));
         }
+
         [Fact]
         public void F7CapsAreClampedToTheirRanges()
         {
