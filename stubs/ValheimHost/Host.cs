@@ -262,7 +262,7 @@ namespace ValheimHost
                         if (mark == null) { Debug.LogWarning("Host: nothing named " + args[0]); break; }
                         Vector3 back = p.transform.position - mark.transform.position;
                         back.y = 0f;
-                        to = mark.transform.position + back.normalized * Mathf.Min(back.magnitude, F(args[1]));
+                        to = mark.transform.position + back.normalized * Mathf.Min(back.magnitude, args.Length > 1 ? F(args[1]) : 0f);
                     }
                     float x = to.x, z = to.z;
                     p.TeleportTo(new Vector3(x, Mathf.Max(ZoneSystem.TerrainHeight(x, z), ZoneSystem.WaterLevel), z), p.transform.rotation, true);
