@@ -361,8 +361,8 @@ namespace UnityEngine
                     Separate(mine, shapes[j], out Vector3 n, out float gap, out _);
                     if (gap < 0f)
                     {
-                        // Two moving bodies share the push by mass: the lighter one yields more.
-                        float share = owners[j] && !owners[j].isKinematic ? owners[j].mass / (body.mass + owners[j].mass) : 1f;
+                        // A moving body much heavier than the one it meets yields only its share by mass.
+                        float share = owners[j] && !owners[j].isKinematic && owners[j].mass < body.mass ? owners[j].mass / (body.mass + owners[j].mass) : 1f;
                         body.Push(n, -gap * share);
                         mine = mine.Moved(n * (-gap * share));
                     }
