@@ -160,14 +160,14 @@ namespace ValheimHost
                     Object.Instantiate(thing, p.position + p.forward * 2f + Vector3.up, Quaternion.identity);
                 args.Context.AddString("Spawning object " + args.Args[1]);
             }, isCheat: true);
+            // The game's emotes, typed as /bow in chat; sitting, resting and dancing last until stopped.
+            foreach (string emote in new[] { "bow", "challenge", "wave", "toast", "blowkiss", "despair", "loveyou", "sit", "rest", "relax", "dance", "headbang" })
+                new Terminal.ConsoleCommand(emote, "emote", args => Player.m_localPlayer?.StartEmote(emote, !new[] { "sit", "rest", "relax", "dance", "headbang" }.Contains(emote)));
             new Terminal.ConsoleCommand("god", "- invincible", args =>
             {
                 Player.m_localPlayer.SetGodMode(!Player.m_localPlayer.InGodMode());
                 args.Context.AddString("God mode:" + Player.m_localPlayer.InGodMode());
             }, isCheat: true);
-            // The game's emotes, typed as /bow in chat; sitting, resting and dancing last until stopped.
-            foreach (string emote in new[] { "bow", "challenge", "wave", "toast", "blowkiss", "despair", "loveyou", "sit", "rest", "relax", "dance", "headbang" })
-                new Terminal.ConsoleCommand(emote, "emote", args => Player.m_localPlayer?.StartEmote(emote, !new[] { "sit", "rest", "relax", "dance", "headbang" }.Contains(emote)));
             // BepInEx loads the plug-in before any world exists.
             GameObject manager = new GameObject("BepInEx_Manager");
             Type pluginType = typeof(JormungandrWorldSerpent.Plugin).Assembly.GetTypes()
