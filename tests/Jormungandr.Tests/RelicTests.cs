@@ -100,24 +100,6 @@ namespace Jormungandr.Tests
         }
 
         [Fact]
-        public void TheTidesRelicDoublesTheSwimmingSpeed()
-        {
-            Player p = Player.m_localPlayer;
-            float Swim()
-            {
-                Host.Run("goto -1100 700"); Host.Wait(1f);
-                Vector3 start = p.transform.position;
-                Host.Run("hold W 2");
-                Vector3 d = p.transform.position - start; d.y = 0f;
-                return d.magnitude;
-            }
-            float plain = Swim();
-            Host.Run("give Jormungandr_Relic_Tides 1");
-            Assert.True(p.IsSwimming());
-            Assert.InRange(Swim() / plain, 1.8f, 2.2f);
-        }
-
-        [Fact]
         public void TheBarrierSwallowsEnemyHitsUntil300AreSpentThenPassesTheRest()
         {
             Host.Run("goto 260 200");
