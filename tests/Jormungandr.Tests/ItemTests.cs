@@ -151,7 +151,7 @@ namespace Jormungandr.Tests
         public void J88_WithoutABankTheFightPlaysItsSynthesizedCues()
         {
             HostRun run = With(Dev + "[Development - Combat Controller]\nEnableF6Menu = true\n" + Capture).Run(WithSerpent("goto -1060 0",
-                "key F7", "key F9", "wait 3", "key F6", "click Biss", "wait 5"));
+                "key F7", "key F9", "wait 3", "key F6", "click Aktionen abbrechen", "wait 8", "click Biss", "wait 5"));
             Assert.True(run.Logged("AUDIO_BANK_ERROR"), run.Output);
             Assert.True(run.Logged("| COMBAT_CUE | cue=BiteInhale"), run.Output);
             string config = File.ReadAllText(run.ConfigFile);

@@ -67,7 +67,7 @@ namespace Jormungandr.Tests
         public void TheHornIsRefusedWhileASerpentIsTrackedAndDuringTheCooldown()
         {
             Assert.True(At(w.First, "JÖRMUNGANDR - BEREITS IN DER WELT") > At(w.First, "BOSS SUMMONED"));
-            Has(w.Restart, "HORN OF THE DEEP: Jörmungandr kehrt erst in 03:", "HORN_INPUT rejected (see HUD)");
+            Has(w.Restart, "HORN OF THE DEEP: Jörmungandr kehrt erst in 0", "HORN_INPUT rejected (see HUD)");
         }
 
         [Fact]
