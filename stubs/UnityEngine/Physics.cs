@@ -363,7 +363,7 @@ namespace UnityEngine
                     {
                         // A moving body much heavier than the one it meets yields only its share by mass.
                         float share = owners[j] && !owners[j].isKinematic && owners[j].mass < body.mass ? owners[j].mass / (body.mass + owners[j].mass) : 1f;
-                        body.Push(n, -gap * share);
+                        body.Push(n, -gap, share);
                         mine = mine.Moved(n * (-gap * share));
                     }
                 }

@@ -129,14 +129,14 @@ namespace UnityEngine
             }
         }
 
-        // Moves the body out of a contact and removes the velocity into the surface.
-        internal void Push(Vector3 normal, float depth)
+        // Moves the body out of a contact and removes the velocity into the surface, both by its share (a heavy body yields little).
+        internal void Push(Vector3 normal, float depth, float share = 1f)
         {
-            transform.position += normal * depth;
+            transform.position += normal * (depth * share);
             float into = Vector3.Dot(velocityValue, normal);
             if (into < 0f)
             {
-                velocityValue -= normal * into;
+                velocityValue -= normal * (into * share);
             }
         }
     }
