@@ -1,0 +1,164 @@
+using System;
+using System.IO;
+using System.Linq;
+using JormungandrWorldSerpent;
+using UnityEngine;
+using ValheimHost;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Jormungandr.Tests
+{
+    // J23: the provoked serpent's attacks on its riders and on a steered boat, started from the F6 laboratory's
+    // "Reiter / Boot" tab on the serpent of the shared world.
+    [Collection("in-process world")]
+    public class FightRiderTests
+    {
+        static Player Me => Player.m_localPlayer;
+
+        // A calm serpent off the coast (a provoked one is removed with F10), the laboratory switched on.
+        static JormungandrWorldBoss CalmSerpent()
+        {
+            if (Me.IsAttached()) Me.AttachStop();
+            if (Plugin.Instance.ActiveBoss?.RiderDebug?.IsRiding == true) { Host.Run("key Space"); Host.Wait(.5f); }
+            Host.Run("goto -1100 0");
+            Host.Wait(1f);
+            if (Plugin.Instance.ActiveBoss?.Aggro == true) { Host.Run("key F10"); Host.Wait(1f); }
+            if (!global::Console.instance.IsCheatsEnabled()) Host.Run("console devcommands");
+            if (!Me.InGodMode()) Host.Run("console god");
+            if (Plugin.Instance.ActiveBoss == null) { Host.Run("key F8"); Host.Wait(12f); Host.Run("key F8"); Host.Wait(20f); }
+            foreach (var (section, key) in new[] { ("Diagnostics", "AllowDiagnosticCapture"), ("Diagnostics", "EnableDeepLogging"), ("Development - Combat Controller", "EnableF6Menu") })
+                Plugin.Instance.Config.Bind(section, key, false).Value = true;
+            return Plugin.Instance.ActiveBoss;
+        }
+
+        static string Play(Action act)
+        {
+            TextWriter old = System.Console.Out;
+            var log = new StringWriter();
+            System.Console.SetOut(log);
+            try { act(); } finally { System.Console.SetOut(old); }
+            return log.ToString();
+        }
+
+        static void Has(string log, params string[] texts)
+        {
+            foreach (string text in texts)
+                Assert.True(log.Contains(text, StringComparison.Ordinal), text + " missing in:\n" + string.Join("\n", log.Split('\n').Where(l => l.Contains("FIGHT_") || l.Contains("F6_")).TakeLast(40)));
+        }
+
+        // The laboratory's rider and boat tab; true when the mechanic started.
+        static bool Lab(string button)
+        {
+            if (!JormungandrCombatDebugMenu.IsOpen) Host.Run("key F6");
+            Host.Run("click Reiter / Boot");
+            Host.Run("click " + button);
+            if (JormungandrCombatDebugMenu.IsOpen) Host.Run("key F6");
+            return !Plugin.Instance.ActiveBoss.Combat.AutomaticFight;
+        }
+
+        // The player waits (up to the given seconds) for the moment, then presses the button.
+        static bool LabWhen(Func<bool> moment, string button, float seconds)
+        {
+            for (float t = 0f; t < seconds; t += .25f)
+            {
+                if (moment() && Lab(button)) return true;
+                Host.Wait(.25f);
+            }
+            return false;
+        }
+
+        static void Drop(Vector3 point) { Me.transform.position = point + Vector3.up * 1.5f; Host.Wait(2f); }
+
+        [Fact]
+        public void J23_RidersOnTheHeadBackAndTailAreStruckWhereTheyStand()
+        {
+            JormungandrWorldBoss boss = CalmSerpent();
+            string log = Play(() =>
+            {
+                boss.Surface(.5f, 0f, out Vector3 neck, out _);
+                Drop(neck);
+                Host.Run("interact Jormungandr_HitTrigger_000");
+                Host.Wait(8f);
+                Assert.True(boss.RiderDebug.HasHeadSupport(Me), "on the head");
+                Host.Run("hit Jormungandr_HitTrigger_040 100");
+                Host.Wait(.5f);
+                Assert.True(Lab("Nackenfalte (Kopfreiter)"));
+                Host.Wait(12f);
+                Assert.True(Lab("Kammhieb (Kopfreiter)"));
+                Host.Wait(12f);
+                Host.Run("key Space");
+                Host.Wait(1f);
+                boss.Surface(40f, 0f, out Vector3 back, out _);
+                Drop(back);
+                Assert.True(Lab("Rückenschere (Rückenreiter)"));
+                Host.Wait(12f);
+                Host.Run("key Space");
+                Host.Wait(1f);
+                boss.Surface(74f, 0f, out Vector3 tail, out _);
+                Drop(tail);
+                Assert.True(Lab("Schwanzwurzel (Schwanzreiter)"));
+                Host.Wait(14f);
+                Host.Run("key Space");
+                Host.Wait(.5f);
+            });
+            Has(log, "| FIGHT_TRANSIT_START | attack=NeckFold warning=7.10", "| FIGHT_HIT | id=Fight_Nackenfalte ", "| FIGHT_NECK_FOLD_RESULT | nape=False",
+                "| FIGHT_TRANSIT_START | attack=CrownSweep warning=4.50", "| FIGHT_CROWN_SWEEP_RESULT | hit=",
+                "| FIGHT_TRANSIT_START | attack=Scissor warning=3.80", "| FIGHT_SCISSOR_SWAP |", "| FIGHT_SCISSOR_END | hit=True",
+                "| FIGHT_TRANSIT_START | attack=TailBrace warning=6.00", "| FIGHT_HIT | id=Fight_Schwanzwurzel_Spitze ", "| FIGHT_TAIL_BRACE_END | tipHit=True");
+        }
+
+        [Fact]
+        public void J23_ABoatHoldingItsCourseIsRushedAndTheRisingSerpentFollowsIt()
+        {
+            JormungandrWorldBoss boss = CalmSerpent();
+            JormungandrSerpentVessel boat = null;
+            bool rush = false, rise = false;
+            string log = Play(() =>
+            {
+                // A boat 110 m ahead of the head and 35 m to its side, steered across its path.
+                Vector3 forward = Vector3.ProjectOnPlane(boss.SavedHeadForward, Vector3.up).normalized, right = Vector3.Cross(Vector3.up, forward);
+                Vector3 spot = boss.Point(0) + forward * 110f + right * 35f;
+                Me.transform.position = new Vector3(spot.x, 30f, spot.z);
+                Host.Run("console spawn Jormungandr_Schlangenboot");
+                Host.Wait(.5f);
+                boat = Object.FindObjectsOfType<JormungandrSerpentVessel>().OrderBy(v => (v.transform.position - Me.transform.position).sqrMagnitude).First();
+                Me.transform.position = boat.transform.position + new Vector3(.4f, -1.2f, -.7f);
+                Host.Wait(1f);
+                Host.Run("key E");
+                Host.Wait(1f);
+                boat.transform.rotation = Quaternion.LookRotation(-right);
+                Host.Run("hit Jormungandr_HitTrigger_040 100");
+                Host.Run("key W");
+                // The rush needs a live chase route, a course held for 3 s and the course 24-60 m ahead of the head.
+                rush = LabWhen(() =>
+                {
+                    Vector3 aim = Vector3.ProjectOnPlane(boat.transform.position + boat.transform.forward * 12f - boss.SavedHeadPosition, Vector3.up);
+                    return boss.CombatRouteActive && boss.Combat.TryGetHeldCourse(Me, out _) && aim.magnitude > 26f && aim.magnitude < 58f &&
+                        Vector3.Dot(aim.normalized, boss.SavedHeadForward) > .7f;
+                }, "Schiffsvorstoß", 40f);
+                Host.Wait(6f);
+                // The rising serpent follows a boat within 95 m of its neck: the boat is sailed to 40 m beside it.
+                boss.Combat.AutomaticFight = true;
+                Vector3 neck = boss.Point(16), side = Vector3.Cross(Vector3.up, boss.Point(15) - boss.Point(17)).normalized;
+                boat.transform.position = new Vector3(neck.x, boat.transform.position.y, neck.z) + side * 40f;
+                rise = LabWhen(() => true, "Aufbäumen + Folgeangriff (Kopf/Rücken/Schiff)", 20f);
+                Host.Wait(15f);
+            });
+            Assert.True(rush && rise, rush + " " + rise + "\n" + string.Join("\n", log.Split('\n').Where(l => l.Contains("FIGHT_") || l.Contains("F6_")).TakeLast(40)));
+            Has(log, "| FIGHT_SHIP_RUSH_START | origin=", "| FIGHT_SHIP_RUSH_RESULT | evaded=", "| FIGHT_REAR_FOLLOW | type=Ship");
+            if (Me.IsAttached()) Me.AttachStop();
+            Object.Destroy(boat.gameObject);
+            Host.Frames(1);
+        }
+
+        [Fact]
+        public void TheShipRushCommitsOnlyToACourse24To60MetresAheadOfTheHead()
+        {
+            Assert.True(JormTargetRules.CanCommitShipRush(40f, .9f));
+            Assert.False(JormTargetRules.CanCommitShipRush(70f, .9f));
+            Assert.False(JormTargetRules.CanCommitShipRush(20f, .9f));
+            Assert.False(JormTargetRules.CanCommitShipRush(40f, .5f));
+        }
+    }
+}
