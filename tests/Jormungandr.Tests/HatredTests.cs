@@ -47,19 +47,36 @@ namespace Jormungandr.Tests
             Assert.True(run.Logged("ARENA_VISIBLE | center=(-1435.00, 28.80, 0.00) inner=520 wall=570 escape=670 hatred=True"), run.Output);
         }
 
-        // Six hits of 7560: the fourth falls below 60 % (rage), the sixth to 25 % (the round's special, then the crown).
+        // A rune hit wakes Wundenzorn; six hits of 7560 bring rage (<= 60 %) and the 25 % floor. Each floor runs its special,
+        // then the Breaking Crown until both horns are broken; the next hit reaches the next floor. During the Last Maw's
+        // charge the player strikes its core (the weak point), which thins the orb rain. The fifth crown leads to the death
+        // and the hatred storm's loot: the hatred trophy and 50 scales.
         [Fact]
-        public void J56_UnderHatredTheWoundedSerpentRagesThenRunsEightFangsAndTheCrown()
+        public void J56_TheHatredFightRunsItsSpecialsInOrderAndEndsWithFiftyScales()
         {
-            string[] hits = Enumerable.Repeat(new[] { "key F9", "wait 1" }, 6).SelectMany(l => l).ToArray();
-            HostRun run = With(Dev + "SimulatedHitDamage = 12000\n" + Capture).Run(new[] { "key F7", "give Jormungandr_Sturmhorn 1" }.Concat(Serpent)
-                .Concat(new[] { "use Jormungandr_Sturmhorn", "wait 1" }).Concat(hits).Concat(new[] { "wait 50", "quit" }).ToArray());
-            int rage = run.Output.IndexOf("FIGHT_RAGE | permanent=true"), special = run.Output.IndexOf("HASS_SEQUENCE_START | round=0");
-            Assert.True(rage > run.Output.IndexOf("NEW boss HP 27160/57400") && run.Output.Contains("NEW boss HP 34720/57400"), run.Output);
-            Assert.True(special > run.Output.IndexOf("NEW boss HP 14350/57400") && special > rage, run.Output);
-            Assert.True(run.Logged("[Center] EIGHT FANGS · The domain is sealed!"), run.Output);
-            Assert.True(run.Logged("HASS_SEQUENCE_STEP | state=~HATE166=0,1,0 next=Barrier"), run.Output);
-            Assert.True(run.Logged("HASS_CROWN_IMPACT"), run.Output);
+            string[] crown = { "hit Jörmungandrs rechtes Stirnhorn 1000", "hit Jörmungandrs linkes Stirnhorn 1000", "wait 3", "key F9" };
+            var script = new[] { "key F7", "give Jormungandr_Sturmhorn 1" }.Concat(Serpent).Concat(new[] { "use Jormungandr_Sturmhorn", "wait 1",
+                "hit Originalschuppenrune Critical 50", "wait 3" }).Concat(Enumerable.Repeat(new[] { "key F9", "wait 1" }, 6).SelectMany(l => l))
+                .Concat(new[] { "wait 38" }).Concat(crown).Concat(new[] { "wait 75" }).Concat(crown).Concat(new[] { "wait 42" }).Concat(crown)
+                .Concat(new[] { "wait 20" }).Concat(crown).Concat(new[] { "wait 9", "hit Jorm_Schlund_Ladekugel 2400", "wait 52" }).Concat(crown)
+                .Concat(new[] { "wait 25", "quit" });
+            HostRun run = With(Dev + "SimulatedHitDamage = 12000\n" + Capture).Run(script.ToArray());
+            string o = run.Output;
+            Assert.True(o.IndexOf("HASS_WOUND_QUEUED") < o.IndexOf("HASS_SKILL_START | id=Wundenzorn"), o);
+            Assert.True(o.IndexOf("FIGHT_RAGE | permanent=true") < o.IndexOf("HASS_SEQUENCE_START | round=0"), o);
+            int at = 0;
+            foreach (string step in new[] { "[Center] EIGHT FANGS", "HASS_BARRIER_START | round=0", "HASS_CROWN_WARNING", "ACHTZAEHNE_BARRIER_END",
+                "HASS_SEQUENCE_START | round=1", "[Center] WORLD GRIP", "HASS_WELTENGRIFF_LANDING | state=~HATE166=1,1,0", "HASS_BARRIER_START | round=1",
+                "HASS_SKILL_START | id=Meeresgift", "HASS_BARRIER_START | round=2", "HASS_SKILL_START | id=Haeutung", "HASS_MOLTING",
+                "HASS_BARRIER_START | round=3", "HASS_SKILL_START | id=LetzterSchlund", "HASS_MAW_WEAKEN | damage=1200 weakening=1",
+                "HASS_MAW_FIRE | weakening=1 orbs=24", "HASS_MAW_OCEAN_SWEEP", "HASS_BARRIER_START | round=4", "BOSS_DEATH",
+                "RAGNAROK_LOOT | item=Jormungandr_HassKopftrophaee", "RAGNAROK_LOOT | item=Schuppen count=50" })
+            {
+                int next = o.IndexOf(step, at);
+                Assert.True(next > at, step + "\n" + o);
+                at = next;
+            }
+            Assert.True(run.Logged("HASS_CROWN_IMPACT"), o);
         }
 
         [Fact]
