@@ -57,9 +57,9 @@ namespace Jormungandr.Tests
             string[] crown = { "hit Jörmungandrs rechtes Stirnhorn 1000", "hit Jörmungandrs linkes Stirnhorn 1000", "wait 3", "key F9" };
             var script = new[] { "key F7", "give Jormungandr_Sturmhorn 1" }.Concat(Serpent).Concat(new[] { "use Jormungandr_Sturmhorn", "wait 1",
                 "hit Originalschuppenrune Critical 50", "wait 3" }).Concat(Enumerable.Repeat(new[] { "key F9", "wait 1" }, 6).SelectMany(l => l))
-                .Concat(new[] { "wait 38" }).Concat(crown).Concat(new[] { "wait 75" }).Concat(crown).Concat(new[] { "wait 42" }).Concat(crown)
+                .Concat(new[] { "wait 40" }).Concat(crown).Concat(new[] { "wait 80" }).Concat(crown).Concat(new[] { "wait 42" }).Concat(crown)
                 .Concat(new[] { "wait 20" }).Concat(crown).Concat(new[] { "wait 9", "hit Jorm_Schlund_Ladekugel 2400", "wait 52" }).Concat(crown)
-                .Concat(new[] { "wait 25", "quit" });
+                .Concat(new[] { "wait 30", "quit" });
             HostRun run = With(Dev + "SimulatedHitDamage = 12000\n" + Capture).Run(script.ToArray());
             string o = run.Output;
             Assert.True(o.IndexOf("HASS_WOUND_QUEUED") < o.IndexOf("HASS_SKILL_START | id=Wundenzorn"), o);
@@ -114,17 +114,24 @@ namespace Jormungandr.Tests
 
         // The serpent of the shared world is used if one swims; it is removed with F10 at the end, as F8 needs none.
         [Fact]
-        public void J57_TheAwakenedSerpentTurnsRedSpeedsItsClockAndWearsTheHatredFrame()
+        public void J57_TheAwakenedSerpentTurnsRedSpeedsItsClockWearsTheHatredFrameAndRegrowsCovers()
         {
             Host.Run("goto -1100 0");
             if (Plugin.Instance.ActiveBoss == null) foreach (string line in new[] { "key F8", "wait 12", "key F8", "wait 20" }) Host.Run(line);
             JormungandrWorldBoss boss = Plugin.Instance.ActiveBoss;
             Assert.NotNull(boss);
+            // The dorsal spike art is missing (DORSAL_COVER_INIT active=0), so one broken cover plate is added by hand: only the
+            // hatred regrows covers at once (Häutung's molting, HASS_MOLTING in J56).
+            var runes = (JormungandrRuneSurfaces)typeof(JormungandrWorldBoss).GetField("runeSurfaces", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(boss);
+            JormungandrBreakableArmor plate = runes.AddDorsalCover("d0", boss.transform, new Mesh());
+            Assert.Equal(0, boss.RegrowHatredCovers(22));
             Host.Run("give Jormungandr_Sturmhorn 1");
             Host.Run("use Jormungandr_Sturmhorn");
             Host.Wait(1f);
             Assert.True(boss.Emotes.SeaHatred);
             Assert.Equal(1.75f, JormungandrCombatClock.Rate);
+            Assert.Equal(1, boss.RegrowHatredCovers(22));
+            Assert.True(plate.Intact);
             Assert.Contains(boss.GetComponentsInChildren<SkinnedMeshRenderer>(true).SelectMany(r => r.sharedMaterials),
                 m => m && m.name.StartsWith("Jorm146_HatredHide_JOR_v30_"));
             var frame = (Texture2D)typeof(JormungandrCombatController).GetField("hateFrame", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
