@@ -62,10 +62,9 @@ namespace Jormungandr.Tests
                 .Concat(new[] { "wait 30", "quit" });
             HostRun run = With(Dev + "SimulatedHitDamage = 12000\n" + Capture).Run(script.ToArray());
             string o = run.Output;
-            Assert.True(o.IndexOf("HASS_WOUND_QUEUED") < o.IndexOf("HASS_SKILL_START | id=Wundenzorn"), o);
-            Assert.True(o.IndexOf("FIGHT_RAGE | permanent=true") < o.IndexOf("HASS_SEQUENCE_START | round=0"), o);
             int at = 0;
-            foreach (string step in new[] { "[Center] EIGHT FANGS", "HASS_BARRIER_START | round=0", "HASS_CROWN_WARNING", "ACHTZAEHNE_BARRIER_END",
+            foreach (string step in new[] { "HASS_WOUND_QUEUED", "HASS_SKILL_START | id=Wundenzorn", "FIGHT_RAGE | permanent=true",
+                "HASS_SEQUENCE_START | round=0", "[Center] EIGHT FANGS", "HASS_BARRIER_START | round=0", "HASS_CROWN_WARNING", "ACHTZAEHNE_BARRIER_END",
                 "HASS_SEQUENCE_START | round=1", "[Center] WORLD GRIP", "HASS_WELTENGRIFF_LANDING | state=~HATE166=1,1,0", "HASS_BARRIER_START | round=1",
                 "HASS_SKILL_START | id=Meeresgift", "HASS_BARRIER_START | round=2", "HASS_SKILL_START | id=Haeutung", "HASS_MOLTING",
                 "HASS_BARRIER_START | round=3", "HASS_SKILL_START | id=LetzterSchlund", "HASS_MAW_WEAKEN | damage=1200 weakening=1",
