@@ -108,28 +108,44 @@ namespace Jormungandr.Tests
                 "| FIGHT_TRANSIT_START | attack=TailBrace warning=6.00", "| FIGHT_HIT | id=Fight_Schwanzwurzel_Spitze ", "| FIGHT_TAIL_BRACE_END | tipHit=True");
         }
 
+        // A boat 110 m ahead of the calm serpent's head and 35 m to its side, turned across its path; the helmsman
+        // provokes the serpent, which chases the boat, and may sail on.
+        static JormungandrSerpentVessel SailAcross(JormungandrWorldBoss boss, bool sail)
+        {
+            Vector3 forward = Vector3.ProjectOnPlane(boss.SavedHeadForward, Vector3.up).normalized, right = Vector3.Cross(Vector3.up, forward);
+            Vector3 spot = boss.Point(0) + forward * 110f + right * 35f;
+            Me.transform.position = new Vector3(spot.x, 30f, spot.z);
+            Host.Run("console spawn Jormungandr_Schlangenboot");
+            Host.Wait(.5f);
+            JormungandrSerpentVessel boat = Object.FindObjectsOfType<JormungandrSerpentVessel>().OrderBy(v => (v.transform.position - Me.transform.position).sqrMagnitude).First();
+            Me.transform.position = boat.transform.position + new Vector3(.4f, -1.2f, -.7f);
+            Host.Wait(1f);
+            Host.Run("key E");
+            Host.Wait(1f);
+            boat.transform.rotation = Quaternion.LookRotation(-right);
+            Host.Run("hit Jormungandr_HitTrigger_040 100");
+            if (sail) Host.Run("key W");
+            return boat;
+        }
+
+        static void Sink(JormungandrSerpentVessel boat)
+        {
+            if (Me.IsAttached()) Me.AttachStop();
+            if (boat != null) Object.Destroy(boat.gameObject);
+            Host.Frames(1);
+        }
+
+        static string FightLines(string log) => string.Join("\n", log.Split('\n').Where(l => l.Contains("FIGHT_") || l.Contains("F6_")).TakeLast(40));
+
         [Fact]
-        public void J23_ABoatHoldingItsCourseIsRushedAndTheRisingSerpentFollowsIt()
+        public void J23_ABoatHoldingItsCourseAheadOfTheHeadIsRushed()
         {
             JormungandrWorldBoss boss = CalmSerpent();
             JormungandrSerpentVessel boat = null;
-            bool rush = false, rise = false;
+            bool rush = false;
             string log = Play(() =>
             {
-                // A boat 110 m ahead of the head and 35 m to its side, steered across its path.
-                Vector3 forward = Vector3.ProjectOnPlane(boss.SavedHeadForward, Vector3.up).normalized, right = Vector3.Cross(Vector3.up, forward);
-                Vector3 spot = boss.Point(0) + forward * 110f + right * 35f;
-                Me.transform.position = new Vector3(spot.x, 30f, spot.z);
-                Host.Run("console spawn Jormungandr_Schlangenboot");
-                Host.Wait(.5f);
-                boat = Object.FindObjectsOfType<JormungandrSerpentVessel>().OrderBy(v => (v.transform.position - Me.transform.position).sqrMagnitude).First();
-                Me.transform.position = boat.transform.position + new Vector3(.4f, -1.2f, -.7f);
-                Host.Wait(1f);
-                Host.Run("key E");
-                Host.Wait(1f);
-                boat.transform.rotation = Quaternion.LookRotation(-right);
-                Host.Run("hit Jormungandr_HitTrigger_040 100");
-                Host.Run("key W");
+                boat = SailAcross(boss, true);
                 // The rush needs a live chase route, a course held for 3 s and the course 24-60 m ahead of the head.
                 rush = LabWhen(() =>
                 {
@@ -138,6 +154,29 @@ namespace Jormungandr.Tests
                         Vector3.Dot(aim.normalized, boss.SavedHeadForward) > .7f;
                 }, "Schiffsvorstoß", 40f);
                 Host.Wait(6f);
+            });
+            Sink(boat);
+            Assert.True(rush, FightLines(log));
+            Has(log, "| FIGHT_SHIP_RUSH_START | origin=", "| FIGHT_SHIP_RUSH_RESULT | evaded=");
+        }
+
+        [Fact]
+        public void J23_ThePassingSerpentThrowsAWaveAtTheBoatAndFollowsItRising()
+        {
+            JormungandrWorldBoss boss = CalmSerpent();
+            JormungandrSerpentVessel boat = null;
+            bool wave = false, rise = false;
+            string log = Play(() =>
+            {
+                boat = SailAcross(boss, false);
+                // The boat waits; on a chase route that passes near, the flank throws a wave at it once 17-60 m off bone 24.
+                wave = LabWhen(() =>
+                {
+                    if (!boss.CombatRouteActive || !boss.CombatRouteNearPass || !boss.Surface(24f, 0f, out Vector3 flank, out _)) return false;
+                    Vector3 off = Vector3.ProjectOnPlane(boat.transform.position - flank, Vector3.up);
+                    return off.magnitude > 18f && off.magnitude < 58f;
+                }, "Seitliche Bugwelle (Vorbeifahrt)", 90f);
+                Host.Wait(8f);
                 // The rising serpent follows a boat within 95 m of its neck: the boat is sailed to 40 m beside it.
                 boss.Combat.AutomaticFight = true;
                 Vector3 neck = boss.Point(16), side = Vector3.Cross(Vector3.up, boss.Point(15) - boss.Point(17)).normalized;
@@ -145,11 +184,9 @@ namespace Jormungandr.Tests
                 rise = LabWhen(() => true, "Aufbäumen + Folgeangriff (Kopf/Rücken/Schiff)", 20f);
                 Host.Wait(15f);
             });
-            Assert.True(rush && rise, rush + " " + rise + "\n" + string.Join("\n", log.Split('\n').Where(l => l.Contains("FIGHT_") || l.Contains("F6_")).TakeLast(40)));
-            Has(log, "| FIGHT_SHIP_RUSH_START | origin=", "| FIGHT_SHIP_RUSH_RESULT | evaded=", "| FIGHT_REAR_FOLLOW | type=Ship");
-            if (Me.IsAttached()) Me.AttachStop();
-            Object.Destroy(boat.gameObject);
-            Host.Frames(1);
+            Sink(boat);
+            Assert.True(wave && rise, wave + " " + rise + "\n" + FightLines(log));
+            Has(log, "| FIGHT_TRANSIT_START | attack=PassingWave warning=3.40", "| FIGHT_PASSING_WAVE_END | hit=", "| FIGHT_REAR_FOLLOW | type=Ship");
         }
 
         [Fact]
