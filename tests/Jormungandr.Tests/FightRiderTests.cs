@@ -23,10 +23,11 @@ namespace Jormungandr.Tests
             if (Plugin.Instance.ActiveBoss?.RiderDebug?.IsRiding == true) { Host.Run("key Space"); Host.Wait(.5f); }
             Host.Run("goto -1100 0");
             Host.Wait(1f);
-            if (Plugin.Instance.ActiveBoss?.Aggro == true) { Host.Run("key F10"); Host.Wait(1f); }
+            bool spawn = Plugin.Instance.ActiveBoss == null;
+            if (Plugin.Instance.ActiveBoss?.Aggro == true) { Host.Run("key F10"); Host.Wait(1f); spawn = true; }
             if (!global::Console.instance.IsCheatsEnabled()) Host.Run("console devcommands");
             if (!Me.InGodMode()) Host.Run("console god");
-            if (Plugin.Instance.ActiveBoss == null) { Host.Run("key F8"); Host.Wait(12f); Host.Run("key F8"); Host.Wait(20f); }
+            if (spawn) { Host.Run("key F8"); Host.Wait(12f); Host.Run("key F8"); Host.Wait(20f); }
             foreach (var (section, key) in new[] { ("Diagnostics", "AllowDiagnosticCapture"), ("Diagnostics", "EnableDeepLogging"), ("Development - Combat Controller", "EnableF6Menu") })
                 Plugin.Instance.Config.Bind(section, key, false).Value = true;
             return Plugin.Instance.ActiveBoss;
@@ -50,11 +51,15 @@ namespace Jormungandr.Tests
         // The laboratory's rider and boat tab; true when the mechanic started.
         static bool Lab(string button)
         {
-            if (!JormungandrCombatDebugMenu.IsOpen) Host.Run("key F6");
-            Host.Run("click Reiter / Boot");
-            Host.Run("click " + button);
-            if (JormungandrCombatDebugMenu.IsOpen) Host.Run("key F6");
-            return !Plugin.Instance.ActiveBoss.Combat.AutomaticFight;
+            string log = Play(() =>
+            {
+                if (!JormungandrCombatDebugMenu.IsOpen) Host.Run("key F6");
+                Host.Run("click Reiter / Boot");
+                Host.Run("click " + button);
+                if (JormungandrCombatDebugMenu.IsOpen) Host.Run("key F6");
+            });
+            System.Console.Write(log);
+            return log.Contains("| F6_REAL_MECHANIC | index=") && log.Contains(" started=True tags=");
         }
 
         // The player waits (up to the given seconds) for the moment, then presses the button.
@@ -108,24 +113,33 @@ namespace Jormungandr.Tests
                 "| FIGHT_TRANSIT_START | attack=TailBrace warning=6.00", "| FIGHT_HIT | id=Fight_Schwanzwurzel_Spitze ", "| FIGHT_TAIL_BRACE_END | tipHit=True");
         }
 
-        // A boat 110 m ahead of the calm serpent's head and 35 m to its side, turned across its path; the helmsman
-        // provokes the serpent, which chases the boat, and may sail on.
+        // A boat boarded ahead of the calm serpent's head and brought across its path; the helmsman provokes the serpent,
+        // which chases the boat, and may sail on.
         static JormungandrSerpentVessel SailAcross(JormungandrWorldBoss boss, bool sail)
         {
-            Vector3 forward = Vector3.ProjectOnPlane(boss.SavedHeadForward, Vector3.up).normalized, right = Vector3.Cross(Vector3.up, forward);
-            Vector3 spot = boss.Point(0) + forward * 110f + right * 35f;
-            Me.transform.position = new Vector3(spot.x, 30f, spot.z);
+            Me.transform.position = new Vector3(boss.Point(0).x, 30f, boss.Point(0).z) + boss.SavedHeadForward * 110f;
             Host.Run("console spawn Jormungandr_Schlangenboot");
             Host.Wait(.5f);
             JormungandrSerpentVessel boat = Object.FindObjectsOfType<JormungandrSerpentVessel>().OrderBy(v => (v.transform.position - Me.transform.position).sqrMagnitude).First();
-            Me.transform.position = boat.transform.position + new Vector3(.4f, -1.2f, -.7f);
+            // Swimming at the stern and looking along the boat, E boards it at the helm.
+            Me.transform.SetPositionAndRotation(boat.transform.position + new Vector3(.4f, -1.2f, -.7f), Quaternion.identity);
             Host.Wait(1f);
             Host.Run("key E");
             Host.Wait(1f);
-            boat.transform.rotation = Quaternion.LookRotation(-right);
+            Assert.True(Me.GetControlledShip() != null, "at the helm");
+            Ahead(boss, boat);
             Host.Run("hit Jormungandr_HitTrigger_040 100");
             if (sail) Host.Run("key W");
             return boat;
+        }
+
+        // The boat (sailed) to 110 m ahead of the head and 35 m aside, turned across the serpent's path.
+        static void Ahead(JormungandrWorldBoss boss, JormungandrSerpentVessel boat)
+        {
+            Vector3 forward = Vector3.ProjectOnPlane(boss.SavedHeadForward, Vector3.up).normalized, right = Vector3.Cross(Vector3.up, forward);
+            Vector3 spot = boss.Point(0) + forward * 110f + right * 35f;
+            boat.transform.SetPositionAndRotation(new Vector3(spot.x, boat.transform.position.y, spot.z), Quaternion.LookRotation(-right));
+            Host.Frames(1);
         }
 
         static void Sink(JormungandrSerpentVessel boat)
@@ -146,13 +160,18 @@ namespace Jormungandr.Tests
             string log = Play(() =>
             {
                 boat = SailAcross(boss, true);
-                // The rush needs a live chase route, a course held for 3 s and the course 24-60 m ahead of the head.
-                rush = LabWhen(() =>
+                // The rush needs a live chase route, a course held for 3 s and the course 24-60 m ahead of the head; a pass
+                // taken up by other attacks is tried again ahead of the head.
+                for (int pass = 0; pass < 3 && !rush; pass++)
                 {
-                    Vector3 aim = Vector3.ProjectOnPlane(boat.transform.position + boat.transform.forward * 12f - boss.SavedHeadPosition, Vector3.up);
-                    return boss.CombatRouteActive && boss.Combat.TryGetHeldCourse(Me, out _) && aim.magnitude > 26f && aim.magnitude < 58f &&
-                        Vector3.Dot(aim.normalized, boss.SavedHeadForward) > .7f;
-                }, "Schiffsvorstoß", 40f);
+                    if (pass > 0) Ahead(boss, boat);
+                    rush = LabWhen(() =>
+                    {
+                        Vector3 aim = Vector3.ProjectOnPlane(boat.transform.position + boat.transform.forward * 12f - boss.SavedHeadPosition, Vector3.up);
+                        return boss.CombatRouteActive && boss.Combat.TryGetHeldCourse(Me, out _) && aim.magnitude > 26f && aim.magnitude < 58f &&
+                            Vector3.Dot(aim.normalized, boss.SavedHeadForward) > .7f;
+                    }, "Schiffsvorstoß", 35f);
+                }
                 Host.Wait(6f);
             });
             Sink(boat);
@@ -178,7 +197,6 @@ namespace Jormungandr.Tests
                 }, "Seitliche Bugwelle (Vorbeifahrt)", 90f);
                 Host.Wait(8f);
                 // The rising serpent follows a boat within 95 m of its neck: the boat is sailed to 40 m beside it.
-                boss.Combat.AutomaticFight = true;
                 Vector3 neck = boss.Point(16), side = Vector3.Cross(Vector3.up, boss.Point(15) - boss.Point(17)).normalized;
                 boat.transform.position = new Vector3(neck.x, boat.transform.position.y, neck.z) + side * 40f;
                 rise = LabWhen(() => true, "Aufbäumen + Folgeangriff (Kopf/Rücken/Schiff)", 20f);
