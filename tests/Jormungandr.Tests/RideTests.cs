@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using JormungandrWorldSerpent;
 using UnityEngine;
 using ValheimHost;
@@ -103,6 +102,42 @@ namespace Jormungandr.Tests
         }
 
         [Fact]
+        public void J40_AProvokedSerpentFetchesAFarSwimmerWhoClimbsTheMarkedScale()
+        {
+            JormungandrWorldBoss boss = CalmSerpent();
+            Player p = Player.m_localPlayer;
+            p.SetGodMode(true);
+            string log = Play(() =>
+            {
+                // Swimming 300 m in from the head towards the course centre (-1435, 0), far from every bone, the player provokes
+                // the serpent: it fetches him on a rescue path at once (a swimmer not yet in the water would get a passing route).
+                Vector3 centre = new Vector3(-1435f, 0f, 0f), from = boss.Point(0) - centre;
+                from.y = 0f;
+                Vector3 swim = centre + from.normalized * 100f;
+                Host.Run("goto " + F(swim.x) + " " + F(swim.z));
+                Host.Wait(1f);
+                Host.Run("key F9");
+                for (int i = 0; i < 150 && !boss.Combat.BoardingWindowActive; i++) Host.Wait(1f);
+                Assert.True(boss.Combat.TryGetPressableBoardingAnchor(p, out JormungandrClimbAnchors.Anchor anchor, out _));
+                // Near the marked scale the HUD says E; E 10 m off is held for 0.75 s, and swimming in to 6 m starts the climb.
+                boss.ScaleArt.GetStart(anchor, out Vector3 scale, out Vector3 outward);
+                p.transform.position = scale + outward * 7f;
+                Host.Frames(3);
+                Assert.True(GUI.StandInShown.TryGetValue("Aufstieg · E an der Schuppe", out int shown) && shown >= Time.frameCount - 2);
+                p.transform.position = scale + outward * 10f;
+                Host.Run("key E");
+                p.transform.position = scale + outward * 6f;
+                Host.Wait(.5f);
+            });
+            p.SetGodMode(false);
+            Has(log, "| WATER_RESCUE_START | player=");
+            Has(log, "| FIGHT_BOARDING_OPEN | reason=water_rescue seconds=14");
+            Has(log, "| FIGHT_BOARDING_MARKER | source=water_rescue");
+            Has(log, "| CLIMB_PRESS_BUFFERED | gap=");
+            Has(log, "| CLIMB_START | spine=");
+        }
+
+        [Fact]
         public void J41_TheBackCarriesItsRiderAndSpaceJumpsOff()
         {
             JormungandrWorldBoss boss = CalmSerpent();
@@ -165,11 +200,13 @@ namespace Jormungandr.Tests
             string log = Play(() =>
             {
                 SitOnHead(boss, p);
-                // Four minutes on the head: the seat started 240 s earlier.
-                object feeding = typeof(JormungandrCombatController).GetField("feeding", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(boss.Combat);
-                FieldInfo since = feeding.GetType().GetField("sittingSince", BindingFlags.NonPublic | BindingFlags.Instance);
-                since.SetValue(feeding, (double)since.GetValue(feeding) - 240d);
                 Host.Run("give FishRaw 2");
+                // Four minutes on the swimming head, seated and calm all the while.
+                for (int i = 0; i < 24; i++)
+                {
+                    Host.Wait(10f);
+                    Assert.True(p.InEmote() && boss.RiderDebug.HasFixedHeadSeat(p) && !boss.Aggro, "seated after " + (i + 1) * 10 + " s");
+                }
                 for (int i = 0; i < 20 && !p.GetInventory().GetAllItems().Any(it => it.m_dropPrefab?.name == "Jormungandr_Schuppe"); i++)
                 {
                     Host.Run("key E");
@@ -308,15 +345,6 @@ namespace Jormungandr.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
             File.WriteAllText(run.ConfigFile, Config);
             return run.Run([.. lines, "quit"]);
-        }
-
-        [Fact(Skip = "the rescue's timing varies between runs; it opened after 50-110 s of game time")]
-        public void J40_AProvokedSerpentFetchesAFarSwimmerAndOpensABoardingWindow()
-        {
-            HostRun run = Run([.. Serpent, "console devcommands", "console god", "key F9", "wait 2", "goto -1200 200", "wait 100"]);
-            Assert.True(run.Logged("| WATER_RESCUE_START | player="), run.Output);
-            Assert.True(run.Logged("| FIGHT_BOARDING_OPEN | reason=water_rescue seconds=14"), run.Output);
-            Assert.True(run.Logged("| FIGHT_BOARDING_MARKER | source=water_rescue"), run.Output);
         }
 
         [Fact]
