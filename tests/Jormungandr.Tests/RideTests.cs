@@ -107,7 +107,8 @@ namespace Jormungandr.Tests
             JormungandrWorldBoss boss = CalmSerpent();
             Player p = Player.m_localPlayer;
             p.SetGodMode(true);
-            string log = Play(() =>
+            string log = "";
+            try { log = Play(() =>
             {
                 // Swimming 300 m in from the head towards the course centre (-1435, 0), far from every bone, the player provokes
                 // the serpent: it fetches him on a rescue path at once (a swimmer not yet in the water would get a passing route).
@@ -128,8 +129,8 @@ namespace Jormungandr.Tests
                 Host.Run("key E");
                 p.transform.position = scale + outward * 6f;
                 Host.Wait(.5f);
-            });
-            p.SetGodMode(false);
+            }); }
+            finally { p.SetGodMode(false); }
             Has(log, "| WATER_RESCUE_START | player=");
             Has(log, "| FIGHT_BOARDING_OPEN | reason=water_rescue seconds=14");
             Has(log, "| FIGHT_BOARDING_MARKER | source=water_rescue");
