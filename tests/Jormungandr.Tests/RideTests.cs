@@ -88,14 +88,21 @@ namespace Jormungandr.Tests
         {
             JormungandrWorldBoss boss = CalmSerpent();
             Player p = Player.m_localPlayer;
-            string log = Play(() =>
+            // A calm sun roll lays the serpent on its back for 14 s (a climb then ends under water), so the calm moves are
+            // stopped first as in F6 ("Aktionen abbrechen", automatic calm moves off) and the back turned up again.
+            boss.Combat.PeacefulAuto = false;
+            boss.Combat.StopTests("debug_cancel");
+            string log = "";
+            try { log = Play(() =>
             {
+                for (int i = 0; i < 40 && boss.SurfaceUp(22f).y < .9f; i++) Host.Wait(.5f);
                 boss.ScaleArt.GetStart(JormungandrClimbAnchors.At(2), out Vector3 start, out _);
                 p.transform.position = start;
                 Host.Frames(1);
                 Host.Run("key E");
                 Host.Wait(12f);
-            });
+            }); }
+            finally { boss.Combat.PeacefulAuto = true; }
             Has(log, "| CLIMB_START | spine=22.0 side=-1");
             Has(log, "| CLIMB_END | bone=22.00 seconds=10.");
             Assert.Equal("Riding", boss.RiderDebug.DiagnosticState);
