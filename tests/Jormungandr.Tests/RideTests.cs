@@ -50,6 +50,23 @@ namespace Jormungandr.Tests
         static void Has(string log, string text) => Assert.True(log.Contains(text, StringComparison.Ordinal), text + " missing in:\n" +
             string.Join("\n", log.Split('\n').Where(l => !l.Contains("_POSE") && !l.Contains("SAMPLE") && !l.Contains("RIDER_FIXED") && !l.Contains("CONTACT")).TakeLast(60)));
 
+        // A calm sun roll lays the serpent on its back for 14 s, so a climb ends under water and a drop misses the back: the
+        // calm moves are stopped first, as in F6 ("Aktionen abbrechen", automatic calm moves off), until the back is up again.
+        static string BackUp(JormungandrWorldBoss boss, Action act)
+        {
+            boss.Combat.PeacefulAuto = false;
+            boss.Combat.StopTests("debug_cancel");
+            try
+            {
+                return Play(() =>
+                {
+                    for (int i = 0; i < 40 && boss.SurfaceUp(30f).y < .9f; i++) Host.Wait(.5f);
+                    act();
+                });
+            }
+            finally { boss.Combat.PeacefulAuto = true; }
+        }
+
         static void Drop(Player p, Vector3 point) { p.transform.position = point + Vector3.up * 1.5f; Host.Wait(2f); }
 
         static void SitOnHead(JormungandrWorldBoss boss, Player p)
@@ -88,21 +105,14 @@ namespace Jormungandr.Tests
         {
             JormungandrWorldBoss boss = CalmSerpent();
             Player p = Player.m_localPlayer;
-            // A calm sun roll lays the serpent on its back for 14 s (a climb then ends under water), so the calm moves are
-            // stopped first as in F6 ("Aktionen abbrechen", automatic calm moves off) and the back turned up again.
-            boss.Combat.PeacefulAuto = false;
-            boss.Combat.StopTests("debug_cancel");
-            string log = "";
-            try { log = Play(() =>
+            string log = BackUp(boss, () =>
             {
-                for (int i = 0; i < 40 && boss.SurfaceUp(22f).y < .9f; i++) Host.Wait(.5f);
                 boss.ScaleArt.GetStart(JormungandrClimbAnchors.At(2), out Vector3 start, out _);
                 p.transform.position = start;
                 Host.Frames(1);
                 Host.Run("key E");
                 Host.Wait(12f);
-            }); }
-            finally { boss.Combat.PeacefulAuto = true; }
+            });
             Has(log, "| CLIMB_START | spine=22.0 side=-1");
             Has(log, "| CLIMB_END | bone=22.00 seconds=10.");
             Assert.Equal("Riding", boss.RiderDebug.DiagnosticState);
@@ -150,7 +160,7 @@ namespace Jormungandr.Tests
         {
             JormungandrWorldBoss boss = CalmSerpent();
             Player p = Player.m_localPlayer;
-            string log = Play(() =>
+            string log = BackUp(boss, () =>
             {
                 boss.Surface(30f, 0f, out Vector3 back, out _);
                 Drop(p, back);
@@ -209,7 +219,7 @@ namespace Jormungandr.Tests
             {
                 SitOnHead(boss, p);
                 Host.Run("give FishRaw 2");
-                // Four minutes on the swimming head, seated and calm all the while.
+                // Four minutes seated on the head, the serpent calm all the while.
                 for (int i = 0; i < 24; i++)
                 {
                     Host.Wait(10f);
