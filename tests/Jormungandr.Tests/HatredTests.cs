@@ -63,7 +63,9 @@ namespace Jormungandr.Tests
             HostRun run = With(Dev + "SimulatedHitDamage = 12000\n" + Capture).Run(script.ToArray());
             string o = run.Output;
             int at = 0;
-            foreach (string step in new[] { "HASS_WOUND_QUEUED", "HASS_SKILL_START | id=Wundenzorn", "FIGHT_RAGE | permanent=true",
+            // The queued wound starts Wundenzorn at the next hatred decision, which may come before or after rage.
+            Assert.True(o.IndexOf("HASS_SKILL_START | id=Wundenzorn") > o.IndexOf("HASS_WOUND_QUEUED") && o.Contains("HASS_WOUND_QUEUED"), o);
+            foreach (string step in new[] { "FIGHT_RAGE | permanent=true",
                 "HASS_SEQUENCE_START | round=0", "[Center] EIGHT FANGS", "HASS_BARRIER_START | round=0", "HASS_CROWN_WARNING", "ACHTZAEHNE_BARRIER_END",
                 "HASS_SEQUENCE_START | round=1", "[Center] WORLD GRIP", "HASS_WELTENGRIFF_LANDING | state=~HATE166=1,1,0", "HASS_BARRIER_START | round=1",
                 "HASS_SKILL_START | id=Meeresgift", "HASS_BARRIER_START | round=2", "HASS_SKILL_START | id=Haeutung", "HASS_MOLTING",
