@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using JormungandrWorldSerpent;
 using UnityEngine;
 using ValheimHost;
@@ -51,6 +50,23 @@ namespace Jormungandr.Tests
         static void Has(string log, string text) => Assert.True(log.Contains(text, StringComparison.Ordinal), text + " missing in:\n" +
             string.Join("\n", log.Split('\n').Where(l => !l.Contains("_POSE") && !l.Contains("SAMPLE") && !l.Contains("RIDER_FIXED") && !l.Contains("CONTACT")).TakeLast(60)));
 
+        // A calm sun roll lays the serpent on its back for 14 s, so a climb ends under water and a drop misses the back: the
+        // calm moves are stopped first, as in F6 ("Aktionen abbrechen", automatic calm moves off), until the back is up again.
+        static string BackUp(JormungandrWorldBoss boss, Action act)
+        {
+            boss.Combat.PeacefulAuto = false;
+            boss.Combat.StopTests("debug_cancel");
+            try
+            {
+                return Play(() =>
+                {
+                    for (int i = 0; i < 40 && boss.SurfaceUp(30f).y < .9f; i++) Host.Wait(.5f);
+                    act();
+                });
+            }
+            finally { boss.Combat.PeacefulAuto = true; }
+        }
+
         static void Drop(Player p, Vector3 point) { p.transform.position = point + Vector3.up * 1.5f; Host.Wait(2f); }
 
         static void SitOnHead(JormungandrWorldBoss boss, Player p)
@@ -89,7 +105,7 @@ namespace Jormungandr.Tests
         {
             JormungandrWorldBoss boss = CalmSerpent();
             Player p = Player.m_localPlayer;
-            string log = Play(() =>
+            string log = BackUp(boss, () =>
             {
                 boss.ScaleArt.GetStart(JormungandrClimbAnchors.At(2), out Vector3 start, out _);
                 p.transform.position = start;
@@ -103,11 +119,48 @@ namespace Jormungandr.Tests
         }
 
         [Fact]
+        public void J40_AProvokedSerpentFetchesAFarSwimmerWhoClimbsTheMarkedScale()
+        {
+            JormungandrWorldBoss boss = CalmSerpent();
+            Player p = Player.m_localPlayer;
+            p.SetGodMode(true);
+            string log = "";
+            try { log = Play(() =>
+            {
+                // Swimming 300 m in from the head towards the course centre (-1435, 0), far from every bone, the player provokes
+                // the serpent: it fetches him on a rescue path at once (a swimmer not yet in the water would get a passing route).
+                Vector3 centre = new Vector3(-1435f, 0f, 0f), from = boss.Point(0) - centre;
+                from.y = 0f;
+                Vector3 swim = centre + from.normalized * 100f;
+                Host.Run("goto " + F(swim.x) + " " + F(swim.z));
+                Host.Wait(1f);
+                Host.Run("key F9");
+                for (int i = 0; i < 150 && !boss.Combat.BoardingWindowActive; i++) Host.Wait(1f);
+                Assert.True(boss.Combat.TryGetPressableBoardingAnchor(p, out JormungandrClimbAnchors.Anchor anchor, out _));
+                // Near the marked scale the HUD says E; E 10 m off is held for 0.75 s, and swimming in to 6 m starts the climb.
+                boss.ScaleArt.GetStart(anchor, out Vector3 scale, out Vector3 outward);
+                p.transform.position = scale + outward * 7f;
+                Host.Frames(3);
+                Assert.True(GUI.StandInShown.TryGetValue("Aufstieg · E an der Schuppe", out int shown) && shown >= Time.frameCount - 2);
+                p.transform.position = scale + outward * 10f;
+                Host.Run("key E");
+                p.transform.position = scale + outward * 6f;
+                Host.Wait(.5f);
+            }); }
+            finally { p.SetGodMode(false); }
+            Has(log, "| WATER_RESCUE_START | player=");
+            Has(log, "| FIGHT_BOARDING_OPEN | reason=water_rescue seconds=14");
+            Has(log, "| FIGHT_BOARDING_MARKER | source=water_rescue");
+            Has(log, "| CLIMB_PRESS_BUFFERED | gap=");
+            Has(log, "| CLIMB_START | spine=");
+        }
+
+        [Fact]
         public void J41_TheBackCarriesItsRiderAndSpaceJumpsOff()
         {
             JormungandrWorldBoss boss = CalmSerpent();
             Player p = Player.m_localPlayer;
-            string log = Play(() =>
+            string log = BackUp(boss, () =>
             {
                 boss.Surface(30f, 0f, out Vector3 back, out _);
                 Drop(p, back);
@@ -165,11 +218,13 @@ namespace Jormungandr.Tests
             string log = Play(() =>
             {
                 SitOnHead(boss, p);
-                // Four minutes on the head: the seat started 240 s earlier.
-                object feeding = typeof(JormungandrCombatController).GetField("feeding", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(boss.Combat);
-                FieldInfo since = feeding.GetType().GetField("sittingSince", BindingFlags.NonPublic | BindingFlags.Instance);
-                since.SetValue(feeding, (double)since.GetValue(feeding) - 240d);
                 Host.Run("give FishRaw 2");
+                // Four minutes seated on the head, the serpent calm all the while.
+                for (int i = 0; i < 24; i++)
+                {
+                    Host.Wait(10f);
+                    Assert.True(p.InEmote() && boss.RiderDebug.HasFixedHeadSeat(p) && !boss.Aggro, "seated after " + (i + 1) * 10 + " s");
+                }
                 for (int i = 0; i < 20 && !p.GetInventory().GetAllItems().Any(it => it.m_dropPrefab?.name == "Jormungandr_Schuppe"); i++)
                 {
                     Host.Run("key E");
@@ -308,15 +363,6 @@ namespace Jormungandr.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
             File.WriteAllText(run.ConfigFile, Config);
             return run.Run([.. lines, "quit"]);
-        }
-
-        [Fact(Skip = "the rescue's timing varies between runs; it opened after 50-110 s of game time")]
-        public void J40_AProvokedSerpentFetchesAFarSwimmerAndOpensABoardingWindow()
-        {
-            HostRun run = Run([.. Serpent, "console devcommands", "console god", "key F9", "wait 2", "goto -1200 200", "wait 100"]);
-            Assert.True(run.Logged("| WATER_RESCUE_START | player="), run.Output);
-            Assert.True(run.Logged("| FIGHT_BOARDING_OPEN | reason=water_rescue seconds=14"), run.Output);
-            Assert.True(run.Logged("| FIGHT_BOARDING_MARKER | source=water_rescue"), run.Output);
         }
 
         [Fact]
