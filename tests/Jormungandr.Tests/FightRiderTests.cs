@@ -79,7 +79,8 @@ namespace Jormungandr.Tests
         public void J23_RidersOnTheHeadBackAndTailAreStruckWhereTheyStand()
         {
             JormungandrWorldBoss boss = CalmSerpent();
-            string log = Play(() =>
+            // The calm moves are stopped until the back is up, as a sun roll would sink the neck.
+            string log = RideTests.BackUp(boss, () =>
             {
                 boss.Surface(.5f, 0f, out Vector3 neck, out _);
                 Drop(neck);
@@ -92,6 +93,13 @@ namespace Jormungandr.Tests
                 Host.Wait(12f);
                 Assert.True(Lab("Kammhieb (Kopfreiter)"));
                 Host.Wait(12f);
+                // The second fold is escaped: the rider jumps down to the nape before it strikes.
+                Assert.True(Lab("Nackenfalte (Kopfreiter)"));
+                Host.Run("key Space");
+                Host.Wait(1f);
+                boss.Surface(16f, 0f, out Vector3 nape, out _);
+                Drop(nape);
+                Host.Wait(14f);
                 Host.Run("key Space");
                 Host.Wait(1f);
                 boss.Surface(40f, 0f, out Vector3 back, out _);
@@ -107,7 +115,7 @@ namespace Jormungandr.Tests
                 Host.Run("key Space");
                 Host.Wait(.5f);
             });
-            Has(log, "| FIGHT_TRANSIT_START | attack=NeckFold warning=7.10", "| FIGHT_HIT | id=Fight_Nackenfalte ", "| FIGHT_NECK_FOLD_RESULT | nape=False",
+            Has(log, "| FIGHT_TRANSIT_START | attack=NeckFold warning=7.10", "| FIGHT_HIT | id=Fight_Nackenfalte ", "| FIGHT_NECK_FOLD_RESULT | nape=False", "| FIGHT_NECK_FOLD_RESULT | nape=True",
                 "| FIGHT_TRANSIT_START | attack=CrownSweep warning=4.50", "| FIGHT_CROWN_SWEEP_RESULT | hit=",
                 "| FIGHT_TRANSIT_START | attack=Scissor warning=3.80", "| FIGHT_SCISSOR_SWAP |", "| FIGHT_SCISSOR_END | hit=True",
                 "| FIGHT_TRANSIT_START | attack=TailBrace warning=6.00", "| FIGHT_HIT | id=Fight_Schwanzwurzel_Spitze ", "| FIGHT_TAIL_BRACE_END | tipHit=True");

@@ -52,7 +52,7 @@ namespace Jormungandr.Tests
 
         // A calm sun roll lays the serpent on its back for 14 s, so a climb ends under water and a drop misses the back: the
         // calm moves are stopped first, as in F6 ("Aktionen abbrechen", automatic calm moves off), until the back is up again.
-        static string BackUp(JormungandrWorldBoss boss, Action act)
+        internal static string BackUp(JormungandrWorldBoss boss, Action act)
         {
             boss.Combat.PeacefulAuto = false;
             boss.Combat.StopTests("debug_cancel");
