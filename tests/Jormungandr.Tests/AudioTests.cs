@@ -63,8 +63,7 @@ namespace Jormungandr.Tests
             "OggS"u8.CopyTo(ogg); BitConverter.GetBytes(44100L * 4).CopyTo(ogg, 6);
             ogg[28] = 1; "vorbis"u8.CopyTo(ogg.AsSpan(29)); ogg[39] = 2; BitConverter.GetBytes(44100).CopyTo(ogg, 40);
             File.WriteAllBytes(Path.Combine(audio, "boss.ogg"), ogg);
-            Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
-            File.WriteAllText(run.ConfigFile, "[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n[Diagnostics]\nAllowDiagnosticCapture = true\nEnableDeepLogging = true\n");
+            run.Configured("[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n[Diagnostics]\nAllowDiagnosticCapture = true\nEnableDeepLogging = true\n");
             run.Run("wait 1", "goto -1100 0", "wait 2", "key F8", "wait 30", "key F8", "wait 20", "key F7", "key F9", "wait 6", "quit");
             Assert.True(run.Logged("AUDIO_BANK_READY: entries=1"), run.Output);
             Assert.True(run.Logged("| AUDIO_MUSIC_READY | music_boss seconds=4"), run.Output);

@@ -11,9 +11,7 @@ namespace Jormungandr.Tests
 
         private static HostRun Dev(bool visualTest = true, string bundle = null)
         {
-            var run = new HostRun();
-            Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
-            File.WriteAllText(run.ConfigFile, "[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = " + (visualTest ? "true" : "false") + "\n");
+            HostRun run = HostRun.With("[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = " + (visualTest ? "true" : "false") + "\n");
             if (bundle != null)
             {
                 string folder = Path.Combine(run.Root, "BepInEx", "plugins", "Jormungandr_LOCAL_TEST");

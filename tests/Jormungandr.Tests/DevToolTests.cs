@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using Xunit;
+using static Jormungandr.Tests.HostRun;
 
 namespace Jormungandr.Tests
 {
@@ -10,14 +11,6 @@ namespace Jormungandr.Tests
         const string Dev = "[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n";
         const string F6 = "[Development - Combat Controller]\nEnableF6Menu = true\n";
         const string Capture = "[Diagnostics]\nAllowDiagnosticCapture = true\nEnableDeepLogging = true\n";
-
-        static HostRun With(string settings)
-        {
-            var run = new HostRun();
-            Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
-            File.WriteAllText(run.ConfigFile, settings);
-            return run;
-        }
 
         static string Diagnostics(HostRun run) => Path.Combine(run.SaveFolder, "Diagnostics");
 

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using JormungandrWorldSerpent;
 using UnityEngine;
@@ -18,13 +17,7 @@ namespace Jormungandr.Tests
             "[Diagnostics]\nAllowDiagnosticCapture = true\nEnableDeepLogging = true\nLogAllHitDecisions = true\n";
         static readonly string[] Serpent = { "goto -1100 0", "key F7", "key F8", "wait 12", "key F8", "wait 20" };
 
-        static Lazy<HostRun> Play(params string[] lines) => new Lazy<HostRun>(() =>
-        {
-            var run = new HostRun();
-            Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
-            File.WriteAllText(run.ConfigFile, Settings);
-            return run.Run([.. Serpent, .. lines, "quit"]);
-        });
+        static Lazy<HostRun> Play(params string[] lines) => new Lazy<HostRun>(() => HostRun.With(Settings).Run([.. Serpent, .. lines, "quit"]));
 
         // Hit once, swim away into the arena, then leave it and hit again.
         static readonly Lazy<HostRun> Fight = Play("hit Jormungandr_HitTrigger_040 500", "wait 15", "goto -1350 0", "wait 15",

@@ -1,11 +1,11 @@
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using JormungandrWorldSerpent;
 using UnityEngine;
 using ValheimHost;
 using Xunit;
+using static Jormungandr.Tests.HostRun;
 
 namespace Jormungandr.Tests
 {
@@ -15,14 +15,6 @@ namespace Jormungandr.Tests
         const string Capture = "[Diagnostics]\nAllowDiagnosticCapture = true\nEnableDeepLogging = true\n";
         internal static readonly string[] Forge = { "wait 1", "give Stone 40", "give Iron 16", "give Bronze 6", "give BoneFragments 12", "give Wood 10",
             "give Coal 8", "build Jormungandr_Weltenschmiede_Rebuilt", "wait 1" };
-
-        static HostRun With(string settings)
-        {
-            var run = new HostRun();
-            Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
-            File.WriteAllText(run.ConfigFile, settings);
-            return run;
-        }
 
         static float Combat(HostRun run, string prefab)
         {

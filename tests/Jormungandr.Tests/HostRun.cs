@@ -21,6 +21,16 @@ namespace Jormungandr.Tests
         internal string ConfigFile => Path.Combine(Root, "BepInEx", "config", "custom.jormungandr.worldserpent.cfg");
         internal string SaveFolder => Path.Combine(Root, "BepInEx", "config", "JormungandrWorldSerpent");
 
+        // Writes the config file before the run, as a tester sets the settings.
+        internal HostRun Configured(string settings)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
+            File.WriteAllText(ConfigFile, settings);
+            return this;
+        }
+
+        internal static HostRun With(string settings) => new HostRun().Configured(settings);
+
         internal HostRun Run(params string[] lines)
         {
             Directory.CreateDirectory(Root);

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using JormungandrWorldSerpent;
 using Xunit;
+using static Jormungandr.Tests.HostRun;
 
 namespace Jormungandr.Tests
 {
@@ -13,14 +14,6 @@ namespace Jormungandr.Tests
         // The forge's materials given and the forge built in front of the player.
         static readonly string[] Forge = { "wait 1", "give Stone 40", "give Iron 16", "give Bronze 6", "give BoneFragments 12", "give Wood 10",
             "give Coal 8", "build Jormungandr_Weltenschmiede_Rebuilt", "wait 1" };
-
-        static HostRun With(string settings)
-        {
-            var run = new HostRun();
-            Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
-            File.WriteAllText(run.ConfigFile, settings);
-            return run;
-        }
 
         static string[] AtForge(params string[] lines) => Forge.Concat(lines).Append("quit").ToArray();
 

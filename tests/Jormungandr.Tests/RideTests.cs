@@ -357,13 +357,7 @@ namespace Jormungandr.Tests
             "[Development - Combat Controller]\nEnableF6Menu = true\n[Diagnostics]\nAllowDiagnosticCapture = true\nEnableDeepLogging = true\n";
         static readonly string[] Serpent = { "goto -1100 0", "key F8", "wait 12", "key F8", "wait 20" };
 
-        static HostRun Run(params string[] lines)
-        {
-            var run = new HostRun();
-            Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
-            File.WriteAllText(run.ConfigFile, Config);
-            return run.Run([.. lines, "quit"]);
-        }
+        static HostRun Run(params string[] lines) => HostRun.With(Config).Run([.. lines, "quit"]);
 
         [Fact]
         public void J45_TheCalmSerpentPlaysItsIdleMoves()

@@ -14,13 +14,9 @@ namespace Jormungandr.Tests
         internal readonly HostRun Run = Config(new HostRun());
         internal readonly string First, Restart, Encounter, Home;
 
-        internal static HostRun Config(HostRun run, string development = "")
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
-            File.WriteAllText(run.ConfigFile, "[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n" + development +
+        internal static HostRun Config(HostRun run, string development = "") =>
+            run.Configured("[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n" + development +
                 "[Development - Combat Controller]\nEnableF6Menu = true\n[Diagnostics]\nAllowDiagnosticCapture = true\nEnableDeepLogging = true\n");
-            return run;
-        }
 
         internal static readonly string[] Menu = { "key F6", "wait 1", "click Werkzeuge", "wait 1" };
 

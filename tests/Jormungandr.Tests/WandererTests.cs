@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -18,13 +17,7 @@ namespace Jormungandr.Tests
         static string[] Script(params object[] parts) =>
             parts.SelectMany(p => p as string[] ?? new[] { (string)p }).Concat(new[] { "quit" }).ToArray();
 
-        static HostRun DevRun()
-        {
-            HostRun run = new HostRun();
-            Directory.CreateDirectory(Path.GetDirectoryName(run.ConfigFile));
-            File.WriteAllText(run.ConfigFile, "[Development]\nEnableDevelopmentTools = true\n");
-            return run;
-        }
+        static HostRun DevRun() => HostRun.With("[Development]\nEnableDevelopmentTools = true\n");
 
         static int Count(HostRun run, string text) => Regex.Matches(run.Output, Regex.Escape(text)).Count;
 
