@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using JormungandrWorldSerpent;
 using UnityEngine;
@@ -16,30 +15,13 @@ namespace Jormungandr.Tests
     {
         static Player Me => Player.m_localPlayer;
 
-        // A calm serpent off the coast (a provoked one is removed with F10), the laboratory switched on.
+        // RideTests' calm serpent (a provoked one is removed with F10), with god mode and the laboratory switched on.
         static JormungandrWorldBoss CalmSerpent()
         {
-            if (Me.IsAttached()) Me.AttachStop();
-            if (Plugin.Instance.ActiveBoss?.RiderDebug?.IsRiding == true) { Host.Run("key Space"); Host.Wait(.5f); }
-            Host.Run("goto -1100 0");
-            Host.Wait(1f);
-            bool spawn = Plugin.Instance.ActiveBoss == null;
-            if (Plugin.Instance.ActiveBoss?.Aggro == true) { Host.Run("key F10"); Host.Wait(1f); spawn = true; }
-            if (!global::Console.instance.IsCheatsEnabled()) Host.Run("console devcommands");
+            JormungandrWorldBoss boss = RideTests.CalmSerpent();
             if (!Me.InGodMode()) Host.Run("console god");
-            if (spawn) { Host.Run("key F8"); Host.Wait(12f); Host.Run("key F8"); Host.Wait(20f); }
-            foreach (var (section, key) in new[] { ("Diagnostics", "AllowDiagnosticCapture"), ("Diagnostics", "EnableDeepLogging"), ("Development - Combat Controller", "EnableF6Menu") })
-                Plugin.Instance.Config.Bind(section, key, false).Value = true;
-            return Plugin.Instance.ActiveBoss;
-        }
-
-        static string Play(Action act)
-        {
-            TextWriter old = System.Console.Out;
-            var log = new StringWriter();
-            System.Console.SetOut(log);
-            try { act(); } finally { System.Console.SetOut(old); }
-            return log.ToString();
+            Plugin.Instance.Config.Bind("Development - Combat Controller", "EnableF6Menu", false).Value = true;
+            return boss;
         }
 
         static void Has(string log, params string[] texts)
@@ -51,7 +33,7 @@ namespace Jormungandr.Tests
         // The laboratory's rider and boat tab; true when the mechanic started.
         static bool Lab(string button)
         {
-            string log = Play(() =>
+            string log = RideTests.Play(() =>
             {
                 if (!JormungandrCombatDebugMenu.IsOpen) Host.Run("key F6");
                 Host.Run("click Reiter / Boot");
@@ -73,8 +55,6 @@ namespace Jormungandr.Tests
             return false;
         }
 
-        static void Drop(Vector3 point) { Me.transform.position = point + Vector3.up * 1.5f; Host.Wait(2f); }
-
         [Fact]
         public void J23_RidersOnTheHeadBackAndTailAreStruckWhereTheyStand()
         {
@@ -83,7 +63,7 @@ namespace Jormungandr.Tests
             string log = RideTests.BackUp(boss, () =>
             {
                 boss.Surface(.5f, 0f, out Vector3 neck, out _);
-                Drop(neck);
+                RideTests.Drop(Me, neck);
                 Host.Run("interact Jormungandr_HitTrigger_000");
                 Host.Wait(8f);
                 Assert.True(boss.RiderDebug.HasHeadSupport(Me), "on the head");
@@ -98,18 +78,18 @@ namespace Jormungandr.Tests
                 Host.Run("key Space");
                 Host.Wait(1f);
                 boss.Surface(16f, 0f, out Vector3 nape, out _);
-                Drop(nape);
+                RideTests.Drop(Me, nape);
                 Host.Wait(14f);
                 Host.Run("key Space");
                 Host.Wait(1f);
                 boss.Surface(40f, 0f, out Vector3 back, out _);
-                Drop(back);
+                RideTests.Drop(Me, back);
                 Assert.True(Lab("Rückenschere (Rückenreiter)"));
                 Host.Wait(12f);
                 Host.Run("key Space");
                 Host.Wait(1f);
                 boss.Surface(74f, 0f, out Vector3 tail, out _);
-                Drop(tail);
+                RideTests.Drop(Me, tail);
                 Assert.True(Lab("Schwanzwurzel (Schwanzreiter)"));
                 Host.Wait(14f);
                 Host.Run("key Space");
@@ -165,7 +145,7 @@ namespace Jormungandr.Tests
             JormungandrWorldBoss boss = CalmSerpent();
             JormungandrSerpentVessel boat = null;
             bool rush = false;
-            string log = Play(() =>
+            string log = RideTests.Play(() =>
             {
                 boat = SailAcross(boss, true);
                 // The rush needs a live chase route, a course held for 3 s and the course 24-60 m ahead of the head; a pass
@@ -193,7 +173,7 @@ namespace Jormungandr.Tests
             JormungandrWorldBoss boss = CalmSerpent();
             JormungandrSerpentVessel boat = null;
             bool wave = false, rise = false;
-            string log = Play(() =>
+            string log = RideTests.Play(() =>
             {
                 boat = SailAcross(boss, false);
                 // The boat waits; on a chase route that passes near, the flank throws a wave at it once 17-60 m off bone 24.

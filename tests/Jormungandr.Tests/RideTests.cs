@@ -17,7 +17,7 @@ namespace Jormungandr.Tests
         static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
 
         // A calm serpent off the world's coast; a provoked one is removed with F10 and a new one spawned with F8.
-        static JormungandrWorldBoss CalmSerpent()
+        internal static JormungandrWorldBoss CalmSerpent()
         {
             Player p = Player.m_localPlayer;
             if (p.IsAttached()) p.AttachStop();
@@ -38,7 +38,7 @@ namespace Jormungandr.Tests
         }
 
         // Everything the game logs while the player acts.
-        static string Play(Action act)
+        internal static string Play(Action act)
         {
             TextWriter old = System.Console.Out;
             var log = new StringWriter();
@@ -67,7 +67,7 @@ namespace Jormungandr.Tests
             finally { boss.Combat.PeacefulAuto = true; }
         }
 
-        static void Drop(Player p, Vector3 point) { p.transform.position = point + Vector3.up * 1.5f; Host.Wait(2f); }
+        internal static void Drop(Player p, Vector3 point) { p.transform.position = point + Vector3.up * 1.5f; Host.Wait(2f); }
 
         static void SitOnHead(JormungandrWorldBoss boss, Player p)
         {
