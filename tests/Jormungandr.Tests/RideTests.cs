@@ -69,14 +69,15 @@ namespace Jormungandr.Tests
 
         internal static void Drop(Player p, Vector3 point) { p.transform.position = point + Vector3.up * 1.5f; Host.Wait(2f); }
 
-        static void SitOnHead(JormungandrWorldBoss boss, Player p)
+        // Seated, the serpent skips the sun roll; one already running would throw the player off, so it is stopped as in BackUp.
+        static void SitOnHead(JormungandrWorldBoss boss, Player p) => System.Console.Write(BackUp(boss, () =>
         {
             boss.TryHeadDeck(-2.8f, out Vector3 seat, out _, out _);
             p.transform.position = seat + Vector3.up * .2f;
             Host.Wait(1f);
             Host.Run("key E");
             Host.Wait(1f);
-        }
+        }));
 
         // The boat from the spawn cheat, 2 m ahead of the swimmer; E at its stern boards it at the helm.
         static JormungandrSerpentVessel BoardBoat(Player p, float x, float z)
