@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Jormungandr.Tests
 {
-    // The sound bank's rows and WAV files as JormAudioBank reads them from the audio folder (J88).
+    // The sound bank's rows and WAV files as JormAudioBank reads them from the audio folder, and a bad bank (J88).
     public class AudioTests
     {
         [Fact]
@@ -44,9 +44,10 @@ namespace Jormungandr.Tests
             Assert.False(JormAudioBank.Point("1|2|3|4", out _, out _, out _, out _, out _));
         }
 
-        // The plug-in reads audio/bank.tsv beside its DLL, so this run plays from a copy of the program with a bank of its own.
+        // The plug-in reads audio/bank.tsv beside its DLL, so this run plays from a copy of the program whose bank has a bad row:
+        // the whole sound service stays off and the fight plays its synthesized cues.
         [Fact]
-        public void J89_WithABankTheBossTrackStreamsOnceTheFightStarts()
+        public void J88_ABadBankSilencesTheServiceAndTheFightPlaysItsSynthesizedCues()
         {
             var run = new HostRun();
             run.Bin = Path.Combine(run.Root, "bin");
@@ -56,17 +57,16 @@ namespace Jormungandr.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }
-            string audio = Path.Combine(run.Bin, "audio");
-            Directory.CreateDirectory(audio);
-            File.WriteAllText(Path.Combine(audio, "bank.tsv"), "music_boss\tmusic\tboss.ogg\t0\t0\t1\t0\n");
-            var ogg = new byte[64];
-            "OggS"u8.CopyTo(ogg); BitConverter.GetBytes(44100L * 4).CopyTo(ogg, 6);
-            ogg[28] = 1; "vorbis"u8.CopyTo(ogg.AsSpan(29)); ogg[39] = 2; BitConverter.GetBytes(44100).CopyTo(ogg, 40);
-            File.WriteAllBytes(Path.Combine(audio, "boss.ogg"), ogg);
-            run.Configured("[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n[Diagnostics]\nAllowDiagnosticCapture = true\nEnableDeepLogging = true\n");
-            run.Run("wait 1", "goto -1100 0", "wait 2", "key F8", "wait 30", "key F8", "wait 20", "key F7", "key F9", "wait 6", "quit");
-            Assert.True(run.Logged("AUDIO_BANK_READY: entries=1"), run.Output);
-            Assert.True(run.Logged("| AUDIO_MUSIC_READY | music_boss seconds=4"), run.Output);
+            File.WriteAllText(Path.Combine(run.Bin, "audio", "bank.tsv"), "horn_call\teffects\thorn_call.wav\t0\t0\t1\n");
+            run.Configured("[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n[Development - Combat Controller]\nEnableF6Menu = true\n" +
+                "[Diagnostics]\nAllowDiagnosticCapture = true\nEnableDeepLogging = true\n");
+            run.Run("wait 1", "goto -1100 0", "wait 2", "key F8", "wait 30", "key F8", "wait 20", "goto -1060 0", "key F7", "key F9", "wait 3",
+                "key F6", "click Aktionen abbrechen", "wait 8", "click Biss", "wait 5", "quit");
+            Assert.True(run.Logged("AUDIO_BANK_ERROR: bank.tsv line 1 is malformed"), run.Output);
+            Assert.True(run.Logged("| COMBAT_CUE | cue=BiteInhale"), run.Output);
+            string config = File.ReadAllText(run.ConfigFile);
+            foreach (string key in new[] { "EffectsVolume", "HornVolume", "MusicVolume", "AmbienceVolume", "UseAlternateBossTrack" })
+                Assert.Contains(key + " = ", config);
         }
     }
 }

@@ -26,11 +26,13 @@ namespace Jormungandr.Tests
         }
 
         [Fact]
-        public void J11_F6ButtonsRunTheRealAttackAndTheQueuedDiveOnTheSerpent()
+        public void J11_J89_F6ButtonsRunTheRealAttackAndTheQueuedDiveOnTheSerpent()
         {
             HostRun run = With(Dev + F6 + Capture).Run(WithSerpent("goto -1060 0", "key F7", "key F9", "key F6", "click Aktionen abbrechen",
                 "wait 6", "click Biss", "wait 5", "key F6", "click Dive", "click Dive-Komplettdemo", "wait 20", "key F6", "click Automatischer Kampf", "wait 1"));
             Assert.True(run.Logged("| F6_REAL_ATTACK | id=Head_Biss started=True"), run.Output);
+            // The provoked serpent starts the boss track from the shipped bank (J89).
+            Assert.True(run.Logged("| AUDIO_MUSIC_READY | music_boss"), run.Output);
             Assert.True(run.Logged("| F6_QUEUE_START | name=Dive-Komplettdemo kind=Dive damage=True"), run.Output);
             Assert.True(run.Logged("| F6_QUEUE_END | name=Dive-Komplettdemo started=true"), run.Output);
             Assert.True(run.Logged("| DIVE_SKILL_START | skill=HeadBurst"), run.Output);
@@ -48,10 +50,12 @@ namespace Jormungandr.Tests
             Assert.True(preview.Logged("| HASS_GREAT_DARKNESS | state=start"), preview.Output);
             Assert.True(preview.Logged("| EXTREME_TRACE_START | seconds=90"), preview.Output);
             HostRun run = With(Dev + F6 + Capture).Run(WithSerpent("key F6", "click Werkzeuge", "click Segen-Testfreigabe zurücksetzen",
-                "click Fernkampf-Beule erzeugen", "click Boss sofort töten · Ragnarök testen", "wait 5", "key F6", "click Werkzeuge",
+                "click Fernkampf-Beule erzeugen", "click Audio · 86 Einträge · Soundtest öffnen", "click ←", "click Anhören (lokal)",
+                "click Boss sofort töten · Ragnarök testen", "wait 5", "key F6", "click Werkzeuge",
                 "click Boss-Respawn-Cooldown zurücksetzen", "wait 1"));
             Assert.True(run.Logged("| DEBUG_BLESSING_RESET |"), run.Output);
             Assert.True(run.Logged("| RANGED_BLOB_DEBUG_SPAWN |"), run.Output);
+            Assert.True(run.Logged("| AUDIO_MUSIC_READY | music_ragnarok_pressure"), run.Output);
             Assert.True(run.Logged("| RAGNAROK_DEBUG_KILL |") && run.Logged("| RAGNAROK_START | variant=normal preview=False"), run.Output);
             Assert.True(run.Logged("| RESPAWN_DEBUG_RESET | scope=local"), run.Output);
         }

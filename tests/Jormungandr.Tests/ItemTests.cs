@@ -141,18 +141,6 @@ namespace Jormungandr.Tests
         }
 
         [Fact]
-        public void J88_WithoutABankTheFightPlaysItsSynthesizedCues()
-        {
-            HostRun run = With(Dev + "[Development - Combat Controller]\nEnableF6Menu = true\n" + Capture).Run(WithSerpent("goto -1060 0",
-                "key F7", "key F9", "wait 3", "key F6", "click Aktionen abbrechen", "wait 8", "click Biss", "wait 5"));
-            Assert.True(run.Logged("AUDIO_BANK_ERROR"), run.Output);
-            Assert.True(run.Logged("| COMBAT_CUE | cue=BiteInhale"), run.Output);
-            string config = File.ReadAllText(run.ConfigFile);
-            foreach (string key in new[] { "EffectsVolume", "HornVolume", "MusicVolume", "AmbienceVolume", "UseAlternateBossTrack" })
-                Assert.Contains(key + " = ", config);
-        }
-
-        [Fact]
         public void A_BadWeaponPoseFallsBackToTheDefaultGrip()
         {
             HostRun run = With("[Waffenpose]\nEinhandschwert = 1,5, 0, 0, 0, 0, 0, 0, 0\n").Run("wait 1", "quit");

@@ -10,6 +10,9 @@ namespace Jormungandr.Tests
         {
             HostRun run = new HostRun().Run("wait 1", "quit");
             Assert.True(run.Logged("Jormungandr 0.13.513 / FinalSolo loaded"), run.Output);
+            // The shipped sound bank (J88): every row read, every placeholder clip decoded.
+            Assert.True(run.Logged("AUDIO_BANK_READY: entries=86 horn=True"), run.Output);
+            Assert.DoesNotContain("AUDIO_CLIP_ERROR", run.Output);
             string config = File.ReadAllText(run.ConfigFile);
             Assert.Contains("[Development]", config);
             Assert.Contains("[Boss]", config);

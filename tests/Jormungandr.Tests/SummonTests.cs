@@ -53,7 +53,7 @@ namespace Jormungandr.Tests
         [Fact]
         public void J14_TheHornCraftedAtTheForgeSummonsAndMarksTheSerpent()
         {
-            Has(w.First, "InventoryGui: crafted Jormungandr_HornDerTiefe x1", "HORN_INPUT route=native_use",
+            Has(w.First, "InventoryGui: crafted Jormungandr_HornDerTiefe x1", "HORN_INPUT route=native_use", "HORN_AUDIO played=True",
                 "HORN OF THE DEEP - BOSS SUMMONED: Distance 1035 m · to the west", "HORN_ENCOUNTER_CREATED",
                 "Minimap: pin Boss 'Jormungandr - Boss'");
             Assert.StartsWith("JORM4|", w.Encounter);

@@ -138,7 +138,7 @@ namespace Jormungandr.Tests
                 "click Open trade", "click Relics", "click Accept gift", "key Escape", "use Jormungandr_Relic_Echo",
                 titles.SelectMany((t, i) => new[] { "click " + (i + 1) + ". " + t, "click Listen further", "click Listen further", "click Preserve memory" }).ToArray()));
             Assert.True(run.Logged("WANDERER_ECHO_UNLOCK") && run.Logged("WANDERER_ECHO_OPEN completed=0"), run.Output);
-            Assert.True(run.Logged("rune_activate"));
+            Assert.True(run.Logged("RELIC_AUDIO rune_activate playing=True"), run.Output);
             Assert.True(run.Logged("WANDERER_ECHO_COMPLETE memory=4 completed=4"), run.Output);
         }
 
