@@ -213,6 +213,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
             m_seman.AddStatusEffect(hit.m_statusEffectHash, true, 0, 0f);
         }
         AddPoison(hit);
+        AddFireDamage(hit);
         ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
         MonsterAI ai = GetComponent<MonsterAI>();
         if (ai && attacker)
@@ -239,6 +240,22 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             poison.AddDamage(hit.m_damage.m_poison);
             hit.m_damage.m_poison = 0f;
+        }
+    }
+
+    // Fire burns on: it becomes the "Burning" effect, which deals it over the effect's time.
+    private void AddFireDamage(HitData hit)
+    {
+        int hash = "Burning".GetStableHashCode();
+        if (hit.m_damage.m_fire <= 0f || m_seman == null || ObjectDB.instance == null || !(ObjectDB.instance.GetStatusEffect(hash) is SE_Burning))
+        {
+            return;
+        }
+        m_seman.AddStatusEffect(hash, false, 0, 0f);
+        if (m_seman.GetStatusEffect(hash) is SE_Burning burning)
+        {
+            burning.AddFireDamage(hit.m_damage.m_fire);
+            hit.m_damage.m_fire = 0f;
         }
     }
 
@@ -463,6 +480,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
             m_body.linearVelocity = new Vector3(v.x, Mathf.Clamp((target - transform.position.y) * 2f, -3f, 3f), v.z);
         }
         m_zanim?.SetBool("inWater", true);
+        m_seman?.AddStatusEffect("Wet".GetStableHashCode(), true, 0, 0f);
         OnSwimming(dt);
     }
 

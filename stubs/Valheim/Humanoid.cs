@@ -444,6 +444,16 @@ public partial class Humanoid : Character
         return 0f;
     }
 
+    // A creature's attack runs on in the physics step; the player's runs in its Update.
+    protected override void FixedUpdate()
+    {
+        base.FixedUpdate();
+        if (!IsPlayer() && !IsDead())
+        {
+            UpdateAttack(Time.fixedDeltaTime);
+        }
+    }
+
     protected void UpdateAttack(float dt)
     {
         m_lastCombatTimer += dt;

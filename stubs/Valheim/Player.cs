@@ -662,8 +662,13 @@ public partial class Player : Humanoid
 
     public bool StartGuardianPower()
     {
-        if (string.IsNullOrEmpty(m_guardianPower) || m_guardianPowerCooldown > 0f)
+        if (string.IsNullOrEmpty(m_guardianPower))
         {
+            return false;
+        }
+        if (m_guardianPowerCooldown > 0f)
+        {
+            Message(MessageHud.MessageType.Center, "$hud_powernotready", 0, null);
             return false;
         }
         StatusEffect se = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(m_guardianPower.GetStableHashCode()) : null;

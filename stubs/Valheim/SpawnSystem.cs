@@ -1,4 +1,5 @@
-// Stand-in for Valheim's SpawnSystem: spawns the listed creatures near the local player at their intervals on good ground.
+// Stand-in for Valheim's SpawnSystem: spawns the listed creatures near the local player at their intervals on good ground
+// (a creature's first one interval after the world starts).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -47,7 +48,8 @@ public partial class SpawnSystem : MonoBehaviour
         foreach (SpawnData critter in spawners)
         {
             if (critter == null || !critter.m_enabled || critter.m_prefab == null) continue;
-            if (m_lastSpawn.TryGetValue(critter, out DateTime last) && (currentTime - last).TotalSeconds < critter.m_spawnInterval && !forceSpawn) continue;
+            if (!m_lastSpawn.TryGetValue(critter, out DateTime last)) m_lastSpawn[critter] = last = currentTime;
+            if ((currentTime - last).TotalSeconds < critter.m_spawnInterval && !forceSpawn) continue;
             m_lastSpawn[critter] = currentTime;
             if (!forceSpawn && UnityEngine.Random.Range(0f, 100f) > critter.m_spawnChance) continue;
             float angle = UnityEngine.Random.Range(0f, Mathf.PI * 2f);

@@ -1,4 +1,4 @@
-// Stand-in for Valheim's status effects (SEMan, StatusEffect, SE_Stats, SE_Poison; the game can't be had here): real timing and stat changes.
+// Stand-in for Valheim's status effects (SEMan, StatusEffect, SE_Stats, SE_Poison, SE_Burning; the game can't be had here): real timing and stat changes.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -268,6 +268,39 @@ public partial class SE_Poison : StatusEffect
         hit.m_damage.m_poison = Mathf.Min(m_damagePerHit, m_damageLeft);
         hit.m_point = m_character.GetCenterPoint();
         m_damageLeft -= hit.m_damage.m_poison;
+        m_character.ApplyDamage(hit, true, false, HitData.DamageModifier.Normal);
+    }
+}
+
+// Burning: the fire damage is dealt over the effect's time, a tick a second.
+public partial class SE_Burning : SE_Stats
+{
+    public float m_damageInterval = 1f;
+
+    private float m_timer;
+    private float m_totalDamage;
+    private float m_damagePerHit;
+
+    public bool AddFireDamage(float damage)
+    {
+        m_totalDamage = Mathf.Max(m_totalDamage, damage);
+        m_damagePerHit = m_totalDamage / System.Math.Max(1, (int)(m_ttl / m_damageInterval));
+        ResetTime();
+        return true;
+    }
+
+    public override void UpdateStatusEffect(float dt)
+    {
+        base.UpdateStatusEffect(dt);
+        m_timer -= dt;
+        if (m_timer > 0f || !m_character)
+        {
+            return;
+        }
+        m_timer = m_damageInterval;
+        HitData hit = new HitData();
+        hit.m_damage.m_fire = m_damagePerHit;
+        hit.m_point = m_character.GetCenterPoint();
         m_character.ApplyDamage(hit, true, false, HitData.DamageModifier.Normal);
     }
 }

@@ -144,12 +144,20 @@ namespace ValheimHost
             GameObject grey = Prefab("Greydwarf");
             grey.AddComponent<Rigidbody>(); grey.AddComponent<CapsuleCollider>(); grey.AddComponent<ZNetView>();
             Humanoid greydwarf = grey.AddComponent<Humanoid>(); greydwarf.m_name = "$enemy_greydwarf"; greydwarf.m_faction = Character.Faction.ForestMonsters;
-            grey.AddComponent<MonsterAI>();
+            // It hears within 20 m and sees within 30 m, so one spawned far off leaves the player be; its blow is the game's creature
+            // attack, an item it strikes with unarmed.
+            MonsterAI monster = grey.AddComponent<MonsterAI>(); monster.m_viewRange = 30f; monster.m_hearRange = 20f;
+            ItemDrop blow = Prefab("Greydwarf_attack").AddComponent<ItemDrop>();
+            blow.m_itemData.m_shared.m_damages.m_slash = 10f;
+            greydwarf.m_unarmedWeapon = blow;
             GameObject carrot = Prefab("Pickable_Carrot"), sprout = Prefab("sapling_carrot");
             carrot.AddComponent<ZNetView>(); sprout.AddComponent<ZNetView>();
             sprout.AddComponent<Plant>().m_grownPrefabs = new[] { carrot };
             scene.m_prefabs.AddRange(new[] { grey, carrot, sprout });
             db.UpdateRegisters();
+            // The common status effects (poison and fire from a hit, water on a swimmer) and Eikthyr's guardian power.
+            db.m_StatusEffects.AddRange(new[] { Effect<SE_Poison>("Poison", 0f), Effect<SE_Burning>("Burning", 5f), Effect<SE_Stats>("Wet", 120f),
+                Effect<SE_Stats>("GP_Eikthyr", 300f, 1200f) });
             // The game's cheat `spawn NAME [AMOUNT]`: the prefab appears 2 m ahead of the player, a metre up.
             new Terminal.ConsoleCommand("spawn", "[amount] - spawn something", args =>
             {
@@ -181,6 +189,10 @@ namespace ValheimHost
                 typeof(Chat), typeof(DamageText), typeof(Minimap), typeof(Hud), typeof(Menu), typeof(InventoryGui), typeof(GameCamera), typeof(Console),
                 typeof(AudioMan), typeof(MusicMan), typeof(WaterVolume) })
                 world.AddComponent(system);
+            // The game's natural spawns: now and then a Greydwarf near the player on land.
+            SpawnSystemList spawnList = world.AddComponent<SpawnSystemList>();
+            spawnList.m_spawners.Add(new SpawnSystem.SpawnData { m_name = "Greydwarf", m_prefab = grey, m_biome = Heightmap.Biome.Meadows, m_spawnInterval = 300f });
+            world.AddComponent<SpawnSystem>().m_spawnLists.Add(spawnList);
             new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             GameObject body = new GameObject("Player");
             body.layer = LayerMask.NameToLayer("character");
@@ -204,6 +216,7 @@ namespace ValheimHost
             LocalPlayer = body.AddComponent<Player>();
             body.AddComponent<PlayerController>(); body.AddComponent<Skills>(); body.AddComponent<ZSyncAnimation>(); body.AddComponent<VisEquipment>();
             LocalPlayer.SetLocalPlayer();
+            LocalPlayer.SetGuardianPower("GP_Eikthyr"); // as after the offering at Eikthyr's stone; the F key starts it
             LocalPlayer.transform.position = new Vector3(0f, ZoneSystem.TerrainHeight(0f, 0f), 0f);
             LocalPlayer.GetInventory().AddItem(db.GetItemPrefab("Hammer"), 1);
             Frames(1);
@@ -214,6 +227,13 @@ namespace ValheimHost
         {
             if (ZNet.instance != null) ZNet.instance.Shutdown();
             StandIn.Reset();
+        }
+
+        static StatusEffect Effect<T>(string name, float ttl, float cooldown = 0f) where T : StatusEffect
+        {
+            T effect = ScriptableObject.CreateInstance<T>();
+            effect.name = name; effect.m_ttl = ttl; effect.m_cooldown = cooldown;
+            return effect;
         }
 
         static GameObject Prefab(string name)
