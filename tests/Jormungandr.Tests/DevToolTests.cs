@@ -147,7 +147,7 @@ namespace Jormungandr.Tests
         {
             HostRun run = With(Dev + F6 + Capture).Run("wait 1", "key F7", "wait 1", "key F6", "click Werkzeuge", "click Schadensproben",
                 "click Schildprobe · 80 Wuchtschaden in 3 s", "wait 4", "key F6", "click Werkzeuge", "click Schadensproben",
-                "click DMG-Lauf · alle Profile", "wait 200", "quit");
+                "click DMG-Lauf · alle Profile", "wait 440", "quit");
             Assert.True(run.Logged("| F6_SHIELD_PROBE | rawDamage=80 channel=Blunt"), run.Output);
             Assert.True(run.Logged("status=COMPLETE completed=113 expected=113 hpLoss=113"), run.Output);
             HostRun probe = With(Dev + F6 + Capture).Run(WithSerpent("goto -1060 0", "key F7", "key F6", "click Werkzeuge", "click Schadensproben",

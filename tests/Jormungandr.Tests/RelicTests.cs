@@ -52,12 +52,15 @@ namespace Jormungandr.Tests
         [Fact]
         public void J63_SilenceCrownBarrierAndSlowActOnTheGreydwarf()
         {
+            // Once the silence is over the Greydwarf strikes into the barrier; the crown then holds off the natural spawn due at 300 s.
             HostRun run = Play("console spawn Greydwarf", Give("Silence", "Crown", "Barrier", "Slow"), "use Jormungandr_Relic_Silence",
-                "use Jormungandr_Relic_Crown", "use Jormungandr_Relic_Barrier", "use Jormungandr_Relic_Slow", "wait 1");
+                "use Jormungandr_Relic_Crown", "use Jormungandr_Relic_Barrier", "use Jormungandr_Relic_Slow", "wait 40", "hit Greydwarf 100", "wait 270");
             Assert.True(run.Logged("RELIC_HEART_TARGET_CLEARED count=1"), run.Output);
             Assert.True(run.Logged("RELIC_PEACE_BEGIN crown duration=600 radius=100"), run.Output);
             Assert.True(run.Logged("RELIC_BARRIER_ACTIVE pool=300"), run.Output);
             Assert.True(run.Logged("RELIC_SLOW_APPLIED targets=1 duration=20 radius=25 factor=0.4"), run.Output);
+            Assert.True(run.Logged("RELIC_BARRIER_ABSORB raw=10 left=290"), run.Output);
+            Assert.Matches("RELIC_CROWN_END reason=[a-z ]+ blocked=[1-9]", run.Output);
         }
 
         [Fact]
@@ -121,15 +124,16 @@ namespace Jormungandr.Tests
         public void TimeResetsTheGuardianPowerAndCleanseRefusesWhileASerpentLives()
         {
             Player p = Player.m_localPlayer;
-            FieldInfo power = typeof(Player).GetField("m_guardianPowerCooldown", BindingFlags.NonPublic | BindingFlags.Instance);
-            power.SetValue(p, 500f);
+            Host.Run("key F");
+            Assert.False(p.StartGuardianPower());
             Use("Time");
-            Assert.Equal(0f, (float)power.GetValue(p));
-            var poison = ScriptableObject.CreateInstance<SE_Poison>();
-            poison.name = "Poison";
-            p.GetSEMan().AddStatusEffect(poison, true);
+            Assert.True(p.StartGuardianPower());
+            Host.Run("goto 800 0");
+            Host.Wait(2f);
+            Host.Run("goto 260 200");
+            Assert.True(p.GetSEMan().HaveStatusEffect("Wet".GetStableHashCode()));
             Use("Cleanse");
-            Assert.Equal(Plugin.Instance.ActiveBoss != null, p.GetSEMan().HaveStatusEffect("Poison".GetStableHashCode()));
+            Assert.Equal(Plugin.Instance.ActiveBoss != null, p.GetSEMan().HaveStatusEffect("Wet".GetStableHashCode()));
         }
     }
 }
