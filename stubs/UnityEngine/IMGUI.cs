@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's immediate-mode GUI (Unity can't be had here): nothing is laid out or drawn; a button returns true once for the label the host clicked, a toggle so labelled flips once.
+// Stand-in for UnityEngine's immediate-mode GUI (Unity can't be had here): nothing is laid out or drawn, the texts shown are recorded; a button returns true once for the label the host clicked, a toggle so labelled flips once.
 using System;
 using System.Collections.Generic;
 
@@ -142,6 +142,7 @@ namespace UnityEngine
         public static void StandInClick(string label) { lock (clicks) clicks.Add((label, Time.frameCount + 1)); }
         internal static bool Clicked(string text)
         {
+            Shown(text);
             if (!enabled || text == null) return false;
             lock (clicks)
             {
@@ -153,19 +154,32 @@ namespace UnityEngine
             }
         }
 
-        // Stand-in API: the frame in which each text was last shown by GUI.Label or GUI.Box (nothing is drawn).
+        // Stand-in API: the texts of labels, boxes, buttons, toggles and window titles (nothing is drawn): the frame in
+        // which each was last shown, and the last frame's texts in their order.
         public static readonly Dictionary<string, int> StandInShown = new Dictionary<string, int>();
-        private static void Shown(string text) { if (text != null) lock (StandInShown) StandInShown[text] = Time.frameCount; }
+        private static readonly List<string> screen = new List<string>();
+        private static int screenFrame = -1;
+        public static List<string> StandInScreen() { lock (StandInShown) return screenFrame == Time.frameCount ? new List<string>(screen) : new List<string>(); }
+        internal static void Shown(string text)
+        {
+            if (string.IsNullOrEmpty(text)) return;
+            lock (StandInShown)
+            {
+                if (screenFrame != Time.frameCount) { screen.Clear(); screenFrame = Time.frameCount; }
+                if (!screen.Contains(text)) screen.Add(text);
+                StandInShown[text] = Time.frameCount;
+            }
+        }
 
         public static void Label(Rect position, string text) => Shown(text);
         public static void Label(Rect position, string text, GUIStyle style) => Shown(text);
-        public static void Label(Rect position, GUIContent content) { }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
+        public static void Label(Rect position, GUIContent content) => Shown(content?.text);
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => Shown(content?.text);
         public static void Label(Rect position, Texture image) { }
         public static void Box(Rect position, string text) => Shown(text);
-        public static void Box(Rect position, string text, GUIStyle style) { }
-        public static void Box(Rect position, GUIContent content) { }
-        public static void Box(Rect position, GUIContent content, GUIStyle style) { }
+        public static void Box(Rect position, string text, GUIStyle style) => Shown(text);
+        public static void Box(Rect position, GUIContent content) => Shown(content?.text);
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => Shown(content?.text);
         public static bool Button(Rect position, string text) => Clicked(text);
         public static bool Button(Rect position, string text, GUIStyle style) => Clicked(text);
         public static bool Button(Rect position, GUIContent content) => Clicked(content?.text);
@@ -182,10 +196,10 @@ namespace UnityEngine
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
 
-        // A window's contents are its function's: it is called at once.
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { func?.Invoke(id); return clientRect; }
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) { func?.Invoke(id); return clientRect; }
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) { func?.Invoke(id); return clientRect; }
+        // A window's contents are its function's: it is called at once, after the title.
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { Shown(text); func?.Invoke(id); return clientRect; }
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) { Shown(text); func?.Invoke(id); return clientRect; }
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) { Shown(content?.text); func?.Invoke(id); return clientRect; }
         public static void DragWindow() { }
         public static void DragWindow(Rect position) { }
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
@@ -200,13 +214,13 @@ namespace UnityEngine
         public static GUILayoutOption Height(float height) => new GUILayoutOption("height", height);
         public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption("minHeight", minHeight);
 
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static void Label(GUIContent content, params GUILayoutOption[] options) { }
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
+        public static void Label(string text, params GUILayoutOption[] options) => GUI.Shown(text);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Shown(text);
+        public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.Shown(content?.text);
+        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Shown(content?.text);
         public static void Label(Texture image, params GUILayoutOption[] options) { }
-        public static void Box(string text, params GUILayoutOption[] options) { }
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) { }
+        public static void Box(string text, params GUILayoutOption[] options) => GUI.Shown(text);
+        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Shown(text);
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked(text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(text);
         public static bool Button(GUIContent content, params GUILayoutOption[] options) => GUI.Clicked(content?.text);
@@ -220,11 +234,14 @@ namespace UnityEngine
         public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) => Pick(selected, texts);
         public static int SelectionGrid(int selected, string[] texts, int xCount, GUIStyle style, params GUILayoutOption[] options) => Pick(selected, texts);
 
-        // A grid or toolbar cell is a button too: clicking its text selects it.
+        // A grid or toolbar cell is a button too: every cell's text is shown, clicking one selects it.
         private static int Pick(int selected, string[] texts)
         {
-            for (int i = 0; i < texts.Length; i++) if (i != selected && GUI.Clicked(texts[i])) return i;
-            return selected;
+            int picked = selected;
+            for (int i = 0; i < texts.Length; i++)
+                if (i != selected && picked == selected && GUI.Clicked(texts[i])) picked = i;
+                else GUI.Shown(texts[i]);
+            return picked;
         }
 
         public static void Space(float pixels) { }

@@ -21,8 +21,15 @@ public partial class MessageHud : MonoBehaviour
         if (amount > 1) text += " x" + amount;
         m_messages.Add(text);
         if (m_messages.Count > 100) m_messages.RemoveAt(0);
+        // A new centre message replaces the one shown; each message fades out over 4 s.
+        m_shown.RemoveAll(m => m.type == MessageType.Center && type == MessageType.Center || Time.unscaledTime - m.time >= 4f);
+        m_shown.Add((type, text, Time.unscaledTime));
         Debug.Log("MessageHud: [" + type + "] " + text);
     }
+
+    // Stand-in API: the centre and corner messages still shown.
+    private readonly List<(MessageType type, string text, float time)> m_shown = new List<(MessageType, string, float)>();
+    public List<string> StandInShown() => m_shown.FindAll(m => Time.unscaledTime - m.time < 4f).ConvertAll(m => "[" + m.type + "] " + m.text);
 
     // The unlock banner (new item, material, trophy) is its own queue, apart from ShowMessage.
     public void QueueUnlockMsg(Sprite icon, string topic, string description)

@@ -248,24 +248,40 @@ namespace ValheimHost
                 case "console": Console.instance.TryRunCommand(rest); Frames(1); break;
                 case "onto":
                     // Onto the top of the nearest object of that name, e.g. a part of the serpent's body.
-                    GameObject onto = Nearest(args[0], p.transform.position);
+                    GameObject onto = Nearest(rest, p.transform.position);
                     Bounds top = onto?.GetComponent<Collider>()?.bounds ?? new Bounds(onto ? onto.transform.position : p.transform.position, Vector3.zero);
                     p.TeleportTo(new Vector3(top.center.x, top.max.y + .5f, top.center.z), p.transform.rotation, true);
                     Frames(1); break;
                 case "goto":
-                    // `goto NAME [SHORT]` goes to the nearest object of that name, stopping SHORT metres before it.
+                    // `goto NAME [SHORT]` goes to the nearest object of that name (it may hold spaces), stopping SHORT metres before it.
                     Vector3 to = new Vector3(0f, 0f, 0f);
                     if (float.TryParse(args[0], NumberStyles.Float, I, out to.x)) to.z = F(args[1]);
                     else
                     {
-                        GameObject mark = Nearest(args[0], p.transform.position);
-                        if (mark == null) { Debug.LogWarning("Host: nothing named " + args[0]); break; }
+                        int last = rest.LastIndexOf(' ');
+                        float shortOf = 0f;
+                        string name = last > 0 && float.TryParse(rest.Substring(last + 1), NumberStyles.Float, I, out shortOf) ? rest.Substring(0, last).Trim() : rest;
+                        GameObject mark = Nearest(name, p.transform.position);
+                        if (mark == null) { Debug.LogWarning("Host: nothing named " + name); break; }
                         Vector3 back = p.transform.position - mark.transform.position;
                         back.y = 0f;
-                        to = mark.transform.position + back.normalized * Mathf.Min(back.magnitude, args.Length > 1 ? F(args[1]) : 0f);
+                        to = mark.transform.position + back.normalized * Mathf.Min(back.magnitude, shortOf);
                     }
                     float x = to.x, z = to.z;
                     p.TeleportTo(new Vector3(x, Mathf.Max(ZoneSystem.TerrainHeight(x, z), ZoneSystem.WaterLevel), z), p.transform.rotation, true);
+                    Frames(1); break;
+                case "face":
+                    // Turns the player toward a point or the nearest object of that name, as the mouse look does; the camera follows.
+                    Vector3 at = Vector3.zero;
+                    if (args.Length != 2 || !float.TryParse(args[0], NumberStyles.Float, I, out at.x) || !float.TryParse(args[1], NumberStyles.Float, I, out at.z))
+                    {
+                        GameObject faced = Nearest(rest, p.transform.position);
+                        if (faced == null) { Debug.LogWarning("Host: nothing named " + rest); break; }
+                        at = faced.GetComponent<Collider>()?.bounds.center ?? faced.transform.position;
+                    }
+                    Vector3 look = at - p.transform.position;
+                    look.y = 0f;
+                    if (look.sqrMagnitude > .0001f) p.transform.rotation = Quaternion.LookRotation(look);
                     Frames(1); break;
                 case "give":
                     GameObject prefab = ObjectDB.instance.GetItemPrefab(args[0]);
@@ -290,7 +306,13 @@ namespace ValheimHost
                     else target.Interact(p, false, false);
                     Frames(1); break;
                 case "hit": Hit(p, rest.Substring(0, rest.LastIndexOf(' ')).Trim(), F(args[args.Length - 1])); Frames(1); break;
-                case "click": if (!ClickButton(rest)) GUI.StandInClick(rest); Frames(1); break;
+                case "click":
+                    if (ClickButton(rest)) { Frames(1); break; }
+                    GUI.StandInClick(rest);
+                    Frames(1);
+                    if (!GUI.StandInShown.TryGetValue(rest, out int shownAt) || shownAt != Time.frameCount) Debug.LogWarning("Host: nothing on screen captioned " + rest);
+                    break;
+                case "screen": Screen(p); break;
                 case "slide": Slide(int.Parse(args[0], I), F(args[1])); Frames(1); break;
                 case "settings": OpenSettings(); Frames(1); break;
                 case "language": Localization.instance.SetLanguage(rest); Frames(1); break;
@@ -368,6 +390,16 @@ namespace ValheimHost
                 b.gameObject.activeInHierarchy && b.interactable && b.GetComponentInChildren<UnityEngine.UI.Text>()?.text == label);
             button?.onClick.Invoke();
             return button != null;
+        }
+
+        // Prints once what the last frame put on screen: the IMGUI texts, the visible uGUI texts, the messages still shown, the inventory.
+        static void Screen(Player p)
+        {
+            List<string> shown = GUI.StandInScreen();
+            shown.AddRange(Object.FindObjectsOfType<UnityEngine.UI.Text>().Where(t => t.enabled && !string.IsNullOrEmpty(t.text)).Select(t => t.text));
+            if (MessageHud.instance != null) shown.AddRange(MessageHud.instance.StandInShown());
+            shown.Add("[Inventory] " + string.Join(", ", p.GetInventory().GetAllItems().Select(i => Localization.instance.Localize(i.m_shared.m_name) + " " + i.m_stack)));
+            Debug.Log("Host: on screen\n  " + string.Join("\n  ", shown.Select(t => t.Replace("\n", "\n    "))));
         }
 
         // Drags the n-th visible uGUI slider (from 1, in the order they were made) to a value.

@@ -19,8 +19,8 @@ namespace Jormungandr.Tests
 
         static Lazy<HostRun> Play(params string[] lines) => new Lazy<HostRun>(() => HostRun.With(Settings).Run([.. Serpent, .. lines, "quit"]));
 
-        // Hit once, swim away into the arena, then leave it and hit again.
-        static readonly Lazy<HostRun> Fight = Play("hit Jormungandr_HitTrigger_040 500", "wait 15", "goto -1350 0", "wait 15",
+        // Hit once and read the screen, swim away into the arena, then leave it and hit again.
+        static readonly Lazy<HostRun> Fight = Play("hit Jormungandr_HitTrigger_040 500", "screen", "wait 15", "goto -1350 0", "wait 15",
             "goto -2200 0", "wait 1", "hit Jormungandr_HitTrigger_040 500", "wait 1");
         static readonly Lazy<HostRun> Coil = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Drohhaltung", "click Komplettdemo", "wait 55");
         static readonly Lazy<HostRun> Dive = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Dive", "click Weltenbrecher", "wait 50",
@@ -105,6 +105,15 @@ namespace Jormungandr.Tests
             foreach (string age in Coil.Value.Output.Split('\n').Where(l => l.Contains("| FIGHT_HIT |"))
                 .Select(l => l.Substring(l.IndexOf("warningAgeSeconds=") + 18).Trim()))
                 Assert.True(float.Parse(age, System.Globalization.CultureInfo.InvariantCulture) >= 1.2f, age);
+        }
+
+        [Fact]
+        public void J34_TheBossBarShowsHealthStaggerAndPhaseInTheArena()
+        {
+            string screen = Fight.Value.Output.Split("Host: on screen")[1].Split("\n[")[0];
+            Assert.Contains(56900f.ToString("N0") + " / " + 57400f.ToString("N0") + " LP", screen);
+            Assert.Contains("STAGGER · ", screen);
+            Assert.Contains("P1 · Wachsam", screen);
         }
 
         [Fact]
@@ -214,17 +223,6 @@ namespace Jormungandr.Tests
             HitAt(vein, 800f);
             Host.Run("goto -1100 0");
             Assert.Equal(800f, vein.Health);
-        }
-
-        [Fact]
-        public void J34_TheBossBarShowsHealthStaggerAndPhaseInTheArena()
-        {
-            JormungandrWorldBoss boss = HostileSerpent();
-            Host.Wait(.1f);
-            int now = Time.frameCount;
-            string health = boss.SharedHealth.Current.ToString("N0") + " / " + boss.SharedHealth.Maximum.ToString("N0") + " LP";
-            Assert.True(GUI.StandInShown.TryGetValue(health, out int frame) && frame >= now - 2, health);
-            Assert.Contains(GUI.StandInShown, kv => kv.Key.StartsWith("STAGGER") && kv.Value >= now - 2);
         }
 
         [Fact]
