@@ -104,7 +104,9 @@ namespace JormungandrWorldSerpent
             boss.SharedHealth.CompleteAchtzaehne();
             if (boss.Emotes.SeaHatred) boss.Emotes.HatredRounds = boss.SharedHealth.HatredRounds;
             hatredSequence.Align(boss.Emotes.HatredRounds);
-            // The next rage breach becomes due immediately once the barrier ends.
+            // The next rage breach becomes due immediately once the barrier ends; in the normal
+            // fight it is armed here, and its recovery opens the finale branch.
+            if (!boss.Emotes.SeaHatred) RageSpecialPending = true;
             nextRageBreach = JormungandrCombatClock.Now;
             Plugin.Instance?.SaveAchtzaehneCompletion(boss);
             JormungandrDiagnostics.Event("ACHTZAEHNE_BARRIER_END", "source=both_crests remainingHp=" + boss.SharedHealth.Current);

@@ -25,10 +25,10 @@ namespace Jormungandr.Tests
         static readonly Lazy<HostRun> Coil = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Drohhaltung", "click Komplettdemo", "wait 55");
         static readonly Lazy<HostRun> Dive = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Dive", "click Weltenbrecher", "wait 50",
             "key F6", "click Dive", "click Dive-Komplettdemo", "wait 30");
-        // Down to rage, then to the last hit points: the eight breaches, then the two crests.
+        // Down to rage, then to the last hit points: the eight breaches, then the two crests, then the breaches again and the finale.
         static readonly Lazy<HostRun> Finale = Play("hit Jormungandr_HitTrigger_040 53000", "wait 25", "hit Jormungandr_HitTrigger_040 3000",
             "wait 70", "hit Jormungandr_HitTrigger_040 1000",
-            "hit Jörmungandrs rechtes Stirnhorn 3000", "hit Jörmungandrs linkes Stirnhorn 3000", "wait 1", "hit Jormungandr_HitTrigger_040 1000", "wait 2");
+            "hit Jörmungandrs rechtes Stirnhorn 3000", "hit Jörmungandrs linkes Stirnhorn 3000", "wait 1", "hit Jormungandr_HitTrigger_040 1000", "wait 55");
         static readonly Lazy<HostRun> Stagger = Play("hit Jormungandr_HitTrigger_040 500", "wait 2", "hit Jormungandr_HitTrigger_020 4000", "wait 2",
             "hit Jormungandr_HitTrigger_030 100", "wait 1");
 
@@ -89,6 +89,7 @@ namespace Jormungandr.Tests
             Saw(Finale, "[Jormungandr/v31.34 HP] 1722/57400", "| ACHTZAEHNE_CREST_OPEN | side=1 hp=1000", "| ACHTZAEHNE_CREST_OPEN | side=-1 hp=1000",
                 "| ACHTZAEHNE_CREST_HIT | side=-1 damage=1000 hp=0", "| ACHTZAEHNE_BARRIER_END | source=both_crests remainingHp=1722", "[Jormungandr/v31.34 HP] 722/57400");
             Assert.True(Finale.Value.Output.IndexOf("HP] 722/57400") > Finale.Value.Output.IndexOf("| ACHTZAEHNE_BARRIER_END |"), "the hit before the crests broke did nothing");
+            Assert.True(Finale.Value.Output.IndexOf("| FIGHT_FINALE_BRANCH | branch=") > Finale.Value.Output.IndexOf("| ACHTZAEHNE_BARRIER_END |"), Finale.Value.Output);
         }
 
         [Fact]
