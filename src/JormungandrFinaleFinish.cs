@@ -10,9 +10,10 @@ internal sealed class JormungandrRagnarokEpilogue:MonoBehaviour
 {
     internal const string ScalePrefab="Jormungandr_Tiefenschuppe";ZNet world;GameObject scale;float started,nextCheck,landingAt=-1f;bool wasAtSea,scaleNoticed,spearNoticed,landingPlayed;Vector3 scalePoint,inlandPoint;LineRenderer glintHorizontal,glintVertical;Material glintMaterial;AudioSource aftermathAudio;AudioClip shoreWash,inlandTone;JormungandrRavenScene scaleRaven;
     /// <summary>
-    /// No auto pickup or auto destroy, so the scale stays floating until taken.
+    /// No auto pickup or auto destroy, so the scale stays floating until taken. Auto pickup is
+    /// turned off after ApplyModelIcon, which turns it on; the item magnet pulls no item without it.
     /// </summary>
-    internal static void RegisterScale(){var scaleItem=new CustomItem(ScalePrefab,"SerpentScale",new ItemConfig{Name="Tiefenschuppe",Description="Sie sehnt sich nach einer anderweltlichen Hitze.",StackSize=1});var drop=scaleItem.ItemDrop;if(drop==null)return;drop.m_autoPickup=false;drop.m_autoDestroy=false;if(drop.GetComponent<Floating>()==null)drop.gameObject.AddComponent<Floating>();drop.gameObject.AddComponent<JormungandrSurfaceLoot>();BuildScaleModel(drop.transform);ItemManager.Instance.AddItem(scaleItem);JormungandrWorldForge.ApplyModelIcon(scaleItem.ItemDrop);}
+    internal static void RegisterScale(){var scaleItem=new CustomItem(ScalePrefab,"SerpentScale",new ItemConfig{Name="Tiefenschuppe",Description="Sie sehnt sich nach einer anderweltlichen Hitze.",StackSize=1});var drop=scaleItem.ItemDrop;if(drop==null)return;drop.m_autoDestroy=false;if(drop.GetComponent<Floating>()==null)drop.gameObject.AddComponent<Floating>();drop.gameObject.AddComponent<JormungandrSurfaceLoot>();BuildScaleModel(drop.transform);ItemManager.Instance.AddItem(scaleItem);JormungandrWorldForge.ApplyModelIcon(scaleItem.ItemDrop);drop.m_autoPickup=false;}
     /// <summary>
     /// The native model's renderers are only disabled and it is renamed, so "attach" now resolves
     /// to the new model. Without the attach child or the Standard shader, the native model stays

@@ -8,7 +8,8 @@ using Xunit;
 namespace Jormungandr.Tests
 {
     // One world played twice: the horn is crafted and blown (first start), then the host restarts on the same folder,
-    // the saved serpent comes back, is killed from the F6 menu, and its storm runs to the end and the epilogue.
+    // the saved serpent comes back, is killed from the F6 menu, and its storm runs to the end and the epilogue. The player
+    // waits 10 m from the death point while the depth scale rises there, and takes it with E.
     public sealed class SummonRuns
     {
         internal readonly HostRun Run = Config(new HostRun());
@@ -28,8 +29,8 @@ namespace Jormungandr.Tests
             Encounter = File.ReadAllText(Path.Combine(Run.SaveFolder, "encounter_1.txt"));
             Home = File.ReadAllText(Path.Combine(Run.SaveFolder, "worldhome_1.txt"));
             Restart = Run.Run([ "goto -1100 0", "wait 5", "goto 500 0", "wait 12", "goto -300 0", "wait 2", "goto -1100 0", "wait 25", .. Menu, "click Boss sofort töten · Ragnarök testen", "wait 10",
-                "give Jormungandr_HornDerTiefe", "use Jormungandr_HornDerTiefe", "wait 55", .. Menu, "click Falscher Morgen · 10:49", "wait 75", "key F6", "wait 1",
-                "goto Jormungandr_Tiefenschuppe 15.5", "wait 9", "goto Jormungandr_Tiefenschuppe", "wait 12", "goto -600 0", "wait 6", "quit" ]).Output;
+                "give Jormungandr_HornDerTiefe", "use Jormungandr_HornDerTiefe", "goto Jormungandr_Kopftrophaee 10", "wait 55", .. Menu, "click Falscher Morgen · 10:49", "wait 75", "key F6", "wait 1",
+                "goto Jormungandr_Tiefenschuppe 15.5", "wait 9", "goto Jormungandr_Tiefenschuppe", "wait 12", "interact Jormungandr_Tiefenschuppe", "goto -600 0", "wait 6", "quit" ]).Output;
         }
     }
 
@@ -103,6 +104,7 @@ namespace Jormungandr.Tests
         public void J19_TheSerpentHasItsMapPinAndFarWaterSign()
         {
             Has(w.First, "[Jormungandr/v31.10 MAP] Marker erstellt: Jormungandr - Boss", "[Jormungandr/v31.19 FERNZEICHEN] BOSS");
+            Has(w.Restart, "[Jormungandr/v31.10 MAP] Marker erstellt: Tiefenschuppe");
             string sign = "FERNZEICHEN] BOSS Oberflaechenbewegung sichtbar bei ";
             int far = w.Restart.IndexOf(sign, At(w.Restart, "3D-Boss ausgeladen"), StringComparison.Ordinal) + sign.Length;
             Assert.InRange(int.Parse(w.Restart.Substring(far, w.Restart.IndexOf('m', far) - far)), 651, 1000);
