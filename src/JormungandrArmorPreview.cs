@@ -45,6 +45,8 @@ namespace JormungandrWorldSerpent
 
         private static readonly string[] Ids = { "JRM_Helm", "JRM_Brustpanzer", "JRM_Beinschutz", "JRM_Umhang" };
         private static readonly string[] Names = { "Helm", "Brustpanzer", "Beinschutz", "Umhang" };
+        // The bone that carries each slot's glow node; the cape's sits at its left clasp.
+        private static readonly string[] GlowBones = { "Head", "Spine2", "Hips", "LeftShoulder" };
         private static readonly string[] Templates = { "HelmetIron", "ArmorIronChest", "ArmorIronLegs", "CapeWolf" };
         private static readonly string[] Slots = { "m_helmetItem", "m_chestItem", "m_legItem", "m_shoulderItem" };
         private static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData>[] Equipment =
@@ -383,6 +385,12 @@ namespace JormungandrWorldSerpent
             // Cloth motion is attached only for a worn cape in its base variant.
             JormungandrClothMotion.Attach(fitting, player, skeleton,
                 (slots & 8) != 0 && (wineMask & 8) == 0);
+            // A worn hatred piece glows red; an unset tint falls back to the orbit's base tint.
+            Transform[] glowBones = new Transform[GlowBones.Length]; Color[] glowTints = new Color[GlowBones.Length];
+            for (int index = 0; index < GlowBones.Length; index++)
+                if ((slots & 1 << index) != 0 && skeleton.TryGetValue(GlowBones[index], out glowBones[index]) && (wineMask & 1 << index) != 0)
+                    glowTints[index] = new Color(1f, .1f, .2f);
+            fitting.AddComponent<JormPolishOrbit>().ConfigureArmor(glowBones, glowTints);
             Debug.Log("[Jormungandr] Rüstungsanprobe: " + bound + " gebundene Meshes.");
         }
 

@@ -215,6 +215,8 @@ public sealed class JormPolishOrbit : MonoBehaviour
         var l = lgo.AddComponent<Light>(); l.type=LightType.Point; l.color=Color.Lerp(tint,Color.white,.12f); l.range=range; l.intensity=intensity; l.shadows=LightShadows.None; l.renderMode=LightRenderMode.ForcePixel;
         motes.Add(node.transform); nodeLights.Add(l); baseLocal.Add(localPos);
     }
+    // Armour nodes sit on the player's bones, so they go with the fitting that carries the orbit.
+    private void OnDestroy() { foreach (Transform mote in motes) if (mote) Destroy(mote.gameObject); }
     private void LateUpdate() {
         if (motes.Count == 0 || Time.time < next) return;
         // Updates about 30 times a second.

@@ -192,6 +192,8 @@ namespace JormungandrWorldSerpent
                 data.m_attack.m_attackProjectile = projectile;
             }
             if (hatred && !JormungandrNetworkSession.Headless) JormungandrHateContent.ColorVisual(root);
+            // The glow nodes go on the model the game attaches to the hand.
+            mount.gameObject.AddComponent<JormPolishOrbit>().Configure(hatred);
             // A rejected item throws, so the failure is logged by the Attempt wrapper in Register.
             if (!ItemManager.Instance.AddItem(item)) throw new InvalidOperationException("Item registration rejected: " + root.name);
             // This runs after AddItem. If it fails, the item stays registered with the template's

@@ -716,7 +716,7 @@ namespace JormungandrWorldSerpent
             JormungandrDiagnosticMenu.Install(Config, gameObject);
             JormungandrWorldForge.Install();
             JormungandrEmergencyRaft.Install();
-            JormungandrWeaponTest.Install(Config);
+            JormungandrWeaponTest.Install(Config); JormPolishGlyph.Install();
             JormungandrArmorPreview.Install(); gameObject.AddComponent<JormungandrArmorPreview>();
             JormungandrSummonHorn.Install(); JormungandrStormHorn.Install(); JormungandrHateContent.Install(); gameObject.AddComponent<JormungandrItemQualityOfLife>();
             JormungandrRagnarokContent.Install();

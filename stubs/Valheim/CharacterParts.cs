@@ -87,16 +87,37 @@ public partial class VisEquipment : MonoBehaviour
         return string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode();
     }
 
+    public Transform m_leftHand;
+    public Transform m_rightHand;
+    private GameObject m_leftItemInstance;
+    private GameObject m_rightItemInstance;
+
     public void SetLeftItem(string name)
     {
         m_leftItem = name;
+        if (m_currentLeftItemHash == Hash(name)) return;
         m_currentLeftItemHash = Hash(name);
+        m_leftItemInstance = AttachItem(m_leftItemInstance, name, m_leftHand);
     }
 
     public void SetRightItem(string name)
     {
         m_rightItem = name;
+        if (m_currentRightItemHash == Hash(name)) return;
         m_currentRightItemHash = Hash(name);
+        m_rightItemInstance = AttachItem(m_rightItemInstance, name, m_rightHand);
+    }
+
+    // As the game does for a hand item: the old one goes, a copy of the item's "attach" child is put on the hand (here on
+    // the body where the rig has no hand) with its colliders off.
+    private GameObject AttachItem(GameObject old, string name, Transform joint)
+    {
+        if (old) Destroy(old);
+        Transform attach = ObjectDB.instance?.GetItemPrefab(name)?.transform.Find("attach");
+        if (!attach) return null;
+        GameObject instance = Instantiate(attach.gameObject, joint ? joint : transform, false);
+        foreach (Collider collider in instance.GetComponentsInChildren<Collider>()) collider.enabled = false;
+        return instance;
     }
 
     public void SetHelmetItem(string name)

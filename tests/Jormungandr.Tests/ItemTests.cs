@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
 using JormungandrWorldSerpent;
+using UnityEngine;
+using ValheimHost;
 using Xunit;
 using static Jormungandr.Tests.HostRun;
 
@@ -55,6 +57,7 @@ namespace Jormungandr.Tests
             Assert.True(run.Logged("[JRM Weapons] 18/18 Waffen, Schilde und Munition"), run.Output);
             Assert.True(run.Logged("EQUIPMENT_INNATE_AMMO | weapon=JRM_Bogen ammo=JRM_Pfeil"), run.Output);
             Assert.True(run.Logged("EQUIPMENT_INNATE_BURST | weapon=JRM_Bogen ammo=JRM_Pfeil projectile=JRM_Projektil_Pfeil"), run.Output);
+            Assert.Matches("EQUIPMENT_BOUND_GLOW_READY armor=False hate=False nodes=[1-9]", run.Output);
         }
 
         [Fact]
@@ -66,6 +69,7 @@ namespace Jormungandr.Tests
             foreach (string effect in new[] { "JRM_Ruestung_3", "JRM_Set_2", "JRM_Set_3", "JRM_Set_4" })
                 Assert.True(run.Logged("SEMan: + " + effect), run.Output);
             Assert.True(run.Logged("Rüstungsanprobe: 4 gebundene Meshes."), run.Output);
+            Assert.Matches("EQUIPMENT_BOUND_GLOW_READY armor=True hate=False nodes=[1-9]", run.Output);
         }
 
         [Fact]
@@ -201,6 +205,27 @@ namespace Jormungandr.Tests
             Assert.Equal("Chinese", JormungandrLocalization.ResolveLanguage("Chinese_Simplified"));
             Assert.Equal("English", JormungandrLocalization.ResolveLanguage("zh-TW"));
             Assert.Equal("English", JormungandrLocalization.ResolveLanguage(null));
+        }
+    }
+
+    // A serpent weapon's melee hit, read in the shared in-process world: the ring lies where the hit landed.
+    [Collection("in-process world")]
+    public class ItemStateTests
+    {
+        [Fact]
+        public void J79_AMeleeHitWithASerpentWeaponDrawsItsRingAtTheHitPoint()
+        {
+            Host.Run("goto 320 200");
+            Transform me = Player.m_localPlayer.transform;
+            GameObject enemy = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), me.position + me.forward * 2f, Quaternion.identity);
+            Host.Run("give JRM_Einhandschwert 1");
+            Host.Run("use JRM_Einhandschwert");
+            Host.Run("hit Greydwarf 1");
+            JormPolishGlyph ring = Object.FindObjectsOfType<JormPolishGlyph>().FirstOrDefault(g => g.transform.parent == null);
+            float distance = ring ? Vector3.Distance(ring.transform.position, enemy.transform.position) : -1f;
+            Host.Run("use JRM_Einhandschwert");
+            Object.Destroy(enemy);
+            Assert.InRange(distance, 0f, 2f);
         }
     }
 }
