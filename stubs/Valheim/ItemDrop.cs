@@ -96,8 +96,8 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return drop;
     }
 
-    public string GetHoverText() => GetHoverName() + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "") + "\n[E] $inventory_pickup";
-    public string GetHoverName() => Localization.instance.Localize(m_itemData.m_shared.m_name);
+    public string GetHoverText() => Localization.instance.Localize(m_itemData.m_shared.m_name + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "") + "\n[E] $inventory_pickup");
+    public string GetHoverName() => m_itemData.m_shared.m_name;
 
     public void SetStack(int stack)
     {

@@ -70,12 +70,12 @@ public partial class Raven : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverText()
     {
-        return m_away || m_currentText == null ? "" : m_name + "\n[E] " + m_currentText.m_label;
+        return m_away || m_currentText == null ? "" : Localization.instance.Localize(m_name + "\n[E] " + m_currentText.m_label);
     }
 
     public string GetHoverName()
     {
-        return m_name;
+        return Localization.instance.Localize(m_name);
     }
 
     public bool Interact(Humanoid character, bool hold, bool alt)

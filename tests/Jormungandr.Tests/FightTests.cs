@@ -192,7 +192,7 @@ namespace Jormungandr.Tests
         {
             JormungandrWorldBoss boss = HostileSerpent();
             JormungandrScaleVein vein = Object.FindObjectsOfType<JormungandrScaleVein>().First(v => v.ContactEnabled && v.Health > 0f);
-            Assert.Equal("Jörmungandr-Schuppenader\nMit der Spitzhacke abbauen · 100 % übrig", vein.GetHoverText());
+            Assert.Equal("Jörmungandr scale vein\nMine with a pickaxe · 100 % left", vein.GetHoverText());
             Equip("PickaxeIron");
             Me.SetHealth(Me.GetMaxHealth());
             float before = boss.SharedHealth.Current;
@@ -222,7 +222,7 @@ namespace Jormungandr.Tests
             JormungandrWorldBoss boss = HostileSerpent();
             Host.Wait(.1f);
             int now = Time.frameCount;
-            string health = boss.SharedHealth.Current.ToString("N0") + " / " + boss.SharedHealth.Maximum.ToString("N0") + " LP";
+            string health = boss.SharedHealth.Current.ToString("N0") + " / " + boss.SharedHealth.Maximum.ToString("N0") + " HP";
             Assert.True(GUI.StandInShown.TryGetValue(health, out int frame) && frame >= now - 2, health);
             Assert.Contains(GUI.StandInShown, kv => kv.Key.StartsWith("STAGGER") && kv.Value >= now - 2);
         }

@@ -32,10 +32,10 @@ namespace Jormungandr.Tests
         {
             HostRun run = With(Dev + Capture).Run(new[] { "give Jormungandr_Sturmhorn 3", "use Jormungandr_Sturmhorn" }.Concat(Serpent)
                 .Concat(new[] { "use Jormungandr_Sturmhorn", "wait 3", "use Jormungandr_Sturmhorn", "wait 1", "quit" }).ToArray());
-            Assert.True(run.Logged("[Center] Kein lebender Jörmungandr in Rufweite."), run.Output);
+            Assert.True(run.Logged("[Center] No living Jörmungandr within call."), run.Output);
             Assert.True(run.Logged("[Center] <size=38><b>Hatred of the Sea awakened</b></size>"), run.Output);
             Assert.True(run.Logged("STORM_HATRED_AWAKENED"), run.Output);
-            Assert.True(run.Logged("[Center] Der Hass des Meeres ist bereits erwacht."), run.Output);
+            Assert.True(run.Logged("[Center] The Hatred of the Sea has already awakened."), run.Output);
             Assert.True(run.Logged("ARENA_VISIBLE | center=(-1435.00, 28.80, 0.00) inner=520 wall=570 escape=670 hatred=True"), run.Output);
         }
 

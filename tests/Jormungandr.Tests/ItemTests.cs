@@ -42,9 +42,9 @@ namespace Jormungandr.Tests
             HostRun run = new HostRun().Run(AtForge("give Jormungandr_Schlangenerz 12", "interact " + Bowl, "wait 18", "interact " + Bowl,
                 "console at 18 s", "wait 4", "interact " + Bowl, "wait 2", "give Jormungandr_Tiefenschuppe 1",
                 "use Jormungandr_Tiefenschuppe " + Bowl, "wait 62", "interact " + Bowl, "wait 2"));
-            int early = run.Output.IndexOf("> at 18 s"), metal = run.Output.IndexOf("msg_added Schlangenmetall x10");
+            int early = run.Output.IndexOf("> at 18 s"), metal = run.Output.IndexOf("msg_added Serpent metal x10");
             Assert.True(early > 0 && metal > early, run.Output);
-            Assert.True(run.Output.IndexOf("msg_added Sturmhorn") > metal, run.Output);
+            Assert.True(run.Output.IndexOf("msg_added Storm horn") > metal, run.Output);
         }
 
         [Fact]
@@ -110,7 +110,7 @@ namespace Jormungandr.Tests
             HostRun run = With(Dev + Capture).Run(rise.Concat(new[] { "onto Jormungandr_SealedJoint_070", "wait 1", "console bow", "console challenge",
                 "console wave", "console toast", "console blowkiss", "console despair", "console loveyou", "console toast", "console sit", "wait 6",
                 "console dance", "wait 6", "quit" }).ToArray());
-            foreach (string mode in new[] { "Easy", "Hard", "Normal" }) Assert.True(run.Logged("Boss jetzt im " + mode + " Mode"), run.Output);
+            foreach (string mode in new[] { "Easy", "Hard", "Normal" }) Assert.True(run.Logged("Boss now in " + mode + " Mode"), run.Output);
             foreach (string gift in new[] { "Blessing", "Defiance", "Affection", "Rest", "Dance" }) Assert.True(run.Logged("SEMan: + Jormungandr_" + gift), run.Output);
             Assert.Single(run.Output.Split('\n'), l => l.Contains("| EMOTE_GIFT | gift=Toast"));
             // The encounter save keeps the claimed gifts, all six bits (63), in its encoded brain state.
@@ -174,9 +174,13 @@ namespace Jormungandr.Tests
         [Fact]
         public void J91_TheModsTextsFollowTheGamesLanguage()
         {
-            HostRun run = With(Capture).Run("give Jormungandr_Rettungsfloss 1", "use Jormungandr_Rettungsfloss", "language French",
-                "use Jormungandr_Rettungsfloss", "language Japanese", "use Jormungandr_Rettungsfloss", "language German", "use Jormungandr_Rettungsfloss", "quit");
+            HostRun run = With(Capture).Run("give Jormungandr_Rettungsfloss 1", "give Jormungandr_Sturmhorn 1", "wait 2", "use Jormungandr_Rettungsfloss",
+                "use Jormungandr_Sturmhorn", "language French", "give Jormungandr_Schlangenmetall 1", "wait 2", "use Jormungandr_Rettungsfloss",
+                "language Japanese", "use Jormungandr_Rettungsfloss", "language German", "use Jormungandr_Rettungsfloss", "quit");
             Assert.True(run.Logged("LOCALIZATION_READY | language=English"), run.Output);
+            // The German source texts of the catalogs: a message and an item name in English, an item name in French.
+            foreach (string text in new[] { "[Center] No living Jörmungandr within call.", "[TopLeft] msg_added Storm horn", "[TopLeft] msg_added Métal de serpent" })
+                Assert.True(run.Logged(text), run.Output);
             foreach (string text in new[] { "The rescue raft can only be used in water.", "Le radeau de sauvetage ne peut être utilisé que dans l'eau.",
                 "救命いかだは水の中でしか使えません。", "Das Rettungsfloß kann nur im Wasser benutzt werden." })
                 Assert.True(run.Logged("[Center] " + text), run.Output);

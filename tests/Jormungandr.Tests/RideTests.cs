@@ -142,7 +142,7 @@ namespace Jormungandr.Tests
                 boss.ScaleArt.GetStart(anchor, out Vector3 scale, out Vector3 outward);
                 p.transform.position = scale + outward * 7f;
                 Host.Frames(3);
-                Assert.True(GUI.StandInShown.TryGetValue("Aufstieg · E an der Schuppe", out int shown) && shown >= Time.frameCount - 2);
+                Assert.True(GUI.StandInShown.TryGetValue("Climb · E at the scale", out int shown) && shown >= Time.frameCount - 2);
                 p.transform.position = scale + outward * 10f;
                 Host.Run("key E");
                 p.transform.position = scale + outward * 6f;
@@ -234,7 +234,7 @@ namespace Jormungandr.Tests
             });
             Has(log, "| PEACE_FEED_THROW | started=true");
             Has(log, "| PEACE_FEED_FISH | eaten=20/20 caught=true");
-            Has(log, "· 9 Schuppen");
+            Has(log, "· 9 scales");
             Assert.Equal(9, p.GetInventory().GetAllItems().Where(it => it.m_dropPrefab?.name == "Jormungandr_Schuppe").Sum(it => it.m_stack));
             Assert.Equal(1, p.GetInventory().GetAllItems().Where(it => it.m_dropPrefab?.name == "FishRaw").Sum(it => it.m_stack));
             Assert.StartsWith("~FISH=" + p.GetPlayerID() + ":0:", boss.Combat.FeedingState);
@@ -316,7 +316,7 @@ namespace Jormungandr.Tests
             });
             Has(log, "crafted Jormungandr_Enterhaken");
             Has(log, "| CLIMB_HOOK_START |");
-            Has(log, "Enterhaken · 39/40");
+            Has(log, "Boarding hook · 39/40");
             Sink(boat);
         }
 
@@ -346,7 +346,7 @@ namespace Jormungandr.Tests
             Host.Run("goto 300 0");
             Host.Run("give Jormungandr_Rufpfeife 1");
             string log = Play(() => Host.Run("use Jormungandr_Rufpfeife"));
-            Has(log, "Diese Rufpfeife ist an kein Schlangenboot gebunden.");
+            Has(log, "This call whistle is not bound to a serpent boat.");
             Assert.Contains(Player.m_localPlayer.GetInventory().GetAllItems(), it => it.m_dropPrefab?.name == "Jormungandr_Rufpfeife");
         }
     }
@@ -375,8 +375,8 @@ namespace Jormungandr.Tests
                 "goto Jormungandr_Sturmsaat", "interact Jormungandr_Sturmsaat", "wait 1", "drop Jormungandr_Sturmsaat", "wait 12"]);
             Assert.True(run.Logged("| RAGNAROK_LOOT | item=Sturmsaat count=1"), run.Output);
             Assert.True(run.Logged("| RAGNAROK_VESSEL | spawned=true seats=2"), run.Output);
-            Assert.True(run.Logged("MessageHud: [Center] Die Rufpfeife liegt in deinem Inventar."), run.Output);
-            Assert.True(run.Logged("msg_added Rufpfeife der Weltschlange"), run.Output);
+            Assert.True(run.Logged("MessageHud: [Center] The call whistle is in your inventory."), run.Output);
+            Assert.True(run.Logged("msg_added Call whistle of the World Serpent"), run.Output);
         }
 
         [Fact]
@@ -388,8 +388,8 @@ namespace Jormungandr.Tests
                 "wait 2", "goto -1100 -4.5", "wait 3", "use Jormungandr_Rufpfeife", "wait 1", "goto -1100 -100", "wait 2",
                 "use Jormungandr_Rufpfeife", "wait 10");
             Assert.True(run.Logged("InventoryGui: crafted Jormungandr_Rufpfeife x1"), run.Output);
-            Assert.True(run.Logged("[Center] Die Rufpfeife ist an dieses Schlangenboot gebunden."), run.Output);
-            Assert.True(run.Logged("[Center] Dein Schlangenboot ist deinem Ruf gefolgt."), run.Output);
+            Assert.True(run.Logged("[Center] The call whistle is bound to this serpent boat."), run.Output);
+            Assert.True(run.Logged("[Center] Your serpent boat has answered your call."), run.Output);
         }
     }
 }

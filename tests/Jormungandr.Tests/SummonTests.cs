@@ -62,8 +62,8 @@ namespace Jormungandr.Tests
         [Fact]
         public void TheHornIsRefusedWhileASerpentIsTrackedAndDuringTheCooldown()
         {
-            Assert.True(At(w.First, "JÖRMUNGANDR - BEREITS IN DER WELT") > At(w.First, "BOSS SUMMONED"));
-            Has(w.Restart, "HORN OF THE DEEP: Jörmungandr kehrt erst in 0", "HORN_INPUT rejected (see HUD)");
+            Assert.True(At(w.First, "JÖRMUNGANDR - ALREADY IN THE WORLD") > At(w.First, "BOSS SUMMONED"));
+            Has(w.Restart, "HORN OF THE DEEP: Jörmungandr only returns 0", "HORN_INPUT rejected (see HUD)");
         }
 
         [Fact]
@@ -122,14 +122,14 @@ namespace Jormungandr.Tests
             Has(w.Restart, "RAGNAROK_START | variant=normal preview=False seconds=720", "EnvMan: environment Jormungandr_Ragnarok_",
                 "RAGNAROK_LOOT | item=Jormungandr_Kopftrophaee count=1", "RAGNAROK_LOOT | item=Schuppen count=20",
                 "RAGNAROK_LOOT | item=Sturmsaat count=1", "RAGNAROK_VORTEX_MOVE", "RAGNAROK_HIDDEN_SCALE | early=true seconds=60",
-                "DEEP SCALE: Aus den Tiefen des Meeres trat eine Schuppe ans Licht.", "Minimap: pin Icon3 'Deep scale'");
+                "DEEP SCALE: From the depths of the sea a scale came to light.", "Minimap: pin Icon3 'Deep scale'");
         }
 
         [Fact]
         public void J53_TheStormEndsClearsTheRewardAndTheEpilogueFollows()
         {
             Assert.True(w.Restart.IndexOf("EnvMan: environment Clear", At(w.Restart, "RAGNAROK_FALSE_DAWN | age=650"), StringComparison.Ordinal) > 0);
-            Has(w.Restart, "RAGNAROK_END", "ItemDrop: picked up Tiefenschuppe x1", "Huginn: Die ist frisch.", "Huginn: Die hab ich schon mal gesehen.",
+            Has(w.Restart, "RAGNAROK_END", "ItemDrop: picked up Tiefenschuppe x1", "Huginn: That one is fresh.", "Huginn: I have seen that one before.",
                 "RAGNAROK_SHORE_SOUND");
             Assert.False(File.Exists(Path.Combine(w.Run.SaveFolder, "reward_1.txt")));
         }
@@ -174,7 +174,7 @@ namespace Jormungandr.Tests
             Directory.CreateDirectory(run.SaveFolder);
             File.WriteAllText(Path.Combine(run.SaveFolder, "respawn_1.txt"), "in 2 hours");
             string output = run.Run("give Jormungandr_HornDerTiefe", "use Jormungandr_HornDerTiefe", "wait 1", "quit").Output;
-            Assert.Contains("HORN OF THE DEEP: Der gespeicherte Respawn-Zustand konnte nicht gelesen werden.", output);
+            Assert.Contains("HORN OF THE DEEP: The saved respawn state could not be read.", output);
             Assert.DoesNotContain("BOSS SUMMONED", output);
         }
 
