@@ -112,9 +112,9 @@ namespace Jormungandr.Tests
         public void J34_TheBossBarShowsHealthStaggerAndPhaseInTheArena()
         {
             string screen = Fight.Value.Output.Split("Host: on screen")[1].Split("\n[")[0];
-            Assert.Contains(56900f.ToString("N0") + " / " + 57400f.ToString("N0") + " LP", screen);
+            Assert.Contains(56900f.ToString("N0") + " / " + 57400f.ToString("N0") + " HP", screen);
             Assert.Contains("STAGGER · ", screen);
-            Assert.Contains("P1 · Wachsam", screen);
+            Assert.Contains("P1 · Watchful", screen);
         }
 
         [Fact]
@@ -202,7 +202,7 @@ namespace Jormungandr.Tests
         {
             JormungandrWorldBoss boss = HostileSerpent();
             JormungandrScaleVein vein = Object.FindObjectsOfType<JormungandrScaleVein>().First(v => v.ContactEnabled && v.Health > 0f);
-            Assert.Equal("Jörmungandr-Schuppenader\nMit der Spitzhacke abbauen · 100 % übrig", vein.GetHoverText());
+            Assert.Equal("Jörmungandr scale vein\nMine with a pickaxe · 100 % left", vein.GetHoverText());
             Equip("PickaxeIron");
             Me.SetHealth(Me.GetMaxHealth());
             float before = boss.SharedHealth.Current;
