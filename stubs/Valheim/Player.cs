@@ -738,14 +738,10 @@ public partial class Player : Humanoid
         }
     }
 
-    // Steering: the player sits at the rudder and the movement keys go to the ship.
+    // Steering: the movement keys go to the ship.
     public void StartShipControl(ShipControlls shipControl)
     {
         m_shipControl = shipControl;
-        if (shipControl.m_attachPoint)
-        {
-            AttachStart(shipControl.m_attachPoint, null, false, false, true, shipControl.m_attachAnimation, shipControl.m_detachOffset, null);
-        }
     }
 
     public void StopShipControl()

@@ -196,6 +196,10 @@ public partial class ShipControlls : MonoBehaviour, Hoverable, Interactable
         if (player == null) return;
         m_user = playerID;
         player.StartShipControl(this);
+        if (m_attachPoint)
+        {
+            player.AttachStart(m_attachPoint, null, false, false, true, m_attachAnimation, m_detachOffset, null);
+        }
         Debug.Log("ShipControlls: " + player.GetPlayerName() + " steers " + m_ship.gameObject.name);
     }
 

@@ -135,7 +135,10 @@ namespace ValheimHost
                 go.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 12f); go.AddComponent<ZNetView>(); go.AddComponent<WearNTear>();
                 Ship ship = go.AddComponent<Ship>(); ship.m_body = hull;
                 GameObject helm = new GameObject("rudder"); helm.transform.SetParent(go.transform, false);
-                helm.AddComponent<ShipControlls>().m_ship = ship;
+                ShipControlls controls = helm.AddComponent<ShipControlls>(); controls.m_ship = ship;
+                // The helmsman's place on the deck at the stern.
+                controls.m_attachPoint = new GameObject("attachpoint").transform; controls.m_attachPoint.SetParent(helm.transform, false);
+                controls.m_attachPoint.localPosition = new Vector3(0f, 1f, -4.5f);
                 scene.m_prefabs.Add(go);
             }
             GameObject raven = Prefab("Raven");
