@@ -23,6 +23,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     public float m_swimDepth = 1.4f;
     public float m_jumpForce = 8f;
     public float m_acceleration = 1f;
+    public float m_airControl = 0.1f;
     public Transform m_eye;
     public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
 
@@ -477,7 +478,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     {
         float speed = m_crouchToggled ? m_crouchSpeed : m_run ? m_runSpeed : m_speed;
         m_seman?.ModifySpeed(speed, ref speed);
-        ApplyMove(speed);
+        ApplyMove(speed, !m_groundContact);
         if (m_body)
         {
             m_body.useGravity = true;
@@ -485,8 +486,9 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         m_zanim?.SetBool("inWater", false);
     }
 
-    // The keys set the speed, on a moving deck on top of its speed.
-    private void ApplyMove(float speed)
+    // The keys set the speed on the ground and in water, on a moving deck on top of its speed; in the air they only steer by
+    // the air control share, and without a key the speed is kept.
+    private void ApplyMove(float speed, bool inAir = false)
     {
         if (!m_body)
         {
@@ -498,6 +500,11 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             move += m_lastGroundBody.linearVelocity;
         }
-        m_body.linearVelocity = new Vector3(move.x, v.y, move.z);
+        Vector3 change = new Vector3(move.x - v.x, 0f, move.z - v.z);
+        if (inAir)
+        {
+            change = m_moveDir.magnitude > 0.1f ? change * m_airControl : Vector3.zero;
+        }
+        m_body.linearVelocity = v + change;
     }
 }
