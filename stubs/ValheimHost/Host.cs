@@ -185,6 +185,14 @@ namespace ValheimHost
                 typeof(AudioMan), typeof(MusicMan), typeof(WaterVolume) })
                 world.AddComponent(system);
             new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+            SpawnPlayer();
+            LocalPlayer.GetInventory().AddItem(db.GetItemPrefab("Hammer"), 1);
+            Frames(1);
+        }
+
+        // The local player at the start point, as the game spawns it, again after a death.
+        static void SpawnPlayer()
+        {
             GameObject body = new GameObject("Player");
             body.layer = LayerMask.NameToLayer("character");
             body.AddComponent<Rigidbody>(); body.AddComponent<ZNetView>();
@@ -208,8 +216,23 @@ namespace ValheimHost
             body.AddComponent<PlayerController>(); body.AddComponent<Skills>(); body.AddComponent<ZSyncAnimation>(); body.AddComponent<VisEquipment>();
             LocalPlayer.SetLocalPlayer();
             LocalPlayer.transform.position = new Vector3(0f, ZoneSystem.TerrainHeight(0f, 0f), 0f);
-            LocalPlayer.GetInventory().AddItem(db.GetItemPrefab("Hammer"), 1);
-            Frames(1);
+        }
+
+        // As the game does 10 s after a death, the dead player is removed and spawned anew at the start point with its profile's
+        // ID, name and custom data; what it carried stays behind.
+        static float deadSince = -1f;
+        static void Respawn()
+        {
+            Player dead = LocalPlayer;
+            if (dead == null || !dead.IsDead()) { deadSince = -1f; return; }
+            if (deadSince < 0f) deadSince = Time.time;
+            if (Time.time - deadSince < 10f) return;
+            deadSince = -1f;
+            Object.Destroy(dead.gameObject);
+            SpawnPlayer();
+            LocalPlayer.SetPlayerID(dead.GetPlayerID(), dead.GetPlayerName());
+            foreach (KeyValuePair<string, string> data in dead.m_customData) LocalPlayer.m_customData[data.Key] = data.Value;
+            Debug.Log("Host: the player respawned at the start point");
         }
 
         /// <summary>Leaves the world as the game does on exit: ZNet shuts down, then every object is destroyed.</summary>
@@ -228,7 +251,7 @@ namespace ValheimHost
 
         public static void Frames(int count)
         {
-            for (int i = 0; i < count; i++) StandIn.Frame(FrameSeconds);
+            for (int i = 0; i < count; i++) { StandIn.Frame(FrameSeconds); Respawn(); }
         }
 
         public static void Wait(float seconds) { Frames(Mathf.Max(1, Mathf.RoundToInt(seconds / FrameSeconds))); }
