@@ -28,7 +28,7 @@ namespace ValheimHost
             "Crystal:Material", "BlackCore:Material", "Coins:Material", "SerpentScale:Material", "Flint:Material",
             "SurtlingCore:Material", "Feathers:Material", "Chain:Material", "GreydwarfEye:Material", "DragonTear:Material",
             "Ruby:Material", "JuteRed:Material", "CarrotSeeds:Material", "RoundLog:Material",
-            "TrophySerpent:Trophy", "FishRaw:Consumable", "Fish1:Consumable", "Fish2:Consumable", "SerpentMeat:Consumable",
+            "TrophySerpent:Trophy", "FishRaw:Consumable", "Fish1:Fish", "Fish2:Fish", "SerpentMeat:Consumable",
             "MeadHealthMedium:Consumable", "MeadStaminaMedium:Consumable", "TankardAnniversary:OneHandedWeapon",
             "GrapplingHook:TwoHandedWeapon", "Hammer:Tool", "Hoe:Tool", "Cultivator:Tool", "PickaxeIron:TwoHandedWeapon:Pickaxes",
             "SwordIron:OneHandedWeapon:Swords", "SwordBronze:OneHandedWeapon:Swords", "THSwordKrom:TwoHandedWeapon:Swords",
@@ -93,14 +93,29 @@ namespace ValheimHost
                 }
                 db.m_items.Add(item); scene.m_prefabs.Add(item);
             }
-            // What some vanilla weapons carry: the ammunition's projectiles, the paired weapons' hand rig, the poison mist.
-            foreach (string[] ammo in new[] { new[] { "bow_projectile", "ArrowWood", "ArrowFlint" }, new[] { "arbalest_projectile_bone", "BoltBone", "BoltIron" } })
+            // What some vanilla weapons carry: the ammunition's (and the hook's own) projectiles, the paired weapons' hand rig, the poison mist.
+            foreach (string[] ammo in new[] { new[] { "bow_projectile", "ArrowWood", "ArrowFlint" }, new[] { "arbalest_projectile_bone", "BoltBone", "BoltIron" },
+                new[] { "GrapplingHook_projectile", "GrapplingHook" } })
             {
                 GameObject shot = Prefab(ammo[0]);
                 shot.AddComponent<ZNetView>(); shot.AddComponent<Projectile>();
                 scene.m_prefabs.Add(shot);
                 foreach (string arrow in ammo.Skip(1))
                     db.m_items.First(g => g.name == arrow).GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = shot;
+            }
+            // The ranged weapons as name:ammunition[:draw seconds:reload seconds:shot speed]: bows are drawn, the crossbow and the
+            // hook reloaded, and a weapon shoots only the ammunition of its type.
+            foreach (string row in new[] { "Bow:$ammo_arrows:2.5:0:50", "BowFineWood:$ammo_arrows:2.5:0:50", "CrossbowArbalest:$ammo_bolts:0:3.4:200",
+                "GrapplingHook::0:2:70", "ArrowWood:$ammo_arrows", "ArrowFlint:$ammo_arrows", "BoltBone:$ammo_bolts", "BoltIron:$ammo_bolts" })
+            {
+                string[] cell = row.Split(':');
+                ItemDrop.ItemData.SharedData shared = db.m_items.First(g => g.name == cell[0]).GetComponent<ItemDrop>().m_itemData.m_shared;
+                shared.m_ammoType = cell[1];
+                if (cell.Length < 3) continue;
+                shared.m_attack.m_drawDurationMin = F(cell[2]);
+                shared.m_attack.m_requiresReload = F(cell[3]) > 0f;
+                if (shared.m_attack.m_requiresReload) shared.m_attack.m_reloadTime = F(cell[3]);
+                shared.m_attack.m_projectileVel = F(cell[4]);
             }
             foreach (string name in new[] { "KnifeSkollAndHati", "FistFenrirClaw" })
             {
