@@ -101,20 +101,22 @@ namespace Jormungandr.Tests
                 "| FIGHT_TRANSIT_START | attack=TailBrace warning=6.00", "| FIGHT_HIT | id=Fight_Schwanzwurzel_Spitze ", "| FIGHT_TAIL_BRACE_END | tipHit=True");
         }
 
-        // A boat boarded ahead of the calm serpent's head and brought across its path; the helmsman provokes the serpent,
-        // which chases the boat, and may sail on.
-        static JormungandrSerpentVessel SailAcross(JormungandrWorldBoss boss, bool sail)
+        // A boat (the serpent boat, else the game's VikingShip) boarded ahead of the calm serpent's head and brought across its
+        // path; the helmsman provokes the serpent, which chases the boat, and may sail on.
+        static Ship SailAcross(JormungandrWorldBoss boss, bool sail, string prefab = "Jormungandr_Schlangenboot")
         {
             Me.transform.position = new Vector3(boss.Point(0).x, 30f, boss.Point(0).z) + boss.SavedHeadForward * 110f;
-            Host.Run("console spawn Jormungandr_Schlangenboot");
+            Host.Run("console spawn " + prefab);
             Host.Wait(.5f);
-            JormungandrSerpentVessel boat = Object.FindObjectsOfType<JormungandrSerpentVessel>().OrderBy(v => (v.transform.position - Me.transform.position).sqrMagnitude).First();
-            // Swimming at the stern and looking along the boat, E boards it at the helm.
-            Me.transform.SetPositionAndRotation(boat.transform.position + new Vector3(.4f, -1.2f, -.7f), Quaternion.identity);
+            Ship boat = Object.FindObjectsOfType<Ship>().OrderBy(v => (v.transform.position - Me.transform.position).sqrMagnitude).First();
+            // Swimming at the stern and looking along the serpent boat, E boards it at the helm; on the VikingShip's deck the
+            // rudder is taken.
+            if (prefab == "VikingShip") Host.Run("onto VikingShip");
+            else Me.transform.SetPositionAndRotation(boat.transform.position + new Vector3(.4f, -1.2f, -.7f), Quaternion.identity);
             Host.Wait(1f);
-            Host.Run("key E");
+            Host.Run(prefab == "VikingShip" ? "interact rudder" : "key E");
             Host.Wait(1f);
-            Assert.True(Me.GetControlledShip() != null, "at the helm");
+            Assert.True(Me.GetControlledShip() == boat && Me.IsAttached(), "at the helm");
             Ahead(boss, boat);
             Host.Run("hit Jormungandr_HitTrigger_040 100");
             if (sail) Host.Run("key W");
@@ -122,7 +124,7 @@ namespace Jormungandr.Tests
         }
 
         // The boat (sailed) to 110 m ahead of the head and 35 m aside, turned across the serpent's path.
-        static void Ahead(JormungandrWorldBoss boss, JormungandrSerpentVessel boat)
+        static void Ahead(JormungandrWorldBoss boss, Ship boat)
         {
             Vector3 forward = Vector3.ProjectOnPlane(boss.SavedHeadForward, Vector3.up).normalized, right = Vector3.Cross(Vector3.up, forward);
             Vector3 spot = boss.Point(0) + forward * 110f + right * 35f;
@@ -130,7 +132,7 @@ namespace Jormungandr.Tests
             Host.Frames(1);
         }
 
-        static void Sink(JormungandrSerpentVessel boat)
+        static void Sink(Ship boat)
         {
             if (Me.IsAttached()) Me.AttachStop();
             if (boat != null) Object.Destroy(boat.gameObject);
@@ -140,14 +142,14 @@ namespace Jormungandr.Tests
         static string FightLines(string log) => string.Join("\n", log.Split('\n').Where(l => l.Contains("FIGHT_") || l.Contains("F6_")).TakeLast(40));
 
         [Fact]
-        public void J23_ABoatHoldingItsCourseAheadOfTheHeadIsRushed()
+        public void J23_ASteeredVikingShipHoldingItsCourseAheadOfTheHeadIsRushed()
         {
             JormungandrWorldBoss boss = CalmSerpent();
-            JormungandrSerpentVessel boat = null;
+            Ship boat = null;
             bool rush = false;
             string log = RideTests.Play(() =>
             {
-                boat = SailAcross(boss, true);
+                boat = SailAcross(boss, true, "VikingShip");
                 // The rush needs a live chase route, a course held for 3 s and the course 24-60 m ahead of the head; a pass
                 // taken up by other attacks is tried again ahead of the head.
                 for (int pass = 0; pass < 3 && !rush; pass++)
@@ -162,8 +164,10 @@ namespace Jormungandr.Tests
                 }
                 Host.Wait(6f);
             });
+            // The helmsman sailed with the ship, from the seat at its rudder.
+            bool aboard = Me.GetControlledShip() == boat && (Me.transform.position - boat.transform.position).magnitude < 6f;
             Sink(boat);
-            Assert.True(rush, FightLines(log));
+            Assert.True(rush && aboard, aboard + "\n" + FightLines(log));
             Has(log, "| FIGHT_SHIP_RUSH_START | origin=", "| FIGHT_SHIP_RUSH_RESULT | evaded=");
         }
 
@@ -171,7 +175,7 @@ namespace Jormungandr.Tests
         public void J23_ThePassingSerpentThrowsAWaveAtTheBoatAndFollowsItRising()
         {
             JormungandrWorldBoss boss = CalmSerpent();
-            JormungandrSerpentVessel boat = null;
+            Ship boat = null;
             bool wave = false, rise = false;
             string log = RideTests.Play(() =>
             {

@@ -19,9 +19,11 @@ namespace Jormungandr.Tests
 
         static Lazy<HostRun> Play(params string[] lines) => new Lazy<HostRun>(() => HostRun.With(Settings).Run([.. Serpent, .. lines, "quit"]));
 
-        // Hit once, swim away into the arena, then leave it and hit again.
+        // Hit once, swim away into the arena, then leave it and hit again; then, back to a player's health (F7), swim up to the
+        // head, die and come back from the start point.
         static readonly Lazy<HostRun> Fight = Play("hit Jormungandr_HitTrigger_040 500", "wait 15", "goto -1350 0", "wait 15",
-            "goto -2200 0", "wait 1", "hit Jormungandr_HitTrigger_040 500", "wait 1");
+            "goto -2200 0", "wait 1", "hit Jormungandr_HitTrigger_040 500", "wait 1",
+            "key F7", "goto Jormungandr_HitTrigger_000 40", "wait 45", "goto Jormungandr_HitTrigger_000 40", "wait 8");
         static readonly Lazy<HostRun> Coil = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Drohhaltung", "click Komplettdemo", "wait 55");
         static readonly Lazy<HostRun> Dive = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Dive", "click Weltenbrecher", "wait 50",
             "key F6", "click Dive", "click Dive-Komplettdemo", "wait 30");
@@ -55,6 +57,13 @@ namespace Jormungandr.Tests
             Saw(Fight, "| COMBAT_STATE | state=Emerging", "| COMBAT_STATE | state=Roaming", "| COMBAT_STATE | state=Engaged", "| COMBAT_STATE | state=Suspended");
             Assert.True(Fight.Value.Output.IndexOf("state=Roaming") < Fight.Value.Output.IndexOf("| HIT_ACCEPT |"), Fight.Value.Output);
             Assert.True(Fight.Value.Output.IndexOf("| HIT_ACCEPT |") < Fight.Value.Output.IndexOf("state=Engaged"), Fight.Value.Output);
+        }
+
+        [Fact]
+        public void J22_APlayerKilledByTheSerpentIsBittenOnHisReturn()
+        {
+            Saw(Fight, "| PLAYER_DEATH | source=Fight_", "| FIGHT_RETURN_WAIT | reason=player_death", "| FIGHT_RETURN_WARNING | origin=", "| FIGHT_RETURN_END | inside=");
+            Assert.True(Fight.Value.Output.IndexOf("| PLAYER_DEATH |") < Fight.Value.Output.IndexOf("| FIGHT_RETURN_WARNING |"), Fight.Value.Output);
         }
 
         [Fact]
