@@ -23,6 +23,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     public float m_swimDepth = 1.4f;
     public float m_jumpForce = 8f;
     public float m_acceleration = 1f;
+    public float m_airControl = 0.1f;
     public Transform m_eye;
     public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
 
@@ -34,6 +35,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     protected float m_maxAirAltitude = -10000f;
     protected bool m_groundContact;
     protected Collider m_lastGroundCollider;
+    protected Rigidbody m_lastGroundBody;
     protected Vector3 m_moveDir = Vector3.zero;
     protected Vector3 m_lookDir = Vector3.forward;
     protected bool m_run;
@@ -414,12 +416,14 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         float ground = ZoneSystem.instance ? ZoneSystem.instance.GetGroundHeight(p) : float.MinValue;
         bool contact = p.y <= ground + 0.1f;
         m_lastGroundCollider = null;
+        m_lastGroundBody = null;
         foreach (RaycastHit hit in Physics.RaycastAll(p + Vector3.up * 0.5f, Vector3.down, 0.65f))
         {
             if (hit.collider && !hit.collider.isTrigger && hit.collider.gameObject.layer != Physics.WaterLayer && !hit.collider.transform.IsChildOf(transform))
             {
                 contact = true;
                 m_lastGroundCollider = hit.collider;
+                m_lastGroundBody = hit.collider.attachedRigidbody;
                 break;
             }
         }
@@ -492,7 +496,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     {
         float speed = m_crouchToggled ? m_crouchSpeed : m_run ? m_runSpeed : m_speed;
         m_seman?.ModifySpeed(speed, ref speed);
-        ApplyMove(speed);
+        ApplyMove(speed, !m_groundContact);
         if (m_body)
         {
             m_body.useGravity = true;
@@ -500,7 +504,9 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         m_zanim?.SetBool("inWater", false);
     }
 
-    private void ApplyMove(float speed)
+    // The keys set the speed on the ground and in water, on a moving deck on top of its speed; in the air they only steer by
+    // the air control share, and without a key the speed is kept.
+    private void ApplyMove(float speed, bool inAir = false)
     {
         if (!m_body)
         {
@@ -508,6 +514,15 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
         Vector3 v = m_body.linearVelocity;
         Vector3 move = m_moveDir * speed;
-        m_body.linearVelocity = new Vector3(move.x, v.y, move.z);
+        if (m_groundContact && m_lastGroundBody)
+        {
+            move += m_lastGroundBody.linearVelocity;
+        }
+        Vector3 change = new Vector3(move.x - v.x, 0f, move.z - v.z);
+        if (inAir)
+        {
+            change = m_moveDir.magnitude > 0.1f ? change * m_airControl : Vector3.zero;
+        }
+        m_body.linearVelocity = v + change;
     }
 }

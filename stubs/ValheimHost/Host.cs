@@ -28,7 +28,7 @@ namespace ValheimHost
             "Crystal:Material", "BlackCore:Material", "Coins:Material", "SerpentScale:Material", "Flint:Material",
             "SurtlingCore:Material", "Feathers:Material", "Chain:Material", "GreydwarfEye:Material", "DragonTear:Material",
             "Ruby:Material", "JuteRed:Material", "CarrotSeeds:Material", "RoundLog:Material",
-            "TrophySerpent:Trophy", "FishRaw:Consumable", "Fish1:Consumable", "Fish2:Consumable", "SerpentMeat:Consumable",
+            "TrophySerpent:Trophy", "FishRaw:Consumable", "Fish1:Fish", "Fish2:Fish", "SerpentMeat:Consumable",
             "MeadHealthMedium:Consumable", "MeadStaminaMedium:Consumable", "TankardAnniversary:OneHandedWeapon",
             "GrapplingHook:TwoHandedWeapon", "Hammer:Tool", "Hoe:Tool", "Cultivator:Tool", "PickaxeIron:TwoHandedWeapon:Pickaxes",
             "SwordIron:OneHandedWeapon:Swords", "SwordBronze:OneHandedWeapon:Swords", "THSwordKrom:TwoHandedWeapon:Swords",
@@ -93,14 +93,29 @@ namespace ValheimHost
                 }
                 db.m_items.Add(item); scene.m_prefabs.Add(item);
             }
-            // What some vanilla weapons carry: the ammunition's projectiles, the paired weapons' hand rig, the poison mist.
-            foreach (string[] ammo in new[] { new[] { "bow_projectile", "ArrowWood", "ArrowFlint" }, new[] { "arbalest_projectile_bone", "BoltBone", "BoltIron" } })
+            // What some vanilla weapons carry: the ammunition's (and the hook's own) projectiles, the paired weapons' hand rig, the poison mist.
+            foreach (string[] ammo in new[] { new[] { "bow_projectile", "ArrowWood", "ArrowFlint" }, new[] { "arbalest_projectile_bone", "BoltBone", "BoltIron" },
+                new[] { "GrapplingHook_projectile", "GrapplingHook" } })
             {
                 GameObject shot = Prefab(ammo[0]);
                 shot.AddComponent<ZNetView>(); shot.AddComponent<Projectile>();
                 scene.m_prefabs.Add(shot);
                 foreach (string arrow in ammo.Skip(1))
                     db.m_items.First(g => g.name == arrow).GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = shot;
+            }
+            // The ranged weapons as name:ammunition[:draw seconds:reload seconds:shot speed]: bows are drawn, the crossbow and the
+            // hook reloaded, and a weapon shoots only the ammunition of its type.
+            foreach (string row in new[] { "Bow:$ammo_arrows:2.5:0:50", "BowFineWood:$ammo_arrows:2.5:0:50", "CrossbowArbalest:$ammo_bolts:0:3.4:200",
+                "GrapplingHook::0:2:70", "ArrowWood:$ammo_arrows", "ArrowFlint:$ammo_arrows", "BoltBone:$ammo_bolts", "BoltIron:$ammo_bolts" })
+            {
+                string[] cell = row.Split(':');
+                ItemDrop.ItemData.SharedData shared = db.m_items.First(g => g.name == cell[0]).GetComponent<ItemDrop>().m_itemData.m_shared;
+                shared.m_ammoType = cell[1];
+                if (cell.Length < 3) continue;
+                shared.m_attack.m_drawDurationMin = F(cell[2]);
+                shared.m_attack.m_requiresReload = F(cell[3]) > 0f;
+                if (shared.m_attack.m_requiresReload) shared.m_attack.m_reloadTime = F(cell[3]);
+                shared.m_attack.m_projectileVel = F(cell[4]);
             }
             foreach (string name in new[] { "KnifeSkollAndHati", "FistFenrirClaw" })
             {
@@ -135,7 +150,10 @@ namespace ValheimHost
                 go.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 12f); go.AddComponent<ZNetView>(); go.AddComponent<WearNTear>();
                 Ship ship = go.AddComponent<Ship>(); ship.m_body = hull;
                 GameObject helm = new GameObject("rudder"); helm.transform.SetParent(go.transform, false);
-                helm.AddComponent<ShipControlls>().m_ship = ship;
+                ShipControlls controls = helm.AddComponent<ShipControlls>(); controls.m_ship = ship;
+                // The helmsman's place on the deck at the stern.
+                controls.m_attachPoint = new GameObject("attachpoint").transform; controls.m_attachPoint.SetParent(helm.transform, false);
+                controls.m_attachPoint.localPosition = new Vector3(0f, 1f, -4.5f);
                 scene.m_prefabs.Add(go);
             }
             GameObject raven = Prefab("Raven");
@@ -194,6 +212,14 @@ namespace ValheimHost
             spawnList.m_spawners.Add(new SpawnSystem.SpawnData { m_name = "Greydwarf", m_prefab = grey, m_biome = Heightmap.Biome.Meadows, m_spawnInterval = 300f });
             world.AddComponent<SpawnSystem>().m_spawnLists.Add(spawnList);
             new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+            SpawnPlayer();
+            LocalPlayer.GetInventory().AddItem(db.GetItemPrefab("Hammer"), 1);
+            Frames(1);
+        }
+
+        // The local player at the start point, as the game spawns it, again after a death.
+        static void SpawnPlayer()
+        {
             GameObject body = new GameObject("Player");
             body.layer = LayerMask.NameToLayer("character");
             body.AddComponent<Rigidbody>(); body.AddComponent<ZNetView>();
@@ -218,8 +244,23 @@ namespace ValheimHost
             LocalPlayer.SetLocalPlayer();
             LocalPlayer.SetGuardianPower("GP_Eikthyr"); // as after the offering at Eikthyr's stone; the F key starts it
             LocalPlayer.transform.position = new Vector3(0f, ZoneSystem.TerrainHeight(0f, 0f), 0f);
-            LocalPlayer.GetInventory().AddItem(db.GetItemPrefab("Hammer"), 1);
-            Frames(1);
+        }
+
+        // As the game does 10 s after a death, the dead player is removed and spawned anew at the start point with its profile's
+        // ID, name and custom data; what it carried stays behind.
+        static float deadSince = -1f;
+        static void Respawn()
+        {
+            Player dead = LocalPlayer;
+            if (dead == null || !dead.IsDead()) { deadSince = -1f; return; }
+            if (deadSince < 0f) deadSince = Time.time;
+            if (Time.time - deadSince < 10f) return;
+            deadSince = -1f;
+            Object.Destroy(dead.gameObject);
+            SpawnPlayer();
+            LocalPlayer.SetPlayerID(dead.GetPlayerID(), dead.GetPlayerName());
+            foreach (KeyValuePair<string, string> data in dead.m_customData) LocalPlayer.m_customData[data.Key] = data.Value;
+            Debug.Log("Host: the player respawned at the start point");
         }
 
         /// <summary>Leaves the world as the game does on exit: ZNet shuts down, then every object is destroyed.</summary>
@@ -245,7 +286,7 @@ namespace ValheimHost
 
         public static void Frames(int count)
         {
-            for (int i = 0; i < count; i++) StandIn.Frame(FrameSeconds);
+            for (int i = 0; i < count; i++) { StandIn.Frame(FrameSeconds); Respawn(); }
         }
 
         public static void Wait(float seconds) { Frames(Mathf.Max(1, Mathf.RoundToInt(seconds / FrameSeconds))); }
