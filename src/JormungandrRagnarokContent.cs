@@ -165,7 +165,6 @@ internal static class JormungandrRagnarokContent
                 Description = "Während Ragnarok sehnt es sich nach dem Meer",
                 StackSize = 1
             });
-            item.ItemDrop.m_autoPickup = false;
             item.ItemDrop.m_autoDestroy = false;
             if (item.ItemDrop.GetComponent<Floating>() == null)
             {
@@ -174,6 +173,8 @@ internal static class JormungandrRagnarokContent
             item.ItemDrop.gameObject.AddComponent<JormungandrSurfaceLoot>();
             ItemManager.Instance.AddItem(item);
             JormungandrWorldForge.ApplyModelIcon(item.ItemDrop);
+            // Off after ApplyModelIcon, which turns it on, so the seed floats until taken.
+            item.ItemDrop.m_autoPickup = false;
 
             var ship = PrefabManager.Instance.CreateClonedPrefab(Vessel, "VikingShip");
             foreach (var destructible in ship.GetComponentsInChildren<Destructible>(true))

@@ -37,13 +37,15 @@ namespace JormungandrWorldSerpent
             if (item.ItemDrop == null)
                 throw new InvalidOperationException("Valheim-Schuppenmodell fehlt");
             item.ItemDrop.m_itemData.m_shared.m_weight = 5f;
-            // No auto pickup or despawn, so loot floats on the surface until a player collects it.
-            item.ItemDrop.m_autoPickup = false; item.ItemDrop.m_autoDestroy = false;
+            // No auto pickup or despawn, so loot floats on the surface until a player collects it
+            // (auto pickup is turned off after ApplyModelIcon, which turns it on).
+            item.ItemDrop.m_autoDestroy = false;
             if (item.ItemDrop.GetComponent<Floating>() == null) item.ItemDrop.gameObject.AddComponent<Floating>();
             item.ItemDrop.gameObject.AddComponent<JormungandrSurfaceLoot>();
             JormungandrInventoryArt.ScaleModel(item.ItemDrop);
             ItemManager.Instance.AddItem(item);
             JormungandrWorldForge.ApplyModelIcon(item.ItemDrop);
+            item.ItemDrop.m_autoPickup = false;
         }
         readonly JormungandrScaleVein[] veins = new JormungandrScaleVein[Count];
         readonly Mesh[] rocks = new Mesh[5];

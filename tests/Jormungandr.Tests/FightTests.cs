@@ -220,6 +220,7 @@ namespace Jormungandr.Tests
             Assert.False(vein.gameObject.activeSelf);
             ItemDrop ore = Object.FindObjectsOfType<ItemDrop>().Single(d => d.name.StartsWith("Jormungandr_Schlangenerz") && d.GetComponent<Floating>() != null);
             Assert.InRange(ore.m_itemData.m_stack, 2, 4);
+            Assert.False(ore.m_autoPickup);
             Assert.Equal(800f, before - boss.SharedHealth.Current, 1f);
             Assert.Equal(Me.GetMaxHealth() * .95f, Me.GetHealth(), .1f);
         }
