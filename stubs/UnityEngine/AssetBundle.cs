@@ -5,8 +5,10 @@
 //   asset <path> [name=<Root>]              starts a prefab: a root GameObject named after the file name without extension
 //   go <a/b/c> [pos x y z] [rot x y z] [scale x y z] [inactive]   a child under the prefab root by slash path (parents made as needed)
 //   comp <path|.> <Kind> key=value ...      adds a UnityEngine component to the object at the path ("." = root; made as needed), then:
-//       box=sx,sy,sz[@x,y,z][;...]  a box mesh, or several boxes offset by @x,y,z in one mesh (MeshRenderer also gets a MeshFilter;
-//                           SkinnedMeshRenderer and MeshCollider take it as sharedMesh)
+//       box=sx,sy,sz[@x,y,z][:n][;...]  a box mesh, or several boxes offset by @x,y,z in one mesh (MeshRenderer also gets a MeshFilter;
+//                           SkinnedMeshRenderer and MeshCollider take it as sharedMesh); :n makes the box's first corner vertex n
+//                           (its first triangle starts there), its other corners follow the highest such n, and the vertices
+//                           between stay unused at the origin
 //       material=<name>     a shared "Standard" material of that name on a renderer
 //       bones=<p;p;...>     SkinnedMeshRenderer bones by path, bound in the loaded pose, each vertex to its nearest bone; root=<path> the root bone
 //       clips=<c1,c2,...>   Animation states in this order (the bundle's clips of those names, else looping 1 s clips)
@@ -232,15 +234,32 @@ namespace UnityEngine
             {
                 string[] parts = value.Split(';');
                 var combine = new CombineInstance[parts.Length];
+                var first = new int[parts.Length];
                 for (int i = 0; i < parts.Length; i++)
                 {
-                    string[] so = parts[i].Split('@');
+                    string[] box = parts[i].Split(':'), so = box[0].Split('@');
+                    first[i] = box.Length > 1 ? Int(box[1]) : -1;
                     combine[i] = new CombineInstance { mesh = PrimitiveFactory.BoxMesh(Vec(so[0])), transform = Matrix4x4.Translate(so.Length > 1 ? Vec(so[1]) : Vector3.zero) };
                 }
-                if (parts.Length == 1 && combine[0].transform == Matrix4x4.identity) return combine[0].mesh;
+                if (parts.Length == 1 && first[0] < 0 && combine[0].transform == Matrix4x4.identity) return combine[0].mesh;
                 var mesh = new Mesh { name = "Box" };
                 mesh.CombineMeshes(combine, true, true);
-                return mesh;
+                return Array.Exists(first, n => n >= 0) ? Spread(mesh, first) : mesh;
+            }
+
+            // Moves box i's first corner to vertex first[i] (where given) and the other corners after the highest such index.
+            private static Mesh Spread(Mesh mesh, int[] first)
+            {
+                Vector3[] vertices = mesh.vertices;
+                int corners = vertices.Length / first.Length, next = 0;
+                foreach (int n in first) next = Math.Max(next, n + 1);
+                var at = new int[vertices.Length];
+                for (int i = 0; i < at.Length; i++) at[i] = i % corners == 0 && first[i / corners] >= 0 ? first[i / corners] : next++;
+                var moved = new Vector3[next];
+                for (int i = 0; i < at.Length; i++) moved[at[i]] = vertices[i];
+                var spread = new Mesh { name = mesh.name, vertices = moved, triangles = Array.ConvertAll(mesh.triangles, i => at[i]) };
+                spread.RecalculateNormals();
+                return spread;
             }
 
             private static void Box(Component c, Mesh mesh)
