@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Text;
 using JormungandrWorldSerpent;
 using UnityEngine;
 using ValheimHost;
@@ -19,18 +21,19 @@ namespace Jormungandr.Tests
 
         static Lazy<HostRun> Play(params string[] lines) => new Lazy<HostRun>(() => HostRun.With(Settings).Run([.. Serpent, .. lines, "quit"]));
 
-        // Hit once, swim away into the arena, then leave it and hit again.
-        static readonly Lazy<HostRun> Fight = Play("hit Jormungandr_HitTrigger_040 500", "wait 15", "goto -1350 0", "wait 15",
-            "goto -2200 0", "wait 1", "hit Jormungandr_HitTrigger_040 500", "wait 1");
+        // The 16 standing dorsal covers let a fifth of a body hit through (J31): the hits whose loss is read below are five
+        // times that loss. Hit once, swim away into the arena, then leave it and hit again.
+        static readonly Lazy<HostRun> Fight = Play("hit Jormungandr_HitTrigger_040 2500", "wait 15", "goto -1350 0", "wait 15",
+            "goto -2200 0", "wait 1", "hit Jormungandr_HitTrigger_040 2500", "wait 1");
         static readonly Lazy<HostRun> Coil = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Drohhaltung", "click Komplettdemo", "wait 55");
         static readonly Lazy<HostRun> Dive = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Dive", "click Weltenbrecher", "wait 50",
             "key F6", "click Dive", "click Dive-Komplettdemo", "wait 30");
         // Down to rage, then to the last hit points: the eight breaches, then the two crests.
-        static readonly Lazy<HostRun> Finale = Play("hit Jormungandr_HitTrigger_040 53000", "wait 25", "hit Jormungandr_HitTrigger_040 3000",
-            "wait 70", "hit Jormungandr_HitTrigger_040 1000",
-            "hit Jörmungandrs rechtes Stirnhorn 3000", "hit Jörmungandrs linkes Stirnhorn 3000", "wait 1", "hit Jormungandr_HitTrigger_040 1000", "wait 2");
+        static readonly Lazy<HostRun> Finale = Play("hit Jormungandr_HitTrigger_040 265000", "wait 25", "hit Jormungandr_HitTrigger_040 15000",
+            "wait 70", "hit Jormungandr_HitTrigger_040 5000",
+            "hit Jörmungandrs rechtes Stirnhorn 3000", "hit Jörmungandrs linkes Stirnhorn 3000", "wait 1", "hit Jormungandr_HitTrigger_040 5000", "wait 2");
         static readonly Lazy<HostRun> Stagger = Play("hit Jormungandr_HitTrigger_040 500", "wait 2", "hit Jormungandr_HitTrigger_020 4000", "wait 2",
-            "hit Jormungandr_HitTrigger_030 100", "wait 1");
+            "hit Jormungandr_HitTrigger_030 500", "wait 1");
 
         static void Saw(Lazy<HostRun> run, params string[] texts)
         {
@@ -72,7 +75,7 @@ namespace Jormungandr.Tests
         [Fact]
         public void J26_AFullStaggerBarCollapsesTheSerpent()
         {
-            Saw(Stagger, "| BOSS_STAGGER | phase=P1 hold=12", "| HIT_ACCEPT | bone=30 strike=3 damage=100 ");
+            Saw(Stagger, "| BOSS_STAGGER | phase=P1 hold=12", "| HIT_ACCEPT | bone=30 strike=3 damage=500 ");
             Assert.Contains("hpDelta=200 ", Stagger.Value.Output.Split('\n').Single(l => l.Contains("| HIT_ACCEPT | bone=30 ")));
         }
 
@@ -94,7 +97,7 @@ namespace Jormungandr.Tests
         [Fact]
         public void J29_AHitInsideTheArenaCountsAndOneFromOutsideIsRefused()
         {
-            Saw(Fight, "| HIT_ACCEPT | bone=40 strike=1 damage=500", "[Jormungandr/v31.34 HP] 56900/57400", "| ARENA_HIT_REJECT | player=");
+            Saw(Fight, "| HIT_ACCEPT | bone=40 strike=1 damage=2500", "[Jormungandr/v31.34 HP] 56900/57400", "| ARENA_HIT_REJECT | player=");
             Assert.DoesNotContain("[Jormungandr/v31.34 HP] 56400/57400", Fight.Value.Output);
         }
 
@@ -105,6 +108,24 @@ namespace Jormungandr.Tests
             foreach (string age in Coil.Value.Output.Split('\n').Where(l => l.Contains("| FIGHT_HIT |"))
                 .Select(l => l.Substring(l.IndexOf("warningAgeSeconds=") + 18).Trim()))
                 Assert.True(float.Parse(age, System.Globalization.CultureInfo.InvariantCulture) >= 1.2f, age);
+        }
+
+        // 16 of the 51 dorsal covers stand, one of them on bone 21, where HitTrigger_020 sits. Struck by its own name it
+        // breaks; the next body hit is cut by 15 covers, not 16, and the broken cover is saved and broken after a restart.
+        [Fact]
+        public void J31_ABrokenDorsalCoverLetsMoreDamageThroughAndStaysBrokenAfterARestart()
+        {
+            HostRun run = HostRun.With(Settings);
+            string[] bodyHit = { "goto Jormungandr_HitTrigger_020", "hit Jormungandr_HitTrigger_020 500", "wait 1", "quit" };
+            string first = run.Run([.. Serpent, "goto Jormungandr_HitTrigger_020", "hit Rückenstachelhülle 100", .. bodyHit]).Output;
+            string saved = Encoding.UTF8.GetString(Convert.FromBase64String(File.ReadAllText(Path.Combine(run.SaveFolder, "preview_1.txt")).Split('|')[10]));
+            string second = run.Run([.. Serpent, .. bodyHit]).Output;
+            Assert.Contains("| DORSAL_COVER_INIT | active=16 slots=51", first);
+            Assert.Contains("| DORSAL_COVER_LOST | id=d11 active=15", first);
+            Assert.Contains("activeCovers=15 coverMultiplier=0.25", first);
+            Assert.Contains("~ARMOR=v3,d11:0", saved);
+            Assert.Contains("F8: Resumed saved Jormungandr encounter.", second);
+            Assert.Contains("activeCovers=15 coverMultiplier=0.25", second);
         }
 
         [Fact]
@@ -201,7 +222,8 @@ namespace Jormungandr.Tests
             Assert.False(vein.gameObject.activeSelf);
             ItemDrop ore = Object.FindObjectsOfType<ItemDrop>().Single(d => d.name.StartsWith("Jormungandr_Schlangenerz") && d.GetComponent<Floating>() != null);
             Assert.InRange(ore.m_itemData.m_stack, 2, 4);
-            Assert.Equal(800f, before - boss.SharedHealth.Current, 1f);
+            // The serpent's 16 standing dorsal covers let a fifth of it through (J31).
+            Assert.Equal(800f * .2f, before - boss.SharedHealth.Current, 1f);
             Assert.Equal(Me.GetMaxHealth() * .95f, Me.GetHealth(), .1f);
         }
 

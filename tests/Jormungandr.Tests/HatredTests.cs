@@ -60,7 +60,7 @@ namespace Jormungandr.Tests
             foreach (string step in new[] { "FIGHT_RAGE | permanent=true",
                 "HASS_SEQUENCE_START | round=0", "[Center] EIGHT FANGS", "HASS_BARRIER_START | round=0", "HASS_CROWN_WARNING", "ACHTZAEHNE_BARRIER_END",
                 "HASS_SEQUENCE_START | round=1", "[Center] WORLD GRIP", "HASS_WELTENGRIFF_LANDING | state=~HATE166=1,1,0", "HASS_BARRIER_START | round=1",
-                "HASS_SKILL_START | id=Meeresgift", "HASS_BARRIER_START | round=2", "HASS_SKILL_START | id=Haeutung", "HASS_MOLTING",
+                "HASS_SKILL_START | id=Meeresgift", "HASS_BARRIER_START | round=2", "HASS_SKILL_START | id=Haeutung", "HASS_MOLTING | requested=22 actual=22",
                 "HASS_BARRIER_START | round=3", "HASS_SKILL_START | id=LetzterSchlund", "HASS_MAW_WEAKEN | damage=1200 weakening=1",
                 "HASS_MAW_FIRE | weakening=1 orbs=24", "HASS_MAW_OCEAN_SWEEP", "HASS_BARRIER_START | round=4", "BOSS_DEATH",
                 "RAGNAROK_LOOT | item=Jormungandr_HassKopftrophaee", "RAGNAROK_LOOT | item=Schuppen count=50" })
@@ -113,18 +113,18 @@ namespace Jormungandr.Tests
             if (Plugin.Instance.ActiveBoss == null) foreach (string line in new[] { "key F8", "wait 12", "key F8", "wait 20" }) Host.Run(line);
             JormungandrWorldBoss boss = Plugin.Instance.ActiveBoss;
             Assert.NotNull(boss);
-            // The dorsal spike art is missing (DORSAL_COVER_INIT active=0), so one broken cover plate is added by hand: only the
-            // hatred regrows covers at once (Häutung's molting, HASS_MOLTING in J56).
-            var runes = (JormungandrRuneSurfaces)typeof(JormungandrWorldBoss).GetField("runeSurfaces", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(boss);
-            JormungandrBreakableArmor plate = runes.AddDorsalCover("d0", boss.transform, new Mesh());
+            // 16 of the serpent's 51 dorsal covers stand (DORSAL_COVER_INIT): only the hatred regrows the broken ones at once,
+            // 22 at a time (Häutung's molting, HASS_MOLTING in J56).
+            JormungandrBreakableArmor[] covers = boss.GetComponentsInChildren<JormungandrBreakableArmor>(true);
+            int intact = covers.Count(c => c.Intact);
             Assert.Equal(0, boss.RegrowHatredCovers(22));
             Host.Run("give Jormungandr_Sturmhorn 1");
             Host.Run("use Jormungandr_Sturmhorn");
             Host.Wait(1f);
             Assert.True(boss.Emotes.SeaHatred);
             Assert.Equal(1.75f, JormungandrCombatClock.Rate);
-            Assert.Equal(1, boss.RegrowHatredCovers(22));
-            Assert.True(plate.Intact);
+            Assert.Equal(22, boss.RegrowHatredCovers(22));
+            Assert.Equal(intact + 22, covers.Count(c => c.Intact));
             Assert.Contains(boss.GetComponentsInChildren<SkinnedMeshRenderer>(true).SelectMany(r => r.sharedMaterials),
                 m => m && m.name.StartsWith("Jorm146_HatredHide_JOR_v30_"));
             var frame = (Texture2D)typeof(JormungandrCombatController).GetField("hateFrame", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
