@@ -158,9 +158,9 @@ namespace ValheimHost
             }
             GameObject raven = Prefab("Raven");
             raven.AddComponent<Raven>(); scene.m_prefabs.Add(raven);
-            // A forest monster and a carrot sprout: what the relics act on (enemies, plants).
+            // A forest monster (its capsule stands on its feet, as the player's) and a carrot sprout: what the relics act on (enemies, plants).
             GameObject grey = Prefab("Greydwarf");
-            grey.AddComponent<Rigidbody>(); grey.AddComponent<CapsuleCollider>(); grey.AddComponent<ZNetView>();
+            grey.AddComponent<Rigidbody>(); grey.AddComponent<CapsuleCollider>().center = Vector3.up; grey.AddComponent<ZNetView>();
             Humanoid greydwarf = grey.AddComponent<Humanoid>(); greydwarf.m_name = "$enemy_greydwarf"; greydwarf.m_faction = Character.Faction.ForestMonsters;
             // It hears within 20 m and sees within 30 m, so one spawned far off leaves the player be; its blow is the game's creature
             // attack, an item it strikes with unarmed.

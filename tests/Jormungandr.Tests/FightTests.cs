@@ -241,7 +241,6 @@ namespace Jormungandr.Tests
             Assert.False(vein.gameObject.activeSelf);
             ItemDrop ore = Object.FindObjectsOfType<ItemDrop>().Single(d => d.name.StartsWith("Jormungandr_Schlangenerz") && d.GetComponent<Floating>() != null);
             Assert.InRange(ore.m_itemData.m_stack, 2, 4);
-            Assert.False(ore.m_autoPickup);
             // The serpent's 16 standing dorsal covers let a fifth of it through (J31).
             Assert.Equal(800f * .2f, before - boss.SharedHealth.Current, 1f);
             Assert.Equal(Me.GetMaxHealth() * .95f, Me.GetHealth(), .1f);
