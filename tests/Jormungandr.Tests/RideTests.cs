@@ -365,7 +365,8 @@ namespace Jormungandr.Tests
         {
             HostRun run = Run([.. Serpent, "wait 10"]);
             Assert.True(run.Logged("| PEACE_START | skill="), run.Output);
-            Assert.True(run.Logged("| COMBAT_ACTION_START | id=Peace_"), run.Output);
+            // The passive look-around plays the calm rearing pose; the other idle moves have their own Peace_ actions.
+            Assert.Matches(@"\| COMBAT_ACTION_START \| id=(Peace_|Test_Aufbaeumen_Ruhig)", run.Output);
         }
 
         [Fact]
