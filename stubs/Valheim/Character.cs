@@ -35,7 +35,6 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     protected float m_maxAirAltitude = -10000f;
     protected bool m_groundContact;
     protected Collider m_lastGroundCollider;
-    protected Rigidbody m_lastGroundBody;
     protected Vector3 m_moveDir = Vector3.zero;
     protected Vector3 m_lookDir = Vector3.forward;
     protected bool m_run;
@@ -416,14 +415,12 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         float ground = ZoneSystem.instance ? ZoneSystem.instance.GetGroundHeight(p) : float.MinValue;
         bool contact = p.y <= ground + 0.1f;
         m_lastGroundCollider = null;
-        m_lastGroundBody = null;
         foreach (RaycastHit hit in Physics.RaycastAll(p + Vector3.up * 0.5f, Vector3.down, 0.65f))
         {
             if (hit.collider && !hit.collider.isTrigger && hit.collider.gameObject.layer != Physics.WaterLayer && !hit.collider.transform.IsChildOf(transform))
             {
                 contact = true;
                 m_lastGroundCollider = hit.collider;
-                m_lastGroundBody = hit.collider.attachedRigidbody;
                 break;
             }
         }
@@ -514,9 +511,10 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
         Vector3 v = m_body.linearVelocity;
         Vector3 move = m_moveDir * speed;
-        if (m_groundContact && m_lastGroundBody)
+        Rigidbody deck = m_groundContact && m_lastGroundCollider ? m_lastGroundCollider.attachedRigidbody : null;
+        if (deck)
         {
-            move += m_lastGroundBody.linearVelocity;
+            move += deck.linearVelocity;
         }
         Vector3 change = new Vector3(move.x - v.x, 0f, move.z - v.z);
         if (inAir)

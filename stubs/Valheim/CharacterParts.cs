@@ -87,8 +87,6 @@ public partial class VisEquipment : MonoBehaviour
         return string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode();
     }
 
-    public Transform m_leftHand;
-    public Transform m_rightHand;
     private GameObject m_leftItemInstance;
     private GameObject m_rightItemInstance;
 
@@ -97,7 +95,7 @@ public partial class VisEquipment : MonoBehaviour
         m_leftItem = name;
         if (m_currentLeftItemHash == Hash(name)) return;
         m_currentLeftItemHash = Hash(name);
-        m_leftItemInstance = AttachItem(m_leftItemInstance, name, m_leftHand);
+        m_leftItemInstance = AttachItem(m_leftItemInstance, name);
     }
 
     public void SetRightItem(string name)
@@ -105,17 +103,17 @@ public partial class VisEquipment : MonoBehaviour
         m_rightItem = name;
         if (m_currentRightItemHash == Hash(name)) return;
         m_currentRightItemHash = Hash(name);
-        m_rightItemInstance = AttachItem(m_rightItemInstance, name, m_rightHand);
+        m_rightItemInstance = AttachItem(m_rightItemInstance, name);
     }
 
-    // As the game does for a hand item: the old one goes, a copy of the item's "attach" child is put on the hand (here on
-    // the body where the rig has no hand) with its colliders off.
-    private GameObject AttachItem(GameObject old, string name, Transform joint)
+    // As the game does for a hand item: the old one goes, a copy of the item's "attach" child is put on the body (the rig
+    // has no hands) with its colliders off.
+    private GameObject AttachItem(GameObject old, string name)
     {
         if (old) Destroy(old);
         Transform attach = ObjectDB.instance?.GetItemPrefab(name)?.transform.Find("attach");
         if (!attach) return null;
-        GameObject instance = Instantiate(attach.gameObject, joint ? joint : transform, false);
+        GameObject instance = Instantiate(attach.gameObject, transform, false);
         foreach (Collider collider in instance.GetComponentsInChildren<Collider>()) collider.enabled = false;
         return instance;
     }
