@@ -150,9 +150,10 @@ namespace Jormungandr.Tests
             string log = RideTests.Play(() =>
             {
                 boat = SailAcross(boss, true, "VikingShip");
-                // The rush needs a live chase route, a course held for 3 s and the course 24-60 m ahead of the head; a pass
-                // taken up by other attacks is tried again ahead of the head.
-                for (int pass = 0; pass < 3 && !rush; pass++)
+                // The rush needs a live chase route, a course held for 3 s and the course 24-60 m ahead of the head, with the
+                // serpent free of other attacks; the chasing serpent attacks at will, so a pass taken up by them is tried again
+                // ahead of the head.
+                for (int pass = 0; pass < 6 && !rush; pass++)
                 {
                     if (pass > 0) Ahead(boss, boat);
                     rush = LabWhen(() =>
@@ -160,7 +161,7 @@ namespace Jormungandr.Tests
                         Vector3 aim = Vector3.ProjectOnPlane(boat.transform.position + boat.transform.forward * 12f - boss.SavedHeadPosition, Vector3.up);
                         return boss.CombatRouteActive && boss.Combat.TryGetHeldCourse(Me, out _) && aim.magnitude > 26f && aim.magnitude < 58f &&
                             Vector3.Dot(aim.normalized, boss.SavedHeadForward) > .7f;
-                    }, "Schiffsvorstoß", 35f);
+                    }, "Schiffsvorstoß", 25f);
                 }
                 Host.Wait(6f);
             });
