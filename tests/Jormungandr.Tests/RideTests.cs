@@ -70,13 +70,17 @@ namespace Jormungandr.Tests
         internal static void Drop(Player p, Vector3 point) { p.transform.position = point + Vector3.up * 1.5f; Host.Wait(2f); }
 
         // Seated, the serpent skips the sun roll; one already running would throw the player off, so it is stopped as in BackUp.
+        // A player who did not sit down steps onto the seat again and presses E once more.
         static void SitOnHead(JormungandrWorldBoss boss, Player p) => System.Console.Write(BackUp(boss, () =>
         {
-            boss.TryHeadDeck(-2.8f, out Vector3 seat, out _, out _);
-            p.transform.position = seat + Vector3.up * .2f;
-            Host.Wait(1f);
-            Host.Run("key E");
-            Host.Wait(1f);
+            for (int i = 0; i < 3 && !boss.RiderDebug.HasFixedHeadSeat(p); i++)
+            {
+                boss.TryHeadDeck(-2.8f, out Vector3 seat, out _, out _);
+                p.transform.position = seat + Vector3.up * .2f;
+                Host.Wait(1f);
+                Host.Run("key E");
+                Host.Wait(1f);
+            }
         }));
 
         // The boat from the spawn cheat, 2 m ahead of the swimmer; E at its stern boards it at the helm.
@@ -224,7 +228,7 @@ namespace Jormungandr.Tests
                 for (int i = 0; i < 24; i++)
                 {
                     Host.Wait(10f);
-                    Assert.True(p.InEmote() && boss.RiderDebug.HasFixedHeadSeat(p) && !boss.Aggro, "seated after " + (i + 1) * 10 + " s");
+                    Assert.True(p.InEmote() && boss.RiderDebug.HasFixedHeadSeat(p) && !boss.Aggro, "seated after " + (i + 1) * 10 + " s: emote=" + p.InEmote() + " seat=" + boss.RiderDebug.HasFixedHeadSeat(p) + " aggro=" + boss.Aggro);
                 }
                 for (int i = 0; i < 20 && !p.GetInventory().GetAllItems().Any(it => it.m_dropPrefab?.name == "Jormungandr_Schuppe"); i++)
                 {
