@@ -228,7 +228,8 @@ namespace Jormungandr.Tests
                 for (int i = 0; i < 24; i++)
                 {
                     Host.Wait(10f);
-                    Assert.True(p.InEmote() && boss.RiderDebug.HasFixedHeadSeat(p) && !boss.Aggro, "seated after " + (i + 1) * 10 + " s: emote=" + p.InEmote() + " seat=" + boss.RiderDebug.HasFixedHeadSeat(p) + " aggro=" + boss.Aggro);
+                    bool emote = p.InEmote(), seat = boss.RiderDebug.HasFixedHeadSeat(p), aggro = boss.Aggro;
+                    Assert.True(emote && seat && !aggro, "seated after " + (i + 1) * 10 + " s: emote=" + emote + " seat=" + seat + " aggro=" + aggro);
                 }
                 for (int i = 0; i < 20 && !p.GetInventory().GetAllItems().Any(it => it.m_dropPrefab?.name == "Jormungandr_Schuppe"); i++)
                 {
