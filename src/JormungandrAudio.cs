@@ -653,8 +653,9 @@ namespace JormungandrWorldSerpent
                 }
                 else
                 {
-                    // The aftermath tone plays once, when a storm that was seen has ended.
-                    if (storm != null) { Play("aftermath_tone", Vector3.zero, 0.5f); storm = null; previousAge = -1000f; }
+                    // The aftermath tone plays once, when a storm that was seen has ended, even when
+                    // the storm has already destroyed its own object.
+                    if ((object)storm != null) { Play("aftermath_tone", Vector3.zero, 0.5f); storm = null; previousAge = -1000f; }
                     JormungandrWorldBoss boss = Plugin.Instance != null ? Plugin.Instance.ActiveBoss : null;
                     if (boss != null && boss.Ready)
                     {

@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using JormungandrWorldSerpent;
+using UnityEngine;
+using ValheimHost;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace Jormungandr.Tests
 {
@@ -67,6 +70,29 @@ namespace Jormungandr.Tests
             string config = File.ReadAllText(run.ConfigFile);
             foreach (string key in new[] { "EffectsVolume", "HornVolume", "MusicVolume", "AmbienceVolume", "UseAlternateBossTrack" })
                 Assert.Contains(key + " = ", config);
+        }
+    }
+
+    // The storm's soundscape read in the shared in-process world (J89).
+    [Collection("in-process world")]
+    public class AudioStateTests
+    {
+        // A storm started and moved to its last seconds as the F6 buttons do: it ends and destroys itself, and the
+        // aftermath tone still sounds once.
+        [Fact]
+        public void J89_TheAftermathTonePlaysOnceTheStormHasEnded()
+        {
+            JormungandrRagnarok.DebugBegin(false);
+            Host.Wait(1f);
+            JormungandrRagnarok.Active.DebugSeek(713f);
+            AudioSource tone = null;
+            for (int frame = 0; frame < 750 && tone == null; frame++)
+            {
+                Host.Frames(1);
+                tone = Object.FindObjectsOfType<AudioSource>().FirstOrDefault(s => s.name == "Jorm sound aftermath_tone");
+            }
+            Assert.Null(JormungandrRagnarok.Active);
+            Assert.NotNull(tone);
         }
     }
 }

@@ -70,6 +70,9 @@ namespace Jormungandr.Tests
                 at = next;
             }
             Assert.True(run.Logged("HASS_CROWN_IMPACT"), o);
+            // The skills' notices read in the English game.
+            foreach (string notice in new[] { "Wound Wrath", "Sea Venom", "Molting", "The Last Maw" })
+                Assert.True(run.Logged("[Center] " + notice + "\n"), notice + "\n" + o);
         }
 
         [Fact]
