@@ -130,6 +130,12 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         return m_eye ? m_eye.position : transform.position + Vector3.up * 1.6f;
     }
 
+    // Where it looks: along its heading; a player's mouse look tilts it.
+    public virtual Vector3 GetLookDir()
+    {
+        return transform.forward;
+    }
+
     public float GetHealth()
     {
         if (m_currentHealth < 0f)

@@ -352,7 +352,7 @@ public partial class GameCamera : MonoBehaviour
         Transform view = GetComponent<Camera>() ? transform : Camera.main ? Camera.main.transform : null;
         if (player && view)
         {
-            view.rotation = player.transform.rotation;
+            view.rotation = Quaternion.LookRotation(player.GetLookDir(), player.transform.up);
             view.position = player.GetEyePoint() - view.forward * m_distance;
         }
     }

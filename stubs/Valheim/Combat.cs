@@ -25,6 +25,7 @@ public partial class Attack
     public float m_attackRange = 1.5f;
     public float m_attackHeight = 0.6f;
     public float m_attackAngle = 90f;
+    public float m_maxYAngle = 45f;
     public float m_attackDuration = 0.6f;
     public float m_attackHitTime = 0.3f;
     public GameObject m_attackProjectile;
@@ -174,13 +175,17 @@ public partial class Attack
         return damage;
     }
 
-    // Hits the nearest creature or destructible thing in front of the attacker within reach.
+    // Hits the nearest creature or destructible thing in front of the attacker within reach, along its look tilted by
+    // at most m_maxYAngle.
     private void DoMeleeAttack()
     {
         Transform t = m_character.transform;
         Vector3 origin = t.position + Vector3.up * m_attackHeight;
+        Vector3 look = m_character.GetLookDir();
+        float tilt = Vector3.Angle(t.forward, look);
+        Vector3 dir = tilt > m_maxYAngle ? Vector3.Slerp(t.forward, look, m_maxYAngle / tilt) : look;
         HitData hit = MakeHit();
-        hit.m_dir = t.forward;
+        hit.m_dir = dir;
         IDestructible target = null;
         float best = m_attackRange + 0.5f;
         foreach (Character c in Character.GetAllCharacters())
@@ -200,7 +205,7 @@ public partial class Attack
         }
         if (target == null)
         {
-            foreach (RaycastHit ray in Physics.RaycastAll(origin, t.forward, m_attackRange))
+            foreach (RaycastHit ray in Physics.RaycastAll(origin, dir, m_attackRange))
             {
                 IDestructible d = ray.collider ? ray.collider.GetComponentInParent<IDestructible>() : null;
                 if (d != null && !(d is Character c && c == m_character) && ray.distance < best)

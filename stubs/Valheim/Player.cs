@@ -80,6 +80,7 @@ public partial class Player : Humanoid
     private ShipControlls m_shipControl;
     private Vector3 m_detachOffset = Vector3.zero;
     private GameObject m_hovering;
+    private float m_lookPitch;
     private CraftingStation m_currentStation;
     private Skills m_skills;
     private bool m_godMode;
@@ -600,6 +601,18 @@ public partial class Player : Humanoid
     public GameObject GetHoverObject()
     {
         return m_hovering;
+    }
+
+    // The mouse look: x turns the player, y tilts the look up or down (to almost straight up or down).
+    public void SetMouseLook(Vector2 mouseLook)
+    {
+        transform.rotation = Quaternion.Euler(0f, mouseLook.x, 0f) * transform.rotation;
+        m_lookPitch = Mathf.Clamp(m_lookPitch - mouseLook.y, -89f, 89f);
+    }
+
+    public override Vector3 GetLookDir()
+    {
+        return transform.rotation * Quaternion.Euler(m_lookPitch, 0f, 0f) * Vector3.forward;
     }
 
     // What the player looks at within reach: the nearest collider ahead that belongs to something hoverable.

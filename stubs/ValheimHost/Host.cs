@@ -332,17 +332,18 @@ namespace ValheimHost
                     p.TeleportTo(new Vector3(x, Mathf.Max(ZoneSystem.TerrainHeight(x, z), ZoneSystem.WaterLevel), z), p.transform.rotation, true);
                     Frames(1); break;
                 case "face":
-                    // Turns the player toward a point or the nearest object of that name, as the mouse look does; the camera follows.
-                    Vector3 at = Vector3.zero;
+                    // Turns the player toward a point (looking level) or the nearest object of that name (looking up or down at
+                    // its middle), as the mouse look does; the camera follows.
+                    Vector3 at = p.GetEyePoint();
                     if (args.Length != 2 || !float.TryParse(args[0], NumberStyles.Float, I, out at.x) || !float.TryParse(args[1], NumberStyles.Float, I, out at.z))
                     {
                         GameObject faced = Nearest(rest, p.transform.position);
                         if (faced == null) { Debug.LogWarning("Host: nothing named " + rest); break; }
                         at = faced.GetComponent<Collider>()?.bounds.center ?? faced.transform.position;
                     }
-                    Vector3 look = at - p.transform.position;
-                    look.y = 0f;
-                    if (look.sqrMagnitude > .0001f) p.transform.rotation = Quaternion.LookRotation(look);
+                    Vector3 look = at - p.GetEyePoint(), level = new Vector3(look.x, 0f, look.z);
+                    if (level.sqrMagnitude > .0001f) p.transform.rotation = Quaternion.LookRotation(level);
+                    p.SetMouseLook(new Vector2(0f, -Vector3.SignedAngle(p.GetLookDir(), look, p.transform.right)));
                     Frames(1); break;
                 case "give":
                     GameObject prefab = ObjectDB.instance.GetItemPrefab(args[0]);

@@ -213,6 +213,43 @@ namespace Jormungandr.Tests
             Assert.True(boss.SharedHealth.Current < serpent);
         }
 
+        // A rider on the back beside a lit Resource scale (the highest one) looks down at it and swings, then shoots at it: the
+        // swing's hit comes from inside the attack and the arrow's from the shot, so the rune refunds stamina for both.
+        [Fact]
+        public void J31_ALitResourceRuneRefundsStaminaForARealSwingAndArrow()
+        {
+            HostileSerpent();
+            Plugin.Instance.Config.Bind("Diagnostics", "AllowDiagnosticCapture", false).Value = true;
+            Plugin.Instance.Config.Bind("Diagnostics", "EnableDeepLogging", false).Value = true;
+            Host.Run("give JRM_Bogen 1");
+            Equip("JRM_Einhandschwert");
+            JormungandrBoneHitbox rune = null;
+            for (int i = 0; i < 40 && rune == null; i++)
+            {
+                rune = Object.FindObjectsOfType<JormungandrBoneHitbox>().Where(h => h.Rune == JormRune.Resource).OrderByDescending(h => h.transform.position.y).FirstOrDefault();
+                if (rune == null) Host.Wait(1f);
+            }
+            Assert.NotNull(rune);
+            string log = RideTests.Play(() =>
+            {
+                Me.transform.position = rune.transform.position;
+                Host.Run("onto " + rune.name);
+                Host.Wait(1f);
+                Host.Run("face " + rune.name);
+                Host.Run("hold Mouse0 1");
+                Host.Run("use JRM_Bogen");
+                Host.Run("face " + rune.name);
+                Host.Run("hold Mouse0 3");
+                Host.Wait(1f);
+            });
+            // Back at sea, looking level again as the other tests of this world expect.
+            Host.Run("goto -1100 0");
+            Host.Run("face -1200 0");
+            string hits = string.Join("\n", log.Split('\n').Where(l => l.Contains("RUNE") || l.Contains("HIT_") || l.Contains("RIDER_")));
+            Assert.True(log.Contains("| RUNE_MELEE |"), hits);
+            Assert.True(log.Contains("| RUNE_BOW |"), hits);
+        }
+
         [Fact]
         public void J32_AnArrowBurstsTheZornbeuleForFixedDamage()
         {
