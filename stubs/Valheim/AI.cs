@@ -85,6 +85,8 @@ public partial class BaseAI : MonoBehaviour
         Vector3 to = point - transform.position;
         to.y = 0f;
         m_character.SetMoveDir(to.magnitude > 0.5f ? to.normalized : Vector3.zero);
+        m_character.SetRun(run);
+        m_character.SetWalk(!run);
         if (to.sqrMagnitude > 0.01f)
         {
             transform.rotation = Quaternion.LookRotation(to);

@@ -38,6 +38,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     protected Vector3 m_moveDir = Vector3.zero;
     protected Vector3 m_lookDir = Vector3.forward;
     protected bool m_run;
+    protected bool m_walk;
     protected bool m_crouchToggled;
     protected bool m_dead;
     private float m_currentHealth = -1f;
@@ -391,6 +392,16 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         m_moveDir = dir;
     }
 
+    public void SetRun(bool run)
+    {
+        m_run = run;
+    }
+
+    public void SetWalk(bool walk)
+    {
+        m_walk = walk;
+    }
+
     public void Stagger(Vector3 forceDirection)
     {
         m_zanim?.SetTrigger("stagger");
@@ -491,7 +502,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
 
     private void UpdateWalking(float dt)
     {
-        float speed = m_crouchToggled ? m_crouchSpeed : m_run ? m_runSpeed : m_speed;
+        float speed = m_crouchToggled ? m_crouchSpeed : m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed;
         m_seman?.ModifySpeed(speed, ref speed);
         ApplyMove(speed, !m_groundContact);
         if (m_body)
