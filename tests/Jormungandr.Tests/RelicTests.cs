@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using JormungandrWorldSerpent;
 using UnityEngine;
 using ValheimHost;
@@ -41,9 +42,10 @@ namespace Jormungandr.Tests
         [Fact]
         public void J62_TheEyeWaveFindsTheGreydwarfAndHomeBindsThenCallsBack()
         {
-            HostRun run = Play("console spawn Greydwarf", Give("Eye", "Home"), "use Jormungandr_Relic_Eye", "use Jormungandr_Relic_Home",
+            HostRun run = Play("console spawn Greydwarf", Give("Eye", "Home"), "use Jormungandr_Relic_Eye", "screen", "use Jormungandr_Relic_Home",
                 "goto 60 60", "wait 1", "use Jormungandr_Relic_Home", "wait 1");
             Assert.True(run.Logged("RELIC_EYE_WAVE begin"), run.Output);
+            Assert.Matches("\n  Greydwarf · [0-9]+ m\n", run.Output);
             Assert.True(run.Logged("[Center] Return point bound."), run.Output);
             Assert.True(run.Logged("RELIC_HOME_TELEPORT_REQUEST world=1"), run.Output);
             Assert.True(run.Logged("RELIC_USE Jormungandr_Relic_Home cooldown=600"), run.Output);
@@ -52,13 +54,18 @@ namespace Jormungandr.Tests
         [Fact]
         public void J63_SilenceCrownBarrierAndSlowActOnTheGreydwarf()
         {
-            // Once the silence is over the Greydwarf strikes into the barrier; the crown then holds off the natural spawn due at 300 s.
-            HostRun run = Play("console spawn Greydwarf", Give("Silence", "Crown", "Barrier", "Slow"), "use Jormungandr_Relic_Silence",
-                "use Jormungandr_Relic_Crown", "use Jormungandr_Relic_Barrier", "use Jormungandr_Relic_Slow", "wait 40", "hit Greydwarf 100", "wait 270");
+            // The player steps 18 m away; the Slow relic is used just before the silence ends, so the Greydwarf then comes on at 40 %
+            // of its 7 m/s run, about 5.6 m in 2 s (read from the Eye's labels), and strikes into the barrier; the crown then holds
+            // off the natural spawn due at 300 s.
+            HostRun run = Play("console spawn Greydwarf", Give("Silence", "Crown", "Barrier", "Slow", "Eye"), "use Jormungandr_Relic_Silence",
+                "use Jormungandr_Relic_Crown", "use Jormungandr_Relic_Barrier", "goto 0 -16", "wait 28", "use Jormungandr_Relic_Slow",
+                "use Jormungandr_Relic_Eye", "wait 4", "screen", "wait 2", "screen", "wait 6", "hit Greydwarf 100", "wait 270");
             Assert.True(run.Logged("RELIC_HEART_TARGET_CLEARED count=1"), run.Output);
             Assert.True(run.Logged("RELIC_PEACE_BEGIN crown duration=600 radius=100"), run.Output);
             Assert.True(run.Logged("RELIC_BARRIER_ACTIVE pool=300"), run.Output);
             Assert.True(run.Logged("RELIC_SLOW_APPLIED targets=1 duration=20 radius=25 factor=0.4"), run.Output);
+            int[] apart = Regex.Matches(run.Output, "\n  Greydwarf · ([0-9]+) m\n").Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+            Assert.True(apart.Length == 2 && apart[0] - apart[1] >= 5 && apart[0] - apart[1] <= 6, string.Join(" → ", apart) + "\n" + run.Output);
             Assert.True(run.Logged("RELIC_BARRIER_ABSORB raw=10 left=290"), run.Output);
             Assert.Matches("RELIC_CROWN_END reason=[a-z ]+ blocked=[1-9]", run.Output);
         }
@@ -66,10 +73,13 @@ namespace Jormungandr.Tests
         [Fact]
         public void J64_TheSeedGrowsTheCarrotSproutButNotAnEmptyField()
         {
-            HostRun run = Play(Give("Seed"), "use Jormungandr_Relic_Seed", "console spawn sapling_carrot", "wait 1", "use Jormungandr_Relic_Seed");
+            // Then Eikthyr's power, started with F, is refused while it cools down, as the Time relic's job meets it.
+            HostRun run = Play(Give("Seed"), "use Jormungandr_Relic_Seed", "console spawn sapling_carrot", "wait 1", "use Jormungandr_Relic_Seed",
+                "key F", "key F");
             Assert.True(run.Logged("[Center] No healthy plants in range."), run.Output);
             Assert.True(run.Logged("RELIC_SEED_GROWN sapling_carrot(Clone) -> Pickable_Carrot(Clone)"), run.Output);
             Assert.Equal(1, Count(run, "RELIC_USE Jormungandr_Relic_Seed cooldown=900"));
+            Assert.True(run.Logged("[Center] Power not ready"), run.Output);
         }
     }
 
