@@ -224,7 +224,8 @@ namespace ValheimHost
             body.layer = LayerMask.NameToLayer("character");
             body.AddComponent<Rigidbody>(); body.AddComponent<ZNetView>();
             CapsuleCollider capsule = body.AddComponent<CapsuleCollider>(); capsule.height = 1.8f; capsule.radius = .4f; capsule.center = Vector3.up * .9f;
-            // The player's model: a skinned body on the game's rig, Visual/Armature/Hips/Spine/Spine1/Spine2/Neck/Head.
+            // The player's model: a skinned body on the game's rig, Visual/Armature/Hips/Spine/Spine1/Spine2/Neck/Head, with the
+            // LeftShoulder on Spine2.
             Transform bone = new GameObject("Visual").transform, visual = bone;
             bone.SetParent(body.transform, false);
             var rig = new List<Transform>();
@@ -235,6 +236,9 @@ namespace ValheimHost
                 if (name != "Armature") rig.Add(next);
                 bone = next;
             }
+            Transform shoulder = new GameObject("LeftShoulder").transform;
+            shoulder.SetParent(rig[3], false); shoulder.localPosition = new Vector3(-.1f, .1f, 0f);
+            rig.Add(shoulder);
             SkinnedMeshRenderer skin = new GameObject("body").AddComponent<SkinnedMeshRenderer>();
             skin.transform.SetParent(visual, false);
             skin.rootBone = rig[0]; skin.bones = rig.ToArray();

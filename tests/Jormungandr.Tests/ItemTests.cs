@@ -69,7 +69,8 @@ namespace Jormungandr.Tests
             foreach (string effect in new[] { "JRM_Ruestung_3", "JRM_Set_2", "JRM_Set_3", "JRM_Set_4" })
                 Assert.True(run.Logged("SEMan: + " + effect), run.Output);
             Assert.True(run.Logged("Rüstungsanprobe: 4 gebundene Meshes."), run.Output);
-            Assert.Matches("EQUIPMENT_BOUND_GLOW_READY armor=True hate=False nodes=[1-9]", run.Output);
+            // A node on each piece's bone (Head, Spine2, Hips, LeftShoulder), and the cape's second at its clasp.
+            Assert.True(run.Logged("EQUIPMENT_BOUND_GLOW_READY armor=True hate=False nodes=5"), run.Output);
         }
 
         [Fact]
