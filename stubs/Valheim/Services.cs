@@ -31,7 +31,33 @@ public partial class ZInput
 public partial class Localization
 {
     private static Localization m_instance;
-    private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
+    // The game's English words for the vanilla keys the host's prefabs carry and for the game's message the relics meet.
+    private static readonly Dictionary<string, string> s_vanillaWords = new Dictionary<string, string>
+    {
+        { "enemy_greydwarf", "Greydwarf" }, { "hud_powernotready", "Power not ready" },
+        { "item_wood", "Wood" }, { "item_finewood", "Fine wood" }, { "item_stone", "Stone" }, { "item_resin", "Resin" }, { "item_coal", "Coal" },
+        { "item_bronze", "Bronze" }, { "item_iron", "Iron" }, { "item_copper", "Copper" }, { "item_copperore", "Copper ore" },
+        { "item_bonefragments", "Bone fragments" }, { "item_leatherscraps", "Leather scraps" }, { "item_linenthread", "Linen thread" },
+        { "item_eitr", "Refined eitr" }, { "item_softtissue", "Soft tissue" }, { "item_amberpearl", "Amber pearl" }, { "item_amber", "Amber" },
+        { "item_crystal", "Crystal" }, { "item_blackcore", "Black core" }, { "item_coins", "Coins" }, { "item_serpentscale", "Serpent scale" },
+        { "item_flint", "Flint" }, { "item_surtlingcore", "Surtling core" }, { "item_feathers", "Feathers" }, { "item_chain", "Chain" },
+        { "item_greydwarfeye", "Greydwarf eye" }, { "item_dragontear", "Dragon tear" }, { "item_ruby", "Ruby" }, { "item_jutered", "Red jute" },
+        { "item_carrotseeds", "Carrot seeds" }, { "item_roundlog", "Core wood" }, { "item_trophyserpent", "Serpent trophy" },
+        { "item_fishraw", "Raw fish" }, { "item_fish1", "Perch" }, { "item_fish2", "Pike" }, { "item_serpentmeat", "Raw serpent meat" },
+        { "item_meadhealthmedium", "Medium healing mead" }, { "item_meadstaminamedium", "Medium stamina mead" }, { "item_hammer", "Hammer" },
+        { "item_hoe", "Hoe" }, { "item_cultivator", "Cultivator" }, { "item_pickaxeiron", "Iron pickaxe" }, { "item_swordiron", "Iron sword" },
+        { "item_swordbronze", "Bronze sword" }, { "item_thswordkrom", "Krom" }, { "item_knifeskollandhati", "Skoll and Hati" },
+        { "item_axeiron", "Iron axe" }, { "item_axebronze", "Bronze axe" }, { "item_battleaxe", "Battleaxe" }, { "item_maceiron", "Iron mace" },
+        { "item_sledgeiron", "Iron sledge" }, { "item_spearbronze", "Bronze spear" }, { "item_atgeiriron", "Iron atgeir" }, { "item_bow", "Crude bow" },
+        { "item_bowfinewood", "Finewood bow" }, { "item_crossbowarbalest", "Arbalest" }, { "item_fistfenrirclaw", "Flesh rippers" },
+        { "item_stafffireball", "Staff of embers" }, { "item_stafflightning", "Dundr" }, { "item_shieldbanded", "Banded shield" },
+        { "item_shieldirontower", "Iron tower shield" }, { "item_arrowwood", "Wood arrow" }, { "item_arrowflint", "Flint arrow" },
+        { "item_boltbone", "Bone bolt" }, { "item_boltiron", "Iron bolt" }, { "item_helmetiron", "Iron helmet" },
+        { "item_armorironchest", "Iron scale mail" }, { "item_armorironlegs", "Iron greaves" }, { "item_capewolf", "Wolf fur cape" },
+        { "piece_workbench", "Workbench" }, { "piece_forge", "Forge" }, { "piece_stone_floor", "Stone floor" }, { "piece_table", "Table" },
+        { "piece_chest_wood", "Chest" }, { "piece_rug_deer", "Deer rug" }, { "piece_throne01", "Raven throne" }
+    };
+    private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>(s_vanillaWords);
     private string m_language = PlayerPrefs.GetString("language", "English");
     public static Localization instance => m_instance ?? (m_instance = new Localization());
 
