@@ -318,7 +318,8 @@ namespace ValheimHost
                     p.TeleportTo(new Vector3(top.center.x, top.max.y + .5f, top.center.z), p.transform.rotation, true);
                     Frames(1); break;
                 case "goto":
-                    // `goto NAME [SHORT]` goes to the nearest object of that name (it may hold spaces), stopping SHORT metres before it.
+                    // `goto NAME [SHORT]` goes to the nearest object of that name (it may hold spaces), stopping SHORT metres before it, or
+                    // stays if the player is already nearer.
                     Vector3 to = new Vector3(0f, 0f, 0f);
                     if (float.TryParse(args[0], NumberStyles.Float, I, out to.x)) to.z = F(args[1]);
                     else
