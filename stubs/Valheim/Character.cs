@@ -35,6 +35,8 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     protected float m_maxAirAltitude = -10000f;
     protected bool m_groundContact;
     protected Collider m_lastGroundCollider;
+    private Rigidbody m_lastAttachBody;
+    private Vector3 m_lastAttachPos;
     protected Vector3 m_moveDir = Vector3.zero;
     protected Vector3 m_lookDir = Vector3.forward;
     protected bool m_run;
@@ -415,6 +417,12 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
         float dt = Time.fixedDeltaTime;
         m_seman?.Update(dt);
+        // A ship's deck carries who stood on it by its actual movement: what it moved since the last step beyond the speed he
+        // took from it (set or pushed there) moves him too. The serpent's kinematic skin is left out: the mod carries its riders.
+        if (m_lastAttachBody && !m_lastAttachBody.isKinematic)
+        {
+            transform.position += m_lastAttachBody.position - m_lastAttachPos;
+        }
         UpdateGroundContact(dt);
         UpdateMotion(dt);
     }
@@ -527,6 +535,8 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             move += deck.linearVelocity;
         }
+        m_lastAttachBody = deck;
+        m_lastAttachPos = deck ? deck.position + deck.linearVelocity * Time.fixedDeltaTime : Vector3.zero;
         Vector3 change = new Vector3(move.x - v.x, 0f, move.z - v.z);
         if (inAir)
         {

@@ -200,6 +200,37 @@ namespace Jormungandr.Tests
             Has(log, "| FIGHT_TRANSIT_START | attack=PassingWave warning=3.40", "| FIGHT_PASSING_WAVE_END | hit=", "| FIGHT_REAR_FOLLOW | type=Ship");
         }
 
+        // J21: a VikingShip set on the swimming serpent's neck is shoved along by its skin; the player standing on the deck is
+        // carried with it and stays on board.
+        [Fact]
+        public void J21_AShipShovedByTheNeckCarriesThePlayerStandingOnItsDeck()
+        {
+            JormungandrWorldBoss boss = CalmSerpent();
+            Ship boat = null;
+            Vector3 start = Vector3.zero;
+            bool aboard = false;
+            string log = RideTests.BackUp(boss, () =>
+            {
+                Vector3 forward = Vector3.ProjectOnPlane(boss.SavedHeadForward, Vector3.up).normalized;
+                Me.transform.position = boss.Point(0f) + forward * 60f;
+                Host.Run("console spawn VikingShip");
+                Host.Wait(.5f);
+                boat = Object.FindObjectsOfType<Ship>().OrderBy(v => (v.transform.position - Me.transform.position).sqrMagnitude).First();
+                boss.Surface(8f, 0f, out Vector3 neck, out _);
+                boat.transform.SetPositionAndRotation(neck + Vector3.up * 2f, Quaternion.LookRotation(forward));
+                Host.Frames(1);
+                Host.Run("onto VikingShip");
+                start = boat.transform.position;
+                Host.Wait(8f);
+                aboard = Me.GetStandingOnShip() == boat;
+            });
+            float shoved = (boat.transform.position - start).magnitude;
+            Sink(boat);
+            Assert.True(shoved > 4f && aboard, shoved + " " + aboard + "\n" + string.Join("\n", log.Split('\n').Where(l => l.Contains("TARGET_CHANGE"))));
+            Assert.Contains("| TARGET_CHANGE | old=", log);
+            Assert.DoesNotContain("| TARGET_CHANGE | old=OnBoat", log);
+        }
+
         [Fact]
         public void TheShipRushCommitsOnlyToACourse24To60MetresAheadOfTheHead()
         {
