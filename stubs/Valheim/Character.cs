@@ -35,9 +35,12 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     protected float m_maxAirAltitude = -10000f;
     protected bool m_groundContact;
     protected Collider m_lastGroundCollider;
+    private Rigidbody m_lastAttachBody;
+    private Vector3 m_lastAttachPos;
     protected Vector3 m_moveDir = Vector3.zero;
     protected Vector3 m_lookDir = Vector3.forward;
     protected bool m_run;
+    protected bool m_walk;
     protected bool m_crouchToggled;
     protected bool m_dead;
     private float m_currentHealth = -1f;
@@ -397,6 +400,16 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         m_moveDir = dir;
     }
 
+    public void SetRun(bool run)
+    {
+        m_run = run;
+    }
+
+    public void SetWalk(bool walk)
+    {
+        m_walk = walk;
+    }
+
     public void Stagger(Vector3 forceDirection)
     {
         m_zanim?.SetTrigger("stagger");
@@ -410,6 +423,12 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
         float dt = Time.fixedDeltaTime;
         m_seman?.Update(dt);
+        // A ship's deck carries who stood on it by its actual movement: what it moved since the last step beyond the speed he
+        // took from it (set or pushed there) moves him too. The serpent's kinematic skin is left out: the mod carries its riders.
+        if (m_lastAttachBody && !m_lastAttachBody.isKinematic)
+        {
+            transform.position += m_lastAttachBody.position - m_lastAttachPos;
+        }
         UpdateGroundContact(dt);
         UpdateMotion(dt);
     }
@@ -497,7 +516,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
 
     private void UpdateWalking(float dt)
     {
-        float speed = m_crouchToggled ? m_crouchSpeed : m_run ? m_runSpeed : m_speed;
+        float speed = m_crouchToggled ? m_crouchSpeed : m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed;
         m_seman?.ModifySpeed(speed, ref speed);
         ApplyMove(speed, !m_groundContact);
         if (m_body)
@@ -522,6 +541,8 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             move += deck.linearVelocity;
         }
+        m_lastAttachBody = deck;
+        m_lastAttachPos = deck ? deck.position + deck.linearVelocity * Time.fixedDeltaTime : Vector3.zero;
         Vector3 change = new Vector3(move.x - v.x, 0f, move.z - v.z);
         if (inAir)
         {
