@@ -200,14 +200,13 @@ namespace Jormungandr.Tests
             Has(log, "| FIGHT_TRANSIT_START | attack=PassingWave warning=3.40", "| FIGHT_PASSING_WAVE_END | hit=", "| FIGHT_REAR_FOLLOW | type=Ship");
         }
 
-        // J21: a VikingShip set on the swimming serpent's neck is shoved along by its skin; the player standing on the deck is
-        // carried with it and stays on board.
+        // J21: a VikingShip with the player standing on its deck is set into the side of the swimming serpent's neck; the
+        // serpent's contact shoves it out (BOAT_CONTACT_RELEASE), and the deck carries the player through both moves.
         [Fact]
-        public void J21_AShipShovedByTheNeckCarriesThePlayerStandingOnItsDeck()
+        public void J21_AShipShovedOutOfTheNeckCarriesThePlayerStandingOnItsDeck()
         {
             JormungandrWorldBoss boss = CalmSerpent();
             Ship boat = null;
-            Vector3 start = Vector3.zero;
             bool aboard = false;
             string log = RideTests.BackUp(boss, () =>
             {
@@ -216,18 +215,20 @@ namespace Jormungandr.Tests
                 Host.Run("console spawn VikingShip");
                 Host.Wait(.5f);
                 boat = Object.FindObjectsOfType<Ship>().OrderBy(v => (v.transform.position - Me.transform.position).sqrMagnitude).First();
-                boss.Surface(8f, 0f, out Vector3 neck, out _);
-                boat.transform.SetPositionAndRotation(neck + Vector3.up * 2f, Quaternion.LookRotation(forward));
+                boss.Surface(8f, 1f, out Vector3 rim, out Vector3 right);
+                boat.transform.SetPositionAndRotation(new Vector3(rim.x, 30f, rim.z) + right * 6f, Quaternion.LookRotation(forward));
                 Host.Frames(1);
                 Host.Run("onto VikingShip");
-                start = boat.transform.position;
-                Host.Wait(8f);
+                // The serpent's contact takes in its owned boats every 2 s.
+                Host.Wait(2.5f);
+                boss.Surface(8f, 1f, out rim, out right);
+                boat.transform.position = new Vector3(rim.x, boat.transform.position.y, rim.z) + right * 1.2f;
+                Host.Wait(3f);
                 aboard = Me.GetStandingOnShip() == boat;
             });
-            float shoved = (boat.transform.position - start).magnitude;
             Sink(boat);
-            Assert.True(shoved > 4f && aboard, shoved + " " + aboard + "\n" + string.Join("\n", log.Split('\n').Where(l => l.Contains("TARGET_CHANGE"))));
-            Assert.Contains("| TARGET_CHANGE | old=", log);
+            Assert.Contains("| BOAT_CONTACT_RELEASE |", log);
+            Assert.True(aboard, string.Join("\n", log.Split('\n').Where(l => l.Contains("TARGET_CHANGE") || l.Contains("CONTACT_RELEASE"))));
             Assert.DoesNotContain("| TARGET_CHANGE | old=OnBoat", log);
         }
 
