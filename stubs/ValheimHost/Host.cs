@@ -134,8 +134,8 @@ namespace ValheimHost
             {
                 GameObject go = Prefab(name);
                 go.AddComponent<BoxCollider>(); go.AddComponent<ZNetView>(); go.AddComponent<WearNTear>();
-                Piece piece = go.AddComponent<Piece>(); piece.m_name = "$piece_" + name;
-                if (name == "piece_workbench" || name == "forge") go.AddComponent<CraftingStation>().m_name = "$piece_" + name;
+                Piece piece = go.AddComponent<Piece>(); piece.m_name = "$" + (name.StartsWith("piece_") ? name : "piece_" + name);
+                if (name == "piece_workbench" || name == "forge") go.AddComponent<CraftingStation>().m_name = piece.m_name;
                 if (name == "piece_throne01")
                 {
                     Chair chair = go.AddComponent<Chair>(); chair.m_name = "$piece_throne01";
