@@ -69,6 +69,7 @@ namespace Jormungandr.Tests
                 Assert.True(boss.RiderDebug.HasHeadSupport(Me), "on the head");
                 Host.Run("hit Jormungandr_HitTrigger_040 100");
                 Host.Wait(.5f);
+                Assert.Contains("Crest scale · Hit in melee", GUI.StandInScreen());
                 Assert.True(Lab("Nackenfalte (Kopfreiter)"));
                 Host.Wait(12f);
                 Assert.True(Lab("Kammhieb (Kopfreiter)"));

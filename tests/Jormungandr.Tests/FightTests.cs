@@ -30,9 +30,9 @@ namespace Jormungandr.Tests
         static readonly Lazy<HostRun> Coil = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Drohhaltung", "click Komplettdemo", "wait 55");
         static readonly Lazy<HostRun> Dive = Play("hit Jormungandr_HitTrigger_040 500", "wait 3", "key F6", "click Dive", "click Weltenbrecher", "wait 50",
             "key F6", "click Dive", "click Dive-Komplettdemo", "wait 30");
-        // Down to rage, then to the last hit points: the eight breaches, then the two crests, then the breaches again and the finale.
+        // Down to rage, then to the last hit points: the eight breaches (the first one's warning read on screen), then the two crests, then the breaches again and the finale.
         static readonly Lazy<HostRun> Finale = Play("hit Jormungandr_HitTrigger_040 265000", "wait 25", "hit Jormungandr_HitTrigger_040 15000",
-            "wait 70", "hit Jormungandr_HitTrigger_040 5000",
+            "wait 5", "screen", "wait 65", "hit Jormungandr_HitTrigger_040 5000",
             "hit Jörmungandrs rechtes Stirnhorn 3000", "hit Jörmungandrs linkes Stirnhorn 3000", "wait 1", "hit Jormungandr_HitTrigger_040 5000", "wait 55");
         static readonly Lazy<HostRun> Stagger = Play("hit Jormungandr_HitTrigger_040 500", "wait 2", "hit Jormungandr_HitTrigger_020 4000", "wait 2",
             "hit Jormungandr_HitTrigger_030 500", "wait 1");
@@ -92,7 +92,7 @@ namespace Jormungandr.Tests
         public void J27_AtTheLastHitPointsTheSerpentRagesAndBreachesEightTimes()
         {
             Saw(Finale, "| FIGHT_RAGE | permanent=true", "| FIGHT_RAGE_BREACH_START | count=8", "| ACHTZAEHNE_WARNING | index=1 seconds=3",
-                "| FIGHT_RAGE_BREACH | index=8 ");
+                "| FIGHT_RAGE_BREACH | index=8 ", "\n  Eight Fangs 1/8 · Leave the impact zone\n");
         }
 
         [Fact]

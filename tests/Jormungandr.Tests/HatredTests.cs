@@ -49,7 +49,7 @@ namespace Jormungandr.Tests
             string[] crown = { "hit Jörmungandrs rechtes Stirnhorn 1000", "hit Jörmungandrs linkes Stirnhorn 1000", "wait 3", "key F9" };
             var script = new[] { "key F7", "give Jormungandr_Sturmhorn 1" }.Concat(Serpent).Concat(new[] { "use Jormungandr_Sturmhorn", "wait 1",
                 "hit Originalschuppenrune Critical 50", "wait 3" }).Concat(Enumerable.Repeat(new[] { "key F9", "wait 1" }, 6).SelectMany(l => l))
-                .Concat(new[] { "wait 40" }).Concat(crown).Concat(new[] { "wait 80" }).Concat(crown).Concat(new[] { "wait 42" }).Concat(crown)
+                .Concat(new[] { "wait 36.5", "screen", "wait 3.5" }).Concat(crown).Concat(new[] { "wait 4", "screen", "wait 76" }).Concat(crown).Concat(new[] { "wait 42" }).Concat(crown)
                 .Concat(new[] { "wait 20" }).Concat(crown).Concat(new[] { "wait 9", "hit Jorm_Schlund_Ladekugel 2400", "wait 52" }).Concat(crown)
                 .Concat(new[] { "wait 30", "quit" });
             HostRun run = With(Dev + "SimulatedHitDamage = 12000\n" + Capture).Run(script.ToArray());
@@ -70,9 +70,11 @@ namespace Jormungandr.Tests
                 at = next;
             }
             Assert.True(run.Logged("HASS_CROWN_IMPACT"), o);
-            // The skills' notices read in the English game.
+            // The skills' notices read in the English game, as do the first crown's and the first World Grip breaker's on screen.
             foreach (string notice in new[] { "Wound Wrath", "Sea Venom", "Molting", "The Last Maw" })
                 Assert.True(run.Logged("[Center] " + notice + "\n"), notice + "\n" + o);
+            foreach (string notice in new[] { "Breaking Crown", "World Grip · 1/4" })
+                Assert.True(run.Logged("\n  " + notice + "\n"), notice + "\n" + o);
         }
 
         [Fact]

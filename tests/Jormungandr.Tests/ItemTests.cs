@@ -139,7 +139,7 @@ namespace Jormungandr.Tests
         public void J87_TheEightFangsSealTheDomainAndATeleportOutIsRefused()
         {
             HostRun run = With(Dev + "[Development - Combat Controller]\nEnableF6Menu = true\n" + Capture).Run(WithSerpent("key F7", "key F9",
-                "wait 1", "key F6", "click Aktionen abbrechen", "wait 8", "click Spezial", "click Achtzähne · acht Einschläge", "wait 2", "goto 0 0", "wait 1"));
+                "wait 1", "key F6", "click Aktionen abbrechen", "wait 8", "click Spezial", "click Eight Fangs · acht Einschläge", "wait 2", "goto 0 0", "wait 1"));
             Assert.True(run.Logged("[Center] EIGHT FANGS · The domain is sealed!"), run.Output);
             Assert.True(run.Logged("| ARENA_SEAL_BLOCK | attack=1 player=1001 kind=teleport"), run.Output);
             Assert.True(run.Logged("[Center] The domain is sealed!"), run.Output);
