@@ -19,7 +19,7 @@ namespace ValheimHost
         public static BaseUnityPlugin Plugin { get; private set; }
         static readonly CultureInfo I = CultureInfo.InvariantCulture;
 
-        // Vanilla items as name:type[:skill]; the mod clones them or names them in its recipes.
+        // Vanilla items as name:type[:skill[:damage kind=amount]]; the mod clones them or names them in its recipes.
         static readonly string[] Items =
         {
             "Wood:Material", "FineWood:Material", "Stone:Material", "Resin:Material", "Coal:Material", "Bronze:Material",
@@ -30,15 +30,16 @@ namespace ValheimHost
             "Ruby:Material", "JuteRed:Material", "CarrotSeeds:Material", "RoundLog:Material",
             "TrophySerpent:Trophy", "FishRaw:Consumable", "Fish1:Fish", "Fish2:Fish", "SerpentMeat:Consumable",
             "MeadHealthMedium:Consumable", "MeadStaminaMedium:Consumable", "TankardAnniversary:OneHandedWeapon",
-            "GrapplingHook:TwoHandedWeapon", "Hammer:Tool", "Hoe:Tool", "Cultivator:Tool", "PickaxeIron:TwoHandedWeapon:Pickaxes",
-            "SwordIron:OneHandedWeapon:Swords", "SwordBronze:OneHandedWeapon:Swords", "THSwordKrom:TwoHandedWeapon:Swords",
-            "KnifeSkollAndHati:OneHandedWeapon:Knives", "AxeIron:OneHandedWeapon:Axes", "AxeBronze:OneHandedWeapon:Axes",
-            "BattleaxeIron:TwoHandedWeapon:Axes", "Battleaxe:TwoHandedWeapon:Axes", "MaceIron:OneHandedWeapon:Clubs",
-            "SledgeIron:TwoHandedWeapon:Clubs", "SpearBronze:OneHandedWeapon:Spears", "AtgeirIron:TwoHandedWeapon:Polearms",
-            "Bow:Bow:Bows", "BowFineWood:Bow:Bows", "CrossbowArbalest:TwoHandedWeapon:Crossbows", "FistFenrirClaw:TwoHandedWeapon:Unarmed",
-            "StaffPoison:TwoHandedWeapon:ElementalMagic", "StaffFireball:TwoHandedWeapon:ElementalMagic",
-            "StaffLightning:TwoHandedWeapon:ElementalMagic", "ShieldBanded:Shield:Blocking", "ShieldIronTower:Shield:Blocking",
-            "ArrowWood:Ammo:Bows", "ArrowFlint:Ammo:Bows", "BoltBone:Ammo:Crossbows", "BoltIron:Ammo:Crossbows",
+            "GrapplingHook:TwoHandedWeapon", "Hammer:Tool", "Hoe:Tool", "Cultivator:Tool", "PickaxeIron:TwoHandedWeapon:Pickaxes:pierce=36",
+            "SwordIron:OneHandedWeapon:Swords:slash=55", "SwordBronze:OneHandedWeapon:Swords:slash=35", "THSwordKrom:TwoHandedWeapon:Swords:slash=120",
+            "KnifeSkollAndHati:OneHandedWeapon:Knives:slash=50", "AxeIron:OneHandedWeapon:Axes:slash=50", "AxeBronze:OneHandedWeapon:Axes:slash=35",
+            "BattleaxeIron:TwoHandedWeapon:Axes:slash=80", "Battleaxe:TwoHandedWeapon:Axes:slash=60", "MaceIron:OneHandedWeapon:Clubs:blunt=55",
+            "SledgeIron:TwoHandedWeapon:Clubs:blunt=70", "SpearBronze:OneHandedWeapon:Spears:pierce=35", "AtgeirIron:TwoHandedWeapon:Polearms:pierce=55",
+            "Bow:Bow:Bows:pierce=22", "BowFineWood:Bow:Bows:pierce=32", "CrossbowArbalest:TwoHandedWeapon:Crossbows:pierce=110",
+            "FistFenrirClaw:TwoHandedWeapon:Unarmed:blunt=80", "StaffPoison:TwoHandedWeapon:ElementalMagic:poison=60",
+            "StaffFireball:TwoHandedWeapon:ElementalMagic:fire=60", "StaffLightning:TwoHandedWeapon:ElementalMagic:lightning=60",
+            "ShieldBanded:Shield:Blocking", "ShieldIronTower:Shield:Blocking", "ArrowWood:Ammo:Bows:pierce=22", "ArrowFlint:Ammo:Bows:pierce=26",
+            "BoltBone:Ammo:Crossbows:pierce=32", "BoltIron:Ammo:Crossbows:pierce=42",
             "HelmetIron:Helmet", "ArmorIronChest:Chest", "ArmorIronLegs:Legs", "CapeWolf:Shoulder"
         };
         // Vanilla pieces and other prefabs the mod clones or names.
@@ -83,6 +84,12 @@ namespace ValheimHost
                 shared.m_itemType = (ItemDrop.ItemData.ItemType)Enum.Parse(typeof(ItemDrop.ItemData.ItemType), cell[1]);
                 shared.m_maxStackSize = cell[1] == "Material" || cell[1] == "Ammo" || cell[1] == "Consumable" ? 50 : 1;
                 if (cell.Length > 2) shared.m_skillType = (Skills.SkillType)Enum.Parse(typeof(Skills.SkillType), cell[2]);
+                if (cell.Length > 3)
+                {
+                    object damages = shared.m_damages;
+                    typeof(HitData.DamageTypes).GetField("m_" + cell[3].Split('=')[0]).SetValue(damages, F(cell[3].Split('=')[1]));
+                    shared.m_damages = (HitData.DamageTypes)damages;
+                }
                 if (cell[0] == "Hammer") shared.m_buildPieces = hammerTable;
                 // The model sits on the "attach" child; weapons, shields and ammunition carry a plain box there.
                 if (cell.Length > 2 || cell[1] == "Shield" || cell[1] == "Ammo" || cell[0] == "TrophySerpent" || cell[0] == "GrapplingHook")
