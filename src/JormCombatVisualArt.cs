@@ -98,7 +98,8 @@ internal sealed class JormZoneVisual : MonoBehaviour
     internal static void Set(GameObject owner, Vector3 center, float radius, Color tint, bool poison = false)
     {
         if (owner == null || !JormCombatVisualArt.Finite(center) || !JormCombatVisualArt.Finite(radius) || radius <= 0f) return;
-        var visual = owner.GetComponent<JormZoneVisual>() ?? owner.AddComponent<JormZoneVisual>();
+        var visual = owner.GetComponent<JormZoneVisual>();
+        if (visual == null) visual = owner.AddComponent<JormZoneVisual>();
         visual.Configure(center, radius, tint, poison);
     }
 
@@ -241,7 +242,8 @@ internal sealed class JormLaneVisual : MonoBehaviour
     internal static void Set(GameObject owner, Vector3 a, Vector3 b, Vector3 c, Vector3 d, Color color)
     {
         if (owner == null || !JormCombatVisualArt.Finite(a) || !JormCombatVisualArt.Finite(b) || !JormCombatVisualArt.Finite(c) || !JormCombatVisualArt.Finite(d)) return;
-        var visual = owner.GetComponent<JormLaneVisual>() ?? owner.AddComponent<JormLaneVisual>();
+        var visual = owner.GetComponent<JormLaneVisual>();
+        if (visual == null) visual = owner.AddComponent<JormLaneVisual>();
         visual.Pose(a, b, c, d, color);
     }
 
@@ -302,7 +304,8 @@ internal sealed class JormEnergyBeamVisual : MonoBehaviour
     {
         // A beam shorter than about 0.03 returns false without hiding one already drawn.
         if (owner == null || !JormCombatVisualArt.Finite(from) || !JormCombatVisualArt.Finite(to) || !JormCombatVisualArt.Finite(radius) || radius <= 0f || (to - from).sqrMagnitude < 0.001f) return false;
-        var visual = owner.GetComponent<JormEnergyBeamVisual>() ?? owner.AddComponent<JormEnergyBeamVisual>();
+        var visual = owner.GetComponent<JormEnergyBeamVisual>();
+        if (visual == null) visual = owner.AddComponent<JormEnergyBeamVisual>();
         return visual.Pose(from, to, radius, opacity, charging);
     }
 
