@@ -27,6 +27,7 @@ internal sealed class JormungandrClothMotion : MonoBehaviour
     private bool ready, hasCape, heavyCape;
     private float phase;
     private JormungandrCapePhysics capePhysics;
+    private readonly List<Mesh> ownedMeshes = new();
     /// <summary>
     /// Cloth point lane*(CapeRows+1)+b is the pinned anchor at height 1.62 when b is 0, and
     /// otherwise sits on cape joint b-1. That gives 6 × 9 = 54 points.
@@ -235,7 +236,8 @@ internal sealed class JormungandrClothMotion : MonoBehaviour
 
     private void BindRenderer(SkinnedMeshRenderer r, Dictionary<string, Transform> skeleton)
     {
-        Mesh mesh = r.sharedMesh;
+        Mesh mesh = Instantiate(r.sharedMesh);
+        ownedMeshes.Add(mesh);
         Transform[] oldBones = r.bones;
         Matrix4x4[] oldBind = mesh.bindposes;
         bool cape = r.name.StartsWith("Umhang ·", StringComparison.Ordinal);
@@ -335,5 +337,6 @@ internal sealed class JormungandrClothMotion : MonoBehaviour
         // All joints sit beneath the two roots, so destroying the roots removes them.
         if (capeRoot) Destroy(capeRoot.gameObject);
         if (tabardRoot) Destroy(tabardRoot.gameObject);
+        foreach (Mesh mesh in ownedMeshes) if (mesh) Destroy(mesh);
     }
 }
