@@ -255,7 +255,7 @@ namespace JormungandrWorldSerpent
                     }
                 }
                 // A player the front never reached also counts as rewarded.
-                if (!riseImpact && elapsed > 6.25) riseReward = true;
+                if (!riseImpact && !riseSecondImpact && elapsed > 6.25) riseReward = true;
             }
             else if (riseFollow == RiseFollow.Back)
             {
