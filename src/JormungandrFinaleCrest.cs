@@ -56,7 +56,7 @@ namespace JormungandrWorldSerpent
                 // Activate refuses a broken crest, so a rearm has to clear the broken flag first
                 // or a positive recovered value could never reopen it.
                 if (boss.Emotes.SeaHatred) RearmHatred();
-                Activate(JormungandrCombatClock.Now, hp);
+                if (!Activate(JormungandrCombatClock.Now, hp)) return;
             }
             Health = hp;
         }
