@@ -22,10 +22,10 @@ internal sealed class JormungandrRagnarokEpilogue:MonoBehaviour
     static void BuildScaleModel(Transform root){var native=root.Find("attach");if(native==null)return;var shader=Shader.Find("Standard");if(shader==null)return;var model=new GameObject("attach");model.transform.SetParent(root,false);model.transform.localScale=Vector3.one*1.65f;native.name="native_scale_hidden";foreach(var renderer in native.GetComponentsInChildren<Renderer>(true))renderer.enabled=false;var dark=new Material(shader){color=new(.065f,.032f,.079f)};dark.SetFloat("_Glossiness",.88f);
         var ruby=new Material(shader){color=new(.19f,.083f,.15f)};ruby.SetFloat("_Glossiness",.8f);
         // One broken open plate instead of a replica of the full-body drop.
-        var mesh=new Mesh{name="Ragnarök gebrochene Tiefenschuppe"};mesh.vertices=new[]{new Vector3(0,.02f,-.36f),new Vector3(-.58f,.14f,-.24f),new Vector3(-.75f,.09f,.23f),new Vector3(-.41f,.09f,.63f),new Vector3(.03f,.045f,.99f),new Vector3(.49f,.12f,.57f),new Vector3(.69f,.12f,.12f),new Vector3(.46f,.12f,-.29f),new Vector3(.04f,.29f,.32f)};
-        // Both submeshes share the same fan around the raised centre vertex 8, with opposite
-        // winding, so the upper face draws dark and the underside ruby.
-        mesh.subMeshCount=2;mesh.SetTriangles(new[]{0,1,8,1,2,8,2,3,8,3,4,8,4,5,8,5,6,8,6,7,8,7,0,8},0);mesh.SetTriangles(new[]{0,8,1,1,8,2,2,8,3,3,8,4,4,8,5,5,8,6,6,8,7,7,8,0},1);
+        var mesh=new Mesh{name="Ragnarök gebrochene Tiefenschuppe"};var plate=new[]{new Vector3(0,.02f,-.36f),new Vector3(-.58f,.14f,-.24f),new Vector3(-.75f,.09f,.23f),new Vector3(-.41f,.09f,.63f),new Vector3(.03f,.045f,.99f),new Vector3(.49f,.12f,.57f),new Vector3(.69f,.12f,.12f),new Vector3(.46f,.12f,-.29f),new Vector3(.04f,.29f,.32f)};var vertices=new Vector3[plate.Length*2];plate.CopyTo(vertices,0);plate.CopyTo(vertices,plate.Length);mesh.vertices=vertices;
+        // Both submeshes use the same fan around the raised centre vertex (8 above, its copy 17
+        // below), with opposite winding, so the upper face draws dark and the underside ruby.
+        mesh.subMeshCount=2;mesh.SetTriangles(new[]{0,1,8,1,2,8,2,3,8,3,4,8,4,5,8,5,6,8,6,7,8,7,0,8},0);mesh.SetTriangles(new[]{9,17,10,10,17,11,11,17,12,12,17,13,13,17,14,14,17,15,15,17,16,16,17,9},1);
         mesh.RecalculateNormals();mesh.RecalculateBounds();model.AddComponent<MeshFilter>().sharedMesh=mesh;model.AddComponent<MeshRenderer>().sharedMaterials=new[]{dark,ruby};
         // A corroded spearhead grows out of the broken scale.
         var spear=new GameObject("Eingewachsene Speerspitze");spear.transform.SetParent(model.transform,false);spear.transform.localPosition=new(.23f,.19f,.19f);spear.transform.localRotation=Quaternion.Euler(-23f,-36f,17f);
