@@ -409,6 +409,7 @@ namespace JormungandrWorldSerpent
             // A local owner handles its own request in-process, using its own peer id as sender so
             // Caller resolves to the local player.
             if (view.IsOwner()) ReceiveRequest(Peer(player), payload);
+            else ZRoutedRpc.instance.InvokeRoutedRPC(view.GetZDO().GetOwner(), RequestRpc, payload);
         }
 
         private static int ApplyInventory(Player player, State state)
