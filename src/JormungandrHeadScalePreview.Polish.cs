@@ -151,6 +151,7 @@ public sealed class JormPolishOrbit : MonoBehaviour
     private readonly List<Vector3> baseLocal = new();
     private float next;
     private static Material glowMaterial;
+    private MaterialPropertyBlock tintBlock;
     internal void Configure(bool hate) { hatred = hate; }
     internal void ConfigureArmor(Transform[] bones, Color[] tints) { armor = true; anchors = bones; anchorColors = tints; }
     private void Start() {
@@ -236,7 +237,7 @@ public sealed class JormPolishOrbit : MonoBehaviour
             Vector3 drift = armor ? new Vector3(Mathf.Sin(t*1.2f+i)*.004f,Mathf.Cos(t*1.5f+i)*.005f,Mathf.Sin(t*1.1f+i*.7f)*.004f) : new Vector3(Mathf.Sin(t*1.6f+i)*.003f,Mathf.Cos(t*1.3f+i)*.003f,Mathf.Sin(t*1.4f+i*.5f)*.003f);
             // This replaces the creation scale after the first update: 0.0308 to 0.038.
             m.localPosition = baseLocal[i] + drift; m.localScale = Vector3.one * Mathf.Lerp(.018f,.038f,pulse);
-            var r = m.GetComponent<Renderer>(); if (r && r.sharedMaterial) r.sharedMaterial.color = new Color(tint.r,tint.g,tint.b,.6f+.18f*pulse);
+            var r = m.GetComponent<Renderer>(); if (r && r.sharedMaterial) { tintBlock ??= new MaterialPropertyBlock(); r.GetPropertyBlock(tintBlock); tintBlock.SetColor("_Color", new Color(tint.r,tint.g,tint.b,.6f+.18f*pulse)); r.SetPropertyBlock(tintBlock); }
             if (l) { l.color = Color.Lerp(tint, Color.white, .15f); l.intensity = (armor ? .4f : .5f) + pulse * (armor ? .32f : .4f); l.range = (armor ? .9f : 1.15f) + pulse * (armor ? .2f : .28f); }
         }
     }
