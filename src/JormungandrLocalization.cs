@@ -22,6 +22,7 @@ namespace JormungandrWorldSerpent
             new Dictionary<string, string>(StringComparer.Ordinal);
         private static Regex matcher;
         private static Harmony hooks;
+        private static readonly HashSet<string> generatedUpper = new HashSet<string>(StringComparer.Ordinal);
         private static readonly HashSet<string> nativeTexts = new HashSet<string>(StringComparer.Ordinal);
         private static readonly Dictionary<string, bool> nativeOwnership = new Dictionary<string, bool>(StringComparer.Ordinal);
         private static Type nativeType;
@@ -72,6 +73,7 @@ namespace JormungandrWorldSerpent
         private static void LoadWorld()
         {
             string[] languages = { "French", "Spanish", "Japanese", "Chinese", "Portuguese" };
+            HashSet<string>[] generated = languages.Select(_ => new HashSet<string>(StringComparer.Ordinal)).ToArray();
             foreach (string tongue in languages)
                 World[tongue] = new Dictionary<string, string>(StringComparer.Ordinal);
             using (Stream stream = typeof(Plugin).Assembly.GetManifestResourceStream("Jormungandr.Localization.World"))
@@ -93,13 +95,13 @@ namespace JormungandrWorldSerpent
                         string target = cells[index + 1].Replace("\\n", "\n").Trim();
                         if (english.Length == 0 || target.Length == 0)
                             throw new InvalidDataException("Empty world-language entry");
-                        if (World[languages[index]].ContainsKey(english))
+                        if (World[languages[index]].ContainsKey(english) && !generated[index].Remove(english))
                             throw new InvalidDataException("Duplicate world-language entry: " + english);
                         World[languages[index]][english] = target;
                         // An upper-case variant is added for all-caps captions. An exact row
                         // already present keeps precedence.
                         string upper = english.ToUpperInvariant();
-                        if (!World[languages[index]].ContainsKey(upper))
+                        if (!World[languages[index]].ContainsKey(upper) && generated[index].Add(upper))
                             World[languages[index]][upper] = target.ToUpperInvariant();
                     }
                 }
@@ -224,13 +226,13 @@ namespace JormungandrWorldSerpent
             string existing;
             // Repeating a row with the same English text is allowed; only a differing translation
             // is an error.
-            if (English.TryGetValue(german, out existing) && existing != english)
+            if (English.TryGetValue(german, out existing) && !generatedUpper.Remove(german) && existing != english)
                 throw new InvalidDataException("Conflicting Jormungandr translation: " + german);
             English[german] = english;
             // Same upper-case rule as the world catalog; an explicit entry for the upper-case form
             // is never overwritten.
             string upper = german.ToUpperInvariant();
-            if (!English.ContainsKey(upper)) English[upper] = english.ToUpperInvariant();
+            if (!English.ContainsKey(upper) && generatedUpper.Add(upper)) English[upper] = english.ToUpperInvariant();
         }
         internal static void RegisterNative(string text)
         {
