@@ -164,6 +164,7 @@ namespace JormungandrWorldSerpent
             // Rechecked here because Update calls this directly, without going through
             // TryNeckTraverse.
             if (!CanNeckTraverse(player)) return false;
+            EndFixedHeadSeat(player);
             neckFromSpine = spine;
             neckFromFlank = flank;
             neckTraverse = true;
