@@ -154,7 +154,7 @@ public sealed partial class JormungandrWorldBoss
                 Mathf.Abs(m.InitialForward.y) > 0.01f || m.Guide.sqrMagnitude > 22500f || m.Replans < 0 ||
                 m.PassNumber < 0) return false;
             if (m.Trail.Count > 0) {
-                if (m.Trail[0].Distance <= m.TrailDistance - 380f || m.Trail[m.Trail.Count - 1].Distance > m.TrailDistance ||
+                if (m.Trail[0].Distance > m.TrailDistance - 380f || m.Trail[m.Trail.Count - 1].Distance > m.TrailDistance ||
                     m.TrailDistance - m.Trail[0].Distance > 800f) return false;
                 // The trail root may differ from the serpent root by at most 1 unit.
                 Vector3 rootOff = m.TrailRoot - m.Root; if (rootOff.sqrMagnitude > 1f) return false;
