@@ -355,8 +355,8 @@ namespace JormungandrWorldSerpent
         /// The encounter is restored by peeling tagged sections off BrainState one by one. The
         /// remainder must end up as the bare prefix, optionally followed by AchtzaehneDone, because
         /// the EndsWith and equality checks below only match once every other tag is gone. The
-        /// extraction order also matters for the crest: it is read before the hatred sequence
-        /// because that restore takes crest.HasValue.
+        /// extraction order also matters for the crest: it is read after the hatred sequence is
+        /// extracted but before that sequence is restored, because that restore takes crest.HasValue.
         /// </summary>
         private bool TryLoadEncounter(JormungandrWorldBoss boss)
         { if(boss==null||!TryReadEncounter(out Vector3 position,out Vector3 forward,out float health,out float maximum,out bool aggro,out string brainState))return false; string swimState=JormungandrWorldBoss.ExtractMotionHandover454(ref brainState);
@@ -374,7 +374,7 @@ namespace JormungandrWorldSerpent
             // The party size is locked as engaged when the boss was aggro or had lost more than
             // 0.01 HP. Hatred is configured before its sequence is restored, and the stagger
             // restore uses the maximum that RestoreEncounter returned rather than the saved one.
-            boss.SharedHealth.RestoreParty(savedParty,aggro||health<maximum-0.01f); boss.RestoreArmor(JormungandrRuneSurfaces.ExtractArmor(ref brainState),false); boss.Emotes.Restore(JormungandrEmotes.Extract(ref brainState)); boss.Combat?.ConfigureHatred(); (float, float)? crest=ExtractFinaleCrest(ref brainState); boss.Combat?.RestoreHatredSequence(JormHatredSequence.Extract(ref brainState),crest.HasValue); boss.Combat?.RestoreStagger(JormungandrCombatController.ExtractStagger(ref brainState),restoredMaximum); boss.Combat?.RestoreFeeding(JormungandrFeeding.Extract(ref brainState)); boss.RestoreScaleVeins(JormungandrScaleVeins.Extract(ref brainState)); JormungandrDiagnostics.Event("LOAD","encounter restored hp="+health.ToString("F2",CultureInfo.InvariantCulture)+" max="+maximum.ToString("F2",CultureInfo.InvariantCulture)+" aggro="+aggro.ToString()+" state="+brainState);
+            boss.SharedHealth.RestoreParty(savedParty,aggro||health<maximum-0.01f); boss.RestoreArmor(JormungandrRuneSurfaces.ExtractArmor(ref brainState),false); boss.Emotes.Restore(JormungandrEmotes.Extract(ref brainState)); boss.Combat?.ConfigureHatred(); var hatredSequence=JormHatredSequence.Extract(ref brainState); (float, float)? crest=ExtractFinaleCrest(ref brainState); boss.Combat?.RestoreHatredSequence(hatredSequence,crest.HasValue); boss.Combat?.RestoreStagger(JormungandrCombatController.ExtractStagger(ref brainState),restoredMaximum); boss.Combat?.RestoreFeeding(JormungandrFeeding.Extract(ref brainState)); boss.RestoreScaleVeins(JormungandrScaleVeins.Extract(ref brainState)); JormungandrDiagnostics.Event("LOAD","encounter restored hp="+health.ToString("F2",CultureInfo.InvariantCulture)+" max="+maximum.ToString("F2",CultureInfo.InvariantCulture)+" aggro="+aggro.ToString()+" state="+brainState);
             // The Achtzaehne completion is not applied while SeaHatred is set. The finale crest is
             // restored only while Achtzaehne is still incomplete.
             if(brainState.EndsWith(AchtzaehneDone,StringComparison.Ordinal)) { if(!boss.Emotes.SeaHatred)boss.SharedHealth.CompleteAchtzaehne(); brainState=brainState.Substring(0,brainState.Length-AchtzaehneDone.Length); } if(crest.HasValue&&!boss.SharedHealth.AchtzaehneCompleted)boss.Combat?.RestoreFinaleCrest(crest.Value);
