@@ -55,7 +55,7 @@ public sealed class JormRelicStandArt : MonoBehaviour
         // listed.
         if (types?.GetValue(stand) is List<ItemDrop.ItemData.ItemType>) types.SetValue(stand, new List<ItemDrop.ItemData.ItemType>{ ItemDrop.ItemData.ItemType.Material });
         FieldInfo label = AccessTools.Field(typeof(ItemStand), "m_name"); if (label != null && label.FieldType == typeof(string)) label.SetValue(stand, "Reliktvitrine");
-        (piece.GetComponent<JormRelicStandVisualFix>() ?? piece.gameObject.AddComponent<JormRelicStandVisualFix>()).Configure(stand, anchor);
+        var fix = piece.GetComponent<JormRelicStandVisualFix>(); if (fix == null) fix = piece.gameObject.AddComponent<JormRelicStandVisualFix>(); fix.Configure(stand, anchor);
         // The attach patch is installed once per process, no matter how many pieces are
         // configured.
         if (hooked) return; hooked = true;

@@ -414,7 +414,7 @@ namespace JormungandrWorldSerpent
                 item.SetStack(stack);
                 if (item.TryGetComponent(out Rigidbody body)) body.linearVelocity = inward * 3.8f + Vector3.up * 1.1f;
                 if (item.GetComponent<Floating>() == null) item.gameObject.AddComponent<Floating>();
-                (item.GetComponent<JormungandrSurfaceLoot>() ?? item.gameObject.AddComponent<JormungandrSurfaceLoot>()).KeepOnSurface(true);
+                var loot = item.GetComponent<JormungandrSurfaceLoot>(); if (loot == null) loot = item.gameObject.AddComponent<JormungandrSurfaceLoot>(); loot.KeepOnSurface(true);
                 JormungandrDiagnostics.Event("SCALE_VEIN_DROP",
                     "stack=" + stack + " point=" + point);
                 Plugin.Instance?.SaveResourceProgress(boss);

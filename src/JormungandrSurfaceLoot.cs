@@ -58,7 +58,7 @@ namespace JormungandrWorldSerpent
             beamCore = AddBeam(holder, depth ? 1.1f : (scale ? .24f : .32f), core, .95f);
             markerHeight = depth ? 140f : (scale ? 12f : 19f);
             if (depth) {
-                Light light = holder.GetComponent<Light>() ?? holder.AddComponent<Light>(); light.type = LightType.Point;
+                Light light = holder.GetComponent<Light>(); if (light == null) light = holder.AddComponent<Light>(); light.type = LightType.Point;
                 light.color = new Color(1,.025f,.045f); light.range = 18f; light.intensity = 2.2f; light.shadows = LightShadows.None;
             }
         }
