@@ -77,6 +77,19 @@ namespace Jormungandr.Tests
                 Assert.True(run.Logged("\n  " + notice + "\n"), notice + "\n" + o);
         }
 
+        // Saved while the first Breaking Crown stands (~CREST after ~HATE166), the serpent comes back at the crown with its step.
+        [Fact]
+        public void J56_ASerpentSavedDuringTheBreakingCrownComesBackAtTheCrown()
+        {
+            HostRun run = With(Dev + "SimulatedHitDamage = 12000\n" + Capture);
+            run.Run(new[] { "key F7", "give Jormungandr_Sturmhorn 1" }.Concat(Serpent).Concat(new[] { "use Jormungandr_Sturmhorn", "wait 1",
+                "hit Originalschuppenrune Critical 50", "wait 3" }).Concat(Enumerable.Repeat(new[] { "key F9", "wait 1" }, 6).SelectMany(l => l))
+                .Concat(new[] { "wait 36.5", "quit" }).ToArray());
+            Assert.True(run.Logged("ACHTZAEHNE_CREST_OPEN | side=1 hp=1000"), run.Output);
+            run.Run("goto -1100 0", "wait 2", "key F8", "wait 1", "quit");
+            Assert.True(run.Logged("HASS_SEQUENCE_RESTORE | state=~HATE166=0,1,0 barrier=True"), run.Output);
+        }
+
         [Fact]
         public void J58_TheHateRuneDroppedIntoDeepSeaBecomesTheHatredBoatButNotOnLand()
         {
