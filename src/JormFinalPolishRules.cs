@@ -231,9 +231,9 @@ namespace JormungandrWorldSerpent
         }
 
         /// <summary>
-        /// Field order and types must match ReadMotion454.
+        /// Field order and types must match ReadMotion.
         /// </summary>
-        internal void WriteMotion454(BinaryWriter w)
+        internal void WriteMotion(BinaryWriter w)
         {
             w.Write(start.X);
             w.Write(start.Y);
@@ -246,7 +246,7 @@ namespace JormungandrWorldSerpent
             w.Write(straightPass);
         }
 
-        internal static JormRescuePath ReadMotion454(BinaryReader r)
+        internal static JormRescuePath ReadMotion(BinaryReader r)
         {
             float x = r.ReadSingle(), y = r.ReadSingle();
             double a = r.ReadDouble(), t = r.ReadDouble();

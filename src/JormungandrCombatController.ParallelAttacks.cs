@@ -91,7 +91,7 @@ namespace JormungandrWorldSerpent
             }
         }
 
-        internal bool CanCheckpointSwim454 => scheduler != null
+        internal bool CanCheckpointSwim => scheduler != null
             && (state == JormCombatState.Roaming || state == JormCombatState.Engaged || state == JormCombatState.Suspended)
             && (!boss.Aggro || AutomaticFight) && !CoopCommitted && !PausePatrol && !HasDiagnosticMotion
             && !ScenarioActive && !ScenarioSettling && !StaggerActive && !RollSettling

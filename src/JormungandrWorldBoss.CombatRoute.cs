@@ -277,8 +277,8 @@ public sealed partial class JormungandrWorldBoss : MonoBehaviour
     private void AddSwimLeg(Vector3 a, Vector3 b, Vector3 c, Vector3 d)
     {
         // The control polygon is never shorter than the curve, so points are at most about 8 units
-        // apart, with 12 to MotionMaxPoints454 of them. Height is held at a.y.
-        int steps = Mathf.Clamp(Mathf.CeilToInt((Vector3.Distance(a, b) + Vector3.Distance(b, c) + Vector3.Distance(c, d)) / 8f), 12, MotionMaxPoints454);
+        // apart, with 12 to MotionMaxPoints of them. Height is held at a.y.
+        int steps = Mathf.Clamp(Mathf.CeilToInt((Vector3.Distance(a, b) + Vector3.Distance(b, c) + Vector3.Distance(c, d)) / 8f), 12, MotionMaxPoints);
         for (int i = 1; i <= steps; i++)
         {
             var p = JormCombatSwim.Bezier(Planar(a), Planar(b), Planar(c), Planar(d), i / (float)steps);

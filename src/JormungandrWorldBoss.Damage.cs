@@ -505,7 +505,7 @@ public sealed partial class JormungandrWorldBoss : MonoBehaviour
         internal Vector3 Position;
         internal float Distance,Radius;
     }
-    private sealed class Motion454
+    private sealed class Motion
     {
         internal Vector3 Root,Forward,InitialForward,Guide,TrailRoot,TargetPosition,TargetVelocity;
         internal float Travel,Seconds,Phase,StartAngle,TrailDistance,PursuitDistance,PursuitEnd,

@@ -7,35 +7,35 @@ namespace JormungandrWorldSerpent;
 
 public sealed partial class JormungandrWorldBoss
 {
-    private static Vector3 Vec454(System.IO.BinaryReader r) {
-        return new Vector3(Read454(r, -15000f, 15000f),
-                           Read454(r, -2000f, 2000f), Read454(r, -15000f, 15000f));
+    private static Vector3 Vec(System.IO.BinaryReader r) {
+        return new Vector3(Read(r, -15000f, 15000f),
+                           Read(r, -2000f, 2000f), Read(r, -15000f, 15000f));
     }
 
-    private static Quaternion Rot454(System.IO.BinaryReader r) {
-        Quaternion q = new(Read454(r, -1.01f, 1.01f),
-            Read454(r, -1.01f, 1.01f), Read454(r, -1.01f, 1.01f),
-            Read454(r, -1.01f, 1.01f));
+    private static Quaternion Rot(System.IO.BinaryReader r) {
+        Quaternion q = new(Read(r, -1.01f, 1.01f),
+            Read(r, -1.01f, 1.01f), Read(r, -1.01f, 1.01f),
+            Read(r, -1.01f, 1.01f));
         // Components are bounded to ±1.01, and the squared length must be within 0.02 of 1.
         if (Mathf.Abs(Quaternion.Dot(q, q) - 1f) > 0.02f) throw new System.IO.InvalidDataException("motion quaternion");
         return q;
     }
 
-    private static void PutPoints454(System.IO.BinaryWriter w, List<SwimPoint> points, bool route) {
+    private static void PutPoints(System.IO.BinaryWriter w, List<SwimPoint> points, bool route) {
         w.Write(points.Count);
         // Infinite radius is written as -1, the only negative the reader accepts, and it maps back
         // to infinity on read.
-        foreach (SwimPoint p in points) { Put454(w, p.Position); w.Write(p.Distance); if (route) w.Write(float.IsPositiveInfinity(p.Radius) ? -1f : p.Radius); }
+        foreach (SwimPoint p in points) { Put(w, p.Position); w.Write(p.Distance); if (route) w.Write(float.IsPositiveInfinity(p.Radius) ? -1f : p.Radius); }
     }
 
-    private static void ReadPoints454(System.IO.BinaryReader r, List<SwimPoint> points, bool route) {
+    private static void ReadPoints(System.IO.BinaryReader r, List<SwimPoint> points, bool route) {
         int count = r.ReadInt32();
         // A single point is refused, so a list is either empty or at least two points long.
-        if (count < 0 || count > MotionMaxPoints454 || count == 1) throw new System.IO.InvalidDataException("motion point count");
+        if (count < 0 || count > MotionMaxPoints || count == 1) throw new System.IO.InvalidDataException("motion point count");
         for (int i = 0; i < count; i++) {
-            SwimPoint p = new() { Position = Vec454(r), Distance = Read454(r, -1e7f, 1e7f) };
+            SwimPoint p = new() { Position = Vec(r), Distance = Read(r, -1e7f, 1e7f) };
             if (route) {
-                float radius = Read454(r, -1f, 1e7f);
+                float radius = Read(r, -1f, 1e7f);
                 if (radius < 0f && radius != -1f) throw new System.IO.InvalidDataException("motion radius");
                 p.Radius = radius == -1f ? float.PositiveInfinity : radius;
             }
@@ -48,10 +48,10 @@ public sealed partial class JormungandrWorldBoss
         }
     }
 
-    internal string CaptureMotionHandover454() {
+    internal string CaptureMotionHandover() {
         // An empty string means no handover. Capture is refused during transitions, holds and
         // pending dive rejoins, and when lists exceed what the reader accepts.
-        if (!ready || SharedHealth == null || SharedHealth.Dead || emerging || swimClipState == null || combat == null || (!combat.CanCheckpointSwim454 || (rescueSteering && (rescuePath == null || rescueHoldUntil > Time.time || CombatRouteActive)) || GuardedTailRouteActive || DiveRejoinPending || Time.time < boardingHoldUntil || Time.time < tailPressureUntil || Time.time < chaseRecontactUntil || Time.time < diveRecontactUntil || swimTrail.Count > MotionMaxPoints454 || combatRoute.Count > MotionMaxPoints454)) return "";
+        if (!ready || SharedHealth == null || SharedHealth.Dead || emerging || swimClipState == null || combat == null || (!combat.CanCheckpointSwim || (rescueSteering && (rescuePath == null || rescueHoldUntil > Time.time || CombatRouteActive)) || GuardedTailRouteActive || DiveRejoinPending || Time.time < boardingHoldUntil || Time.time < tailPressureUntil || Time.time < chaseRecontactUntil || Time.time < diveRecontactUntil || swimTrail.Count > MotionMaxPoints || combatRoute.Count > MotionMaxPoints)) return "";
         // Detours need at least two trail points because the reader rejects a rescue or a combat
         // route with fewer.
         if (CombatRouteActive || rescueSteering) { if (swimTrail.Count < 2) return ""; }
@@ -61,13 +61,13 @@ public sealed partial class JormungandrWorldBoss
             using (System.IO.BinaryWriter writer = new(raw, System.Text.Encoding.UTF8, true)) {
                 // Format marker. The reader refuses any other value.
                 writer.Write(45401);
-                Put454(writer, transform.position); Put454(writer, transform.forward); Put454(writer, initialForward); Put454(writer, headGuideOffset);
+                Put(writer, transform.position); Put(writer, transform.forward); Put(writer, initialForward); Put(writer, headGuideOffset);
                 // Phase is wrapped into 0..1 because the reader bounds it there.
                 writer.Write(travelled); writer.Write(swimSeconds); writer.Write(Mathf.Repeat(swimClipState.normalizedTime, 1f)); writer.Write(patrol.StartAngle);
-                Put454(writer, trailPosition); writer.Write(trailDistance); PutPoints454(writer, swimTrail, false); PutPoints454(writer, combatRoute, true);
+                Put(writer, trailPosition); writer.Write(trailDistance); PutPoints(writer, swimTrail, false); PutPoints(writer, combatRoute, true);
                 writer.Write(pursuitDistance); writer.Write(pursuitEnd); writer.Write(pursuitSpeed); writer.Write(passApproachDistance); writer.Write(reverseAtRejoin);
                 writer.Write(CombatRouteNearPass); writer.Write(CombatRouteTurning);
-                writer.Write(routeTargetPlayer?.GetPlayerID() ?? 0L); Put454(writer, routeTargetPosition); Put454(writer, routeTargetVelocity);
+                writer.Write(routeTargetPlayer?.GetPlayerID() ?? 0L); Put(writer, routeTargetPosition); Put(writer, routeTargetVelocity);
                 // Timers travel as elapsed or remaining seconds rather than absolute times,
                 // because each machine has its own Time.time. They are clamped to the ranges the
                 // reader accepts, and restore adds them back onto the local clock.
@@ -75,14 +75,14 @@ public sealed partial class JormungandrWorldBoss
                 writer.Write(routeReplans); writer.Write(combatPassNumber); writer.Write(activeApproachPattern);
                 writer.Write(rescueSteering);
                 if (rescueSteering) {
-                    rescuePath.WriteMotion454(writer); writer.Write(rescueTravel); Put454(writer, rescueAim);
+                    rescuePath.WriteMotion(writer); writer.Write(rescueTravel); Put(writer, rescueAim);
                     writer.Write(rescuePlayer?.GetPlayerID() ?? 0L); writer.Write(rescueReturning); writer.Write(rescueRejoinReverse); writer.Write(rescueRejoinDistance);
                 }
                 // Order is every bone, then head control, then jaw control. Restore reads and
                 // compares in the same order.
                 for (int i = 0; i < BoneCount + 2; i++) {
                     Transform t = i < BoneCount ? bones[i] : i == BoneCount ? headControl : jawControl;
-                    Put454(writer, t.position); Put454(writer, t.rotation);
+                    Put(writer, t.position); Put(writer, t.rotation);
                 }
             }
             // The reader refuses more than 32768 decompressed bytes.
@@ -92,12 +92,12 @@ public sealed partial class JormungandrWorldBoss
             // Disposing the DeflateStream flushes the final block, and leaveOpen keeps the
             // compressed stream readable for ToArray.
             using (System.IO.Compression.DeflateStream d = new(compressed, System.IO.Compression.CompressionLevel.Fastest, true)) d.Write(raw.GetBuffer(), 0, (int)raw.Length);
-            string tag = MotionTag454 + Convert.ToBase64String(compressed.ToArray());
+            string tag = MotionTag + Convert.ToBase64String(compressed.ToArray());
             // The capture is run through the same validator the receiver uses. A copy is passed
             // because extraction removes the tag from the string it is given, so data this side
             // would reject is never sent.
             string probe = tag;
-            if (!TryExtractMotion454(ref probe, out _)) {
+            if (!TryExtractMotion(ref probe, out _)) {
                 JormungandrDiagnostics.Trace(JormungandrDiagnostics.CaptureOption.OwnerHandover, "NET_MOTION_CAPTURE_REJECT", "reason=invalid_motion_data", false);
                 return "";
             }
@@ -105,14 +105,14 @@ public sealed partial class JormungandrWorldBoss
         } catch (Exception e) { JormungandrDiagnostics.LogException("NET_MOTION_CAPTURE", e); return ""; }
     }
 
-    private static bool TryExtractMotion454(ref string state, out Motion454 motion) {
+    private static bool TryExtractMotion(ref string state, out Motion motion) {
         motion = null;
         if (string.IsNullOrEmpty(state)) return false;
         // The last tag wins. The payload runs to the next '~' or to the end of the string.
-        int at = state.LastIndexOf(MotionTag454, StringComparison.Ordinal);
+        int at = state.LastIndexOf(MotionTag, StringComparison.Ordinal);
         if (at < 0) return false;
-        int end = state.IndexOf('~', at + MotionTag454.Length); if (end < 0) end = state.Length;
-        string encoded = state.Substring(at + MotionTag454.Length, end - at - MotionTag454.Length);
+        int end = state.IndexOf('~', at + MotionTag.Length); if (end < 0) end = state.Length;
+        string encoded = state.Substring(at + MotionTag.Length, end - at - MotionTag.Length);
         state = state.Remove(at, end - at); // always cleaned, even on failure
         // The encoded length is capped before Base64 decoding.
         if (encoded.Length > 65536) return false;
@@ -125,25 +125,25 @@ public sealed partial class JormungandrWorldBoss
             while ((n = d.Read(buffer, 0, buffer.Length)) > 0) { if (raw.Length + n > 32768L) return false; raw.Write(buffer, 0, n); }
             raw.Position = 0; using System.IO.BinaryReader r = new(raw);
             if (r.ReadInt32() != 45401) return false;
-            Motion454 m = new() {
-                Root = Vec454(r), Forward = Vec454(r), InitialForward = Vec454(r), Guide = Vec454(r),
-                Travel = Read454(r, -1e7f, 1e7f), Seconds = Read454(r, 0f, 1e7f),
-                Phase = Read454(r, 0f, 1f), StartAngle = Read454(r, -1e6f, 1e6f),
-                TrailRoot = Vec454(r), TrailDistance = Read454(r, -1e7f, 1e7f) };
-            ReadPoints454(r, m.Trail, false); ReadPoints454(r, m.Route, true);
-            m.PursuitDistance = Read454(r, 0f, 10000f); m.PursuitEnd = Read454(r, -1e7f, 1e7f);
-            m.PursuitSpeed = Read454(r, 0f, 150f); m.PassDistance = Read454(r, 0f, 10000f); m.Reverse = r.ReadBoolean();
-            m.NearPass = r.ReadBoolean(); m.Turning = r.ReadBoolean(); m.Target = r.ReadInt64(); m.TargetPosition = Vec454(r);
-            m.TargetVelocity = Vec454(r); m.TargetAge = Read454(r, 0f, 12f); m.RouteDelay = Read454(r, 0f, 5f); m.SteeringDelay = Read454(r, 0f, 5f);
-            m.SafetyFactor = Read454(r, 0f, 1f); m.Replans = r.ReadInt32(); m.PassNumber = r.ReadInt32(); m.Pattern = r.ReadInt32();
-            if (r.ReadBoolean()) { m.Rescue = JormRescuePath.ReadMotion454(r); m.RescueTravel = r.ReadDouble(); m.RescueAim = Vec454(r); m.RescueTarget = r.ReadInt64();
-                m.RescueReturning = r.ReadBoolean(); m.RescueReverse = r.ReadBoolean(); m.RescueRejoin = Read454(r, -1e7f, 1e7f);
+            Motion m = new() {
+                Root = Vec(r), Forward = Vec(r), InitialForward = Vec(r), Guide = Vec(r),
+                Travel = Read(r, -1e7f, 1e7f), Seconds = Read(r, 0f, 1e7f),
+                Phase = Read(r, 0f, 1f), StartAngle = Read(r, -1e6f, 1e6f),
+                TrailRoot = Vec(r), TrailDistance = Read(r, -1e7f, 1e7f) };
+            ReadPoints(r, m.Trail, false); ReadPoints(r, m.Route, true);
+            m.PursuitDistance = Read(r, 0f, 10000f); m.PursuitEnd = Read(r, -1e7f, 1e7f);
+            m.PursuitSpeed = Read(r, 0f, 150f); m.PassDistance = Read(r, 0f, 10000f); m.Reverse = r.ReadBoolean();
+            m.NearPass = r.ReadBoolean(); m.Turning = r.ReadBoolean(); m.Target = r.ReadInt64(); m.TargetPosition = Vec(r);
+            m.TargetVelocity = Vec(r); m.TargetAge = Read(r, 0f, 12f); m.RouteDelay = Read(r, 0f, 5f); m.SteeringDelay = Read(r, 0f, 5f);
+            m.SafetyFactor = Read(r, 0f, 1f); m.Replans = r.ReadInt32(); m.PassNumber = r.ReadInt32(); m.Pattern = r.ReadInt32();
+            if (r.ReadBoolean()) { m.Rescue = JormRescuePath.ReadMotion(r); m.RescueTravel = r.ReadDouble(); m.RescueAim = Vec(r); m.RescueTarget = r.ReadInt64();
+                m.RescueReturning = r.ReadBoolean(); m.RescueReverse = r.ReadBoolean(); m.RescueRejoin = Read(r, -1e7f, 1e7f);
                 // Rescue travel must be finite and inside the path. A rescue excludes a combat
                 // route and needs at least two trail points.
                 if (double.IsNaN(m.RescueTravel) || double.IsInfinity(m.RescueTravel) || m.RescueTravel < 0d || m.RescueTravel > m.Rescue.Length ||
                     m.Route.Count != 0 || m.Trail.Count < 2) return false; }
             for (int i = 0; i < BoneCount + 2; i++) {
-                m.Positions[i] = Vec454(r); m.Rotations[i] = Rot454(r);
+                m.Positions[i] = Vec(r); m.Rotations[i] = Rot(r);
                 // 422500 is 650 squared, so every bone must lie within 650 units of the root.
                 Vector3 off = m.Positions[i] - m.Root; if (off.sqrMagnitude > 422500f) return false;
             }
@@ -169,15 +169,15 @@ public sealed partial class JormungandrWorldBoss
     /// <summary>
     /// Removes and returns the raw tag, marker included, without validating it.
     /// </summary>
-    internal static string ExtractMotionHandover454(ref string state) {
+    internal static string ExtractMotionHandover(ref string state) {
         if (string.IsNullOrEmpty(state)) return "";
-        int at = state.LastIndexOf(MotionTag454, StringComparison.Ordinal);
+        int at = state.LastIndexOf(MotionTag, StringComparison.Ordinal);
         if (at < 0) return "";
-        int end = state.IndexOf('~', at + MotionTag454.Length); if (end < 0) end = state.Length;
+        int end = state.IndexOf('~', at + MotionTag.Length); if (end < 0) end = state.Length;
         string tag = state.Substring(at, end - at); state = state.Remove(at, end - at); return tag;
     }
 
-    private bool ClearSavedTrail454(Motion454 m, Vector3 point, float ahead) {
+    private bool ClearSavedTrail(Motion m, Vector3 point, float ahead) {
         foreach (SwimPoint p in m.Trail) {
             // Only trail samples between 90 and SourceBodyLength + 12 behind the point, once the
             // head has moved ahead, count as body. 1296 is 36 squared. This uses the captured
@@ -188,10 +188,10 @@ public sealed partial class JormungandrWorldBoss
         return true;
     }
 
-    internal void RestoreMotionHandover454(string tag, OceanPatrolLoop.Course savedCourse) {
+    internal void RestoreMotionHandover(string tag, OceanPatrolLoop.Course savedCourse) {
         if (string.IsNullOrEmpty(tag)) return;
         // Only the remote controller applies a handover.
-        if (!JormungandrNetworkSession.RemoteController || !TryExtractMotion454(ref tag, out Motion454 m) || swimClipState == null) {
+        if (!JormungandrNetworkSession.RemoteController || !TryExtractMotion(ref tag, out Motion m) || swimClipState == null) {
             JormungandrDiagnostics.Event("NET_MOTION_FALLBACK", "reason=invalid_or_not_network_owner"); return; }
         OceanPatrolLoop.Course course = savedCourse; course.StartAngle = m.StartAngle;
         // Shifting the saved course by the captured start angle must put travel m.Travel on the
@@ -224,7 +224,7 @@ public sealed partial class JormungandrWorldBoss
                 Vector2 point = m.Rescue.At(distance, out Vector2 pointForward);
                 Vector3 p = new(point.X, m.Root.y, point.Y);
                 if (!ArenaRouteSample(p, new Vector3(pointForward.X, 0f, pointForward.Y), true) ||
-                    !ClearSavedTrail454(m, p, (float)(distance - m.RescueTravel))) {
+                    !ClearSavedTrail(m, p, (float)(distance - m.RescueTravel))) {
                     JormungandrDiagnostics.Event("NET_MOTION_FALLBACK", "reason=rescue_water_or_domain_or_body"); return; }
             }
         }
@@ -238,7 +238,7 @@ public sealed partial class JormungandrWorldBoss
                 JormungandrDiagnostics.Event("NET_MOTION_FALLBACK", "reason=route_root_or_endpoint"); return; }
             for (float at = m.PursuitDistance; at < endPoint.Distance; at += 8f) {
                 Vector3 p = SampleSwimRoute(m.Route, at, out Vector3 f);
-                if (!ArenaRouteSample(p, f, true) || !ClearSavedTrail454(m, p, at - m.PursuitDistance)) {
+                if (!ArenaRouteSample(p, f, true) || !ClearSavedTrail(m, p, at - m.PursuitDistance)) {
                     JormungandrDiagnostics.Event("NET_MOTION_FALLBACK", "reason=route_water_or_domain_or_body"); return; }
             }
             // The loop stops short of the endpoint, so the end is checked here with the heading it
@@ -273,7 +273,7 @@ public sealed partial class JormungandrWorldBoss
             Transform t = i < BoneCount ? bones[i] : i == BoneCount ? headControl : jawControl;
             float d = Vector3.Distance(t.position, m.Positions[i]); float a = Quaternion.Angle(t.rotation, m.Rotations[i]);
             // A non-finite difference forces rollback.
-            if (!Fin454(d) || !Fin454(a)) { maxDistance = float.PositiveInfinity; break; }
+            if (!Fin(d) || !Fin(a)) { maxDistance = float.PositiveInfinity; break; }
             if (d > maxDistance) { maxDistance = d; largestBone = i; }
             maxAngle = Mathf.Max(maxAngle, a);
         }
@@ -289,7 +289,7 @@ public sealed partial class JormungandrWorldBoss
             JormungandrDiagnostics.Event("NET_MOTION_FALLBACK", "reason=pose_mismatch maxPosition=" + maxDistance + " maxAngle=" + maxAngle + " bone=" + largestBone);
             return; }
         // Clip speed 0 holds the restored phase.
-        motionFirstFrame454 = true; swimClipState.speed = 0; RefreshPhysicalContacts();
+        motionFirstFrame = true; swimClipState.speed = 0; RefreshPhysicalContacts();
         JormungandrDiagnostics.Event("NET_MOTION_RESTORED", "bones=" + BoneCount + " controls=2 trail=" + swimTrail.Count +
             " route=" + combatRoute.Count + " rescue=" + rescueSteering + " maxPosition=" + maxDistance + " maxAngle=" + maxAngle + " bone=" + largestBone);
     }

@@ -24,10 +24,10 @@ namespace JormungandrWorldSerpent
         long diagHiddenEpoch;
         float diagPoseAt, diagGeometryAt, diagLastAnomaly;
 
-        const string MotionTag454 = "~MOTION454=";
-        const int MotionMaxBytes454 = 32768;
-        const int MotionMaxPoints454 = 512;
-        bool motionFirstFrame454;
+        const string MotionTag = "~MOTION454=";
+        const int MotionMaxBytes = 32768;
+        const int MotionMaxPoints = 512;
+        bool motionFirstFrame;
 
         const int BoneCount = 82;
         const float EmergenceHeadSeconds = 7f;
@@ -680,31 +680,31 @@ namespace JormungandrWorldSerpent
                 JormungandrDiagnostics.LogException("POSE_PROBE", exc);
             }
         }
-        internal bool MotionFirstFramePending => motionFirstFrame454;
+        internal bool MotionFirstFramePending => motionFirstFrame;
 
         internal void MotionFirstFramePublished()
         {
             // This runs once: the swim clip resumes at its saved speed scaled by the combat clock
             // rate.
-            if (!motionFirstFrame454) return;
-            motionFirstFrame454 = false;
+            if (!motionFirstFrame) return;
+            motionFirstFrame = false;
             if (swimClipState != null)
                 swimClipState.speed = previousSwimClipSpeed * JormungandrCombatClock.Rate;
             JormungandrDiagnostics.Event("NET_MOTION_FIRST_FRAME",
                 "local_rpc_invoked=true root=" + transform.position);
         }
 
-        static bool Fin454(float f) { return !float.IsNaN(f) && !float.IsInfinity(f); }
-        static void Put454(BinaryWriter w, Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
-        static void Put454(BinaryWriter w, Quaternion q) { w.Write(q.x); w.Write(q.y); w.Write(q.z); w.Write(q.w); }
+        static bool Fin(float f) { return !float.IsNaN(f) && !float.IsInfinity(f); }
+        static void Put(BinaryWriter w, Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
+        static void Put(BinaryWriter w, Quaternion q) { w.Write(q.x); w.Write(q.y); w.Write(q.z); w.Write(q.w); }
         /// <summary>
         /// Rejects non-finite or out-of-range values by throwing, so a malformed motion payload
-        /// aborts decoding. Readers must use the same x, y, z (, w) order as Put454.
+        /// aborts decoding. Readers must use the same x, y, z (, w) order as Put.
         /// </summary>
-        static float Read454(BinaryReader r, float low, float high)
+        static float Read(BinaryReader r, float low, float high)
         {
             float v = r.ReadSingle();
-            if (!Fin454(v) || v < low || v > high) throw new InvalidDataException("motion number");
+            if (!Fin(v) || v < low || v > high) throw new InvalidDataException("motion number");
             return v;
         }
     }

@@ -296,7 +296,7 @@ namespace JormungandrWorldSerpent
             // The motion handover is appended only for a live boss, and only when it fits.
             // Otherwise BrainState is reset to the version without it, so the remaining checks
             // measure the string without the handover.
-            if(boss?.SharedHealth!=null&&!boss.SharedHealth.Dead) { string handover=boss.CaptureMotionHandover454(); if(handover.Length>0) { s.BrainState=state+handover; string exact=JormungandrCoopRuntime.AttachHome(s); if(exact.Length<=limit)return exact; s.BrainState=state; JormungandrDiagnostics.Event("NET_MOTION_FALLBACK","reason=checkpoint_budget bytes="+exact.Length.ToString()+" limit="+limit.ToString()); } }
+            if(boss?.SharedHealth!=null&&!boss.SharedHealth.Dead) { string handover=boss.CaptureMotionHandover(); if(handover.Length>0) { s.BrainState=state+handover; string exact=JormungandrCoopRuntime.AttachHome(s); if(exact.Length<=limit)return exact; s.BrainState=state; JormungandrDiagnostics.Event("NET_MOTION_FALLBACK","reason=checkpoint_budget bytes="+exact.Length.ToString()+" limit="+limit.ToString()); } }
             // When REGULAR457 is required and the string still exceeds the limit, "" is returned.
             // Otherwise the string may still exceed the limit after the last drop, because nothing
             // else is removed.
@@ -359,7 +359,7 @@ namespace JormungandrWorldSerpent
         /// extracted but before that sequence is restored, because that restore takes crest.HasValue.
         /// </summary>
         private bool TryLoadEncounter(JormungandrWorldBoss boss)
-        { if(boss==null||!TryReadEncounter(out Vector3 position,out Vector3 forward,out float health,out float maximum,out bool aggro,out string brainState))return false; string swimState=JormungandrWorldBoss.ExtractMotionHandover454(ref brainState);
+        { if(boss==null||!TryReadEncounter(out Vector3 position,out Vector3 forward,out float health,out float maximum,out bool aggro,out string brainState))return false; string swimState=JormungandrWorldBoss.ExtractMotionHandover(ref brainState);
             string breachResume=JormungandrRageBreaches.ExtractResume455(ref brainState);
             string specialResume=JormungandrCombatController.ExtractSpecial456(ref brainState);
             string regularResume=JormungandrCombatController.ExtractRegular457(ref brainState);
@@ -381,7 +381,7 @@ namespace JormungandrWorldSerpent
             // A snapshot still waiting for its first emergence starts the emergence and returns
             // early. Aggro, motion handover and the 455/456/457 resume states are then not
             // applied.
-            if(brainState==PendingEmergenceState){ boss.BeginSpawnEmergence(); Logger.LogInfo("[Jormungandr/v31.22 EMERGENCE] Erstes 3D-Laden eines bisher virtuellen Bosses."); return true; } boss.RestoreAggro(aggro); boss.Combat?.RestoreRegular457(regularResume); if(swimming) boss.RestoreMotionHandover454(swimState,course); boss.Combat?.RestoreBreachResume455(breachResume); boss.Combat?.RestoreSpecial456(specialResume); return true; }
+            if(brainState==PendingEmergenceState){ boss.BeginSpawnEmergence(); Logger.LogInfo("[Jormungandr/v31.22 EMERGENCE] Erstes 3D-Laden eines bisher virtuellen Bosses."); return true; } boss.RestoreAggro(aggro); boss.Combat?.RestoreRegular457(regularResume); if(swimming) boss.RestoreMotionHandover(swimState,course); boss.Combat?.RestoreBreachResume455(breachResume); boss.Combat?.RestoreSpecial456(specialResume); return true; }
         // Local auto-load of an existing 3D encounter through SpawnPassiveEncounter.
         internal bool TryResumePersistedEncounter(Vector3 playerPosition)
         {
