@@ -208,7 +208,7 @@ namespace JormungandrWorldSerpent
             !postBreachGate && hatredDebugAction < 0 && ActiveHatred == mainHatred;
         private bool NoForeignAction456() =>
             scheduler != null && !AnyRegionalHatredBusy && rageBreaches?.Active != true &&
-            rageBreaches?.HasPendingResume455 != true && fightAction == null && fightCoil == null &&
+            rageBreaches?.HasPendingResume != true && fightAction == null && fightCoil == null &&
             !BoardOrCounterWindow && !ScenarioActive && !ScenarioSettling && !StaggerActive &&
             !RollSettling && peaceful?.Action == null && !testPose.HasResidual(JormungandrCombatClock.Now) &&
             !rearPose.IsSettling(JormungandrCombatClock.Now) && Threat?.Active != true &&

@@ -376,7 +376,7 @@ namespace JormungandrWorldSerpent
             case 7: scheduler.DebugClearCooldown(Tests[14].Id); started = StartCoil(now, false, 0); break;
             case 8:
                 started = rageBreaches.Start(now, target.transform.position);
-                // Marks these breaches as menu-started, which keeps BreachResumeAllowed455 false
+                // Marks these breaches as menu-started, which keeps BreachResumeAllowed false
                 // for them.
                 debugNormalBreaches = started;
                 if (!started) localReason = "Achtzähne: " + rageBreaches.LastStartFailure;
@@ -472,31 +472,31 @@ namespace JormungandrWorldSerpent
         /// after the post-breach gate and during a hatred debug action. For the hatred boss, the
         /// hatred sequence must currently stand at the Achtzaehne step.
         /// </summary>
-        internal bool BreachResumeAllowed455 => ForcedAchtzaehne && !postBreachGate &&
+        internal bool BreachResumeAllowed => ForcedAchtzaehne && !postBreachGate &&
             !debugNormalBreaches && hatredDebugAction < 0 && (!boss.Emotes.SeaHatred ||
             hatredSequence.Current == JormHateSpecial.Achtzaehne);
         /// <summary>
-        /// Returns an empty string whenever a resume is not allowed, and CanReleaseAttack455 treats
+        /// Returns an empty string whenever a resume is not allowed, and CanReleaseAttack treats
         /// that as no checkpoint. A normal boss records round and step as 0.
         /// </summary>
-        internal string CaptureBreachResume455()
+        internal string CaptureBreachResume()
         {
-            if (!BreachResumeAllowed455 || rageBreaches == null) return "";
+            if (!BreachResumeAllowed || rageBreaches == null) return "";
             bool hatred = boss.Emotes.SeaHatred;
-            return rageBreaches.CaptureResume455(hatred, hatred ? hatredSequence.Round : 0,
+            return rageBreaches.CaptureResume(hatred, hatred ? hatredSequence.Round : 0,
                 hatred ? hatredSequence.Step : 0);
         }
         /// <summary>
         /// An empty payload is ignored. Only a remote controller applies a resume. A rejected
         /// payload is logged rather than thrown. The round and step arguments are built the same
-        /// way as in CaptureBreachResume455.
+        /// way as in CaptureBreachResume.
         /// </summary>
-        internal void RestoreBreachResume455(string payload)
+        internal void RestoreBreachResume(string payload)
         {
             if (string.IsNullOrEmpty(payload)) return;
             bool hatred = boss.Emotes.SeaHatred;
-            if (!JormungandrNetworkSession.RemoteController || !BreachResumeAllowed455 ||
-                !rageBreaches.QueueResume455(payload, hatred, hatred ? hatredSequence.Round : 0,
+            if (!JormungandrNetworkSession.RemoteController || !BreachResumeAllowed ||
+                !rageBreaches.QueueResume(payload, hatred, hatred ? hatredSequence.Round : 0,
                     hatred ? hatredSequence.Step : 0))
                 JormungandrDiagnostics.Event("NET_BREACH_RESTORE_REJECT", "reason=invalid_payload_or_phase");
         }
@@ -506,7 +506,7 @@ namespace JormungandrWorldSerpent
         /// empty reason, and failure returns a short code for logs. The checks run in a fixed
         /// order: rig stability, then breaches, then the pending special, then the regular lanes.
         /// </summary>
-        internal bool CanReleaseAttack455(out bool requiresBreach, out bool requiresSpecial, out string reason)
+        internal bool CanReleaseAttack(out bool requiresBreach, out bool requiresSpecial, out string reason)
         {
             requiresBreach = requiresSpecial = false;
             reason = "";
@@ -518,22 +518,22 @@ namespace JormungandrWorldSerpent
             // Once breaches are active or a resume is queued, this branch always returns and never
             // falls through to the special or regular checks. The null-conditional guards count a
             // missing breach object as inactive, so rageBreaches is non-null inside the branch.
-            if ((rageBreaches?.Active ?? false) || (rageBreaches?.HasPendingResume455 ?? false))
+            if ((rageBreaches?.Active ?? false) || (rageBreaches?.HasPendingResume ?? false))
             {
                 // A handover is allowed only at a committed breach boundary, or when a resume is
                 // already queued. It also needs that no other attack, dive, coil or boarding
                 // window is running that could be cut in half.
-                if (!BreachResumeAllowed455 || scheduler == null || scheduler.Running.Count != 0 ||
+                if (!BreachResumeAllowed || scheduler == null || scheduler.Running.Count != 0 ||
                     Dive.Present || hatredAttack.HasValue || AnyRegionalHatredBusy || fightAction != null ||
                     fightCoil != null || BoardOrCounterWindow ||
-                    (!rageBreaches.HasPendingResume455 && !rageBreaches.AtCommittedBoundary455))
+                    (!rageBreaches.HasPendingResume && !rageBreaches.AtCommittedBoundary))
                 {
                     reason = "breach_wait_committed_boundary";
                     return false;
                 }
                 // An empty capture means nothing could be serialized. Handing over then would lose
                 // the breach sequence, so it is refused.
-                if (CaptureBreachResume455().Length == 0)
+                if (CaptureBreachResume().Length == 0)
                 {
                     reason = "breach_checkpoint_unavailable";
                     return false;

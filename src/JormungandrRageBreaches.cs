@@ -10,7 +10,7 @@ namespace JormungandrWorldSerpent
         /// <summary>
         /// Marks a resume payload inside the state string; the payload ends at the next '~'.
         /// </summary>
-        internal const string ResumeTag455 = "~BREACH455=";
+        internal const string ResumeTag = "~BREACH455=";
         internal const double Cooldown = 112d;
         private const int Count = 8;
         private const double Dive = 2d;
@@ -32,13 +32,13 @@ namespace JormungandrWorldSerpent
         /// Snapshot taken between breaches. It holds completed impacts, the hatred round and step
         /// it belongs to, the poison state, and the direct target of each completed breach.
         /// </summary>
-        internal sealed class Resume455
+        internal sealed class Resume
         {
             internal int Impacts;
             internal int Round;
             internal int Step;
             internal bool Hatred;
-            internal JormungandrThreatTest.BreachPoison455 Poison;
+            internal JormungandrThreatTest.BreachPoison Poison;
             internal readonly long[] DirectIds = new long[8];
         }
         private readonly JormungandrWorldBoss boss;
@@ -57,26 +57,26 @@ namespace JormungandrWorldSerpent
         private double returnDuration;
         private double returnTravelSeconds;
         private bool havePose;
-        private readonly long[] directIds455 = new long[8];
-        private int resumeBase455;
-        private Resume455 pendingResume455;
-        internal bool HasPendingResume455 { get { return pendingResume455 != null; } }
+        private readonly long[] directIds = new long[8];
+        private int resumeBase;
+        private Resume pendingResume;
+        internal bool HasPendingResume { get { return pendingResume != null; } }
         // Resume is only offered between impacts, once every warned breach has landed.
-        internal bool AtCommittedBoundary455 { get {
+        internal bool AtCommittedBoundary { get {
             return Active && !Returning && nextImpact > 0 && nextImpact < Count && nextImpact == nextWarning;
         } }
-        internal string CaptureResume455(bool hatred, int round, int step)
+        internal string CaptureResume(bool hatred, int round, int step)
         {
-            Resume455 state = pendingResume455;
+            Resume state = pendingResume;
             if (state == null)
             {
                 if (!Active || Returning || nextImpact <= 0 || nextImpact >= Count
-                    || !poison.TryCaptureBreachPoison455(JormungandrCombatClock.Now, out JormungandrThreatTest.BreachPoison455 bank)) return "";
-                state = new Resume455
+                    || !poison.TryCaptureBreachPoison(JormungandrCombatClock.Now, out JormungandrThreatTest.BreachPoison bank)) return "";
+                state = new Resume
                 {
                     Impacts = nextImpact, Hatred = hatred, Round = round, Step = step, Poison = bank
                 };
-                Array.Copy(directIds455, state.DirectIds, nextImpact);
+                Array.Copy(directIds, state.DirectIds, nextImpact);
             }
             // A queued but not yet started resume is re-exported unchanged. This only happens for
             // the same hatred, round and step it was queued with.
@@ -86,23 +86,23 @@ namespace JormungandrWorldSerpent
             // The payload is decoded once here and must fit the same 6000-character cap the
             // decoder enforces. Only restorable snapshots leave this method; anything else yields
             // the empty string.
-            return resume.Length <= 6000 && TryDecode455(resume, out _) ? ResumeTag455 + resume : "";
+            return resume.Length <= 6000 && TryDecode(resume, out _) ? ResumeTag + resume : "";
         }
-        internal static string ExtractResume455(ref string state)
+        internal static string ExtractResume(ref string state)
         {
             if (string.IsNullOrEmpty(state)) return "";
             // The last tag wins. Its payload runs to the next '~' or to the end of the string,
             // which works because Base64 never contains '~'. Tag and payload are both cut out of
             // state.
-            int start = state.LastIndexOf(ResumeTag455, StringComparison.Ordinal);
+            int start = state.LastIndexOf(ResumeTag, StringComparison.Ordinal);
             if (start < 0) return "";
-            int end = state.IndexOf('~', start + ResumeTag455.Length);
+            int end = state.IndexOf('~', start + ResumeTag.Length);
             if (end < 0) end = state.Length;
-            string resume = state.Substring(start + ResumeTag455.Length, end - start - ResumeTag455.Length);
+            string resume = state.Substring(start + ResumeTag.Length, end - start - ResumeTag.Length);
             state = state.Remove(start, end - start);
             return resume;
         }
-        private static bool TryDecode455(string payload, out Resume455 record)
+        private static bool TryDecode(string payload, out Resume record)
         {
             record = null;
             if (string.IsNullOrEmpty(payload) || payload.Length > 6000) return false;
@@ -114,7 +114,7 @@ namespace JormungandrWorldSerpent
                     // Format marker. Encode writes the same value first, and the two layouts must
                     // change together.
                     if (reader.ReadInt32() != 45501) return false;
-                    var state = new Resume455
+                    var state = new Resume
                     {
                         Hatred = reader.ReadBoolean(), Round = reader.ReadInt32(), Step = reader.ReadInt32(), Impacts = reader.ReadInt32()
                     };
@@ -136,7 +136,7 @@ namespace JormungandrWorldSerpent
                             directCounts[id] = count + 1;
                         }
                     }
-                    state.Poison = JormungandrThreatTest.BreachPoison455.Read(reader);
+                    state.Poison = JormungandrThreatTest.BreachPoison.Read(reader);
                     // Any bytes after the poison block make the payload invalid.
                     if (stream.Position != stream.Length) return false;
                     record = state;
@@ -149,10 +149,10 @@ namespace JormungandrWorldSerpent
         internal static bool ValidateBreachSnapshot459(string state)
         {
             // A snapshot without a breach tag needs no check.
-            if (string.IsNullOrEmpty(state) || !state.Contains(ResumeTag455)) return true;
-            string resume = ExtractResume455(ref state);
+            if (string.IsNullOrEmpty(state) || !state.Contains(ResumeTag)) return true;
+            string resume = ExtractResume(ref state);
             // A snapshot holding more than one breach tag is invalid.
-            if (state.Contains(ResumeTag455) || !TryDecode455(resume, out Resume455 record)) return false;
+            if (state.Contains(ResumeTag) || !TryDecode(resume, out Resume record)) return false;
             string sequence = JormHatredSequence.Extract(ref state);
             // A hatred snapshot must carry the matching sequence "round,step,0". A non-hatred
             // snapshot must carry none.
@@ -160,11 +160,11 @@ namespace JormungandrWorldSerpent
                 ? string.IsNullOrEmpty(sequence)
                 : sequence == record.Round + "," + record.Step + ",0";
         }
-        internal bool QueueResume455(string payload, bool hatred, int round, int step)
+        internal bool QueueResume(string payload, bool hatred, int round, int step)
         {
-            if (!TryDecode455(payload, out Resume455 state) || state.Hatred != hatred || state.Round != round
+            if (!TryDecode(payload, out Resume state) || state.Hatred != hatred || state.Round != round
                 || state.Step != step) return false;
-            pendingResume455 = state;
+            pendingResume = state;
             JormungandrDiagnostics.Event("NET_BREACH_RESTORE_QUEUED", "completed=" + state.Impacts + " hatred=" +
                 hatred + " round=" + round + " step=" + step);
             return true;
@@ -173,13 +173,13 @@ namespace JormungandrWorldSerpent
         /// Last is the end of the final breach's fall. Fresh start: 6 + 7 × 5.1 + 0.95 + 1.15 =
         /// 43.8 s. After resuming at 3 impacts: 6 + 4 × 5.1 + 2.1 = 28.5 s.
         /// </summary>
-        private double Last { get { return First + (Count - 1 - resumeBase455) * Cycle + Rise + Fall; } }
+        private double Last { get { return First + (Count - 1 - resumeBase) * Cycle + Rise + Fall; } }
         /// <summary>
         /// Times restart from First after a resume, so the first remaining breach keeps the same
         /// offset as on a fresh start. Example: with base 0, index 2 breaches at 16.2 s and is
         /// warned at 13.2 s.
         /// </summary>
-        private double FirstFor455(int index) { return First + (index - resumeBase455) * Cycle; }
+        private double FirstFor(int index) { return First + (index - resumeBase) * Cycle; }
         /// <summary>
         /// Each player counts once, and only if in the encounter, outside interiors and inside the
         /// arena. A negative choice means no direct target. A random eligible player then still
@@ -257,10 +257,10 @@ namespace JormungandrWorldSerpent
             if (!Active) return "breach=none";
             double elapsed = JormungandrCombatClock.Now - started;
             if (nextWarning < Count) elapsed = Math.Min(elapsed,
-                FirstFor455(nextWarning) - Warning - 0.001);
-            int index = elapsed < First ? resumeBase455 : Math.Min(Count - 1,
-                resumeBase455 + (int)((elapsed - First) / Cycle));
-            double step = elapsed - FirstFor455(index);
+                FirstFor(nextWarning) - Warning - 0.001);
+            int index = elapsed < First ? resumeBase : Math.Min(Count - 1,
+                resumeBase + (int)((elapsed - First) / Cycle));
+            double step = elapsed - FirstFor(index);
             string phase = Returning ? "abort_return" : elapsed < First ? "submerge" :
                 elapsed >= Last ? "return" : step < Rise ? "rise" :
                 step < Cycle - Hidden ? "fall" : "hidden";
@@ -302,12 +302,12 @@ namespace JormungandrWorldSerpent
             float seed = UnityEngine.Random.Range(0f, 360f);
             // A queued resume is kept but the start fails while the combat phase does not allow
             // it.
-            if (pendingResume455 != null && !boss.Combat.BreachResumeAllowed455)
+            if (pendingResume != null && !boss.Combat.BreachResumeAllowed)
             {
                 LastStartFailure = "resume_phase_mismatch";
                 return false;
             }
-            int first = pendingResume455?.Impacts ?? 0;
+            int first = pendingResume?.Impacts ?? 0;
             for (int index = first; index < Count; index++)
             {
                 bool placed = false;
@@ -323,9 +323,9 @@ namespace JormungandrWorldSerpent
                     Vector3 candidate = new Vector3(player.x, seaLevel, player.z) + direction * currentRadius;
                     if (!boss.ArenaContains(candidate) || !boss.CanPlaceThreatPool(candidate)) continue;
                     bool spaced = true;
-                    for (int previous455 = first; previous455 < index; previous455++)
+                    for (int previous = first; previous < index; previous++)
                     {
-                        Vector3 offset = sites[previous455] - candidate;
+                        Vector3 offset = sites[previous] - candidate;
                         // Keeps sites at least 18 m apart (324 = 18²), counted only against sites
                         // placed in this start.
                         if (offset.sqrMagnitude < 324f) { spaced = false; break; }
@@ -361,37 +361,37 @@ namespace JormungandrWorldSerpent
                 }
             }
             directAssignments.Clear();
-            Array.Clear(directIds455, 0, Count);
-            resumeBase455 = first;
-            if (pendingResume455 != null)
+            Array.Clear(directIds, 0, Count);
+            resumeBase = first;
+            if (pendingResume != null)
             {
                 // Rebuild the per-player direct counts from the saved ids so the two-direct cap
                 // carries across the resume. An id of zero marks a breach without a direct target.
                 for (int ordinal = 0; ordinal < first; ordinal++)
                 {
-                    long directId = pendingResume455.DirectIds[ordinal];
-                    directIds455[ordinal] = directId;
+                    long directId = pendingResume.DirectIds[ordinal];
+                    directIds[ordinal] = directId;
                     if (directId != 0)
                     {
                         directAssignments.TryGetValue(directId, out int count);
                         directAssignments[directId] = count + 1;
                     }
                 }
-                poison.RestoreBreachPoison455(pendingResume455.Poison, now);
+                poison.RestoreBreachPoison(pendingResume.Poison, now);
                 JormungandrDiagnostics.Event("NET_BREACH_RESUMED", "completed=" + first + " remaining=" +
                     (Count - first) + " mode=fresh_safe_dive");
-                pendingResume455 = null;
+                pendingResume = null;
             }
             Array.Clear(escapeLanes, 0, Count);
             finalApproach = Vector3.zero; returnTravelSeconds = 1.5; returned = false; abortReturned = false; returnSurfaceRendered = false; hiddenWaitAt = -1;
             Array.Clear(siteYaw, 0, Count);
             // Warnings and impacts both restart at the resume base.
-            started = now; nextWarning = nextImpact = resumeBase455; SolidSection = -1; frozenRouteStart = detour; Active = true; Returning = false; havePose = false;
+            started = now; nextWarning = nextImpact = resumeBase; SolidSection = -1; frozenRouteStart = detour; Active = true; Returning = false; havePose = false;
             JormungandrDiagnostics.Event("ACHTZAEHNE_ROUTE_HOLD", "detour=" + frozenRouteStart + " route_preserved=true");
             boss.Combat.ShowDiveWarning("Achtzähne · Jörmungandr taucht ab", now + Dive);
             // The literal values mirror Count, Quiet, Hidden, Cooldown and the two-direct cap, and
             // must be edited with them.
-            JormungandrDiagnostics.Event("FIGHT_RAGE_BREACH_START", "count=8 quiet=4 gap=3 cooldown=112 pattern=dynamic_max2 completedBeforeStart=" + resumeBase455);
+            JormungandrDiagnostics.Event("FIGHT_RAGE_BREACH_START", "count=8 quiet=4 gap=3 cooldown=112 pattern=dynamic_max2 completedBeforeStart=" + resumeBase);
             return true;
         }
 
@@ -423,9 +423,9 @@ namespace JormungandrWorldSerpent
                 return;
             }
             double elapsed = now - started;
-            if (nextWarning < Count && elapsed >= FirstFor455(nextWarning) - Warning)
+            if (nextWarning < Count && elapsed >= FirstFor(nextWarning) - Warning)
             {
-                double expected = FirstFor455(nextWarning) - Warning;
+                double expected = FirstFor(nextWarning) - Warning;
                 // Wait until the body is hidden before it is moved to the next site.
                 if (!havePose || !boss.HiddenDivePose(lastPose, true) || !boss.CanMoveHiddenDiveBody())
                 {
@@ -475,10 +475,10 @@ namespace JormungandrWorldSerpent
                         && !boss.Combat.StandaloneBreachDebug
                         && !boss.Emotes.SeaHatred)
                     {
-                        Vector3 side455 = Vector3.Cross(Vector3.up, incoming) * 40f;
+                        Vector3 sideOffset = Vector3.Cross(Vector3.up, incoming) * 40f;
                         for (int r = 1; r >= -1; r -= 2)
                         {
-                            Vector3 flank = live + side455 * r;
+                            Vector3 flank = live + sideOffset * r;
                             if (boss.ArenaContains(flank) && boss.TryFinaleNearBasis(flank,
                                 basis, out Vector3 adjusted))
                             { selected = flank; finalApproach = adjusted; break; }
@@ -524,7 +524,7 @@ namespace JormungandrWorldSerpent
                     long playerID = candidate.GetPlayerID();
                     directAssignments.TryGetValue(playerID, out directCount);
                     directAssignments[playerID] = directCount = directCount + 1;
-                    directIds455[index] = playerID;
+                    directIds[index] = playerID;
                 }
                 JormungandrDiagnostics.Event("ACHTZAEHNE_TARGET", "index=" + (index + 1) + " direct=" + direct +
                     " player=" + (candidate != null ? candidate.GetPlayerID().ToString() : "none") +
@@ -538,7 +538,7 @@ namespace JormungandrWorldSerpent
             }
             // An impact trails its warning by nominally 3.95 s, which is Warning plus Rise. It
             // also never lands less than 1.2 s after the warning was actually shown.
-            if (nextImpact < nextWarning && elapsed >= FirstFor455(nextImpact) + Rise
+            if (nextImpact < nextWarning && elapsed >= FirstFor(nextImpact) + Rise
                 && now >= warningsAt[nextImpact] + 1.2) EmitImpact(nextImpact++, now);
             if (elapsed >= Last && nextImpact == Count && !returned)
             {
@@ -764,7 +764,7 @@ namespace JormungandrWorldSerpent
             double local = now - started;
             // Keep Achtzähne phase-bound even when a stalled client catches up.
             if (nextWarning < Count) local = Math.Min(local,
-                FirstFor455(nextWarning) - Warning - 0.001);
+                FirstFor(nextWarning) - Warning - 0.001);
             // Every pose buffer holds 82 bones, so bones must not be longer than that.
             for (int i = 0; i < bones.Length; i++) { basis[i] = N(bones[i].position); lengths[i] = boss.SourceSpineArc(i); }
             JormUnderwaterFreedom.RestoreLengths(basis, lengths);
@@ -791,14 +791,14 @@ namespace JormungandrWorldSerpent
             }
             if (local < First)
             {
-                if (nextWarning == resumeBase455)
+                if (nextWarning == resumeBase)
                 {
                     // Fresh start: the body sinks Depth in place over Dive seconds. Once the first
                     // warning is issued it is already hidden at its first site.
                     Translate(bones, Vector3.down * (float)(Depth * Smooth(local / Dive)));
                     if (local >= Dive) SolidSection = 3;
                 }
-                else ApplyHidden(bones, sites[resumeBase455], siteYaw[resumeBase455]);
+                else ApplyHidden(bones, sites[resumeBase], siteYaw[resumeBase]);
                 if (local >= Dive && !Time.inFixedTimeStep) boss.RiderDebug?.ReleaseBodyRider(-6f, 81f, Vector3.zero, "rage breach submerge", 1.2f);
                 boss.CommitHiddenDiveTeleport(); return;
             }
@@ -820,17 +820,17 @@ namespace JormungandrWorldSerpent
                 if (!Time.inFixedTimeStep) boss.RiderDebug?.ReleaseBodyRider(-6f, 81f, Vector3.zero, "rage breach return", 1.2f);
                 boss.CommitHiddenDiveTeleport(); return;
             }
-            int completed = Math.Min(Count - 1, resumeBase455 +
+            int completed = Math.Min(Count - 1, resumeBase +
                 (int)((local - First) / Cycle));
-            double step = local - FirstFor455(completed);
+            double step = local - FirstFor(completed);
             if (step >= Cycle - Hidden)
             {
                 // The next site is shown only after its warning has been issued. Until then
                 // sites[next] still holds the planned point and may yet be replaced by the live
                 // target.
-                int hildur455 = completed + 1 < Count && nextWarning > completed + 1
+                int hildur = completed + 1 < Count && nextWarning > completed + 1
                     ? completed + 1 : completed;
-                ApplyHidden(bones, sites[hildur455], siteYaw[hildur455]);
+                ApplyHidden(bones, sites[hildur], siteYaw[hildur]);
                 if (!Time.inFixedTimeStep) boss.RiderDebug?.ReleaseBodyRider(-6f, 81f, Vector3.zero, "rage breach relocate", 1.2f);
                 boss.CommitHiddenDiveTeleport(); return;
             }
@@ -864,12 +864,12 @@ namespace JormungandrWorldSerpent
             }
         }
 
-        private static byte[] Encode(Resume455 record)
+        private static byte[] Encode(Resume record)
         {
             using (var stream = new System.IO.MemoryStream())
             using (var writer = new System.IO.BinaryWriter(stream))
             {
-                // Field order must mirror TryDecode455: marker, hatred, round, step, impacts, one
+                // Field order must mirror TryDecode: marker, hatred, round, step, impacts, one
                 // id per completed impact, then the poison block.
                 writer.Write(45501); writer.Write(record.Hatred); writer.Write(record.Round);
                 writer.Write(record.Step); writer.Write(record.Impacts);

@@ -11,10 +11,10 @@ namespace JormungandrWorldSerpent
     internal sealed class JormungandrThreatTest
     {
         /// <summary>
-        /// Save form of the live rain poison. Read accepts only what TryCaptureBreachPoison455 can
+        /// Save form of the live rain poison. Read accepts only what TryCaptureBreachPoison can
         /// produce, and throws InvalidDataException on anything else.
         /// </summary>
-        internal sealed class BreachPoison455
+        internal sealed class BreachPoison
         {
             internal float ClockRemaining;
             internal readonly List<Entry> Shots = new List<Entry>();
@@ -76,9 +76,9 @@ namespace JormungandrWorldSerpent
                 return new Vector3(Number(r, -15000f, 15000f), Number(r, -2000f, 2000f), Number(r, -15000f, 15000f));
             }
 
-            internal static BreachPoison455 Read(BinaryReader r)
+            internal static BreachPoison Read(BinaryReader r)
             {
-                BreachPoison455 s = new BreachPoison455
+                BreachPoison s = new BreachPoison
                 {
                     ClockRemaining = Number(r, 0f, 12f)
                 };
@@ -136,7 +136,7 @@ namespace JormungandrWorldSerpent
             return Durations[index];
         }
 
-        private const string BreachPoisonId455 = "Fight_Achtzaehne_Giftregen";
+        private const string BreachPoisonId = "Fight_Achtzaehne_Giftregen";
         private readonly JormungandrWorldBoss boss;
         private readonly List<Shot> shots = new List<Shot>();
         private readonly Vector3[] original = new Vector3[27];
@@ -167,7 +167,7 @@ namespace JormungandrWorldSerpent
         /// Times are saved relative to now so they can be rebased on another clock. Expired shots
         /// and lapsed cooldowns are left out. Returns false with state null on any refusal.
         /// </summary>
-        internal bool TryCaptureBreachPoison455(double now, out BreachPoison455 state)
+        internal bool TryCaptureBreachPoison(double now, out BreachPoison state)
         {
             state = null;
             // Capture is refused while a skill runs, a demo is pending or damage comes from
@@ -176,7 +176,7 @@ namespace JormungandrWorldSerpent
             {
                 return false;
             }
-            BreachPoison455 result = new BreachPoison455
+            BreachPoison result = new BreachPoison
             {
                 ClockRemaining = (float)Math.Min(12d, poisonClock.Remaining(now))
             };
@@ -188,11 +188,11 @@ namespace JormungandrWorldSerpent
                 }
                 // One live shot of any other kind makes the whole capture fail, not just that
                 // shot. The 40 cap matches the limit Read enforces.
-                if (!shot.Poison || shot.DamageId != BreachPoisonId455 || shot.FightDamage != 0f || result.Shots.Count >= 40)
+                if (!shot.Poison || shot.DamageId != BreachPoisonId || shot.FightDamage != 0f || result.Shots.Count >= 40)
                 {
                     return false;
                 }
-                result.Shots.Add(new BreachPoison455.Entry
+                result.Shots.Add(new BreachPoison.Entry
                 {
                     Origin = shot.Origin,
                     Point = shot.Point,
@@ -222,7 +222,7 @@ namespace JormungandrWorldSerpent
         /// Null state does nothing. Otherwise rage poison is switched on so restored pools can hurt
         /// without FightEnabled.
         /// </summary>
-        internal void RestoreBreachPoison455(BreachPoison455 state, double now)
+        internal void RestoreBreachPoison(BreachPoison state, double now)
         {
             if (state == null)
             {
@@ -241,7 +241,7 @@ namespace JormungandrWorldSerpent
                 poisonDoses[pair.Key] = Math.Max(poisonDoses.TryGetValue(pair.Key, out current) ? current : 0d, now + pair.Value);
             }
             int restored = 0;
-            foreach (BreachPoison455.Entry entry in state.Shots)
+            foreach (BreachPoison.Entry entry in state.Shots)
             {
                 // Only points inside the arena with a 5 unit margin that can still hold a pool are
                 // restored.
@@ -250,7 +250,7 @@ namespace JormungandrWorldSerpent
                     int before = shots.Count;
                     // AddShot can return without adding when no shader is found, so the count
                     // comparison below detects whether a shot exists to adjust.
-                    AddShot(entry.Origin, entry.Point, 10f, now, 1.5d, true, 34f, BreachPoisonId455);
+                    AddShot(entry.Origin, entry.Point, 10f, now, 1.5d, true, 34f, BreachPoisonId);
                     if (shots.Count != before)
                     {
                         Shot shot = shots[shots.Count - 1];

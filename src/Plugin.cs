@@ -271,7 +271,7 @@ namespace JormungandrWorldSerpent
         /// only when RemoteController is set.
         /// </summary>
         private EncounterSnapshot CaptureEncounterSnapshot(JormungandrWorldBoss boss)
-        { string ordered=boss.StableSwimCheckpoint; return new EncounterSnapshot{Position=ordered.Length>0||boss.Combat?.AchtzaehneActive==true?boss.transform.position:boss.SavedHeadPosition,Forward=boss.SavedHeadForward,Health=boss.SharedHealth.Current,Maximum=boss.SharedHealth.Maximum,Aggro=boss.Aggro,BrainState=(boss.SpawnEmergenceActive?PendingEmergenceState:"JOR_v31_34_UNIFIED_LOOP")+(boss.SharedHealth.AchtzaehneCompleted?AchtzaehneDone:"")+boss.ScaleVeinState+boss.Combat?.FeedingState+boss.Combat?.StaggerState+FormatFinaleCrest(boss.Combat?.FinaleCrestHealth)+boss.ArmorState+boss.Combat?.HatredState+boss.Emotes.Encode()+BossBalance.PartyState(boss.SharedHealth.PartyLocked?boss.SharedHealth.PartyPlayers:0)+boss.PatrolCheckpointState+ordered+(JormungandrNetworkSession.RemoteController?boss.Combat?.CaptureBreachResume455()+boss.Combat?.CaptureSpecial456()+boss.Combat?.CaptureRegular457():"")}; }
+        { string ordered=boss.StableSwimCheckpoint; return new EncounterSnapshot{Position=ordered.Length>0||boss.Combat?.AchtzaehneActive==true?boss.transform.position:boss.SavedHeadPosition,Forward=boss.SavedHeadForward,Health=boss.SharedHealth.Current,Maximum=boss.SharedHealth.Maximum,Aggro=boss.Aggro,BrainState=(boss.SpawnEmergenceActive?PendingEmergenceState:"JOR_v31_34_UNIFIED_LOOP")+(boss.SharedHealth.AchtzaehneCompleted?AchtzaehneDone:"")+boss.ScaleVeinState+boss.Combat?.FeedingState+boss.Combat?.StaggerState+FormatFinaleCrest(boss.Combat?.FinaleCrestHealth)+boss.ArmorState+boss.Combat?.HatredState+boss.Emotes.Encode()+BossBalance.PartyState(boss.SharedHealth.PartyLocked?boss.SharedHealth.PartyPlayers:0)+boss.PatrolCheckpointState+ordered+(JormungandrNetworkSession.RemoteController?boss.Combat?.CaptureBreachResume()+boss.Combat?.CaptureSpecial456()+boss.Combat?.CaptureRegular457():"")}; }
         internal bool NetworkEncounterDead => encounterDead;
         /// <summary>
         /// Builds the checkpoint string for network transfer, returning "" when the encounter is
@@ -282,9 +282,9 @@ namespace JormungandrWorldSerpent
         /// handover is appended only if the result still fits. A final pass drops REGULAR457 unless
         /// requireRegular457 is set.
         /// </summary>
-        internal string CaptureNetworkEncounter(int limit=12000,bool requireBreach455=false,bool requireSpecial456=false,bool requireRegular457=false)
+        internal string CaptureNetworkEncounter(int limit=12000,bool requireBreach=false,bool requireSpecial456=false,bool requireRegular457=false)
         { var boss=ActiveBoss; if(encounterDead)return ""; EncounterSnapshot s; if(boss?.SharedHealth!=null&&!boss.SharedHealth.Dead)s=CaptureEncounterSnapshot(boss); else if(!EncounterPersistence.TryRead(JormungandrNetworkSession.CachePath(false),out s,out _))return ""; string state=s.BrainState; if(requireRegular457&&!state.Contains("~REGULAR457="))return "";
-            if(requireBreach455&&!state.Contains("~BREACH455="))return ""; if(requireSpecial456&&!state.Contains("~SPECIAL456="))return "";
+            if(requireBreach&&!state.Contains("~BREACH455="))return ""; if(requireSpecial456&&!state.Contains("~SPECIAL456="))return "";
             // A required section that cannot fit yields "" rather than a checkpoint without it.
             // Each fallback writes the trimmed state back into s.BrainState, so AttachHome sees
             // the reduced string.
@@ -292,7 +292,7 @@ namespace JormungandrWorldSerpent
             if(state.Contains("~BREACH455=")) {
                 string exactBreach=JormungandrCoopRuntime.AttachHome(s); if(exactBreach.Length<=limit)return exactBreach;
                 if(!requireRegular457&&state.Contains("~REGULAR457=")) { JormungandrCombatController.ExtractRegular457(ref state); s.BrainState=state; exactBreach=JormungandrCoopRuntime.AttachHome(s); JormungandrDiagnostics.Event("NET_REGULAR_CAPTURE_FALLBACK","reason=priority_special_budget"); if(exactBreach.Length<=limit)return exactBreach; }
-                if(requireBreach455)return ""; JormungandrRageBreaches.ExtractResume455(ref state); s.BrainState=state; JormungandrDiagnostics.Event("NET_BREACH_CAPTURE_FALLBACK","reason=checkpoint_budget limit="+limit.ToString()); }
+                if(requireBreach)return ""; JormungandrRageBreaches.ExtractResume(ref state); s.BrainState=state; JormungandrDiagnostics.Event("NET_BREACH_CAPTURE_FALLBACK","reason=checkpoint_budget limit="+limit.ToString()); }
             // The motion handover is appended only for a live boss, and only when it fits.
             // Otherwise BrainState is reset to the version without it, so the remaining checks
             // measure the string without the handover.
@@ -360,7 +360,7 @@ namespace JormungandrWorldSerpent
         /// </summary>
         private bool TryLoadEncounter(JormungandrWorldBoss boss)
         { if(boss==null||!TryReadEncounter(out Vector3 position,out Vector3 forward,out float health,out float maximum,out bool aggro,out string brainState))return false; string swimState=JormungandrWorldBoss.ExtractMotionHandover(ref brainState);
-            string breachResume=JormungandrRageBreaches.ExtractResume455(ref brainState);
+            string breachResume=JormungandrRageBreaches.ExtractResume(ref brainState);
             string specialResume=JormungandrCombatController.ExtractSpecial456(ref brainState);
             string regularResume=JormungandrCombatController.ExtractRegular457(ref brainState);
             bool swimming=EncounterPatrolCheckpoint.TryExtract(ref brainState,ZNet.instance.GetWorldUID(),ZoneSystem.instance.m_waterLevel,out OceanPatrolLoop.Course course);
@@ -381,7 +381,7 @@ namespace JormungandrWorldSerpent
             // A snapshot still waiting for its first emergence starts the emergence and returns
             // early. Aggro, motion handover and the 455/456/457 resume states are then not
             // applied.
-            if(brainState==PendingEmergenceState){ boss.BeginSpawnEmergence(); Logger.LogInfo("[Jormungandr/v31.22 EMERGENCE] Erstes 3D-Laden eines bisher virtuellen Bosses."); return true; } boss.RestoreAggro(aggro); boss.Combat?.RestoreRegular457(regularResume); if(swimming) boss.RestoreMotionHandover(swimState,course); boss.Combat?.RestoreBreachResume455(breachResume); boss.Combat?.RestoreSpecial456(specialResume); return true; }
+            if(brainState==PendingEmergenceState){ boss.BeginSpawnEmergence(); Logger.LogInfo("[Jormungandr/v31.22 EMERGENCE] Erstes 3D-Laden eines bisher virtuellen Bosses."); return true; } boss.RestoreAggro(aggro); boss.Combat?.RestoreRegular457(regularResume); if(swimming) boss.RestoreMotionHandover(swimState,course); boss.Combat?.RestoreBreachResume(breachResume); boss.Combat?.RestoreSpecial456(specialResume); return true; }
         // Local auto-load of an existing 3D encounter through SpawnPassiveEncounter.
         internal bool TryResumePersistedEncounter(Vector3 playerPosition)
         {
