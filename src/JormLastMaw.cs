@@ -20,8 +20,8 @@ namespace JormungandrWorldSerpent
         internal readonly double Born, Duration;
         internal double End { get { return Born + Duration; } }
         private readonly HashSet<long> hits = new HashSet<long>();
-        internal IReadOnlyCollection<long> HandoverHits456 { get { return hits; } }
-        internal bool RestoreHandoverHit456(long id) { return hits.Add(id); }
+        internal IReadOnlyCollection<long> HandoverHits { get { return hits; } }
+        internal bool RestoreHandoverHit(long id) { return hits.Add(id); }
         internal bool VisualFinished;
         internal JormMawFallingOrb(int slot, Vector3 from, Vector3 to, float radius, double born, double duration) { Slot = slot; From = from; To = to; Radius = radius; Born = born; Duration = duration; }
         internal Vector3 Position(double age) { return Vector3.Lerp(From, To, Mathf.Clamp01((float)((age - Born) / Duration))); }

@@ -96,7 +96,7 @@ namespace JormungandrWorldSerpent
 
         private void TickHatredAttack(double now)
         {
-            if(HoldRestoredSpecial456(now)) return;
+            if(HoldRestoredSpecial(now)) return;
             // Precondition: a hatred attack is running.
             JormHateSkill skill=hatredAttack!.Value;
             if(skill==JormHateSkill.LetzterSchlund)

@@ -230,7 +230,7 @@ namespace JormungandrWorldSerpent
             CancelRegionalHatred(reason);
             CancelHatredDebug();
             ClearLastMawState();
-            ClearSpecialHold456();
+            ClearSpecialHold();
             if (hatredAttack != null)
             {
                 // The release starts from the current pose delta (82 entries) and roll, so the
@@ -369,7 +369,7 @@ namespace JormungandrWorldSerpent
             if (hatredBreakerRunning && Dive.Present) { TickHatredBreakers(now); return true; }
             if (ForcedAchtzaehne)
             {
-                if (StartPendingSpecial456(now)) return true;
+                if (StartPendingSpecial(now)) return true;
                 if (!hatredSpecial)
                 {
                     StopTests("hatred_new_threshold");

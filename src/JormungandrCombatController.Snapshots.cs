@@ -203,10 +203,10 @@ namespace JormungandrWorldSerpent
 
         private bool RegularLanesBusy457 { get { foreach (JormungandrCombatController.ParallelStrike p in parallelStrikes) if (p != null) return true; return AnyRegionalHatredBusy; } }
 
-        private bool SpecialContext456 =>
+        private bool SpecialContext =>
             (boss?.Emotes.SeaHatred ?? false) && ForcedAchtzaehne &&
             !postBreachGate && hatredDebugAction < 0 && ActiveHatred == mainHatred;
-        private bool NoForeignAction456() =>
+        private bool NoForeignAction() =>
             scheduler != null && !AnyRegionalHatredBusy && rageBreaches?.Active != true &&
             rageBreaches?.HasPendingResume != true && fightAction == null && fightCoil == null &&
             !BoardOrCounterWindow && !ScenarioActive && !ScenarioSettling && !StaggerActive &&
@@ -219,17 +219,17 @@ namespace JormungandrWorldSerpent
         /// Kind 1 is a grip between breakers, kind 2 is the first Meeresgift impact in flight, and
         /// kind 3 is the Letzter Schlund ocean sweep. Null means nothing can be handed over.
         /// </summary>
-        private Special456 CaptureSpecialRecord456()
+        private SpecialRecord CaptureSpecialRecord()
         {
-            if (!SpecialContext456) return null;
+            if (!SpecialContext) return null;
             // A record received but not yet applied is handed on unchanged, before the idle check,
             // so a second handover does not lose it.
-            if (pendingSpecial456 != null) return pendingSpecial456;
-            if (!NoForeignAction456()) return null;
-            var record = new Special456 { Round = hatredSequence.Round, Step = hatredSequence.Step, Breakers = hatredSequence.Breakers };
+            if (pendingSpecial != null) return pendingSpecial;
+            if (!NoForeignAction()) return null;
+            var record = new SpecialRecord { Round = hatredSequence.Round, Step = hatredSequence.Step, Breakers = hatredSequence.Breakers };
             if (hatredSequence.Current == JormHateSpecial.Weltengriff && hatredBreakerRunning && fightDive)
             {
-                if (!hatredAttack.HasValue && scheduler.Running.Count == 0 && Dive.TransferGripBoundary456(record.Breakers, hatredDiveLanded))
+                if (!hatredAttack.HasValue && scheduler.Running.Count == 0 && Dive.TransferGripBoundary(record.Breakers, hatredDiveLanded))
                 { record.Kind = 1; return record; }
                 return null;
             }
@@ -240,7 +240,7 @@ namespace JormungandrWorldSerpent
                 if (running.Definition.Id != "Hass_" + hatredAttack.Value) return null;
             // During a hold, age is frozen at the moment the hold began rather than taken from the
             // clock.
-            double age = specialHoldEnd456 > 0d ? specialHoldAt456 : JormungandrCombatClock.Now; record.Age = age - hatredStarted;
+            double age = specialHoldEnd > 0d ? specialHoldAt : JormungandrCombatClock.Now; record.Age = age - hatredStarted;
             record.Side = hatredSide; record.Aim = hatredAim; record.Heading = hatredHeading; record.Sweep = hatredSweepDirection;
             if (hatredAttack == JormHateSkill.Meeresgift && hatredSequence.Current == JormHateSpecial.Meeresgift && hatredBeat == 1 && hatredImpacts.Count == 1)
             {
@@ -264,9 +264,9 @@ namespace JormungandrWorldSerpent
             }
             return null;
         }
-        internal string CaptureSpecial456()
+        internal string CaptureSpecial()
         {
-            Special456 record = CaptureSpecialRecord456(); if (record == null) return "";
+            SpecialRecord record = CaptureSpecialRecord(); if (record == null) return "";
             string payload;
             using (var uncompressed = new MemoryStream())
             {
@@ -277,25 +277,25 @@ namespace JormungandrWorldSerpent
                     w.Write(45601); w.Write(record.Kind); w.Write(record.Round); w.Write(record.Step); w.Write(record.Breakers);
                     if (record.Kind != 1)
                     {
-                        w.Write(record.Age); w.Write(record.Side); PutSpecial456(w, record.Aim); PutSpecial456(w, record.Heading); PutSpecial456(w, record.Sweep);
+                        w.Write(record.Age); w.Write(record.Side); PutSpecial(w, record.Aim); PutSpecial(w, record.Heading); PutSpecial(w, record.Sweep);
                         if (record.Kind == 2)
                         {
-                            PutSpecial456(w, record.Point); w.Write(record.Warning); w.Write(record.Due); w.Write(record.End); w.Write(record.Next);
+                            PutSpecial(w, record.Point); w.Write(record.Warning); w.Write(record.Due); w.Write(record.End); w.Write(record.Next);
                         }
                         else
                         {
-                            PutSpecial456(w, record.Direction); PutSpecial456(w, record.Center); w.Write(record.Radius); w.Write(record.Damage); w.Write(record.Finish);
+                            PutSpecial(w, record.Direction); PutSpecial(w, record.Center); w.Write(record.Radius); w.Write(record.Damage); w.Write(record.Finish);
                             w.Write(record.Orbs.Count);
                             int hits = 0;
                             foreach (JormMawFallingOrb orb in record.Orbs)
                             {
-                                w.Write(orb.Slot); PutSpecial456(w, orb.From); PutSpecial456(w, orb.To); w.Write(orb.Radius);
-                                w.Write(orb.Born); w.Write(orb.Duration); w.Write(orb.VisualFinished); hits += orb.HandoverHits456.Count;
+                                w.Write(orb.Slot); PutSpecial(w, orb.From); PutSpecial(w, orb.To); w.Write(orb.Radius);
+                                w.Write(orb.Born); w.Write(orb.Duration); w.Write(orb.VisualFinished); hits += orb.HandoverHits.Count;
                                 // The total hit count is capped at 256 across all orbs, the same
                                 // cap the reader applies.
                                 if (hits > 256) return "";
-                                w.Write(orb.HandoverHits456.Count);
-                                foreach (long signature in orb.HandoverHits456) w.Write(signature);
+                                w.Write(orb.HandoverHits.Count);
+                                foreach (long signature in orb.HandoverHits) w.Write(signature);
                             }
                         }
                     }
@@ -303,37 +303,37 @@ namespace JormungandrWorldSerpent
                 // Unlike the regular state, this payload is not compressed. The 6000-character
                 // limit applies to the Base64 text.
                 payload = Convert.ToBase64String(uncompressed.ToArray());
-                return payload.Length <= 6000 && TryReadSpecial456(payload, out Special456 ignored) ? SpecialTag456 + payload : "";
+                return payload.Length <= 6000 && TryReadSpecial(payload, out SpecialRecord ignored) ? SpecialTag + payload : "";
             }
         }
-        internal static string ExtractSpecial456(ref string state)
+        internal static string ExtractSpecial(ref string state)
         {
             if (string.IsNullOrEmpty(state)) return "";
             // Takes the last tag. The validator rejects the state if another tag is still left
             // after extraction.
-            int start = state.LastIndexOf(SpecialTag456, StringComparison.Ordinal); if (start < 0) return "";
-            int end = state.IndexOf('~', start + SpecialTag456.Length); if (end < 0) end = state.Length;
-            string payload = state.Substring(start + SpecialTag456.Length, end - start - SpecialTag456.Length);
+            int start = state.LastIndexOf(SpecialTag, StringComparison.Ordinal); if (start < 0) return "";
+            int end = state.IndexOf('~', start + SpecialTag.Length); if (end < 0) end = state.Length;
+            string payload = state.Substring(start + SpecialTag.Length, end - start - SpecialTag.Length);
             state = state.Remove(start, end - start); return payload;
         }
-        private static void PutSpecial456(BinaryWriter w, Vector3 p)
+        private static void PutSpecial(BinaryWriter w, Vector3 p)
         { w.Write(p.x); w.Write(p.y); w.Write(p.z); }
-        private static double NumberSpecial456(double v, double low, double high)
+        private static double NumberSpecial(double v, double low, double high)
         {
-            // Throws InvalidDataException, which TryReadSpecial456 catches, so an out-of-range
+            // Throws InvalidDataException, which TryReadSpecial catches, so an out-of-range
             // value makes the read return false.
             if (double.IsNaN(v) || double.IsInfinity(v) || v < low || v > high) throw new InvalidDataException("special number");
             return v;
         }
-        private static Vector3 PointSpecial456(BinaryReader r) => new Vector3(
-            (float)NumberSpecial456(r.ReadSingle(), -15000d, 15000d),
-            (float)NumberSpecial456(r.ReadSingle(), -2000d, 2000d),
-            (float)NumberSpecial456(r.ReadSingle(), -15000d, 15000d));
+        private static Vector3 PointSpecial(BinaryReader r) => new Vector3(
+            (float)NumberSpecial(r.ReadSingle(), -15000d, 15000d),
+            (float)NumberSpecial(r.ReadSingle(), -2000d, 2000d),
+            (float)NumberSpecial(r.ReadSingle(), -15000d, 15000d));
         /// <summary>
         /// Accepts near-unit vectors: squared length between 0.8 and 1.2, about 0.89 to 1.10 long.
         /// </summary>
-        private static bool DirectionSpecial456(Vector3 p) => p.sqrMagnitude > 0.8f && p.sqrMagnitude < 1.2f;
-        private static bool TryReadSpecial456(string payload, out Special456 v)
+        private static bool DirectionSpecial(Vector3 p) => p.sqrMagnitude > 0.8f && p.sqrMagnitude < 1.2f;
+        private static bool TryReadSpecial(string payload, out SpecialRecord v)
         {
             v = null;
             if (string.IsNullOrEmpty(payload) || payload.Length > 6000) return false;
@@ -343,7 +343,7 @@ namespace JormungandrWorldSerpent
                 using (var r = new BinaryReader(raw))
                 {
                     if (r.ReadInt32() != 45601) return false;
-                    var special = new Special456 { Kind = r.ReadInt32(), Round = r.ReadInt32(), Step = r.ReadInt32(), Breakers = r.ReadInt32() };
+                    var special = new SpecialRecord { Kind = r.ReadInt32(), Round = r.ReadInt32(), Step = r.ReadInt32(), Breakers = r.ReadInt32() };
                     if (special.Step != 0 ||
                         special.Kind < 1 || special.Kind > 3 ||
                         special.Round != (special.Kind == 1 ? 1 : special.Kind == 2 ? 2 : 4) ||
@@ -354,13 +354,13 @@ namespace JormungandrWorldSerpent
                     double phaseFactor = 1.75;
                     if (special.Kind != 1)
                     {
-                        special.Age = NumberSpecial456(r.ReadDouble(), 0d, 120d * phaseFactor); special.Side = r.ReadInt32(); if (special.Side != 1 && special.Side != -1) return false;
-                        special.Aim = PointSpecial456(r); special.Heading = PointSpecial456(r); special.Sweep = PointSpecial456(r); if (!DirectionSpecial456(special.Heading) || !DirectionSpecial456(special.Sweep)) return false;
+                        special.Age = NumberSpecial(r.ReadDouble(), 0d, 120d * phaseFactor); special.Side = r.ReadInt32(); if (special.Side != 1 && special.Side != -1) return false;
+                        special.Aim = PointSpecial(r); special.Heading = PointSpecial(r); special.Sweep = PointSpecial(r); if (!DirectionSpecial(special.Heading) || !DirectionSpecial(special.Sweep)) return false;
                         if (special.Kind == 2)
                         {
-                            special.Point = PointSpecial456(r); special.Warning = NumberSpecial456(r.ReadDouble(), -24d * phaseFactor, 0d);
-                            special.Due = NumberSpecial456(r.ReadDouble(), -20d * phaseFactor, 0d); special.End = NumberSpecial456(r.ReadDouble(), 0d, 20d * phaseFactor);
-                            special.Next = NumberSpecial456(r.ReadDouble(), 0d, 3d * phaseFactor + 0.01);
+                            special.Point = PointSpecial(r); special.Warning = NumberSpecial(r.ReadDouble(), -24d * phaseFactor, 0d);
+                            special.Due = NumberSpecial(r.ReadDouble(), -20d * phaseFactor, 0d); special.End = NumberSpecial(r.ReadDouble(), 0d, 20d * phaseFactor);
+                            special.Next = NumberSpecial(r.ReadDouble(), 0d, 3d * phaseFactor + 0.01);
                             // The impact window must be exactly 35 long (End - Due, within 0.02).
                             // The warning must lead Due by at least about 2.78, and Age must be at
                             // least 7.
@@ -369,17 +369,17 @@ namespace JormungandrWorldSerpent
                         }
                         else
                         {
-                            special.Direction = PointSpecial456(r); special.Center = PointSpecial456(r);
-                            special.Radius = (float)NumberSpecial456(r.ReadSingle(), 100d, 1000d); special.Damage = (float)NumberSpecial456(r.ReadSingle(), 0d, 1000000000d);
-                            special.Finish = NumberSpecial456(r.ReadDouble(), 42d, 120d);
-                            if (!DirectionSpecial456(special.Direction) || special.Age / phaseFactor < 21d || special.Age / phaseFactor >= special.Finish) return false;
+                            special.Direction = PointSpecial(r); special.Center = PointSpecial(r);
+                            special.Radius = (float)NumberSpecial(r.ReadSingle(), 100d, 1000d); special.Damage = (float)NumberSpecial(r.ReadSingle(), 0d, 1000000000d);
+                            special.Finish = NumberSpecial(r.ReadDouble(), 42d, 120d);
+                            if (!DirectionSpecial(special.Direction) || special.Age / phaseFactor < 21d || special.Age / phaseFactor >= special.Finish) return false;
                             int count = r.ReadInt32(); if (count < TransitZone || count > 56) return false;
                             int hits = 0;
                             for (int i = 0; i < count; i++)
                             {
                                 if (r.ReadInt32() != i) return false;
-                                Vector3 from = PointSpecial456(r), to = PointSpecial456(r); float oRadius = (float)NumberSpecial456(r.ReadSingle(), 11d, 16d);
-                                double duration = NumberSpecial456(r.ReadDouble(), 10d, 100d), impact = NumberSpecial456(r.ReadDouble(), 16d, 20d);
+                                Vector3 from = PointSpecial(r), to = PointSpecial(r); float oRadius = (float)NumberSpecial(r.ReadSingle(), 11d, 16d);
+                                double duration = NumberSpecial(r.ReadDouble(), 10d, 100d), impact = NumberSpecial(r.ReadDouble(), 16d, 20d);
                                 // An orb must fall straight down: from and to share x and z within
                                 // 0.01, and from is higher. Its duration + impact + 3.5 may not
                                 // pass Finish.
@@ -388,9 +388,9 @@ namespace JormungandrWorldSerpent
                                 if (orb.VisualFinished && special.Age / phaseFactor < orb.End + 1.5 - 0.02) return false;
                                 int localCount = r.ReadInt32(); if (localCount < 0 || localCount > 256 || hits + localCount > 256) return false;
                                 hits += localCount;
-                                // A zero signature, or one RestoreHandoverHit456 refuses, rejects
+                                // A zero signature, or one RestoreHandoverHit refuses, rejects
                                 // the whole payload.
-                                for (int h = 0; h < localCount; h++) { long signature = r.ReadInt64(); if (signature == 0 || !orb.RestoreHandoverHit456(signature)) return false; }
+                                for (int h = 0; h < localCount; h++) { long signature = r.ReadInt64(); if (signature == 0 || !orb.RestoreHandoverHit(signature)) return false; }
                                 special.Orbs.Add(orb);
                             }
                         }
@@ -402,20 +402,20 @@ namespace JormungandrWorldSerpent
             }
             catch (Exception exception) when (exception is InvalidDataException || exception is IOException || exception is FormatException || exception is ArgumentException || exception is OverflowException) { return false; }
         }
-        internal static bool ValidateSpecialSnapshot456(string state)
+        internal static bool ValidateSpecialSnapshot(string state)
         {
-            if (string.IsNullOrEmpty(state) || !state.Contains(SpecialTag456)) return true;
-            string payload = ExtractSpecial456(ref state); if (state.Contains(SpecialTag456) || !TryReadSpecial456(payload, out Special456 v)) return false;
+            if (string.IsNullOrEmpty(state) || !state.Contains(SpecialTag)) return true;
+            string payload = ExtractSpecial(ref state); if (state.Contains(SpecialTag) || !TryReadSpecial(payload, out SpecialRecord v)) return false;
             // The hatred sequence carried in the same state must equal "Round,Step,Breakers", for
             // example "4,0,0" for a maw record.
             return JormHatredSequence.Extract(ref state) == v.Round + "," + v.Step + "," + v.Breakers;
         }
-        internal void RestoreSpecial456(string payload)
+        internal void RestoreSpecial(string payload)
         {
             if (string.IsNullOrEmpty(payload)) return;
             // The record must match the local hatred sequence exactly, as well as the special
             // context.
-            if (!TryReadSpecial456(payload, out Special456 v) || !JormungandrNetworkSession.RemoteController || !SpecialContext456 || v.Round != hatredSequence.Round || v.Step != hatredSequence.Step || v.Breakers != hatredSequence.Breakers)
+            if (!TryReadSpecial(payload, out SpecialRecord v) || !JormungandrNetworkSession.RemoteController || !SpecialContext || v.Round != hatredSequence.Round || v.Step != hatredSequence.Step || v.Breakers != hatredSequence.Breakers)
             { JormungandrDiagnostics.Event("NET_SPECIAL_RESTORE_REJECT", "reason=invalid_payload_or_phase"); return; }
             if (v.Kind == 1)
             {
@@ -435,9 +435,9 @@ namespace JormungandrWorldSerpent
                     if (!boss.ArenaContains(orb.To, orb.Radius - .2f) || Mathf.Abs(orb.To.y - boss.SeaLevel - orb.Radius) > .1f || orb.From.y < boss.SeaLevel + 234f || orb.From.y > boss.SeaLevel + 254f)
                     { JormungandrDiagnostics.Event("NET_SPECIAL_RESTORE_REJECT", "reason=maw_orb_outside"); return; }
             }
-            // The record is only queued here; CaptureSpecialRecord456 passes it on while it is
+            // The record is only queued here; CaptureSpecialRecord passes it on while it is
             // still pending.
-            pendingSpecial456 = v; JormungandrDiagnostics.Event("NET_SPECIAL_RESTORE_QUEUED", "kind=" + v.Kind + " age=" + v.Age);
+            pendingSpecial = v; JormungandrDiagnostics.Event("NET_SPECIAL_RESTORE_QUEUED", "kind=" + v.Kind + " age=" + v.Age);
         }
     }
 }

@@ -9,7 +9,7 @@ namespace JormungandrWorldSerpent {
     public sealed partial class JormungandrCombatController : MonoBehaviour {
         /// <summary>
         /// Every per-bone buffer in this class is sized 82, the same count the bone loop in
-        /// StartPendingSpecial456 walks; resize them together.
+        /// StartPendingSpecial walks; resize them together.
         /// </summary>
         internal bool PeacefulAuto { get; set; } = true;
         private double boatSince = -1;
@@ -311,13 +311,13 @@ namespace JormungandrWorldSerpent {
         /// record was dropped. True means the record was either consumed or kept for a later call
         /// because the fight is not ready yet.
         /// </summary>
-        private bool StartPendingSpecial456(double now) {
-            Special456 pending = pendingSpecial456;
+        private bool StartPendingSpecial(double now) {
+            SpecialRecord pending = pendingSpecial;
             if (pending == null) return false;
             // A record from another round or step, or one outside the special context, cannot be
             // resumed and is discarded.
-            if (!SpecialContext456 || pending.Round != hatredSequence.Round || pending.Step != hatredSequence.Step) {
-                pendingSpecial456 = null;
+            if (!SpecialContext || pending.Round != hatredSequence.Round || pending.Step != hatredSequence.Step) {
+                pendingSpecial = null;
                 return false;
             }
             Player target = FocusPlayer;
@@ -329,7 +329,7 @@ namespace JormungandrWorldSerpent {
                 || ((Character)target).IsTeleporting()
                 || Dive.Present
                 || hatredAttack.HasValue
-                || !NoForeignAction456()) {
+                || !NoForeignAction()) {
                 return true;
             }
             // Kind 2 resumes Meeresgift; every other kind resumes LetzterSchlund.
@@ -351,7 +351,7 @@ namespace JormungandrWorldSerpent {
                 // later call.
                 return true;
             }
-            pendingSpecial456 = null;
+            pendingSpecial = null;
             hatredSpecial = RageSpecialPending = hatredSpecialAttack = true;
             hatredAttack = skill;
             hatredTarget = target;
@@ -390,7 +390,7 @@ namespace JormungandrWorldSerpent {
                 mawOrbCount = pending.Orbs.Count;
                 mawOrbs.AddRange(pending.Orbs);
                 // Maw time is clock age divided by rate, the same conversion
-                // HoldRestoredSpecial456 uses.
+                // HoldRestoredSpecial uses.
                 mawPreviousAge = pending.Age / rate;
                 mawPreviousCore = LastMawCore;
                 // Source arc values are taken fresh from the local body for every bone rather than
@@ -399,13 +399,13 @@ namespace JormungandrWorldSerpent {
                     mawSourceArc[bone] = boss.SourceSpineArc(bone);
                 }
             }
-            // Starts a hold of one warning length. While it runs, HoldRestoredSpecial456 freezes
+            // Starts a hold of one warning length. While it runs, HoldRestoredSpecial freezes
             // the attack's clock so only its effects move.
-            specialHoldAt456 = now;
-            specialHoldEnd456 = now + JormHatredRules.Warning(rate);
-            HatredNotice(JormHatredRules.Name(skill) + " · Fortsetzung", specialHoldEnd456);
+            specialHoldAt = now;
+            specialHoldEnd = now + JormHatredRules.Warning(rate);
+            HatredNotice(JormHatredRules.Name(skill) + " · Fortsetzung", specialHoldEnd);
             JormungandrDiagnostics.Event("NET_SPECIAL_RESUMED", "id=" + skill + " age=" + pending.Age
-                + " hold=" + (specialHoldEnd456 - now) + " orbs=" + pending.Orbs.Count);
+                + " hold=" + (specialHoldEnd - now) + " orbs=" + pending.Orbs.Count);
             return true;
         }
 
@@ -414,13 +414,13 @@ namespace JormungandrWorldSerpent {
         /// time so the attack's age and its damage deadlines stand still. Only the visuals are
         /// updated. Returns false when no hold applies.
         /// </summary>
-        private bool HoldRestoredSpecial456(double now) {
+        private bool HoldRestoredSpecial(double now) {
             // Only the main cast is held; regional casts are never paused here.
-            if (ActiveHatred != mainHatred || specialHoldEnd456 <= 0d) return false;
+            if (ActiveHatred != mainHatred || specialHoldEnd <= 0d) return false;
             // Clamped at zero so a hold point later than now never moves timings backwards.
             // Example: held at 10.0 and now 10.2, every time below shifts by 0.2.
-            double paused = Math.Max(0d, now - specialHoldAt456);
-            specialHoldAt456 = now;
+            double paused = Math.Max(0d, now - specialHoldAt);
+            specialHoldAt = now;
             hatredStarted += paused;
             // Warning, due, end and tick must all move together, or an impact could fire during
             // the hold or lose its warning lead.
@@ -464,31 +464,31 @@ namespace JormungandrWorldSerpent {
             }
             // The frame that ends the hold still returns true; damage runs again only from the
             // next call.
-            if (now >= specialHoldEnd456) {
-                specialHoldEnd456 = specialHoldAt456 = 0d;
+            if (now >= specialHoldEnd) {
+                specialHoldEnd = specialHoldAt = 0d;
                 JormungandrDiagnostics.Event("NET_SPECIAL_DAMAGE_RESUME", "id=" + hatredAttack);
             }
             return true;
         }
 
-        private void ClearSpecialHold456() {
-            specialHoldAt456 = specialHoldEnd456 = 0d;
+        private void ClearSpecialHold() {
+            specialHoldAt = specialHoldEnd = 0d;
         }
 
         /// <summary>
         /// Decides whether a running special can be handed off as a checkpoint. requiresSpecial is
         /// true only when the method returns true.
         /// </summary>
-        private bool CanReleaseSpecial456(out bool requiresSpecial, out string reason) {
+        private bool CanReleaseSpecial(out bool requiresSpecial, out string reason) {
             requiresSpecial = false;
             reason = "";
             // Refused while a resume is still pending or held, so no checkpoint is taken of a
             // half-restored attack.
-            if (pendingSpecial456 != null || specialHoldEnd456 > 0d) {
+            if (pendingSpecial != null || specialHoldEnd > 0d) {
                 reason = "special_resume_in_progress";
                 return false;
             }
-            Special456 record = CaptureSpecialRecord456();
+            SpecialRecord record = CaptureSpecialRecord();
             // With no record there is nothing to release, and the reason stays empty.
             if (record == null) return false;
             // A kind 1 record waits until the hidden dive body can be moved.
@@ -496,7 +496,7 @@ namespace JormungandrWorldSerpent {
                 reason = "grip_wait_hidden_geometry";
                 return false;
             }
-            if (CaptureSpecial456().Length == 0) {
+            if (CaptureSpecial().Length == 0) {
                 reason = "special_checkpoint_unavailable";
                 return false;
             }

@@ -54,7 +54,7 @@ namespace JormungandrWorldSerpent
             internal readonly double[] Regional = new double[3];
             internal bool[] Flags;
         }
-        private sealed class Special456 {
+        private sealed class SpecialRecord {
             internal int Kind;
             internal int Round;
             internal int Step;

@@ -127,9 +127,9 @@ namespace JormungandrWorldSerpent
         private const int RegularPayloadLimit457 = 5200;
         private const int RegularTimers457 = 30;
 
-        internal const string SpecialTag456 = "~SPECIAL456=";
-        private Special456 pendingSpecial456;
-        private double specialHoldEnd456, specialHoldAt456;
+        internal const string SpecialTag = "~SPECIAL456=";
+        private SpecialRecord pendingSpecial;
+        private double specialHoldEnd, specialHoldAt;
 
         internal static int DebugZoneCount { get { return SituationalMoves.Length; } }
         /// <summary>
@@ -543,7 +543,7 @@ namespace JormungandrWorldSerpent
             }
             // A false result with an empty reason means no special is involved, and the regular
             // checks still run. A non-empty reason means the special blocks the handover.
-            if (CanReleaseSpecial456(out requiresSpecial, out reason)) return true;
+            if (CanReleaseSpecial(out requiresSpecial, out reason)) return true;
             if (reason.Length > 0) return false;
             if (RegularLanesBusy457 || CoopCommitted || HasDiagnosticMotion || PausePatrol ||
                 (Threat?.Active ?? false) || BoardOrCounterWindow || peaceful?.Action != null ||

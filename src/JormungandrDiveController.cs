@@ -84,7 +84,7 @@ internal sealed class JormungandrDiveController
 	/// Holds only after one to three landed grips in recovery, with the rest of a four-leap chain
 	/// still pending, a finite prepare time and a hidden body.
 	/// </summary>
-	internal bool TransferGripBoundary456(int completed, int observed)
+	internal bool TransferGripBoundary(int completed, int observed)
 		=> worldGrip && RealDamage && Phase == JormDivePhase.Recovery && completed >= 1 && completed <= 3 && observed == CompletedFinales
 			&& worldGripChain.Remaining == 4 - completed && !double.IsInfinity(worldGripChain.PrepareAt) && !double.IsNaN(worldGripChain.PrepareAt)
 			&& boss.HiddenDivePose(last, false);

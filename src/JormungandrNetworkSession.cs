@@ -1063,7 +1063,7 @@ namespace JormungandrWorldSerpent
 				private static bool ValidState(Message message)
 				{
 				    if (message == null || message.Snapshot == null || message.Reward == null || !JormungandrRespawnState.ValidDeadline(message.RespawnAt) || !JormungandrAuthorityRules.ValidEncounterId(message.Encounter)) return false;
-				    if (message.Snapshot.Length > 0 && (!EncounterPersistence.TryDecode(message.Snapshot, out EncounterSnapshot snapshot) || snapshot.Maximum <= 0f || snapshot.Maximum > 100000000f || !JormungandrRageBreaches.ValidateBreachSnapshot459(snapshot.BrainState) || !JormungandrCombatController.ValidateSpecialSnapshot456(snapshot.BrainState) || !JormungandrCombatController.ValidateRegular457(snapshot.BrainState))) return false;
+				    if (message.Snapshot.Length > 0 && (!EncounterPersistence.TryDecode(message.Snapshot, out EncounterSnapshot snapshot) || snapshot.Maximum <= 0f || snapshot.Maximum > 100000000f || !JormungandrRageBreaches.ValidateBreachSnapshot459(snapshot.BrainState) || !JormungandrCombatController.ValidateSpecialSnapshot(snapshot.BrainState) || !JormungandrCombatController.ValidateRegular457(snapshot.BrainState))) return false;
 				    return message.Reward.Length == 0 || EncounterPersistence.TryDecode(message.Reward, out EncounterSnapshot reward);
 				}
 				/// <summary>
