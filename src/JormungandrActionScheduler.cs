@@ -168,23 +168,23 @@ namespace JormungandrWorldSerpent
         {
             Event("COMBAT_ACTION_REJECT", "id=" + spec.Id + " reason=" + reason); return false;
         }
-        internal Dictionary<string,double> CaptureCooldowns457(double now)
+        internal Dictionary<string,double> CaptureCooldowns(double now)
         {
             var result=new Dictionary<string,double>(StringComparer.Ordinal);
             // Stored as seconds left, not absolute times, so restoring can use a different clock.
             // The three listed keys are never captured or restored.
-            foreach(var pair in readyAt)if(pair.Value>now&&!SpecialCooldown457(pair.Key))result.Add(pair.Key,pair.Value-now);
+            foreach(var pair in readyAt)if(pair.Value>now&&!SpecialCooldown(pair.Key))result.Add(pair.Key,pair.Value-now);
             return result;
         }
-        private static bool SpecialCooldown457(string key)
+        private static bool SpecialCooldown(string key)
         {
             return key=="Hass_Meeresgift"||key=="Hass_Haeutung"||key=="Hass_LetzterSchlund";
         }
-        internal void RestoreCooldowns457(Dictionary<string,double> values,double now)
+        internal void RestoreCooldowns(Dictionary<string,double> values,double now)
         {
             // Keeps the later of the existing and restored ready times, so restoring never
             // shortens a cooldown.
-            foreach(var pair in values)if(!SpecialCooldown457(pair.Key)){double old;readyAt[pair.Key]=Math.Max(readyAt.TryGetValue(pair.Key,out old)?old:0,now+pair.Value);}
+            foreach(var pair in values)if(!SpecialCooldown(pair.Key)){double old;readyAt[pair.Key]=Math.Max(readyAt.TryGetValue(pair.Key,out old)?old:0,now+pair.Value);}
         }
         internal void DebugClearCooldown(string id){readyAt.Remove(id);readyAt.Remove("Rage:"+id);}
         /// <summary>

@@ -522,7 +522,7 @@ namespace JormungandrWorldSerpent
                     StopTest(peaceful.Action.Definition.Id);
                 return;
             }
-            if (JormungandrNetworkSession.DrainRegular457 || !PeacefulAuto || Dive.Present || (scheduler.Running.Count != 0 || Threat.Active || JormungandrCombatDebugMenu.IsOpen)
+            if (JormungandrNetworkSession.DrainRegular || !PeacefulAuto || Dive.Present || (scheduler.Running.Count != 0 || Threat.Active || JormungandrCombatDebugMenu.IsOpen)
                 || testPose.HasResidual(now) || rearPose.IsSettling(now)) return;
             var player = FocusPlayer;
             if (feeding.ReadyToFeed(player, now) && feeding.IsSittingOnHead(player)) return;

@@ -436,7 +436,7 @@ namespace JormungandrWorldSerpent
             if (Dive.Present || scheduler.Running.Count > 0 || rearPose.IsSettling(now) ||
                 testPose.HasResidual(now) || now < lastBreachReturnUntil || now < hatredNextDecision || now < nextOffense)
             { ObserveHatredGate(now, "motion_reservation_or_cooldown"); return true; }
-            if (JormungandrNetworkSession.DrainRegular457) return true;
+            if (JormungandrNetworkSession.DrainRegular) return true;
             Player hatredDecisionTarget = SelectDecisionTarget(now, true);
             if (!EligibleDecisionTarget(hatredDecisionTarget)) { ObserveHatredGate(now, "no_target"); return true; }
             JormTarget tags = boss.Targeting.Classify(hatredDecisionTarget);

@@ -410,7 +410,7 @@ namespace JormungandrWorldSerpent
                 }
             }
             if (UpdateBoardingRetry(now)) return;
-            if (JormungandrNetworkSession.DrainRegular457 && !ForcedAchtzaehne && !RageSpecialPending) return;
+            if (JormungandrNetworkSession.DrainRegular && !ForcedAchtzaehne && !RageSpecialPending) return;
             if (scheduler.Running.Count == 0 && !Dive.Present && !Threat.Busy && spitArrives < 0d &&
                 !testPose.HasResidual(now) && !rearPose.IsSettling(now) && OfferCleanEvade(now)) return;
             if (Rage) { UpdateRage(now); return; }

@@ -153,7 +153,7 @@ namespace JormungandrWorldSerpent
 
         private void SelectParallelAttacks(double now)
         {
-            if (JormungandrNetworkSession.DrainRegular457) return;
+            if (JormungandrNetworkSession.DrainRegular) return;
             if (boss.Emotes.SeaHatred)
             {
                 SelectRegionalHatred(now);
@@ -623,9 +623,9 @@ namespace JormungandrWorldSerpent
             foreach (HatredCast cast in regionalHatred) cast.Effects.DisposeCombatAudio();
         }
 
-        private static double Remaining457(double deadline, double now) => Math.Max(0, deadline - now);
+        private static double Remaining(double deadline, double now) => Math.Max(0, deadline - now);
 
-        private static double ReadBounded457(BinaryReader r, double max)
+        private static double ReadBounded(BinaryReader r, double max)
         {
             double value = r.ReadDouble();
             // NaN, infinity, negative values and values above max all throw, so one bad timer
@@ -634,20 +634,20 @@ namespace JormungandrWorldSerpent
             return value;
         }
 
-        private static void WriteInts457(BinaryWriter w, int[] values) { foreach (int value in values) w.Write(value); }
+        private static void WriteInts(BinaryWriter w, int[] values) { foreach (int value in values) w.Write(value); }
 
         /// <summary>
-        /// The length comes from the caller, not the stream, because WriteInts457 writes no count.
+        /// The length comes from the caller, not the stream, because WriteInts writes no count.
         /// Both ends must agree on the array length or every later field is misread.
         /// </summary>
-        private static int[] ReadInts457(BinaryReader r, int length)
+        private static int[] ReadInts(BinaryReader r, int length)
         {
             var values = new int[length];
             for (int index = 0; index < length; index++) { values[index] = r.ReadInt32(); if (values[index] < 0) throw new InvalidDataException("regular counter"); }
             return values;
         }
 
-        private static void WriteAttention457(BinaryWriter w, Dictionary<long, double> values, double now, double horizon)
+        private static void WriteAttention(BinaryWriter w, Dictionary<long, double> values, double now, double horizon)
         {
             var ordered = new List<KeyValuePair<long, double>>();
             // Only entries with a nonzero key, not in the future and younger than the horizon are
@@ -660,13 +660,13 @@ namespace JormungandrWorldSerpent
             for (int index = 0; index < count; index++) { w.Write(ordered[index].Key); w.Write(now - ordered[index].Value); }
         }
 
-        private static void ReadAttention457(BinaryReader r, Dictionary<long, double> values, double horizon)
+        private static void ReadAttention(BinaryReader r, Dictionary<long, double> values, double horizon)
         {
             int count = r.ReadInt32();
             if (count < 0 || count > SlamWaterRight) throw new InvalidDataException("regular attention count");
             for (int index = 0; index < count; index++)
             {
-                long key = r.ReadInt64(); double age = ReadBounded457(r, horizon);
+                long key = r.ReadInt64(); double age = ReadBounded(r, horizon);
                 // The reader rejects a zero ID or one already present in values, so it throws if
                 // values already holds an ID from the stream. Each age must lie in [0, horizon],
                 // while the writer sends only ages below the horizon.

@@ -86,12 +86,12 @@ namespace JormungandrWorldSerpent
                 ClearPincer(); ClearRingBite();
                 Threat.Shutdown();
             }
-            InitializeRageSkills457();
+            InitializeRageSkills();
             JormungandrAudio.Emit("roar_phase", boss.Point(0f), 1f, 1f);
             JormungandrDiagnostics.Event("FIGHT_RAGE", "permanent=true speed=2 cooldownFactor=0.1");
         }
 
-        void InitializeRageSkills457()
+        void InitializeRageSkills()
         {
             JormActionDefinition gift = new JormActionDefinition(RageGift, JormBodyResource.Head, 2.4, 0.4, 1.7, 4d);
             // Slot indices also pick RageDamage[slot], so RageDamage must have at least as many
@@ -138,7 +138,7 @@ namespace JormungandrWorldSerpent
             }
             // Only blocks the regular choices below. The breach attempt above has already had its
             // chance.
-            if (JormungandrNetworkSession.DrainRegular457) return;
+            if (JormungandrNetworkSession.DrainRegular) return;
 
             UpdateFinalFlank(target, tags, now);
             // && binds tighter than ||. A final flank window only blocks body riders, while an

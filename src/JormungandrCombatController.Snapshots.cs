@@ -15,11 +15,11 @@ namespace JormungandrWorldSerpent
         /// relative to now. Returns "" when there is no scheduler, when there are more than 96
         /// cooldowns, when the state is over 8192 bytes, or when it fails its own decode.
         /// </summary>
-        internal string CaptureRegular457()
+        internal string CaptureRegular()
         {
             if (scheduler == null) return "";
             double now = JormungandrCombatClock.Now;
-            var cooldowns = scheduler.CaptureCooldowns457(now);
+            var cooldowns = scheduler.CaptureCooldowns(now);
             var hatreds = new List<KeyValuePair<JormHateSkill, double>>();
             foreach (KeyValuePair<JormHateSkill, double> kv in hatredReady)
                 if (kv.Key >= JormHateSkill.Letztatem && kv.Key <= JormHateSkill.Nativbiss && kv.Value > now) hatreds.Add(kv);
@@ -34,32 +34,32 @@ namespace JormungandrWorldSerpent
                     // 45701 is the format marker checked first on decode.
                     w.Write(45701); w.Write(Rage); w.Write(Mood); w.Write(lastRiderAttack ?? "");
                     // The order of these 30 values is the wire layout. The decoder reads exactly
-                    // 30, and RestoreRegular457 maps Timers[0..29] back in this order, so add or
+                    // 30, and RestoreRegular maps Timers[0..29] back in this order, so add or
                     // move fields in all three places together. An infinite nextStanceSkill is
                     // written as 0, so the receiver restores it as due at its own "now".
                     foreach (double value in new[] { nextPeace, nextStance, double.IsPositiveInfinity(nextStanceSkill) ? 0d : nextStanceSkill, nextPassive, nextDecision, nextOffense, nextRoll,
                         nextHeadHazard, nextBodyAttack, nextNeckFold, nextPassingWave, nextTailBrace, nextScissor, nextFinalPass, nextRush, nextWoundRecoil, nextCrestBreak,
                         nextZoneAttack, nextClimbReaction, nextBoardWindow, nextRiseFollow, nextHatredNativeBite, nextCleanEvade, interruptedStanceUntil, hatredNextDecision, hatredNextStance,
-                        hatredRuneReady, parallelDecision, regionalHatredDecision, nextDynamicPick }) w.Write(Remaining457(value, now));
+                        hatredRuneReady, parallelDecision, regionalHatredDecision, nextDynamicPick }) w.Write(Remaining(value, now));
 
                     w.Write(cooldowns.Count);
                     foreach (KeyValuePair<string, double> kv in cooldowns) { w.Write(kv.Key); w.Write(kv.Value); }
                     w.Write(hatreds.Count);
                     foreach (KeyValuePair<JormHateSkill, double> kv in hatreds) { w.Write((int)kv.Key); w.Write(kv.Value - now); }
                     // The decoder reads exactly 3 values from each of these two arrays.
-                    foreach (double value in parallelReady) w.Write(Remaining457(value, now));
-                    foreach (double value in regionalHatredReady) w.Write(Remaining457(value, now));
+                    foreach (double value in parallelReady) w.Write(Remaining(value, now));
+                    foreach (double value in regionalHatredReady) w.Write(Remaining(value, now));
                     // Write order must match History in the decoder: zoneLastUsed has
                     // SituationalMoves.Length entries, hatredMainUses has 17, and the four cursor
                     // and regional arrays have 3 each. Any other length shifts every field after
                     // it.
-                    WriteInts457(w, new[] { rageStep, zoneUseOrder, hatredChoice, hatredStanceOpportunity });
-                    WriteInts457(w, zoneLastUsed); WriteInts457(w, hatredMainUses);
-                    WriteInts457(w, parallelPlayerCursor); WriteInts457(w, parallelMoveCursor);
-                    WriteInts457(w, regionalHatredPlayer); WriteInts457(w, regionalHatredSkill);
+                    WriteInts(w, new[] { rageStep, zoneUseOrder, hatredChoice, hatredStanceOpportunity });
+                    WriteInts(w, zoneLastUsed); WriteInts(w, hatredMainUses);
+                    WriteInts(w, parallelPlayerCursor); WriteInts(w, parallelMoveCursor);
+                    WriteInts(w, regionalHatredPlayer); WriteInts(w, regionalHatredSkill);
                     foreach (bool flag in new[] { lastStanceWasDive, nextPassiveIsFeint, preferCrownSweep, nextWaveReversed }) w.Write(flag);
-                    // The limits 120 and 2 must match the ones passed to ReadAttention457.
-                    WriteAttention457(w, attackAttention, now, 120d); WriteAttention457(w, decisionAttention, now, 2d);
+                    // The limits 120 and 2 must match the ones passed to ReadAttention.
+                    WriteAttention(w, attackAttention, now, 120d); WriteAttention(w, decisionAttention, now, 2d);
                 }
                 if (uncompressed.Length > 8192) return "";
                 using (var compressed = new MemoryStream())
@@ -69,10 +69,10 @@ namespace JormungandrWorldSerpent
                     // count is taken from uncompressed.Length.
                     using (var deflate = new DeflateStream(compressed, CompressionLevel.Fastest, true)) deflate.Write(uncompressed.GetBuffer(), 0, (int)uncompressed.Length);
                     string payload = Convert.ToBase64String(compressed.ToArray());
-                    Regular457 ignored;
+                    Regular ignored;
                     // Round-trip check: only a payload this same decoder accepts is sent.
                     // Otherwise the result is "".
-                    return TryDecodeRegular457(payload, out ignored) ? RegularTag457 + payload : "";
+                    return TryDecodeRegular(payload, out ignored) ? RegularTag + payload : "";
                 }
             }
         }
@@ -81,21 +81,21 @@ namespace JormungandrWorldSerpent
         /// string. Tag and payload are cut out of state, but the '~' stays. With tag TAG,
         /// "a~TAGxyz~b" returns "xyz" and leaves "a~~b".
         /// </summary>
-        internal static string ExtractRegular457(ref string state)
+        internal static string ExtractRegular(ref string state)
         {
             if (string.IsNullOrEmpty(state)) return "";
-            int start = state.IndexOf(RegularTag457, StringComparison.Ordinal);
+            int start = state.IndexOf(RegularTag, StringComparison.Ordinal);
             if (start < 0) return "";
-            int end = state.IndexOf('~', start + RegularTag457.Length);
+            int end = state.IndexOf('~', start + RegularTag.Length);
             if (end < 0) end = state.Length;
-            string payload = state.Substring(start + RegularTag457.Length, end - start - RegularTag457.Length);
+            string payload = state.Substring(start + RegularTag.Length, end - start - RegularTag.Length);
             state = state.Remove(start, end - start);
             return payload;
         }
-        private static bool TryDecodeRegular457(string payload, out Regular457 value)
+        private static bool TryDecodeRegular(string payload, out Regular value)
         {
             value = null;
-            if (string.IsNullOrEmpty(payload) || payload.Length > RegularPayloadLimit457) return false;
+            if (string.IsNullOrEmpty(payload) || payload.Length > RegularPayloadLimit) return false;
             try
             {
                 using (var compressed = new MemoryStream(Convert.FromBase64String(payload), false))
@@ -114,14 +114,14 @@ namespace JormungandrWorldSerpent
                     using (var r = new BinaryReader(inflated))
                     {
                         if (r.ReadInt32() != 45701) return false;
-                        var decoded = new Regular457 { Rage = r.ReadBoolean(), Mood = r.ReadInt32(), LastRider = r.ReadString(), Timers = new double[30] };
+                        var decoded = new Regular { Rage = r.ReadBoolean(), Mood = r.ReadInt32(), LastRider = r.ReadString(), Timers = new double[30] };
                         if (decoded.Mood < 1 || decoded.Mood > 5 || decoded.LastRider.Length > 128) return false;
-                        for (int i = 0; i < decoded.Timers.Length; i++) decoded.Timers[i] = ReadBounded457(r, 3600d);
+                        for (int i = 0; i < decoded.Timers.Length; i++) decoded.Timers[i] = ReadBounded(r, 3600d);
                         int count = r.ReadInt32();
                         if (count < 0 || count > 96) return false;
                         for (int i = 0; i < count; i++)
                         {
-                            string key = r.ReadString(); double seconds = ReadBounded457(r, 3600d);
+                            string key = r.ReadString(); double seconds = ReadBounded(r, 3600d);
                             // Empty, oversized and duplicate keys are rejected rather than
                             // overwritten.
                             if (key.Length < 1 || key.Length > 128 || decoded.Scheduler.ContainsKey(key)) return false;
@@ -131,18 +131,18 @@ namespace JormungandrWorldSerpent
                         if (count < 0 || count > 17) return false;
                         for (int i = 0; i < count; i++)
                         {
-                            int skill = r.ReadInt32(); double seconds = ReadBounded457(r, 3600d);
+                            int skill = r.ReadInt32(); double seconds = ReadBounded(r, 3600d);
                             // Accepts 0..Nativbiss, which is wider than the range the capture
                             // filters to. Duplicates are rejected.
                             if (skill < 0 || skill > (int)JormHateSkill.Nativbiss || decoded.Hatred.ContainsKey((JormHateSkill)skill)) return false;
                             decoded.Hatred.Add((JormHateSkill)skill, seconds);
                         }
-                        for (int i = 0; i < 3; i++) decoded.Parallel[i] = ReadBounded457(r, 3600d);
-                        for (int i = 0; i < 3; i++) decoded.Regional[i] = ReadBounded457(r, 3600d);
-                        decoded.Counters = ReadInts457(r, 4);
-                        decoded.History = new[] { ReadInts457(r, SituationalMoves.Length), ReadInts457(r, 17), ReadInts457(r, 3), ReadInts457(r, 3), ReadInts457(r, 3), ReadInts457(r, 3) };
+                        for (int i = 0; i < 3; i++) decoded.Parallel[i] = ReadBounded(r, 3600d);
+                        for (int i = 0; i < 3; i++) decoded.Regional[i] = ReadBounded(r, 3600d);
+                        decoded.Counters = ReadInts(r, 4);
+                        decoded.History = new[] { ReadInts(r, SituationalMoves.Length), ReadInts(r, 17), ReadInts(r, 3), ReadInts(r, 3), ReadInts(r, 3), ReadInts(r, 3) };
                         decoded.Flags = new bool[4]; for (int i = 0; i < decoded.Flags.Length; i++) decoded.Flags[i] = r.ReadBoolean();
-                        ReadAttention457(r, decoded.Attacks, 120d); ReadAttention457(r, decoded.Decisions, 2d);
+                        ReadAttention(r, decoded.Attacks, 120d); ReadAttention(r, decoded.Decisions, 2d);
                         // Trailing bytes after the last field mean a layout mismatch, so the
                         // payload is rejected.
                         if (inflated.Position != inflated.Length) return false;
@@ -157,21 +157,21 @@ namespace JormungandrWorldSerpent
         /// <summary>
         /// A state without the tag is valid. With the tag, it must appear exactly once and decode.
         /// </summary>
-        internal static bool ValidateRegular457(string state)
+        internal static bool ValidateRegular(string state)
         {
-            if (string.IsNullOrEmpty(state) || !state.Contains(RegularTag457)) return true;
-            string payload = ExtractRegular457(ref state); Regular457 ignored;
-            return !state.Contains(RegularTag457) && TryDecodeRegular457(payload, out ignored);
+            if (string.IsNullOrEmpty(state) || !state.Contains(RegularTag)) return true;
+            string payload = ExtractRegular(ref state); Regular ignored;
+            return !state.Contains(RegularTag) && TryDecodeRegular(payload, out ignored);
         }
-        internal void RestoreRegular457(string payload)
+        internal void RestoreRegular(string payload)
         {
             // Only a remote controller applies received state.
             if (string.IsNullOrEmpty(payload) || !JormungandrNetworkSession.RemoteController) return;
-            if (scheduler == null || !TryDecodeRegular457(payload, out Regular457 v))
+            if (scheduler == null || !TryDecodeRegular(payload, out Regular v))
             { JormungandrDiagnostics.Event("NET_REGULAR_RESTORE_REJECT", "reason=invalid_payload"); return; }
             double now = JormungandrCombatClock.Now;
             // Rage can only be switched on here. A received false leaves local rage as it is.
-            if (v.Rage) { Rage = true; InitializeRageSkills457(); }
+            if (v.Rage) { Rage = true; InitializeRageSkills(); }
             // Mood never drops below the mood of the local health phase, and it is forced to 5
             // while SeaHatred is active.
             Mood = Math.Max(v.Mood, boss.Emotes.SeaHatred ? 5 : PhaseAt(boss.SharedHealth.Current / boss.SharedHealth.Maximum));
@@ -183,7 +183,7 @@ namespace JormungandrWorldSerpent
             nextWoundRecoil = now + v.Timers[15]; nextCrestBreak = now + v.Timers[16]; nextZoneAttack = now + v.Timers[17]; nextClimbReaction = now + v.Timers[18]; nextBoardWindow = now + v.Timers[19];
             nextRiseFollow = now + v.Timers[20]; nextHatredNativeBite = now + v.Timers[21]; nextCleanEvade = now + v.Timers[22]; interruptedStanceUntil = now + v.Timers[23]; hatredNextDecision = now + v.Timers[24];
             hatredNextStance = now + v.Timers[25]; hatredRuneReady = now + v.Timers[26]; parallelDecision = now + v.Timers[27]; regionalHatredDecision = now + v.Timers[28]; nextDynamicPick = now + v.Timers[29];
-            scheduler.RestoreCooldowns457(v.Scheduler, now);
+            scheduler.RestoreCooldowns(v.Scheduler, now);
             // Keeps the later of the local and received ready time, so a restore can only delay a
             // hatred skill, never bring it forward.
             foreach (KeyValuePair<JormHateSkill, double> kv in v.Hatred) { double old; hatredReady[kv.Key] = Math.Max(hatredReady.TryGetValue(kv.Key, out old) ? old : 0d, now + kv.Value); }
@@ -201,7 +201,7 @@ namespace JormungandrWorldSerpent
                 " rage=" + v.Rage + " nextOffense=" + v.Timers[5]);
         }
 
-        private bool RegularLanesBusy457 { get { foreach (JormungandrCombatController.ParallelStrike p in parallelStrikes) if (p != null) return true; return AnyRegionalHatredBusy; } }
+        private bool RegularLanesBusy { get { foreach (JormungandrCombatController.ParallelStrike p in parallelStrikes) if (p != null) return true; return AnyRegionalHatredBusy; } }
 
         private bool SpecialContext =>
             (boss?.Emotes.SeaHatred ?? false) && ForcedAchtzaehne &&

@@ -23,7 +23,7 @@ namespace JormungandrWorldSerpent
             None, FinaleBite, FinaleFolded, Return, Recontact
         }
         
-        private sealed class Regular457 {
+        private sealed class Regular {
             /// <summary>
             /// Keys compare by exact characters, so lookups are case-sensitive and unaffected by
             /// the current culture.

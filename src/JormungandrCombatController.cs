@@ -123,9 +123,9 @@ namespace JormungandrWorldSerpent
         private HatredCast currentHatred;
         private double regionalHatredDecision;
 
-        internal const string RegularTag457 = "~REGULAR457=";
-        private const int RegularPayloadLimit457 = 5200;
-        private const int RegularTimers457 = 30;
+        internal const string RegularTag = "~REGULAR457=";
+        private const int RegularPayloadLimit = 5200;
+        private const int RegularTimers = 30;
 
         internal const string SpecialTag = "~SPECIAL456=";
         private SpecialRecord pendingSpecial;
@@ -545,7 +545,7 @@ namespace JormungandrWorldSerpent
             // checks still run. A non-empty reason means the special blocks the handover.
             if (CanReleaseSpecial(out requiresSpecial, out reason)) return true;
             if (reason.Length > 0) return false;
-            if (RegularLanesBusy457 || CoopCommitted || HasDiagnosticMotion || PausePatrol ||
+            if (RegularLanesBusy || CoopCommitted || HasDiagnosticMotion || PausePatrol ||
                 (Threat?.Active ?? false) || BoardOrCounterWindow || peaceful?.Action != null ||
                 cleanEvadePlayer != null || ScenarioActive || ScenarioSettling || StaggerActive ||
                 RollSettling || AwaitingAttackRecovery(JormungandrCombatClock.Now) ||

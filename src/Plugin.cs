@@ -271,7 +271,7 @@ namespace JormungandrWorldSerpent
         /// only when RemoteController is set.
         /// </summary>
         private EncounterSnapshot CaptureEncounterSnapshot(JormungandrWorldBoss boss)
-        { string ordered=boss.StableSwimCheckpoint; return new EncounterSnapshot{Position=ordered.Length>0||boss.Combat?.AchtzaehneActive==true?boss.transform.position:boss.SavedHeadPosition,Forward=boss.SavedHeadForward,Health=boss.SharedHealth.Current,Maximum=boss.SharedHealth.Maximum,Aggro=boss.Aggro,BrainState=(boss.SpawnEmergenceActive?PendingEmergenceState:"JOR_v31_34_UNIFIED_LOOP")+(boss.SharedHealth.AchtzaehneCompleted?AchtzaehneDone:"")+boss.ScaleVeinState+boss.Combat?.FeedingState+boss.Combat?.StaggerState+FormatFinaleCrest(boss.Combat?.FinaleCrestHealth)+boss.ArmorState+boss.Combat?.HatredState+boss.Emotes.Encode()+BossBalance.PartyState(boss.SharedHealth.PartyLocked?boss.SharedHealth.PartyPlayers:0)+boss.PatrolCheckpointState+ordered+(JormungandrNetworkSession.RemoteController?boss.Combat?.CaptureBreachResume()+boss.Combat?.CaptureSpecial()+boss.Combat?.CaptureRegular457():"")}; }
+        { string ordered=boss.StableSwimCheckpoint; return new EncounterSnapshot{Position=ordered.Length>0||boss.Combat?.AchtzaehneActive==true?boss.transform.position:boss.SavedHeadPosition,Forward=boss.SavedHeadForward,Health=boss.SharedHealth.Current,Maximum=boss.SharedHealth.Maximum,Aggro=boss.Aggro,BrainState=(boss.SpawnEmergenceActive?PendingEmergenceState:"JOR_v31_34_UNIFIED_LOOP")+(boss.SharedHealth.AchtzaehneCompleted?AchtzaehneDone:"")+boss.ScaleVeinState+boss.Combat?.FeedingState+boss.Combat?.StaggerState+FormatFinaleCrest(boss.Combat?.FinaleCrestHealth)+boss.ArmorState+boss.Combat?.HatredState+boss.Emotes.Encode()+BossBalance.PartyState(boss.SharedHealth.PartyLocked?boss.SharedHealth.PartyPlayers:0)+boss.PatrolCheckpointState+ordered+(JormungandrNetworkSession.RemoteController?boss.Combat?.CaptureBreachResume()+boss.Combat?.CaptureSpecial()+boss.Combat?.CaptureRegular():"")}; }
         internal bool NetworkEncounterDead => encounterDead;
         /// <summary>
         /// Builds the checkpoint string for network transfer, returning "" when the encounter is
@@ -280,18 +280,18 @@ namespace JormungandrWorldSerpent
         /// fixed order and the string is rebuilt each time. For the SPECIAL456 and BREACH455
         /// sections, REGULAR457 goes first, then that section itself unless required. The motion
         /// handover is appended only if the result still fits. A final pass drops REGULAR457 unless
-        /// requireRegular457 is set.
+        /// requireRegular is set.
         /// </summary>
-        internal string CaptureNetworkEncounter(int limit=12000,bool requireBreach=false,bool requireSpecial=false,bool requireRegular457=false)
-        { var boss=ActiveBoss; if(encounterDead)return ""; EncounterSnapshot s; if(boss?.SharedHealth!=null&&!boss.SharedHealth.Dead)s=CaptureEncounterSnapshot(boss); else if(!EncounterPersistence.TryRead(JormungandrNetworkSession.CachePath(false),out s,out _))return ""; string state=s.BrainState; if(requireRegular457&&!state.Contains("~REGULAR457="))return "";
+        internal string CaptureNetworkEncounter(int limit=12000,bool requireBreach=false,bool requireSpecial=false,bool requireRegular=false)
+        { var boss=ActiveBoss; if(encounterDead)return ""; EncounterSnapshot s; if(boss?.SharedHealth!=null&&!boss.SharedHealth.Dead)s=CaptureEncounterSnapshot(boss); else if(!EncounterPersistence.TryRead(JormungandrNetworkSession.CachePath(false),out s,out _))return ""; string state=s.BrainState; if(requireRegular&&!state.Contains("~REGULAR457="))return "";
             if(requireBreach&&!state.Contains("~BREACH455="))return ""; if(requireSpecial&&!state.Contains("~SPECIAL456="))return "";
             // A required section that cannot fit yields "" rather than a checkpoint without it.
             // Each fallback writes the trimmed state back into s.BrainState, so AttachHome sees
             // the reduced string.
-            if(state.Contains("~SPECIAL456=")) { string exactSpecial=JormungandrCoopRuntime.AttachHome(s); if(exactSpecial.Length<=limit)return exactSpecial; if(!requireRegular457&&state.Contains("~REGULAR457=")) { JormungandrCombatController.ExtractRegular457(ref state); s.BrainState=state; exactSpecial=JormungandrCoopRuntime.AttachHome(s); JormungandrDiagnostics.Event("NET_REGULAR_CAPTURE_FALLBACK","reason=priority_special_budget"); if(exactSpecial.Length<=limit)return exactSpecial; } if(requireSpecial)return ""; JormungandrCombatController.ExtractSpecial(ref state); s.BrainState=state; JormungandrDiagnostics.Event("NET_SPECIAL_CAPTURE_FALLBACK","reason=checkpoint_budget limit="+limit.ToString()); }
+            if(state.Contains("~SPECIAL456=")) { string exactSpecial=JormungandrCoopRuntime.AttachHome(s); if(exactSpecial.Length<=limit)return exactSpecial; if(!requireRegular&&state.Contains("~REGULAR457=")) { JormungandrCombatController.ExtractRegular(ref state); s.BrainState=state; exactSpecial=JormungandrCoopRuntime.AttachHome(s); JormungandrDiagnostics.Event("NET_REGULAR_CAPTURE_FALLBACK","reason=priority_special_budget"); if(exactSpecial.Length<=limit)return exactSpecial; } if(requireSpecial)return ""; JormungandrCombatController.ExtractSpecial(ref state); s.BrainState=state; JormungandrDiagnostics.Event("NET_SPECIAL_CAPTURE_FALLBACK","reason=checkpoint_budget limit="+limit.ToString()); }
             if(state.Contains("~BREACH455=")) {
                 string exactBreach=JormungandrCoopRuntime.AttachHome(s); if(exactBreach.Length<=limit)return exactBreach;
-                if(!requireRegular457&&state.Contains("~REGULAR457=")) { JormungandrCombatController.ExtractRegular457(ref state); s.BrainState=state; exactBreach=JormungandrCoopRuntime.AttachHome(s); JormungandrDiagnostics.Event("NET_REGULAR_CAPTURE_FALLBACK","reason=priority_special_budget"); if(exactBreach.Length<=limit)return exactBreach; }
+                if(!requireRegular&&state.Contains("~REGULAR457=")) { JormungandrCombatController.ExtractRegular(ref state); s.BrainState=state; exactBreach=JormungandrCoopRuntime.AttachHome(s); JormungandrDiagnostics.Event("NET_REGULAR_CAPTURE_FALLBACK","reason=priority_special_budget"); if(exactBreach.Length<=limit)return exactBreach; }
                 if(requireBreach)return ""; JormungandrRageBreaches.ExtractResume(ref state); s.BrainState=state; JormungandrDiagnostics.Event("NET_BREACH_CAPTURE_FALLBACK","reason=checkpoint_budget limit="+limit.ToString()); }
             // The motion handover is appended only for a live boss, and only when it fits.
             // Otherwise BrainState is reset to the version without it, so the remaining checks
@@ -300,8 +300,8 @@ namespace JormungandrWorldSerpent
             // When REGULAR457 is required and the string still exceeds the limit, "" is returned.
             // Otherwise the string may still exceed the limit after the last drop, because nothing
             // else is removed.
-            string homed=JormungandrCoopRuntime.AttachHome(s); if(homed.Length<=limit)return homed; if(requireRegular457)return "";
-            if(state.Contains("~REGULAR457=")) { JormungandrCombatController.ExtractRegular457(ref state); s.BrainState=state; JormungandrDiagnostics.Event("NET_REGULAR_CAPTURE_FALLBACK","reason=checkpoint_budget"); homed=JormungandrCoopRuntime.AttachHome(s); }
+            string homed=JormungandrCoopRuntime.AttachHome(s); if(homed.Length<=limit)return homed; if(requireRegular)return "";
+            if(state.Contains("~REGULAR457=")) { JormungandrCombatController.ExtractRegular(ref state); s.BrainState=state; JormungandrDiagnostics.Event("NET_REGULAR_CAPTURE_FALLBACK","reason=checkpoint_budget"); homed=JormungandrCoopRuntime.AttachHome(s); }
             return homed;
         }
         internal void FlushNetworkEncounter()
@@ -362,7 +362,7 @@ namespace JormungandrWorldSerpent
         { if(boss==null||!TryReadEncounter(out Vector3 position,out Vector3 forward,out float health,out float maximum,out bool aggro,out string brainState))return false; string swimState=JormungandrWorldBoss.ExtractMotionHandover(ref brainState);
             string breachResume=JormungandrRageBreaches.ExtractResume(ref brainState);
             string specialResume=JormungandrCombatController.ExtractSpecial(ref brainState);
-            string regularResume=JormungandrCombatController.ExtractRegular457(ref brainState);
+            string regularResume=JormungandrCombatController.ExtractRegular(ref brainState);
             bool swimming=EncounterPatrolCheckpoint.TryExtract(ref brainState,ZNet.instance.GetWorldUID(),ZoneSystem.instance.m_waterLevel,out OceanPatrolLoop.Course course);
             bool swimStructural=EncounterPatrolCheckpoint.TryExtractSwim(ref brainState,out float swimDegrees,out float swimRevolutions);
             // The ordered swim resumes only for a non-aggro boss whose saved patrol course, swim
@@ -381,7 +381,7 @@ namespace JormungandrWorldSerpent
             // A snapshot still waiting for its first emergence starts the emergence and returns
             // early. Aggro, motion handover and the 455/456/457 resume states are then not
             // applied.
-            if(brainState==PendingEmergenceState){ boss.BeginSpawnEmergence(); Logger.LogInfo("[Jormungandr/v31.22 EMERGENCE] Erstes 3D-Laden eines bisher virtuellen Bosses."); return true; } boss.RestoreAggro(aggro); boss.Combat?.RestoreRegular457(regularResume); if(swimming) boss.RestoreMotionHandover(swimState,course); boss.Combat?.RestoreBreachResume(breachResume); boss.Combat?.RestoreSpecial(specialResume); return true; }
+            if(brainState==PendingEmergenceState){ boss.BeginSpawnEmergence(); Logger.LogInfo("[Jormungandr/v31.22 EMERGENCE] Erstes 3D-Laden eines bisher virtuellen Bosses."); return true; } boss.RestoreAggro(aggro); boss.Combat?.RestoreRegular(regularResume); if(swimming) boss.RestoreMotionHandover(swimState,course); boss.Combat?.RestoreBreachResume(breachResume); boss.Combat?.RestoreSpecial(specialResume); return true; }
         // Local auto-load of an existing 3D encounter through SpawnPassiveEncounter.
         internal bool TryResumePersistedEncounter(Vector3 playerPosition)
         {
