@@ -78,7 +78,7 @@ namespace JormungandrWorldSerpent
         /// </summary>
         private static readonly HashSet<long> ownerEvents = new HashSet<long>();
         private static readonly Queue<long> ownerEventOrder = new Queue<long>();
-        private static float nextRecoverySave511;
+        private static float nextRecoverySave;
 
         /// <summary>
         /// The checkpoint carried in the last matching pose and when it arrived.
@@ -197,7 +197,7 @@ namespace JormungandrWorldSerpent
 				    // Only the snapshot changes. Reward and RespawnAt are carried over, and the
 				    // encounter id comes from EncounterForCheckpoint with a fresh Guid.
 				    Store next = new Store { Snapshot = pose, Reward = stored.Reward, Dead = false, RespawnAt = stored.RespawnAt, Encounter = JormungandrAuthorityRules.EncounterForCheckpoint(stored.Encounter, stored.Dead, false, true, Guid.NewGuid().ToString("N")) };
-				    if (!ValidState(new Message { Snapshot = next.Snapshot, Reward = next.Reward, Dead = next.Dead, RespawnAt = next.RespawnAt }) || !FitsStore459(next)) { JormungandrDiagnostics.Event("NET_HANDOVER_CHECKPOINT", "source=durable reason=invalid_or_oversize_recent_pose"); return; }
+				    if (!ValidState(new Message { Snapshot = next.Snapshot, Reward = next.Reward, Dead = next.Dead, RespawnAt = next.RespawnAt }) || !FitsStore(next)) { JormungandrDiagnostics.Event("NET_HANDOVER_CHECKPOINT", "source=durable reason=invalid_or_oversize_recent_pose"); return; }
 				    // stored and durableCheckpointAt are updated only after the file write
 				    // succeeds. A failed write is logged and the previous store is kept.
 				    try { SaveStore(next); stored = next; durableCheckpointAt = poseAt; JormungandrDiagnostics.Event("NET_HANDOVER_CHECKPOINT", "source=recent_pose reason=" + reason + " age=" + (Time.unscaledTime - poseAt)); }
@@ -297,7 +297,7 @@ namespace JormungandrWorldSerpent
 				    eventLedgerLease = "";
 				    ClearHandoverCheckpoint();
 				    durableCheckpointAt = -1f;
-				    nextRecoverySave511 = 0f;
+				    nextRecoverySave = 0f;
 				    arenaServerFrame = null;
 				    JormungandrVesselHits.Reset();
 				    livingParty.Clear();
@@ -420,7 +420,7 @@ namespace JormungandrWorldSerpent
 				    CheckOwnerRecovery(); CheckOwnerDistance(); ObserveRoom();
 				    // A periodic recovery save, at most every 5 s. It runs only for an engaged,
 				    // living boss with a ready owner and no transfer pending.
-				    if (Time.unscaledTime >= nextRecoverySave511) { nextRecoverySave511 = Time.unscaledTime + 5f; if (controller != 0 && !TransferPending && !stored.Dead && ReadyPeer(controller) && arenaServerFrame != null && arenaServerFrame.Aggro && !arenaServerFrame.Dead && JormungandrAuthorityRules.RecoveryCheckpointDue(Time.unscaledTime, handoverCheckpointAt, durableCheckpointAt)) PromoteHandoverCheckpoint("periodic_recovery"); }
+				    if (Time.unscaledTime >= nextRecoverySave) { nextRecoverySave = Time.unscaledTime + 5f; if (controller != 0 && !TransferPending && !stored.Dead && ReadyPeer(controller) && arenaServerFrame != null && arenaServerFrame.Aggro && !arenaServerFrame.Dead && JormungandrAuthorityRules.RecoveryCheckpointDue(Time.unscaledTime, handoverCheckpointAt, durableCheckpointAt)) PromoteHandoverCheckpoint("periodic_recovery"); }
 				    PublishParty();
 				    // The owner is lost when it is not ready or has sent no frame, checkpoint or
 				    // hello for 30 s.
@@ -1063,7 +1063,7 @@ namespace JormungandrWorldSerpent
 				private static bool ValidState(Message message)
 				{
 				    if (message == null || message.Snapshot == null || message.Reward == null || !JormungandrRespawnState.ValidDeadline(message.RespawnAt) || !JormungandrAuthorityRules.ValidEncounterId(message.Encounter)) return false;
-				    if (message.Snapshot.Length > 0 && (!EncounterPersistence.TryDecode(message.Snapshot, out EncounterSnapshot snapshot) || snapshot.Maximum <= 0f || snapshot.Maximum > 100000000f || !JormungandrRageBreaches.ValidateBreachSnapshot459(snapshot.BrainState) || !JormungandrCombatController.ValidateSpecialSnapshot(snapshot.BrainState) || !JormungandrCombatController.ValidateRegular(snapshot.BrainState))) return false;
+				    if (message.Snapshot.Length > 0 && (!EncounterPersistence.TryDecode(message.Snapshot, out EncounterSnapshot snapshot) || snapshot.Maximum <= 0f || snapshot.Maximum > 100000000f || !JormungandrRageBreaches.ValidateBreachSnapshot(snapshot.BrainState) || !JormungandrCombatController.ValidateSpecialSnapshot(snapshot.BrainState) || !JormungandrCombatController.ValidateRegular(snapshot.BrainState))) return false;
 				    return message.Reward.Length == 0 || EncounterPersistence.TryDecode(message.Reward, out EncounterSnapshot reward);
 				}
 				/// <summary>
@@ -1355,7 +1355,7 @@ namespace JormungandrWorldSerpent
 				        };
 				        // Oversize state is neither saved nor acknowledged, and receivedSequence
 				        // stays put. For a release, the transfer stays pending.
-				        if (!FitsStore459(next)) { JormungandrDiagnostics.Event("NET_CHECKPOINT_RETAINED", "reason=store_budget peer=" + sender + " release=" + release); return; }
+				        if (!FitsStore(next)) { JormungandrDiagnostics.Event("NET_CHECKPOINT_RETAINED", "reason=store_budget peer=" + sender + " release=" + release); return; }
 				        // A throw from here goes to the catch, which sets storeFault. From then on
 				        // TickCoopRoom denies every member until the world changes.
 				        SaveStore(next);
@@ -1402,23 +1402,23 @@ namespace JormungandrWorldSerpent
 				/// The server store is persisted as a Message envelope inside the BrainState of a
 				/// placeholder snapshot, capped at 32768 UTF-8 bytes.
 				/// </summary>
-				private static string StoreEnvelope459(Store next)
+				private static string StoreEnvelope(Store next)
 				{
 				    return EncodeMessage(new Message { Snapshot = next.Snapshot, Reward = next.Reward, Dead = next.Dead, RespawnAt = next.RespawnAt, Encounter = next.Encounter });
 				}
 
-				private static bool FitsStore459(Store next)
+				private static bool FitsStore(Store next)
 				{
-				    return System.Text.Encoding.UTF8.GetByteCount(StoreEnvelope459(next)) <= 32768;
+				    return System.Text.Encoding.UTF8.GetByteCount(StoreEnvelope(next)) <= 32768;
 				}
 
 				/// <summary>
 				/// Rechecks the cap and throws, so no caller can write an oversize file even
-				/// without calling FitsStore459 first.
+				/// without calling FitsStore first.
 				/// </summary>
 				private static void SaveStore(Store next)
 				{
-				    string envelope = StoreEnvelope459(next);
+				    string envelope = StoreEnvelope(next);
 				    if (System.Text.Encoding.UTF8.GetByteCount(envelope) > 32768)
 				        throw new InvalidDataException("Server checkpoint exceeds persistence envelope");
 				    EncounterPersistence.SaveAtomic(ServerPath, new EncounterSnapshot { Position = Vector3.zero, Forward = Vector3.forward, Health = 1f, Maximum = 1f, BrainState = envelope });

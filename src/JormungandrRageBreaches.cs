@@ -146,7 +146,7 @@ namespace JormungandrWorldSerpent
             catch (Exception ex) when (ex is System.IO.InvalidDataException || ex is System.IO.IOException
                 || ex is FormatException || ex is ArgumentException || ex is OverflowException) { return false; }
         }
-        internal static bool ValidateBreachSnapshot459(string state)
+        internal static bool ValidateBreachSnapshot(string state)
         {
             // A snapshot without a breach tag needs no check.
             if (string.IsNullOrEmpty(state) || !state.Contains(ResumeTag)) return true;
