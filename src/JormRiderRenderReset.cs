@@ -7,23 +7,23 @@ namespace JormungandrWorldSerpent
     /// OnDisable resets it once more.
     /// </summary>
     [DefaultExecutionOrder(-1000)]
-    internal sealed class JormRiderRenderReset186 : MonoBehaviour
+    internal sealed class JormRiderRenderReset : MonoBehaviour
     {
         internal JormungandrRider Owner;
 
         private void Update()
         {
-            if (Owner != null) Owner.ResetPresentationOffset186();
+            if (Owner != null) Owner.ResetPresentationOffset();
         }
 
         private void FixedUpdate()
         {
-            if (Owner != null) Owner.ResetPresentationOffset186();
+            if (Owner != null) Owner.ResetPresentationOffset();
         }
 
         private void OnDisable()
         {
-            if (Owner != null) Owner.ResetPresentationOffset186();
+            if (Owner != null) Owner.ResetPresentationOffset();
         }
     }
 }

@@ -360,7 +360,7 @@ namespace JormungandrWorldSerpent
         internal void Initialize(JormungandrWorldBoss value)
         {
             boss = value;
-            gameObject.AddComponent<JormRiderRenderReset186>().Owner = this;
+            gameObject.AddComponent<JormRiderRenderReset>().Owner = this;
             anchors = gameObject.AddComponent<JormungandrClimbAnchors>();
             anchors.Initialize(value);
         }
@@ -901,45 +901,45 @@ namespace JormungandrWorldSerpent
             return true;
         }
 
-        private Vector3 renderLocalOffset186;
-        private Player renderPlayer186;
-        private Transform renderVisual186;
+        private Vector3 renderLocalOffset;
+        private Player renderPlayer;
+        private Transform renderVisual;
 
-        internal void ResetPresentationOffset186()
+        internal void ResetPresentationOffset()
         {
             // Undoes the previous frame's offset before a new one is applied, so offsets never
             // accumulate on the visual.
-            if (renderVisual186 != null) renderVisual186.localPosition -= renderLocalOffset186;
-            renderLocalOffset186 = Vector3.zero;
+            if (renderVisual != null) renderVisual.localPosition -= renderLocalOffset;
+            renderLocalOffset = Vector3.zero;
         }
 
-        private void RenderCarry186()
+        private void RenderCarry()
         {
-            ResetPresentationOffset186();
+            ResetPresentationOffset();
             if (state != RideState.Riding || player == null || body == null ||
                 body.isKinematic || player.IsDebugFlying() || !hasSupport ||
                 losingContact > 0.12f || !boss.CanCarryRider(supportCollider) ||
                 !boss.TryGetPhysicalSection(supportCollider, out int section, out bool _)) return;
-            if (renderPlayer186 != player || renderVisual186 == null)
+            if (renderPlayer != player || renderVisual == null)
             {
-                renderPlayer186 = player;
+                renderPlayer = player;
                 Animator animator = player.GetComponentInChildren<Animator>();
                 // Only a child animator transform is offset; the player root is never shifted for
                 // rendering.
-                renderVisual186 = animator != null && animator.transform != player.transform
+                renderVisual = animator != null && animator.transform != player.transform
                     ? animator.transform : null;
             }
-            if (renderVisual186 == null || renderVisual186.parent == null ||
-                !boss.TryRiderRenderOffset186(section, body.position, out Vector3 worldOffset))
+            if (renderVisual == null || renderVisual.parent == null ||
+                !boss.TryRiderRenderOffset(section, body.position, out Vector3 worldOffset))
                 return;
             // The offset is converted into the parent's space so it can be added to localPosition.
-            renderLocalOffset186 = renderVisual186.parent.InverseTransformVector(worldOffset);
-            renderVisual186.localPosition += renderLocalOffset186;
+            renderLocalOffset = renderVisual.parent.InverseTransformVector(worldOffset);
+            renderVisual.localPosition += renderLocalOffset;
         }
 
         private void LateUpdate()
         {
-            RenderCarry186();
+            RenderCarry();
             if (state != RideState.Boarding || player == null) return;
             // Runs in LateUpdate, after animation, so the climb pose overrides the animated pose.
             JormungandrClimbAnimation.ApplyCurvedPose();
@@ -1182,7 +1182,7 @@ namespace JormungandrWorldSerpent
             // Runs before the Free early return, so a head seat's saved gravity flag is restored
             // and the render offset removed even when the state is already Free.
             EndFixedHeadSeat(player);
-            ResetPresentationOffset186();
+            ResetPresentationOffset();
             if (state == RideState.Free) return;
             Debug.Log("[Jormungandr/v31.34 RIDER] FREE " + why);
             JormungandrDiagnostics.Event("RIDER_LEAVE", "reason=" + why +

@@ -704,7 +704,7 @@ namespace JormungandrWorldSerpent
             UnityEngine.Debug.Log("[Jormungandr/v31.34 SKIN VERTEX FIT] baked=" + baked + " failed=" + failed + " sampled=" + sampled + " measuredBones=" + measured + "/" + SpineCount + " method=LIVE_BAKED_VERTICES widthAt22=" + widths[22].ToString("F2") + " upperAt22=" + tops[22].ToString("F2") + " lowerAt22=" + bottoms[22].ToString("F2") + " meters"); return true;
         }
         // Fixed upper half-rings (sides 0..8) for the front hull segments 2..12.
-        static readonly Vector2[][] FrontWalking186 = {
+        static readonly Vector2[][] FrontWalking = {
 new[] { new Vector2(13.097509f, 0f), new Vector2(12.154011f, 5.034356f), new Vector2(9.071481f, 9.071481f), new Vector2(4.579882f, 11.056814f), new Vector2(0f, 12.071858f), new Vector2(-4.711332f, 11.374162f), new Vector2(-9.030736f, 9.030736f), new Vector2(-11.727489f, 4.857685f), new Vector2(-13.212022f, 0f) },
 new[] { new Vector2(12.83878f, 0f), new Vector2(11.966338f, 4.95662f), new Vector2(8.681644f, 8.681644f), new Vector2(4.758894f, 11.488987f), new Vector2(0f, 11.931172f), new Vector2(-4.220639f, 10.189523f), new Vector2(-8.121124f, 8.121124f), new Vector2(-11.587137f, 4.799549f), new Vector2(-12.697265f, 0f) },
 new[] { new Vector2(12.532825f, 0f), new Vector2(11.504044f, 4.765131f), new Vector2(8.932634f, 8.932634f), new Vector2(4.617008f, 11.146444f), new Vector2(0f, 11.786759f), new Vector2(-4.531459f, 10.939909f), new Vector2(-8.650362f, 8.650362f), new Vector2(-11.631461f, 4.817909f), new Vector2(-12.768456f, 0f) },
@@ -716,15 +716,15 @@ new[] { new Vector2(14.112406f, 0f), new Vector2(12.90587f, 5.345787f), new Vect
 new[] { new Vector2(14.417444f, 0f), new Vector2(13.245645f, 5.486526f), new Vector2(9.640876f, 9.640876f), new Vector2(5.000112f, 12.071338f), new Vector2(0f, 12.7181f), new Vector2(-4.944765f, 11.937718f), new Vector2(-9.709599f, 9.709599f), new Vector2(-13.314412f, 5.51501f), new Vector2(-14.663402f, 0f) },
 new[] { new Vector2(14.859737f, 0f), new Vector2(13.635271f, 5.647914f), new Vector2(9.789187f, 9.789187f), new Vector2(5.035547f, 12.156885f), new Vector2(0f, 12.792833f), new Vector2(-4.998913f, 12.068444f), new Vector2(-9.782581f, 9.782581f), new Vector2(-13.425004f, 5.560819f), new Vector2(-14.693859f, 0f) }};
         /// <summary>
-        /// Segment i has its start ring on FrontWalking186[i-3] and its end ring on [i-2], and
+        /// Segment i has its start ring on FrontWalking[i-3] and its end ring on [i-2], and
         /// out-of-range rings are skipped. Segment 2 changes only its end ring and segment 12 only
         /// its start ring. Only x and y of sides 0..8 are replaced, the +x side through the top to
         /// the -x side. This assumes the 16-side vertex layout from CreateClosedHull.
         /// </summary>
-        static void FitFrontWalkingRing186(Mesh mesh, int first)
+        static void FitFrontWalkingRing(Mesh mesh, int first)
         { if (first < 2 || first > 12) return; Vector3[] v = mesh.vertices;
-          for (int b=0;b<2;b++) { int ring=first+b-3; if (ring<0||ring>=FrontWalking186.Length) continue;
-            for (int side=0;side<=8;side++) { int index=b*RingSides+side; Vector2 p=FrontWalking186[ring][side]; v[index].x=p.x; v[index].y=p.y; } }
+          for (int b=0;b<2;b++) { int ring=first+b-3; if (ring<0||ring>=FrontWalking.Length) continue;
+            for (int side=0;side<=8;side++) { int index=b*RingSides+side; Vector2 p=FrontWalking[ring][side]; v[index].x=p.x; v[index].y=p.y; } }
           mesh.vertices=v; mesh.RecalculateNormals(); mesh.RecalculateBounds(); }
         /// <summary>
         /// Overwrites bones 0..5 on both profile paths.
@@ -793,7 +793,7 @@ new[] { new Vector2(14.859737f, 0f), new Vector2(13.635271f, 5.647914f), new Vec
                     widths[i + 1] * headGate, tops[i + 1], bottoms[i + 1], hullSides, hullOverlap);
                 // Must run before sharedMesh is assigned below, since the collider shape is built
                 // from the mesh at assignment.
-                FitFrontWalkingRing186(meshes[i], i);
+                FitFrontWalkingRing(meshes[i], i);
                 GameObject go = new GameObject("Jormungandr_SolidSkin_" + i.ToString("D3")) { layer = layer };
                 go.transform.SetParent(colliderRoot, false); MeshCollider mesh = go.AddComponent<MeshCollider>();
                 mesh.convex = true; mesh.isTrigger = false; mesh.sharedMesh = meshes[i]; pieces[i] = mesh;

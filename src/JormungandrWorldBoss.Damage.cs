@@ -35,9 +35,9 @@ public sealed partial class JormungandrWorldBoss : MonoBehaviour
     private readonly Collider[] attackContactHits = new Collider[256];
     private readonly RaycastHit[] attackEscapeHits = new RaycastHit[128];
     private readonly Dictionary<Ship, Collider[]> contactShips = new Dictionary<Ship, Collider[]>();
-    private readonly Vector3[] physicalRenderPositions186 = new Vector3[BoneCount];
-    private readonly Quaternion[] physicalRenderRotations186 = new Quaternion[BoneCount];
-    private float physicalRenderAt186 = -10f;
+    private readonly Vector3[] physicalRenderPositions = new Vector3[BoneCount];
+    private readonly Quaternion[] physicalRenderRotations = new Quaternion[BoneCount];
+    private float physicalRenderAt = -10f;
     private readonly RaycastHit[] headDeckHits = new RaycastHit[24];
 
     /// <summary>

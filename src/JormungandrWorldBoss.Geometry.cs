@@ -257,23 +257,23 @@ namespace JormungandrWorldSerpent
             runeSurfaces?.Pose(section, on);
             scaleVeins?.Pose(on);
             if (Time.inFixedTimeStep) rider?.CarryAnimatedSurface();
-            for (int i = 0; i < BoneCount; i++) { physicalRenderPositions186[i] = bones[i].position; physicalRenderRotations186[i] = bones[i].rotation; }
-            physicalRenderAt186 = Time.time;
+            for (int i = 0; i < BoneCount; i++) { physicalRenderPositions[i] = bones[i].position; physicalRenderRotations[i] = bones[i].rotation; }
+            physicalRenderAt = Time.time;
         }
 
         /// <summary>Moves a point from the body section's physics pose to its render pose.</summary>
-        internal bool TryRiderRenderOffset186(int section, Vector3 bodyPosition, out Vector3 worldOffset)
+        internal bool TryRiderRenderOffset(int section, Vector3 bodyPosition, out Vector3 worldOffset)
         {
             worldOffset = Vector3.zero;
             if (bones == null || section < 0 || section >= BoneCount) return false;
-            Quaternion p = physicalRenderRotations186[section], r = bones[section].rotation;
-            if (!JormRiderRenderRules186.Offset(N186(physicalRenderPositions186[section]), new System.Numerics.Quaternion(p.x, p.y, p.z, p.w),
-                    N186(bones[section].position), new System.Numerics.Quaternion(r.x, r.y, r.z, r.w), N186(bodyPosition),
-                    Time.time - physicalRenderAt186, out System.Numerics.Vector3 offset)) return false;
+            Quaternion p = physicalRenderRotations[section], r = bones[section].rotation;
+            if (!JormRiderRenderRules.Offset(N(physicalRenderPositions[section]), new System.Numerics.Quaternion(p.x, p.y, p.z, p.w),
+                    N(bones[section].position), new System.Numerics.Quaternion(r.x, r.y, r.z, r.w), N(bodyPosition),
+                    Time.time - physicalRenderAt, out System.Numerics.Vector3 offset)) return false;
             worldOffset = new Vector3(offset.X, offset.Y, offset.Z);
             return true;
         }
-        private static System.Numerics.Vector3 N186(Vector3 v) { return new System.Numerics.Vector3(v.x, v.y, v.z); }
+        private static System.Numerics.Vector3 N(Vector3 v) { return new System.Numerics.Vector3(v.x, v.y, v.z); }
 
         /// <summary>A one-shot audit after init: only the 82-bone rig and the project's own colliders exist.</summary>
         private void VerifyOnlyNewBody()

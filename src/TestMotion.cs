@@ -4,7 +4,7 @@ using System.Numerics;
 
 namespace JormungandrWorldSerpent
 {
-    internal static class JormRiderRenderRules186
+    internal static class JormRiderRenderRules
     {
         /// <summary>
         /// Moves the point rigidly with the body from its physical pose to its render pose and
