@@ -554,7 +554,7 @@ namespace JormungandrWorldSerpent
             if(!debug)damage*=boss.Emotes.PlayerDamage;
 
             float before=player.GetHealth();
-            var hit=BuildPlayerImpact189(player,point,boss.Point(0f),0f,poison);
+            var hit=BuildPlayerImpact(player,point,boss.Point(0f),0f,poison);
             string source=JormungandrAttackDamage.VariantSource(id,boss.Emotes.SeaHatred);
             JormungandrAttackDamage.Apply(hit,source,damage,poison);
             float scaled=hit.GetTotalDamage();

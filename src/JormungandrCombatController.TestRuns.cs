@@ -12,7 +12,7 @@ namespace JormungandrWorldSerpent
         /// cannot be dodged or blocked, and the damage goes into the poison or the blunt channel,
         /// never both.
         /// </summary>
-        internal static HitData BuildPlayerImpact189(Player player, Vector3 point, Vector3 fallbackSource,
+        internal static HitData BuildPlayerImpact(Player player, Vector3 point, Vector3 fallbackSource,
             float damage, bool poison)
         {
             Vector3 away = Vector3.ProjectOnPlane(player.GetCenterPoint() - point, Vector3.up);

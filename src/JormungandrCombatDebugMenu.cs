@@ -57,9 +57,9 @@ public sealed class JormungandrCombatDebugMenu : MonoBehaviour
     private ZNet probeWorld;
     private Player probePlayer;
     private JormungandrWorldBoss probeBoss;
-    private float shieldProbeAt189;
-    private ZNet shieldProbeWorld189;
-    private Player shieldProbePlayer189;
+    private float shieldProbeAt;
+    private ZNet shieldProbeWorld;
+    private Player shieldProbePlayer;
     private GUIStyle wrap;
 
     internal static bool IsOpen => Plugin.DevelopmentToolsEnabled && instance != null && instance.open;
@@ -189,7 +189,7 @@ public sealed class JormungandrCombatDebugMenu : MonoBehaviour
         // that discards the queue.
         if (!Plugin.DevelopmentToolsEnabled)
         {
-            shieldProbeAt189 = 0f;
+            shieldProbeAt = 0f;
             probeIndex = -1;
             JormungandrDamageRun.Stop("development_disabled");
             Close("development_disabled");
@@ -206,20 +206,20 @@ public sealed class JormungandrCombatDebugMenu : MonoBehaviour
             else JormungandrDamageRun.Tick();
             return;
         }
-        if (shieldProbeAt189 > 0f)
+        if (shieldProbeAt > 0f)
         {
             Player player = Player.m_localPlayer;
             // The shield probe is dropped if the world or player changed, the player died, or the
             // menu was reopened. It only fires with the menu closed.
-            if (ZNet.instance != shieldProbeWorld189 || player != shieldProbePlayer189 ||
-                player == null || player.IsDead() || open) shieldProbeAt189 = 0f;
-            else if (Time.unscaledTime >= shieldProbeAt189)
+            if (ZNet.instance != shieldProbeWorld || player != shieldProbePlayer ||
+                player == null || player.IsDead() || open) shieldProbeAt = 0f;
+            else if (Time.unscaledTime >= shieldProbeAt)
             {
-                shieldProbeAt189 = 0f;
+                shieldProbeAt = 0f;
                 // Impact point is 3 m in front of the player's centre, used as both points of the
                 // hit. The raw damage of 80 matches the logged value.
                 Vector3 point = player.GetCenterPoint() + player.transform.forward * 3f;
-                var hit = JormungandrCombatController.BuildPlayerImpact189(
+                var hit = JormungandrCombatController.BuildPlayerImpact(
                     player, point, point, 80f, false);
                 JormungandrDiagnostics.DispatchCombatDamage(player, hit, "F6_SHIELD_PROBE",
                     "Schildprobe", double.NaN);
@@ -772,14 +772,14 @@ public sealed class JormungandrCombatDebugMenu : MonoBehaviour
             // A damage run clears pending shield and damage probes. Returning true closes the
             // menu, which matters because an open menu stops the run.
             if ((normal || hate) && JormungandrDamageRun.Start(out feedback, hate))
-            { shieldProbeAt189 = 0f; probeIndex = -1; GUI.enabled = previous; return true; }
+            { shieldProbeAt = 0f; probeIndex = -1; GUI.enabled = previous; return true; }
             // Returning true closes the menu; the probe would be dropped if the menu were still
             // open when it fires.
             if (SkillButton("Schildprobe · 80 Wuchtschaden in 3 s"))
             {
-                shieldProbeWorld189 = ZNet.instance;
-                shieldProbePlayer189 = Player.m_localPlayer;
-                shieldProbeAt189 = Time.unscaledTime + 3f;
+                shieldProbeWorld = ZNet.instance;
+                shieldProbePlayer = Player.m_localPlayer;
+                shieldProbeAt = Time.unscaledTime + 3f;
                 Player.m_localPlayer.Message(MessageHud.MessageType.Center,
                     "Schildprobe in 3 Sekunden – blocken oder parieren");
                 GUI.enabled = previous; return true;

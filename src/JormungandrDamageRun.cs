@@ -180,7 +180,7 @@ internal static class JormungandrDamageRun
             player.SetHealth(player.GetMaxHealth()); before = player.GetHealth(); if (before < 1000f) { Stop("HP-Auffuellen fehlgeschlagen."); return; }
             var profile = JormungandrAttackDamage.Profiles[index]; string source = Source(index);
             Vector3 origin = player.GetCenterPoint() + player.transform.forward * 3f;
-            HitData hit = JormungandrCombatController.BuildPlayerImpact189(player, origin, origin, 0f, profile.Poison);
+            HitData hit = JormungandrCombatController.BuildPlayerImpact(player, origin, origin, 0f, profile.Poison);
             JormungandrAttackDamage.Apply(hit, source, profile.Sample, profile.Poison);
             dotPossible = hit.m_damage.m_poison > 0f || hit.m_damage.m_fire > 0f || hit.m_damage.m_spirit > 0f;
             // Counters reset and sampling switches on before dispatch, so RecordLoss calls made

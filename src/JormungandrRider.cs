@@ -33,47 +33,47 @@ namespace JormungandrWorldSerpent
         private float spine;
         private float flank;
         private Vector3 contactNormal = Vector3.up;
-        private bool headSeat189;
-        private bool headSeatGravity189;
-        private Vector3 headSeatLocal189;
+        private bool headSeat;
+        private bool headSeatGravity;
+        private Vector3 headSeatLocal;
 
         internal bool HasFixedHeadSeat(Player candidate)
         {
-            return headSeat189 && player == candidate && state == RideState.Riding;
+            return headSeat && player == candidate && state == RideState.Riding;
         }
 
         internal bool BeginFixedHeadSeat(Player candidate, Vector3 seat)
         {
             // While a seat is held, a further call only reports whether this candidate holds it;
             // it never moves the seat.
-            if (headSeat189) return HasFixedHeadSeat(candidate);
+            if (headSeat) return HasFixedHeadSeat(candidate);
             if (!HasHeadSupport(candidate) || body == null || candidate.IsDebugFlying() || boss.Aggro)
                 return false;
             // Stored in bone 0's local space, 0.12 m above the seat, so the seat follows the head
             // as it animates.
-            headSeatLocal189 = boss.RuneBone(0).InverseTransformPoint(seat + Vector3.up * 0.12f);
+            headSeatLocal = boss.RuneBone(0).InverseTransformPoint(seat + Vector3.up * 0.12f);
             // Remembered so that EndFixedHeadSeat restores the flag the body had before seating.
-            headSeatGravity189 = body.useGravity;
-            headSeat189 = true;
+            headSeatGravity = body.useGravity;
+            headSeat = true;
             body.useGravity = false;
             body.linearVelocity = Vector3.zero;
-            body.position = boss.RuneBone(0).TransformPoint(headSeatLocal189);
-            JormungandrDiagnostics.Event("HEAD_SEAT_ATTACH", "bone=0 local=" + headSeatLocal189);
+            body.position = boss.RuneBone(0).TransformPoint(headSeatLocal);
+            JormungandrDiagnostics.Event("HEAD_SEAT_ATTACH", "bone=0 local=" + headSeatLocal);
             return true;
         }
 
         internal void EndFixedHeadSeat(Player candidate)
         {
-            if (!headSeat189 || player != candidate) return;
-            headSeat189 = false;
-            if (body != null) body.useGravity = headSeatGravity189;
-            JormungandrDiagnostics.Event("HEAD_SEAT_DETACH", "restoredGravity=" + headSeatGravity189);
+            if (!headSeat || player != candidate) return;
+            headSeat = false;
+            if (body != null) body.useGravity = headSeatGravity;
+            JormungandrDiagnostics.Event("HEAD_SEAT_DETACH", "restoredGravity=" + headSeatGravity);
         }
 
-        private bool MoveFixedHeadSeat189()
+        private bool MoveFixedHeadSeat()
         {
-            if (!headSeat189) return false;
-            Vector3 expected = boss.RuneBone(0).TransformPoint(headSeatLocal189);
+            if (!headSeat) return false;
+            Vector3 expected = boss.RuneBone(0).TransformPoint(headSeatLocal);
             // 144 is 12 m squared. If something moved the body that far from the seat, the seat
             // ends instead of snapping back.
             if (boss.Aggro || player.IsDead() || player.IsDebugFlying() ||
@@ -111,9 +111,9 @@ namespace JormungandrWorldSerpent
         private Player landingPlayer;
         private Player jumpReturning;
         private float jumpReturnUntil;
-        private float standReportAt187;
-        private float standDistance187;
-        private int standCorrections187;
+        private float standReportAt;
+        private float standDistance;
+        private int standCorrections;
         private float safeLandingUntil;
         private Vector3 surfaceVelocity;
         private float surfaceVelocityAt;
@@ -150,7 +150,7 @@ namespace JormungandrWorldSerpent
             if (candidate == null || candidate != player || state != RideState.Riding || !hasSupport ||
                 spine > 1.25f || spine < -0.05f || body == null) return false;
             bool physical = boss.TryGetSurfaceDetailName(supportCollider, out string detail);
-            return JormHeadAscentRules187.StartSection(
+            return JormHeadAscentRules.StartSection(
                 spine, physical, physical && detail.Contains("_NECK_"));
         }
 
@@ -539,7 +539,7 @@ namespace JormungandrWorldSerpent
             }
             if (JormungandrDiagnostics.ExtremeActive || JormungandrDiagnostics.FullTestActive)
                 JormungandrDiagnostics.TraceRiderStep(DiagnosticStatus, body.position, body.linearVelocity);
-            if (MoveFixedHeadSeat189())
+            if (MoveFixedHeadSeat())
                 return;
             if (DiveWaterContact(player))
             {
@@ -812,9 +812,9 @@ namespace JormungandrWorldSerpent
 
         internal bool CarryAnimatedSurface()
         {
-            // A seated rider is placed by MoveFixedHeadSeat189 in FixedUpdate; this only reports
+            // A seated rider is placed by MoveFixedHeadSeat in FixedUpdate; this only reports
             // it as carried.
-            if (headSeat189) return true;
+            if (headSeat) return true;
             if (state != RideState.Riding || player == null || body == null || body.isKinematic ||
                 !hasSupport || !boss.CanCarryRider(supportCollider) || losingContact > 0.12f)
                 return false;
@@ -845,7 +845,7 @@ namespace JormungandrWorldSerpent
                 float distanceFromLast = Vector3.Dot(offsetFromLast, surfaceDirection);
                 float offsetSquared = offsetFromLast.sqrMagnitude;
                 float bodySpeedSquared = Vector3.ProjectOnPlane(body.linearVelocity, Vector3.up).sqrMagnitude;
-                float correction = JormRiderStandRules187.ReverseCorrection(
+                float correction = JormRiderStandRules.ReverseCorrection(
                     distanceFromLast, offsetSquared, bodySpeedSquared,
                     player.GetMoveDir().sqrMagnitude, hit.normal.y, slideSpeed);
                 if (correction > 0f)
@@ -853,16 +853,16 @@ namespace JormungandrWorldSerpent
                     delta += surfaceDirection * correction;
                     if (JormungandrDiagnostics.FullTestActive)
                     {
-                        standCorrections187++;
-                        standDistance187 += correction;
-                        if (Time.time >= standReportAt187)
+                        standCorrections++;
+                        standDistance += correction;
+                        if (Time.time >= standReportAt)
                         {
-                            standReportAt187 = Time.time + 1f;
+                            standReportAt = Time.time + 1f;
                             JormungandrDiagnostics.Detail("RIDER_IDLE_REVERSE",
-                                "corrections=" + standCorrections187 + " meters=" + standDistance187 +
+                                "corrections=" + standCorrections + " meters=" + standDistance +
                                 " normalY=" + hit.normal.y);
-                            standCorrections187 = 0;
-                            standDistance187 = 0f;
+                            standCorrections = 0;
+                            standDistance = 0f;
                         }
                     }
                 }

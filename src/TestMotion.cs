@@ -27,7 +27,7 @@ namespace JormungandrWorldSerpent
         }
     }
 
-    internal static class JormHeadAscentRules187
+    internal static class JormHeadAscentRules
     {
         internal static bool StartSection(double bone, bool named, bool neck)
         {
@@ -37,7 +37,7 @@ namespace JormungandrWorldSerpent
         }
     }
 
-    internal static class JormRiderStandRules187
+    internal static class JormRiderStandRules
     {
         internal static float ReverseCorrection(float along, float relativeSquared,
             float velocitySquared, float inputSquared, float normalY, float slide)
