@@ -17,7 +17,7 @@ using Jotunn.Entities;
 
 namespace JormungandrWorldSerpent
 {
-internal static class JormLateralRoot184
+internal static class JormLateralRoot
 {
     internal sealed class Entry
     {
@@ -69,10 +69,10 @@ internal static class JormLateralRoot184
             JormungandrDiagnostics.Event("LATERAL_ROOT_FIT","source="+entry.Name+" localMeters="+entry.Contact+" mount="+entry.Mount+" visualAndContact=true");
         }
         // The copies are destroyed together with the visual.
-        if(owned.Count>0) visual.gameObject.AddComponent<JormLateralRootCleanup184>().Owned=owned.ToArray();
+        if(owned.Count>0) visual.gameObject.AddComponent<JormLateralRootCleanup>().Owned=owned.ToArray();
     }
 }
-internal sealed class JormLateralRootCleanup184 : MonoBehaviour
+internal sealed class JormLateralRootCleanup : MonoBehaviour
 {
     internal Mesh[] Owned;
     private void OnDestroy(){if(Owned!=null) foreach(var mesh in Owned) if(mesh!=null) UnityEngine.Object.Destroy(mesh);}  

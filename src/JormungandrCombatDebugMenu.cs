@@ -253,7 +253,7 @@ public sealed class JormungandrCombatDebugMenu : MonoBehaviour
         // because this reason does not keep the queue.
         if (pending != PendingKind.None && (!ValidSession() || ZNet.instance != menuWorld ||
             Player.m_localPlayer != pendingPlayer || Plugin.Instance?.ActiveBoss != menuBoss ||
-            !previousForDebug260()))
+            !previousForDebug()))
             Close("pending_context_changed");
         // The open menu follows the boss, world and session it was opened for. Opening another UI
         // also closes it.
@@ -374,7 +374,7 @@ public sealed class JormungandrCombatDebugMenu : MonoBehaviour
     /// True only while test actions are enabled, this client simulates, the captured boss is
     /// managed locally and its shared health is not dead. A null menuBoss makes it false.
     /// </summary>
-    private bool previousForDebug260()
+    private bool previousForDebug()
     {
         return Plugin.TestActionsEnabled && JormungandrNetworkSession.CanSimulate &&
             Plugin.Instance?.IsManagedLocalBoss(menuBoss) == true &&
@@ -426,7 +426,7 @@ public sealed class JormungandrCombatDebugMenu : MonoBehaviour
         // has time to progress between tries.
         if (Time.unscaledTime < pendingNext) return; pendingNext = Time.unscaledTime + 0.8f;
         var combat = menuBoss?.Combat;
-        if (combat == null || !previousForDebug260())
+        if (combat == null || !previousForDebug())
         {
             CancelPending("Testkontext nicht mehr gültig (Boss oder Spieler)."); return;
         }
@@ -873,7 +873,7 @@ public sealed class JormungandrCombatDebugMenu : MonoBehaviour
     private void DrawWindow(int id)
     {
         var c = menuBoss?.Combat;
-        bool ready = previousForDebug260() && c != null;
+        bool ready = previousForDebug() && c != null;
         bool previous = GUI.enabled;
         GUILayout.Label(JormungandrLocalization.L(playerStatus), wrap);
         if (distances.Length > 0) GUILayout.Label(distances, wrap);

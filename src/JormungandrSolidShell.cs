@@ -37,7 +37,7 @@ namespace JormungandrWorldSerpent
         /// Parallel to JormungandrSurfaceDetails.Parts. A null entry means the part gets no lateral
         /// offset.
         /// </summary>
-        readonly JormLateralRoot184.Entry[] lateralFits = Array.ConvertAll(JormungandrSurfaceDetails.Parts, part => JormLateralRoot184.Find(part.Name));
+        readonly JormLateralRoot.Entry[] lateralFits = Array.ConvertAll(JormungandrSurfaceDetails.Parts, part => JormLateralRoot.Find(part.Name));
         readonly Dictionary<Collider, string> fittedHead = new Dictionary<Collider, string>();
         readonly Dictionary<Collider, int> headContactBones = new Dictionary<Collider, int>();
         readonly Dictionary<Transform, Transform> headContactFrames = new Dictionary<Transform, Transform>();
@@ -55,7 +55,7 @@ namespace JormungandrWorldSerpent
         internal int HeadEnvelopeCount { get { int count = 0; foreach (MeshCollider contact in headPieces) if (contact) count++; return count; } }
         internal void FitHeadDetails(Transform colliderRoot, Transform visual, Transform[] bones, Transform head, Transform jaw, int layer)
         {
-            lateralHead = head; JormLateralRoot184.FitVisual(visual);
+            lateralHead = head; JormLateralRoot.FitVisual(visual);
             // Oversized crown renderers are hidden only when source detail geometry is allowed.
             if (allowSourceDetailGeometry)
                 foreach (SkinnedMeshRenderer renderer in visual.GetComponentsInChildren<SkinnedMeshRenderer>(true))
@@ -101,7 +101,7 @@ namespace JormungandrWorldSerpent
                 Mesh mesh = new Mesh { name = source, vertices = vertices, triangles = triangles }; mesh.RecalculateBounds();
                 GameObject holder = new GameObject("Jormungandr_FittedHead_" + source); holder.layer = layer;
                 holder.transform.SetParent(ContactFrame(colliderRoot, bone), false);
-                JormLateralRoot184.Entry fit = JormLateralRoot184.Find(source);
+                JormLateralRoot.Entry fit = JormLateralRoot.Find(source);
                 if (fit != null) holder.transform.localPosition += fit.Contact;
                 MeshCollider contact = holder.AddComponent<MeshCollider>(); contact.convex = true; contact.sharedMesh = mesh;
                 fittedHead.Add(contact, source);
@@ -952,7 +952,7 @@ new[] { new Vector2(14.859737f, 0f), new Vector2(13.635271f, 5.647914f), new Vec
                 if (dorsalMount != null) { mesh.transform.SetPositionAndRotation(dorsalMount.position, dorsalMount.rotation); continue; }
                 JormungandrSurfaceDetails.Part part = JormungandrSurfaceDetails.Parts[i]; int bone = part.Bone;
                 mesh.transform.SetPositionAndRotation(posePositions[bone],part.Head ? headRotation : detailRotations[bone]);
-                JormLateralRoot184.Entry fit = lateralFits[i];
+                JormLateralRoot.Entry fit = lateralFits[i];
                 // The lateral offset is rotated into world space by its parent: the lateral head
                 // for a negative mount when one is set, otherwise the mount bone (a negative mount
                 // falls back to bones[0]).
