@@ -377,7 +377,7 @@ namespace JormungandrWorldSerpent
 				    }
 				    else if (added)
 				    {
-				        // JRM434 audit fix: while transfer is frozen, a new peer must not bless the
+				        // While transfer is frozen, a new peer must not bless the
 				        // old owner's transient lease/cached snapshot. The transfer completion grant
 				        // will carry the committed lease and latest server checkpoint after release.
 				        foreach (long member in members) if (!TransferPending || member != controller) Send(member, GrantRpc, GrantFor(member));

@@ -40,7 +40,7 @@ namespace JormungandrWorldSerpent
 
             Vector3 player = Player.m_localPlayer.transform.position;
 
-            // v31.15: a desync/double-press must be idempotent, never a second commit.
+            // A desync/double-press must be idempotent, never a second commit.
             Vector3 activePosition;
             // If the boss already exists, a repeated press reports it and returns true, so a
             // double press never queues a second encounter.
@@ -100,7 +100,7 @@ namespace JormungandrWorldSerpent
                 return false;
             }
 
-            // v31.15: sole authoritative horn transition.
+            // Sole authoritative horn transition.
             if (!Plugin.Instance.QueueHornEncounter(position, direction))
             {
                 SpawnFeedback.Failed(
@@ -128,7 +128,7 @@ namespace JormungandrWorldSerpent
                 RequestHorn();
             }
 
-            // v31.8: a background horn may finish while the witness is away. When
+            // A background horn may finish while the witness is away. When
             // they arrive, materialize the *same* authoritative persisted pose that
             // all players recognize; never create a second client-side placement.
             if (Plugin.Instance != null && Time.time >= nextRemoteMaterialize)
@@ -487,7 +487,7 @@ namespace JormungandrWorldSerpent
                     || WorldGenerator.instance == null)
                     return false;
 
-                // v31.24: an identical translation means the host already owns this exact
+                // An identical translation means the host already owns this exact
                 // world circuit. Do not reload, reset state or request another scan.
                 if (raw == ExportCoop()) return true;
 
@@ -932,7 +932,7 @@ namespace JormungandrWorldSerpent
 
             internal static bool IsHomePosition(Vector3 p)
             {
-                // v31.26: lazy session load is keyed by world UID only; without a cache
+                // Lazy session load is keyed by world UID only; without a cache
                 // file the home stays unready here.
                 if (phase != Phase.Ready || session != ZNet.instance)
                 {
@@ -958,7 +958,7 @@ namespace JormungandrWorldSerpent
                 return true;
             }
 
-            // v31.10: lazy loader for patrol recovery near the cached circle.
+            // Lazy loader for patrol recovery near the cached circle.
             internal static bool TryGetNearbyPatrol(
                 Vector3 current,
                 out OceanPatrolLoop.Course patrol,
@@ -992,7 +992,7 @@ namespace JormungandrWorldSerpent
                 Vector3 d = current - course.Center;
                 d.y = 0f;
                 // Normal head restore stays on the circle; the aggro resume keeps a
-                // wider window around the same course (v31.9).
+                // wider window around the same course.
                 if (restoringAggro)
                 {
                     if (!IsInsideSafeOcean(current, WorldSafeSampleRadius)
