@@ -178,7 +178,7 @@ namespace JormungandrWorldSerpent
                 // extractable swim record, and a position and forward that still match the course.
                 // Otherwise the start angle is recomputed from the saved position.
                 bool exactSwim = !saved.Aggro && EncounterPatrolCheckpoint.TryExtractSwim(
-                    ref brain, out phase, out restoredSwimSeconds)
+                    ref brain, out restoredSwimSeconds, out phase)
                     && EncounterPatrolCheckpoint.MatchesSwimRoot(patrol, saved.Position, saved.Forward);
                 return InitializeCore(maximumHealth, saved.Position, saved.Forward, patrol, exactSwim);
             }

@@ -364,13 +364,13 @@ namespace JormungandrWorldSerpent
             string specialResume=JormungandrCombatController.ExtractSpecial(ref brainState);
             string regularResume=JormungandrCombatController.ExtractRegular(ref brainState);
             bool swimming=EncounterPatrolCheckpoint.TryExtract(ref brainState,ZNet.instance.GetWorldUID(),ZoneSystem.instance.m_waterLevel,out OceanPatrolLoop.Course course);
-            bool swimStructural=EncounterPatrolCheckpoint.TryExtractSwim(ref brainState,out float swimDegrees,out float swimRevolutions);
+            bool swimStructural=EncounterPatrolCheckpoint.TryExtractSwim(ref brainState,out float savedSwimSeconds,out float savedSwimPhase);
             // The ordered swim resumes only for a non-aggro boss whose saved patrol course, swim
-            // angles and root position all agree. Any mismatch falls back to a normal restore at
-            // the saved position.
+            // time and phase, and root position all agree. Any mismatch falls back to a normal
+            // restore at the saved position.
             bool orderedSwimming=!aggro&&swimming&&swimStructural&&EncounterPatrolCheckpoint.MatchesSwimRoot(course,position,forward);
             int savedParty=BossBalance.ExtractParty(ref brainState);
-            float restoredMaximum=boss.RestoreEncounter(position,forward,health,maximum,orderedSwimming,swimDegrees,swimRevolutions);
+            float restoredMaximum=boss.RestoreEncounter(position,forward,health,maximum,orderedSwimming,savedSwimSeconds,savedSwimPhase);
             // The party size is locked as engaged when the boss was aggro or had lost more than
             // 0.01 HP. Hatred is configured before its sequence is restored, and the stagger
             // restore uses the maximum that RestoreEncounter returned rather than the saved one.
