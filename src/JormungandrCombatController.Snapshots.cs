@@ -114,7 +114,7 @@ namespace JormungandrWorldSerpent
                     using (var r = new BinaryReader(inflated))
                     {
                         if (r.ReadInt32() != 45701) return false;
-                        var decoded = new Regular { Rage = r.ReadBoolean(), Mood = r.ReadInt32(), LastRider = r.ReadString(), Timers = new double[30] };
+                        var decoded = new Regular { Rage = r.ReadBoolean(), Mood = r.ReadInt32(), LastRider = r.ReadString(), Timers = new double[RegularTimers] };
                         if (decoded.Mood < 1 || decoded.Mood > 5 || decoded.LastRider.Length > 128) return false;
                         for (int i = 0; i < decoded.Timers.Length; i++) decoded.Timers[i] = ReadBounded(r, 3600d);
                         int count = r.ReadInt32();

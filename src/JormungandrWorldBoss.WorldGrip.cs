@@ -86,7 +86,7 @@ public sealed partial class JormungandrWorldBoss
                 }
             }
             // The reader refuses more than 32768 decompressed bytes.
-            if (raw.Length > 32768L) return "";
+            if (raw.Length > MotionMaxBytes) return "";
             using System.IO.MemoryStream compressed = new();
             // Only Length bytes of the buffer are valid, since GetBuffer can return more.
             // Disposing the DeflateStream flushes the final block, and leaveOpen keeps the
@@ -122,7 +122,7 @@ public sealed partial class JormungandrWorldBoss
             using System.IO.MemoryStream raw = new(); byte[] buffer = new byte[2048]; int n;
             // The size cap is tested before each chunk is written, so an oversized stream is
             // refused without buffering past 32768 bytes.
-            while ((n = d.Read(buffer, 0, buffer.Length)) > 0) { if (raw.Length + n > 32768L) return false; raw.Write(buffer, 0, n); }
+            while ((n = d.Read(buffer, 0, buffer.Length)) > 0) { if (raw.Length + n > MotionMaxBytes) return false; raw.Write(buffer, 0, n); }
             raw.Position = 0; using System.IO.BinaryReader r = new(raw);
             if (r.ReadInt32() != 45401) return false;
             Motion m = new() {
