@@ -334,7 +334,7 @@ namespace JormungandrWorldSerpent
                 { renderer.enabled = false; continue; }
                 Matrix4x4[] bindposes = sourceMesh.bindposes;
                 // Maps the armour renderer's space into the player mesh's space. Each new bindpose
-                // in 286 then uses the player's own bone pose, so the armour deforms as if
+                // below then uses the player's own bone pose, so the armour deforms as if
                 // authored on the player rig.
                 Matrix4x4 source = playerMesh.transform.worldToLocalMatrix *
                     renderer.transform.localToWorldMatrix;

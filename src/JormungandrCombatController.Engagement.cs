@@ -459,7 +459,7 @@ namespace JormungandrWorldSerpent
                     else
                     {
                         // suspendedCleanup makes StopTests run once per suspension rather than
-                        // every tick. It is reset at 417 when combat resumes.
+                        // every tick. It is reset below when combat resumes.
                         if (!suspendedCleanup) { suspendedCleanup = true; StopTests("Suspended"); }
                         if (Dive?.Present == true)
                         {
