@@ -267,16 +267,16 @@ namespace JormungandrWorldSerpent
             Patch(typeof(SE_Poison), "UpdateStatusEffect", nameof(BeginPoison), null, nameof(EndDamageContext));
             Patch(typeof(Character), "UpdateGroundContact", nameof(BeginGroundContact), null, nameof(EndDamageContext));
             Patch(typeof(Player), "OnDeath", nameof(LogDeath), null, null);
-            Patch(typeof(Humanoid), "BlockAttack", nameof(BeforeBlock189), nameof(AfterBlock189), null);
+            Patch(typeof(Humanoid), "BlockAttack", nameof(BeforeBlock), nameof(AfterBlock), null);
             var chat = AccessTools.Method(typeof(Chat), "SendText", new[]{typeof(Talker.Type),typeof(string)});
             if (chat != null) harmony.Patch(chat, prefix:new HarmonyMethod(typeof(JormungandrDiagnostics), nameof(TraceChat)));
         }
         /// <summary>
         /// -1 marks a block that is not traced: outside full test, not the local player, or no hit.
         /// </summary>
-        private static void BeforeBlock189(Humanoid __instance, HitData __0, out float __state)
+        private static void BeforeBlock(Humanoid __instance, HitData __0, out float __state)
         { __state = FullTestActive && __instance == Player.m_localPlayer && __0 != null ? __0.GetTotalBlockableDamage() : -1f; }
-        private static void AfterBlock189(Humanoid __instance, HitData __0, bool __result, float __state)
+        private static void AfterBlock(Humanoid __instance, HitData __0, bool __result, float __state)
         {
             if (__state < 0f || __0 == null) return;
             var player = __instance as Player;
