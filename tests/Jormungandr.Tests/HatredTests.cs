@@ -26,6 +26,10 @@ namespace Jormungandr.Tests
         // At sea, the development serpent spawned with F8 (the first press starts the sea-course search).
         static readonly string[] Serpent = { "goto -1100 0", "wait 2", "key F8", "wait 12", "key F8", "wait 20" };
         const string Dev = "[Development]\nEnableDevelopmentTools = true\nEnableLocalVisualTest = true\n";
+        const string HatredFight = Dev + "SimulatedHitDamage = 12000\n" + Capture;
+        // The hatred fight up to the 25 % floor: the Sturmhorn at the serpent, a rune hit that wakes Wundenzorn, six F9 hits.
+        static readonly string[] ToRage = new[] { "key F7", "give Jormungandr_Sturmhorn 1" }.Concat(Serpent).Concat(new[] { "use Jormungandr_Sturmhorn",
+            "wait 1", "hit Originalschuppenrune Critical 50", "wait 3" }).Concat(Enumerable.Repeat(new[] { "key F9", "wait 1" }, 6).SelectMany(l => l)).ToArray();
 
         [Fact]
         public void J55_TheSturmhornAwakensTheHatredOnceAndOnlyWithTheSerpentNear()
@@ -47,12 +51,10 @@ namespace Jormungandr.Tests
         public void J56_TheHatredFightRunsItsSpecialsInOrderAndEndsWithFiftyScales()
         {
             string[] crown = { "hit Jörmungandrs rechtes Stirnhorn 1000", "hit Jörmungandrs linkes Stirnhorn 1000", "wait 3", "key F9" };
-            var script = new[] { "key F7", "give Jormungandr_Sturmhorn 1" }.Concat(Serpent).Concat(new[] { "use Jormungandr_Sturmhorn", "wait 1",
-                "hit Originalschuppenrune Critical 50", "wait 3" }).Concat(Enumerable.Repeat(new[] { "key F9", "wait 1" }, 6).SelectMany(l => l))
-                .Concat(new[] { "wait 36.5", "screen", "wait 3.5" }).Concat(crown).Concat(new[] { "wait 4", "screen", "wait 76" }).Concat(crown).Concat(new[] { "wait 42" }).Concat(crown)
+            var script = ToRage.Concat(new[] { "wait 36.5", "screen", "wait 3.5" }).Concat(crown).Concat(new[] { "wait 4", "screen", "wait 76" }).Concat(crown).Concat(new[] { "wait 42" }).Concat(crown)
                 .Concat(new[] { "wait 20" }).Concat(crown).Concat(new[] { "wait 9", "hit Jorm_Schlund_Ladekugel 2400", "wait 52" }).Concat(crown)
                 .Concat(new[] { "wait 30", "quit" });
-            HostRun run = With(Dev + "SimulatedHitDamage = 12000\n" + Capture).Run(script.ToArray());
+            HostRun run = With(HatredFight).Run(script.ToArray());
             string o = run.Output;
             int at = 0;
             // The queued wound starts Wundenzorn at the next hatred decision, which may come before or after rage.
@@ -81,10 +83,8 @@ namespace Jormungandr.Tests
         [Fact]
         public void J56_ASerpentSavedDuringTheBreakingCrownComesBackAtTheCrown()
         {
-            HostRun run = With(Dev + "SimulatedHitDamage = 12000\n" + Capture);
-            run.Run(new[] { "key F7", "give Jormungandr_Sturmhorn 1" }.Concat(Serpent).Concat(new[] { "use Jormungandr_Sturmhorn", "wait 1",
-                "hit Originalschuppenrune Critical 50", "wait 3" }).Concat(Enumerable.Repeat(new[] { "key F9", "wait 1" }, 6).SelectMany(l => l))
-                .Concat(new[] { "wait 36.5", "quit" }).ToArray());
+            HostRun run = With(HatredFight);
+            run.Run(ToRage.Concat(new[] { "wait 36.5", "quit" }).ToArray());
             Assert.True(run.Logged("ACHTZAEHNE_CREST_OPEN | side=1 hp=1000"), run.Output);
             run.Run("goto -1100 0", "wait 2", "key F8", "wait 1", "quit");
             Assert.True(run.Logged("HASS_SEQUENCE_RESTORE | state=~HATE166=0,1,0 barrier=True"), run.Output);
